@@ -1,0 +1,1122 @@
+using System;
+
+namespace LANNOTRA
+{
+    public static partial class DIOProtocol
+    {
+        public static Int16 GetPWMContinueMode(CIO io, ref CmdDebug p, Int16 chIndex, ref Int16 mode)
+        {
+            Int16 outLen = 0;
+            Int16 responseTime = 0;
+            Int16 err = 0;
+
+            p.cmdType = 10;
+            p.cmdName = Var.CHStr(chIndex) + "PWM_PULSE_MODE";
+
+            string strPassword, rec;
+
+
+            if (io.useProtocol < EnumProtocol.Modbus)
+            {
+                strPassword = string.Empty;
+                rec = string.Empty;
+
+                //命令格式
+                if (io.module.moduleType == EnumIoType.Remote8K)
+                {//远程8K没有#CmdPassword,
+                    strPassword = string.Format("${0:X2}C{1:X1}M", io.netAddress, chIndex);
+                }
+                else
+                {
+                    strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}M", io.netAddress, io.slotLocate, chIndex);
+                }
+
+                p.cmd = strPassword;
+
+                if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                {
+                    int outVLen = -1;
+
+                    string varName = string.Empty;
+                    varName = string.Format("CH{0}_PWM_PULSEMODE", chIndex);
+                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+
+
+                    if (memBuf == string.Empty || outVLen < 0)
+                        err = RetCode.ErrNoReal;
+                    else
+                    {
+                        
+                        string moduleAddr = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
+                        string memNo = memBuf.Substring(5, 1);
+
+                        rec = string.Format("{0}{1:X2}{2}", moduleAddr, io.netAddress, memNo);
+
+                        err = RetCode.Ok;
+                    }
+                    
+                }
+
+                if (!io.isOffline)
+                {
+                    err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                }
+
+                if (err != RetCode.Ok)
+                {
+                }
+                else
+                {
+                    p.responseTime = responseTime;
+                    p.rec = rec;
+
+                    if ( rec[0] != '!')
+                        err = RetCode.ErrBaud;
+                    else
+                   {
+                        mode = System.Convert.ToInt16(rec.Substring(3, 1));
+                       
+                        if ((io.slotLocate >= 0 || io.isOffline) &&  !io.module.remote8K)
+                        {
+                            int outVLen = -1;
+                          
+                            string varName = string.Empty;
+                            varName = string.Format("CH{0}_PWM_PULSEMODE", chIndex);
+                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+
+                           
+                            string memNo = rec.Substring(3);
+                            memBuf = "24C" + ((chIndex).ToString() + "M" + memNo + "21F");
+                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outVLen, varName, memBuf);
+   
+                        }
+                        err = RetCode.Ok;
+                    }
+                    
+                }
+            }
+            else
+            {
+                UInt16 coilAddr =0;
+                UInt16 coilLen = 0 ;
+                String strBuf = String.Empty;
+
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                {
+                    Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    coilAddr = 0x0001;
+
+                    p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 01", io.netAddress, coilAddr, chIndex + 96);
+
+                    byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                    byte[]readBuf = new byte[1024];
+                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+
+                    if (err != RetCode.Ok)
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                    }
+                    else
+                    {
+                        mode = readBuf[3];
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        err = RetCode.Ok;
+                    }
+                }
+                else
+                {
+                    byte[] readData = new byte[1];
+                    Int16 count = 1;
+
+                    err = ModFun.modReadCoils(io, ref p, coilAddr, coilLen, count, 1, readData);
+
+
+                    if (err == RetCode.Ok)
+                    {
+                        mode = readData[0];                       
+                    }
+                }
+            }
+                 
+            return err;
+        }
+
+        public static Int16 SetPWMPulseCount(CIO io, ref CmdDebug p, Int16 chIndex, Int32 cnt)
+        {
+            Int16 outLen = 0;
+            Int16 responseTime = 0;
+            Int16 err = 0;
+
+            p.cmdType = 11;
+            p.cmdName = Var.CHStr(chIndex) + "PULSE_COUNT";
+
+            string strPassword, rec;
+            int outVLen = -1;
+           
+            switch (io.useProtocol)
+            {
+                case EnumProtocol.OffLine :
+                case EnumProtocol.NoUseCmdPassword:
+                    strPassword = string.Empty;
+                    rec = string.Empty;
+
+                    //命令格式
+                    if (io.module.moduleType == EnumIoType.Remote8K)
+                    {//远程8K没有#CmdPassword,
+                        strPassword = string.Format("${0:X2}C{1:X1}P{2:X4}", io.netAddress, chIndex, cnt);
+                    }
+                    else
+                    {
+                        strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}P{3:X4}", io.netAddress, io.slotLocate, chIndex, cnt);
+                    }
+
+                    p.cmd = strPassword;
+
+                    
+
+                    if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                    {
+                    
+                        outVLen = -1;
+
+                        string varName = string.Empty;
+
+                        varName = p.cmd.Substring(3);
+                        
+
+                          string varBufname = string.Empty;
+                        varBufname = string.Format("CH{0}_PWM_PULSECNT", chIndex);
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outVLen,string.Format("{0:X2}", Convert.ToByte(p.cmd[0])), varBufname, varName);
+
+                        if (outVLen < 0)
+                            err = RetCode.ErrNoReal;
+                        else
+                            err = RetCode.Ok;
+                    }
+                
+                    if (!io.isOffline)
+                    {
+                        err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                    }
+
+                    if (err != RetCode.Ok)
+                    {
+                    }
+                    else
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = rec;
+
+                        if (rec[0] != '!')
+                            err = RetCode.ErrBaud;
+                        else
+                        {
+                               err = RetCode.Ok;
+                        }
+                    }
+                    break;
+
+                case EnumProtocol.Modbus:
+                case EnumProtocol.ModbusASCII:
+
+                    UInt16 regAddr = 0;
+                    UInt16 regLen = 0;
+                    String strBuf = String.Empty;
+
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref regAddr, ref regLen))
+                    {
+                        Document.TLog(io.module.ID, p.cmdName + " not supported");
+                        regAddr = 0x0006;
+                        UInt16 byteHi = (UInt16)(cnt / 256);
+                        UInt16 byteLo = (UInt16)(cnt % 256);
+                        p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} {3:X2} {4:X2}", io.netAddress, regAddr, 32 + chIndex, (UInt16)(cnt / 256), (UInt16)(cnt) % 256);
+
+                        byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] readBuf = new byte[1024];
+                        err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+
+                        if (err != RetCode.Ok)
+                        {
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        }
+                        else
+                        {
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            err = RetCode.Ok;
+                        }
+
+                    }
+                    else
+                    {
+                         err = ModFun.modWriteInt(io, ref p, regLen, (Int16)cnt);
+                        
+                    }
+                    break;
+                default:
+                    err = RetCode.ErrProtocol;
+                    break;
+            }
+            return err;
+        }
+
+        public static Int16 GetPWMPulseCount(CIO io,ref CmdDebug p, Int16 chIndex, ref Int32 cnt)
+        {
+            Int16 outLen = 0;
+            Int16 responseTime = 0;
+            Int16 err = 0;
+
+            p.cmdType = 10;
+            p.cmdName = Var.CHStr(chIndex) + "PULSE_COUNT";
+
+            string strPassword, rec;
+
+
+            if (io.useProtocol < EnumProtocol.Modbus)
+            {
+                strPassword = string.Empty;
+                rec = string.Empty;
+
+                //命令格式
+                if (io.module.moduleType == EnumIoType.Remote8K)
+                {//远程8K没有#CmdPassword,
+                    strPassword = string.Format("${0:X2}C{1:X1}P", io.netAddress, chIndex);
+                }
+                else
+                {
+                    strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}P", io.netAddress, io.slotLocate,chIndex);
+                }
+
+                p.cmd = strPassword;
+
+                if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                {
+                    int outVLen = -1;
+
+                    string varName = string.Empty;
+                    varName = string.Format("CH{0}_PWM_PULSECNT", chIndex);
+                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+
+
+                    if (memBuf == string.Empty || outVLen < 0)
+                        err = RetCode.ErrNoReal;
+                    else
+                    {
+
+                        string moduleAddr = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
+                        string memNo = memBuf.Substring(5, 4);
+
+                        rec = string.Format("{0}{1:X2}{2}", moduleAddr, io.netAddress, memNo);
+
+                        err = RetCode.Ok;
+                    }
+
+                }
+
+                if (!io.isOffline)
+                {
+                    err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                }
+
+                //DCON指令被通讯协议收到
+
+                if (err != RetCode.Ok)
+                {
+                }
+                else
+                {
+                    p.responseTime = responseTime;
+                    p.rec = rec;
+
+                    if (rec[0] != '!')
+                        err = RetCode.ErrBaud;
+                    else
+                    {
+                        cnt = System.Convert.ToInt32(rec.Substring(3, 4),16);
+                        //因为地址段更改了，需更新实际内存
+                        if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                        {
+                            int outVLen = -1;
+
+                            string varName = string.Empty;
+                            varName = string.Format("CH{0}_PWM_PULSECNT", chIndex);
+                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+                           
+                            string memNo = rec.Substring(3);
+                            memBuf = "24C" + ((chIndex).ToString() + "P" + memNo + "21F");
+                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outVLen, varName, memBuf);
+    
+                        }
+                        err = RetCode.Ok;
+                    }
+                }
+            }
+            else
+            {
+                UInt16 regAddr = 0;
+                UInt16 regLen = 0;
+                String strBuf = String.Empty;
+
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref regAddr, ref regLen))
+                {
+                    Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    regAddr = 0x0003;
+
+                    p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 01", io.netAddress, regAddr, 32 + chIndex );
+
+                    byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] readBuf = new byte[1024];
+                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+
+                    if (err != RetCode.Ok)
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                    }
+                    else
+                    {
+                        cnt = readBuf[3] * 256 + readBuf[4];
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        err = RetCode.Ok;
+                    }
+                }
+                else
+                {
+                    UInt16 readData = 0;
+                    err = ModFun.modReadInt(io, ref p, regAddr, regLen, ref readData);
+
+                    if (err == RetCode.Ok)
+                    {
+                        cnt = (Int16)readData;
+                    }
+                }
+            }
+                 
+            return err;
+        }
+
+        public static Int16 SetPWMDITriggerConfig(CIO io, ref CmdDebug p, Int16 chIndex, Int16 config)
+        {
+            Int16 outLen = 0;
+            Int16 responseTime = 0;
+            Int16 err = 0;
+
+            p.cmdType = 11;
+            p.cmdName = Var.CHStr(chIndex) + "DI_TRIGGER_CONFIG";
+
+            string strPassword, rec;
+
+            switch (io.useProtocol)
+            {
+                case EnumProtocol.OffLine :
+                case EnumProtocol.NoUseCmdPassword:
+                    strPassword = string.Empty;
+                    rec = string.Empty;
+
+                    //命令格式
+                    if (io.module.moduleType == EnumIoType.Remote8K)
+                    {//远程8K没有#CmdPassword,
+                        strPassword = string.Format("${0:X2}C{1:X1}T{2:X1}", io.netAddress, chIndex, config);
+                    }
+                    else
+                    {
+                        strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}T{3:X1}", io.netAddress, io.slotLocate, chIndex, config);
+                    }
+
+                    p.cmd = strPassword;
+
+                    if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                    {
+                        int outVLen = -1;
+                       
+                        string varName = string.Empty;
+                        varName = p.cmd.Substring(3);
+
+                        string varBufname = string.Empty;
+                        varBufname = string.Format("CH{0}_PWM_TRIGSTATE", chIndex);
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outVLen, string.Format("{0:X2}", Convert.ToByte(p.cmd[0])), varBufname, varName);
+
+                        if (outVLen < 0)
+                            err = RetCode.ErrNoReal;
+                        else
+                            err = RetCode.Ok;
+                    }
+                    
+                    if (!io.isOffline)
+                    {
+                        err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                    }
+
+                    if (err != RetCode.Ok)
+                    {
+                    }
+                    else
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = rec;
+
+                        if (rec[0] != '!')
+                            err = RetCode.ErrBaud;
+                        else
+                        {
+                            err = RetCode.Ok;
+                        }
+                    }
+                    break;
+                case EnumProtocol.Modbus:
+                case EnumProtocol.ModbusASCII:
+                    UInt16 coilAddr = 0;
+                    UInt16 coilLen = 0;
+                    String strBuf = String.Empty;
+
+                    p = new CmdDebug("");
+                    p.cmdType = 11;
+                    p.cmdName = Var.CHStr(chIndex) + "ENABLE_DI_TRIGGER";
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                    {
+                        Document.TLog(io.module.ID, p.cmdName + " not supported");
+                        coilAddr = 0x0005;
+                        if (config == 0)
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, coilAddr, chIndex + 128 );
+                        else
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, coilAddr, chIndex + 128);
+
+                        byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] readBuf = new byte[1024];
+                        err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+
+                       
+                        if (err != RetCode.Ok)
+                        {
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        }
+                        else
+                        {
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            err = RetCode.Ok;
+                        }
+                    }
+                    else
+                    {
+                        if (config == 0)
+                            err = ModFun.modWriteSingleCoil(io, ref p, coilLen, false);
+                        else
+                            err = ModFun.modWriteSingleCoil(io, ref p, coilLen, true);
+                    }
+
+                    p = new CmdDebug("");
+                    p.cmdType = 11;
+                    p.cmdName = Var.CHStr(chIndex) + "DI_TRIGGER_STATE";
+                    if (config > 0)
+                    {
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                        {
+                            Document.TLog(io.module.ID, p.cmdName + " not supported");
+
+                            if (config == 2)
+                                p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, coilAddr, chIndex + 160);
+                            else
+                                p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, coilAddr, chIndex + 160);
+
+                            byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] readBuf = new byte[1024];
+                            err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+
+
+                            if (err != RetCode.Ok)
+                            {
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            }
+                            else
+                            {
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                                err = RetCode.Ok;
+                            }
+                        }
+                        else
+                        {
+                            if (config == 2)
+                                err = ModFun.modWriteSingleCoil(io, ref p, coilLen, false);
+                            else
+                                err = ModFun.modWriteSingleCoil(io, ref p, coilLen, true);
+                        }
+                    }
+
+                    break;
+                default:
+                    err = RetCode.ErrProtocol;
+                    break;
+            }
+            return err;
+        }
+
+        public static Int16 GetPWMDITriggerConfig(CIO io,ref CmdDebug p,Int16 chIndex,ref Int16 config)
+        {
+              Int16 outLen = 0;
+            Int16 responseTime = 0;
+            Int16 err = 0;
+
+            p.cmdType = 10;
+            p.cmdName = Var.CHStr(chIndex) + "DI_TRIGGER_CONFIG";
+
+            string strPassword, rec;
+
+
+            if (io.useProtocol < EnumProtocol.Modbus)
+            {
+                strPassword = string.Empty;
+                rec = string.Empty;
+
+                //命令格式
+                if (io.module.moduleType == EnumIoType.Remote8K)
+                {
+                    strPassword = string.Format("${0:X2}C{1:X1}T", io.netAddress, chIndex);
+                }
+                else
+                {
+                    strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}T", io.netAddress, io.slotLocate, chIndex);
+                }
+
+                p.cmd = strPassword;
+
+                if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                {
+                    int outVLen = -1;
+
+                    string varName = string.Empty;
+                    varName = string.Format("CH{0}_PWM_TRIGSTATE", chIndex);
+                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+
+
+                    if (memBuf == string.Empty || outVLen < 0)
+                        err = RetCode.ErrNoReal;
+                    else
+                    {
+
+                        string moduleAddr = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
+                        string memNo = memBuf.Substring(5, 1);
+
+                        rec = string.Format("{0}{1:X2}{2}", moduleAddr, io.netAddress, memNo);
+
+                        err = RetCode.Ok;
+                    }
+
+                }
+
+                if (!io.isOffline)
+                {
+                    err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                }
+
+                if (err != RetCode.Ok)
+                {
+                }
+                else
+                {
+                    p.responseTime = responseTime;
+                    p.rec = rec;
+
+                    if (rec[0] != '!')
+                        err = RetCode.ErrBaud;
+                    else
+                    {
+                        config = System.Convert.ToInt16(rec.Substring(3, 1));
+
+                       
+                        if ((io.slotLocate >= 0 || io.isOffline) &&  !io.module.remote8K)
+                        {
+                            int outVLen = -1;
+
+                            string varName = string.Empty;
+                            varName = string.Format("CH{0}_PWM_TRIGSTATE", chIndex);
+                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+
+
+                            string memNo = rec.Substring(3);
+                            memBuf = "24C" + ((chIndex).ToString() + "T" + memNo + "21F");
+                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outVLen, varName, memBuf);
+    
+                        }
+
+                        err = RetCode.Ok;
+                    }
+                }
+            }
+            else
+            {
+                UInt16 coilAddr = 0;
+                UInt16 coilLen = 0;
+                String strBuf = String.Empty;
+
+                p = new CmdDebug("");
+                p.cmdType = 10;
+                p.cmdName = Var.CHStr(chIndex) + "ENABLE_DI_TRIGGER";
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                {
+                    Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    coilAddr = 0x0001;
+
+                    p.cmd = string.Format("{0:X2} {1:X2} 03 80 00 08", io.netAddress, coilAddr );
+
+                    byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] readBuf = new byte[1024];
+                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+
+                    if (err != RetCode.Ok)
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                    }
+                    else
+                    {
+                        byte[] buf = new byte[8];
+                        Protocol.toBinary(readBuf[3], 8, buf);
+
+                        config = buf[chIndex];
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        err = RetCode.Ok;
+                    }
+                }
+                else
+                {
+                    byte[] readData = new byte[1];
+                    Int16 count = 1;
+
+                    byte trigger = 0;
+                    byte state = 0;
+
+                    err = ModFun.modReadCoils(io, ref p, coilAddr, coilLen, count, 1, readData);
+
+
+
+                    if (err == RetCode.Ok)
+                    {
+                        trigger = readData[0];
+                        if (trigger == 1)
+                        {
+                           p = new CmdDebug("");
+                          p.cmdType = 10;
+                          p.cmdName = Var.CHStr(chIndex) + "DI_TRIGGER_STATE";
+                          ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen);
+
+
+                          ModFun.modReadCoils(io,ref p,coilAddr,coilLen,count,1,readData);
+                          state = readData[0];
+                          if (state == 1)
+                              config = 1;
+                          else
+                             config = 2;
+                        }
+                        else
+                            config = 0;
+                    }
+                }
+            }
+
+            return err;
+        }
+        public static Int16 SetPWMStart(CIO io,ref CmdDebug p, Int16 enStatus)
+        {
+            Int16 outLen = 0;
+            Int16 responseTime = 0;
+            Int16 err = 0;
+            
+            p.cmdType = CmdDebug.Device;
+            p.cmdName = "PWM";
+
+            switch (io.useProtocol)
+            {               
+                case EnumProtocol.OffLine:
+                case EnumProtocol.NoUseCmdPassword:
+                    string strPassword= string.Empty;
+                    string rec= string.Empty;
+                    
+                    //命令格式
+                    if (io.module.moduleType == EnumIoType.Remote8K)
+                    {
+                        strPassword = string.Format("@{0:X2}DO{1:X2}", io.netAddress, enStatus);
+                    }
+                    else
+                    {
+                        strPassword = string.Format("@{0:X2}S{1}DO{2:X2}", io.netAddress, io.slotLocate, enStatus);
+                    }
+
+                    p.cmd = strPassword;
+
+                    if (io.isOffline)
+                    {
+                        err = RetCode.Ok;
+                        rec = "!01";
+                    }
+                    else
+                    {
+                        //DCON指令被通讯协议收到
+                        err = IOAPI.doDCONCmd(io, p, ref outLen, strPassword, ref rec, ref responseTime);
+
+                        if (err == RetCode.Ok)
+                        {
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                        }
+                        else
+                        {
+                            if (rec[0] == '?')
+                            {
+                                if (io.wdtTimeout)
+                                {
+                                    EventCenter.ConfigEvent(EventCenter.SVariant, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
+                                }
+                                err = RetCode.ErrBaud;
+                            }
+                        }
+                    }
+                    break;
+
+                case EnumProtocol.Modbus:
+                case EnumProtocol.ModbusASCII:
+
+                    UInt16 regAddr = 0;
+                    UInt16 regLen = 0;
+                    String strBuf = String.Empty;
+
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref regAddr, ref regLen))
+                    {
+                       Document.TLog(io.module.ID, p.cmdName + " not supported");
+                      regAddr = 0x000f;
+                    Int16 func = 0x0001;
+
+                     p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2} {3:X2} {4:X2}", io.netAddress, regAddr, io.module.pwmCh, func, enStatus & 0x00ff);
+
+                   byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                   byte[] readBuf = new byte[1024];
+                   err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+
+                   if (err != RetCode.Ok)
+                   {
+                       if (io.wdtTimeout)
+                       {
+
+                           EventCenter.ConfigEvent(EventCenter.SVariant, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
+                       }
+                       p.responseTime = responseTime;
+                       p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                   }
+                   else
+                   {
+                       if (io.wdtTimeout)
+                       {
+                           EventCenter.ConfigEvent(EventCenter.SVariant, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
+                       }
+                       p.responseTime = responseTime;
+                       p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                       err = RetCode.Ok;
+                   }
+               }
+               else
+               {
+                  
+                   byte[] writeData = new byte[1];
+
+                   writeData[0] = (byte)(enStatus);
+                   Int16 count = io.module.pwmCh;
+
+                   err = ModFun.modWriteCoils(io, ref p, regLen, count, 1, writeData);
+                   if (err != RetCode.Ok)
+                   {
+
+                       if (io.wdtTimeout)
+                       {
+                           EventCenter.ConfigEvent(EventCenter.SVariant, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
+                       }
+
+                   }
+                   else
+                   {
+                       if (io.wdtTimeout)
+                       {
+                           EventCenter.ConfigEvent(EventCenter.SVariant, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
+                       }
+                   }
+
+
+               }
+
+               
+                    break;
+                 default:
+                    err = RetCode.ErrProtocol;
+                    break;
+            }
+            return err;
+        }
+
+        public static Int16 SetPWMSynChannel(CIO io, ref CmdDebug p, Int16 chIndex, Int16 enStatus)
+        {
+            Int16 outLen = 0;
+            Int16 responseTime = 0;
+            Int16 err = 0;
+            
+            p.cmdType = 11;
+            p.cmdName = Var.CHStr(chIndex) + "SYNC_PWM";
+
+            string strPassword, rec;
+           
+            switch (io.useProtocol)
+            {   
+                case EnumProtocol.OffLine :
+                case EnumProtocol.NoUseCmdPassword:
+                    strPassword = string.Empty;
+                    rec = string.Empty;
+
+                    //命令格式
+                    if (io.module.moduleType == EnumIoType.Remote8K)
+                    {
+                        strPassword = string.Format("${0:X2}C{1:X1}N{2}", io.netAddress, chIndex, enStatus & 0x1);
+                    }
+                    else
+                    {
+                        strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}N{3}", io.netAddress, io.slotLocate, chIndex, enStatus & 0x1);
+                    }
+
+                    p.cmd = strPassword;
+                    if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                    {
+                        int outVLen = -1;
+                        string varName = string.Empty;                       
+                        varName = p.cmd.Substring(3);
+
+                        string varBufname = string.Empty;
+                        varBufname = string.Format("CH{0}_PWM_SYNCSTATE", chIndex);
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outVLen, string.Format("{0:X2}", Convert.ToByte(p.cmd[0])), varBufname, varName);
+                        if (outVLen < 0)
+                            err = RetCode.ErrNoReal;
+                        else
+                            err = RetCode.Ok;
+                    }
+
+
+                    if (!io.isOffline)
+                    {
+                        err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                    }
+
+                    if (err != RetCode.Ok)
+                    {
+                    }
+                    else
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = rec;
+
+                        if (rec[0] != '!')
+                            err = RetCode.ErrBaud;
+                        else
+                        {
+                            err = RetCode.Ok;
+                        }
+                    }
+                    break;
+
+                case EnumProtocol.Modbus:
+                case EnumProtocol.ModbusASCII:
+
+                    UInt16 coilAddr = 0;
+                    UInt16 coilLen = 0;
+                    String strBuf = String.Empty;
+
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                    {
+                        Document.TLog(io.module.ID, p.cmdName + " not supported");
+                        coilAddr = 0x0005;
+                        if (enStatus == 1)
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, coilAddr, chIndex + 192);
+                        else
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, coilAddr, chIndex + 192);
+
+                        byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] readBuf = new byte[1024];
+                        err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+
+
+                        if (err != RetCode.Ok)
+                        {
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        }
+                        else
+                        {
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            err = RetCode.Ok;
+                        }
+                    }
+                    else
+                    {
+                        if (enStatus == 1)
+                            err = ModFun.modWriteSingleCoil(io, ref p, coilLen, true);
+                        else
+                            err = ModFun.modWriteSingleCoil(io, ref p, coilLen, false);
+                    }
+                    break;
+                default:
+                    err = RetCode.ErrProtocol;
+                    break;
+            }
+            return err;
+        }
+
+        public static Int16 GetPWMSynChannel(CIO io, ref CmdDebug p, Int16 chIndex,ref Int16 enStatus)
+        {
+            Int16 outLen = 0;
+            Int16 responseTime = 0;
+            Int16 err = 0;
+
+            p.cmdType = 10;
+            p.cmdName = Var.CHStr(chIndex) + "SYNC_PWM";
+
+            string strPassword, rec;
+
+
+            if (io.useProtocol < EnumProtocol.Modbus)
+            {
+                strPassword = string.Empty;
+                rec = string.Empty;
+
+                //命令格式
+                if (io.module.moduleType == EnumIoType.Remote8K)
+                {//远程8K没有#CmdPassword,
+                    strPassword = string.Format("${0:X2}C{1:X1}N", io.netAddress, chIndex);
+                }
+                else
+                {
+                    strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}N", io.netAddress, io.slotLocate, chIndex);
+                }
+
+                p.cmd = strPassword;
+
+                if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                {
+                    int outVLen = -1;
+                   
+                    string varName = string.Empty;
+                    varName = string.Format("CH{0}_PWM_SYNCSTATE", chIndex);
+                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+
+
+                    if (memBuf == string.Empty || outVLen < 0)
+                        err = RetCode.ErrNoReal;
+                    else
+                    {
+
+                        string moduleAddr = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
+                        string memNo = memBuf.Substring(5, 1);
+
+                        rec = string.Format("{0}{1:X2}{2}", moduleAddr, io.netAddress, memNo);
+
+                        err = RetCode.Ok;
+                    }
+
+                }
+
+                if (!io.isOffline)
+                {
+                    err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                }
+
+                if (err != RetCode.Ok)
+                {
+                }
+                else
+                {
+                    p.responseTime = responseTime;
+                    p.rec = rec;
+
+                    if (rec[0] != '!')
+                        err = RetCode.ErrBaud;
+                    else
+                    {
+                        
+                        enStatus = System.Convert.ToInt16(rec.Substring(3,1));
+                        
+                        if (io.slotLocate >= 0 && !io.module.remote8K)
+                        {
+                            int outVLen = -1;
+
+                            string varName = string.Empty;
+                            varName = string.Format("CH{0}_PWM_SYNCSTATE", chIndex);
+                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+
+
+                            string memNo = rec.Substring(3);
+                            memBuf = "24C" + ((chIndex).ToString() + "N" + memNo + "21F");
+                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outVLen, varName, memBuf);
+    
+                        }
+                        err = RetCode.Ok;
+                    }
+                }
+            }
+            else
+            {
+                UInt16 coilAddr = 0;
+                UInt16 coilLen = 0;
+                String strBuf = String.Empty;
+
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                {
+                    Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    coilAddr = 0x0001;
+
+                    p.cmd = string.Format("{0:X2} {1:X2} 03 C0 00 08", io.netAddress, coilAddr );
+
+                    byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] readBuf = new byte[1024];
+                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+
+                    if (err != RetCode.Ok)
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                    }
+                    else
+                    {
+                        byte[] buf = new byte[8];
+                        Protocol.toBinary(readBuf[3], 8, buf);
+
+                        enStatus = buf[chIndex];
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        err = RetCode.Ok;
+                    }
+                }
+                else
+                {
+                    byte[] readData = new byte[1];
+                    Int16 count = 1;
+
+                    err = ModFun.modReadCoils(io, ref p, coilAddr, coilLen, count, 1, readData);
+
+
+                    if (err == RetCode.Ok)
+                    {
+                        enStatus = readData[0];
+                    }
+                }
+            }
+
+            return err;
+        }
+
+    }
+
+    
+}

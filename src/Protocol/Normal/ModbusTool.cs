@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+
+namespace LANNOTRA
+{
+    public static partial class ModbusTool
+    {
+
+        public static List<string> ModbusCmdList = new List<string>();
+
+    }
+
+}

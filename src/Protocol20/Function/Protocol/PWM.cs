@@ -1,0 +1,1133 @@
+using System;
+using System.Threading;
+
+using LANNOTRA.Utility;
+using LANNOTRA.CommuIO;
+
+namespace LANNOTRA
+{
+	public static partial class DIOProtocol
+	{
+		/***************************************
+		函数名：SyncPWMStart
+		参   数：0 -- turn off；1 -- turn on 
+		说   明：启动所有PWM通道
+		***************************************/
+		public static short SyncPWMStart(CIO io, ref CmdDebug p, short enStatus)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			p.cmdType = (short)CmdTypeID.SYNC_PWM;
+			p.cmdName = "SYNC_PWM";
+
+
+			//DCON					
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+				string cmdFormat = string.Empty;
+				string recFormat = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("${0:X2}Y{1:X1}", io.netAddress, enStatus);
+				}
+				else
+				{
+					cmdFormat = string.Format("${0:X2}S{1:X1}Y{2}", io.netAddress, io.slotLocate, enStatus);
+				}
+
+
+				p.cmd = cmdFormat;
+				if (io.isOffline)
+				{
+					res = 0;
+					recFormat = "!01";
+				}
+				else
+				{
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref recFormat, ref responseTime);
+					if (res == 0)
+					{
+						p.responseTime = responseTime;
+						p.rec = recFormat;
+					}
+					else
+					{
+						//module wdt timeout
+						if (recFormat[0] == '?')
+						{
+							if (io.wdtTimeout)
+							{
+								EventCenter.ConfigEvent(1, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
+							}
+							res = (short)RetCode.RetErr_IllegalCmd;
+						}
+					}
+				}
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+                ushort funCode = 0;
+                ushort memAddress = 0;
+                string strCmd = string.Empty;
+                //modbus cmd
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+                {
+                    Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    funCode = (ushort)FunctionCode.WRITE_SINGLE_COIL;
+
+                    if (enStatus == 1) p.cmd = string.Format("{0:X2} {1:X2} 01 21 ff 00", io.netAddress, funCode);
+                    else p.cmd = string.Format("{0:X2} {1:X2} 01 21 00 00", io.netAddress, funCode);
+
+                    byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] rBuffer = new byte[1024];
+                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref length, rBuffer, ref responseTime);
+                    if (res == 0)
+                    {
+                        if (io.wdtTimeout)
+                        {
+                            EventCenter.ConfigEvent(1, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
+                        }
+
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        res = (short)RetCode.RetErr_OK;
+                    }
+                    else
+                    {
+                        if (io.wdtTimeout )
+                        {
+                            EventCenter.ConfigEvent(1, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
+                        }
+
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                    }
+                }                 
+                else
+                {
+                    if (enStatus == 1)
+                        res = ModFun.modWriteSingleCoil(io, ref p, memAddress, true);
+                    else res = ModFun.modWriteSingleCoil(io, ref p, memAddress, false);
+                }
+              
+			}
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			return res;
+		}
+
+		/***************************************
+		函数名：SavePWMConfig
+		说   明：保存PWM配置
+		***************************************/
+		public static short SavePWMConfig(CIO io, ref CmdDebug p)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			p.cmdType = (short)CmdTypeID.SET_PARAM;
+			p.cmdName = "SAVE_PWM_CONFIG";
+
+			//save store save for save_config may need more time
+			short timeout = io.useTimeout;
+			io.useTimeout = 500;
+
+			//DCON
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("${0:X2}W", io.netAddress);
+				}
+
+				p.cmd = cmdFormat;
+
+				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+				{
+					int ret = -1;
+					string CMD = cmdFormat.Substring(3);
+					string val = string.Empty;
+					val = "SAVE_PWM";
+
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, string.Format("{0:X2}", Convert.ToByte(cmdFormat[0])), val, CMD);
+					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					else res = (short)RetCode.RetErr_OK;
+
+				}
+				if (!io.isOffline)
+				{
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					io.useTimeout = timeout;//recover
+				}
+
+				if (res == 0)
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					if (rec[0] != '!')
+					{
+						res = (short)RetCode.RetErr_IllegalCmd;
+					}
+				}
+
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+                ushort funCode = 0;
+                ushort memAddress = 0;
+                string strCmd = string.Empty;
+                //modbus cmd
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+                {
+                    Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    funCode = (ushort)FunctionCode.WRITE_SINGLE_COIL;
+                    p.cmd = string.Format("{0:X2} {1:X2} 01 20 ff 00", io.netAddress, funCode);
+
+                    byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] rBuffer = new byte[1024];
+                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref length, rBuffer, ref responseTime);
+                    io.useTimeout = timeout;//recover
+                    if (res == 0)
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        res = (short)RetCode.RetErr_OK;
+                    }
+                    else
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                    }
+                }
+               
+                else
+                res = ModFun.modWriteSingleCoil(io, ref p, memAddress, true);
+            }
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			io.useTimeout = timeout;//recover
+			return res;
+		}
+
+		/***************************************
+		函数名：GetPWMDIOStatus
+		pwmBitArr 
+		说   明：获取PWM和DI状态
+		***************************************/
+		public static short GetPWMDIOStatus(CIO io, ref CmdDebug p , byte[] pwmBitArr, byte[] diBitArr)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+			p.cmdType = -1;
+			p.cmdName = "PWM_DIO_STATUS";
+
+			//DCON					
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("@{0:X2}DI", io.netAddress);
+				}
+				else
+				{
+					cmdFormat = string.Format("@{0:X2}S{1}DI", io.netAddress, io.slotLocate);
+				}
+
+				p.cmd = cmdFormat;
+				if (io.isOffline)
+				{
+					rec = "!010000";
+					res = (short)RetCode.RetErr_OK;
+				}
+				else
+				{
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+				}
+
+				if (res == 0)
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					if (rec[0] == '!')
+					{
+						ushort val = Convert.ToUInt16(rec.Substring(3, 2), 16);
+						Protocol.toBinary(val, io.module.pwmCh, pwmBitArr);
+
+						val = Convert.ToUInt16(rec.Substring(5, 2), 16);
+						Protocol.toBinary(val, io.module.diCh, diBitArr);
+						res = (short)RetCode.RetErr_OK;
+					}
+					else res = (short)RetCode.RetErr_IllegalCmd;
+				}
+			}
+			//Modbus
+			else
+			{
+                //modbus cmd
+                ushort funCode = 0;			//function code
+                ushort memAddress = 0;		//do address
+                p = new CmdDebug("");
+                p.cmdType = -1;
+                p.cmdName = "PWM_ON_STATUS";
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+                {
+                    Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    funCode = (ushort)FunctionCode.READ_COILS;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2}", io.netAddress, funCode, io.module.pwmCh);
+
+                    byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] rBuffer = new byte[1024];
+                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref length, rBuffer, ref responseTime);
+                    if (res == 0)
+                    {
+                        Protocol.toBinary(rBuffer[3], io.module.pwmCh, pwmBitArr);
+
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        res = (short)RetCode.RetErr_OK;
+                    }
+                    else
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                    }             
+                }
+               
+                else
+                {
+                    byte[] val = new byte[1];
+                    short num = (short)io.module.pwmCh;
+                    res = ModFun.modReadCoils(io, ref p, funCode, memAddress, num, 1, val);
+                    if (res == 0)
+                    {
+                        Protocol.toBinary(val[0], io.module.pwmCh, pwmBitArr);
+                    }
+                }
+
+                //modbus cmd 
+                p = new CmdDebug("");
+                p.cmdType = -1;
+                p.cmdName = "PWM_DI_STATUS";
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+                {
+
+                    Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    funCode = (ushort)FunctionCode.READ_COILS;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 20 00 {2:X2}", io.netAddress, funCode, io.module.diCh);
+
+                    byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] rBuffer = new byte[1024];
+                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref length, rBuffer, ref responseTime);
+                    if (res == 0)
+                    {
+                        Protocol.toBinary(rBuffer[3], io.module.diCh, diBitArr);
+
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        res = (short)RetCode.RetErr_OK;
+                    }
+                    else
+                    {
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                    }
+                    return res;
+                }
+              
+                else
+                {
+                    byte[] val = new byte[1];
+                    short num = (short)io.module.diCh;
+                    res = ModFun.modReadCoils(io, ref p, funCode, memAddress, num, 1, val);
+                    if (res == 0)
+                    {
+                        Protocol.toBinary(val[0], io.module.diCh, diBitArr);
+                    }
+                }
+				
+			}
+			return res;
+		}
+
+		/************* DI point*************/
+		public static short EnableDICh(CIO io, ref CmdDebug p, uint ChStatus)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			//DCON
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					string cmdFormat = string.Empty;
+					string rec = string.Empty;
+					if (io.module.moduleType == (short)ModuleType.Remote)
+					{
+						cmdFormat = string.Format("${0:X2}D{1:X2}", io.netAddress, ChStatus);
+					}
+
+					p.cmd = cmdFormat;
+
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					if (res == 0)
+					{
+						p.responseTime = responseTime;
+						p.rec = rec;
+						if (rec[0] != '!')
+						{
+							res = (short)RetCode.RetErr_IllegalCmd;
+						}
+					}
+					return res;
+				}
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			return res;
+		}
+
+
+
+		public static short GetEnableDICh(CIO io, ref CmdDebug p, ref uint ChStatus , byte[] ChBitArr)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			p.cmdType = (short)CmdTypeID.GET_PARAM;
+            
+			//DCON					
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("${0:X2}D", io.netAddress);
+				}
+
+				p.cmd = cmdFormat;
+
+				res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+				if (res == 0)
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					if (rec[0] == '!')
+					{
+						ChStatus = Convert.ToUInt32(rec.Substring(3, 2));
+						Protocol.toBinary(ChStatus, io.module.diCh, ChBitArr);
+						return (short)RetCode.RetErr_OK;
+					}
+					else return (short)RetCode.RetErr_IllegalCmd;
+				}
+			}
+			
+			return (short)RetCode.RetErr_ProtocolNotSupported;
+			
+		}
+		/*************DI Connect*************/
+		/***************************************
+		函数名：SetDIConnection
+		说   明：Enbale DI connection
+		***************************************/
+		public static short SetDIConnection(CIO io, ref CmdDebug p, short enableFlag)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			p.cmdType = (short)CmdTypeID.SET_PARAM;
+			p.cmdName = "DI_CONNECTION";
+
+			//DCON
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("${0:X2}LC0{1:X1}", io.netAddress, enableFlag);
+				}
+
+				p.cmd = cmdFormat;
+
+				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+				{
+					int ret = -1;
+					string CMD = cmdFormat.Substring(3);
+					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string val = "ENABLE_DI_CONNECTION";
+
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
+					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					else res = (short)RetCode.RetErr_OK;
+
+				}
+				if (!io.isOffline)
+				{
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+				}
+				if (res == 0 && rec[0] == '!')
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					if (rec[0] != '!')
+					{
+						res = (short)RetCode.RetErr_IllegalCmd;
+					}
+				}
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+				ushort funCode = 0x0111;
+				ushort[] values = new ushort[14];
+
+				//modbus cmd
+				ushort memAddress = 0;
+				string strCmd = string.Empty;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				{
+					Document.TLog(io.module.ID, p.cmdName + " not supported");
+					funCode = 0x0111;
+				}
+				if (enableFlag > 0) res = ModFun.modWriteSingleCoil(io, ref p, funCode, true);
+				else res = ModFun.modWriteSingleCoil(io, ref p, funCode, false);
+                if (io.module.ID == "LC104" || io.module.ID == "SC4104" || io.module.ID == "SC6104") res = ModFun.modWriteInt(io, ref p, funCode, enableFlag);
+			}
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			return res;
+		}
+
+		/***************************************
+		函数名：GetDIConnection
+		说   明：获取DI连接情况
+		***************************************/
+		public static short GetDIConnection(CIO io, ref CmdDebug p, ref short enableFlag)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			p.cmdType = (short)CmdTypeID.GET_PARAM;
+			p.cmdName = "DI_CONNECTION";
+			//DCON					
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("${0:X2}LC1", io.netAddress);
+				}
+
+				p.cmd = cmdFormat;
+
+				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+				{
+					int ret = -1;
+					string val = "ENABLE_DI_CONNECTION";
+					string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+
+					if (mem == string.Empty || ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					else
+					{
+						string site_1 = Convert.ToChar(Convert.ToByte(mem.Substring(mem.Length - 3, 2), 16)).ToString();
+						string site_2 = mem.Substring((6) - 1, 1);
+
+						rec = string.Format("{0}{1:X2}{2}", site_1, io.netAddress, site_2);
+
+						res = (short)RetCode.RetErr_OK;
+					}
+
+					res = (short)RetCode.RetErr_OK;
+				}
+				if (!io.isOffline)
+				{
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+
+
+				}
+				if (res == 0 && rec[0] == '!')
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					enableFlag = Convert.ToInt16(rec.Substring(3, 1));
+
+					if (io.slotLocate >= 0 && !io.module.remote8K)
+					{
+						int ret = -1;
+						string val = "ENABLE_DI_CONNECTION";
+						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+
+						string CMD = rec.Substring(3);
+						mem = "24LC0" + CMD + "21F";
+
+						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
+					}
+
+					if (rec[0] != '!')
+					{
+						res = (short)RetCode.RetErr_IllegalCmd;
+					}
+				}
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+				ushort funcCode = 0x0003;
+				ushort memAddress = 0x0111;
+				string strCmd = string.Empty;
+				//modbus cmd
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funcCode, ref memAddress))
+				{
+					Document.TLog(io.module.ID, p.cmdName + " not supported");
+					funcCode = 0x0003;
+					memAddress = 0x0111;
+				}
+				ushort val = 0;
+				short coilNum = 1;
+				short num = 1;
+                byte[] backBuffer = new byte[1];
+                if (io.module.ID == "LC104" || io.module.ID == "SC4104" || io.module.ID == "SC6104") res = ModFun.modReadInt(io, ref p, funcCode, memAddress, ref val);
+                else
+                {
+                    funcCode = 1;
+                    res = ModFun.modReadCoils(io, ref p, funcCode, memAddress, coilNum, num, backBuffer);
+                }
+
+				if (res == 0)
+				{
+                    if (io.module.ID == "LC104" || io.module.ID == "SC4104" || io.module.ID == "SC6104") enableFlag = (short)val;
+                    else enableFlag = backBuffer[0];
+				}
+			}
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			return res;
+		}
+
+		private static byte hex2ascii(int hex)
+		{
+			byte ascii = 0;
+			if (hex < 10) return (byte)(0x30 + hex); ;
+
+			ascii = (byte)(hex - 10);
+			ascii += 0x41;
+
+			return ascii;
+		}
+
+		//set delay time on
+		public static short SetONDelayTime(CIO io, ref CmdDebug p, short delayTime)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+			byte[] cmdBuffer = new byte[13];
+			byte bit1 = 0;
+			byte bit10 = 0;
+			byte bit100 = 0;
+			byte bit1000 = 0;
+
+			p.cmdType = (short)CmdTypeID.SET_PARAM;
+			p.cmdName = "ON_DELAY_TIME";
+
+			if (delayTime >= 3000) delayTime = 3000;
+
+			bit1 = (byte)(delayTime & 0x000F);
+			bit10 = (byte)((delayTime >> 4) & 0x000F);
+			bit100 = (byte)((delayTime >> 8) & 0x000F);
+			bit1000 = (byte)((delayTime >> 12) & 0x000F);
+
+			//DCON
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+                if (io.module.moduleType == (short)ModuleType.Remote)
+                {
+                    if (io.module.ID == "PIR130" || io.module.ID == "PIR230E")
+                    {
+                        if (io.module.ID == "PIR130" || (io.module.ID == "PIR230E" && Utility.Utility.ToFirmware(io.module.Firmware) <= 305))
+                        {
+                            p.cmdType = 100;
+                            cmdBuffer = new byte[13];
+                            cmdBuffer[0] = 0xa5;
+                            cmdBuffer[1] = (byte)'I';
+                            cmdBuffer[2] = (byte)'C';
+                            cmdBuffer[3] = (byte)'P';
+                            cmdBuffer[4] = (byte)(0x30 + (io.netAddress >> 4));
+                            cmdBuffer[5] = (byte)(0x30 + (io.netAddress & 0x0F));
+                            cmdBuffer[6] = (byte)'W';
+                            cmdBuffer[7] = (byte)'0';
+                            cmdBuffer[8] = (byte)'E';
+                            cmdBuffer[9] = hex2ascii(bit10);
+                            cmdBuffer[10] = hex2ascii(bit1);
+                            cmdBuffer[11] = hex2ascii(bit1000);
+                            cmdBuffer[12] = hex2ascii(bit100);
+                        }
+                        else
+                        {
+                            cmdFormat = string.Format("${0:X2}LC2C{1:X4}", io.netAddress, delayTime);
+                        }
+
+                    }
+                    else cmdFormat = string.Format("${0:X2}LC2{1:X4}", io.netAddress, delayTime);
+                }
+
+				p.cmd = cmdFormat;
+
+				if ((io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K)
+				{
+					int ret = -1;
+					string CMD = cmdFormat.Substring(3);
+					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string val = "SET_POWERON_DELAY";
+
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
+					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					else res = (short)RetCode.RetErr_OK;
+					
+				}
+
+				if (!io.isOffline)
+				{
+				
+
+					if (io.module.ID == "PIR130" || (io.module.ID == "PIR230E" && Utility.Utility.ToFirmware(io.module.Firmware) <= 305))
+					{
+						res = IOAPI.doDCONBinary(io, p, ref length, cmdBuffer , ref rec, ref responseTime);
+					}
+					else res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+
+					
+				}
+
+				if (res == 0 && rec[0] == '!')
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					if (rec[0] != '!')
+					{
+						res = (short)RetCode.RetErr_IllegalCmd;
+					}
+				}
+
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+				ushort funCode = 0x01F1;
+				ushort[] values = new ushort[14];
+
+				//modbus cmd
+				ushort memAddress = 0;
+				string strCmd = string.Empty;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				{
+					Document.TLog(io.module.ID, p.cmdName + " not supported");
+					funCode = 0x01F1;
+				}
+				res = ModFun.modWriteInt(io, ref p, funCode, delayTime);
+
+			}
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			return res;
+		}
+
+
+		/************* get ON delay time*************/
+
+		public static short GetONDelayTime(CIO io, ref CmdDebug p, ref short delayTime)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			p.cmdType = (short)CmdTypeID.GET_PARAM;
+			p.cmdName = "ON_DELAY_TIME";
+			//DCON					
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("${0:X2}LC3", io.netAddress);
+				}
+
+				p.cmd = cmdFormat;
+
+				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+				{
+					int ret = -1;
+					string val = "SET_POWERON_DELAY";
+					string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+
+					if (mem == string.Empty || ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					else
+					{
+						string site_1 = Convert.ToChar(Convert.ToByte(mem.Substring(mem.Length - 3, 2), 16)).ToString();
+						string site_2  = string.Empty ;
+                        if (io.module.ID == "PIR130" || io.module.ID == "PIR230E") site_2 = mem.Substring(6, 4);
+                        else site_2 = mem.Substring(5, 4);
+
+						rec = string.Format("{0}{1:X2}{2}", site_1, io.netAddress, site_2);
+
+						res = (short)RetCode.RetErr_OK;
+					}
+
+					res = (short)RetCode.RetErr_OK;
+				}
+				if (!io.isOffline)
+				{
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+				}
+				if (res == 0 && rec[0] == '!')
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					delayTime = Convert.ToInt16(rec.Substring(3, 4), 16);
+
+					if (io.slotLocate >= 0 && !io.module.remote8K)
+					{
+						int ret = -1;
+						string val = "SET_POWERON_DELAY";
+						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+
+						string CMD = rec.Substring(3);
+						mem = "24LC2" + CMD + "21F";
+
+						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
+					}
+
+					if (rec[0] != '!')
+					{
+						res = (short)RetCode.RetErr_IllegalCmd;
+					}
+				}
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+				ushort funcCode = 0x0003;
+				ushort memAddress = 0x01F1;
+				string strCmd = string.Empty;
+				//modbus cmd
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funcCode, ref memAddress))
+				{
+					Document.TLog(io.module.ID, p.cmdName + " not supported");
+					funcCode = 0x0003;
+					memAddress = 0x01F1;
+				}
+				ushort val = 0;
+				res = ModFun.modReadInt(io, ref p, funcCode, memAddress, ref val);
+
+				if (res == 0)
+				{
+					delayTime = (short)val;
+				}
+			}
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			return res;
+		}
+
+		/***************************************
+		函数名：SetPIR_Luminance
+		说   明：设置PIR亮度
+		***************************************/
+		public static short SetPIR_Luminance(CIO io, ref CmdDebug p, short value)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			p.cmdType = (short)CmdTypeID.SET_PARAM;
+			p.cmdName = "PIR_LUMINANCE";
+			//DCON
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("${0:X2}LC5C0{1:X2}", io.netAddress, value);
+				}
+
+				p.cmd = cmdFormat;
+
+				if ((io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K)
+				{
+					int ret = -1;
+					string CMD = cmdFormat.Substring(3);
+					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string val = "SET_PIR_LUMINANCE";
+
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
+					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					else res = (short)RetCode.RetErr_OK;
+
+				}
+				if (!io.isOffline)
+				{
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+				}
+
+				if (res == 0 && rec[0] == '!')
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					if (rec[0] != '!')
+					{
+						res = (short)RetCode.RetErr_IllegalCmd;
+					}
+				}
+
+
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+				ushort funCode = 0x01F1;
+				ushort[] values = new ushort[14];
+
+				//modbus cmd
+				ushort memAddress = 0;
+				string strCmd = string.Empty;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				{
+					Document.TLog(io.module.ID, p.cmdName + " not supported");
+					funCode = 0x01F1;
+				}
+				res = ModFun.modWriteInt(io, ref p, funCode, value);
+			}
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			return res;
+		}
+
+		/***************************************
+		函数名：GetPIR_Luminance
+		说   明：获取PIR亮度
+		***************************************/
+		public static short GetPIR_Luminance(CIO io, ref CmdDebug p, ref short value)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			p.cmdType = (short)CmdTypeID.GET_PARAM;
+			p.cmdName = "PIR_LUMINANCE";
+			//DCON
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("${0:X2}LC6C0", io.netAddress);
+				}
+
+				p.cmd = cmdFormat;
+
+				if ((io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K)
+				{
+					int ret = -1;
+					string val = "SET_PIR_LUMINANCE";
+					string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+
+					if (mem == string.Empty || ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					else
+					{
+						string site_1 = Convert.ToChar(Convert.ToByte(mem.Substring(mem.Length - 3, 2), 16)).ToString();
+						string site_2 = mem.Substring(7, 2);
+
+						rec = string.Format("{0}{1:X2}{2}", site_1, io.netAddress, site_2);
+
+						res = (short)RetCode.RetErr_OK;
+					}
+
+					res = (short)RetCode.RetErr_OK;
+				}
+				if (!io.isOffline)
+				{
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+				}
+
+				if (res == 0 && rec[0] == '!')
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					value = Convert.ToInt16(rec.Substring(3, 2), 16);
+
+					if (io.slotLocate >= 0 && !io.module.remote8K)
+					{
+						int ret = -1;
+						string val = "SET_PIR_LUMINANCE";
+						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+
+						string CMD = rec.Substring(3);
+						mem = "24LC5C0" + CMD + "21F";
+
+						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
+					}
+
+					if (rec[0] != '!')
+					{
+						res = (short)RetCode.RetErr_IllegalCmd;
+					}
+				}
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+				ushort funcCode = 0x0003;
+				ushort memAddress = 0x01F1;
+				string strCmd = string.Empty;
+				//modbus cmd
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funcCode, ref memAddress))
+				{
+					Document.TLog(io.module.ID, p.cmdName + " not supported");
+					funcCode = 0x0003;
+					memAddress = 0x01F1;
+				}
+				ushort val = 0;
+				res = ModFun.modReadInt(io, ref p, funcCode, memAddress, ref val);
+
+				if (res == 0)
+				{
+					value = (short)val;
+				}
+			}
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			return res;
+		}
+
+
+		/***************************************
+		函数名：SetPIR_ONDelayTime
+		说   明：设置PIR开启延时
+		***************************************/
+		public static short SetPIR_ONDelayTime(CIO io, ref CmdDebug p, short delayTime)
+		{
+			short length = 0;
+			short responseTime = 0;
+			short res = 0;
+
+			p.cmdType = (short)CmdTypeID.SET_PARAM;
+			p.cmdName = "PIR_ON_DELAY_TIME";
+			//DCON
+			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
+			{
+
+				string cmdFormat = string.Empty;
+				string rec = string.Empty;
+				if (io.module.moduleType == (short)ModuleType.Remote)
+				{
+					cmdFormat = string.Format("${0:X2}LC7C0{1:X2}", io.netAddress, delayTime);
+				}
+
+				p.cmd = cmdFormat;
+
+				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+				{
+					int ret = -1;
+					string CMD = cmdFormat.Substring(3);
+					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string val = "SET_PIR_ON_DELAY";
+
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
+					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					else res = (short)RetCode.RetErr_OK;
+
+				}
+				if (!io.isOffline)
+				{
+					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+				}
+
+				if (res == 0 && rec[0] == '!')
+				{
+					p.responseTime = responseTime;
+					p.rec = rec;
+					if (rec[0] != '!')
+					{
+						res = (short)RetCode.RetErr_IllegalCmd;
+					}
+				}
+
+			}
+			//Modbus
+			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
+			{
+				ushort funCode = 0x01F1;
+				ushort[] values = new ushort[14];
+
+				//modbus cmd
+				ushort memAddress = 0;
+				string strCmd = string.Empty;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				{
+					Document.TLog(io.module.ID, p.cmdName + " not supported");
+					funCode = 0x01F1;
+				}
+				res = ModFun.modWriteInt(io, ref p, funCode, delayTime);
+			}
+			else
+			{
+				res = (short)RetCode.RetErr_ProtocolNotSupported;
+			}
+			return res;
+		}
+
+	}
+}
