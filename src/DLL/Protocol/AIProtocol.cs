@@ -6,7 +6,7 @@ namespace LANNOTRA
     /// <summary>
     /// AI(avic/aih/aiu) 指令集
     /// </summary>
-    public static class AIProtocol
+    public static partial class AIProtocol
     {
         /// <summary>
         /// AI 警報上下限 (simple)
@@ -44,7 +44,7 @@ namespace LANNOTRA
             else
                 p.cmdName = Var.CHStr(chIndex) + "SIMPLE_AI_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
 
-            if (io.useProtocol < Var.MODBUS_WIN)
+            if (io.useProtocol < Var.MODBUS_RTU)
             {
                 #region ASCII Protocol
 

@@ -65,8 +65,8 @@ namespace LANNOTRA
 
                 p.cmd = cmdStr;
 
-                ret = IOAPI.doDCONCmd(io, p, out commandLen, cmdStr,
-                    out responseStr, out responseLen);
+                ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr,
+                    ref responseStr, ref responseLen);
 
                 if (ret == 0)
                 {
@@ -123,7 +123,7 @@ namespace LANNOTRA
                     Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     Byte[] recvBytes = new Byte[1024];
 
-                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, out commandLen, recvBytes, out responseLen);
+                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
 
                     if (ret == 0)
                     {
@@ -214,7 +214,7 @@ namespace LANNOTRA
 
                 p.cmd = cmdStr;
 
-                ret = IOAPI.doDCONCmd(io, p, out commandLen, cmdStr, out responseStr, out responseLen);
+                ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr, ref responseStr, ref responseLen);
 
                 if (ret == 0)
                 {
@@ -247,7 +247,7 @@ namespace LANNOTRA
 
                     Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     Byte[] recvBytes = new Byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, out commandLen, recvBytes, out responseLen);
+                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
 
                     if (ret == 0)
                     {
@@ -318,7 +318,7 @@ namespace LANNOTRA
                     if (io.module.remote8K == false)
                     {
                         int err = -1;
-                        string tmpStr = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_VALUE", out err);
+                        string tmpStr = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_VALUE", ref err);
                         if (tmpStr == String.Empty || err < 0)
                             ret = 15;
                         else
@@ -332,8 +332,8 @@ namespace LANNOTRA
                 }
                 if (io.isOffline == false)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, out commandLen, cmdStr,
-                    out responseStr, out responseLen);
+                    ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr,
+                    ref responseStr, ref responseLen);
                 }
 
                 if (ret == 0)
@@ -395,7 +395,7 @@ namespace LANNOTRA
                     Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     Byte[] recvBytes = new Byte[1024];
 
-                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, out commandLen, recvBytes, out responseLen);
+                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
 
                     if (ret == 0)
                     {
@@ -524,8 +524,8 @@ namespace LANNOTRA
                 }
                 if (io.isOffline == false)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, out commandLen, cmdStr,
-                    out responseStr, out responseLen);
+                    ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr,
+                    ref responseStr, ref responseLen);
                 }
 
                 if (ret == 0)
@@ -584,7 +584,7 @@ namespace LANNOTRA
                         Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         Byte[] recvBytes = new Byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, out commandLen, recvBytes, out responseLen);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
 
                         if (ret == 0)
                         {
@@ -622,7 +622,7 @@ namespace LANNOTRA
                         Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         Byte[] recvBytes = new Byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, out commandLen, recvBytes, out responseLen);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
 
                         if (ret == 0)
                         {
@@ -693,7 +693,7 @@ namespace LANNOTRA
                     if (io.module.remote8K == false)
                     {
                         int err = -1;
-                        string cmpstr = OffLineIO.GetCmd(io.slotLocate, "COMPARE_DO_POWER", out err);
+                        string cmpstr = OffLineIO.GetCmd(io.slotLocate, "COMPARE_DO_POWER", ref err);
                         if (cmpstr == String.Empty || err < 0)
                             ret = 15;
                         else
@@ -710,8 +710,8 @@ namespace LANNOTRA
                 }
                 if (io.isOffline == false)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, out commandLen, cmdStr,
-                    out responseStr, out responseLen);
+                    ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr,
+                    ref responseStr, ref responseLen);
                 }
 
                 if (ret == 0)
@@ -748,7 +748,7 @@ namespace LANNOTRA
                                 else
                                 {
                                     CmdDebug cmd2 = new CmdDebug("GetDIReverseFlag");
-                                    GetDIReverseFlag(io, ref cmd2, out jumper);
+                                    GetDIReverseFlag(io, ref cmd2, ref jumper);
                                     if ((jumper & 0x04) == 0x04)
                                     {
                                         poweron = Convert.ToUInt32(responseStr.Substring(5, 2) + responseStr.Substring(3, 2), 16);
@@ -813,7 +813,7 @@ namespace LANNOTRA
                         Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         Byte[] recvBytes = new Byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, out commandLen, recvBytes, out responseLen);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
 
                         if (ret == 0)
                         {
@@ -840,7 +840,7 @@ namespace LANNOTRA
                         Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         Byte[] recvBytes = new Byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, out commandLen, recvBytes, out responseLen);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
 
                         if (ret == 0)
                         {

@@ -872,7 +872,7 @@ namespace LANNOTRA
            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
           
-           if (io.useProtocol < (Int16)NetProtocol.MODBUS_TCP)
+           if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
                string cmd = string.Empty, ss = string.Empty;
 
@@ -920,7 +920,7 @@ namespace LANNOTRA
            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
           
-           if (io.useProtocol < (Int16)NetProtocol.MODBUS_TCP)
+           if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
 
                string cmd = string.Empty, ss = string.Empty;
@@ -962,7 +962,7 @@ namespace LANNOTRA
        {            
             Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_READ;
-           if(io.useProtocol< (Int16)NetProtocol.MODBUS_TCP)
+           if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
                 string cmd = string.Empty, ss = string.Empty;
 
@@ -1010,7 +1010,7 @@ namespace LANNOTRA
            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
            p.cmdType = -1;
            p.cmdName = Var.CHStr(sensorIndex) + "SENSOR_AI";
-           if (io.useProtocol < (Int16)NetProtocol.MODBUS_TCP)
+           if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
                string cmd = string.Empty, ss = string.Empty;
 
@@ -1058,7 +1058,7 @@ namespace LANNOTRA
        {
            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
-           if (io.useProtocol < (Int16)NetProtocol.MODBUS_TCP)
+           if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
 
                string cmd = string.Empty, ss = string.Empty;
@@ -1107,7 +1107,7 @@ namespace LANNOTRA
        {
            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
-           if(io.useProtocol< (Int16)NetProtocol.MODBUS_TCP)
+           if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
                 string cmd = string.Empty, ss = string.Empty;
 
@@ -1154,7 +1154,7 @@ namespace LANNOTRA
        {
             Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
-           if(io.useProtocol< (Int16)NetProtocol.MODBUS_TCP)
+           if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
                 string cmd = string.Empty, ss = string.Empty;
 
@@ -1195,7 +1195,7 @@ namespace LANNOTRA
        {
            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
-           if (io.useProtocol < (Int16)NetProtocol.MODBUS_TCP)
+           if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
 
                string cmd = string.Empty, ss = string.Empty;

@@ -4,7 +4,7 @@ using Utility;
 
 namespace LANNOTRA
 {
-    public static class AIProtocol
+    public static partial class AIProtocol
     {
         public static Int16 SetPower_Safe_AI(CIO io, ref CmdDebug p, UInt16 PO, UInt16 SA)
         {
@@ -145,7 +145,7 @@ namespace LANNOTRA
             Int16 rrt = 0;
             Int16 cmdRet = 0;
             p.cmdType = (Int16)D2kCmdType.NOCMD;
-            if (io.useProtocol < (Int16)PROTOCOL.ASCII)
+            if (io.useProtocol < (Int16)PROTOCOL.DSC)
             {
                 String respStr = String.Empty;
                 String dconCmd = String.Empty;

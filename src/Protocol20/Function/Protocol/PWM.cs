@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 
-using LANNOTRA.Utility;
-using LANNOTRA.CommuIO;
 
 namespace LANNOTRA
 {
@@ -683,7 +681,7 @@ namespace LANNOTRA
                 {
                     if (io.module.ID == "PIR130" || io.module.ID == "PIR230E")
                     {
-                        if (io.module.ID == "PIR130" || (io.module.ID == "PIR230E" && Utility.Utility.ToFirmware(io.module.Firmware) <= 305))
+                        if (io.module.ID == "PIR130" || (io.module.ID == "PIR230E" && Utility.ToFirmware(io.module.Firmware) <= 305))
                         {
                             p.cmdType = 100;
                             cmdBuffer = new byte[13];
@@ -729,7 +727,7 @@ namespace LANNOTRA
 				{
 				
 
-					if (io.module.ID == "PIR130" || (io.module.ID == "PIR230E" && Utility.Utility.ToFirmware(io.module.Firmware) <= 305))
+					if (io.module.ID == "PIR130" || (io.module.ID == "PIR230E" && Utility.ToFirmware(io.module.Firmware) <= 305))
 					{
 						res = IOAPI.doDCONBinary(io, p, ref length, cmdBuffer , ref rec, ref responseTime);
 					}

@@ -6,7 +6,7 @@ namespace LANNOTRA
     /// <summary>
     /// Module Command in ASCII for DIO extend module
     /// </summary>
-    public static class DIOProtocol
+    public static partial class DIOProtocol
     {
         public static short SetDIAlarmMode(CIO io, ref CmdDebug p, Byte mode)
         {
