@@ -105,11 +105,10 @@ namespace LANNOTRA
                     break;
             }
             if (data.Length < 2 || (data[1] & 0x7F) != pdu[1]) return ERR_RESPONSE;
-            if ((data[1] & 0x80) != 0) return ERR_MODBUS_EXCEPTION;
             Array.Copy(data, resp, Math.Min(data.Length, resp.Length));
             len = (short)data.Length;
             if (p != null) p.responseTime = ms;
-            return 0;
+            return (data[1] & 0x80) != 0 ? ERR_MODBUS_EXCEPTION : (short)0;
         }
 
         static ushort transaction;

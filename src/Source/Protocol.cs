@@ -627,7 +627,7 @@ namespace LANNOTRA
             string uint16 = string.Empty;
             Buffer.BlockCopy(IntArr, 0, bytemp, 0, wordCnt * 2);
             for (int i = 0; i < wordCnt * 2; i++)
-                uint16 += string.Format(" {0:X2}", bytemp[i]);
+                uint16 += string.Format(" {0:X2}", bytemp[i ^ 1]);
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2}{7}", io.netAddress, funCode, refAddr / 256, refAddr % 256, wordCnt / 256, wordCnt % 256, wordCnt * 2, uint16);
 
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);

@@ -113,7 +113,7 @@ namespace LANNOTRA
             if (s != 0) return s;
             if (recv[0] == '!')
             {
-                data = Convert.ToInt16(recv.Substring(1, 2));
+                data = Convert.ToInt16(recv.Substring(3, 2), 16);
                 s = 0;
             }
             else s = 12;
