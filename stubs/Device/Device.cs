@@ -37,12 +37,11 @@ namespace Stubs
             new Thread(Accept) { IsBackground = true }.Start();
         }
 
-        /// <summary>Reads reply-table lines: command, a tab, reply; blank lines and lines starting with # are skipped.</summary>
+        /// <summary>Reads reply-table lines: command, a tab, reply; a line without a tab is a comment.</summary>
         public void Load(string path)
         {
             foreach (string line in File.ReadAllLines(path))
             {
-                if (line.Trim().Length == 0 || line.StartsWith("#")) continue;
                 int tab = line.IndexOf('\t');
                 if (tab > 0) Replies[line.Substring(0, tab)] = line.Substring(tab + 1);
             }

@@ -558,7 +558,7 @@ namespace LANNOTRA
                 {
                     outputCmd = string.Format("${0:X2}B", io.netAddress);
                 }
-                else p.cmd = outputCmd;
+                p.cmd = outputCmd;
                 ret = IOAPI.doDCONCmd(io, p, ref retry, outputCmd, ref returnStr, ref rTimeOut);
                 if (ret == 0)
                 {
@@ -778,7 +778,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, Funct, 0xC0 + chIndex, hValue / 0x100, hValue % 0x100);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, Funct, 0xC0 + chIndex, (ushort)hValue / 0x100, (ushort)hValue % 0x100);
                         }
                     }
 
@@ -1187,7 +1187,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, Funct, 0x60 + chIndex, hValue / 0x100, hValue % 0x100);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, Funct, 0x60 + chIndex, (ushort)hValue / 0x100, (ushort)hValue % 0x100);
                         }
                     }
 
