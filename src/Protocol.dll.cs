@@ -246,7 +246,7 @@ namespace LANNOTRA
                         ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                         string setpoint = string.Empty;
 
-                        setpoint = tranCode.Substring(4, 7);
+                        setpoint = tranCode.Substring(4, 2);
                         rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, setpoint);
 
                         r = 0;

@@ -417,7 +417,7 @@ namespace LANNOTRA
            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
-           p.cmdName = "DL30X_TEMPERATURE_OFFSET";
+           p.cmdName = "PM25_OFFSET";
            switch (io.useProtocol)
            {
                case (Int16)NetProtocol.DCON:
@@ -490,7 +490,7 @@ namespace LANNOTRA
        {
             Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
-            p.cmdName = "DL30X_TEMPERATURE_OFFSET";
+            p.cmdName = "PM25_OFFSET";
             switch (io.useProtocol)
             {
                 case (Int16)NetProtocol.DCON:

@@ -155,7 +155,7 @@ namespace LANNOTRA
 
                         if (io.module.moduleType == DCON.FourBase)
                         {
-                            cmd = string.Format("@{0:00}DLO{1}", io.netAddress, overwrite);
+                            cmd = string.Format("@{0:X2}DLO{1}", io.netAddress, overwrite);
                         }
 
                         p.cmd = cmd;
@@ -382,7 +382,7 @@ namespace LANNOTRA
 
                         if (io.module.moduleType == DCON.FourBase)
                         {
-                            cmd = string.Format("@{0:00}DLP{1:00}{2:00}{3:00}", io.netAddress, hour, minute, second);
+                            cmd = string.Format("@{0:X2}DLP{1:00}{2:00}{3:00}", io.netAddress, hour, minute, second);
                         }
 
                         p.cmd = cmd;
@@ -627,7 +627,7 @@ namespace LANNOTRA
 
                         if (io.module.moduleType == DCON.FourBase)
                         {
-                            cmd = string.Format("@{0:00}DLB{1:0000}{2:00}{3:00}{4:00}{5:00}{6:00}", io.netAddress, year, month, day, hour, minute, second);
+                            cmd = string.Format("@{0:X2}DLB{1:0000}{2:00}{3:00}{4:00}{5:00}{6:00}", io.netAddress, year, month, day, hour, minute, second);
                         }
 
                         p.cmd = cmd;
@@ -875,7 +875,7 @@ namespace LANNOTRA
 
                         if (io.module.moduleType == DCON.FourBase)
                         {
-                            cmd = string.Format("@{0:00}DLE{1:0000}{2:00}{3:00}{4:00}{5:00}{6:00}", io.netAddress, year, month, day, hour, minute, second);
+                            cmd = string.Format("@{0:X2}DLE{1:0000}{2:00}{3:00}{4:00}{5:00}{6:00}", io.netAddress, year, month, day, hour, minute, second);
                         }
 
                         p.cmd = cmd;
@@ -1151,9 +1151,9 @@ namespace LANNOTRA
                         if (io.module.moduleType == DCON.FourBase)
                         {
                             if (io.module.ID.IndexOf("DL30") >= 0)
-                                cmd = string.Format("@{0:00}RT{1:00}{2:00}{3:00}{4:00}{5:00}{6:00}", io.netAddress, year, month, day, hour, minute, second);
+                                cmd = string.Format("@{0:X2}RT{1:00}{2:00}{3:00}{4:00}{5:00}{6:00}", io.netAddress, year, month, day, hour, minute, second);
                             else
-                                cmd = string.Format("@{0:00}RT{1:0000}{2:00}{3:00}{4:00}{5:00}{6:00}", io.netAddress, year, month, day, hour, minute, second);
+                                cmd = string.Format("@{0:X2}RT{1:0000}{2:00}{3:00}{4:00}{5:00}{6:00}", io.netAddress, year, month, day, hour, minute, second);
                         }
 
                         p.cmd = cmd;
