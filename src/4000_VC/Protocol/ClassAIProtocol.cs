@@ -307,7 +307,6 @@ namespace LANNOTRA
 						}
 					}
 					
-					r = 0;
 				}
 				
 				if( !io.isOffline )
@@ -636,7 +635,6 @@ namespace LANNOTRA
 						r = 0;
 					}
 					
-					r = 0;
 				}
 				
 				if( !io.isOffline )

@@ -582,12 +582,11 @@ namespace LANNOTRA
                             rc = IOAPI.doDCONCmd(io, p, ref EC, cmd, ref AnsC, ref rt);
                             if (rc == Var.OK)
                             {
-                                EnStatus = Convert.ToInt16(AnsC.Substring(3, 2));
                                 p.responseTime = rt;
                                 p.rec = AnsC;
                                 if (AnsC[0] == '!')
                                 {
-
+                                    EnStatus = Convert.ToInt16(AnsC.Substring(3, 2));
                                     rc = Var.OK;
                                 }
                                 else
