@@ -76,7 +76,7 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 
-			if(seceneIndex > 16 || seceneIndex < 0)	DC = 0x10;
+			if(seceneIndex > 15 || seceneIndex < 0)	DC = 0x10;
 		
 			p.cmdType = CmdDebug.CMD_WRITE;
 			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
