@@ -285,9 +285,9 @@ namespace LANNOTRA
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					if (wdtEnable > 0)
-						p.cmd = string.Format("{0:X2} 0F 01 03 00 01 01 02", io.netAddress);
+						p.cmd = string.Format("{0:X2} 0F 01 03 00 02 01 02", io.netAddress);
 					else
-						p.cmd = string.Format("{0:X2} 0F 01 03 00 01 01 00", io.netAddress);
+						p.cmd = string.Format("{0:X2} 0F 01 03 00 02 01 00", io.netAddress);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
 					byte[] cmdData = new byte[1024];

@@ -165,7 +165,7 @@ namespace LANNOTRA
     public enum E_ModbusTool { READ = 3, WRITE = 6 }
     public enum E_Modbus7xxx { ModuleChannelSelected = 0x01D4, CJCTemperatureOffset_r = 0x01DA }
     public enum E_ModbusIC7000 { CJCTemperature_r = 0x0059 }
-    public enum eModbusDeviceAddr { DO_SAFE_VALUE = 0x0220 }
+    public enum eModbusDeviceAddr { DO_SAFE_VALUE = 0x0080 }
     public enum CmdAddress { ModbusCmdHead4 = 0 }
     public enum eRWB { eBIT = 1 }
     public enum eLATCH { ELATCH_LO = 0, ELATCH_HI = 1 }
@@ -216,10 +216,11 @@ namespace LANNOTRA
         public const int commandSzieMax = 1024;
         public const char D_CorrectHead = '!';
 
-        public const int dioIndex_DIScarpQuadCntEn = 1;
-        public const int dioChIndex_DI_Reverse = 2;
-        public const int dioCfg_DI_ScarpQuadCntEn0 = 0;
-        public const int dioCfg_DI_ScarpQuadCntEn1 = 1;
+        // io.module.dioConfig: bit 0 DI reverse, bit 2 the 32-bit DI counter; enable values: bit 0 DI0-15, bit 1 DI16-31
+        public const int dioChIndex_DI_Reverse = 0;
+        public const int dioIndex_DIScarpQuadCntEn = 2;
+        public const int dioCfg_DI_ScarpQuadCntEn0 = 1;
+        public const int dioCfg_DI_ScarpQuadCntEn1 = 2;
 
         public static readonly IFormatProvider provider = CultureInfo.InvariantCulture;
         public static readonly string[] HiLoStr = { "LOW_", "HIGH_" };

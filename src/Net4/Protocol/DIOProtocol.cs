@@ -24,7 +24,7 @@ namespace LANNOTRA
             p.cmdType = (Int16)CmdType.CMD_TYPE_DO;
             p.cmdName = "DO";
 
-            if (io.useProtocol == ProtocolSpec.PROTOCOL_NORMAL)
+            if (io.useProtocol <= ProtocolSpec.PROTOCOL_NORMAL)
             {
                 string cmdStr = string.Empty;
                 string responseStr = string.Empty;
@@ -141,7 +141,7 @@ namespace LANNOTRA
                 }
                 else //Modbus modWriteCoils
                 {
-                    Byte[] byteArr = new Byte[8];
+                    Byte[] byteArr = new Byte[byteLen];
                     for (int i = 0; i < byteLen; i++)
                     {
                         byteArr[i] = (Byte)(doValue % 256 & 0xff);
@@ -180,7 +180,7 @@ namespace LANNOTRA
             p.cmdType = (Int16)CmdType.CMD_TYPE_DO;
             p.cmdName = Var.CHStr(chIndex) + "DO_BIT";
 
-            if (io.useProtocol == ProtocolSpec.PROTOCOL_NORMAL)
+            if (io.useProtocol <= ProtocolSpec.PROTOCOL_NORMAL)
             {
                 string cmdStr = string.Empty;
                 string responseStr = string.Empty;
@@ -294,7 +294,7 @@ namespace LANNOTRA
             p.cmdType = (Int16)CmdType.CMD_TYPE_SY;
             p.cmdName = "DO";
             doValue = 0;
-            if (io.useProtocol == ProtocolSpec.PROTOCOL_NORMAL)
+            if (io.useProtocol <= ProtocolSpec.PROTOCOL_NORMAL)
             {
                 string cmdStr = string.Empty;
                 string responseStr = string.Empty;
@@ -448,7 +448,7 @@ namespace LANNOTRA
             byteLen = toByte((Int16)io.module.doCh);
             p.cmdType = (Int16)CmdType.CMD_TYPE_CM;
             p.cmdName = "DO_POWER_ON";
-            if (io.useProtocol == ProtocolSpec.PROTOCOL_NORMAL)
+            if (io.useProtocol <= ProtocolSpec.PROTOCOL_NORMAL)
             {
                 string cmdStr = string.Empty;
                 string responseStr = string.Empty;
@@ -672,7 +672,7 @@ namespace LANNOTRA
             p.cmdType = (Int16)CmdType.CMD_TYPE_SY;
             p.cmdName = "DO_POWER_ON";
 
-            if (io.useProtocol == ProtocolSpec.PROTOCOL_NORMAL)
+            if (io.useProtocol <= ProtocolSpec.PROTOCOL_NORMAL)
             {
                 string cmdStr = string.Empty;
                 string responseStr = string.Empty;

@@ -472,7 +472,7 @@ namespace LANNOTRA {
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref longAddr, ref shortAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         longAddr = 6;
-                        p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} {3:X2} {4:X2}", io.netAddress, longAddr, 12 + chIndex, (int)(duty * 10 / 256), (int)(duty * 10) % 256);
+                        p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} {3:X2} {4:X2}", io.netAddress, longAddr, 0xC0 + chIndex, (int)(duty * 10 / 256), (int)(duty * 10) % 256);
                         byte[] sendData = Protocol.ModbusStrToByte(p.cmd);
                         byte[] recData = new byte[Var.commandSzieMax];
                         err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref ret, recData, ref aiNum);
