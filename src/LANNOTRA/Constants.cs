@@ -121,7 +121,7 @@ namespace LANNOTRA
     }
     public enum ErrorCode
     {
-        Success = 0, DataError = 4, UnknowFormat = 4, ResponseFormatError = 12,
+        Success = 0, DataError = 4, ResponseFormatError = 12, UnknowFormat = 13,
         OffLineNoSendCmd = 15, ModuleIAUDOR = 19, ModuleIAODOR = 20
     }
     public enum E_ProtocolError { Err_NoError = 0, Err_Res_Wrong = 12, Err_Os_Code = 12, Err_NotSupport = 13, Err_OffLine = 15 }

@@ -117,6 +117,15 @@ namespace Stubs
         byte[] Rtu(Stream s)
         {
             byte[] head = Read(s, 2);
+            if (head[1] > 6 && head[1] != 15 && head[1] != 16)
+            {
+                // a function it does not serve: its length is unknown, so drop what follows and refuse it
+                Thread.Sleep(50);
+                while (((NetworkStream)s).DataAvailable) s.ReadByte();
+                byte[] refused = Exception(head, 1);
+                ushort rc = Crc16(refused);
+                return refused.Concat(new[] { (byte)rc, (byte)(rc >> 8) }).ToArray();
+            }
             byte[] rest = head[1] == 15 || head[1] == 16 ? Read(s, 5) : Read(s, 4);
             byte[] body = head.Concat(rest).ToArray();
             if (head[1] == 15 || head[1] == 16) body = body.Concat(Read(s, body[6])).ToArray();

@@ -397,7 +397,7 @@ namespace LANNOTRA
                             }
                             else if (io.module.ID.Substring(0, 4) == "7014")
                             {
-                                offsetStrAddr = string.Format("7L{0}{1}",sendStrSource, sendStrTarget);
+                                offsetStrAddr = string.Format("7{0}{1}",sendStrSource, sendStrTarget);
                                 cmdName = "7014_TARGET_LINEAR_MAP";
                                 rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
                                 if (cmdIndex < 0)
@@ -623,7 +623,7 @@ namespace LANNOTRA
                                 cmdValue = OffLineIO.GetCmd(io.slotLocate, cmdName, ref cmdIndex);
                                 tempLow = recOut.Substring(3);
 
-                                cmdValue = "406L" + tempLow + "21F";
+                                cmdValue = "406" + tempLow + "21F";
 
                                 OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, cmdName, cmdValue);
                             }
@@ -633,7 +633,7 @@ namespace LANNOTRA
                                 cmdValue = OffLineIO.GetCmd(io.slotLocate, cmdName, ref cmdIndex);
                                 tempLow = recOut.Substring(3);
 
-                                cmdValue = "246L" + tempLow + "21F";
+                                cmdValue = "246" + tempLow + "21F";
 
                                 OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, cmdName, cmdValue);
                             }
@@ -785,7 +785,7 @@ namespace LANNOTRA
                                 cmdValue = OffLineIO.GetCmd(io.slotLocate, cmdName, ref cmdIndex);
                                 tempLow = recOut.Substring(3);
 
-                                cmdValue = "407L" + tempLow + "21F";
+                                cmdValue = "407" + tempLow + "21F";
 
                                 OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, cmdName, cmdValue);
                             }
@@ -796,7 +796,7 @@ namespace LANNOTRA
                                 cmdValue = OffLineIO.GetCmd(io.slotLocate, cmdName, ref cmdIndex);
                                 tempLow = recOut.Substring(3);
 
-                                cmdValue = "247L" + tempLow + "21F";
+                                cmdValue = "247" + tempLow + "21F";
 
                                 OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, cmdName, cmdValue);
                             }
