@@ -1603,7 +1603,7 @@ namespace LANNOTRA
                                 {
                                     int iRet = (int)-1;
                                     string s2 = cmd2.Substring(3);
-                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH1_CF_ALARM_STATUS", s2);
+                                    ret2 = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH1_CF_ALARM_STATUS", s2);
                                     if (iRet < 0)
                                         sysCode = 15;
                                     else
@@ -1997,7 +1997,7 @@ namespace LANNOTRA
                 {
                     byte[] bval = new byte[1];
                     short sval = (short)io.module.doCh;
-                    sysCode = ModFun.modReadCoils(io, ref p, addr, cmd, sval, 1, bval);
+                    sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         Protocol.toBinary(bval[0], io.module.doCh, DOBitArr);
@@ -3067,14 +3067,14 @@ namespace LANNOTRA
                             {
                                 s1 = "LOW_LEVEL_MIN_WIDTH";
                                 gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                s2 = "241L" + s3 + "21F";
+                                s2 = "240L" + s3 + "21F";
                                 data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
                             }
                             else
                             {
                                 s1 = "HIGH_LEVEL_MAX_WIDTH";
                                 gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                s2 = "241H" + s3 + "21F";
+                                s2 = "240H" + s3 + "21F";
                                 data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
                             }
                         }
@@ -5066,7 +5066,7 @@ namespace LANNOTRA
                                     s1 = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
                                     gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
                                     s2 = ret.Substring(3);
-                                    gCmd = "240" + s2 + "21F";
+                                    gCmd = "240" + chIndex + s2 + "21F";
                                     data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
                                 }
                             }
@@ -5614,7 +5614,7 @@ namespace LANNOTRA
                 Protocol.toBinary(diXOR, io.module.cfCh, diXORBit);
                 Protocol.toBinary(diLPF, io.module.cfCh, diLPFBit);
 
-                return Err.WrongProtocol;
+                return sysCode;
             }
         }
 
