@@ -186,7 +186,7 @@ namespace LANNOTRA
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref dataLen, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        writeAddr = 0x1F1;
+                        writeAddr = 0x112;
                     }
 
                     if (mode == 0)
@@ -292,7 +292,7 @@ namespace LANNOTRA
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        codeAddr = 03;
+                        codeAddr = 01;
                         readAddr = 0x112;
                     }
 

@@ -439,7 +439,7 @@ namespace LANNOTRA
 					p.rec = rec;
 					if (rec[0] == '!')
 					{
-						ChStatus = Convert.ToUInt32(rec.Substring(3, 2));
+						ChStatus = Convert.ToUInt32(rec.Substring(3, 2), 16);
 						Protocol.toBinary(ChStatus, io.module.diCh, ChBitArr);
 						return (short)RetCode.RetErr_OK;
 					}

@@ -127,7 +127,7 @@ namespace LANNOTRA
                             int index = -1;
                             string parameter = cmd.Substring(3);
                             rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])),
-                                                    "DO_PWM_MODE", parameter);
+                                                    "DOPWM_MODE", parameter);
                             rt = 0;
                             if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else err = 0;
@@ -315,7 +315,7 @@ namespace LANNOTRA
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref od, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr1 = 0x1f1;
+                        addr1 = 0x1f2;
                     }
                     err = ModFun.modWriteInt(io, ref p, addr1, (Int16)filterTime);
                     break;
@@ -357,7 +357,7 @@ namespace LANNOTRA
                         else
                         {
                             string csType = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
-                            string parameter = matchCmd.Substring(5, 2);
+                            string parameter = matchCmd.Substring(4, 2);
                             rec = string.Format("{0}{1:X2}{2}", csType, io.netAddress, parameter);
                             err = 0;
                         }
