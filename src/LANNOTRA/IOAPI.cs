@@ -175,13 +175,22 @@ namespace LANNOTRA
             return ReadExactly(s, head, head[4] << 8 | head[5]);
         }
 
-        /// <summary>An RTU reply's length follows from its function code: exception, byte count, or echo.</summary>
+        /// <summary>An RTU reply's length follows from its function code: exception, byte count, or echo;
+        /// the reply to any other function (70) ends where the line falls silent.</summary>
         static byte[] ReadRTU(Stream s, byte function)
         {
             byte[] head = ReadExactly(s, new byte[0], 3);
             if ((head[1] & 0x80) != 0) return ReadExactly(s, head, 2);
             if (function <= 4 || function == 0x17) return ReadExactly(s, head, head[2] + 2);
-            return ReadExactly(s, head, 5);
+            if (function <= 6 || function == 15 || function == 16) return ReadExactly(s, head, 5);
+            MemoryStream frame = new MemoryStream();
+            frame.Write(head, 0, head.Length);
+            int timeout = s.ReadTimeout;
+            s.ReadTimeout = 50;
+            try { while (true) frame.WriteByte((byte)ReadByte(s)); }
+            catch (Exception ex) when (ex is IOException || ex is TimeoutException) { }
+            finally { s.ReadTimeout = timeout; }
+            return frame.ToArray();
         }
 
         public static string CheckSum(byte[] data)

@@ -114,8 +114,10 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
-        public void ABadCrcIsAChecksumError()
+        public void AnRtuReplyOfAnyLengthIsTakenUntilTheLineFallsSilentAndItsCrcChecked()
         {
+            byte[] name = { 1, 0x46, 0, 0x70, 0x17, 0, 0 };
+            ushort crc = IOAPI.Crc16(name, name.Length);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             new Thread(() =>
@@ -123,6 +125,9 @@ namespace LANNOTRA.Tests
                 using (var client = listener.AcceptTcpClient())
                 {
                     var stream = client.GetStream();
+                    stream.Read(new byte[5], 0, 5);
+                    stream.Write(name, 0, name.Length);
+                    stream.Write(new[] { (byte)crc, (byte)(crc >> 8) }, 0, 2);
                     stream.Read(new byte[8], 0, 8);
                     stream.Write(new byte[] { 1, 3, 2, 0, 7, 0x00, 0x00 }, 0, 7);
                     stream.Read(new byte[8], 0, 8);
@@ -131,7 +136,10 @@ namespace LANNOTRA.Tests
             var io = new CIO("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
             io.useProtocol = 1;
             var p = new CmdDebug();
+            string text = "";
             ushort value = 0;
+            Assert.Equal(0, Protocol.GetModuleName(io, ref text));
+            Assert.Equal("01 46 00 70 17 00 00", text);
             Assert.Equal(IOAPI.ERR_CHECKSUM, ModFun.modReadInt(io, ref p, 3, 0, ref value));
             io.Close();
             listener.Stop();
