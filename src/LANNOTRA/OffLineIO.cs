@@ -29,7 +29,7 @@ namespace LANNOTRA
             if (index < 0 || old.Length < 3) { index = -1; return string.Empty; }
             string tail = old.Substring(old.Length - 3);
             AutoConfigCmd[slot][index] = name + "=" + headHex + param + tail;
-            return string.Format("{0}{1:X2}", (char)Convert.ToByte(tail.Substring(0, 2), 16), addr);
+            return Reply(tail, addr);
         }
 
         /// <summary>Replaces the entry for name with entry, as it stands; returns the reply a module would give.</summary>
@@ -38,6 +38,12 @@ namespace LANNOTRA
             index = Find(slot, name);
             if (index < 0 || entry.Length < 3) { index = -1; return string.Empty; }
             AutoConfigCmd[slot][index] = name + "=" + entry;
+            return Reply(entry, addr);
+        }
+
+        /// <summary>The reply a module would give for an entry: its stored reply character, then the address.</summary>
+        static string Reply(string entry, short addr)
+        {
             return string.Format("{0}{1:X2}", (char)Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16), addr);
         }
 
