@@ -23,9 +23,10 @@ namespace LANNOTRA
         public static short doDCONCmd(CIO io, CmdDebug p, ref short len, string cmd, ref string rec, ref short ms)
         {
             string line = cmd + (io.checksum ? CheckSum(Encoding.ASCII.GetBytes(cmd)) : "") + "\r";
-            short err = Exchange(io, Encoding.ASCII.GetBytes(line), ReadToCR, out byte[] reply, ref ms);
+            string text = string.Empty;
+            short raw = 0;
+            short err = doDCONBinary(io, p, ref raw, Encoding.ASCII.GetBytes(line), ref text, ref ms);
             if (err != 0) return err;
-            string text = Encoding.ASCII.GetString(reply, 0, reply.Length - 1);
             if (io.checksum)
             {
                 if (text.Length < 3) return ERR_CHECKSUM;
@@ -70,7 +71,7 @@ namespace LANNOTRA
                     reader = ReadMBAP;
                     break;
                 case 3:
-                    frame = Encoding.ASCII.GetBytes(":" + Hex(pdu) + Hex(new byte[] { Lrc(pdu, pdu.Length) }) + "\r\n");
+                    frame = Encoding.ASCII.GetBytes(":" + Convert.ToHexString(pdu) + Lrc(pdu, pdu.Length).ToString("X2") + "\r\n");
                     reader = ReadToLF;
                     break;
                 default:
@@ -217,11 +218,6 @@ namespace LANNOTRA
             int sum = 0;
             for (int i = 0; i < n; i++) sum += data[i];
             return (byte)(-sum);
-        }
-
-        static string Hex(byte[] data)
-        {
-            return Convert.ToHexString(data);
         }
     }
 }
