@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using LANNOTRA;
 using Xunit;
 
@@ -13,17 +11,6 @@ namespace LANNOTRA.Tests
             Stand s = protocol == 0 ? new Stand(id) : Stand.Modbus(id, protocol);
             s.io.module.aoCh = aoCh;
             return s;
-        }
-
-        /// <summary>Runs the action and returns what the library reported through Trace meanwhile.</summary>
-        static string Traced(Action action)
-        {
-            StringWriter text = new StringWriter();
-            TextWriterTraceListener listener = new TextWriterTraceListener(text);
-            Trace.Listeners.Add(listener);
-            try { action(); }
-            finally { listener.Flush(); Trace.Listeners.Remove(listener); }
-            return text.ToString();
         }
 
         // stored entries of channel 1 in a slot list: '#' or '~' command, then reply character and flag
@@ -118,10 +105,10 @@ namespace LANNOTRA.Tests
             using (var s = Ao("87024", 4).Reply("#010+01.000", "!01").Reply("#011+01.000", ">"))
             {
                 s.io.wdtTimeout = true;
-                string log = Traced(() => Assert.Equal(0, AOProtocol.Write_AO(s.io, ref s.p, 0, 0, 1f, 0)));
+                string log = Stand.Traced(() => Assert.Equal(0, AOProtocol.Write_AO(s.io, ref s.p, 0, 0, 1f, 0)));
                 Assert.Contains("Host WDT Timeout", log);
                 Assert.Equal("!01", s.p.rec);
-                log = Traced(() => Assert.Equal(0, AOProtocol.Write_AO(s.io, ref s.p, 1, 0, 1f, 0)));
+                log = Stand.Traced(() => Assert.Equal(0, AOProtocol.Write_AO(s.io, ref s.p, 1, 0, 1f, 0)));
                 Assert.DoesNotContain("Host WDT Timeout", log);
             }
         }
@@ -158,7 +145,7 @@ namespace LANNOTRA.Tests
             using (var s = Ao("87024", 4, 1))
             {
                 // no table line: logged, nothing sent; with one: the coils from its address
-                string log = Traced(() => Assert.Equal(0, AOProtocol.GetChWiringStatus(s.io, ref s.p, ref status, bits)));
+                string log = Stand.Traced(() => Assert.Equal(0, AOProtocol.GetChWiringStatus(s.io, ref s.p, ref status, bits)));
                 Assert.Contains("WIRING_STATUS not supported", log);
                 Assert.Empty(s.Received);
                 ModbusTool.ModbusCmdList.Add("87024,WIRING_STATUS,1,0x20");
@@ -275,7 +262,7 @@ namespace LANNOTRA.Tests
                 float f = 0;
                 int l = 0, last = 0;
                 s.Device.Registers[66] = 0x8000;
-                string log = Traced(() => Assert.Equal(0, AOProtocol.Write_AO(s.io, ref s.p, 2, 2, 0, 0x7FFF)));
+                string log = Stand.Traced(() => Assert.Equal(0, AOProtocol.Write_AO(s.io, ref s.p, 2, 2, 0, 0x7FFF)));
                 Assert.Contains("CH2_AO not supported", log);
                 Assert.Equal(0, AOProtocol.Read_AO(s.io, ref s.p, 2, 2, ref f, ref l));
                 Assert.Equal(-32768, l);

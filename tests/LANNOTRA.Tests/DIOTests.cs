@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Text;
 using LANNOTRA;
 using Xunit;
 using static LANNOTRA.DIOProtocol;
@@ -38,13 +36,6 @@ namespace LANNOTRA.Tests
         static void SetCoils(Stand s, int from, int count, int value)
         {
             for (int i = 0; i < count; i++) s.Device.Coils[from + i] = (value >> i & 1) == 1;
-        }
-
-        sealed class Log : TraceListener
-        {
-            public readonly StringBuilder Text = new StringBuilder();
-            public override void Write(string m) { Text.Append(m); }
-            public override void WriteLine(string m) { Text.AppendLine(m); }
         }
 
         // ---- digital output ----
@@ -107,23 +98,20 @@ namespace LANNOTRA.Tests
         [Fact]
         public void HostWatchdogTimeoutReplyIsAnErrorAndAWarning()
         {
-            var log = new Log();
-            Trace.Listeners.Add(log);
-            try
+            using (var s = Dcon("7055", 8, 8).Reply("@01A5", "!").Reply("#01A301", "!"))
             {
-                using (var s = Dcon("7055", 8, 8).Reply("@01A5", "!").Reply("#01A301", "!"))
+                s.io.wdtTimeout = true;
+                string log = Stand.Traced(() =>
                 {
-                    s.io.wdtTimeout = true;
                     Assert.Equal(12, WriteDO(s.io, ref s.p, 0xA5));
                     Assert.Equal(12, WriteDOBit(s.io, ref s.p, 3, 1));
-                    Assert.Equal(2, log.Text.ToString().Split("Host WDT Timeout").Length - 1);
-                    s.io.wdtTimeout = false;
-                    s.Reply("@01A5", "?01");
-                    Assert.Equal(12, WriteDO(s.io, ref s.p, 0xA5));
-                    Assert.Equal(2, log.Text.ToString().Split("Host WDT Timeout").Length - 1);
-                }
+                });
+                Assert.Equal(2, log.Split("Host WDT Timeout").Length - 1);
+                s.io.wdtTimeout = false;
+                s.Reply("@01A5", "?01");
+                log = Stand.Traced(() => Assert.Equal(12, WriteDO(s.io, ref s.p, 0xA5)));
+                Assert.Equal(0, log.Split("Host WDT Timeout").Length - 1);
             }
-            finally { Trace.Listeners.Remove(log); }
         }
 
         [Fact]

@@ -125,12 +125,12 @@ namespace LANNOTRA.Tests
                 using (var client = listener.AcceptTcpClient())
                 {
                     var stream = client.GetStream();
-                    stream.Read(new byte[5], 0, 5);
+                    stream.ReadExactly(new byte[5]);
                     stream.Write(name, 0, name.Length);
                     stream.Write(new[] { (byte)crc, (byte)(crc >> 8) }, 0, 2);
-                    stream.Read(new byte[8], 0, 8);
+                    stream.ReadExactly(new byte[8]);
                     stream.Write(new byte[] { 1, 3, 2, 0, 7, 0x00, 0x00 }, 0, 7);
-                    stream.Read(new byte[8], 0, 8);
+                    stream.Read(new byte[8], 0, 8); // until the client closes
                 }
             }) { IsBackground = true }.Start();
             var io = new CIO("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using LANNOTRA;
 using Stubs;
@@ -30,6 +32,17 @@ namespace LANNOTRA.Tests
         public static Stand Modbus(string id, short protocol = 2)
         {
             return new Stand(id, protocol, protocol == 1 ? "rtu" : protocol == 3 ? "ascii" : "tcp");
+        }
+
+        /// <summary>Runs the action and returns what the library reported through Trace meanwhile.</summary>
+        public static string Traced(Action action)
+        {
+            StringWriter text = new StringWriter();
+            TextWriterTraceListener listener = new TextWriterTraceListener(text);
+            Trace.Listeners.Add(listener);
+            try { action(); }
+            finally { listener.Flush(); Trace.Listeners.Remove(listener); }
+            return text.ToString();
         }
 
         public Stand Reply(string cmd, string reply)
