@@ -164,7 +164,7 @@ namespace LANNOTRA
     public enum FunctionCode { READ_COILS = 1, WRITE_SINGLE_COIL = 5 }
     public enum E_ModbusTool { READ = 3, WRITE = 6 }
     public enum E_Modbus7xxx { ModuleChannelSelected = 0x01D4, CJCTemperatureOffset_r = 0x01DA }
-    public enum E_ModbusIC7000 { CJCTemperature_r = 0x0059 }
+    public enum E_ModbusIC7000 { CJCTemperature_r = 0x0080 }
     public enum eModbusDeviceAddr { DO_SAFE_VALUE = 0x0080 }
     public enum CmdAddress { ModbusCmdHead4 = 0 }
     public enum eRWB { eBIT = 1 }

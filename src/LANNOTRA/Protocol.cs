@@ -50,7 +50,8 @@ namespace LANNOTRA
         };
 
         /// <summary>The limits of an input range: high and low in engineering units, the decimals of its
-        /// engineering format, whether it is signed, and its 2's complement hex limits. Returns 4 for an unknown code.</summary>
+        /// engineering format, whether it is signed, and its 2's complement hex limits (+F.S. at 7FFF, the low end
+        /// scaled by the same full scale; 0000..FFFF for the current ranges 07h and 1Ah). Returns 4 for an unknown code.</summary>
         public static short GetRangeLimit(CIO io, short type, short rangeCode, ref float max, ref float min,
             ref short decimals, ref bool signed, ref int mode, ref short dp, ref int hexMax, ref int hexMin)
         {
@@ -62,15 +63,16 @@ namespace LANNOTRA
                 decimals = dp = (short)ranges[i, 3];
                 signed = min < 0;
                 mode = type;
-                hexMax = signed ? 0x7FFF : 0xFFFF;
-                hexMin = signed ? -0x8000 : 0;
+                bool current = rangeCode == 0x07 || rangeCode == 0x1A;   // only the current ranges span 0000..FFFF
+                hexMax = current ? 0xFFFF : 0x7FFF;
+                hexMin = current || min == 0 ? 0 : -min >= max ? -0x8000 : (int)Math.Round(min * 32767 / max);
                 return 0;
             }
             return 4;
         }
 
-        /// <summary>A 2's complement reading to engineering units by its input range: a signed range spans
-        /// -FS..+FS over 8000..7FFF, an unsigned one low..high over 0000..FFFF. Unknown codes return the reading.</summary>
+        /// <summary>A 2's complement reading to engineering units by its input range: hex * F.S. / 7FFF, where
+        /// F.S. is the range's larger limit; low..high over 0000..FFFF for 07h and 1Ah. Unknown codes return the reading.</summary>
         public static float ScaleHexToFloat(CIO io, short type, short rangeCode, short hex)
         {
             float max = 0, min = 0;
@@ -79,7 +81,7 @@ namespace LANNOTRA
             int mode = 0, hexMax = 0, hexMin = 0;
             if (GetRangeLimit(io, type, rangeCode, ref max, ref min, ref decimals, ref signed, ref mode, ref dp, ref hexMax, ref hexMin) != 0)
                 return hex;
-            float value = signed ? hex * Math.Max(max, -min) / 32767f : min + (ushort)hex * (max - min) / 65535f;
+            float value = hexMax == 0x7FFF ? hex * Math.Max(max, -min) / 32767f : min + (ushort)hex * (max - min) / 65535f;
             return (float)Math.Round(value, decimals);
         }
 

@@ -20,13 +20,19 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0x4000, h);
                 Assert.Equal(5.0f, f, 3);   // +/-10 V range: 4000h is half scale
                 Assert.Equal("#013", s.p.cmd);
+                // a 0-based thermocouple range (16h, type C 0..2320 °C) has +F.S. at 7FFF; 4..20 mA (07h) spans 0000..FFFF
+                Assert.Equal(0, AIProtocol.ReadAI(s.io, ref s.p, 3, (short)ReadFormat.engUnits, 0x16, ref f, ref h));
+                Assert.Equal(1160.0f, f, 1);
+                s.Reply("#013", ">C000");
+                Assert.Equal(0, AIProtocol.ReadAI(s.io, ref s.p, 3, (short)ReadFormat.engUnits, 0x07, ref f, ref h));
+                Assert.Equal(16.0f, f, 3);
                 // a 7016 read with no channel: one command for the module
                 s.io.module.ID = "7016";
                 s.io.module.aiCh = 2;
                 s.Reply("#01", ">+01.500");
                 Assert.Equal(0, AIProtocol.ReadAI(s.io, ref s.p, -1, (short)ReadFormat.hexadecimal, 0x08, ref f, ref h));
                 Assert.Equal(1.5f, f, 3);
-                Assert.Equal(new[] { "#013", "#01" }, s.Received);
+                Assert.Equal(new[] { "#013", "#013", "#013", "#01" }, s.Received);
             }
         }
 
@@ -250,10 +256,10 @@ namespace LANNOTRA.Tests
             using (var s = Stand.Modbus("M-7018Z", 2))
             {
                 float t = 0;
-                s.Device.Registers[0x59] = unchecked((ushort)-550);
+                s.Device.Registers[0x80] = unchecked((ushort)-550);
                 Assert.Equal(0, AIProtocol.GetCJCTemp(s.io, ref s.p, ref t));
                 Assert.Equal(-5.5f, t, 3);
-                Assert.Equal(new[] { "01 04 00 59 00 01" }, s.Received);
+                Assert.Equal(new[] { "01 04 00 80 00 01" }, s.Received);
             }
         }
 
