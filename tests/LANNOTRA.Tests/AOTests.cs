@@ -411,6 +411,18 @@ namespace LANNOTRA.Tests
                 Assert.Equal("231+02.0003EF", s.Stored(2, "CH1_AO_FOR_SAFE"));
                 Assert.Equal("7E6S1+00.00021P", s.Stored(2, "CH1_AO_SAFE_VALUE_EEP"));
             }
+            using (var s = Ao("7021A", 1).Slot(0, "CH0_AO_FOR_POWER=23+04.5003EF").Reply("$0170", "!01+04.500"))
+            {
+                // a 1-channel module's entry has no channel digit, as SetPowerOn_AO stores it and the offline read takes it
+                float f = 0;
+                int l = 0;
+                Assert.Equal(0, AOProtocol.GetPowerOn_AO(s.io, ref s.p, 0, 0, ref f, ref l));
+                Assert.Equal("23+04.5003EF", s.Stored(0, "CH0_AO_FOR_POWER"));
+                s.io.isOffline = true;
+                Assert.Equal(0, AOProtocol.GetPowerOn_AO(s.io, ref s.p, 0, 0, ref f, ref l));
+                Assert.Equal(4.5f, f);
+                Assert.Equal(new[] { "$0170" }, s.Received);
+            }
         }
     }
 }

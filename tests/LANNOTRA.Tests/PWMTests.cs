@@ -100,17 +100,21 @@ namespace LANNOTRA.Tests
                 Assert.Equal(15, SetONDelayTime(s.io, ref s.p, 200));
                 Assert.Equal(new[] { "$01LC2C00C8" }, s.Received);
 
-                // a PIR's stored entry keeps the C after LC2
+                // a PIR's stored entry keeps the C after LC2, also where an online read rewrites it
                 s.io.module.ID = "PIR230E";
                 s.io.module.Firmware = "B3.06";
-                s.io.isOffline = true;
-                s.Slot(1, "SET_POWERON_DELAY=24LC2C000021F");
+                s.Slot(1, "SET_POWERON_DELAY=24LC2C000021F").Reply("$01LC3", "!010457");
                 short delay = 0;
+                Assert.Equal(0, GetONDelayTime(s.io, ref s.p, ref delay));
+                Assert.Equal("24LC2C045721F", s.Stored(1, "SET_POWERON_DELAY"));
+                s.io.isOffline = true;
+                Assert.Equal(0, GetONDelayTime(s.io, ref s.p, ref delay));
+                Assert.Equal(1111, delay);
                 Assert.Equal(0, SetONDelayTime(s.io, ref s.p, 300));
                 Assert.Equal("24LC2C012C21F", s.Stored(1, "SET_POWERON_DELAY"));
                 Assert.Equal(0, GetONDelayTime(s.io, ref s.p, ref delay));
                 Assert.Equal(300, delay);
-                Assert.Single(s.Received);
+                Assert.Equal(new[] { "$01LC2C00C8", "$01LC3" }, s.Received);
             }
         }
 
@@ -600,6 +604,15 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, GetDIChAlarmConig(s.io, ref s.p, ref val, bits));
                 Assert.Equal(5u, val);
                 Assert.Equal(0, ClearDIAlarmLatch(s.io, ref s.p));
+                // with no stored entry each getter reports 15 and parses nothing
+                s.Slot(2);
+                short status = 0;
+                uint shortAlarm = 0, diAlarm = 0;
+                Assert.Equal(new short[] { 15, 15, 15, 15, 15, 15, 15, 15 }, new[] { GetPIR_ONDelayTime(s.io, ref s.p, ref delay),
+                    GetPIR_BuzzerMode(s.io, ref s.p, ref buzzer), Get_PIR_Sensitivity(s.io, ref s.p, ref sens),
+                    GetPIR_Luminance(s.io, ref s.p, ref lum), GetDIChAlarmConig(s.io, ref s.p, ref val, bits),
+                    ReadDIAlarmStatus(s.io, ref s.p, ref status, ref shortAlarm, ref diAlarm, bits, bits),
+                    GetDIConnection(s.io, ref s.p, ref delay), GetONDelayTime(s.io, ref s.p, ref delay) });
                 Assert.Empty(s.Received);
             }
         }

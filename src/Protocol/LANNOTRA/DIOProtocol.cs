@@ -53,7 +53,6 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
-                        ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                     }
 
                     if (io.isOffline == false)
@@ -251,7 +250,6 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
-                        ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                     }
 
                     if (io.isOffline == false)
@@ -448,7 +446,6 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
-                        ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                     }
 
                     if (io.isOffline == false)
@@ -817,7 +814,6 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
-                        ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                     }
 
                     if (io.isOffline == false)
@@ -847,7 +843,7 @@ namespace LANNOTRA
 
                         ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                     }
-                    else if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
@@ -1012,7 +1008,6 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
-                        ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                     }
 
                     if (io.isOffline == false)
@@ -1051,7 +1046,7 @@ namespace LANNOTRA
                             ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                         }
                     }
-                    else if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:

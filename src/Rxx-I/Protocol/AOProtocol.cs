@@ -926,7 +926,7 @@ namespace LANNOTRA
 
                                 tmpStr = "CH0_AO_FOR_POWER";
                                 outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
-                                outputCmdTmp = "230" + dataValue + "3EF";
+                                outputCmdTmp = "23" + dataValue + "3EF";
                                 updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, tmpStr, outputCmdTmp);
                             }
                             else

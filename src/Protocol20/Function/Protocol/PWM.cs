@@ -570,7 +570,6 @@ namespace LANNOTRA
 						res = (short)RetCode.RetErr_OK;
 					}
 
-					res = (short)RetCode.RetErr_OK;
 				}
 				if (!io.isOffline)
 				{
@@ -814,7 +813,6 @@ namespace LANNOTRA
 						res = (short)RetCode.RetErr_OK;
 					}
 
-					res = (short)RetCode.RetErr_OK;
 				}
 				if (!io.isOffline)
 				{
@@ -833,7 +831,7 @@ namespace LANNOTRA
 						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
 
 						string CMD = rec.Substring(3);
-						mem = "24LC2" + CMD + "21F";
+						mem = (io.module.ID == "PIR130" || io.module.ID == "PIR230E" ? "24LC2C" : "24LC2") + CMD + "21F";
 
 						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
 					}
@@ -991,7 +989,6 @@ namespace LANNOTRA
 						res = (short)RetCode.RetErr_OK;
 					}
 
-					res = (short)RetCode.RetErr_OK;
 				}
 				if (!io.isOffline)
 				{
