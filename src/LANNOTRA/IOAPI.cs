@@ -23,6 +23,13 @@ namespace LANNOTRA
         public static short doDCONCmd(CIO io, CmdDebug p, ref short len, string cmd, ref string rec, ref short ms)
         {
             string line = cmd + (io.checksum ? CheckSum(Encoding.ASCII.GetBytes(cmd)) : "") + "\r";
+            if (cmd.Length >= 3 && cmd.Substring(1, 2) == "**")
+            {
+                // a broadcast (~**, #**): no module answers it, so it is written, io.delayTime waited, and nothing read
+                rec = string.Empty;
+                len = 0;
+                return Exchange(io, Encoding.ASCII.GetBytes(line), s => new byte[0], out byte[] none, ref ms);
+            }
             string text = string.Empty;
             short raw = 0;
             short err = doDCONBinary(io, p, ref raw, Encoding.ASCII.GetBytes(line), ref text, ref ms);

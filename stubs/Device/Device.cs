@@ -1,9 +1,13 @@
 // A stand-in for one I/O module at the far end of a link: not a rebuilt device.
 // It listens on 127.0.0.1 at the given port and answers in one framing:
 //   dcon   each line up to CR from a reply table (the command as received, a tab, the reply);
-//          "?AA" for a command it has no line for; no answer for a line whose reply is empty;
+//          "?AA" for a command it has no line for; no answer for a line whose reply is empty or for a
+//          broadcast (address **); a PIR binary frame (13 bytes from A5, no CR) is looked up by its
+//          bytes in hex ("A5 49 43 50 ...") and answered with the table's reply as a DCON line;
 //   rtu, tcp, ascii   Modbus function codes 1, 2, 3, 4, 5, 6, 15 and 16 from an in-memory coil and
-//          register store that writes change; an exception reply for any other function or address.
+//          register store that writes change; a request with any other function is looked up in the
+//          reply table by its bytes in hex (address, function, data: "01 46 00") and answered with the
+//          reply's bytes in the link's framing; an exception reply where there is no line, or for a bad address.
 // A serial link reaches it through a socat pty pair:
 //   socat pty,raw,echo=0,link=/tmp/ttyV0 tcp:127.0.0.1:PORT
 using System;
@@ -104,32 +108,50 @@ namespace Stubs
 
         byte[] Dcon(Stream s)
         {
-            StringBuilder line = new StringBuilder();
-            for (int b = Next(s); b != '\r'; b = Next(s)) line.Append((char)b);
-            string cmd = line.ToString();
+            int first = Next(s);
+            string cmd, address;
+            if (first == 0xA5)
+            {
+                byte[] frame = new[] { (byte)first }.Concat(Read(s, 12)).ToArray();
+                cmd = Hex(frame);
+                address = Encoding.ASCII.GetString(frame, 4, 2);
+            }
+            else
+            {
+                StringBuilder line = new StringBuilder();
+                for (int b = first; b != '\r'; b = Next(s)) line.Append((char)b);
+                cmd = line.ToString();
+                address = cmd.Length >= 3 ? cmd.Substring(1, 2) : "";
+            }
             Received.Enqueue(cmd);
+            if (address == "**") return null;
             string reply;
             if (!Replies.TryGetValue(cmd, out reply))
-                reply = "?" + (cmd.Length >= 3 ? cmd.Substring(1, 2) : "");
+                reply = "?" + address;
             return reply.Length == 0 ? null : Encoding.ASCII.GetBytes(reply + "\r");
         }
 
         byte[] Rtu(Stream s)
         {
             byte[] head = Read(s, 2);
+            byte[] body, crc;
             if (head[1] > 6 && head[1] != 15 && head[1] != 16)
             {
-                // a function it does not serve: its length is unknown, so drop what follows and refuse it
+                // a function it does not serve: its length is unknown, so the request is what came before the line fell silent
                 Thread.Sleep(50);
-                while (((NetworkStream)s).DataAvailable) s.ReadByte();
-                byte[] refused = Exception(head, 1);
-                ushort rc = Crc16(refused);
-                return refused.Concat(new[] { (byte)rc, (byte)(rc >> 8) }).ToArray();
+                List<byte> frame = new List<byte>(head);
+                while (((NetworkStream)s).DataAvailable) frame.Add((byte)s.ReadByte());
+                if (frame.Count < 4) return null;
+                body = frame.Take(frame.Count - 2).ToArray();
+                crc = frame.Skip(frame.Count - 2).ToArray();
             }
-            byte[] rest = head[1] == 15 || head[1] == 16 ? Read(s, 5) : Read(s, 4);
-            byte[] body = head.Concat(rest).ToArray();
-            if (head[1] == 15 || head[1] == 16) body = body.Concat(Read(s, body[6])).ToArray();
-            byte[] crc = Read(s, 2);
+            else
+            {
+                byte[] rest = head[1] == 15 || head[1] == 16 ? Read(s, 5) : Read(s, 4);
+                body = head.Concat(rest).ToArray();
+                if (head[1] == 15 || head[1] == 16) body = body.Concat(Read(s, body[6])).ToArray();
+                crc = Read(s, 2);
+            }
             if (Crc16(body) != (crc[0] | crc[1] << 8)) return null;
             byte[] answer = Execute(body);
             ushort c = Crc16(answer);
@@ -161,7 +183,7 @@ namespace Stubs
         /// <summary>Runs one request (address, function, data) on the store and returns the reply.</summary>
         byte[] Execute(byte[] req)
         {
-            Received.Enqueue(string.Join(" ", req.Select(b => b.ToString("X2"))));
+            Received.Enqueue(Hex(req));
             byte fn = req[1];
             int addr = req.Length >= 4 ? req[2] << 8 | req[3] : 0;
             int count = req.Length >= 6 ? req[4] << 8 | req[5] : 0;
@@ -209,9 +231,16 @@ namespace Stubs
                     reply.AddRange(req.Skip(2).Take(4));
                     break;
                 default:
-                    return Exception(req, 1);
+                    string table;
+                    if (!Replies.TryGetValue(Hex(req), out table)) return Exception(req, 1);
+                    return table.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(h => Convert.ToByte(h, 16)).ToArray();
             }
             return reply.ToArray();
+        }
+
+        static string Hex(byte[] data)
+        {
+            return string.Join(" ", data.Select(b => b.ToString("X2")));
         }
 
         static byte[] Exception(byte[] req, byte code)

@@ -138,7 +138,7 @@ namespace LANNOTRA.Tests
         {
             using (var s = Dcon("@01P000001234", "!01", "@01G0", "!0100001234", "$0131000003E8", "!01", "$0131", "!01000003E8",
                 "~01A1", "!01", "~01A", "!011", "$01X03", "!01", "$01X", "!0103", "@01SC01", "!01", "@01SC", "!0101",
-                "@01BB01", "!01", "@01BB", "!0101", "#**", ""))
+                "@01BB01", "!01", "@01BB", "!0101"))
             {
                 uint preset = 0, max = 0;
                 short mode = 0, xor = 0, ovf = 0;
@@ -161,11 +161,11 @@ namespace LANNOTRA.Tests
                 Ok(CFProtocol.EnableBatteryBackup_CF(s.io, ref s.p, 1));
                 Ok(CFProtocol.GetBatteryBackup_CF(s.io, ref s.p, ref battery));
                 Assert.Equal(1, battery);
-                // #** (synchronized sampling) has no answer: SetSync reports the timeout, SetSyncData (one retry) does not
-                Assert.Equal(15, CFProtocol.SetSync(s.io, ref s.p));
+                // #** (synchronized sampling) is a broadcast: written once, no reply waited for
+                Ok(CFProtocol.SetSync(s.io, ref s.p));
                 Ok(CFProtocol.SetSyncData(s.io, ref s.p));
                 Assert.Equal(new[] { "@01P000001234", "@01G0", "$0131000003E8", "$0131", "~01A1", "~01A", "$01X03", "$01X",
-                    "@01SC01", "@01SC", "@01BB01", "@01BB", "#**", "#**", "#**" }, s.Received);
+                    "@01SC01", "@01SC", "@01BB01", "@01BB", "#**", "#**" }, s.Received);
             }
         }
 

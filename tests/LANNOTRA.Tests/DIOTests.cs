@@ -508,16 +508,17 @@ namespace LANNOTRA.Tests
         [Fact]
         public void HostOKIsABroadcastWithNoReply()
         {
-            using (var s = Dcon("7055", 8, 8).Reply("~**", ""))
+            using (var s = Dcon("7055", 8, 8))
             {
-                Assert.Equal(15, HostOK(s.io, ref s.p));
+                Assert.Equal(0, HostOK(s.io, ref s.p));
                 Assert.Equal("~**", s.p.cmd);
                 Assert.Equal(new[] { "~**" }, s.Received);
             }
-            // Modbus: the module name by function 70, which the stand-in answers with an exception
-            using (var s = Mod("7055", 2, 8, 8))
+            // Modbus: the module name by function 70, sub-function 00h
+            using (var s = Mod("7055", 2, 8, 8).Reply("01 46 00", "01 46 00 00 70 55 00"))
             {
-                Assert.Equal(16, HostOK(s.io, ref s.p));
+                Assert.Equal(0, HostOK(s.io, ref s.p));
+                Assert.Equal("01 46 00 00 70 55 00", s.p.rec);
                 Assert.Equal(new[] { "01 46 00" }, s.Received);
             }
         }

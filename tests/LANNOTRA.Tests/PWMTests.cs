@@ -91,14 +91,17 @@ namespace LANNOTRA.Tests
                 s.io.module.Firmware = "B3.06";
                 Assert.Equal(0, SetONDelayTime(s.io, ref s.p, 200));
                 Assert.Equal("$01LC2C00C8", s.p.cmd);
-                // the binary frame carries no CR: a DCON line module never answers it
+                // up to firmware 3.05, and on a PIR130, a 13-byte binary frame from A5 with no CR
+                const string frame = "A5 49 43 50 30 31 57 30 45 43 38 30 30";   // "ICP01W0E", then 200 ms (00C8h) as C, 8, 0, 0
+                s.Reply(frame, "!01");
                 s.io.module.Firmware = "B3.05";
-                Assert.Equal(15, SetONDelayTime(s.io, ref s.p, 200));
+                Assert.Equal(0, SetONDelayTime(s.io, ref s.p, 200));
                 Assert.Equal(100, s.p.cmdType);
+                Assert.Equal("!01", s.p.rec);
                 s.io.module.ID = "PIR130";
                 s.io.module.Firmware = "B4.00";
-                Assert.Equal(15, SetONDelayTime(s.io, ref s.p, 200));
-                Assert.Equal(new[] { "$01LC2C00C8" }, s.Received);
+                Assert.Equal(0, SetONDelayTime(s.io, ref s.p, 200));
+                Assert.Equal(new[] { "$01LC2C00C8", frame, frame }, s.Received);
 
                 // a PIR's stored entry keeps the C after LC2, also where an online read rewrites it
                 s.io.module.ID = "PIR230E";
@@ -114,7 +117,7 @@ namespace LANNOTRA.Tests
                 Assert.Equal("24LC2C012C21F", s.Stored(1, "SET_POWERON_DELAY"));
                 Assert.Equal(0, GetONDelayTime(s.io, ref s.p, ref delay));
                 Assert.Equal(300, delay);
-                Assert.Equal(new[] { "$01LC2C00C8", "$01LC3" }, s.Received);
+                Assert.Equal(new[] { "$01LC2C00C8", frame, frame, "$01LC3" }, s.Received);
             }
         }
 
