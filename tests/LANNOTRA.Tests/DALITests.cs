@@ -72,7 +72,7 @@ namespace LANNOTRA.Tests
         [Fact]
         public void LampLevelIsSetThroughTheDTRReadAndSentDirect()
         {
-            using (Stand s = Dali(DS("C805"), "@01DC0A3C8", "@01DC00521", "@01DC005A0", "@01DC00580"))
+            using (Stand s = Dali(DS("C805"), "@01DC0A3C8", "@01DC005C8", "@01DC005A0", "@01DC00580"))
             {
                 short level = 0;
                 Assert.Equal(0, DALIProtocol.DALI_SetLampLevel(s.io, ref s.p, 5, 200));
@@ -80,7 +80,7 @@ namespace LANNOTRA.Tests
                 Assert.Equal(200, level);
                 Assert.Equal("@01DC005A0", s.p.cmd);
                 Assert.Equal(0, DALIProtocol.DALI_DirectLampOutput(s.io, ref s.p, 5, 128));
-                Assert.Equal(new[] { "@01DC0A3C8", "@01DS0", "@01DC00521", "@01DS0", "@01DC005A0", "@01DS0", "@01DC00580", "@01DS0" },
+                Assert.Equal(new[] { "@01DC0A3C8", "@01DS0", "@01DC005C8", "@01DS0", "@01DC005A0", "@01DS0", "@01DC00580", "@01DS0" },
                     s.Received);
             }
         }
@@ -216,7 +216,7 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, DALIProtocol.DALI_SetLampLevel(s.io, ref s.p, 5, 200));
                 Assert.Equal(0, DALIProtocol.DALI_GetLampLevel(s.io, ref s.p, 5, ref level));
                 Assert.Equal(200, level);
-                Assert.Equal(new[] { "01 06 00 20 A3 C8", "01 03 00 00 00 01", "01 06 00 20 05 21", "01 03 00 00 00 01",
+                Assert.Equal(new[] { "01 06 00 20 A3 C8", "01 03 00 00 00 01", "01 06 00 20 05 C8", "01 03 00 00 00 01",
                                      "01 06 00 20 05 A0", "01 03 00 00 00 01" }, s.Received);
                 Assert.Equal("01 06 00 20 05 A0", s.p.cmd);
                 Assert.Equal("01 03 02 C8 05", s.p.rec);
@@ -358,14 +358,14 @@ namespace LANNOTRA.Tests
         [Fact]
         public void OutOfRangeSceneControlTypeAndFadeFallBack()
         {
-            using (Stand s = Dali(DS("0003"), "@01DC00510", "@01DC0FF00", "@01DC0A307", "@01DC0052E"))
+            using (Stand s = Dali(DS("0003"), "@01DC00510", "@01DC0FF00", "@01DC00520", "@01DC0A307", "@01DC0052E"))
             {
                 Assert.Equal(0, DALIProtocol.DALI_GoToSecene(s.io, ref s.p, 5, 16));   // scene 0, not 20h (reset)
                 Assert.Equal(0, DALIProtocol.DALI_GoToSecene(s.io, ref s.p, 5, -1));
                 Assert.Equal(0, DALIProtocol.DALI_PowerControl(s.io, ref s.p, 0xFF, 9));
-                Assert.Equal(0, DALIProtocol.DALI_Reset(s.io, ref s.p, 5, 17));         // as written: go to scene 0
+                Assert.Equal(0, DALIProtocol.DALI_Reset(s.io, ref s.p, 5, 17));         // still reset, not scene 0
                 Assert.Equal(0, DALIProtocol.DALI_SetFadeTime(s.io, ref s.p, 5, 0x17)); // low nibble only
-                Assert.Equal(new[] { "@01DC00510", "@01DS0", "@01DC00510", "@01DS0", "@01DC0FF00", "@01DS0", "@01DC00510", "@01DS0",
+                Assert.Equal(new[] { "@01DC00510", "@01DS0", "@01DC00510", "@01DS0", "@01DC0FF00", "@01DS0", "@01DC00520", "@01DS0",
                                      "@01DC0A307", "@01DS0", "@01DC0052E", "@01DS0" }, s.Received);
             }
         }
@@ -399,15 +399,25 @@ namespace LANNOTRA.Tests
                 s.io.useTimeout = 100;
                 short level = -5;
                 Stopwatch w = Stopwatch.StartNew();
-                // as written: the last poll went well, so 0, and the reply byte of a command still executing
-                Assert.Equal(0, DALIProtocol.DALI_GetLampLevel(s.io, ref s.p, 5, ref level));
+                // the command still executing at the timeout: 15 (no reply), the level left as it was
+                Assert.Equal(15, DALIProtocol.DALI_GetLampLevel(s.io, ref s.p, 5, ref level));
                 Assert.True(w.ElapsedMilliseconds >= 100);
-                Assert.Equal(1, level);
+                Assert.Equal(-5, level);
                 // polls not answered: the last poll's 12
                 s.Reply("@01DS0", "");
                 level = -5;
                 Assert.Equal(12, DALIProtocol.DALI_GetLampLevel(s.io, ref s.p, 5, ref level));
                 Assert.Equal(-5, level);
+            }
+        }
+
+        [Fact]
+        public void LampOutputStillExecutingAtUseTimeoutIsNoReply()
+        {
+            using (Stand s = Dali(DS("0002"), "@01DC00580"))
+            {
+                s.io.useTimeout = 100;
+                Assert.Equal(15, DALIProtocol.DALI_DirectLampOutput(s.io, ref s.p, 5, 128));
             }
         }
 

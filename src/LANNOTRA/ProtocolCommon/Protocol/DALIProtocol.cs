@@ -107,7 +107,7 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 		
-			if(seceneIndex > 16 || seceneIndex < 0)	DC = 0x10;
+			if(seceneIndex > 16 || seceneIndex < 0)	DC = 0x20;
 		
 			p.cmdType = CmdDebug.CMD_WRITE;
 			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);
@@ -154,7 +154,7 @@ namespace LANNOTRA
         /// </returns>
         public static short DALI_SetLampLevel(CIO io, ref CmdDebug p, short address, short level)
 		{
-			short DC = 0x21;
+			short DC = level;
 			short DA = address;
 			short ret = -1;
 			short respStatus = 0;
@@ -163,10 +163,10 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 			
-			DALI_ToDTR(io, ref p, level);		    	
+			ret = DALI_ToDTR(io, ref p, level);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
 
 			return(ret);	
 		}
@@ -344,10 +344,10 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 		
-			DALI_ToDTR(io, ref p, maxLevel);		    	
+			ret = DALI_ToDTR(io, ref p, maxLevel);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
 
 			return(ret);
 		}
@@ -376,10 +376,10 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 		
-			DALI_ToDTR(io, ref p, minLevel);		    	
+			ret = DALI_ToDTR(io, ref p, minLevel);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
 
 			return(ret);
 			
@@ -408,10 +408,10 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 			
-			DALI_ToDTR(io, ref p, level);		    	
+			ret = DALI_ToDTR(io, ref p, level);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
 
 			return(ret);
 			
@@ -439,10 +439,10 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 			
-			DALI_ToDTR(io, ref p, level);		    	
+			ret = DALI_ToDTR(io, ref p, level);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
 			
 			return(ret);
 			
@@ -471,10 +471,10 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 			
-			DALI_ToDTR(io, ref p, (short)(time & 0x0f));		    	
+			ret = DALI_ToDTR(io, ref p, (short)(time & 0x0f));		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
 
 			return(ret);			
 		}
@@ -502,10 +502,10 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 			
-			DALI_ToDTR(io, ref p, (short)(rate & 0x0f));		    	
+			ret = DALI_ToDTR(io, ref p, (short)(rate & 0x0f));		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);
 
 			return(ret);
 		}
@@ -568,10 +568,10 @@ namespace LANNOTRA
 			short CheckSum = -1;
 			string RecStr = string.Empty;
 			
-			DALI_ToDTR(io, ref p, level);		    	
+			ret = DALI_ToDTR(io, ref p, level);		    	
 		
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
 
 			return(ret);	
 			
@@ -813,7 +813,7 @@ namespace LANNOTRA
 			
 			DC = (short)193;
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);
 			
 			short dtrValueHigh = respStatus;
 			
@@ -927,6 +927,7 @@ namespace LANNOTRA
 						}
 					}
 				}
+				if(ret == 0 && respStatus < 3)	ret = 15;	// not finished within io.useTimeout: no reply
 			}
 			return((short)((CheckSum << 8) | ret)); 
 		}
@@ -998,6 +999,7 @@ namespace LANNOTRA
 						}
 					}
 				}
+				if(ret == 0 && respStatus < 3)	ret = 15;	// not finished within io.useTimeout: no reply
 			}
 			return((short)((CheckSum << 8) | ret)); 
 		}
