@@ -2597,7 +2597,6 @@ namespace LANNOTRA
 
                         p.responseTime = resTime;
                         p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
-                        sysCode = Err.Success;
                     }
                     else
                     {
@@ -2630,8 +2629,6 @@ namespace LANNOTRA
                                 sysCode = Err.WrongProtocol;
                                 break;
                         }
-
-                        sysCode = Err.Success;
                     }
                 }
             }
@@ -4101,7 +4098,7 @@ namespace LANNOTRA
                         if (io.module.moduleType == -1)
                             cmd = string.Format("@{0:X2}FH", io.netAddress);
                         else
-                            cmd = string.Format("@{0:X2}S{1:X1}H", io.netAddress, io.slotLocate);
+                            cmd = string.Format("@{0:X2}S{1:X1}FH", io.netAddress, io.slotLocate);
 
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
@@ -4228,7 +4225,7 @@ namespace LANNOTRA
                         if (io.module.moduleType == -1)
                             cmd = string.Format("@{0:X2}FT{1:X2}", io.netAddress, freqTimeout);
                         else
-                            cmd = string.Format("${0:X2}S{1:X1}H{2:X2}", io.netAddress, io.slotLocate, freqTimeout);
+                            cmd = string.Format("${0:X2}S{1:X1}FT{2:X2}", io.netAddress, io.slotLocate, freqTimeout);
 
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
@@ -5831,6 +5828,7 @@ namespace LANNOTRA
 
                         if (io.module.ID.Substring(0, 2) == "87")
                         {
+                            sysCode = 15;
                         }
                         else
                             sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);

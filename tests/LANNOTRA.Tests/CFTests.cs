@@ -85,6 +85,34 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void SlotModuleFreqTimeoutAndFreqModeCarryFTAndFH()
+        {
+            using (var s = Dcon("$01S3FT05", "!01", "@01S3FH", "!0103"))
+            {
+                s.io.module.moduleType = 0;
+                s.io.slotLocate = 3;
+                short freqMode = 0;
+                Ok(CFProtocol.SetFreqTimeout_CF(s.io, ref s.p, 5));
+                Ok(CFProtocol.GetFreqMode_CF(s.io, ref s.p, ref freqMode));
+                Assert.Equal(3, freqMode);
+                Assert.Equal(new[] { "$01S3FT05", "@01S3FH" }, s.Received);
+            }
+        }
+
+        [Fact]
+        public void SyncEncoderOfAn87ModuleSendsNothingAndIsNoReply()
+        {
+            using (var s = Dcon())
+            {
+                s.io.module.ID = "87084";
+                int sync = 5;
+                Assert.Equal(15, CFProtocol.GetSync_Encode(s.io, ref s.p, 1, ref sync));
+                Assert.Equal(5, sync);
+                Assert.Empty(s.Received);
+            }
+        }
+
+        [Fact]
         public void CountersAndFrequencyAreReadInModbusAtTheFallbackAddresses()
         {
             using (var s = Modbus(2))
