@@ -100,7 +100,7 @@ namespace LANNOTRA
                     break;
                 case 3:
                     string hex = Encoding.ASCII.GetString(reply).Trim();
-                    if (hex.Length < 5 || hex[0] != ':' || hex.Length % 2 == 0) return ERR_CHECKSUM;
+                    if (hex.Length < 5 || hex[0] != ':' || hex.Length % 2 == 0 || hex.AsSpan(1).ContainsAnyExcept("0123456789ABCDEFabcdef")) return ERR_CHECKSUM;
                     byte[] all = Convert.FromHexString(hex.Substring(1));
                     if (Lrc(all, all.Length - 1) != all[all.Length - 1]) return ERR_CHECKSUM;
                     data = new byte[all.Length - 1];

@@ -144,5 +144,29 @@ namespace LANNOTRA.Tests
             io.Close();
             listener.Stop();
         }
+
+        [Fact]
+        public void AnAsciiReplyWithANonHexCharacterIsAChecksumError()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (var client = listener.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    stream.ReadExactly(new byte[17]);                                     // ":010300000001FB" CR LF
+                    stream.Write(System.Text.Encoding.ASCII.GetBytes(":01030200G7F3\r\n"));  // G: line noise
+                    try { stream.Read(new byte[8], 0, 8); } catch (System.IO.IOException) { } // until the client closes
+                }
+            }) { IsBackground = true }.Start();
+            var io = new CIO("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+            io.useProtocol = 3;
+            var p = new CmdDebug();
+            ushort value = 0;
+            Assert.Equal(IOAPI.ERR_CHECKSUM, ModFun.modReadInt(io, ref p, 3, 0, ref value));
+            io.Close();
+            listener.Stop();
+        }
     }
 }
