@@ -72,6 +72,17 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void HotSwapSlotCmdFlagRetriesTheSameCommandAndChecksItsReply()
+        {
+            // flag 1 stops the slot: the retry after "?" sends the stop again, and a second "?" is an error
+            using (var s = new Stand("RU-87P8").Reply("~01HS2", "?01"))
+            {
+                Assert.Equal(12, RU87Protocol.SetHotSwapSlotCmdFlag(s.io, ref s.p, 2, 1));
+                Assert.Equal(new[] { "~01HS2", "~01HS2" }, s.Received);
+            }
+        }
+
+        [Fact]
         public void ResetTimeAndSlotStatusAreHex()
         {
             using (var s = new Stand("RU-87P8").Reply("~01RC", "!011A").Reply("~01HZ4", "!0101").Reply("~01RS05", "!01"))

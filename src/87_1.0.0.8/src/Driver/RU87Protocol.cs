@@ -721,9 +721,13 @@ namespace LANNOTRA
                             else if (recStr[0] == '?')
                             {
                                 // retry once
-                                cmd = string.Format("~{0:X2}HE{1:X1}", io.netAddress, slotIndex);
+                                cmd = string.Format(flag == 1 ? "~{0:X2}HS{1:X1}" : "~{0:X2}HE{1:X1}", io.netAddress, slotIndex);
                                 p.cmd = cmd;
                                 respLength= IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
+                            }
+                            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR && recStr[0] != '!')
+                            {
+                                respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                             }
                         }
                         return respLength;
