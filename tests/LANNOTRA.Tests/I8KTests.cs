@@ -115,7 +115,7 @@ namespace LANNOTRA.Tests
             using (var s = Slot3())
             {
                 s.Reply("$01S3C2AHM", "!01").Reply("$01S3C2AH", "!01L")
-                 .Reply("$01S3C2ALEE", "!01").Reply("$01S3C2ALE", "!01E")
+                 .Reply("$01S3C2ALEE", "!01").Reply("$01S3C2ALE", "!01LE")
                  .Reply("$01S3C2AHCS*C*", "!01").Reply("$01S3C2RHC", "!01S4C7")
                  .Reply("$01S3C2S", "!0110");
                 short mode = -1, en = -1, slot = 0, ch = 0, hi = 0, lo = 0;
@@ -132,6 +132,20 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, i8KProtocol.Get_8K_AlarmStatus(s.io, ref s.p, 2, ref hi, ref lo));
                 Assert.Equal(1, hi);
                 Assert.Equal(0, lo);
+            }
+        }
+
+        [Fact]
+        public void AlarmLatchIsClearedForItsHighOrLowAndEnableIsReadAfterThatLetter()
+        {
+            using (var s = Slot3().Reply("$01S3C2CH", "!01").Reply("$01S3C5CL", "!01").Reply("$01S3C2AHE", "!01HD"))
+            {
+                short en = -1;
+                Assert.Equal(0, i8KProtocol.Clear_8K_AlarmLatch(s.io, ref s.p, 2, 1));
+                Assert.Equal(0, i8KProtocol.Clear_8K_AlarmLatch(s.io, ref s.p, 5, 0));
+                Assert.Equal(0, i8KProtocol.Get_8K_AlarmEnStatus(s.io, ref s.p, 2, 1, ref en));
+                Assert.Equal(0, en);
+                Assert.Equal(new[] { "$01S3C2CH", "$01S3C5CL", "$01S3C2AHE" }, s.Received);
             }
         }
 

@@ -713,15 +713,15 @@ namespace LANNOTRA
             if (s != 0) { return s; }
             if (recv[0] == '!')
             {
-                if (recv.Substring(3, 1) == "D") enstatus = 0;
-                else if(recv.Substring(3,1)=="E") enstatus = 1;
+                if (recv.Substring(4, 1) == "D") enstatus = 0;
+                else if(recv.Substring(4,1)=="E") enstatus = 1;
                 s = 0;
             }
             else s = 12;
             return s;
         }
-        //$AAS(nn)Cn(CR)(R) 
-        //('H')(R)(CR)
+        //$AAS(nn)Cn C('H'/'L')(CR)
+        //!(AA)(CR)
         //清除 H 警告信號燈（無回應值）
         //Here C (of SnCn)is 1..8
         //Reset of the Alarm
@@ -733,8 +733,8 @@ namespace LANNOTRA
             string cmd = string.Empty, recv = string.Empty, htlo = string.Empty;
             if (hilo == 1) htlo = "H";
             else htlo = "L";
-            cmd = string.Format("${0:X2}S{1}C{2:X1}", (byte)io.netAddress,
-                io.slotLocate, chIndex);
+            cmd = string.Format("${0:X2}S{1}C{2:X1}C{3}", (byte)io.netAddress,
+                io.slotLocate, chIndex, htlo);
             p.cmd = cmd;
             s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
@@ -849,7 +849,7 @@ namespace LANNOTRA
             s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
-                jmp = Convert.ToInt16(recv.Substring(3, 1));
+                jmp = Convert.ToInt16(recv.Substring(3, 2), 16);
                 s=0;                
             } else s = 12;
             return s;
