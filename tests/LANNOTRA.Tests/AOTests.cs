@@ -144,8 +144,8 @@ namespace LANNOTRA.Tests
             }
             using (var s = Ao("87024", 4, 1))
             {
-                // no table line: logged, nothing sent; with one: the coils from its address
-                string log = Stand.Traced(() => Assert.Equal(0, AOProtocol.GetChWiringStatus(s.io, ref s.p, ref status, bits)));
+                // no table line: logged, nothing sent, not supported; with one: the coils from its address
+                string log = Stand.Traced(() => Assert.Equal(13, AOProtocol.GetChWiringStatus(s.io, ref s.p, ref status, bits)));
                 Assert.Contains("WIRING_STATUS not supported", log);
                 Assert.Empty(s.Received);
                 ModbusTool.ModbusCmdList.Add("87024,WIRING_STATUS,1,0x20");
@@ -154,6 +154,14 @@ namespace LANNOTRA.Tests
                 Assert.Equal(10u, status);
                 Assert.Equal(new byte[] { 0, 1, 0, 1 }, bits);
                 Assert.Equal(new[] { "01 01 00 20 00 04" }, s.Received);
+            }
+            using (var s = Ao("87024", 4, 2))
+            {
+                // Modbus TCP reads the same coils
+                ModbusTool.ModbusCmdList.Add("87024,WIRING_STATUS,1,0x20");
+                s.Device.Coils[0x22] = true;
+                Assert.Equal(0, AOProtocol.GetChWiringStatus(s.io, ref s.p, ref status, bits));
+                Assert.Equal(4u, status);
             }
         }
 
@@ -295,6 +303,17 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void ModbusExcitationSafeValueGoesToTheSafeValueRegister()
+        {
+            using (var s = Ao("7016", 0, 2))
+            {
+                Assert.Equal(0, AOProtocol.SetSafeValue_AO(s.io, ref s.p, 0, -1, 0, 2.5f));
+                Assert.Equal(new[] { "01 06 00 60 09 C4" }, s.Received);
+                Assert.Equal(0, s.Device.Registers[0xC0]);
+            }
+        }
+
+        [Fact]
         public void ModbusTypeAndSlewRateUseRegistersOrFunction70()
         {
             using (var s = Ao("87026", 2, 2))
@@ -306,13 +325,21 @@ namespace LANNOTRA.Tests
                 Assert.Equal(5, slw);
                 Assert.Equal(new[] { "01 06 01 A1 00 33", "01 06 01 21 00 05", "01 03 01 A1 00 01", "01 03 01 21 00 01" }, s.Received);
             }
-            // other modules ask through function 70; a module without it answers an exception
+            // other modules ask through function 70; a module without it answers an exception, and the type's failure is returned
             using (var s = Ao("87024", 4, 2))
             {
                 byte tt = 0, slw = 0;
                 Assert.Equal(16, AOProtocol.SetAOTypeSlew(s.io, ref s.p, 1, 3, 5));
-                Assert.Equal(13, AOProtocol.GetAOTypeSlew(s.io, ref s.p, 1, ref tt, ref slw));
-                Assert.Equal(new[] { "01 46 08 00 01 03", "01 46 34 05", "01 46 07 00 01", "01 46 33" }, s.Received);
+                Assert.Equal(16, AOProtocol.GetAOTypeSlew(s.io, ref s.p, 1, ref tt, ref slw));
+                Assert.Equal(new[] { "01 46 08 00 01 03", "01 46 07 00 01" }, s.Received);
+            }
+            // a failed type read is not hidden by the slew rate read after it
+            using (var s = Ao("87024", 4, 2))
+            {
+                byte tt = 0, slw = 0;
+                ModbusTool.ModbusCmdList.Add("87024,AO_TYPE_CODE,0x46,0");
+                ModbusTool.ModbusCmdList.Add("87024,AO_SLEW_RATE,3,0x120");
+                Assert.Equal(16, AOProtocol.GetAOTypeSlew(s.io, ref s.p, 1, ref tt, ref slw));
             }
         }
 
@@ -365,6 +392,19 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void SlotModuleWithoutACommandStoresNothingForTypeAndSlew()
+        {
+            using (var s = Ao("87024", 4).Slot(2, Ch1Entries))
+            {
+                s.io.module.moduleType = 0;
+                s.io.isOffline = true;
+                Assert.Equal(15, AOProtocol.SetAOTypeSlew(s.io, ref s.p, 1, 3, 2));
+                Assert.Equal("24913021F", s.Stored(2, "CH1_SET_RANGE_SLEW"));
+                Assert.Empty(s.Received);
+            }
+        }
+
+        [Fact]
         public void ModuleWithoutEEPROMKeepsItsEEPROMEntries()
         {
             using (var s = Ao("87024", 4).Slot(2, Ch1Entries))
@@ -381,6 +421,22 @@ namespace LANNOTRA.Tests
                 int l = 0;
                 Assert.Equal(0, AOProtocol.GetSafeValue_AO(s.io, ref s.p, 0, 1, ref f, ref l));
                 Assert.Equal(2f, f);
+            }
+        }
+
+        [Fact]
+        public void FirstSetupOfARemoteSlotStillReadsThePowerOnValue()
+        {
+            using (var s = Ao("87028V", 8).Slot(2, Ch1Entries).Reply("~0171", "!01+07.500"))
+            {
+                s.io.isRemote = true;
+                s.io.FF = 1;
+                float f = 0;
+                int l = 0;
+                Assert.Equal(0, AOProtocol.GetPowerOn_AO(s.io, ref s.p, 0, 1, ref f, ref l));
+                Assert.Equal(7.5f, f);
+                Assert.Equal("~0171", s.Received[s.Received.Length - 1]);
+                Assert.Equal("CH1_AO_POWERON", s.p.cmdName);
             }
         }
 

@@ -522,12 +522,14 @@ namespace LANNOTRA
                     }
                     break;
                 case 1:
+                case 2:
                 case 3:
                     ushort Funct = 0, Addr = 0;
                     string result = string.Empty;
                     if (ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref Funct, ref Addr) == false)
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
+                        ret = 13;
                     }
                     else
                     {
@@ -845,9 +847,10 @@ namespace LANNOTRA
                         {
                             if (io.FF == (short)FishForkType.FIRST_SETUP && outputCmd.IndexOf(".") >= 0)//Regist value is Float, do initialization for it
                             {
-                                Write_AO(io, ref p, chIndex, 2, 0, 0);
-                                SetPowerOn_AO(io, ref p, 2, chIndex, 0, 0);
-                                SetSafeValue_AO(io, ref p, 2, chIndex, 0, 0);
+                                CmdDebug init = new CmdDebug();
+                                Write_AO(io, ref init, chIndex, 2, 0, 0);
+                                SetPowerOn_AO(io, ref init, 2, chIndex, 0, 0);
+                                SetSafeValue_AO(io, ref init, 2, chIndex, 0, 0);
                             }
                         }
 
@@ -869,9 +872,10 @@ namespace LANNOTRA
                         {
                             if (io.FF == (short)FishForkType.FIRST_SETUP && outputCmd.IndexOf(".") >= 0)//Regist value is Float, do initialization for it
                             {
-                                Write_AO(io, ref p, chIndex, 2, 0, 0);
-                                SetPowerOn_AO(io, ref p, 2, chIndex, 0, 0);
-                                SetSafeValue_AO(io, ref p, 2, chIndex, 0, 0);
+                                CmdDebug init = new CmdDebug();
+                                Write_AO(io, ref init, chIndex, 2, 0, 0);
+                                SetPowerOn_AO(io, ref init, 2, chIndex, 0, 0);
+                                SetSafeValue_AO(io, ref init, 2, chIndex, 0, 0);
                             }
                         }
 
@@ -1177,7 +1181,7 @@ namespace LANNOTRA
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     if (io.module.ID.IndexOf("7016") >= 0)
-                        p.cmd = string.Format("{0:X2} {1:X2} 00 C0 {2:X2} {3:X2}", io.netAddress, Funct, (short)(fValue*1000)/0x100, (short)(fValue*1000)%0x100);
+                        p.cmd = string.Format("{0:X2} {1:X2} 00 60 {2:X2} {3:X2}", io.netAddress, Funct, (short)(fValue*1000)/0x100, (short)(fValue*1000)%0x100);
                         
                     else
                     {
@@ -1426,10 +1430,13 @@ namespace LANNOTRA
                 {
                     int outChIndex = -1;
                     string cmdStr = string.Empty, dn_cmd = string.Empty;
-                    cmdStr = outputCmd.Substring(3);
-                    dn_cmd = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
-                    returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), dn_cmd, cmdStr);
-                    if (outChIndex < 0) ret = 15; else ret = 0;
+                    if (outputCmd == string.Empty) ret = 15; else
+                    {
+                        cmdStr = outputCmd.Substring(3);
+                        dn_cmd = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
+                        returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), dn_cmd, cmdStr);
+                        if (outChIndex < 0) ret = 15; else ret = 0;
+                    }
                 }
                 if (!io.isOffline)
                 {
@@ -1525,7 +1532,7 @@ namespace LANNOTRA
                         ret = ModFun.modWriteInt(io, ref p, Addr, tt);
                     }
                 }
-
+                if (ret != 0) return ret;
 
                 p = new CmdDebug("");
                 p.cmdType = 11;
@@ -1775,7 +1782,7 @@ namespace LANNOTRA
                         }
                     }
                 }
-
+                if (ret != 0) return ret;
 
                 p = new CmdDebug("");
                 p.cmdType = 10;
