@@ -188,16 +188,14 @@ namespace LANNOTRA
                         if (format == (short)ReadFormat.hexadecimal)
                         {
                             fValue = (float)hValue;
-                            errCode = (short)ErrorCode.Success;
                         }
                         else
                         {
                             fValue = Protocol.ScaleHexToFloat(io, 1, typeCode, hValue);
-                            errCode = (short)ErrorCode.Success;
                         }
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(rec, timeout);
-                        return (short)ErrorCode.Success;
+                        return errCode;
                     }
                     p.responseTime = responseTime;
                     p.rec = Protocol.ModbusByteToStr(rec, timeout);
@@ -268,48 +266,45 @@ namespace LANNOTRA
             {
                 case (short)-1:
                 case (short)0:
+                    string rec = string.Empty;
+                    string outputString = string.Empty;
                     if (io.module.moduleType == -1) // 單機
                     {
-                        string rec = string.Empty;
-                        string outputString = string.Empty;
-                        if (io.module.moduleType == -1) // 單機
-                        {
-                            rec = string.Format("@{0:X2}S{1:X1}", io.netAddress, ifSingleEnded);
-                        }
-                        else  // 遠端 1~7指令集
-                        {
-                            rec = string.Format("@{0:X2}S{1}S{2:X1}", io.netAddress, io.slotLocate, ifSingleEnded);
-                        }
-                        p.cmd = rec;
-                        if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
-                        {
-                            int index = -1;
-                            string funcCode = rec.Substring(3);
-                            string bufferName = string.Format("SINGLEENDED_DIFFERENTIAL");
-                            outputString = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate,
-                                ref index, string.Format("{0:X2}", Convert.ToByte(rec[0])), bufferName, funcCode);
-                            if (index < 0)
-                                responseTime = (short)ErrorCode.OffLineNoSendCmd;
-                            else
-                                responseTime = (short)ErrorCode.Success;
-                        }
-
-                        if (!io.isOffline)
-                        {
-                            responseTime = IOAPI.doDCONCmd(io, p, ref timeout, rec, ref outputString, ref errCode);
-                        }
-                        if (responseTime == (short)ErrorCode.Success)
-                        {
-                            p.responseTime = errCode;
-                            p.rec = outputString;
-                            if (outputString[0] != '!')
-                            {
-                                responseTime = (short)ErrorCode.ResponseFormatError;
-                            }
-                        }
-                        else
-                            System.Threading.Thread.Sleep(300); // 減緩柳雜誤差
+                        rec = string.Format("@{0:X2}S{1:X1}", io.netAddress, ifSingleEnded);
                     }
+                    else  // 遠端 1~7指令集
+                    {
+                        rec = string.Format("@{0:X2}S{1}S{2:X1}", io.netAddress, io.slotLocate, ifSingleEnded);
+                    }
+                    p.cmd = rec;
+                    if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                    {
+                        int index = -1;
+                        string funcCode = rec.Substring(3);
+                        string bufferName = string.Format("SINGLEENDED_DIFFERENTIAL");
+                        outputString = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate,
+                            ref index, string.Format("{0:X2}", Convert.ToByte(rec[0])), bufferName, funcCode);
+                        if (index < 0)
+                            responseTime = (short)ErrorCode.OffLineNoSendCmd;
+                        else
+                            responseTime = (short)ErrorCode.Success;
+                    }
+
+                    if (!io.isOffline)
+                    {
+                        responseTime = IOAPI.doDCONCmd(io, p, ref timeout, rec, ref outputString, ref errCode);
+                    }
+                    if (responseTime == (short)ErrorCode.Success)
+                    {
+                        p.responseTime = errCode;
+                        p.rec = outputString;
+                        if (outputString[0] != '!')
+                        {
+                            responseTime = (short)ErrorCode.ResponseFormatError;
+                        }
+                    }
+                    else
+                        System.Threading.Thread.Sleep(300); // 減緩柳雜誤差
                     break;
                 case (short)1:
                 case (short)3:
@@ -376,10 +371,10 @@ namespace LANNOTRA
                 }
                 if (io.isOffline)
                 {
-                    responseTime = (short)ErrorCode.Success;
-                    if (io.module.ID.IndexOf("87017Z") >= 0 || io.module.ID.IndexOf("87017D") >= 0 ||
-                        io.module.ID.IndexOf("97017Z") >= 0)
+                    if (io.slotLocate >= 0 && (io.module.ID.IndexOf("87017Z") >= 0 || io.module.ID.IndexOf("87017D") >= 0 ||
+                        io.module.ID.IndexOf("97017Z") >= 0))
                     {
+                        responseTime = (short)ErrorCode.Success;
                         if (io.module.ID.IndexOf("87017D") >= 0)
                         {
                             if (OffLineIO.AutoConfigCmd[(int)io.slotLocate].Count == 10)
@@ -486,7 +481,7 @@ namespace LANNOTRA
                         cmd = string.Format("~{0:X2}S{1}C{2:X1}", io.netAddress, io.slotLocate, CJCStatus);
                     }
                     p.cmd = cmd;
-                    if (io.slotLocate >= 0 && io.isOffline)
+                    if (io.isOffline)
                     {
                         int index = -1;
                         string funcCode = cmd.Substring(3);

@@ -82,8 +82,8 @@ namespace LANNOTRA.Tests
                 s.Device.Registers[3] = 0x7FFF;
                 float f = 0;
                 short h = 0;
-                // no table line: function 4 at the channel; the fallback reports no over range
-                Assert.Equal(0, AIProtocol.ReadAI(s.io, ref s.p, 3, (short)ReadFormat.hexadecimal, 0x0E, ref f, ref h));
+                // no table line: function 4 at the channel; the fallback reports the over range too
+                Assert.Equal(20, AIProtocol.ReadAI(s.io, ref s.p, 3, (short)ReadFormat.hexadecimal, 0x0E, ref f, ref h));
                 Assert.Equal(0x7FFF, h);
                 Assert.Equal(32767f, f);
                 ModbusTool.ModbusCmdList.Add("M-7018,AI,3,0");
@@ -152,6 +152,28 @@ namespace LANNOTRA.Tests
             }
         }
 
+        [Fact]
+        public void SingleEndedOfASlotModuleIsSentAndOfflineWithNoEntryIsNoReply()
+        {
+            using (var s = new Stand("87017Z").Reply("@01S2S1", "!01"))
+            {
+                s.io.module.moduleType = 0;
+                s.io.slotLocate = 2;
+                Assert.Equal(0, AIProtocol.Set17ZSingleEnded(s.io, ref s.p, 1));
+                Assert.Equal(new[] { "@01S2S1" }, s.Received);
+                // offline with no slot, or with no stored entry: no reply
+                s.io.module.moduleType = -1;
+                s.io.slotLocate = -1;
+                s.io.isOffline = true;
+                byte v = 9;
+                Assert.Equal(15, AIProtocol.Get17ZSingleEnded(s.io, ref s.p, ref v));
+                s.io.module.ID = "7017Z";
+                s.Slot(1);
+                Assert.Equal(15, AIProtocol.Get17ZSingleEnded(s.io, ref s.p, ref v));
+                Assert.Equal(9, v);
+            }
+        }
+
         // ---- CJC ----
 
         [Fact]
@@ -185,6 +207,17 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, AIProtocol.GetCJCStatus(s.io, ref s.p, ref st));
                 Assert.Equal(1, st);
                 Assert.Equal(2, s.Received.Length);
+            }
+        }
+
+        [Fact]
+        public void CJCStatusSetOfflineWithNoSlotIsNoReply()
+        {
+            using (var s = new Stand("7018Z"))
+            {
+                s.io.isOffline = true;
+                Assert.Equal(15, AIProtocol.SetCJCStatus(s.io, ref s.p, 1));
+                Assert.Empty(s.Received);
             }
         }
 
