@@ -224,16 +224,14 @@ namespace LANNOTRA
                         if (binFormat == 0)
                         {
                             fPara[0] = (Int16)lPara[3];
-                            rc = 0;
                         }
                         else
                         {
                             fPara[0] = Protocol.ScaleHexToFloat(io, 1, inputRange, (short)lPara[3]);
-                            rc = 0;
                         }
                         p.responseTime = offset;
                         p.rec = Protocol.ModbusByteToStr(byteRsp, addr);
-                        return 0;
+                        return rc;
                     }
                     else
                     {

@@ -43,6 +43,11 @@ namespace LANNOTRA.Tests
                 Assert.Equal("01 04 00 02 00 01", s.Received[0]);
                 Assert.Equal(0, AICmd.ReadAI(s.io, ref s.p, Para(2, 1, 0x08), value));
                 Assert.Equal(-5.0f, value[0], 3);
+                // a thermocouple range's over and under range markers are reported
+                s.Device.Registers[3] = 0x7FFF;
+                s.Device.Registers[4] = 0x8000;
+                Assert.Equal(20, AICmd.ReadAI(s.io, ref s.p, Para(3, 1, 0x0F), value));
+                Assert.Equal(19, AICmd.ReadAI(s.io, ref s.p, Para(4, 0, 0x0F), value));
             }
         }
 
