@@ -35,6 +35,8 @@ namespace LANNOTRA
                 // online
                 if (!io.isOffline)
                     r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                else
+                    r = (short)ERROR.Cmd_address_offline;
 
                 // 處理命令成功
                 if (r == 0)
@@ -94,6 +96,8 @@ namespace LANNOTRA
                 // online
                 if (!io.isOffline)
                     r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                else
+                    r = (short)ERROR.Cmd_address_offline;
 
                 // 處理命令成功
                 if (r == 0)
@@ -191,6 +195,7 @@ namespace LANNOTRA
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
+                        r = (short)ERROR.Cmd_protocol_not_supported;
                     }
                     else
                     {
@@ -295,6 +300,7 @@ namespace LANNOTRA
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    return (short)ERROR.Cmd_protocol_not_supported;
                 }
                 ushort rec2nd = (ushort)0;
                 r = ModFun.modReadInt(io, ref p, getAddress, getSlave, ref rec2nd);
@@ -338,9 +344,9 @@ namespace LANNOTRA
                     if (io.module.moduleType == (int)MODULE.PC)
                     {
                         if (limit >= 0)
-                            tranCode = string.Format("+{0:0000.0}", limit);
+                            tranCode = string.Format(Var.provider, "+{0:0000.0}", limit);
                         else
-                            tranCode = string.Format("{0:0000.0}", limit);
+                            tranCode = string.Format(Var.provider, "{0:0000.0}", limit);
 
                         if (HiLo == 0)
                             cmd = string.Format("@{0:X2}LO{1}", io.netAddress, tranCode);
@@ -538,6 +544,7 @@ namespace LANNOTRA
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    return (short)ERROR.Cmd_protocol_not_supported;
                 }
                 ushort rec2nd = (ushort)0;
                 r = ModFun.modReadInt(io, ref p, getAddress, getSlave, ref rec2nd);
@@ -577,7 +584,7 @@ namespace LANNOTRA
                 case (int)DATACOMPRESS.UNKNOW_PROTOCOL:
                     if (io.module.moduleType == (int)MODULE.PC)
                     {
-                        tranCode = string.Format("+{0:0000.0}", range);
+                        tranCode = string.Format(Var.provider, "+{0:0000.0}", range);
 
                         cmd = string.Format("@{0:X2}DT{1}", io.netAddress, tranCode);
 
@@ -625,6 +632,7 @@ namespace LANNOTRA
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
+                        r = (short)ERROR.Cmd_protocol_not_supported;
                     }
                     else
                     {
@@ -732,6 +740,7 @@ namespace LANNOTRA
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
+                    return (short)ERROR.Cmd_protocol_not_supported;
                 }
                 ushort rec2nd = (ushort)0;
                 r = ModFun.modReadInt(io, ref p, getAddress, getSlave, ref rec2nd);
@@ -839,6 +848,10 @@ namespace LANNOTRA
                         r = 0;
                     }
                     break;
+
+                default:
+                    r = (short)ERROR.Cmd_protocol_not_supported;
+                    break;
             }
             return r;
         }
@@ -923,6 +936,10 @@ namespace LANNOTRA
                         r = 0;
                     }
 
+                    break;
+
+                default:
+                    r = (short)ERROR.Cmd_protocol_not_supported;
                     break;
 
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using LANNOTRA;
 using Xunit;
 
@@ -104,6 +105,28 @@ namespace LANNOTRA.Tests
             }
         }
 
+        [Fact]
+        public void EnvironmentOffsetsOfflineAreNoReplyAndAnyCultureUsesADot()
+        {
+            using (var s = new Stand("DL302").Reply("@01HO", "!01+002.50").Reply("@01TO-001.50", "!01"))
+            {
+                double hum = 9;
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    Assert.Equal(0, AIProtocol.GetDL30xHumidityOffset(s.io, ref s.p, ref hum));
+                    Assert.Equal(2.5, hum);
+                    Assert.Equal(0, AIProtocol.SetDL30xTemperatureOffset(s.io, ref s.p, -1.5));
+                }
+                finally { CultureInfo.CurrentCulture = culture; }
+                s.io.isOffline = true;
+                Assert.Equal(15, AIProtocol.GetDL30xHumidityOffset(s.io, ref s.p, ref hum));
+                Assert.Equal(15, AIProtocol.SetCOOffset(s.io, ref s.p, 2));
+                Assert.Equal(new[] { "@01HO", "@01TO-001.50" }, s.Received);
+            }
+        }
+
         // ---- sensor bus ----
 
         [Fact]
@@ -186,6 +209,27 @@ namespace LANNOTRA.Tests
                 Assert.Equal(12, AIProtocol.RemoveCH_SensorIndex(s.io, ref s.p, 1, 3));
                 Assert.Equal(7, ai);
                 Assert.Equal(9, count);
+            }
+        }
+
+        [Fact]
+        public void SensorBusOfflineIsNoReplyAndAReadingParsesInAnyCulture()
+        {
+            using (var s = new Stand("DL100").Reply("#01102", ">+025.31"))
+            {
+                float ai = 0;
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try { Assert.Equal(0, AIProtocol.GetCH_SensorAI(s.io, ref s.p, 1, 2, ref ai)); }
+                finally { CultureInfo.CurrentCulture = culture; }
+                Assert.Equal(25.31f, ai);
+                s.io.isOffline = true;
+                ushort count = 0;
+                string serial = "";
+                Assert.Equal(15, AIProtocol.GetCH_SensorCnt(s.io, ref s.p, 1, ref count));
+                Assert.Equal(15, AIProtocol.GetCH_RemovedSensorSerialNo(s.io, ref s.p, 1, 1, ref serial));
+                Assert.Equal(15, AIProtocol.RemoveCH_SensorIndex(s.io, ref s.p, 1, 3));
+                Assert.Single(s.Received);
             }
         }
 
@@ -387,6 +431,23 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void TemperatureAlarmLimitAndRangeAreSentWithADotInAnyCulture()
+        {
+            using (var s = new Stand("SC4103").Reply("@01HI+0090.5", "!01").Reply("@01DT+0001.5", "!01"))
+            {
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    Assert.Equal(0, AIProtocol.Set_SC_TemperatureAlarmLimit(s.io, ref s.p, 1, 90.5f));
+                    Assert.Equal(0, AIProtocol.Set_SC_TemperatureAlarmRange(s.io, ref s.p, 1.5f));
+                }
+                finally { CultureInfo.CurrentCulture = culture; }
+                Assert.Equal(new[] { "@01HI+0090.5", "@01DT+0001.5" }, s.Received);
+            }
+        }
+
+        [Fact]
         public void RelayAlarmsAndOpenWireDetectionInModbus()
         {
             using (var s = Stand.Modbus("SC4103"))
@@ -424,22 +485,24 @@ namespace LANNOTRA.Tests
             {
                 s.Device.Registers[0] = 250;
                 float lo = 0;
-                Assert.Equal(0, AIProtocol.Set_SC_Relay_DelayProtect(s.io, ref s.p, 10));      // logged, nothing sent
-                Assert.Equal(0, AIProtocol.Set_SC_TemperatureAlarmRange(s.io, ref s.p, 1.5f));
+                Assert.Equal(13, AIProtocol.Set_SC_Relay_DelayProtect(s.io, ref s.p, 10));      // logged, nothing sent
+                Assert.Equal(13, AIProtocol.Set_SC_TemperatureAlarmRange(s.io, ref s.p, 1.5f));
                 Assert.Equal(0, AIProtocol.Set_SC_TemperatureAlarmLimit(s.io, ref s.p, 0, 80));   // whole degrees to 0xE0/0xE1
                 Assert.Equal(0, AIProtocol.Set_SC_TemperatureAlarmLimit(s.io, ref s.p, 1, 300));
-                Assert.Equal(0, AIProtocol.Get_SC_TemperatureAlarmLimit(s.io, ref s.p, 0, ref lo));
-                Assert.Equal(new[] { "01 06 00 E0 00 50", "01 06 00 E1 01 2C", "01 03 00 00 00 01" }, s.Received);
+                Assert.Equal(13, AIProtocol.Get_SC_TemperatureAlarmLimit(s.io, ref s.p, 0, ref lo));   // logged, register 0 not read
+                Assert.Equal(new[] { "01 06 00 E0 00 50", "01 06 00 E1 01 2C" }, s.Received);
                 Assert.Equal(80, s.Device.Registers[0xE0]);
-                Assert.Equal(25f, lo);
+                Assert.Equal(0f, lo);
             }
             using (var s = Stand.Modbus("SC4103", 3))
             {
-                short time = 0;
+                short time = 0, en = 0;
                 Assert.Equal(13, AIProtocol.Set_SC_Relay_DelayProtect(s.io, ref s.p, 10));
                 Assert.Equal(13, AIProtocol.Set_SC_TemperatureAlarmLimit(s.io, ref s.p, 0, 80));
-                Assert.Equal(0, AIProtocol.Get_SC_Relay_DelayProtect(s.io, ref s.p, ref time));   // the getter reads in every Modbus
-                Assert.Equal(new[] { "01 03 00 00 00 01" }, s.Received);
+                Assert.Equal(13, AIProtocol.Get_SC_Relay_DelayProtect(s.io, ref s.p, ref time));
+                Assert.Equal(13, AIProtocol.Get_Thermocouple_EnDetection(s.io, ref s.p, ref en));
+                Assert.Equal(13, AIProtocol.Set_Thermocouple_EnDetection(s.io, ref s.p, 1));
+                Assert.Empty(s.Received);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace LANNOTRA
 {
@@ -29,7 +30,7 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                         {
-                            ec = IOAPIcs.S_OK;
+                            ec = 15;
                         }
                         if (io.isOffline == false)
                         {
@@ -105,7 +106,7 @@ namespace LANNOTRA
 
                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                        {
-                           ec = IOAPIcs.S_OK;
+                           ec = 15;
                        }
                        if (io.isOffline == false)
                        {
@@ -122,7 +123,7 @@ namespace LANNOTRA
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3));
+                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -177,15 +178,15 @@ namespace LANNOTRA
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
                             if(offset>=0)
-                                cmd = string.Format("@{0:X2}HO+{1:000.00}",io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}HO+{1:000.00}",io.netAddress, offset);
                             else
-                                cmd = string.Format("@{0:X2}HO{1:000.00}", io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}HO{1:000.00}", io.netAddress, offset);
                         }
                         p.cmd = cmd;
 
                         if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                         {
-                            ec = IOAPIcs.S_OK;
+                            ec = 15;
                         }
                         if (io.isOffline == false)
                         {
@@ -224,7 +225,7 @@ namespace LANNOTRA
                     }
 
                     port = (ushort)ModbusFunCode.HOLDING_WRITE;
-                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)(offset*100));
+                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
                     {
                         ec = IOAPIcs.S_OK;
@@ -264,7 +265,7 @@ namespace LANNOTRA
 
                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                        {
-                           ec = IOAPIcs.S_OK;
+                           ec = 15;
                        }
                        if (io.isOffline == false)
                        {
@@ -281,7 +282,7 @@ namespace LANNOTRA
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3));
+                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -338,15 +339,15 @@ namespace LANNOTRA
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
                             if (offset >= 0)
-                                cmd = string.Format("@{0:X2}TO+{1:000.00}", io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}TO+{1:000.00}", io.netAddress, offset);
                             else
-                                cmd = string.Format("@{0:X2}TO{1:000.00}", io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}TO{1:000.00}", io.netAddress, offset);
                         }
                         p.cmd = cmd;
 
                         if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                         {
-                            ec = IOAPIcs.S_OK;
+                            ec = 15;
                         }
                         if (io.isOffline == false)
                         {
@@ -393,7 +394,7 @@ namespace LANNOTRA
                         }
                     }
 
-                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)(offset * 100));
+                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
                     {
                         ec = IOAPIcs.S_OK;
@@ -434,7 +435,7 @@ namespace LANNOTRA
 
                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                        {
-                           ec = IOAPIcs.S_OK;
+                           ec = 15;
                        }
                        if (io.isOffline == false)
                        {
@@ -451,7 +452,7 @@ namespace LANNOTRA
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3));
+                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -502,15 +503,15 @@ namespace LANNOTRA
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
                             if (offset >= 0)
-                                cmd = string.Format("@{0:X2}PO+{1:00000}.", io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}PO+{1:00000}.", io.netAddress, offset);
                             else
-                                cmd = string.Format("@{0:X2}PO{1:00000}.", io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}PO{1:00000}.", io.netAddress, offset);
                         }
                         p.cmd = cmd;
 
                         if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                         {
-                            ec = IOAPIcs.S_OK;
+                            ec = 15;
                         }
                         if (io.isOffline == false)
                         {
@@ -546,7 +547,7 @@ namespace LANNOTRA
                         addr = (ushort)449;                        
                     }
 
-                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)(offset * 100));
+                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
                     {
                         ec = IOAPIcs.S_OK;
@@ -589,7 +590,7 @@ namespace LANNOTRA
 
                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                        {
-                           ec = IOAPIcs.S_OK;
+                           ec = 15;
                        }
                        if (io.isOffline == false)
                        {
@@ -606,7 +607,7 @@ namespace LANNOTRA
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3));
+                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -658,15 +659,15 @@ namespace LANNOTRA
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
                             if (offset >= 0)
-                                cmd = string.Format("@{0:X2}C2+{1:00000}.", io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}C2+{1:00000}.", io.netAddress, offset);
                             else
-                                cmd = string.Format("@{0:X2}C2{1:00000}.", io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}C2{1:00000}.", io.netAddress, offset);
                         }
                         p.cmd = cmd;
 
                         if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                         {
-                            ec = IOAPIcs.S_OK;
+                            ec = 15;
                         }
                         if (io.isOffline == false)
                         {
@@ -699,7 +700,7 @@ namespace LANNOTRA
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr = (ushort)448;
                     }                    
-                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)(offset * 100));
+                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
                     {
                         ec = IOAPIcs.S_OK;
@@ -737,7 +738,7 @@ namespace LANNOTRA
 
                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                        {
-                           ec = IOAPIcs.S_OK;
+                           ec = 15;
                        }
                        if (io.isOffline == false)
                        {
@@ -754,7 +755,7 @@ namespace LANNOTRA
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3));
+                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -806,15 +807,15 @@ namespace LANNOTRA
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
                             if (offset >= 0)
-                                cmd = string.Format("@{0:X2}CO+{1:00000}.", io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}CO+{1:00000}.", io.netAddress, offset);
                             else
-                                cmd = string.Format("@{0:X2}CO{1:00000}.", io.netAddress, offset);
+                                cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}CO{1:00000}.", io.netAddress, offset);
                         }
                         p.cmd = cmd;
 
                         if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
                         {
-                            ec = IOAPIcs.S_OK;
+                            ec = 15;
                         }
                         if (io.isOffline == false)
                         {
@@ -847,7 +848,7 @@ namespace LANNOTRA
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr = (ushort)448;
                     }                    
-                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)(offset * 100));
+                    ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
                     {
                         ec = IOAPIcs.S_OK;
@@ -886,6 +887,8 @@ namespace LANNOTRA
                {
                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
                }
+               else
+                   ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
@@ -935,6 +938,8 @@ namespace LANNOTRA
                {
                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
                }
+               else
+                   ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
@@ -976,6 +981,8 @@ namespace LANNOTRA
                 {
                     ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
                 }
+                else
+                    ec = 15;
 
                 if (ec == IOAPIcs.S_OK)
                 {
@@ -1024,6 +1031,8 @@ namespace LANNOTRA
                {
                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
                }
+               else
+                   ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
@@ -1031,7 +1040,7 @@ namespace LANNOTRA
                    p.rec = ss;
                    if (ss[0] == '>')
                    {
-                       ai = Convert.ToSingle(ss.Substring(1));
+                       ai = Convert.ToSingle(ss.Substring(1), CultureInfo.InvariantCulture);
                        ec = IOAPIcs.S_OK;
                    }
                    else
@@ -1073,6 +1082,8 @@ namespace LANNOTRA
                {
                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
                }
+               else
+                   ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
@@ -1121,6 +1132,8 @@ namespace LANNOTRA
                 {
                     ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
                 }
+                else
+                    ec = 15;
 
                 if (ec == IOAPIcs.S_OK)
                 {
@@ -1168,6 +1181,8 @@ namespace LANNOTRA
                 {
                     ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
                 }
+                else
+                    ec = 15;
 
                 if (ec == IOAPIcs.S_OK)
                 {
@@ -1210,6 +1225,8 @@ namespace LANNOTRA
                {
                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
                }
+               else
+                   ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
