@@ -337,6 +337,19 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void ChannelAlarmModeModbusReportsAFailedModeRead()
+        {
+            using (var s = Stand.Modbus("7005", 1))
+            {
+                ModbusTool.ModbusCmdList.Add("7005,AI_ALARM_MODE,7,0x150");   // the stand-in answers function 7 with an exception
+                s.Device.Coils[0x141] = true;
+                short mode = -1;
+                Assert.Equal(16, AIProtocol.GetAI_ChAlarmMode(s.io, ref s.p, 1, ref mode));
+                Assert.Equal(-1, mode);
+            }
+        }
+
+        [Fact]
         public void AlarmDOChannelsAreReadOnlineOfflineAndInModbus()
         {
             using (var s = new Stand("7005").Reply("@01ROO0", "!010300"))
@@ -369,6 +382,23 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, AIProtocol.GetAIAlarmDOCh_HiLo(s.io, ref s.p, 1, ref hi, ref lo, new byte[2], new byte[2]));
                 Assert.Equal(2, hi);
                 Assert.Equal(1, lo);
+                Assert.Equal(new[] { "01 03 02 E1 00 01" }, s.Received);
+            }
+        }
+
+        [Fact]
+        public void AlarmDOChannelsFromATableLineFillTheBits()
+        {
+            using (var s = Stand.Modbus("7005", 1))
+            {
+                ModbusTool.ModbusCmdList.Add("7005,ALARM_DO_CHANNELS,3,0x2E0");
+                s.io.module.aiCh = 2;
+                s.Device.Registers[0x2E1] = 0x0201;
+                short hi = 0, lo = 0;
+                byte[] hb = new byte[2], lb = new byte[2];
+                Assert.Equal(0, AIProtocol.GetAIAlarmDOCh_HiLo(s.io, ref s.p, 1, ref hi, ref lo, hb, lb));
+                Assert.Equal(new byte[] { 0, 1 }, hb);
+                Assert.Equal(new byte[] { 1, 0 }, lb);
                 Assert.Equal(new[] { "01 03 02 E1 00 01" }, s.Received);
             }
         }

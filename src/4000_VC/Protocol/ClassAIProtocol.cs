@@ -187,6 +187,7 @@ namespace LANNOTRA
 						LoCh = LobyteArr[0];
 						Protocol.toBinary( ( uint ) LoCh , io.module.doCh , LoBitArr );
 					}
+					if( r != 0 ) break;
 					
 					p = new CmdDebug( "" );
 					p.cmdType = -1;
@@ -249,6 +250,10 @@ namespace LANNOTRA
 					}
 				}
 
+				break;
+				
+				default:
+				r = 13;
 				break;
 			}
 			
@@ -400,6 +405,7 @@ namespace LANNOTRA
 						r = 0;
 					}
 				}
+				if( r != 0 ) break;
 				
 				p = new CmdDebug( "" );
 				p.cmdType = -1;
@@ -442,6 +448,7 @@ namespace LANNOTRA
 						r = 0;
 					}
 				}
+				if( r != 0 ) break;
 
 				p = new CmdDebug( "" );
 				p.cmdType = -1;
@@ -503,6 +510,10 @@ namespace LANNOTRA
 					}
 				}
 				
+				break;
+				
+				default:
+				r = 13;
 				break;
 			}
 			
@@ -712,8 +723,7 @@ namespace LANNOTRA
 					}
 					r = ModFun.modReadCoils( io , ref p , fc , addr , 1 , 1 , resbyte );
 					
-					AlarmMode = ( short ) ( resbyte[0] + 1 );
-					r = 0;
+					if( r == 0 ) AlarmMode = ( short ) ( resbyte[0] + 1 );
 				}
 				
 				break;
@@ -870,7 +880,9 @@ namespace LANNOTRA
 					if( r == 0 )
 					{
 						HiCh = ( short ) ( resbyte >> 8 );
+						Protocol.toBinary( ( uint ) HiCh , io.module.aiCh , HiBitArr );
 						LoCh = ( short ) ( resbyte & 0xFF );
+						Protocol.toBinary( ( uint ) LoCh , io.module.aiCh , LoBitArr );
 						
 						r = 0;
 					}
