@@ -232,6 +232,8 @@ namespace LANNOTRA
 					else
 						errorCode = 0;
 				}
+				else if (io.isOffline)
+					errorCode = 15;
 				if (!io.isOffline)
 				{
 					errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recstr, ref responseTime);
@@ -277,6 +279,8 @@ namespace LANNOTRA
 					errorCode = ModFun.modWriteInt(io, ref p, regAddr, wdtTime);
 				}
 
+				if (errorCode != 0)
+					return errorCode;
 				//---Enable_WDT_Timer---
 				p = new CmdDebug("");
 				p.cmdType = 11;
@@ -360,6 +364,11 @@ namespace LANNOTRA
 							{
 								wdtTime = Convert.ToInt16(recstr.Substring(4, 4), 16);
 							}
+							else if( io.module.ID.Substring(0,2) =="88"  ||
+								io.module.ID.Substring(0,2) =="84"  ||
+								io.module.ID.Substring(0,2) =="iP"  ||
+								io.module.ID.Substring(0,2) =="8K" )
+								wdtTime = Convert.ToInt16(recstr.Substring(4, 3), 16);
 							else
 							{
 								wdtTime = Convert.ToInt16(recstr.Substring(4, 2), 16);
@@ -410,6 +419,8 @@ namespace LANNOTRA
 						wdtTime = (short)wdtTimeLocal;
 				}
 
+				if (errorCode != 0)
+					return errorCode;
 				//---Enable_WDT_Timer---
 				p = new CmdDebug("");
 				p.cmdType = 10;
@@ -464,6 +475,7 @@ namespace LANNOTRA
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
+					return 13;
 				}
 
 				byte[] modbusValue=new byte[1];
@@ -495,6 +507,7 @@ namespace LANNOTRA
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
+					return 13;
 				}
 				byte[] modbusValue = new byte[1];
 				short modbusLen = 1;
@@ -682,6 +695,8 @@ namespace LANNOTRA
 				else
 					errorCode = 0;
 			}
+			else if (io.isOffline)
+				errorCode = 15;
 			if (!io.isOffline)
 			{
 				errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recstr, ref responseTime);
@@ -818,6 +833,8 @@ namespace LANNOTRA
 						errorCode = 0;
 					}
 				}
+				else if (io.isOffline)
+					errorCode = 15;
 				if (!io.isOffline)
 				{
 					errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recstr, ref responseTime);

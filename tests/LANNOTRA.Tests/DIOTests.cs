@@ -169,6 +169,27 @@ namespace LANNOTRA.Tests
             }
         }
 
+
+        [Fact]
+        public void DOPowerOnOfA16ChannelModuleTakesItsByteOrderFromTheFirmware()
+        {
+            using (var s = Dcon("87057", 16, 0).Reply("~014P", "!011234").Reply("$01F", "!01A2.03").Reply("~01D", "!0100"))
+            {
+                uint value = 0;
+                Ok(GetDOPowerON(s.io, ref s.p, ref value, new byte[16]));
+                Assert.Equal(0x1234u, value);
+                s.Reply("$01F", "!01A203");
+                Ok(GetDOPowerON(s.io, ref s.p, ref value, new byte[16]));
+                Assert.Equal(0x1234u, value);
+                s.Reply("$01F", "!01A1.05");
+                Ok(GetDOPowerON(s.io, ref s.p, ref value, new byte[16]));
+                Assert.Equal(0x3412u, value);
+                s.Reply("$01F", "?01");
+                Ok(GetDOPowerON(s.io, ref s.p, ref value, new byte[16]));
+                Assert.Equal(0x3412u, value);
+            }
+        }
+
         [Fact]
         public void DOSafeValueIsSetAndRead()
         {
@@ -188,6 +209,24 @@ namespace LANNOTRA.Tests
                 Ok(GetDOSafeValue(s.io, ref s.p, ref value, new byte[8]));
                 Assert.Equal(0xA5u, value);
                 Assert.Equal(new[] { "01 0F 00 80 00 08 01 A5", "01 01 00 80 00 08" }, s.Received);
+            }
+        }
+
+
+        [Fact]
+        public void DOSafeValueOfA16ChannelModuleTakesItsByteOrderFromTheFirmware()
+        {
+            using (var s = Dcon("87057", 16, 0).Reply("~014S", "!011234").Reply("$01F", "!01A2.03").Reply("~01D", "!0100"))
+            {
+                uint value = 0;
+                Ok(GetDOSafeValue(s.io, ref s.p, ref value, new byte[16]));
+                Assert.Equal(0x1234u, value);
+                s.Reply("$01F", "!01A203");
+                Ok(GetDOSafeValue(s.io, ref s.p, ref value, new byte[16]));
+                Assert.Equal(0x1234u, value);
+                s.Reply("$01F", "!01A1.05");
+                Ok(GetDOSafeValue(s.io, ref s.p, ref value, new byte[16]));
+                Assert.Equal(0x3412u, value);
             }
         }
 
@@ -447,6 +486,19 @@ namespace LANNOTRA.Tests
             }
         }
 
+
+        [Fact]
+        public void WDTTimerOfAModuleThatTakesThreeDigitsIsReadAsThree()
+        {
+            using (var s = Dcon("8431", 8, 8).Reply("~012", "!011064"))
+            {
+                short time = 0, enable = 0;
+                Ok(GetWDTTimer(s.io, ref s.p, ref time, ref enable));
+                Assert.Equal(100, time);
+                Assert.Equal(1, enable);
+            }
+        }
+
         [Fact]
         public void WDTTimerInModbusFallsBackToTheHostWatchdogAddresses()
         {
@@ -463,6 +515,57 @@ namespace LANNOTRA.Tests
             }
         }
 
+
+        /// <summary>A Modbus RTU peer on a free port that answers the requests it gets with these replies, in turn.</summary>
+        internal static CIO Peer(string id, params string[] replies)
+        {
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    {
+                        var stream = client.GetStream();
+                        foreach (string reply in replies)
+                        {
+                            byte[] head = new byte[7]; // address, function, four bytes, then the CRC or (15, 16) the byte count
+                            stream.ReadExactly(head);
+                            stream.ReadExactly(new byte[head[1] == 15 || head[1] == 16 ? head[6] + 2 : 1]);
+                            byte[] r = Protocol.ModbusStrToByte(reply + " 00 00");
+                            ushort crc = IOAPI.Crc16(r, r.Length - 2);
+                            r[r.Length - 2] = (byte)crc;
+                            r[r.Length - 1] = (byte)(crc >> 8);
+                            stream.Write(r, 0, r.Length);
+                        }
+                    }
+                }
+                catch (System.IO.IOException) { }
+                finally { listener.Stop(); }
+            }) { IsBackground = true }.Start();
+            var io = new CIO("127.0.0.1:" + ((System.Net.IPEndPoint)listener.LocalEndpoint).Port);
+            io.useProtocol = 1;
+            io.useTimeout = 300;
+            io.netAddress = 1;
+            io.module.ID = id;
+            return io;
+        }
+
+        [Fact]
+        public void WDTTimerInModbusGivesTheTimeRegistersFailure()
+        {
+            var p = new CmdDebug();
+            short time = 7, enable = 0;
+            CIO io = Peer("7055", "01 86 04", "01 0F 01 03 00 02");
+            Assert.Equal(16, SetWDTTimer(io, ref p, 100, 1));
+            io.Close();
+            io = Peer("7055", "01 83 04", "01 01 01 01");
+            Assert.Equal(16, GetWDTTimer(io, ref p, ref time, ref enable));
+            Assert.Equal(7, time);
+            io.Close();
+        }
+
         [Fact]
         public void WDTOverwriteIsAModbusCoil()
         {
@@ -477,6 +580,22 @@ namespace LANNOTRA.Tests
                 s.io.useProtocol = 0;
                 Assert.Equal(13, SetWDTOverWrite(s.io, ref s.p, 1));
                 Assert.Equal(13, GetWDTOverwrite(s.io, ref s.p, ref value));
+            }
+        }
+
+
+        [Fact]
+        public void WDTOverwriteWithoutATableLineIsNotSupported()
+        {
+            using (var s = Mod("7055", 1, 8, 8))
+            {
+                short value = 5;
+                s.Device.Coils[0] = true;
+                Assert.Equal(13, SetWDTOverWrite(s.io, ref s.p, 0));
+                Assert.Equal(13, GetWDTOverwrite(s.io, ref s.p, ref value));
+                Assert.True(s.Device.Coils[0]);
+                Assert.Equal(5, value);
+                Assert.Empty(s.Received);
             }
         }
 
@@ -755,6 +874,28 @@ namespace LANNOTRA.Tests
                 OffLineIO.AutoConfigCmd[2].Clear();
                 Assert.Equal(15, GetWDTTimer(s.io, ref s.p, ref time, ref enable));
                 Assert.Equal(15, GetDIOConfig(s.io, ref s.p, ref flag));
+            }
+        }
+
+
+        [Fact]
+        public void OfflineRemote8KModuleHasNoStoredCommand()
+        {
+            using (var s = Dcon("87057", 8, 8))
+            {
+                s.io.isOffline = true;
+                s.io.module.remote8K = true;
+                uint value = 0;
+                short flag = 0;
+                Assert.Equal(15, SetWDTTimer(s.io, ref s.p, 100, 1));
+                Assert.Equal(15, GetDIOConfig(s.io, ref s.p, ref flag));
+                Assert.Equal(15, SetDIReverseFlag(s.io, ref s.p, 1));
+                Assert.Equal(15, SetSafeValue(s.io, ref s.p, 1));
+                Assert.Equal(15, GetDOSafeValue(s.io, ref s.p, ref value, new byte[8]));
+                Assert.Equal(15, ReadDO(s.io, ref s.p, ref value, new byte[8]));
+                Assert.Equal(15, SetDOPowerON(s.io, ref s.p, 1));
+                Assert.Equal(15, GetDOPowerON(s.io, ref s.p, ref value, new byte[8]));
+                Assert.Empty(s.Received);
             }
         }
 

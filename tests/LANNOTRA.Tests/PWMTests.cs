@@ -146,6 +146,20 @@ namespace LANNOTRA.Tests
             }
         }
 
+
+        [Fact]
+        public void PulseCountInModbusIsUnsigned()
+        {
+            using (var s = Stand.Modbus("7088", 3))
+            {
+                ModbusTool.ModbusCmdList.Add("7088,PULSE_COUNT,3,0x0300");
+                s.Device.Registers[0x302] = 40000;
+                int cnt = 0;
+                Assert.Equal(0, GetPWMPulseCount(s.io, ref s.p, 2, ref cnt));
+                Assert.Equal(40000, cnt);
+            }
+        }
+
         [Fact]
         public void DITriggerConfigIsWrittenAndRead()
         {
@@ -156,6 +170,24 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, GetPWMDITriggerConfig(s.io, ref s.p, 0, ref config));
                 Assert.Equal(2, config);
                 Assert.Equal(new[] { "$01C0T2", "$01C0T" }, s.Received);
+            }
+        }
+
+
+        [Fact]
+        public void DITriggerConfigInModbusKeepsAFailedEnableAndReadsState2Back()
+        {
+            var p = new CmdDebug();
+            CIO io = DIOTests.Peer("7088", "01 85 04", "01 05 03 A1 FF 00");
+            Assert.Equal(16, SetPWMDITriggerConfig(io, ref p, 1, 1));
+            io.Close();
+            using (var s = Stand.Modbus("7088", 1))
+            {
+                short trig = 0;
+                Assert.Equal(0, SetPWMDITriggerConfig(s.io, ref s.p, 1, 2));
+                Assert.Equal(0, GetPWMDITriggerConfig(s.io, ref s.p, 1, ref trig));
+                Assert.Equal(2, trig);
+                Assert.Equal(new[] { "01 05 03 81 FF 00", "01 05 03 A1 00 00", "01 01 03 80 00 08", "01 01 03 A1 00 01" }, s.Received);
             }
         }
 
@@ -435,8 +467,8 @@ namespace LANNOTRA.Tests
                     "01 05 01 21 FF 00", "01 05 01 20 FF 00", "01 0F 00 00 00 08 01 05", "01 06 03 22 00 64",
                     "01 05 03 C3 FF 00", "01 05 03 81 FF 00", "01 05 03 A1 FF 00", "01 05 01 11 FF 00",
                     "01 06 01 F1 00 C8", "01 01 00 00 00 08", "01 01 00 20 00 08", "01 03 03 22 00 01",
-                    "01 01 03 C0 00 08", "01 01 03 80 00 08", "01 01 03 61 00 01", "01 01 01 11 00 01",
-                    "01 03 01 F1 00 01" }, s.Received);
+                    "01 01 03 C0 00 08", "01 01 03 80 00 08", "01 01 03 A1 00 01", "01 01 03 61 00 01",
+                    "01 01 01 11 00 01", "01 03 01 F1 00 01" }, s.Received);
             }
         }
 
@@ -576,6 +608,27 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, GetPWMDIOStatus(s.io, ref s.p, pwm, di));
                 Assert.Equal(new byte[] { 0, 0 }, pwm);
                 Assert.Equal(15, GetPWMSynChannel(s.io, ref s.p, 5, ref sync));
+                Assert.Empty(s.Received);
+            }
+        }
+
+
+        [Fact]
+        public void PWMOfflineCallsOfARemote8KModuleHaveNoStoredCommand()
+        {
+            using (var s = new Stand("7088"))
+            {
+                s.io.isOffline = true;
+                s.io.module.remote8K = true;
+                int cnt = 0;
+                short value = 0;
+                Assert.Equal(15, GetPWMContinueMode(s.io, ref s.p, 1, ref value));
+                Assert.Equal(15, SetPWMPulseCount(s.io, ref s.p, 2, 100));
+                Assert.Equal(15, GetPWMPulseCount(s.io, ref s.p, 2, ref cnt));
+                Assert.Equal(15, SetPWMDITriggerConfig(s.io, ref s.p, 0, 2));
+                Assert.Equal(15, GetPWMDITriggerConfig(s.io, ref s.p, 0, ref value));
+                Assert.Equal(15, SetPWMSynChannel(s.io, ref s.p, 3, 1));
+                Assert.Equal(15, GetPWMSynChannel(s.io, ref s.p, 3, ref value));
                 Assert.Empty(s.Received);
             }
         }

@@ -56,6 +56,8 @@ namespace LANNOTRA
                     }
                     
                 }
+                else if (io.isOffline)
+                    err = RetCode.ErrNoReal;
 
                 if (!io.isOffline)
                 {
@@ -195,6 +197,8 @@ namespace LANNOTRA
                         else
                             err = RetCode.Ok;
                     }
+                    else if (io.isOffline)
+                        err = RetCode.ErrNoReal;
                 
                     if (!io.isOffline)
                     {
@@ -315,6 +319,8 @@ namespace LANNOTRA
                     }
 
                 }
+                else if (io.isOffline)
+                    err = RetCode.ErrNoReal;
 
                 if (!io.isOffline)
                 {
@@ -391,7 +397,7 @@ namespace LANNOTRA
 
                     if (err == RetCode.Ok)
                     {
-                        cnt = (Int16)readData;
+                        cnt = readData;
                     }
                 }
             }
@@ -445,6 +451,8 @@ namespace LANNOTRA
                         else
                             err = RetCode.Ok;
                     }
+                    else if (io.isOffline)
+                        err = RetCode.ErrNoReal;
                     
                     if (!io.isOffline)
                     {
@@ -513,7 +521,7 @@ namespace LANNOTRA
                     p = new CmdDebug("");
                     p.cmdType = 11;
                     p.cmdName = Var.CHStr(chIndex) + "DI_TRIGGER_STATE";
-                    if (config > 0)
+                    if (config > 0 && err == RetCode.Ok)
                     {
                         if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
                         {
@@ -610,6 +618,8 @@ namespace LANNOTRA
                     }
 
                 }
+                else if (io.isOffline)
+                    err = RetCode.ErrNoReal;
 
                 if (!io.isOffline)
                 {
@@ -684,6 +694,16 @@ namespace LANNOTRA
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
                         err = RetCode.Ok;
+                        if (config == 1)
+                        {
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 01", io.netAddress, coilAddr, chIndex + 160);
+                            writeBuf = Protocol.ModbusStrToByte(p.cmd);
+                            err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            if (err == RetCode.Ok && readBuf[3] == 0)
+                                config = 2;
+                        }
                     }
                 }
                 else
@@ -709,7 +729,7 @@ namespace LANNOTRA
                           ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen);
 
 
-                          ModFun.modReadCoils(io,ref p,coilAddr,coilLen,count,1,readData);
+                          err = ModFun.modReadCoils(io,ref p,coilAddr,coilLen,count,1,readData);
                           state = readData[0];
                           if (state == 1)
                               config = 1;
@@ -902,6 +922,8 @@ namespace LANNOTRA
                         else
                             err = RetCode.Ok;
                     }
+                    else if (io.isOffline)
+                        err = RetCode.ErrNoReal;
 
 
                     if (!io.isOffline)
@@ -1026,6 +1048,8 @@ namespace LANNOTRA
                     }
 
                 }
+                else if (io.isOffline)
+                    err = RetCode.ErrNoReal;
 
                 if (!io.isOffline)
                 {

@@ -329,6 +329,8 @@ namespace LANNOTRA
                             ret = 0;
                         }
                     }
+                    else
+                        ret = 15;
                 }
                 if (io.isOffline == false)
                 {
@@ -521,6 +523,8 @@ namespace LANNOTRA
                         else
                             ret = 0;
                     }
+                    else
+                        ret = 15;
                 }
                 if (io.isOffline == false)
                 {
@@ -707,6 +711,8 @@ namespace LANNOTRA
                             ret = 0;
                         }
                     }
+                    else
+                        ret = 15;
                 }
                 if (io.isOffline == false)
                 {
@@ -737,9 +743,9 @@ namespace LANNOTRA
                                     string[] versionParts = firmware.Split('.');
                                     jxvalue = 0;
                                     if (versionParts.Length == 2)
-                                        jxvalue = Convert.ToUInt32(versionParts[0], 16) + Convert.ToUInt32(versionParts[1], 16);
+                                        jxvalue = (Convert.ToUInt32(versionParts[0], 16) << 8) + Convert.ToUInt32(versionParts[1], 16);
                                     else if (versionParts.Length == 1)
-                                        jxvalue = Convert.ToUInt32("" + firmware);
+                                        UInt32.TryParse(firmware, System.Globalization.NumberStyles.HexNumber, null, out jxvalue);
                                 }
                                 if (jxvalue < 0xA200)
                                 {

@@ -75,6 +75,7 @@ namespace LANNOTRA
                             range = (int)eRANGE.EAPI_ERR_SET;
                         else range = (int)eRANGE.EAPI_ERR_NO_ERROR;
                     }
+                    else range = (int)eRANGE.EAPI_ERR_SET;
 
                 }
 
@@ -193,6 +194,7 @@ namespace LANNOTRA
                             rs = (int)eRANGE.EAPI_ERR_NO_ERROR;
                         }
                     }
+                    else rs = (int)eRANGE.EAPI_ERR_SET;
 
                 }
 
@@ -227,9 +229,9 @@ namespace LANNOTRA
                                     string[] s1 = sub.Split('.');
                                     ver = 0;
                                     if (s1.Length == 2)
-                                        ver = Convert.ToUInt32(s1[0], 16) + Convert.ToUInt32(s1[1], 16);
+                                        ver = (Convert.ToUInt32(s1[0], 16) << 8) + Convert.ToUInt32(s1[1], 16);
                                     else if (s1.Length == 1)
-                                        ver = Convert.ToUInt32(sub);
+                                        UInt32.TryParse(sub, System.Globalization.NumberStyles.HexNumber, null, out ver);
                                 }
                                 if (ver >= (0xA2 << 8))
                                 {
