@@ -109,6 +109,8 @@ namespace LANNOTRA
                     {
                         ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
                     }
+                    else if (io.module.remote8K)
+                        ret = (Int16)E_ProtocolError.Err_OffLine;
                     if (ret == 0)    //發送成功
                     {
                         p.responseTime = nTime;    //響應時間
@@ -221,6 +223,8 @@ namespace LANNOTRA
                 {
                     ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
                 }
+                else if (io.module.remote8K)
+                    ret = (Int16)E_ProtocolError.Err_OffLine;
                 if (ret == 0)    //發送成功
                 {
                     p.responseTime = nTime;    //響應時間
@@ -306,7 +310,7 @@ namespace LANNOTRA
             {
                 case -1:
                 case 0:  //DCON/slot
-                    if (io.module.moduleType == -1)  //設置通道模塊
+                    if (io.module.moduleType == -1 || io.slotLocate >= 0)  //設置通道模塊或I/O模塊
                     {
                         string strSend = string.Empty;
                         string sRes = string.Empty;
@@ -338,7 +342,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                          if (sRes[0] == '?')
+                          if (sRes != string.Empty && sRes[0] == '?')
                           {
                             if (io.wdtTimeout)
                               EventCenter.ConfigEvent((int)IOCType.ERROR_RECIEVED, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
@@ -451,6 +455,8 @@ namespace LANNOTRA
                         {
                             ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
                         }
+                        else if (io.module.remote8K)
+                            ret = (Int16)E_ProtocolError.Err_OffLine;
                         if (ret == 0)    //發送成功
                         {
                             p.responseTime = nTime;    //響應時間
@@ -564,6 +570,8 @@ namespace LANNOTRA
                 {
                     ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
                 }
+                else if (io.module.remote8K)
+                    ret = (Int16)E_ProtocolError.Err_OffLine;
                 if (ret == 0)    //發送成功
                 {
                     p.responseTime = nTime;    //響應時間
@@ -658,6 +666,8 @@ namespace LANNOTRA
                         {
                             ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
                         }
+                        else if (io.module.remote8K)
+                            ret = (Int16)E_ProtocolError.Err_OffLine;
                         if (ret == 0)    //發送成功
                         {
                             p.responseTime = nTime;    //響應時間
@@ -758,6 +768,8 @@ namespace LANNOTRA
                     {
                         ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
                     }
+                    else if (io.module.remote8K)
+                        ret = (Int16)E_ProtocolError.Err_OffLine;
                     if (ret == 0)    //發送成功
                     {
                         p.responseTime = nTime;    //響應時間
@@ -806,7 +818,7 @@ namespace LANNOTRA
                 case 0:  //DCON/slot
                     string strSend = string.Empty;
                     string sRes = string.Empty;
-                    if (io.module.moduleType == -1)
+                    if (io.module.moduleType == -1 || io.slotLocate >= 0)
                     {
                         if (io.module.moduleType == -1)
                             strSend = string.Format("~{0:X2}HB{1:X2}", io.netAddress, BridgeVal); //命令："~XXHBNN"
@@ -827,6 +839,8 @@ namespace LANNOTRA
                         {
                             ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
                         }
+                        else if (io.module.remote8K)
+                            ret = (Int16)E_ProtocolError.Err_OffLine;
                         if (ret == 0)    //發送成功
                         {
                             p.responseTime = nTime;    //響應時間
@@ -897,6 +911,8 @@ namespace LANNOTRA
                     {
                         ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
                     }
+                    else if (io.module.remote8K)
+                        ret = (Int16)E_ProtocolError.Err_OffLine;
                     if (ret == 0)    //發送成功
                     {
                         p.responseTime = nTime;    //響應時間

@@ -318,6 +318,27 @@ namespace LANNOTRA.Tests
             }
         }
 
+        [Fact]
+        public void OfflineCallsOfARemote8KModuleHaveNoStoredEntry()
+        {
+            using (var s = new Stand("7018Z"))
+            {
+                s.io.module.remote8K = true;
+                s.io.isOffline = true;
+                float off = 0;
+                short sel = 0, b = 0;
+                Assert.Equal(15, AIProtocol.SetTemperatureOffset(s.io, ref s.p, 0, 12));
+                Assert.Equal(15, AIProtocol.GetTemperatureOffset(s.io, ref s.p, 0, ref off));
+                Assert.Equal(15, AIProtocol.Set7016ChannelSelect(s.io, ref s.p, 1));
+                Assert.Equal(15, AIProtocol.Get7016ChannelSelect(s.io, ref s.p, ref sel));
+                Assert.Equal(15, AIProtocol.Set7016DualChannel(s.io, ref s.p));
+                Assert.Equal(15, AIProtocol.GetAI_Bridge(s.io, ref s.p, ref b));
+                Assert.Equal(15, AIProtocol.SetAI_Bridge(s.io, ref s.p, 1));
+                Assert.Equal(15, AIProtocol.Set16_ExcitationAO(s.io, ref s.p, 2.5f));
+                Assert.Empty(s.Received);
+            }
+        }
+
         // ---- MFDO output ----
 
         [Fact]
@@ -339,6 +360,20 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, AIProtocol.SetAI_DOOutput(s.io, ref s.p, 1, 1));
                 Assert.True(s.Device.Coils[1]);
                 Assert.Equal(new[] { "01 05 00 21 FF 00", "01 05 00 01 FF 00" }, s.Received);
+            }
+        }
+
+        [Fact]
+        public void AIDOOutputOfASlotModuleNamesTheSlotAndNoReplyIs15()
+        {
+            using (var s = new Stand("87017").Reply("@01DO01", "").Reply("@01S1DO01", "!01"))
+            {
+                Assert.Equal(15, AIProtocol.SetAI_DOOutput(s.io, ref s.p, 0, 1));
+                s.io.module.moduleType = 0;
+                s.io.module.remote8K = true;
+                s.io.slotLocate = 1;
+                Assert.Equal(0, AIProtocol.SetAI_DOOutput(s.io, ref s.p, 0, 1));
+                Assert.Equal(new[] { "@01DO01", "@01S1DO01" }, s.Received);
             }
         }
 
@@ -402,6 +437,19 @@ namespace LANNOTRA.Tests
                 b = 0;
                 Assert.Equal(0, AIProtocol.GetAI_Bridge(s.io, ref s.p, ref b));
                 Assert.Equal(10, b);
+            }
+        }
+
+        [Fact]
+        public void BridgeOfASlotModuleIsSetWithTheSlotCommand()
+        {
+            using (var s = new Stand("4017").Reply("@01S1HB0A", "!01"))
+            {
+                s.io.module.moduleType = 0;
+                s.io.module.remote8K = true;
+                s.io.slotLocate = 1;
+                Assert.Equal(0, AIProtocol.SetAI_Bridge(s.io, ref s.p, 10));
+                Assert.Equal(new[] { "@01S1HB0A" }, s.Received);
             }
         }
 
@@ -596,6 +644,36 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void LinearMapReturnsTheSourceStepsFailure()
+        {
+            using (var s = new Stand("7017").Reply("@016-10.000+10.000", "?01").Reply("@017+0.0000+100.00", "!01")
+                                            .Reply("@016", "?01").Reply("@017", "!01+0.0000+100.00"))
+            {
+                float sl = 0, sh = 0, tl = 0, th = 0;
+                Assert.Equal(12, AIProtocol.SetLinearMapConfig(s.io, ref s.p, 8, 0, -10f, 10f, 0f, 100f));
+                Assert.Equal(12, AIProtocol.GetLinearMapConfig(s.io, ref s.p, 0, ref sl, ref sh, ref tl, ref th));
+            }
+        }
+
+        [Fact]
+        public void LinearMapAndModeOfflineWithNoStoredReplyAre15()
+        {
+            using (var s = new Stand("7017").Slot(0))
+            {
+                s.io.isOffline = true;
+                float sl = 0, sh = 0, tl = 0, th = 0;
+                Assert.Equal(15, AIProtocol.SetLinearMapConfig(s.io, ref s.p, 8, 0, -10f, 10f, 0f, 100f));
+                Assert.Equal(15, AIProtocol.GetLinearMapConfig(s.io, ref s.p, 0, ref sl, ref sh, ref tl, ref th));
+                s.io.module.ID = "7016";
+                s.io.module.remote8K = true;
+                Assert.Equal(15, AIProtocol.SetLinearMapConfig(s.io, ref s.p, 8, 0, -10f, 10f, 0f, 100f));
+                Assert.Equal(15, AIProtocol.GetLinearMapConfig(s.io, ref s.p, 0, ref sl, ref sh, ref tl, ref th));
+                Assert.Equal(15, AIProtocol.SetLinearModeStatus(s.io, ref s.p, 1));
+                Assert.Empty(s.Received);
+            }
+        }
+
+        [Fact]
         public void LinearMapRefusesBadArgumentsBeforeSending()
         {
             using (var s = new Stand("7017"))
@@ -684,9 +762,7 @@ namespace LANNOTRA.Tests
                 s.io.module.moduleType = 0;
                 s.io.module.remote8K = true;
                 s.io.slotLocate = 1;
-                Assert.Equal(0, AIProtocol.SetAI_DOOutput(s.io, ref s.p, 0, 1));
                 Assert.Equal(0, AIProtocol.Set7016ChannelSelect(s.io, ref s.p, 1));
-                Assert.Equal(0, AIProtocol.SetAI_Bridge(s.io, ref s.p, 1));
                 Assert.Equal(0, AIProtocol.SetLEDMode(s.io, ref s.p, 1, 0));
                 Assert.Equal(0, AIProtocol.SetLinearModeStatus(s.io, ref s.p, 1));
                 Assert.Equal(0, AIProtocol.SetLinearMapConfig(s.io, ref s.p, 8, 0, 0f, 10f, 0f, 100f));

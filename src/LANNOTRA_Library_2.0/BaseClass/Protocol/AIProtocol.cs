@@ -330,6 +330,8 @@ namespace LANNOTRA
                         {
                             status = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
                         }
+                        else if (rec == string.Empty)
+                            status = 15;
 
                         if (status == 0)
                         {
@@ -341,6 +343,9 @@ namespace LANNOTRA
                                 status = 12;
                             }
                         }
+
+                        if (status != 0)
+                            return status;
 
                         System.Threading.Thread.Sleep(100);
 
@@ -579,6 +584,8 @@ namespace LANNOTRA
                 {
                     status = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref recOut, ref responseTime);
                 }
+                else if (recOut == string.Empty)
+                    status = 15;
 
                 if (status == 0)
                 {
@@ -645,6 +652,8 @@ namespace LANNOTRA
                         status = 12;
                 }
 
+                if (status != 0)
+                    return status;
 
                 if (io.module.moduleType == -1)
                 {
@@ -916,6 +925,8 @@ namespace LANNOTRA
                         {
                             status = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
                         }
+                        else if (rec == string.Empty)
+                            status = 15;
 
                         if (status == 0)
                         {
