@@ -277,6 +277,19 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void DL30xClockIsSetInModbusWithTheYearAsTheGetterGivesIt()
+        {
+            using (var s = Stand.Modbus("DL302"))
+            {
+                short[] c = new short[6];
+                Assert.Equal(0, AIProtocol.SetDL30xRTC(s.io, ref s.p, 24, 3, 15, 9, 0, 0));
+                Assert.Equal(2024, s.Device.Registers[0]);
+                Assert.Equal(0, AIProtocol.GetDL30xRTC(s.io, ref s.p, ref c[0], ref c[1], ref c[2], ref c[3], ref c[4], ref c[5]));
+                Assert.Equal(new short[] { 24, 3, 15, 9, 0, 0 }, c);
+            }
+        }
+
+        [Fact]
         public void LogCallsTakeATableLine()
         {
             using (var s = Stand.Modbus("DL100", 1))
@@ -324,6 +337,28 @@ namespace LANNOTRA.Tests
 
                 s.Slot(2);
                 Assert.Equal(15, AIProtocol.GetDLOverwrite(s.io, ref s.p, ref overwrite));
+            }
+        }
+
+        [Fact]
+        public void LogCallsOfflineOnARemote8KModuleHaveNoStoredEntry()
+        {
+            using (var s = new Stand("DL302"))
+            {
+                s.io.module.remote8K = true;
+                s.io.isOffline = true;
+                short[] t = new short[6];
+                Assert.Equal(15, AIProtocol.GetDLOverwrite(s.io, ref s.p, ref t[0]));
+                Assert.Equal(15, AIProtocol.SetDLOverwrite(s.io, ref s.p, 1));
+                Assert.Equal(15, AIProtocol.GetDLSamplePeriod(s.io, ref s.p, ref t[0], ref t[1], ref t[2]));
+                Assert.Equal(15, AIProtocol.SetDLSamplePeriod(s.io, ref s.p, 0, 10, 0));
+                Assert.Equal(15, AIProtocol.GetDLStartLog(s.io, ref s.p, ref t[0], ref t[1], ref t[2], ref t[3], ref t[4], ref t[5]));
+                Assert.Equal(15, AIProtocol.SetDLStartLog(s.io, ref s.p, 2024, 4, 1, 0, 0, 0));
+                Assert.Equal(15, AIProtocol.GetDLEndLog(s.io, ref s.p, ref t[0], ref t[1], ref t[2], ref t[3], ref t[4], ref t[5]));
+                Assert.Equal(15, AIProtocol.SetDLEndLog(s.io, ref s.p, 2024, 12, 31, 18, 0, 0));
+                Assert.Equal(15, AIProtocol.GetDL30xRTC(s.io, ref s.p, ref t[0], ref t[1], ref t[2], ref t[3], ref t[4], ref t[5]));
+                Assert.Equal(15, AIProtocol.SetDL30xRTC(s.io, ref s.p, 24, 3, 15, 9, 0, 0));
+                Assert.Empty(s.Received);
             }
         }
 

@@ -62,6 +62,8 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
@@ -178,6 +180,8 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
@@ -283,6 +287,8 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
@@ -405,6 +411,8 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
@@ -516,6 +524,8 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
@@ -650,6 +660,8 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
@@ -765,6 +777,8 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
@@ -898,6 +912,8 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
@@ -1022,19 +1038,16 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
                             p.responseTime = responseTime;
                             p.rec = result;
 
-                            if (result[0] != '!')
-                            {
-                                if (io.module.ID.IndexOf("DL3") >= 0 && result.Length != 15)
-                                    code = IOServer.BadResponse;
-                                else if (result.Length != 17)
-                                    code = IOServer.BadResponse;
-                            }
+                            if (result[0] != '!' || result.Length != (io.module.ID.IndexOf("DL3") >= 0 ? 15 : 17))
+                                code = IOServer.BadResponse;
                             else
                             {
                                 if (io.module.ID.IndexOf("DL3") >= 0)
@@ -1176,6 +1189,8 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                             code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                        else if (io.module.remote8K)
+                            code = IOServer.ItemNotFound;
                         
                         if (code == IOServer.NoError)
                         {
@@ -1205,7 +1220,7 @@ namespace LANNOTRA
                             modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 0;
                         }
 
-                        values[0] = (ushort)year;
+                        values[0] = (ushort)(year + 2000);
                         values[1] = (ushort)month;
                         values[2] = (ushort)day;
                         values[3] = (ushort)hour;
