@@ -489,6 +489,32 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void AlarmCallsOfflineOnARemote8KModuleHaveNoStoredEntry()
+        {
+            using (var s = new Stand("7005"))
+            {
+                s.io.module.remote8K = true;
+                s.io.isOffline = true;
+                float limit = 0;
+                short mode = 0, doch = 0;
+                ushort po = 0, sa = 0;
+                Assert.Equal(15, AIProtocol.GetSimpleAI_AlarmLimit(s.io, ref s.p, 1, 0, ref limit));
+                Assert.Equal(15, AIProtocol.SetLinearAI_AlarmLimit(s.io, ref s.p, 1, 50f));
+                Assert.Equal(15, AIProtocol.GetMultiAI_ChAlarmSetting_HiLo(s.io, ref s.p, 1, 1, ref limit, ref mode, ref doch));
+                Assert.Equal(15, AIProtocol.DisableAI_Alarm(s.io, ref s.p, 0, 1));
+                Assert.Equal(15, AIProtocol.SetPower_Safe_AI(s.io, ref s.p, 2, 1));
+                Assert.Equal(15, AIProtocol.GetPower_Safe_AI(s.io, ref s.p, ref po, ref sa));
+                Assert.Equal(15, AIProtocol.SetSimpleAI_AlarmLimit(s.io, ref s.p, 1, 0x08, 0, -2.5f));
+                s.io.module.ID = "DL302";
+                Assert.Equal(15, AIProtocol.SetDL30xAlarmLimit(s.io, ref s.p, 2, 1, 5f));
+                Assert.Equal(15, AIProtocol.DisableAI_ChAlarm(s.io, ref s.p, 2));
+                Assert.Equal(15, AIProtocol.EnableAI_ChAlarmMode(s.io, ref s.p, 2, "L"));
+                Assert.Equal(15, AIProtocol.EnableSimpleAI_Alarm(s.io, ref s.p, "M"));
+                Assert.Empty(s.Received);
+            }
+        }
+
+        [Fact]
         public void AlarmsModbusEnableAndDisableCoils()
         {
             using (var s = Stand.Modbus("7005", 1))
@@ -511,6 +537,20 @@ namespace LANNOTRA.Tests
                 s.io.useProtocol = 3;
                 Assert.Equal(13, AIProtocol.DisableAI_Alarm(s.io, ref s.p, -1, -1));
                 Assert.Equal(6, s.Received.Length);
+            }
+        }
+
+        [Fact]
+        public void AllChannelAlarmsOf7005AndZ2026InModbusWithNoTableLineAreNotSupported()
+        {
+            using (var s = Stand.Modbus("7005", 1))
+            {
+                s.Device.Coils[0x147] = s.Device.Coils[0x23F] = true;
+                Assert.Equal(13, AIProtocol.DisableAI_Alarm(s.io, ref s.p, 0, -1));
+                s.io.module.ID = "Z2026";
+                Assert.Equal(13, AIProtocol.DisableAI_Alarm(s.io, ref s.p, 1, -1));
+                Assert.True(s.Device.Coils[0x147] && s.Device.Coils[0x23F]);
+                Assert.Empty(s.Received);
             }
         }
 

@@ -135,6 +135,8 @@ namespace LANNOTRA
                 {
                     rc = IOAPI.doDCONCmd(io, p, ref EC, p.cmd, ref AnsC, ref rt);
                 }
+                else if (io.module.remote8K)
+                    rc = Var.ERR_IO_SLOT_IO_ERR;
                 
                 if (rc == Var.OK)
                 {
@@ -391,6 +393,8 @@ namespace LANNOTRA
                     {
                         rc = IOAPI.doDCONCmd(io, p, ref EC, p.cmd, ref AnsC, ref rt);
                     }
+                    else if (io.module.remote8K)
+                        rc = Var.ERR_IO_SLOT_IO_ERR;
 
                     if (rc == Var.OK)
                     {
@@ -761,6 +765,8 @@ namespace LANNOTRA
                         {
                             rc = IOAPI.doDCONCmd(io, p, ref EC, p.cmd, ref AnsC, ref rt);
                         }
+                        else if (io.module.remote8K)
+                            rc = Var.ERR_IO_SLOT_IO_ERR;
 
                         if (rc == Var.OK)
                         {
@@ -882,6 +888,8 @@ namespace LANNOTRA
                         }
                     }
 
+                    if (rc != Var.OK)
+                        return rc;
 
                     if (alarmEnable == 0)
                     {
@@ -942,6 +950,9 @@ namespace LANNOTRA
                         }
                     }
 
+                    if (rc != Var.OK)
+                        return rc;
+
                     p = new CmdDebug("");
                     p.cmdType = Var.RD;
                     p.cmdName = Var.CHStr(chIndex) + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
@@ -993,6 +1004,8 @@ namespace LANNOTRA
                         }
                     }
                     
+                    if (rc != Var.OK)
+                        return rc;
                     
                     p = new CmdDebug("");
                     p.cmdType = Var.RD;
@@ -1152,6 +1165,8 @@ namespace LANNOTRA
                             {
                                 rc = IOAPI.doDCONCmd(io, p, ref EC, p.cmd, ref AnsC, ref rt);
                             }
+                            else if (io.module.remote8K)
+                                rc = Var.ERR_IO_SLOT_IO_ERR;
                             
                             if (rc == Var.OK)
                             {
@@ -1179,6 +1194,8 @@ namespace LANNOTRA
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (io.module.ID == "7005")
                             {
+                                if (chIndex == -1)     //a coil per channel, none for all
+                                    return Var.ERR_IO_Port_Prefix;
                                 if (hilo == 0)
                                     cAdr = (UInt16)(0x148 + chIndex);  //0x148 => CH0 low mode
                                 else    //1
@@ -1186,6 +1203,8 @@ namespace LANNOTRA
                             }
                             else if (io.module.ID == "Z2026" || io.module.ID == "ZT-2026")
                             {
+                                if (chIndex == -1)     //a coil per channel, none for all
+                                    return Var.ERR_IO_Port_Prefix;
                                 if (hilo == 0)  //Low
                                     cAdr = (UInt16)(0x0260 + chIndex);  //0x0260 => CH0 low mode
                                 else

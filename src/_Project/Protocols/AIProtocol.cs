@@ -39,6 +39,8 @@ namespace LANNOTRA
                         {
                             cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref respStr, ref rrt);
                         }
+                        else if (io.module.remote8K)
+                            cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
                             p.responseTime = rrt;
@@ -93,6 +95,9 @@ namespace LANNOTRA
                             byte[] vB = new byte[1] { (byte)SA };
                             cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, chCount, 1, vB);
                         }
+
+                        if (cmdRet != (Int16)SET_ERROR.NO_SET_ERROR)
+                            return cmdRet;
 
                         /// MF_DO_POWER_ON
                         p = new CmdDebug("");
@@ -174,6 +179,8 @@ namespace LANNOTRA
                 {
                     cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref respStr, ref rrt);
                 }
+                else if (io.module.remote8K)
+                    cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                 if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                 {
                     p.responseTime = rrt;
@@ -245,6 +252,9 @@ namespace LANNOTRA
                         }
                     }
                 }
+
+                if (cmdRet != (Int16)SET_ERROR.NO_SET_ERROR)
+                    return cmdRet;
 
                 /// MF_DO_POWER_ON
                 p = new CmdDebug("");
@@ -539,6 +549,8 @@ namespace LANNOTRA
                         {
                             cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
                         }
+                        else if (io.module.remote8K)
+                            cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
                             p.responseTime = rrt;
@@ -684,6 +696,8 @@ namespace LANNOTRA
                         {
                             cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
                         }
+                        else if (io.module.remote8K)
+                            cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
                             p.responseTime = rrt;
@@ -771,6 +785,8 @@ namespace LANNOTRA
                         {
                             cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
                         }
+                        else if (io.module.remote8K)
+                            cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
                             p.responseTime = rrt;
@@ -840,6 +856,8 @@ namespace LANNOTRA
                         {
                             cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
                         }
+                        else if (io.module.remote8K)
+                            cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
                             p.responseTime = rrt;
@@ -867,6 +885,9 @@ namespace LANNOTRA
 
                         }
                         cmdRet = ModFun.modWriteSingleCoil(io, ref p, iAddr, true);
+
+                        if (cmdRet != (Int16)SET_ERROR.NO_SET_ERROR)
+                            return cmdRet;
 
                         p = new CmdDebug("");
                         p.cmdType = (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE;
@@ -922,6 +943,8 @@ namespace LANNOTRA
                         {
                             cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
                         }
+                        else if (io.module.remote8K)
+                            cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
                             p.responseTime = rrt;
