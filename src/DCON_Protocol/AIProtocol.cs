@@ -266,45 +266,48 @@ namespace LANNOTRA
             {
                 case (short)-1:
                 case (short)0:
-                    string rec = string.Empty;
-                    string outputString = string.Empty;
-                    if (io.module.moduleType == -1) // 單機
+                    if (io.module.moduleType == -1 || io.slotLocate >= 0) // 單機或遠端
                     {
-                        rec = string.Format("@{0:X2}S{1:X1}", io.netAddress, ifSingleEnded);
-                    }
-                    else  // 遠端 1~7指令集
-                    {
-                        rec = string.Format("@{0:X2}S{1}S{2:X1}", io.netAddress, io.slotLocate, ifSingleEnded);
-                    }
-                    p.cmd = rec;
-                    if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
-                    {
-                        int index = -1;
-                        string funcCode = rec.Substring(3);
-                        string bufferName = string.Format("SINGLEENDED_DIFFERENTIAL");
-                        outputString = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate,
-                            ref index, string.Format("{0:X2}", Convert.ToByte(rec[0])), bufferName, funcCode);
-                        if (index < 0)
-                            responseTime = (short)ErrorCode.OffLineNoSendCmd;
-                        else
-                            responseTime = (short)ErrorCode.Success;
-                    }
-
-                    if (!io.isOffline)
-                    {
-                        responseTime = IOAPI.doDCONCmd(io, p, ref timeout, rec, ref outputString, ref errCode);
-                    }
-                    if (responseTime == (short)ErrorCode.Success)
-                    {
-                        p.responseTime = errCode;
-                        p.rec = outputString;
-                        if (outputString[0] != '!')
+                        string rec = string.Empty;
+                        string outputString = string.Empty;
+                        if (io.module.moduleType == -1) // 單機
                         {
-                            responseTime = (short)ErrorCode.ResponseFormatError;
+                            rec = string.Format("@{0:X2}S{1:X1}", io.netAddress, ifSingleEnded);
                         }
+                        else  // 遠端 1~7指令集
+                        {
+                            rec = string.Format("@{0:X2}S{1}S{2:X1}", io.netAddress, io.slotLocate, ifSingleEnded);
+                        }
+                        p.cmd = rec;
+                        if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
+                        {
+                            int index = -1;
+                            string funcCode = rec.Substring(3);
+                            string bufferName = string.Format("SINGLEENDED_DIFFERENTIAL");
+                            outputString = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate,
+                                ref index, string.Format("{0:X2}", Convert.ToByte(rec[0])), bufferName, funcCode);
+                            if (index < 0)
+                                responseTime = (short)ErrorCode.OffLineNoSendCmd;
+                            else
+                                responseTime = (short)ErrorCode.Success;
+                        }
+
+                        if (!io.isOffline)
+                        {
+                            responseTime = IOAPI.doDCONCmd(io, p, ref timeout, rec, ref outputString, ref errCode);
+                        }
+                        if (responseTime == (short)ErrorCode.Success)
+                        {
+                            p.responseTime = errCode;
+                            p.rec = outputString;
+                            if (outputString[0] != '!')
+                            {
+                                responseTime = (short)ErrorCode.ResponseFormatError;
+                            }
+                        }
+                        else
+                            System.Threading.Thread.Sleep(300); // 減緩柳雜誤差
                     }
-                    else
-                        System.Threading.Thread.Sleep(300); // 減緩柳雜誤差
                     break;
                 case (short)1:
                 case (short)3:

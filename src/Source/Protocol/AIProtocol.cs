@@ -28,7 +28,7 @@ namespace LANNOTRA
                         }
                         p.cmd = cmd;
 
-                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                        if (io.slotLocate >= 0 || io.isOffline == true)
                         {
                             ec = 15;
                         }
@@ -104,7 +104,7 @@ namespace LANNOTRA
                        }
                        p.cmd = cmd;
 
-                       if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                       if (io.slotLocate >= 0 || io.isOffline == true)
                        {
                            ec = 15;
                        }
@@ -184,7 +184,7 @@ namespace LANNOTRA
                         }
                         p.cmd = cmd;
 
-                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                        if (io.slotLocate >= 0 || io.isOffline == true)
                         {
                             ec = 15;
                         }
@@ -263,7 +263,7 @@ namespace LANNOTRA
                        }
                        p.cmd = cmd;
 
-                       if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                       if (io.slotLocate >= 0 || io.isOffline == true)
                        {
                            ec = 15;
                        }
@@ -345,7 +345,7 @@ namespace LANNOTRA
                         }
                         p.cmd = cmd;
 
-                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                        if (io.slotLocate >= 0 || io.isOffline == true)
                         {
                             ec = 15;
                         }
@@ -433,7 +433,7 @@ namespace LANNOTRA
                        }
                        p.cmd = cmd;
 
-                       if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                       if (io.slotLocate >= 0 || io.isOffline == true)
                        {
                            ec = 15;
                        }
@@ -509,7 +509,7 @@ namespace LANNOTRA
                         }
                         p.cmd = cmd;
 
-                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                        if (io.slotLocate >= 0 || io.isOffline == true)
                         {
                             ec = 15;
                         }
@@ -588,7 +588,7 @@ namespace LANNOTRA
                        }
                        p.cmd = cmd;
 
-                       if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                       if (io.slotLocate >= 0 || io.isOffline == true)
                        {
                            ec = 15;
                        }
@@ -665,7 +665,7 @@ namespace LANNOTRA
                         }
                         p.cmd = cmd;
 
-                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                        if (io.slotLocate >= 0 || io.isOffline == true)
                         {
                             ec = 15;
                         }
@@ -736,7 +736,7 @@ namespace LANNOTRA
                        }
                        p.cmd = cmd;
 
-                       if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                       if (io.slotLocate >= 0 || io.isOffline == true)
                        {
                            ec = 15;
                        }
@@ -813,7 +813,7 @@ namespace LANNOTRA
                         }
                         p.cmd = cmd;
 
-                        if ((io.slotLocate >= 0 || io.isOffline == true) && io.module.remote8K == false)
+                        if (io.slotLocate >= 0 || io.isOffline == true)
                         {
                             ec = 15;
                         }
