@@ -264,6 +264,19 @@ namespace LANNOTRA.Tests
             }
         }
 
+
+        [Fact]
+        public void UIOConfigErrorReplyIsError12()
+        {
+            using (var s = new Stand("87041").Reply("$01S2U2", "?01"))
+            {
+                s.io.slotLocate = 2;
+                ushort config = 7;
+                Assert.Equal(12, GetUIOConfig(s.io, ref s.p, ref config, new byte[16]));
+                Assert.Equal(7, config);
+            }
+        }
+
         [Fact]
         public void DIShortCircuitAndAlarmConfigAreMasks()
         {
@@ -301,6 +314,41 @@ namespace LANNOTRA.Tests
                 Assert.Equal(new byte[] { 0, 1, 0 }, diBits);
                 Assert.Equal(0, ClearDIAlarmLatch(s.io, ref s.p));
                 Assert.Equal(new[] { "@01DI", "@01CA" }, s.Received);
+            }
+        }
+
+
+        [Fact]
+        public void PIRAndDIAlarmErrorRepliesAreError12AndLeaveTheValue()
+        {
+            // the stand-in answers ?01 to a command it has no line for, and nothing to @01AD05
+            using (var s = new Stand("87018R").Reply("@01AD05", ""))
+            {
+                short v = 7;
+                uint u = 7;
+                byte[] bits = new byte[3];
+                Assert.Equal(new short[] { 12, 12, 12, 12, 12, 12, 12, 12, 15 }, new[] {
+                    GetPIR_ONDelayTime(s.io, ref s.p, ref v), SetPIR_BuzzerMode(s.io, ref s.p, 1), GetPIR_BuzzerMode(s.io, ref s.p, ref v),
+                    Set_PIR_Sensitivity(s.io, ref s.p, 5), Get_PIR_Sensitivity(s.io, ref s.p, ref v),
+                    GetDIChShortCircuitAlarmConig(s.io, ref s.p, ref u, bits), SetDIChShortCircuitAlarmConig(s.io, ref s.p, 3),
+                    ReadDIShortCircuit(s.io, ref s.p, ref u, bits), SetDIChAlarmConig(s.io, ref s.p, 5) });
+                Assert.Equal(7, v);
+                Assert.Equal(7u, u);
+            }
+        }
+
+        [Fact]
+        public void DIAlarmStatusMasksAreHex()
+        {
+            using (var s = new Stand("87018R").Reply("@01DI", "!011050A"))
+            {
+                s.io.module.diCh = 4;
+                short status = 0;
+                uint shortAlarm = 0, diAlarm = 0;
+                byte[] shortBits = new byte[4], diBits = new byte[4];
+                Assert.Equal(0, ReadDIAlarmStatus(s.io, ref s.p, ref status, ref shortAlarm, ref diAlarm, shortBits, diBits));
+                Assert.Equal(new uint[] { 1, 5, 10 }, new[] { (uint)status, shortAlarm, diAlarm });
+                Assert.Equal(new byte[] { 0, 1, 0, 1 }, diBits);
             }
         }
 
@@ -521,6 +569,26 @@ namespace LANNOTRA.Tests
             }
         }
 
+
+        [Fact]
+        public void DIAlarmStatusOverModbusReturnsTheFirstFailedRead()
+        {
+            // the stand-in serves no function 70: an exception reply (16)
+            using (var s = Stand.Modbus("87018R", 2))
+            {
+                s.io.module.diCh = 3;
+                short status = 7;
+                uint a = 7, b = 7;
+                ModbusTool.ModbusCmdList.Add("87018R,DI_ALARM_ENABLE_STATUS,70,0x0105");
+                Assert.Equal(16, ReadDIAlarmStatus(s.io, ref s.p, ref status, ref a, ref b, new byte[3], new byte[3]));
+                ModbusTool.ModbusCmdList[0] = "87018R,DI_ALARM_MODE,70,0x0106";
+                s.Device.Coils[0x105] = true;
+                Assert.Equal(16, ReadDIAlarmStatus(s.io, ref s.p, ref status, ref a, ref b, new byte[3], new byte[3]));
+                Assert.Equal(new uint[] { 7, 7, 7 }, new[] { (uint)status, a, b });
+                Assert.Equal(new[] { "01 46 01 05 00 01", "01 01 01 05 00 01", "01 46 01 06 00 01" }, s.Received);
+            }
+        }
+
         [Fact]
         public void DIAlarmModeDOPWMModeAndFilterOverModbusTCP()
         {
@@ -616,6 +684,27 @@ namespace LANNOTRA.Tests
                     GetPIR_Luminance(s.io, ref s.p, ref lum), GetDIChAlarmConig(s.io, ref s.p, ref val, bits),
                     ReadDIAlarmStatus(s.io, ref s.p, ref status, ref shortAlarm, ref diAlarm, bits, bits),
                     GetDIConnection(s.io, ref s.p, ref delay), GetONDelayTime(s.io, ref s.p, ref delay) });
+                Assert.Empty(s.Received);
+            }
+        }
+
+
+        [Fact]
+        public void PIRAndDIAlarmCallsOfflineOnARemote8KModuleHaveNoStoredCommand()
+        {
+            using (var s = new Stand("87018R"))
+            {
+                s.io.isOffline = true;
+                s.io.module.remote8K = true;
+                short v = 7;
+                uint u = 7, a = 7, b = 7;
+                byte[] bits = new byte[3];
+                Assert.Equal(new short[] { 15, 15, 15, 15, 15, 15, 15, 15, 15 }, new[] {
+                    GetPIR_ONDelayTime(s.io, ref s.p, ref v), SetPIR_BuzzerMode(s.io, ref s.p, 1), GetPIR_BuzzerMode(s.io, ref s.p, ref v),
+                    Set_PIR_Sensitivity(s.io, ref s.p, 5), Get_PIR_Sensitivity(s.io, ref s.p, ref v),
+                    SetDIChShortCircuitAlarmConig(s.io, ref s.p, 3), GetDIChAlarmConig(s.io, ref s.p, ref u, bits),
+                    SetDIChAlarmConig(s.io, ref s.p, 5), ReadDIAlarmStatus(s.io, ref s.p, ref v, ref a, ref b, bits, bits) });
+                Assert.Equal(new uint[] { 7, 7, 7, 7 }, new[] { (uint)v, u, a, b });
                 Assert.Empty(s.Received);
             }
         }

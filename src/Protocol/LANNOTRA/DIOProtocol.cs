@@ -53,6 +53,7 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
+                        else ret = TErrorHandle.READ_GROUP_FAIL;
                     }
 
                     if (io.isOffline == false)
@@ -79,9 +80,8 @@ namespace LANNOTRA
                                 string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref i, cmdName, valueStr);
                             }
                         }
-
-                        if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     }
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
@@ -159,6 +159,7 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
+                        else ret = TErrorHandle.WRITE_GROUP_FAIL;
                     }
 
                     if (io.isOffline == false)
@@ -170,8 +171,8 @@ namespace LANNOTRA
                     {
                         p.responseTime = hostID;
                         p.rec = rs;
-                        if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     }
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
@@ -250,6 +251,7 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
+                        else ret = TErrorHandle.READ_GROUP_FAIL;
                     }
 
                     if (io.isOffline == false)
@@ -276,9 +278,8 @@ namespace LANNOTRA
                                 string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref i, cmdName, valueStr);
                             }
                         }
-
-                        if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     }
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
@@ -358,6 +359,7 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
+                        else ret = TErrorHandle.WRITE_GROUP_FAIL;
                     }
 
                     if (io.isOffline == false)
@@ -369,8 +371,8 @@ namespace LANNOTRA
                     {
                         p.responseTime = hostID;
                         p.rec = rs;
-                        if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     }
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
@@ -446,6 +448,7 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
+                        else ret = TErrorHandle.READ_GROUP_FAIL;
                     }
 
                     if (io.isOffline == false)
@@ -472,9 +475,8 @@ namespace LANNOTRA
                                 string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref i, cmdName, valueStr);
                             }
                         }
-
-                        if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     }
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
@@ -610,12 +612,13 @@ namespace LANNOTRA
             p.cmd = cmd1;
             ret = IOAPI.doDCONCmd(io, p, ref rec, cmd1, ref rs, ref hostID);
 
-            if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
+            if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
             {
                 UConfig = Convert.ToUInt16(rs.Substring(3), 16);
                 Protocol.toBinary(UConfig, 16, UBitArr);
                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
             }
+            else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;
             return ret;
         }
 
@@ -656,8 +659,8 @@ namespace LANNOTRA
                         p.rec = rs;
                         val = Convert.ToUInt32(rs.Substring(3, 2), 16);
                         Protocol.toBinary(val, io.module.diCh, bitArr);
-                        if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     }
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
@@ -729,6 +732,7 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
+                        else ret = TErrorHandle.WRITE_GROUP_FAIL;
                     }
 
                     if (io.isOffline == false)
@@ -740,8 +744,8 @@ namespace LANNOTRA
                     {
                         p.responseTime = hostID;
                         p.rec = rs;
-                        if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     }
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
@@ -814,6 +818,7 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
+                        else ret = TErrorHandle.READ_GROUP_FAIL;
                     }
 
                     if (io.isOffline == false)
@@ -917,6 +922,7 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
+                        else ret = TErrorHandle.WRITE_GROUP_FAIL;
                     }
 
                     if (io.isOffline == false)
@@ -929,7 +935,7 @@ namespace LANNOTRA
                         p.responseTime = hostID;
                         p.rec = rs;
                     }
-                    else if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   
+                    else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
@@ -1008,6 +1014,7 @@ namespace LANNOTRA
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
+                        else ret = TErrorHandle.READ_GROUP_FAIL;
                     }
 
                     if (io.isOffline == false)
@@ -1020,8 +1027,8 @@ namespace LANNOTRA
                         p.responseTime = hostID;
                         p.rec = rs;
                         alarmStatus = Convert.ToInt16(rs.Substring(3, 1));
-                        shortCircuitAlarm = Convert.ToUInt32(rs.Substring(4, 2));
-                        diAlarm = Convert.ToUInt32(rs.Substring(6, 2));
+                        shortCircuitAlarm = Convert.ToUInt32(rs.Substring(4, 2), 16);
+                        diAlarm = Convert.ToUInt32(rs.Substring(6, 2), 16);
                         Protocol.toBinary(shortCircuitAlarm, io.module.diCh, shortBitArr);
                         Protocol.toBinary(diAlarm, io.module.diCh, diBitArr);
 
@@ -1085,9 +1092,9 @@ namespace LANNOTRA
                                 readAddr = 0x106;
                             }
                             modeRet = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 1, 1, coilValue);
-                            alarmStatus = (short)(coilValue[0] + 1);
+                            if (modeRet == TErrorHandle.CALL_FUNCTION_SUCCESS) alarmStatus = (short)(coilValue[0] + 1);
+                            else ret = modeRet;
                         }
-                        ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                     }
 
                     p = new CmdDebug("");
@@ -1100,7 +1107,7 @@ namespace LANNOTRA
                         readAddr = 0x248;
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 3, 1, coilValue);
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 3, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         shortCircuitAlarm = coilValue[0];
@@ -1117,7 +1124,7 @@ namespace LANNOTRA
                         codeAddr = 01;
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 3, 1, coilValue);
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 3, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         diAlarm = coilValue[0];
@@ -1170,8 +1177,8 @@ namespace LANNOTRA
                             p.rec = rs;
                             val = Convert.ToUInt32(rs.Substring(3, 1));
                             Protocol.toBinary(val, io.module.diCh, bitArr);
-                            if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                         }
+                        else ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     }
                     break;
 
