@@ -654,6 +654,28 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void PWMDutyIsSentWithAPointInAnyCulture()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using (var s = Dcon("87088", 8, 8).Reply("$01C1D50.5", "!01"))
+                {
+                    Ok(SetPWMDuty(s.io, ref s.p, 1, 50.5f));
+                    Assert.Equal(new[] { "$01C1D50.5" }, s.Received);
+                }
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
+        public void ToByteRoundsTheBitCountUpToWholeBytes()
+        {
+            Assert.Equal(new short[] { 1, 1, 2, 2, 2, 3, 4 }, new[] { toByte(7), toByte(8), toByte(9), toByte(11), toByte(16), toByte(17), toByte(32) });
+        }
+
+        [Fact]
         public void PWMFrequencyIsSetAndRead()
         {
             using (var s = Dcon("87088", 8, 8).Reply("$01C0F001000", "!01").Reply("$01C0F", "!01002500"))

@@ -412,7 +412,7 @@ namespace LANNOTRA {
                 return 1;
 
             if (bitCnt % 8 != 0) {
-                return (short)((bitCnt + 4) / 8);
+                return (short)((bitCnt + 7) / 8);
             } else {
                 return (short)((bitCnt / 8));
             }
@@ -431,9 +431,9 @@ namespace LANNOTRA {
                     string cmd = string.Empty;
                     string rec = string.Empty;
                     if (io.module.moduleType == -1) {
-                        cmd = string.Format("${0:X2}C{1:X1}D{2:00.0}", io.netAddress, chIndex, duty);
+                        cmd = string.Format(Var.provider, "${0:X2}C{1:X1}D{2:00.0}", io.netAddress, chIndex, duty);
                     } else {
-                        cmd = string.Format("${0:X2}S{1:X1}C{2:X1}D{3:00.0}", io.netAddress, io.slotLocate, chIndex, duty);
+                        cmd = string.Format(Var.provider, "${0:X2}S{1:X1}C{2:X1}D{3:00.0}", io.netAddress, io.slotLocate, chIndex, duty);
                     }
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K) {
