@@ -392,6 +392,18 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void DIFilterTimeOfASlotModuleHasNoDCONCommand()
+        {
+            using (var s = new Stand("87018R").Slot(3, "SET_FILTER_WIDTH=7ESF0021F"))
+            {
+                s.io.module.moduleType = 0;
+                Assert.Equal(13, SetDIFIlterTime(s.io, ref s.p, 10));
+                Assert.Equal("7ESF0021F", s.Stored(3, "SET_FILTER_WIDTH"));
+                Assert.Empty(s.Received);
+            }
+        }
+
+        [Fact]
         public void StackLightDIFilterUsesItsTableLineOnly()
         {
             using (var s = Stand.Modbus("SL1", 2))

@@ -95,6 +95,7 @@ namespace LANNOTRA
                             err1 = ModFun.modWriteSingleCoil(io, ref p, addr1, false);
                         else
                             err1 = ModFun.modWriteSingleCoil(io, ref p, addr1, true);
+                        err = err1;
                     }
                     break;
                 default:
@@ -279,6 +280,11 @@ namespace LANNOTRA
                     if (io.module.moduleType == CIO.MODULE_TYPE.D2K_ASCII)
                     {
                         cmd = string.Format("~{0:X2}SF{1:X2}", io.netAddress, filterTime);
+                    }
+                    else
+                    {
+                        err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                        break;
                     }
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
