@@ -48,6 +48,19 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void PWMDIOStatusOverModbusReturnsAFailedPWMRead()
+        {
+            // the stand-in serves no function 70: an exception reply (16)
+            using (var s = Stand.Modbus("7088", 2))
+            {
+                s.io.module.pwmCh = s.io.module.diCh = 8;
+                ModbusTool.ModbusCmdList.Add("7088,PWM_ON_STATUS,70,0x0000");
+                Assert.Equal(16, GetPWMDIOStatus(s.io, ref s.p, new byte[8], new byte[8]));
+                Assert.Equal(new[] { "01 46 00 00 00 08" }, s.Received);
+            }
+        }
+
+        [Fact]
         public void DIEnableMaskIsHexAndDIConnectionIsOneDigit()
         {
             using (var s = new Stand("7088").Reply("$01D1A", "!01").Reply("$01D", "!011A")
@@ -118,6 +131,23 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, GetONDelayTime(s.io, ref s.p, ref delay));
                 Assert.Equal(300, delay);
                 Assert.Equal(new[] { "$01LC2C00C8", frame, frame, "$01LC3" }, s.Received);
+            }
+        }
+
+        [Fact]
+        public void ONDelayOfABinaryPIRIsKeptInTheSlotList()
+        {
+            const string frame = "A5 49 43 50 30 31 57 30 45 43 38 30 30";   // 200 ms
+            using (var s = new Stand("PIR130").Slot(1, "SET_POWERON_DELAY=24LC2C000021F").Reply(frame, "!01"))
+            {
+                short delay = 0;
+                Assert.Equal(0, SetONDelayTime(s.io, ref s.p, 200));
+                Assert.Equal("24LC2C00C821F", s.Stored(1, "SET_POWERON_DELAY"));
+                s.io.isOffline = true;
+                Assert.Equal(0, SetONDelayTime(s.io, ref s.p, 300));
+                Assert.Equal(0, GetONDelayTime(s.io, ref s.p, ref delay));
+                Assert.Equal(300, delay);
+                Assert.Equal(new[] { frame }, s.Received);
             }
         }
 

@@ -317,6 +317,7 @@ namespace LANNOTRA
                         Protocol.toBinary(val[0], io.module.pwmCh, pwmBitArr);
                     }
                 }
+                if (res != 0) return res;
 
                 //modbus cmd 
                 p = new CmdDebug("");
@@ -697,6 +698,7 @@ namespace LANNOTRA
                             cmdBuffer[10] = hex2ascii(bit1);
                             cmdBuffer[11] = hex2ascii(bit1000);
                             cmdBuffer[12] = hex2ascii(bit100);
+                            cmdFormat = string.Format("${0:X2}LC2C{1:X4}", io.netAddress, delayTime);   // the slot list keeps the text form
                         }
                         else
                         {
