@@ -810,6 +810,22 @@ namespace LANNOTRA.Tests
         // ---- bad replies and protocol labels ----
 
         [Fact]
+        public void PWMCallsOfflineOnARemote8KModuleHaveNoStoredCommand()
+        {
+            using (var s = Dcon("87088", 8, 8))
+            {
+                s.io.isOffline = true;
+                s.io.module.remote8K = true;
+                float duty = 7;
+                uint f = 7;
+                Assert.Equal(new short[] { 15, 15, 15, 15, 15 }, new[] { SetPWMDuty(s.io, ref s.p, 0, 50f), GetPWMDuty(s.io, ref s.p, 0, ref duty),
+                    SetPWMFrequency(s.io, ref s.p, 0, 1000), GetPWMFrequency(s.io, ref s.p, 0, ref f), SetPWMContinueMode(s.io, ref s.p, 0, 1) });
+                Assert.Equal(new object[] { 7f, 7u }, new object[] { duty, f });
+                Assert.Empty(s.Received);
+            }
+        }
+
+        [Fact]
         public void AReplyNotAsExpectedIsError12()
         {
             using (var s = Dcon("7055", 8, 8).Reply("@01", "?01").Reply("~014P", "?01")

@@ -265,6 +265,21 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void PWMAndPIRCallsTakeAnErrorReplyAsError12()
+        {
+            // the stand-in answers ?01 to a command it has no line for, and nothing to $01Y0
+            using (var s = new Stand("LC101").Reply("$01Y0", ""))
+            {
+                short v = 7;
+                Assert.Equal(new short[] { 12, 15, 12, 12, 12, 12, 12, 12, 12 }, new[] {
+                    SyncPWMStart(s.io, ref s.p, 1), SyncPWMStart(s.io, ref s.p, 0), SetDIConnection(s.io, ref s.p, 1),
+                    GetDIConnection(s.io, ref s.p, ref v), SetONDelayTime(s.io, ref s.p, 200), GetONDelayTime(s.io, ref s.p, ref v),
+                    SetPIR_Luminance(s.io, ref s.p, 50), GetPIR_Luminance(s.io, ref s.p, ref v), SetPIR_ONDelayTime(s.io, ref s.p, 10) });
+                Assert.Equal(7, v);
+            }
+        }
+
+        [Fact]
         public void PowerOnValueIsDisabledAndItsStatusRead()
         {
             using (var s = new Stand("87041").Reply("~01S25PC", "!01").Reply("~01S24PS", "!011"))
@@ -747,6 +762,15 @@ namespace LANNOTRA.Tests
                     SetDIChShortCircuitAlarmConig(s.io, ref s.p, 3), GetDIChAlarmConig(s.io, ref s.p, ref u, bits),
                     SetDIChAlarmConig(s.io, ref s.p, 5), ReadDIAlarmStatus(s.io, ref s.p, ref v, ref a, ref b, bits, bits) });
                 Assert.Equal(new uint[] { 7, 7, 7, 7 }, new[] { (uint)v, u, a, b });
+                // and the PWM, PIR, DI-alarm-mode and filter calls of the other files alike
+                byte g0 = 7, g1 = 7;
+                Assert.Equal(new short[] { 15, 15, 15, 15, 15, 15, 15, 15, 15, 15, 15, 15, 15 }, new[] {
+                    SavePWMConfig(s.io, ref s.p), SetDIConnection(s.io, ref s.p, 1), GetDIConnection(s.io, ref s.p, ref v),
+                    SetONDelayTime(s.io, ref s.p, 200), GetONDelayTime(s.io, ref s.p, ref v), SetPIR_Luminance(s.io, ref s.p, 50),
+                    GetPIR_Luminance(s.io, ref s.p, ref v), SetPIR_ONDelayTime(s.io, ref s.p, 10), SetDIAlarmMode(s.io, ref s.p, (byte)'M'),
+                    SetDOPWMMode(s.io, ref s.p, 2, 1), GetDOPWMMode(s.io, ref s.p, ref g0, ref g1), SetDIFIlterTime(s.io, ref s.p, 10),
+                    GetDIFIlterTime(s.io, ref s.p, ref v) });
+                Assert.Equal(new[] { 7, 7, 7 }, new int[] { v, g0, g1 });
                 Assert.Empty(s.Received);
             }
         }

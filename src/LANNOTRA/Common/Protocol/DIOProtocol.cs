@@ -450,6 +450,7 @@ namespace LANNOTRA {
                             err = Err.OK;
 
                     }
+                    else err = Err.OFFLINE_CMD_NOT_READY;
    
                     if (!io.isOffline) {
                         err = IOAPI.doDCONCmd(io, p
@@ -528,6 +529,7 @@ namespace LANNOTRA {
                         err = Err.OK;
                     }// end if
                 }
+                else err = Err.OFFLINE_CMD_NOT_READY;
 
                 if (!io.isOffline) {
                     err = IOAPI.doDCONCmd(io, p
@@ -622,6 +624,7 @@ namespace LANNOTRA {
                             err = Err.OK;
                         
                     }
+                    else err = Err.OFFLINE_CMD_NOT_READY;
                     
                     if (!io.isOffline) {
                         err = IOAPI.doDCONCmd(io, p
@@ -708,6 +711,7 @@ namespace LANNOTRA {
                         err = Err.OK;
                     }
                 }
+                else err = Err.OFFLINE_CMD_NOT_READY;
                 
                 if (!io.isOffline) {
                     err = IOAPI.doDCONCmd(io, p
@@ -803,6 +807,7 @@ namespace LANNOTRA {
                             err = Err.OK;
 
                     }
+                    else err = Err.OFFLINE_CMD_NOT_READY;
                     
                     if (!io.isOffline) {
                         err = IOAPI.doDCONCmd(io, p

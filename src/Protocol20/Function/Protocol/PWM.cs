@@ -50,7 +50,7 @@ namespace LANNOTRA
 						p.responseTime = responseTime;
 						p.rec = recFormat;
 					}
-					else
+					if (res == 0)
 					{
 						//module wdt timeout
 						if (recFormat[0] == '?')
@@ -161,6 +161,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -490,6 +491,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -498,11 +500,8 @@ namespace LANNOTRA
 				{
 					p.responseTime = responseTime;
 					p.rec = rec;
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -572,6 +571,7 @@ namespace LANNOTRA
 					}
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -595,12 +595,8 @@ namespace LANNOTRA
 
 						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
 					}
-
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -723,6 +719,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 					
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 
 				if (!io.isOffline)
 				{
@@ -741,11 +738,8 @@ namespace LANNOTRA
 				{
 					p.responseTime = responseTime;
 					p.rec = rec;
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 
 			}
 			//Modbus
@@ -816,6 +810,7 @@ namespace LANNOTRA
 					}
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -837,12 +832,8 @@ namespace LANNOTRA
 
 						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
 					}
-
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -909,6 +900,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -918,11 +910,8 @@ namespace LANNOTRA
 				{
 					p.responseTime = responseTime;
 					p.rec = rec;
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 
 
 			}
@@ -992,6 +981,7 @@ namespace LANNOTRA
 					}
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -1014,12 +1004,8 @@ namespace LANNOTRA
 
 						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
 					}
-
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -1087,6 +1073,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -1096,11 +1083,8 @@ namespace LANNOTRA
 				{
 					p.responseTime = responseTime;
 					p.rec = rec;
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 
 			}
 			//Modbus

@@ -42,6 +42,7 @@ namespace LANNOTRA
                             if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else err = 0;
                         }
+                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
                             err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
@@ -133,6 +134,7 @@ namespace LANNOTRA
                             if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else err = 0;
                         }
+                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
                             err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
@@ -203,6 +205,7 @@ namespace LANNOTRA
                                 err = 0;
                             }
                         }
+                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
                             err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
@@ -297,6 +300,7 @@ namespace LANNOTRA
                         if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         else err = 0;
                     }
+                    else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                     if (!io.isOffline)
                     {
                         err = IOAPI.doDCONCmd(io, p, ref to, cmd, ref rec, ref rt);
@@ -368,6 +372,7 @@ namespace LANNOTRA
                             err = 0;
                         }
                     }
+                    else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
 
                     if (!io.isOffline)
                     {
