@@ -773,6 +773,28 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void PWMDutyIsSentWithAPointInAnyCulture()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using (var s = Dcon("87088", 8, 8).Reply("$01C1D50.5", "!01"))
+                {
+                    Ok(SetPWMDuty(s.io, ref s.p, 1, 50.5f));
+                    Assert.Equal(new[] { "$01C1D50.5" }, s.Received);
+                }
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
+        public void ToByteRoundsTheBitCountUpToWholeBytes()
+        {
+            Assert.Equal(new short[] { 1, 1, 2, 2, 2, 3, 4 }, new[] { toByte(7), toByte(8), toByte(9), toByte(11), toByte(16), toByte(17), toByte(32) });
+        }
+
+        [Fact]
         public void PWMFrequencyIsSetAndRead()
         {
             using (var s = Dcon("87088", 8, 8).Reply("$01C0F001000", "!01").Reply("$01C0F", "!01002500"))
@@ -927,6 +949,22 @@ namespace LANNOTRA.Tests
         }
 
         // ---- bad replies and protocol labels ----
+
+        [Fact]
+        public void PWMCallsOfflineOnARemote8KModuleHaveNoStoredCommand()
+        {
+            using (var s = Dcon("87088", 8, 8))
+            {
+                s.io.isOffline = true;
+                s.io.module.remote8K = true;
+                float duty = 7;
+                uint f = 7;
+                Assert.Equal(new short[] { 15, 15, 15, 15, 15 }, new[] { SetPWMDuty(s.io, ref s.p, 0, 50f), GetPWMDuty(s.io, ref s.p, 0, ref duty),
+                    SetPWMFrequency(s.io, ref s.p, 0, 1000), GetPWMFrequency(s.io, ref s.p, 0, ref f), SetPWMContinueMode(s.io, ref s.p, 0, 1) });
+                Assert.Equal(new object[] { 7f, 7u }, new object[] { duty, f });
+                Assert.Empty(s.Received);
+            }
+        }
 
         [Fact]
         public void AReplyNotAsExpectedIsError12()

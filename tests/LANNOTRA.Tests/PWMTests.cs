@@ -48,6 +48,19 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void PWMDIOStatusOverModbusReturnsAFailedPWMRead()
+        {
+            // the stand-in serves no function 70: an exception reply (16)
+            using (var s = Stand.Modbus("7088", 2))
+            {
+                s.io.module.pwmCh = s.io.module.diCh = 8;
+                ModbusTool.ModbusCmdList.Add("7088,PWM_ON_STATUS,70,0x0000");
+                Assert.Equal(16, GetPWMDIOStatus(s.io, ref s.p, new byte[8], new byte[8]));
+                Assert.Equal(new[] { "01 46 00 00 00 08" }, s.Received);
+            }
+        }
+
+        [Fact]
         public void DIEnableMaskIsHexAndDIConnectionIsOneDigit()
         {
             using (var s = new Stand("7088").Reply("$01D1A", "!01").Reply("$01D", "!011A")
@@ -118,6 +131,23 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, GetONDelayTime(s.io, ref s.p, ref delay));
                 Assert.Equal(300, delay);
                 Assert.Equal(new[] { "$01LC2C00C8", frame, frame, "$01LC3" }, s.Received);
+            }
+        }
+
+        [Fact]
+        public void ONDelayOfABinaryPIRIsKeptInTheSlotList()
+        {
+            const string frame = "A5 49 43 50 30 31 57 30 45 43 38 30 30";   // 200 ms
+            using (var s = new Stand("PIR130").Slot(1, "SET_POWERON_DELAY=24LC2C000021F").Reply(frame, "!01"))
+            {
+                short delay = 0;
+                Assert.Equal(0, SetONDelayTime(s.io, ref s.p, 200));
+                Assert.Equal("24LC2C00C821F", s.Stored(1, "SET_POWERON_DELAY"));
+                s.io.isOffline = true;
+                Assert.Equal(0, SetONDelayTime(s.io, ref s.p, 300));
+                Assert.Equal(0, GetONDelayTime(s.io, ref s.p, ref delay));
+                Assert.Equal(300, delay);
+                Assert.Equal(new[] { frame }, s.Received);
             }
         }
 
@@ -267,6 +297,21 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void PWMAndPIRCallsTakeAnErrorReplyAsError12()
+        {
+            // the stand-in answers ?01 to a command it has no line for, and nothing to $01Y0
+            using (var s = new Stand("LC101").Reply("$01Y0", ""))
+            {
+                short v = 7;
+                Assert.Equal(new short[] { 12, 15, 12, 12, 12, 12, 12, 12, 12 }, new[] {
+                    SyncPWMStart(s.io, ref s.p, 1), SyncPWMStart(s.io, ref s.p, 0), SetDIConnection(s.io, ref s.p, 1),
+                    GetDIConnection(s.io, ref s.p, ref v), SetONDelayTime(s.io, ref s.p, 200), GetONDelayTime(s.io, ref s.p, ref v),
+                    SetPIR_Luminance(s.io, ref s.p, 50), GetPIR_Luminance(s.io, ref s.p, ref v), SetPIR_ONDelayTime(s.io, ref s.p, 10) });
+                Assert.Equal(7, v);
+            }
+        }
+
+        [Fact]
         public void PowerOnValueIsDisabledAndItsStatusRead()
         {
             using (var s = new Stand("87041").Reply("~01S25PC", "!01").Reply("~01S24PS", "!011"))
@@ -293,6 +338,19 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0x00F0, config);
                 Assert.Equal(new byte[] { 0, 0, 0, 0, 1, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0, 0 }, bits);
                 Assert.Equal(new[] { "#01S2U00F0", "$01S2U2" }, s.Received);
+            }
+        }
+
+
+        [Fact]
+        public void UIOConfigErrorReplyIsError12()
+        {
+            using (var s = new Stand("87041").Reply("$01S2U2", "?01"))
+            {
+                s.io.slotLocate = 2;
+                ushort config = 7;
+                Assert.Equal(12, GetUIOConfig(s.io, ref s.p, ref config, new byte[16]));
+                Assert.Equal(7, config);
             }
         }
 
@@ -336,6 +394,41 @@ namespace LANNOTRA.Tests
             }
         }
 
+
+        [Fact]
+        public void PIRAndDIAlarmErrorRepliesAreError12AndLeaveTheValue()
+        {
+            // the stand-in answers ?01 to a command it has no line for, and nothing to @01AD05
+            using (var s = new Stand("87018R").Reply("@01AD05", ""))
+            {
+                short v = 7;
+                uint u = 7;
+                byte[] bits = new byte[3];
+                Assert.Equal(new short[] { 12, 12, 12, 12, 12, 12, 12, 12, 15 }, new[] {
+                    GetPIR_ONDelayTime(s.io, ref s.p, ref v), SetPIR_BuzzerMode(s.io, ref s.p, 1), GetPIR_BuzzerMode(s.io, ref s.p, ref v),
+                    Set_PIR_Sensitivity(s.io, ref s.p, 5), Get_PIR_Sensitivity(s.io, ref s.p, ref v),
+                    GetDIChShortCircuitAlarmConig(s.io, ref s.p, ref u, bits), SetDIChShortCircuitAlarmConig(s.io, ref s.p, 3),
+                    ReadDIShortCircuit(s.io, ref s.p, ref u, bits), SetDIChAlarmConig(s.io, ref s.p, 5) });
+                Assert.Equal(7, v);
+                Assert.Equal(7u, u);
+            }
+        }
+
+        [Fact]
+        public void DIAlarmStatusMasksAreHex()
+        {
+            using (var s = new Stand("87018R").Reply("@01DI", "!011050A"))
+            {
+                s.io.module.diCh = 4;
+                short status = 0;
+                uint shortAlarm = 0, diAlarm = 0;
+                byte[] shortBits = new byte[4], diBits = new byte[4];
+                Assert.Equal(0, ReadDIAlarmStatus(s.io, ref s.p, ref status, ref shortAlarm, ref diAlarm, shortBits, diBits));
+                Assert.Equal(new uint[] { 1, 5, 10 }, new[] { (uint)status, shortAlarm, diAlarm });
+                Assert.Equal(new byte[] { 0, 1, 0, 1 }, diBits);
+            }
+        }
+
         [Fact]
         public void DIAlarmModeIsDisabledMomentaryOrLatched()
         {
@@ -372,6 +465,18 @@ namespace LANNOTRA.Tests
                 Assert.Equal(0, GetDIFIlterTime(s.io, ref s.p, ref time));
                 Assert.Equal(20, time);
                 Assert.Equal(new[] { "~01SF0A", "~01SF" }, s.Received);
+            }
+        }
+
+        [Fact]
+        public void DIFilterTimeOfASlotModuleHasNoDCONCommand()
+        {
+            using (var s = new Stand("87018R").Slot(3, "SET_FILTER_WIDTH=7ESF0021F"))
+            {
+                s.io.module.moduleType = 0;
+                Assert.Equal(13, SetDIFIlterTime(s.io, ref s.p, 10));
+                Assert.Equal("7ESF0021F", s.Stored(3, "SET_FILTER_WIDTH"));
+                Assert.Empty(s.Received);
             }
         }
 
@@ -553,6 +658,26 @@ namespace LANNOTRA.Tests
             }
         }
 
+
+        [Fact]
+        public void DIAlarmStatusOverModbusReturnsTheFirstFailedRead()
+        {
+            // the stand-in serves no function 70: an exception reply (16)
+            using (var s = Stand.Modbus("87018R", 2))
+            {
+                s.io.module.diCh = 3;
+                short status = 7;
+                uint a = 7, b = 7;
+                ModbusTool.ModbusCmdList.Add("87018R,DI_ALARM_ENABLE_STATUS,70,0x0105");
+                Assert.Equal(16, ReadDIAlarmStatus(s.io, ref s.p, ref status, ref a, ref b, new byte[3], new byte[3]));
+                ModbusTool.ModbusCmdList[0] = "87018R,DI_ALARM_MODE,70,0x0106";
+                s.Device.Coils[0x105] = true;
+                Assert.Equal(16, ReadDIAlarmStatus(s.io, ref s.p, ref status, ref a, ref b, new byte[3], new byte[3]));
+                Assert.Equal(new uint[] { 7, 7, 7 }, new[] { (uint)status, a, b });
+                Assert.Equal(new[] { "01 46 01 05 00 01", "01 01 01 05 00 01", "01 46 01 06 00 01" }, s.Received);
+            }
+        }
+
         [Fact]
         public void DIAlarmModeDOPWMModeAndFilterOverModbusTCP()
         {
@@ -669,6 +794,36 @@ namespace LANNOTRA.Tests
                     GetPIR_Luminance(s.io, ref s.p, ref lum), GetDIChAlarmConig(s.io, ref s.p, ref val, bits),
                     ReadDIAlarmStatus(s.io, ref s.p, ref status, ref shortAlarm, ref diAlarm, bits, bits),
                     GetDIConnection(s.io, ref s.p, ref delay), GetONDelayTime(s.io, ref s.p, ref delay) });
+                Assert.Empty(s.Received);
+            }
+        }
+
+
+        [Fact]
+        public void PIRAndDIAlarmCallsOfflineOnARemote8KModuleHaveNoStoredCommand()
+        {
+            using (var s = new Stand("87018R"))
+            {
+                s.io.isOffline = true;
+                s.io.module.remote8K = true;
+                short v = 7;
+                uint u = 7, a = 7, b = 7;
+                byte[] bits = new byte[3];
+                Assert.Equal(new short[] { 15, 15, 15, 15, 15, 15, 15, 15, 15 }, new[] {
+                    GetPIR_ONDelayTime(s.io, ref s.p, ref v), SetPIR_BuzzerMode(s.io, ref s.p, 1), GetPIR_BuzzerMode(s.io, ref s.p, ref v),
+                    Set_PIR_Sensitivity(s.io, ref s.p, 5), Get_PIR_Sensitivity(s.io, ref s.p, ref v),
+                    SetDIChShortCircuitAlarmConig(s.io, ref s.p, 3), GetDIChAlarmConig(s.io, ref s.p, ref u, bits),
+                    SetDIChAlarmConig(s.io, ref s.p, 5), ReadDIAlarmStatus(s.io, ref s.p, ref v, ref a, ref b, bits, bits) });
+                Assert.Equal(new uint[] { 7, 7, 7, 7 }, new[] { (uint)v, u, a, b });
+                // and the PWM, PIR, DI-alarm-mode and filter calls of the other files alike
+                byte g0 = 7, g1 = 7;
+                Assert.Equal(new short[] { 15, 15, 15, 15, 15, 15, 15, 15, 15, 15, 15, 15, 15 }, new[] {
+                    SavePWMConfig(s.io, ref s.p), SetDIConnection(s.io, ref s.p, 1), GetDIConnection(s.io, ref s.p, ref v),
+                    SetONDelayTime(s.io, ref s.p, 200), GetONDelayTime(s.io, ref s.p, ref v), SetPIR_Luminance(s.io, ref s.p, 50),
+                    GetPIR_Luminance(s.io, ref s.p, ref v), SetPIR_ONDelayTime(s.io, ref s.p, 10), SetDIAlarmMode(s.io, ref s.p, (byte)'M'),
+                    SetDOPWMMode(s.io, ref s.p, 2, 1), GetDOPWMMode(s.io, ref s.p, ref g0, ref g1), SetDIFIlterTime(s.io, ref s.p, 10),
+                    GetDIFIlterTime(s.io, ref s.p, ref v) });
+                Assert.Equal(new[] { 7, 7, 7 }, new int[] { v, g0, g1 });
                 Assert.Empty(s.Received);
             }
         }

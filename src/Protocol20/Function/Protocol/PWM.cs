@@ -50,7 +50,7 @@ namespace LANNOTRA
 						p.responseTime = responseTime;
 						p.rec = recFormat;
 					}
-					else
+					if (res == 0)
 					{
 						//module wdt timeout
 						if (recFormat[0] == '?')
@@ -161,6 +161,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -317,6 +318,7 @@ namespace LANNOTRA
                         Protocol.toBinary(val[0], io.module.pwmCh, pwmBitArr);
                     }
                 }
+                if (res != 0) return res;
 
                 //modbus cmd 
                 p = new CmdDebug("");
@@ -489,6 +491,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -497,11 +500,8 @@ namespace LANNOTRA
 				{
 					p.responseTime = responseTime;
 					p.rec = rec;
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -571,6 +571,7 @@ namespace LANNOTRA
 					}
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -594,12 +595,8 @@ namespace LANNOTRA
 
 						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
 					}
-
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -697,6 +694,7 @@ namespace LANNOTRA
                             cmdBuffer[10] = hex2ascii(bit1);
                             cmdBuffer[11] = hex2ascii(bit1000);
                             cmdBuffer[12] = hex2ascii(bit100);
+                            cmdFormat = string.Format("${0:X2}LC2C{1:X4}", io.netAddress, delayTime);   // the slot list keeps the text form
                         }
                         else
                         {
@@ -721,6 +719,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 					
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 
 				if (!io.isOffline)
 				{
@@ -739,11 +738,8 @@ namespace LANNOTRA
 				{
 					p.responseTime = responseTime;
 					p.rec = rec;
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 
 			}
 			//Modbus
@@ -814,6 +810,7 @@ namespace LANNOTRA
 					}
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -835,12 +832,8 @@ namespace LANNOTRA
 
 						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
 					}
-
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -907,6 +900,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -916,11 +910,8 @@ namespace LANNOTRA
 				{
 					p.responseTime = responseTime;
 					p.rec = rec;
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 
 
 			}
@@ -990,6 +981,7 @@ namespace LANNOTRA
 					}
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -1012,12 +1004,8 @@ namespace LANNOTRA
 
 						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
 					}
-
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -1085,6 +1073,7 @@ namespace LANNOTRA
 					else res = (short)RetCode.RetErr_OK;
 
 				}
+				else res = (short)RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -1094,11 +1083,8 @@ namespace LANNOTRA
 				{
 					p.responseTime = responseTime;
 					p.rec = rec;
-					if (rec[0] != '!')
-					{
-						res = (short)RetCode.RetErr_IllegalCmd;
-					}
 				}
+				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
 
 			}
 			//Modbus

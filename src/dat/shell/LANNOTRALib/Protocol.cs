@@ -42,6 +42,7 @@ namespace LANNOTRA
                             if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else err = 0;
                         }
+                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
                             err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
@@ -95,6 +96,7 @@ namespace LANNOTRA
                             err1 = ModFun.modWriteSingleCoil(io, ref p, addr1, false);
                         else
                             err1 = ModFun.modWriteSingleCoil(io, ref p, addr1, true);
+                        err = err1;
                     }
                     break;
                 default:
@@ -132,6 +134,7 @@ namespace LANNOTRA
                             if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else err = 0;
                         }
+                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
                             err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
@@ -202,6 +205,7 @@ namespace LANNOTRA
                                 err = 0;
                             }
                         }
+                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
                             err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
@@ -280,6 +284,11 @@ namespace LANNOTRA
                     {
                         cmd = string.Format("~{0:X2}SF{1:X2}", io.netAddress, filterTime);
                     }
+                    else
+                    {
+                        err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                        break;
+                    }
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
@@ -291,6 +300,7 @@ namespace LANNOTRA
                         if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         else err = 0;
                     }
+                    else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                     if (!io.isOffline)
                     {
                         err = IOAPI.doDCONCmd(io, p, ref to, cmd, ref rec, ref rt);
@@ -362,6 +372,7 @@ namespace LANNOTRA
                             err = 0;
                         }
                     }
+                    else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
 
                     if (!io.isOffline)
                     {
