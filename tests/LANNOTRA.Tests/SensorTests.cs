@@ -123,6 +123,8 @@ namespace LANNOTRA.Tests
                 s.io.isOffline = true;
                 Assert.Equal(15, AIProtocol.GetDL30xHumidityOffset(s.io, ref s.p, ref hum));
                 Assert.Equal(15, AIProtocol.SetCOOffset(s.io, ref s.p, 2));
+                s.io.module.remote8K = true;
+                Assert.Equal(15, AIProtocol.GetDL30xHumidityOffset(s.io, ref s.p, ref hum));
                 Assert.Equal(new[] { "@01HO", "@01TO-001.50" }, s.Received);
             }
         }
