@@ -44,6 +44,22 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void WriteAOSendsAPointInAnyCulture()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using (var s = Ao("7024U", 4).Reply("#011+05.000", ">"))
+                {
+                    Assert.Equal(0, AOProtocol.Write_AO(s.io, ref s.p, 1, 0, 5f, 0));
+                    Assert.Equal("#011+05.000", s.Received[0]);
+                }
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
         public void ExcitationIsWrittenAndRead()
         {
             using (var s = Ao("7016", 0).Reply("$017+05.000", "!01").Reply("$016", "!01+04.998"))

@@ -329,27 +329,27 @@ namespace LANNOTRA
                         {
                             case 1:
                                 if (limit >= 0)
-                                    limit1 = string.Format("+{0:0000.0}", limit);
+                                    limit1 = string.Format(Var.provider, "+{0:0000.0}", limit);
                                 else
-                                    limit1 = string.Format("{0:0000.0}", limit);
+                                    limit1 = string.Format(Var.provider, "{0:0000.0}", limit);
                                 break;
                             case 2:
                                 if (limit >= 0)
-                                    limit1 = string.Format("+{0:000.00}", limit);
+                                    limit1 = string.Format(Var.provider, "+{0:000.00}", limit);
                                 else
-                                    limit1 = string.Format("{0:000.00}", limit);
+                                    limit1 = string.Format(Var.provider, "{0:000.00}", limit);
                                 break;
                             case 3:
                                 if (limit >= 0)
-                                    limit1 = string.Format("+{0:00.000}", limit);
+                                    limit1 = string.Format(Var.provider, "+{0:00.000}", limit);
                                 else
-                                    limit1 = string.Format("{0:00.000}", limit);
+                                    limit1 = string.Format(Var.provider, "{0:00.000}", limit);
                                 break;
                             case 4:
                                 if (limit >= 0)
-                                    limit1 = string.Format("+{0:0.0000}", limit);
+                                    limit1 = string.Format(Var.provider, "+{0:0.0000}", limit);
                                 else
-                                    limit1 = string.Format("{0:0.0000}", limit);
+                                    limit1 = string.Format(Var.provider, "{0:0.0000}", limit);
                                 break;
                             default:
                                 return Var.ERR_AI_DISABLE;

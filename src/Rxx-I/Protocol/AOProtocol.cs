@@ -22,11 +22,11 @@ namespace LANNOTRA
                     {
                         if (fValue >= 0)
                         {
-                            fStr = string.Format("+{0:00.000}", fValue);
+                            fStr = string.Format(Var.provider, "+{0:00.000}", fValue);
                         }
                         else
                         {
-                            fStr = string.Format("{0:00.000}", fValue);
+                            fStr = string.Format(Var.provider, "{0:00.000}", fValue);
                         }
                         outputCmd = string.Format("#{0:X2}{1:X1}{2}", io.netAddress, chIndex, fStr);
                     }
@@ -36,11 +36,11 @@ namespace LANNOTRA
                         {
                             if (fValue >= 0)
                             {
-                                fStr = string.Format("+{0:00.000}", fValue);
+                                fStr = string.Format(Var.provider, "+{0:00.000}", fValue);
                             }
                             else
                             {
-                                fStr = string.Format("{0:00.000}", fValue);
+                                fStr = string.Format(Var.provider, "{0:00.000}", fValue);
                             }
                             outputCmd = string.Format("${0:X2}7{1}", io.netAddress, fStr);
                         }
@@ -56,15 +56,15 @@ namespace LANNOTRA
                                             case 0:
                                                 if (fValue >= 0)
                                                 {
-                                                    fStr = string.Format("+{0:00.000}", fValue);
+                                                    fStr = string.Format(Var.provider, "+{0:00.000}", fValue);
                                                 }
                                                 else
                                                 {
-                                                    fStr = string.Format("-{0:00.000}", Math.Abs(fValue));
+                                                    fStr = string.Format(Var.provider, "-{0:00.000}", Math.Abs(fValue));
                                                 }
                                                 break;
                                             case 1:
-                                                if (fValue >= 0) fStr = string.Format("+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
+                                                if (fValue >= 0) fStr = string.Format(Var.provider, "+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
                                                 break;
                                             case 2:
                                                 fStr = string.Format("{0:X4}", lValue);
@@ -77,11 +77,11 @@ namespace LANNOTRA
                                         switch (fmt)
                                         {
                                             case 0:
-                                                if (fValue >= 0) fStr = string.Format("+{0:00.000}", fValue); else fStr = string.Format("-{0:00.000}", Math.Abs(fValue));
+                                                if (fValue >= 0) fStr = string.Format(Var.provider, "+{0:00.000}", fValue); else fStr = string.Format("-{0:00.000}", Math.Abs(fValue));
                                                 outputCmd = string.Format("#{0:X2}{1:X1}{2}", io.netAddress, chIndex, fStr);
                                                 break;
                                             case 1:
-                                                if (fValue >= 0) fStr = string.Format("+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
+                                                if (fValue >= 0) fStr = string.Format(Var.provider, "+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
                                                 outputCmd = string.Format("#{0:X2}{1:X1}{2}", io.netAddress, chIndex, fStr);
                                                 break;
                                             case 2:
@@ -93,11 +93,11 @@ namespace LANNOTRA
                                     {
                                         if (fValue >= 0)
                                         {
-                                            fStr = string.Format("+{0:00.000}", fValue);
+                                            fStr = string.Format(Var.provider, "+{0:00.000}", fValue);
                                         }
                                         else
                                         {
-                                            fStr = string.Format("-{0:00.000}", Math.Abs(fValue));
+                                            fStr = string.Format(Var.provider, "-{0:00.000}", Math.Abs(fValue));
                                         }
                                         outputCmd = string.Format("#{0:X2}{1:X1}{2}", io.netAddress, chIndex, fStr);
                                     }
@@ -109,25 +109,25 @@ namespace LANNOTRA
                                         case 0:
                                             if (io.module.ID.IndexOf("7028C") >= 0)
                                             {
-                                                fStr = string.Format("+{0:00.000}", fValue);
+                                                fStr = string.Format(Var.provider, "+{0:00.000}", fValue);
                                                 outputCmd = string.Format("#{0:X2}{1:X1}{2}", io.netAddress, chIndex, fStr);
                                             }
                                             else
                                             {
                                                 if (io.module.ID.IndexOf("22") >= 0 || io.module.ID == "87026") //22bit AO, now support 87026
                                                 {
-                                                    fStr = string.Format("{0:00.000}", fValue);
+                                                    fStr = string.Format(Var.provider, "{0:00.000}", fValue);
                                                     outputCmd = string.Format("#{0:X2}{1:X1}{2}", io.netAddress, chIndex, fStr);
                                                 }
                                                 else
                                                 {
-                                                    if (fValue >= 0) fStr = string.Format("+{0:00.000}", fValue); else fStr = string.Format("-{0:00.000}", Math.Abs(fValue));
+                                                    if (fValue >= 0) fStr = string.Format(Var.provider, "+{0:00.000}", fValue); else fStr = string.Format("-{0:00.000}", Math.Abs(fValue));
                                                     outputCmd = string.Format("#{0:X2}{1:X1}{2}", io.netAddress, chIndex, fStr);
                                                 }
                                             }
                                             break;
                                         case 1:
-                                            if (fValue >= 0) fStr = string.Format("+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
+                                            if (fValue >= 0) fStr = string.Format(Var.provider, "+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
                                             outputCmd = string.Format("#{0:X2}{1:X1}{2}", io.netAddress, chIndex, fStr);
                                             break;
                                         case 2:
@@ -144,11 +144,11 @@ namespace LANNOTRA
                                         switch (fmt)
                                         {
                                             case 0:
-                                                fStr = string.Format("{0:00.000}", fValue);
+                                                fStr = string.Format(Var.provider, "{0:00.000}", fValue);
                                                 outputCmd = string.Format("#{0:X2}{1}", io.netAddress, fStr);
                                                 break;
                                             case 1:
-                                                if (fValue >= 0) fStr = string.Format("+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
+                                                if (fValue >= 0) fStr = string.Format(Var.provider, "+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
                                                 outputCmd = string.Format("#{0:X2}{1}", io.netAddress, fStr);
                                                 break;
                                             case 2:
@@ -161,11 +161,11 @@ namespace LANNOTRA
                                         switch (fmt)
                                         {
                                             case 0:
-                                                if (fValue >= 0) fStr = string.Format("+{0:00.000}", fValue); else fStr = string.Format("-{0:00.000}", Math.Abs(fValue));
+                                                if (fValue >= 0) fStr = string.Format(Var.provider, "+{0:00.000}", fValue); else fStr = string.Format("-{0:00.000}", Math.Abs(fValue));
                                                 outputCmd = string.Format("#{0:X2}0{1}", io.netAddress, fStr);
                                                 break;
                                             case 1:
-                                                if (fValue >= 0) fStr = string.Format("+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
+                                                if (fValue >= 0) fStr = string.Format(Var.provider, "+{0:000.00}", fValue); else fStr = string.Format("-{0:000.00}", Math.Abs(fValue));
                                                 outputCmd = string.Format("#{0:X2}0{1}", io.netAddress, fStr);
                                                 break;
                                             case 2:
@@ -184,11 +184,11 @@ namespace LANNOTRA
                 {
                     if (fValue >= 0)
                     {
-                        fStr = string.Format("+{0:00.000}", fValue);
+                        fStr = string.Format(Var.provider, "+{0:00.000}", fValue);
                     }
                     else
                     {
-                        fStr = string.Format("-{0:00.000}", Math.Abs(fValue));
+                        fStr = string.Format(Var.provider, "-{0:00.000}", Math.Abs(fValue));
                     }
                     outputCmd = string.Format("#{0:X2}S{1:X1}C{2:X1}{3}", io.netAddress, io.slotLocate, chIndex, fStr);
                 }
@@ -628,7 +628,7 @@ namespace LANNOTRA
                     string cmdStr = string.Empty;
                     if (io.module.ID.IndexOf("7016") >= 0)
                     {
-                        if (fValue >= 0) cmdStr = string.Format("{0:X1}+{1:00.000}", chIndex, fValue); else cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
+                        if (fValue >= 0) cmdStr = string.Format(Var.provider, "{0:X1}+{1:00.000}", chIndex, fValue); else cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
                     }
                     else
                     {
@@ -642,15 +642,15 @@ namespace LANNOTRA
                                     case 0:
                                         if (io.module.ID.IndexOf("22") >= 0 || io.module.ID == "87026")//22bit AO
                                         {
-                                            cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
+                                            cmdStr = string.Format(Var.provider, "{0:X1}{1:00.000}", chIndex, fValue);
                                         }
                                         else
                                         {
-                                            if (fValue >= 0) cmdStr = string.Format("{0:X1}+{1:00.000}", chIndex, fValue); else cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
+                                            if (fValue >= 0) cmdStr = string.Format(Var.provider, "{0:X1}+{1:00.000}", chIndex, fValue); else cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
                                         }
                                         break;
                                     case 1:
-                                        cmdStr = string.Format("{0:X1}+{1:000.00}", chIndex, fValue);
+                                        cmdStr = string.Format(Var.provider, "{0:X1}+{1:000.00}", chIndex, fValue);
                                         break;
                                     case 2:
                                         if (io.module.ID == "87028C" || io.module.ID == "87024C")//22bit AO & 4mA-20mA
@@ -677,22 +677,22 @@ namespace LANNOTRA
                                     case 0:
                                         if (io.module.ID == "7021")
                                         {
-                                            cmdStr = string.Format("{0:00.000}", fValue);
+                                            cmdStr = string.Format(Var.provider, "{0:00.000}", fValue);
                                         }
                                         else if (io.module.ID == "7021A")
                                         {
-                                            if (fValue >= 0) cmdStr = string.Format("+{0:00.000}", fValue); else cmdStr = string.Format("{0:00.000}", fValue);
+                                            if (fValue >= 0) cmdStr = string.Format(Var.provider, "+{0:00.000}", fValue); else cmdStr = string.Format("{0:00.000}", fValue);
                                         }
                                         else if (io.module.ID == "LC221" || io.module.ID == "tDA1P1R1")
                                         {
-                                            cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
+                                            cmdStr = string.Format(Var.provider, "{0:X1}{1:00.000}", chIndex, fValue);
                                         }
                                         break;
                                     case 1:
                                         if (io.module.ID == "LC221" || io.module.ID == "tDA1P1R1")
-                                            cmdStr = string.Format("{0:X1}+{1:000.00}", chIndex, fValue);
+                                            cmdStr = string.Format(Var.provider, "{0:X1}+{1:000.00}", chIndex, fValue);
                                         else
-                                            cmdStr = string.Format("+{0:000.00}", fValue);
+                                            cmdStr = string.Format(Var.provider, "+{0:000.00}", fValue);
                                         break;
                                     case 2:
                                         if (io.module.ID == "LC221" || io.module.ID == "tDA1P1R1")
@@ -1060,15 +1060,15 @@ namespace LANNOTRA
                                 case 0:
                                     if (io.module.ID.IndexOf("22") >= 0 || io.module.ID == "87026")//22bit AO
                                     {
-                                        cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
+                                        cmdStr = string.Format(Var.provider, "{0:X1}{1:00.000}", chIndex, fValue);
                                     }
                                     else
                                     {
-                                        if (fValue >= 0) cmdStr = string.Format("{0:X1}+{1:00.000}", chIndex, fValue); else cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
+                                        if (fValue >= 0) cmdStr = string.Format(Var.provider, "{0:X1}+{1:00.000}", chIndex, fValue); else cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
                                     }
                                     break;
                                 case 1:
-                                    cmdStr = string.Format("{0:X1}+{1:000.00}", chIndex, fValue);
+                                    cmdStr = string.Format(Var.provider, "{0:X1}+{1:000.00}", chIndex, fValue);
                                     break;
                                 case 2:
                                     if (io.module.ID == "87028C")//22bit AO
@@ -1090,22 +1090,22 @@ namespace LANNOTRA
                                 case 0:
                                     if (io.module.ID == "7021")
                                     {
-                                        cmdStr = string.Format("{0:00.000}", fValue);
+                                        cmdStr = string.Format(Var.provider, "{0:00.000}", fValue);
                                     }
                                     else if (io.module.ID == "7021A")
                                     {
-                                        if (fValue >= 0) cmdStr = string.Format("+{0:00.000}", fValue); else cmdStr = string.Format("{0:00.000}", fValue);
+                                        if (fValue >= 0) cmdStr = string.Format(Var.provider, "+{0:00.000}", fValue); else cmdStr = string.Format("{0:00.000}", fValue);
                                     }
                                     else if (io.module.ID == "LC221" || io.module.ID == "tDA1P1R1")
                                     {
-                                        cmdStr = string.Format("{0:X1}{1:00.000}", chIndex, fValue);
+                                        cmdStr = string.Format(Var.provider, "{0:X1}{1:00.000}", chIndex, fValue);
                                     }
                                     break;
                                 case 1:
                                     if (io.module.ID == "LC221" || io.module.ID == "tDA1P1R1")
-                                        cmdStr = string.Format("{0:X1}+{1:000.00}", chIndex, fValue);
+                                        cmdStr = string.Format(Var.provider, "{0:X1}+{1:000.00}", chIndex, fValue);
                                     else
-                                        cmdStr = string.Format("+{0:000.00}", fValue);
+                                        cmdStr = string.Format(Var.provider, "+{0:000.00}", fValue);
                                     break;
                                 case 2:
                                     if (io.module.ID == "LC221" || io.module.ID == "tDA1P1R1")

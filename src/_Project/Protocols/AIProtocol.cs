@@ -469,27 +469,27 @@ namespace LANNOTRA
                             {
                                 case 1:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format("+{0:0000.0}", limit);
+                                        respStr = String.Format(Var.provider, "+{0:0000.0}", limit);
                                     else
-                                        respStr = String.Format("-{0:0000.0}", Math.Abs(limit));
+                                        respStr = String.Format(Var.provider, "-{0:0000.0}", Math.Abs(limit));
                                     break;
                                 case 2:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format("+{0:000.00}", limit);
+                                        respStr = String.Format(Var.provider, "+{0:000.00}", limit);
                                     else
-                                        respStr = String.Format("-{0:000.00}", Math.Abs(limit));
+                                        respStr = String.Format(Var.provider, "-{0:000.00}", Math.Abs(limit));
                                     break;
                                 case 3:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format("+{0:00.000}", limit);
+                                        respStr = String.Format(Var.provider, "+{0:00.000}", limit);
                                     else
-                                        respStr = String.Format("-{0:00.000}", Math.Abs(limit));
+                                        respStr = String.Format(Var.provider, "-{0:00.000}", Math.Abs(limit));
                                     break;
                                 case 4:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format("+{0:0.0000}", limit);
+                                        respStr = String.Format(Var.provider, "+{0:0.0000}", limit);
                                     else
-                                        respStr = String.Format("-{0:0.0000}", Math.Abs(limit));
+                                        respStr = String.Format(Var.provider, "-{0:0.0000}", Math.Abs(limit));
                                     break;
                                 default:
                                     return (Int16)SET_ERROR.SET_WRONG_DATA;
@@ -624,7 +624,7 @@ namespace LANNOTRA
                             {
                                 if (chIndex == 0 || chIndex == 1)
                                 {
-                                    respStr = String.Format("+{0:00000.}", limit);
+                                    respStr = String.Format(Var.provider, "+{0:00000.}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
                                         cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
                                     else
@@ -633,9 +633,9 @@ namespace LANNOTRA
                                 else
                                 {
                                     if (limit >= 0)
-                                        respStr = String.Format("+{0:000.00}", limit);
+                                        respStr = String.Format(Var.provider, "+{0:000.00}", limit);
                                     else
-                                        respStr = String.Format("{0:000.00}", limit);
+                                        respStr = String.Format(Var.provider, "{0:000.00}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
                                         cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
                                     else
@@ -646,7 +646,7 @@ namespace LANNOTRA
                             {
                                 if (chIndex == 0)
                                 {
-                                    respStr = String.Format("+{0:00000.}", limit);
+                                    respStr = String.Format(Var.provider, "+{0:00000.}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
                                         cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
                                     else
@@ -655,9 +655,9 @@ namespace LANNOTRA
                                 else
                                 {
                                     if (limit >= 0)
-                                        respStr = String.Format("+{0:000.00}", limit);
+                                        respStr = String.Format(Var.provider, "+{0:000.00}", limit);
                                     else
-                                        respStr = String.Format("{0:000.00}", limit);
+                                        respStr = String.Format(Var.provider, "{0:000.00}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
                                         cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
                                     else

@@ -114,56 +114,56 @@ namespace LANNOTRA
             {
                 case 1:
                     if (fSourceLow >= 0)
-                        strLow = string.Format("+{0:0000.0}", fSourceLow);
+                        strLow = string.Format(Var.provider, "+{0:0000.0}", fSourceLow);
                     else
-                        strLow = string.Format("{0:0000.0}", fSourceLow);
+                        strLow = string.Format(Var.provider, "{0:0000.0}", fSourceLow);
 
                     if (fSourceHigh >= 0)
-                        strHigh = string.Format("+{0:0000.0}", fSourceHigh);
+                        strHigh = string.Format(Var.provider, "+{0:0000.0}", fSourceHigh);
                     else
-                        strHigh = string.Format("{0:0000.0}", fSourceHigh);
+                        strHigh = string.Format(Var.provider, "{0:0000.0}", fSourceHigh);
 
                     sendStr = strLow + strHigh;
 
                     break;
                 case 2:
                     if (fSourceLow >= 0)
-                        strLow = string.Format("+{0:000.00}", fSourceLow);
+                        strLow = string.Format(Var.provider, "+{0:000.00}", fSourceLow);
                     else
-                        strLow = string.Format("{0:000.00}", fSourceLow);
+                        strLow = string.Format(Var.provider, "{0:000.00}", fSourceLow);
 
                     if (fSourceHigh >= 0)
-                        strHigh = string.Format("+{0:000.00}", fSourceHigh);
+                        strHigh = string.Format(Var.provider, "+{0:000.00}", fSourceHigh);
                     else
-                        strHigh = string.Format("{0:000.00}", fSourceHigh);
+                        strHigh = string.Format(Var.provider, "{0:000.00}", fSourceHigh);
 
                     sendStr = strLow + strHigh;
 
                     break;
                 case 3:
                     if (fSourceLow >= 0)
-                        strLow = string.Format("+{0:00.000}", fSourceLow);
+                        strLow = string.Format(Var.provider, "+{0:00.000}", fSourceLow);
                     else
-                        strLow = string.Format("{0:00.000}", fSourceLow);
+                        strLow = string.Format(Var.provider, "{0:00.000}", fSourceLow);
 
                     if (fSourceHigh >= 0)
-                        strHigh = string.Format("+{0:00.000}", fSourceHigh);
+                        strHigh = string.Format(Var.provider, "+{0:00.000}", fSourceHigh);
                     else
-                        strHigh = string.Format("{0:00.000}", fSourceHigh);
+                        strHigh = string.Format(Var.provider, "{0:00.000}", fSourceHigh);
 
                     sendStr = strLow + strHigh;
 
                     break;
                 case 4:
                     if (fSourceLow >= 0)
-                        strLow = string.Format("+{0:0.0000}", fSourceLow);
+                        strLow = string.Format(Var.provider, "+{0:0.0000}", fSourceLow);
                     else
-                        strLow = string.Format("{0:0.0000}", fSourceLow);
+                        strLow = string.Format(Var.provider, "{0:0.0000}", fSourceLow);
 
                     if (fSourceHigh >= 0)
-                        strHigh = string.Format("+{0:0.0000}", fSourceHigh);
+                        strHigh = string.Format(Var.provider, "+{0:0.0000}", fSourceHigh);
                     else
-                        strHigh = string.Format("{0:0.0000}", fSourceHigh);
+                        strHigh = string.Format(Var.provider, "{0:0.0000}", fSourceHigh);
 
                     sendStr = strLow + strHigh;
 
@@ -184,30 +184,30 @@ namespace LANNOTRA
             if (absTargetLow >= 1000)
             {
                 if (fTargetLow >= 0)
-                    sendStrSource = string.Format("+{0:0000.0}", fTargetLow);
+                    sendStrSource = string.Format(Var.provider, "+{0:0000.0}", fTargetLow);
                 else
-                    sendStrSource = string.Format("{0:0000.0}", fTargetLow);
+                    sendStrSource = string.Format(Var.provider, "{0:0000.0}", fTargetLow);
             }
             else if (absTargetLow >= 100)
             {
                 if (fTargetLow >= 0)
-                    sendStrSource = string.Format("+{0:000.00}", fTargetLow);
+                    sendStrSource = string.Format(Var.provider, "+{0:000.00}", fTargetLow);
                 else
-                    sendStrSource = string.Format("{0:000.00}", fTargetLow);
+                    sendStrSource = string.Format(Var.provider, "{0:000.00}", fTargetLow);
             }
             else if (absTargetLow >= 10)
             {
                 if (fTargetLow >= 0)
-                    sendStrSource = string.Format("+{0:00.000}", fTargetLow);
+                    sendStrSource = string.Format(Var.provider, "+{0:00.000}", fTargetLow);
                 else
-                    sendStrSource = string.Format("{0:00.000}", fTargetLow);
+                    sendStrSource = string.Format(Var.provider, "{0:00.000}", fTargetLow);
             }
             else if (absTargetLow >= 0)
             {
                 if (fTargetLow >= 0)
-                    sendStrSource = string.Format("+{0:0.0000}", fTargetLow);
+                    sendStrSource = string.Format(Var.provider, "+{0:0.0000}", fTargetLow);
                 else
-                    sendStrSource = string.Format("{0:0.0000}", fTargetLow);
+                    sendStrSource = string.Format(Var.provider, "{0:0.0000}", fTargetLow);
             }
 
             float absTargetHigh = Math.Abs(fTargetHigh);
@@ -222,30 +222,30 @@ namespace LANNOTRA
             if (absTargetHigh >= 1000)
             {
                 if (fTargetHigh >= 0)
-                    sendStrTarget = string.Format("+{0:0000.0}", fTargetHigh);
+                    sendStrTarget = string.Format(Var.provider, "+{0:0000.0}", fTargetHigh);
                 else
-                    sendStrTarget = string.Format("{0:0000.0}", fTargetHigh);
+                    sendStrTarget = string.Format(Var.provider, "{0:0000.0}", fTargetHigh);
             }
             else if (absTargetHigh >= 100)
             {
                 if (fTargetHigh >= 0)
-                    sendStrTarget = string.Format("+{0:000.00}", fTargetHigh);
+                    sendStrTarget = string.Format(Var.provider, "+{0:000.00}", fTargetHigh);
                 else
-                    sendStrTarget = string.Format("{0:000.00}", fTargetHigh);
+                    sendStrTarget = string.Format(Var.provider, "{0:000.00}", fTargetHigh);
             }
             else if (absTargetHigh >= 10)
             {
                 if (fTargetHigh >= 0)
-                    sendStrTarget = string.Format("+{0:00.000}", fTargetHigh);
+                    sendStrTarget = string.Format(Var.provider, "+{0:00.000}", fTargetHigh);
                 else
-                    sendStrTarget = string.Format("{0:00.000}", fTargetHigh);
+                    sendStrTarget = string.Format(Var.provider, "{0:00.000}", fTargetHigh);
             }
             else if (absTargetHigh >= 0)
             {
                 if (fTargetHigh >= 0)
-                    sendStrTarget = string.Format("+{0:0.0000}", fTargetHigh);
+                    sendStrTarget = string.Format(Var.provider, "+{0:0.0000}", fTargetHigh);
                 else
-                    sendStrTarget = string.Format("{0:0.0000}", fTargetHigh);
+                    sendStrTarget = string.Format(Var.provider, "{0:0.0000}", fTargetHigh);
             }
 
 

@@ -881,27 +881,27 @@ namespace LANNOTRA
             {
                 case 1:
                     if (limit >= 0)
-                        limitStr = string.Format("+{0:0000.0}", Math.Abs(limit));
+                        limitStr = string.Format(Var.provider, "+{0:0000.0}", Math.Abs(limit));
                     else
-                        limitStr = string.Format("-{0:0000.0}", Math.Abs(limit));
+                        limitStr = string.Format(Var.provider, "-{0:0000.0}", Math.Abs(limit));
                     break;
                 case 2:
                     if (limit >= 0)
-                        limitStr = string.Format("+{0:000.00}", Math.Abs(limit));
+                        limitStr = string.Format(Var.provider, "+{0:000.00}", Math.Abs(limit));
                     else
-                        limitStr = string.Format("-{0:000.00}", Math.Abs(limit));
+                        limitStr = string.Format(Var.provider, "-{0:000.00}", Math.Abs(limit));
                     break;
                 case 3:
                     if (limit >= 0)
-                        limitStr = string.Format("+{0:00.000}", Math.Abs(limit));
+                        limitStr = string.Format(Var.provider, "+{0:00.000}", Math.Abs(limit));
                     else
-                        limitStr = string.Format("-{0:00.000}", Math.Abs(limit));
+                        limitStr = string.Format(Var.provider, "-{0:00.000}", Math.Abs(limit));
                     break;
                 case 4:
                     if (limit >= 0)
-                        limitStr = string.Format("+{0:0.0000}", Math.Abs(limit));
+                        limitStr = string.Format(Var.provider, "+{0:0.0000}", Math.Abs(limit));
                     else
-                        limitStr = string.Format("-{0:0.0000}", Math.Abs(limit));
+                        limitStr = string.Format(Var.provider, "-{0:0.0000}", Math.Abs(limit));
                     break;
                 default:
                     break;
