@@ -221,6 +221,8 @@ namespace LANNOTRA
 					else
 						linestr = string.Format("~{0:X2}3{1}{2:X2}", io.netAddress, wdtEnable, wdtTime);
 				}
+				else
+					return 13;
 				p.cmd = linestr;
 				if( (io.slotLocate>=0 || io.isOffline) && !io.module.remote8K ) {
 					int len=-1;
@@ -683,6 +685,8 @@ namespace LANNOTRA
 			{
 				linestr = string.Format("~{0:X2}D{1:X2}", io.netAddress, dioconfig);
 			}
+			else
+				return 13;
 
 			p.cmd = linestr;
 			if( (io.slotLocate>=0 || io.isOffline) && !io.module.remote8K ) {

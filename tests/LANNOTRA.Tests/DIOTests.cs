@@ -922,6 +922,18 @@ namespace LANNOTRA.Tests
         }
 
         [Fact]
+        public void WDTTimerOfASlotModuleHasNoDCONCommand()
+        {
+            using (var s = Dcon("87057", 8, 8).Slot(2, "SET_WDT_STATUS_TIMER=7E31FF21F"))
+            {
+                s.io.module.moduleType = 0;
+                Assert.Equal(13, SetWDTTimer(s.io, ref s.p, 100, 1));
+                Assert.Equal("7E31FF21F", s.Stored(2, "SET_WDT_STATUS_TIMER"));
+                Assert.Empty(s.Received);
+            }
+        }
+
+        [Fact]
         public void OfflinePWMSettingsComeFromTheSlotListAndOnlineReadsUpdateIt()
         {
             using (var s = Dcon("87088", 8, 8).Slot(1, "CH0_PWM_DUTY=24C0D00.021F", "CH0_PWM_FREQUENCY=24C0F00000021F", "CH0_PWM_PULSEMODE=24C0M021F"))
