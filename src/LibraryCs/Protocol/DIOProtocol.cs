@@ -696,12 +696,8 @@ namespace LANNOTRA
                         err = RetCode.Ok;
                         if (config == 1)
                         {
-                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 01", io.netAddress, coilAddr, chIndex + 160);
-                            writeBuf = Protocol.ModbusStrToByte(p.cmd);
-                            err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
-                            p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
-                            if (err == RetCode.Ok && readBuf[3] == 0)
+                            err = ModFun.modReadCoils(io, ref p, coilAddr, (UInt16)(0x3A0 + chIndex), 1, 1, buf);
+                            if (err == RetCode.Ok && buf[0] == 0)
                                 config = 2;
                         }
                     }
