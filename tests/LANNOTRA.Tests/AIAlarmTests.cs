@@ -221,9 +221,7 @@ namespace LANNOTRA.Tests
         [Fact]
         public void SimpleAndLinearAlarmLimitsAreSentWithAPointInAnyCulture()
         {
-            var culture = System.Globalization.CultureInfo.CurrentCulture;
-            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-            try
+            Stand.InCulture("de-DE", () =>
             {
                 using (var s = new Stand("7012").Reply("@01HI+05.000", "!01").Reply("@01LO+2.5000", "!01"))
                 {
@@ -231,8 +229,7 @@ namespace LANNOTRA.Tests
                     Assert.Equal(0, AIProtocol.SetLinearAI_AlarmLimit(s.io, ref s.p, 0, 2.5f));
                     Assert.Equal(new[] { "@01HI+05.000", "@01LO+2.5000" }, s.Received);
                 }
-            }
-            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            });
         }
 
         [Fact]

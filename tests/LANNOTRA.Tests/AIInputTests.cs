@@ -679,17 +679,14 @@ namespace LANNOTRA.Tests
         [Fact]
         public void LinearMapIsSentWithAPointInAnyCulture()
         {
-            var culture = System.Globalization.CultureInfo.CurrentCulture;
-            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-            try
+            Stand.InCulture("de-DE", () =>
             {
                 using (var s = new Stand("7017").Reply("@016-10.000+10.000", "!01").Reply("@017+0.0000+100.00", "!01"))
                 {
                     Assert.Equal(0, AIProtocol.SetLinearMapConfig(s.io, ref s.p, 8, 0, -10f, 10f, 0f, 100f));
                     Assert.Equal(new[] { "@016-10.000+10.000", "@017+0.0000+100.00" }, s.Received);
                 }
-            }
-            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            });
         }
 
         [Fact]

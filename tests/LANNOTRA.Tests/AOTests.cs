@@ -46,17 +46,14 @@ namespace LANNOTRA.Tests
         [Fact]
         public void WriteAOSendsAPointInAnyCulture()
         {
-            var culture = System.Globalization.CultureInfo.CurrentCulture;
-            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-            try
+            Stand.InCulture("de-DE", () =>
             {
                 using (var s = Ao("7024U", 4).Reply("#011+05.000", ">"))
                 {
                     Assert.Equal(0, AOProtocol.Write_AO(s.io, ref s.p, 1, 0, 5f, 0));
                     Assert.Equal("#011+05.000", s.Received[0]);
                 }
-            }
-            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            });
         }
 
         [Fact]

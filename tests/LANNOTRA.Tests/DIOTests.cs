@@ -170,23 +170,24 @@ namespace LANNOTRA.Tests
         }
 
 
-        [Fact]
-        public void DOPowerOnOfA16ChannelModuleTakesItsByteOrderFromTheFirmware()
+        delegate short DOValueGetter(CIO io, ref CmdDebug p, ref uint value, byte[] bits);
+
+        // power-on value (Net4) and safe value (Voice500): firmware A2.00 and up sends the bytes high first
+        [Theory]
+        [InlineData("P")]
+        [InlineData("S")]
+        public void DOPowerOnAndSafeValueOfA16ChannelModuleTakeTheirByteOrderFromTheFirmware(string kind)
         {
-            using (var s = Dcon("87057", 16, 0).Reply("~014P", "!011234").Reply("$01F", "!01A2.03").Reply("~01D", "!0100"))
+            DOValueGetter get = kind == "P" ? GetDOPowerON : GetDOSafeValue;
+            using (var s = Dcon("87057", 16, 0).Reply("~014" + kind, "!011234").Reply("~01D", "!0100"))
             {
                 uint value = 0;
-                Ok(GetDOPowerON(s.io, ref s.p, ref value, new byte[16]));
-                Assert.Equal(0x1234u, value);
-                s.Reply("$01F", "!01A203");
-                Ok(GetDOPowerON(s.io, ref s.p, ref value, new byte[16]));
-                Assert.Equal(0x1234u, value);
-                s.Reply("$01F", "!01A1.05");
-                Ok(GetDOPowerON(s.io, ref s.p, ref value, new byte[16]));
-                Assert.Equal(0x3412u, value);
-                s.Reply("$01F", "?01");
-                Ok(GetDOPowerON(s.io, ref s.p, ref value, new byte[16]));
-                Assert.Equal(0x3412u, value);
+                foreach (var (firmware, expected) in new[] { ("!01A2.03", 0x1234u), ("!01A203", 0x1234u), ("!01A1.05", 0x3412u), ("?01", 0x3412u) })
+                {
+                    s.Reply("$01F", firmware);
+                    Ok(get(s.io, ref s.p, ref value, new byte[16]));
+                    Assert.Equal(expected, value);
+                }
             }
         }
 
@@ -209,24 +210,6 @@ namespace LANNOTRA.Tests
                 Ok(GetDOSafeValue(s.io, ref s.p, ref value, new byte[8]));
                 Assert.Equal(0xA5u, value);
                 Assert.Equal(new[] { "01 0F 00 80 00 08 01 A5", "01 01 00 80 00 08" }, s.Received);
-            }
-        }
-
-
-        [Fact]
-        public void DOSafeValueOfA16ChannelModuleTakesItsByteOrderFromTheFirmware()
-        {
-            using (var s = Dcon("87057", 16, 0).Reply("~014S", "!011234").Reply("$01F", "!01A2.03").Reply("~01D", "!0100"))
-            {
-                uint value = 0;
-                Ok(GetDOSafeValue(s.io, ref s.p, ref value, new byte[16]));
-                Assert.Equal(0x1234u, value);
-                s.Reply("$01F", "!01A203");
-                Ok(GetDOSafeValue(s.io, ref s.p, ref value, new byte[16]));
-                Assert.Equal(0x1234u, value);
-                s.Reply("$01F", "!01A1.05");
-                Ok(GetDOSafeValue(s.io, ref s.p, ref value, new byte[16]));
-                Assert.Equal(0x3412u, value);
             }
         }
 
@@ -775,17 +758,14 @@ namespace LANNOTRA.Tests
         [Fact]
         public void PWMDutyIsSentWithAPointInAnyCulture()
         {
-            var culture = System.Globalization.CultureInfo.CurrentCulture;
-            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-            try
+            Stand.InCulture("de-DE", () =>
             {
                 using (var s = Dcon("87088", 8, 8).Reply("$01C1D50.5", "!01"))
                 {
                     Ok(SetPWMDuty(s.io, ref s.p, 1, 50.5f));
                     Assert.Equal(new[] { "$01C1D50.5" }, s.Received);
                 }
-            }
-            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            });
         }
 
         [Fact]

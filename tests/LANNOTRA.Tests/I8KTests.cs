@@ -167,17 +167,14 @@ namespace LANNOTRA.Tests
         [Fact]
         public void AlarmLimitIsSentWithAPointInAnyCulture()
         {
-            var culture = System.Globalization.CultureInfo.CurrentCulture;
-            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
-            try
+            Stand.InCulture("de-DE", () =>
             {
                 using (var s = Slot3().Reply("$01S3C1ALU-10.000", "!01"))
                 {
                     Assert.Equal(0, i8KProtocol.Set_8K_AlarmLimit(s.io, ref s.p, 1, 0x08, 0, -12.5f));
                     Assert.Equal("$01S3C1ALU-10.000", s.Received[0]);
                 }
-            }
-            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            });
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using LANNOTRA;
 using Xunit;
 
@@ -111,15 +110,12 @@ namespace LANNOTRA.Tests
             using (var s = new Stand("DL302").Reply("@01HO", "!01+002.50").Reply("@01TO-001.50", "!01"))
             {
                 double hum = 9;
-                CultureInfo culture = CultureInfo.CurrentCulture;
-                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-                try
+                Stand.InCulture("de-DE", () =>
                 {
                     Assert.Equal(0, AIProtocol.GetDL30xHumidityOffset(s.io, ref s.p, ref hum));
                     Assert.Equal(2.5, hum);
                     Assert.Equal(0, AIProtocol.SetDL30xTemperatureOffset(s.io, ref s.p, -1.5));
-                }
-                finally { CultureInfo.CurrentCulture = culture; }
+                });
                 s.io.isOffline = true;
                 Assert.Equal(15, AIProtocol.GetDL30xHumidityOffset(s.io, ref s.p, ref hum));
                 Assert.Equal(15, AIProtocol.SetCOOffset(s.io, ref s.p, 2));
@@ -220,10 +216,7 @@ namespace LANNOTRA.Tests
             using (var s = new Stand("DL100").Reply("#01102", ">+025.31"))
             {
                 float ai = 0;
-                CultureInfo culture = CultureInfo.CurrentCulture;
-                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-                try { Assert.Equal(0, AIProtocol.GetCH_SensorAI(s.io, ref s.p, 1, 2, ref ai)); }
-                finally { CultureInfo.CurrentCulture = culture; }
+                Stand.InCulture("de-DE", () => Assert.Equal(0, AIProtocol.GetCH_SensorAI(s.io, ref s.p, 1, 2, ref ai)));
                 Assert.Equal(25.31f, ai);
                 s.io.isOffline = true;
                 ushort count = 0;
@@ -472,14 +465,11 @@ namespace LANNOTRA.Tests
         {
             using (var s = new Stand("SC4103").Reply("@01HI+0090.5", "!01").Reply("@01DT+0001.5", "!01"))
             {
-                CultureInfo culture = CultureInfo.CurrentCulture;
-                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-                try
+                Stand.InCulture("de-DE", () =>
                 {
                     Assert.Equal(0, AIProtocol.Set_SC_TemperatureAlarmLimit(s.io, ref s.p, 1, 90.5f));
                     Assert.Equal(0, AIProtocol.Set_SC_TemperatureAlarmRange(s.io, ref s.p, 1.5f));
-                }
-                finally { CultureInfo.CurrentCulture = culture; }
+                });
                 Assert.Equal(new[] { "@01HI+0090.5", "@01DT+0001.5" }, s.Received);
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using LANNOTRA;
@@ -43,6 +44,15 @@ namespace LANNOTRA.Tests
             try { action(); }
             finally { listener.Flush(); Trace.Listeners.Remove(listener); }
             return text.ToString();
+        }
+
+        /// <summary>Runs the action with the current culture set to `name` (de-DE: a decimal comma).</summary>
+        public static void InCulture(string name, Action action)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(name);
+            try { action(); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         public Stand Reply(string cmd, string reply)
