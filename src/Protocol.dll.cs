@@ -1,10 +1,6 @@
 using System;
 using System.IO.Ports;
 
-using IOPort;
-using Utility.Forms;
-using SpendControl.Ports;
-
 namespace LANNOTRA
 {
     public static partial class AIProtocol

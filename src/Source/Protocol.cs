@@ -1,7 +1,4 @@
 using System;
-using ParentModule;
-using ParentModule.Native;
-using BasicFunc;
 
 namespace LANNOTRA
 {
