@@ -70,14 +70,14 @@ namespace LANNOTRA
             Func<Stream, byte[]> reader;
             switch (io.useProtocol)
             {
-                case 2:
+                case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                     frame = new byte[n + 6];
                     frame[0] = (byte)(++transaction >> 8); frame[1] = (byte)transaction;
                     frame[4] = (byte)(n >> 8); frame[5] = (byte)n;
                     Array.Copy(pdu, 0, frame, 6, n);
                     reader = ReadMBAP;
                     break;
-                case 3:
+                case CommuIO.SP_PROTOCOL_MODBUS_ASCII:
                     frame = Encoding.ASCII.GetBytes(":" + Convert.ToHexString(pdu) + Lrc(pdu, pdu.Length).ToString("X2") + "\r\n");
                     reader = ReadToLF;
                     break;
@@ -94,11 +94,11 @@ namespace LANNOTRA
             byte[] data;
             switch (io.useProtocol)
             {
-                case 2:
+                case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                     data = new byte[reply.Length - 6];
                     Array.Copy(reply, 6, data, 0, data.Length);
                     break;
-                case 3:
+                case CommuIO.SP_PROTOCOL_MODBUS_ASCII:
                     string hex = Encoding.ASCII.GetString(reply).Trim();
                     if (hex.Length < 5 || hex[0] != ':' || hex.Length % 2 == 0 || hex.AsSpan(1).ContainsAnyExcept("0123456789ABCDEFabcdef")) return ERR_CHECKSUM;
                     byte[] all = Convert.FromHexString(hex.Substring(1));
