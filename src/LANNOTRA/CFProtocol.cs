@@ -7,7 +7,7 @@ namespace LANNOTRA
     {
         public static short GetCounter_Freq_CF(CIO io, ref CmdDebug p, short chIndex, short fmt, ref int CFVal)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -33,7 +33,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
@@ -71,19 +71,19 @@ namespace LANNOTRA
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         CFVal = (replyBuf[3] << 8) + replyBuf[4] + (replyBuf[5] << 24) + (replyBuf[6] << 16);
                         sysCode = Err.Success;
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         return Err.Success;
                     }
 
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
                 else
                 {
@@ -98,7 +98,7 @@ namespace LANNOTRA
 
         public static short GetSynEncoderData_CF(CIO io, ref CmdDebug p, short chIndex, ref int CFVal)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -121,7 +121,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
@@ -156,19 +156,19 @@ namespace LANNOTRA
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         CFVal = (replyBuf[3] << 8) + replyBuf[4] + (replyBuf[5] << 24) + (replyBuf[6] << 16);
                         sysCode = Err.Success;
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         return Err.Success;
                     }
 
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
                 else
                 {
@@ -183,7 +183,7 @@ namespace LANNOTRA
 
         public static short FloatFreq_CF(CIO io, ref CmdDebug p, short chIndex, ref float CFVal)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -207,7 +207,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
@@ -244,7 +244,7 @@ namespace LANNOTRA
 
                     float[] fOut = new float[1];
                     uint[] rOut = new uint[1];
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         rOut[0] = (uint)(replyBuf[3] << 8) + replyBuf[4] + ((uint)replyBuf[5] << 24) + ((uint)replyBuf[6] << 16);
@@ -253,12 +253,12 @@ namespace LANNOTRA
                         sysCode = Err.Success;
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         return Err.Success;
                     }
 
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
                 else
                 {
@@ -273,7 +273,7 @@ namespace LANNOTRA
 
         public static short Get_CF_Overflow(CIO io, ref CmdDebug p, short chIndex, short fmt, ref short OVal)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -309,7 +309,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
@@ -358,19 +358,19 @@ namespace LANNOTRA
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         OVal = replyBuf[3];
                         sysCode = Err.Success;
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -391,7 +391,7 @@ namespace LANNOTRA
         //Set preset counter value while counter overflow
         public static short SetPresetCounterValue_CF(CIO io, ref CmdDebug p, short chIndex, uint preset)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -413,17 +413,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -465,17 +465,17 @@ namespace LANNOTRA
 
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -495,7 +495,7 @@ namespace LANNOTRA
 
         public static short Set_FloatFreq(CIO io, ref CmdDebug p, short en)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -516,7 +516,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -536,7 +536,7 @@ namespace LANNOTRA
 
         public static short Get_FloatFreq(CIO io, ref CmdDebug p, ref short en)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -557,7 +557,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -582,7 +582,7 @@ namespace LANNOTRA
         //Get preset counter value while counter overflow
         public static short GetPresetCounterValue_CF(CIO io, ref CmdDebug p, short chIndex, ref uint preset)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -601,9 +601,9 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = (int)-1;
+                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -615,7 +615,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -628,14 +628,14 @@ namespace LANNOTRA
                         preset = Convert.ToUInt32(ret.Substring(3, 8), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string data;
                             string s2;
                             string s1;
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
+                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                             s1 = ret.Substring(3);
                             s2 = "40P" + chIndex.ToString() + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, p.cmdName, s2);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, s2);
                         }
                         sysCode = Err.Success;
                     }
@@ -657,18 +657,18 @@ namespace LANNOTRA
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         preset = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -683,7 +683,7 @@ namespace LANNOTRA
         //Set maximum counter value while counter overflow
         public static short SetMaxCounter_CF(CIO io, ref CmdDebug p, short chIndex, uint max)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -705,17 +705,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -757,17 +757,17 @@ namespace LANNOTRA
 
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -788,7 +788,7 @@ namespace LANNOTRA
         //Get maximum counter value while counter overflow
         public static short GetMaxCounter_CF(CIO io, ref CmdDebug p, short chIndex, ref uint max)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -807,9 +807,9 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = (int)-1;
+                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -821,7 +821,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -834,14 +834,14 @@ namespace LANNOTRA
                         max = Convert.ToUInt32(ret.Substring(3, 8), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string data;
                             string s2;
                             string s1;
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
+                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                             s1 = ret.Substring(3);
                             s2 = "243" + chIndex.ToString() + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, p.cmdName, s2);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, s2);
                         }
                         sysCode = Err.Success;
                     }
@@ -863,18 +863,18 @@ namespace LANNOTRA
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         max = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -889,7 +889,7 @@ namespace LANNOTRA
         //Set module mode
         public static short SetModuleMode_CF(CIO io, ref CmdDebug p, short mode)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -910,17 +910,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -947,17 +947,17 @@ namespace LANNOTRA
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             sysCode = Err.Success;
                         }
                         else
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         }
 
                         break;
@@ -973,7 +973,7 @@ namespace LANNOTRA
         //Get module mode
         public static short GetModuleMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -991,9 +991,9 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = (int)-1;
+                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -1005,7 +1005,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -1018,14 +1018,14 @@ namespace LANNOTRA
                         mode = Convert.ToInt16(ret.Substring(3, 1), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string gCmd, data;
                             string s1;
                             string s2;
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
+                            gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                             s1 = ret.Substring(3);
                             s2 = "7EA" + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, p.cmdName, s2);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, s2);
                         }
                         sysCode = Err.Success;
                     }
@@ -1041,18 +1041,18 @@ namespace LANNOTRA
                 byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                 byte[] replyBuf = new byte[1024];
 
-                sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                 if (sysCode == Err.Success)
                 {
                     mode = replyBuf[3];
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     sysCode = Err.Success;
                 }
                 else
                 {
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
             }
 
@@ -1062,7 +1062,7 @@ namespace LANNOTRA
         //Clear latch status of external DO module
         public static short ClearAlarmLatch_CF(CIO io, ref CmdDebug p)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.CLEAR;
@@ -1088,7 +1088,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                             if (sysCode == Err.Success)
                             {
@@ -1112,17 +1112,17 @@ namespace LANNOTRA
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             sysCode = Err.Success;
                         }
                         else
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         }
 
                         break;
@@ -1138,7 +1138,7 @@ namespace LANNOTRA
         //Clear counter of module
         public static short ClearCounter_CF(CIO io, ref CmdDebug p, short chIndex)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -1160,17 +1160,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -1199,17 +1199,17 @@ namespace LANNOTRA
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             sysCode = Err.Success;
                         }
                         else
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         }
 
                         break;
@@ -1225,7 +1225,7 @@ namespace LANNOTRA
         //Set high limit value of alarm
         public static short SetAlarmHiLimit_CF(CIO io, ref CmdDebug p, short chIndex, uint limit)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -1257,17 +1257,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -1302,17 +1302,17 @@ namespace LANNOTRA
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             sysCode = Err.Success;
                         }
                         else
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         }
 
                         break;
@@ -1328,7 +1328,7 @@ namespace LANNOTRA
         //Get high limit value of alarm
         public static short GetAlarmHiLimit_CF(CIO io, ref CmdDebug p, short chIndex, ref uint limit)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -1357,9 +1357,9 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = (int)-1;
+                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -1371,7 +1371,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -1384,16 +1384,16 @@ namespace LANNOTRA
                         limit = Convert.ToUInt32(ret.Substring(3, 8), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string data, s1, s2;
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
+                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                             s1 = ret.Substring(3);
                             if (chIndex == 0)
                                 s2 = "40PA" + s1 + "21F";
                             else
                                 s2 = "40SA" + s1 + "21F";
 
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, p.cmdName, s2);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, s2);
                         }
                         sysCode = Err.Success;
                     }
@@ -1410,18 +1410,18 @@ namespace LANNOTRA
                 byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                 byte[] replyBuf = new byte[1024];
 
-                sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                 if (sysCode == Err.Success)
                 {
                     limit = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     sysCode = Err.Success;
                 }
                 else
                 {
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
             }
 
@@ -1431,7 +1431,7 @@ namespace LANNOTRA
         //Set arbitray status of DO channel
         public static short SetDOOutput_CF(CIO io, ref CmdDebug p, short DOut)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -1452,17 +1452,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -1491,17 +1491,17 @@ namespace LANNOTRA
                             byte[] hex = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -1525,7 +1525,7 @@ namespace LANNOTRA
         //Set alarm status of alarm mode. 
         public static short SetAlarmStatus_CF(CIO io, ref CmdDebug p, byte mode, byte status)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             switch (io.useProtocol)
@@ -1570,17 +1570,17 @@ namespace LANNOTRA
 
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
+                                    int index = (int)-1;
                                     string s2 = cmd.Substring(3);
-                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                                    if (iRet < 0)
+                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                                    if (index < 0)
                                         sysCode = 15;
                                     else
                                         sysCode = Err.Success;
                                 }
                                 if (!io.isOffline)
                                 {
-                                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                                 }
 
                                 if (sysCode == Err.Success)
@@ -1601,17 +1601,17 @@ namespace LANNOTRA
 
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
+                                    int index = (int)-1;
                                     string s2 = cmd2.Substring(3);
-                                    ret2 = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH1_CF_ALARM_STATUS", s2);
-                                    if (iRet < 0)
+                                    ret2 = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH1_CF_ALARM_STATUS", s2);
+                                    if (index < 0)
                                         sysCode = 15;
                                     else
                                         sysCode = Err.Success;
                                 }
                                 if (!io.isOffline)
                                 {
-                                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd2, ref ret2, ref resTime);
+                                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd2, ref ret2, ref resTime);
                                 }
 
                                 if (sysCode == Err.Success)
@@ -1640,17 +1640,17 @@ namespace LANNOTRA
 
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
+                                    int index = (int)-1;
                                     string s2 = cmd.Substring(3);
-                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH0_CF_ALARM_STATUS", s2);
-                                    if (iRet < 0)
+                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH0_CF_ALARM_STATUS", s2);
+                                    if (index < 0)
                                         sysCode = 15;
                                     else
                                         sysCode = Err.Success;
                                 }
                                 if (!io.isOffline)
                                 {
-                                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                                 }
 
                                 if (sysCode == Err.Success)
@@ -1692,7 +1692,7 @@ namespace LANNOTRA
                                 p.cmd = cmd;
                                 p.cmdType = (int)Define.ModuleCmdType.SET;
                                 p.cmdName = "CH0_CF_ALARM_STATUS";
-                                sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                                sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                                 if (sysCode == Err.Success)
                                 {
                                     p.responseTime = resTime;
@@ -1708,7 +1708,7 @@ namespace LANNOTRA
                                 p.cmd = cmd2;
                                 p.cmdType = (int)Define.ModuleCmdType.SET;
                                 p.cmdName = "CH1_CF_ALARM_STATUS";
-                                sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd2, ref ret2, ref resTime);
+                                sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd2, ref ret2, ref resTime);
                                 if (sysCode == Err.Success)
                                 {
                                     p.responseTime = resTime;
@@ -1731,7 +1731,7 @@ namespace LANNOTRA
                                 p.cmd = cmd;
                                 p.cmdType = (int)Define.ModuleCmdType.SET;
                                 p.cmdName = "CH0_CF_ALARM_STATUS";
-                                sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                                sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                                 if (sysCode == Err.Success)
                                 {
                                     p.responseTime = resTime;
@@ -1774,17 +1774,17 @@ namespace LANNOTRA
                             byte[] hex = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -1822,7 +1822,7 @@ namespace LANNOTRA
         //Read status of alarm mode and its output.
         public static short GetOutputAlarmState_CF(CIO io, ref CmdDebug p, short mode, ref short status, byte[] DOBitArr)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = -1;
@@ -1842,9 +1842,9 @@ namespace LANNOTRA
                 string s2 = string.Empty;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = (int)-1;
+                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -1857,7 +1857,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -1875,43 +1875,43 @@ namespace LANNOTRA
                             string gCmd = string.Empty;
                             string data;
                             string smode;
-                            int iRet = (int)-1;
-                            smode = OffLineIO.GetCmd(io.slotLocate, "CF_ALARM_MODE", ref iRet);
+                            int index = (int)-1;
+                            smode = OffLineIO.GetCmd(io.slotLocate, "CF_ALARM_MODE", ref index);
                             if (smode.Substring(3, 1) == "0")
                             {
                                 switch (status)
                                 {
                                     case 0:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
                                         gCmd = "40DA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
                                         gCmd = "40DA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
                                         break;
                                     case 1:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
                                         gCmd = "40EA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
                                         gCmd = "40DA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
                                         break;
                                     case 2:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
                                         gCmd = "40DA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
                                         gCmd = "40EA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
                                         break;
                                     case 3:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
                                         gCmd = "40EA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
                                         gCmd = "40EA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
                                         break;
                                 }
                             }
@@ -1920,32 +1920,32 @@ namespace LANNOTRA
                                 switch (status)
                                 {
                                     case 0:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
                                         gCmd = "40DA21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
                                         gCmd = "40DA21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
                                         break;
                                     case 1:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
                                         gCmd = "40EAM21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
                                         gCmd = "40EAM21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
                                         break;
                                     case 2:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
                                         gCmd = "40EAL21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
+                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
                                         gCmd = "40EAL21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
                                         break;
                                 }
                             }
-                            if (gCmd == string.Empty || iRet < 0)
+                            if (gCmd == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
@@ -1979,18 +1979,18 @@ namespace LANNOTRA
                     byte[] hex = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         Protocol.toBinary(replyBuf[3], io.module.doCh, DOBitArr);
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -2017,7 +2017,7 @@ namespace LANNOTRA
                     byte[] hex = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         if (mode == 1)
@@ -2034,13 +2034,13 @@ namespace LANNOTRA
                             status = replyBuf[3];
                         }
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -2074,7 +2074,7 @@ namespace LANNOTRA
         //Set enable or disable status of counter
         public static short SetCounterStatus_CF(CIO io, ref CmdDebug p, short chIndex, short status)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -2102,7 +2102,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             string s1 = string.Empty;
                             if (chIndex == -1)
@@ -2110,15 +2110,15 @@ namespace LANNOTRA
                             else
                                 s1 = string.Format("CH{0}_COUNT_STATUS", chIndex);
 
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -2161,17 +2161,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -2202,7 +2202,7 @@ namespace LANNOTRA
         //Read status of enable or disable counter
         public static short GetCounterStatus_CF(CIO io, ref CmdDebug p, short chIndex, ref short status)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p = new CmdDebug();
@@ -2231,7 +2231,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
+                    int index = (int)-1;
                     string gCmd;
                     string tmpCmd;
                     tmpCmd = string.Empty;
@@ -2240,8 +2240,8 @@ namespace LANNOTRA
                     else
                         tmpCmd = string.Format("CH{0}_COUNT_STATUS", chIndex);
 
-                    gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -2258,7 +2258,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -2275,7 +2275,7 @@ namespace LANNOTRA
 
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s1, s2, data;
                             string gCmd;
                             s1 = string.Empty;
@@ -2283,18 +2283,18 @@ namespace LANNOTRA
                             if (chIndex == -1)
                             {
                                 s1 = "ENABLE_COUNTSTATUS";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                 gCmd = "245" + s2 + "21F";
                             }
                             else
                             {
                                 s1 = string.Format("CH{0}_COUNT_STATUS", chIndex);
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                 gCmd = "245" + chIndex.ToString() + s2 + "21F";
                             }
 
 
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
                         }
                         sysCode = Err.Success;
                     }
@@ -2327,7 +2327,7 @@ namespace LANNOTRA
                     byte[] hex = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         if (cmd == 0x03)
@@ -2335,13 +2335,13 @@ namespace LANNOTRA
                         else
                             status = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -2376,7 +2376,7 @@ namespace LANNOTRA
         //Set mode of input signal. 
         public static short SetInputSignalMode_CF(CIO io, ref CmdDebug p, short chIndex, short isolate)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -2397,17 +2397,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "INPUT_MODE", s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "INPUT_MODE", s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -2450,17 +2450,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -2498,7 +2498,7 @@ namespace LANNOTRA
         //Read mode of input signal.
         public static short GetInputSignalMode_CF(CIO io, ref CmdDebug p, short chIndex, ref short signal)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -2516,9 +2516,9 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = (int)-1;
+                    string gCmd = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -2530,7 +2530,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -2543,14 +2543,14 @@ namespace LANNOTRA
                         signal = Convert.ToInt16(ret.Substring(3, 1), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string gCmd, data;
                             string s1;
                             string s2;
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref iRet);
+                            gCmd = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref index);
                             s1 = ret.Substring(3);
                             s2 = "24B" + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "INPUT_MODE", s2);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "INPUT_MODE", s2);
                         }
                         sysCode = Err.Success;
                     }
@@ -2573,7 +2573,7 @@ namespace LANNOTRA
                     byte[] hex = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         switch (replyBuf[3])
@@ -2596,12 +2596,12 @@ namespace LANNOTRA
                         }
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -2639,7 +2639,7 @@ namespace LANNOTRA
         //Set high/low trigger level voltage.
         public static short SetTriggerLevelVolt_CF(CIO io, ref CmdDebug p, byte hilo, float trigger)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -2679,20 +2679,20 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             if (hilo == 0)
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_TRIGGER_LEVEL", s2);
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_TRIGGER_LEVEL", s2);
                             else
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_TRIGGER_LEVEL", s2);
-                            if (iRet < 0)
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_TRIGGER_LEVEL", s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -2722,17 +2722,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -2753,7 +2753,7 @@ namespace LANNOTRA
         //Get high/low trigger level voltage.
         public static short GetTriggerLevelVolt_CF(CIO io, ref CmdDebug p, byte hilo, ref float trigger)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -2781,15 +2781,15 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
+                    int index = (int)-1;
                     string tmpCmd;
                     tmpCmd = string.Empty;
                     if (hilo == 0)
                         tmpCmd = "LOW_TRIGGER_LEVEL";
                     else
                         tmpCmd = "HIGH_TRIGGER_LEVEL";
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -2801,7 +2801,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -2813,7 +2813,7 @@ namespace LANNOTRA
                         trigger = Convert.ToSingle(ret.Substring(3, 2), Var.provider) / 10.0F;
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s1, s2, s3, data;
                             string gCmd;
                             s1 = string.Empty;
@@ -2822,16 +2822,16 @@ namespace LANNOTRA
                             if (hilo == 0)
                             {
                                 s1 = "LOW_TRIGGER_LEVEL";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                 s2 = "241L" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, s2);
                             }
                             else
                             {
                                 s1 = "HIGH_TRIGGER_LEVEL";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                 s2 = "241H" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, s2);
                             }
                         }
                         sysCode = Err.Success;
@@ -2854,19 +2854,19 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         ushort tmp = (ushort)(replyBuf[3] * 256 + replyBuf[4]);
                         trigger = tmp / 10.0F;
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -2886,7 +2886,7 @@ namespace LANNOTRA
         //Set minimum input signal width.
         public static short SetMinSignalWidth_CF(CIO io, ref CmdDebug p, byte hilo, uint width)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -2918,20 +2918,20 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             if (hilo == 0)
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_LEVEL_MIN_WIDTH", s2);
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_LEVEL_MIN_WIDTH", s2);
                             else
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_LEVEL_MAX_WIDTH", s2);
-                            if (iRet < 0)
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_LEVEL_MAX_WIDTH", s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -2962,17 +2962,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -2993,7 +2993,7 @@ namespace LANNOTRA
         //Get minimum input signal width.
         public static short GetMinSignalWidth_CF(CIO io, ref CmdDebug p, byte hilo, ref uint width)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -3022,15 +3022,15 @@ namespace LANNOTRA
 
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
+                    int index = (int)-1;
                     string tmpCmd;
                     tmpCmd = string.Empty;
                     if (hilo == 0)
                         tmpCmd = "LOW_LEVEL_MIN_WIDTH";
                     else
                         tmpCmd = "HIGH_LEVEL_MAX_WIDTH";
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -3042,7 +3042,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -3054,7 +3054,7 @@ namespace LANNOTRA
                         width = Convert.ToUInt32(ret.Substring(3, 5));
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s1, s2, s3, data;
                             string gCmd;
                             s1 = string.Empty;
@@ -3063,16 +3063,16 @@ namespace LANNOTRA
                             if (hilo == 0)
                             {
                                 s1 = "LOW_LEVEL_MIN_WIDTH";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                 s2 = "240L" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, s2);
                             }
                             else
                             {
                                 s1 = "HIGH_LEVEL_MAX_WIDTH";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                 s2 = "240H" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, s2);
                             }
                         }
                         sysCode = Err.Success;
@@ -3096,18 +3096,18 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         width = (uint)(replyBuf[3] * 256 + replyBuf[4]);
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -3128,7 +3128,7 @@ namespace LANNOTRA
         //Set mode of gate signal. 
         public static short SetGateMode_CF(CIO io, ref CmdDebug p, short mode)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -3149,18 +3149,18 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             string s1 = "GATE_MODE";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -3190,17 +3190,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -3224,7 +3224,7 @@ namespace LANNOTRA
         //Read mode of gate signal.
         public static short GetGateMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -3242,12 +3242,12 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
+                    int index = (int)-1;
                     string gCmd;
                     gCmd = string.Empty;
                     gCmd = "GATE_MODE";
-                    gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -3259,7 +3259,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -3272,14 +3272,14 @@ namespace LANNOTRA
                         mode = Convert.ToInt16(ret.Substring(3, 1));
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string gCmd = string.Empty;
                             string s1, s2, data;
                             gCmd = "GATE_MODE";
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref iRet);
+                            gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref index);
                             s1 = ret.Substring(3);
                             s2 = "24A" + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "GATE_MODE", s2);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "GATE_MODE", s2);
                         }
                         sysCode = Err.Success;
                     }
@@ -3302,18 +3302,18 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         mode = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -3334,7 +3334,7 @@ namespace LANNOTRA
         //Set mode of digital filter (低通濾波器).
         public static short SetFilterStatus_CF(CIO io, ref CmdDebug p, short status)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -3358,19 +3358,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             string s1 = string.Empty;
                             s1 = "FILTER_STATUS";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -3416,17 +3416,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -3461,7 +3461,7 @@ namespace LANNOTRA
         //Read mode of digital filter (低通濾波器).
         public static short GetFilterStatus_CF(CIO io, ref CmdDebug p, ref short status)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -3481,12 +3481,12 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
+                    int index = (int)-1;
                     string gCmd;
                     gCmd = string.Empty;
                     gCmd = "FILTER_STATUS";
-                    gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref index);
+                    if (gCmd == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
@@ -3502,7 +3502,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -3518,16 +3518,16 @@ namespace LANNOTRA
                             status = Convert.ToInt16(ret.Substring(3, 1));
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s1, s2, data;
                             string gCmd;
                             s1 = string.Empty;
                             s2 = string.Empty;
                             s1 = "FILTER_STATUS";
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                            gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                             s2 = ret.Substring(3);
                             gCmd = "244" + s2 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
                         }
                         sysCode = Err.Success;
                     }
@@ -3561,18 +3561,18 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         status = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -3602,7 +3602,7 @@ namespace LANNOTRA
         //Set response time of frequency control (0:slow gate, 1:fast gate).
         public static short SetFreqGateTime_CF(CIO io, ref CmdDebug p, short gateTimeType)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -3632,17 +3632,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -3666,7 +3666,7 @@ namespace LANNOTRA
         //response time of frequency control (0:slow gate, 1:fast gate).
         public static short GetFreqGateTime_CF(CIO io, ref CmdDebug p, ref short gateTimeType)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -3690,18 +3690,18 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         gateTimeType = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -3722,7 +3722,7 @@ namespace LANNOTRA
         //Set mode of 8-LED module.
         public static short SetLEDMode_CF(CIO io, ref CmdDebug p, short mode)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -3742,7 +3742,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -3774,17 +3774,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -3807,7 +3807,7 @@ namespace LANNOTRA
         //Read mode of 8-LED module.
         public static short GetLEDMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -3824,7 +3824,7 @@ namespace LANNOTRA
 
                 p.cmd = cmd;
 
-                sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                 if (sysCode == Err.Success)
                 {
@@ -3855,18 +3855,18 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         mode = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -3887,7 +3887,7 @@ namespace LANNOTRA
         //Set LED data of LED module.
         public static short SetLEDData_CF(CIO io, ref CmdDebug p, string data)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -3907,7 +3907,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -3932,7 +3932,7 @@ namespace LANNOTRA
         //Read LED data of LED module.
         public static short GetLEDData_CF(CIO io, ref CmdDebug p, ref short ledData)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -3952,7 +3952,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -3979,7 +3979,7 @@ namespace LANNOTRA
         //Set measurement range of FREQ module.
         public static short SetFreqMode_CF(CIO io, ref CmdDebug p, short freqMode)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -4000,19 +4000,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             string s1 = string.Empty;
                             s1 = "MODULE_FREQMODE";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4046,17 +4046,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -4080,7 +4080,7 @@ namespace LANNOTRA
         //Read measurement range of FREQ module.
         public static short GetFreqMode_CF(CIO io, ref CmdDebug p, ref short freqMode)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -4103,14 +4103,14 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string tmpCmd;
                             tmpCmd = string.Empty;
 
                             tmpCmd = "MODULE_FREQMODE";
 
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
+                            if (gCmd == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
@@ -4122,7 +4122,7 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4137,16 +4137,16 @@ namespace LANNOTRA
                                 freqMode = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
+                                    int index = (int)-1;
                                     string s1, s2, data;
                                     string gCmd;
                                     s1 = string.Empty;
                                     s2 = string.Empty;
                                     s1 = "MODULE_FREQMODE";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                     s2 = ret.Substring(3);
                                     gCmd = "40FH" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
                                 }
                             }
                         }
@@ -4171,18 +4171,18 @@ namespace LANNOTRA
                             byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 freqMode = replyBuf[3];
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -4209,7 +4209,7 @@ namespace LANNOTRA
         //Set measurement timeout of FREQ module.
         public static short SetFreqTimeout_CF(CIO io, ref CmdDebug p, short freqTimeout)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -4230,19 +4230,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             string s1 = string.Empty;
                             s1 = "MODULE_FREQTIMEOUT";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4275,17 +4275,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -4305,7 +4305,7 @@ namespace LANNOTRA
         //Read measurement timeout of FREQ module.
         public static short GetFreqTimeout_CF(CIO io, ref CmdDebug p, ref short freqTimeout)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -4328,12 +4328,12 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string tmpCmd;
                             tmpCmd = string.Empty;
                             tmpCmd = "MODULE_FREQTIMEOUT";
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
+                            if (gCmd == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
@@ -4345,7 +4345,7 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4360,16 +4360,16 @@ namespace LANNOTRA
                                 freqTimeout = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
+                                    int index = (int)-1;
                                     string s1, s2, data;
                                     string gCmd;
                                     s1 = string.Empty;
                                     s2 = string.Empty;
                                     s1 = "MODULE_FREQTIMEOUT";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                     s2 = ret.Substring(3);
                                     gCmd = "40FT" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
                                 }
                             }
                         }
@@ -4396,18 +4396,18 @@ namespace LANNOTRA
                             byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 freqTimeout = (short)(replyBuf[3] * 256 + replyBuf[4]);
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -4432,7 +4432,7 @@ namespace LANNOTRA
         //Set mode of counter="XOR"
         public static short SetXOR_CF(CIO io, ref CmdDebug p, short xor)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -4453,19 +4453,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             string s1 = string.Empty;
                             s1 = "MODULE_XOR";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4499,17 +4499,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -4533,7 +4533,7 @@ namespace LANNOTRA
         //Read mode of counter="XOR".
         public static short GetXOR_CF(CIO io, ref CmdDebug p, ref short xor)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -4556,12 +4556,12 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string tmpCmd;
                             tmpCmd = string.Empty;
                             tmpCmd = "MODULE_XOR";
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
+                            if (gCmd == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
@@ -4573,7 +4573,7 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4588,16 +4588,16 @@ namespace LANNOTRA
                                 xor = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
+                                    int index = (int)-1;
                                     string s1, s2, data;
                                     string gCmd;
                                     gCmd = string.Empty;
                                     s1 = string.Empty;
                                     s1 = "MODULE_XOR";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                     s2 = ret.Substring(3);
                                     gCmd = "24X" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
                                 }
                             }
                         }
@@ -4621,18 +4621,18 @@ namespace LANNOTRA
                             byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 xor = replyBuf[3];
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -4659,7 +4659,7 @@ namespace LANNOTRA
         //Set stop counter on overflow="SC"
         public static short SetStopCntOnOvflow_CF(CIO io, ref CmdDebug p, short ovf)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -4680,19 +4680,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             string s1 = string.Empty;
                             s1 = "MODULE_STOPONOVERFLOW";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4726,17 +4726,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -4760,7 +4760,7 @@ namespace LANNOTRA
         //Read mode of stop counter on overflow="SC"
         public static short GetStopCntOnOvflow_CF(CIO io, ref CmdDebug p, ref short ovf)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -4783,12 +4783,12 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string tmpCmd;
                             tmpCmd = string.Empty;
                             tmpCmd = "MODULE_STOPONOVERFLOW";
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
+                            if (gCmd == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
@@ -4800,7 +4800,7 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4815,16 +4815,16 @@ namespace LANNOTRA
                                 ovf = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
+                                    int index = (int)-1;
                                     string s1, s2, data;
                                     string gCmd;
                                     gCmd = string.Empty;
                                     s1 = string.Empty;
                                     s1 = "MODULE_STOPONOVERFLOW";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                     s2 = ret.Substring(3);
                                     gCmd = "40SC" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
                                 }
                             }
                         }
@@ -4849,18 +4849,18 @@ namespace LANNOTRA
                             byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 ovf = replyBuf[3];
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -4887,7 +4887,7 @@ namespace LANNOTRA
         //Set digital filter (低通濾波器)
         public static short SetLowPassFilter_CF(CIO io, ref CmdDebug p, short chIndex, int filter)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -4908,19 +4908,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             string s1 = string.Empty;
                             s1 = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4969,17 +4969,17 @@ namespace LANNOTRA
                             byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -5000,7 +5000,7 @@ namespace LANNOTRA
         //Read digital filter (低通濾波器)
         public static short GetLowPassFilter_CF(CIO io, ref CmdDebug p, short chIndex, ref int filter)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -5023,12 +5023,12 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string tmpCmd;
                             tmpCmd = string.Empty;
                             tmpCmd = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
+                            if (gCmd == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
@@ -5040,7 +5040,7 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5055,16 +5055,16 @@ namespace LANNOTRA
                                 filter = Convert.ToUInt16(ret.Substring(3, 5));
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
+                                    int index = (int)-1;
                                     string s1, s2, data;
                                     string gCmd;
                                     s1 = string.Empty;
                                     s2 = string.Empty;
                                     s1 = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                     s2 = ret.Substring(3);
                                     gCmd = "240" + chIndex + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
                                 }
                             }
                         }
@@ -5105,18 +5105,18 @@ namespace LANNOTRA
                             byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 filter = (short)(replyBuf[3] * 256 + replyBuf[4]);
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -5142,7 +5142,7 @@ namespace LANNOTRA
         //Recover default.
         public static short RecoverDefault_CF(CIO io, ref CmdDebug p)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             switch (io.useProtocol)
@@ -5160,7 +5160,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -5185,7 +5185,7 @@ namespace LANNOTRA
         //Set encoder mode.
         public static short SetEncoderMode_CF(CIO io, ref CmdDebug p, short chIndex, byte mode)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -5206,19 +5206,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string gCmd = cmd.Substring(3);
                             string gCmd1 = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
                             string gCmd2 = "CH" + chIndex.ToString() + "_ENCODER_MODE";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, gCmd1, gCmd2, gCmd);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, gCmd1, gCmd2, gCmd);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5244,7 +5244,7 @@ namespace LANNOTRA
         //Sync.encoder
         public static short SetSync(CIO io, ref CmdDebug p)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.NoType;
@@ -5263,7 +5263,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
                         io.delayTime = 20;
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         break;
                     }
@@ -5279,7 +5279,7 @@ namespace LANNOTRA
         //Read write eeprom counter
         public static short GetWriteCnt(CIO io, ref CmdDebug p, ref ushort cnt)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -5298,7 +5298,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -5327,7 +5327,7 @@ namespace LANNOTRA
         //Read sync. index
         public static short Get93ZIndex(CIO io, ref CmdDebug p, short chIndex, ref short status)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = -1;
@@ -5346,7 +5346,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -5376,7 +5376,7 @@ namespace LANNOTRA
         //Read encoder mode.
         public static short GetEncoderMode_CF(CIO io, ref CmdDebug p, short chIndex, byte[] mode, byte[] status)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = -1;
@@ -5396,12 +5396,12 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string gCmd2 = "CH" + chIndex.ToString() + "_ENCODER_MODE";
                             if (chIndex < 3)
                             {
-                                string gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd2, ref iRet);
-                                if (gCmd == string.Empty || iRet < 0)
+                                string gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd2, ref index);
+                                if (gCmd == string.Empty || index < 0)
                                     sysCode = 15;
                                 else
                                 {
@@ -5421,7 +5421,7 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5441,12 +5441,12 @@ namespace LANNOTRA
                                 {
                                     if (io.slotLocate >= 0 && !io.module.remote8K)
                                     {
-                                        int iRet = (int)-1;
+                                        int index = (int)-1;
                                         string gCmd2 = "CH" + chIndex.ToString() + "_ENCODER_MODE";
-                                        string gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd2, ref iRet);
+                                        string gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd2, ref index);
                                         string s1 = ret.Substring(3, 1);
                                         gCmd = "24D" + chIndex.ToString() + s1 + "21F";
-                                        string data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, gCmd2, gCmd);
+                                        string data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, gCmd2, gCmd);
                                     }
                                 }
                                 sysCode = Err.Success;
@@ -5466,7 +5466,7 @@ namespace LANNOTRA
 
         public static short ReadDI_XOR_LPF(CIO io, ref CmdDebug p, ref uint diXOR, ref uint diLPF, byte[] diXORBit, byte[] diLPFBit)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = -1;
@@ -5491,7 +5491,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -5538,18 +5538,18 @@ namespace LANNOTRA
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         diXOR = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -5583,18 +5583,18 @@ namespace LANNOTRA
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         diLPF = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -5617,7 +5617,7 @@ namespace LANNOTRA
 
         public static short EnableBatteryBackup_CF(CIO io, ref CmdDebug p, short status)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -5636,19 +5636,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string s2 = cmd.Substring(3);
                             string s1 = string.Empty;
                             s1 = "BATTERY_BACKUP_STATUS";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5702,7 +5702,7 @@ namespace LANNOTRA
 
         public static short GetBatteryBackup_CF(CIO io, ref CmdDebug p, ref int status)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -5724,12 +5724,12 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = (int)-1;
                             string gCmd;
                             gCmd = string.Empty;
                             gCmd = "BATTERY_BACKUP_STATUS";
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref index);
+                            if (gCmd == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
@@ -5741,7 +5741,7 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5756,16 +5756,16 @@ namespace LANNOTRA
                                 status = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
+                                    int index = (int)-1;
                                     string s1, s2, data;
                                     string gCmd;
                                     s1 = string.Empty;
                                     s2 = string.Empty;
                                     s1 = "BATTERY_BACKUP_STATUS";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
+                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
                                     s2 = ret.Substring(3);
                                     gCmd = "40BB" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
                                 }
                             }
                         }
@@ -5810,7 +5810,7 @@ namespace LANNOTRA
         //Read sync. encoder
         public static short GetSync_Encode(CIO io, ref CmdDebug p, short chIndex, ref int EncoderVal)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = -1;
@@ -5831,7 +5831,7 @@ namespace LANNOTRA
                             sysCode = 15;
                         }
                         else
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -5860,7 +5860,7 @@ namespace LANNOTRA
         //Set sync.
         public static short SetSyncData(CIO io, ref CmdDebug p)
         {
-            short retryCnt = 0;
+            short len = 0;
             short sysCode = (short)0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.NoType;
@@ -5882,7 +5882,7 @@ namespace LANNOTRA
                         {
                         }
                         else
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
 
                         sysCode = Err.Success;
 
