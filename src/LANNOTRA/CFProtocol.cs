@@ -59,19 +59,19 @@ namespace LANNOTRA
             }
             else //modbus protocol
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         CFVal = (replyBuf[3] << 8) + replyBuf[4] + (replyBuf[5] << 24) + (replyBuf[6] << 16);
@@ -88,7 +88,7 @@ namespace LANNOTRA
                 else
                 {
                     uint val = 0;
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref val, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref val, false);
                     CFVal = (int)val;
                 }
 
@@ -144,19 +144,19 @@ namespace LANNOTRA
             }
             else //modbus protocol
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         CFVal = (replyBuf[3] << 8) + replyBuf[4] + (replyBuf[5] << 24) + (replyBuf[6] << 16);
@@ -173,7 +173,7 @@ namespace LANNOTRA
                 else
                 {
                     uint val = 0;
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref val, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref val, false);
                     CFVal = (int)val;
                 }
 
@@ -230,21 +230,21 @@ namespace LANNOTRA
             }
             else //modbus protocol
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
                     float[] fOut = new float[1];
                     uint[] rOut = new uint[1];
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         rOut[0] = (uint)(replyBuf[3] << 8) + replyBuf[4] + ((uint)replyBuf[5] << 24) + ((uint)replyBuf[6] << 16);
@@ -263,7 +263,7 @@ namespace LANNOTRA
                 else
                 {
                     uint val = 0;
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref val, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref val, false);
                     CFVal = Utility.Hex2Float(val);
                 }
 
@@ -346,19 +346,19 @@ namespace LANNOTRA
             else //modbus protocol
             {
                 //read output register
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0001;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, addr, 0x40 + chIndex);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0001;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, fnCode, 0x40 + chIndex);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         OVal = replyBuf[3];
@@ -376,8 +376,8 @@ namespace LANNOTRA
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 1;
-                    sysCode = ModFun.modReadCoils(io, ref p, addr, cnt, sval, 1, bval);
+                    short bitCnt = 1;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         OVal = bval[0];
@@ -440,15 +440,15 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
+                        ushort fnCode = 0;
                         ushort addr = 0;
-                        ushort cnt = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            addr = 0x10;
+                            fnCode = 0x10;
                             ushort u1 = 0;
                             byte u1low = 0, u1high = 0, u2low = 0, u2high = 0;
 
@@ -461,11 +461,11 @@ namespace LANNOTRA
                             u2high = (byte)(u1 % 0x100 & 0xff);
 
                             p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}",
-                                io.netAddress, addr, 0x60 + chIndex * 2, u1low, u1high, u2low, u2high);
+                                io.netAddress, fnCode, 0x60 + chIndex * 2, u1low, u1high, u2low, u2high);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -480,7 +480,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteLong(io, ref p, cnt, preset, false);
+                            sysCode = ModFun.modWriteLong(io, ref p, addr, preset, false);
                         }
 
                         break;
@@ -645,19 +645,19 @@ namespace LANNOTRA
             }
             else
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, 0x60 + chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, 0x60 + chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         preset = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
@@ -673,7 +673,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref preset, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref preset, false);
                 }
             }
 
@@ -732,15 +732,15 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
+                        ushort fnCode = 0;
                         ushort addr = 0;
-                        ushort cnt = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            addr = 0x10;
+                            fnCode = 0x10;
                             ushort u1 = 0;
                             byte u1low = 0, u1high = 0, u2low = 0, u2high = 0;
 
@@ -753,11 +753,11 @@ namespace LANNOTRA
                             u2high = (byte)(u1 % 0x100 & 0xff);
 
                             p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}",
-                                io.netAddress, addr, 0x40 + chIndex * 2, u1low, u1high, u2low, u2high);
+                                io.netAddress, fnCode, 0x40 + chIndex * 2, u1low, u1high, u2low, u2high);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -772,7 +772,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteLong(io, ref p, cnt, max, false);
+                            sysCode = ModFun.modWriteLong(io, ref p, addr, max, false);
                         }
 
                         break;
@@ -851,19 +851,19 @@ namespace LANNOTRA
             }
             else
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, 0x40 + chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, 0x40 + chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         max = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
@@ -879,7 +879,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref max, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref max, false);
                 }
             }
 
@@ -937,17 +937,17 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        short cnt = 0x05;
+                        short fnCode = 0x05;
 
                         if (mode == 0)
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 8B 00 00", io.netAddress, cnt);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 8B 00 00", io.netAddress, fnCode);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 8B FF 00", io.netAddress, cnt);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 8B FF 00", io.netAddress, fnCode);
 
-                        byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
@@ -1035,13 +1035,13 @@ namespace LANNOTRA
             }
             else
             {
-                short cnt = 0x01;
-                p.cmd = string.Format("{0:X2} {1:X2} 00 8B 00 01", io.netAddress, cnt);
+                short fnCode = 0x01;
+                p.cmd = string.Format("{0:X2} {1:X2} 00 8B 00 01", io.netAddress, fnCode);
 
-                byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                byte[] req = Protocol.ModbusStrToByte(p.cmd);
                 byte[] replyBuf = new byte[1024];
 
-                sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                 if (sysCode == Err.Success)
                 {
                     mode = replyBuf[3];
@@ -1105,14 +1105,14 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        short cnt = 0x05;
+                        short fnCode = 0x05;
 
-                        p.cmd = string.Format("{0:X2} {1:X2} 00 8C FF 00", io.netAddress, cnt);
+                        p.cmd = string.Format("{0:X2} {1:X2} 00 8C FF 00", io.netAddress, fnCode);
 
-                        byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
@@ -1187,19 +1187,19 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        short cnt = 0x05;
+                        short fnCode = 0x05;
 
                         if (io.module.ID.IndexOf("7088") >= 0)
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, cnt, 0x40 + (byte)chIndex);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, fnCode, 0x40 + (byte)chIndex);
                         else if (io.module.ID == "7084")
-                            p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} FF 00", io.netAddress, cnt, (byte)chIndex);
+                            p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} FF 00", io.netAddress, fnCode, (byte)chIndex);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, cnt, 0x84 + (byte)chIndex);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, fnCode, 0x84 + (byte)chIndex);
 
-                        byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
@@ -1284,7 +1284,7 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        short cnt = 0x10;
+                        short fnCode = 0x10;
                         UInt16 u1 = 0;
                         byte u1low = 0, u1high = 0, u2low = 0, u2high = 0;
 
@@ -1297,12 +1297,12 @@ namespace LANNOTRA
                         u2high = (byte)(u1 % 0x100 & 0xff);
 
                         p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}",
-                            io.netAddress, cnt, 0x80 + chIndex * 2, u1low, u1high, u2low, u2high);
+                            io.netAddress, fnCode, 0x80 + chIndex * 2, u1low, u1high, u2low, u2high);
 
-                        byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
@@ -1404,13 +1404,13 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x03;
-                p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, cnt, (byte)(0x80 + chIndex * 2));
+                ushort fnCode = 0x03;
+                p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, (byte)(0x80 + chIndex * 2));
 
-                byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                byte[] req = Protocol.ModbusStrToByte(p.cmd);
                 byte[] replyBuf = new byte[1024];
 
-                sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                 if (sysCode == Err.Success)
                 {
                     limit = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
@@ -1479,19 +1479,19 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x0f;
+                        ushort fnCode = 0x0f;
                         ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2} 01 {3:X2}", io.netAddress, cmd, io.module.doCh, (byte)(DOut & 0xff));
-                            byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2} 01 {3:X2}", io.netAddress, fnCode, io.module.doCh, (byte)(DOut & 0xff));
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -1508,8 +1508,8 @@ namespace LANNOTRA
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)(DOut & 0xff);
-                            short coil = (short)io.module.doCh;
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, coil, 1, bBuf);
+                            short bitCnt = (short)io.module.doCh;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -1748,33 +1748,33 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
                         string ret = string.Empty;
 
                         p.cmdType = (int)Define.ModuleCmdType.SET;
                         p.cmdName = "CF_ALARM_MODE_STATUS";
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cmd = 0x0f;
+                            fnCode = 0x0f;
 
                             if (mode == 0)
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 {2:X2}", io.netAddress, cmd, status);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 {2:X2}", io.netAddress, fnCode, status);
                             else
                             {
                                 if (status == 0)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 00", io.netAddress, cmd);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 00", io.netAddress, fnCode);
                                 else if (status == 77)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 01", io.netAddress, cmd);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 01", io.netAddress, fnCode);
                                 else if (status == 76)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 03", io.netAddress, cmd);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 03", io.netAddress, fnCode);
                             }
 
-                            byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -1789,8 +1789,8 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            short nreg = 0x02;
-                            short coil = 0x01;
+                            short bitCnt = 0x02;
+                            short byteCnt = 0x01;
                             byte[] bBuf = new byte[1];
 
                             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -1806,7 +1806,7 @@ namespace LANNOTRA
                                     bBuf[0] = 0x03;
                             }
 
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, nreg, coil, bBuf);
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, byteCnt, bBuf);
                         }
 
                         break;
@@ -1967,19 +1967,19 @@ namespace LANNOTRA
                 p = new CmdDebug();
                 p.cmdType = -1;
                 p.cmdName = "CF_ALARM_DO_STATUS";
-                ushort cmd = 0x0;
+                ushort fnCode = 0x0;
                 ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cmd = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 02", io.netAddress, cmd);
-                    byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 02", io.netAddress, fnCode);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         Protocol.toBinary(replyBuf[3], io.module.doCh, DOBitArr);
@@ -1996,8 +1996,8 @@ namespace LANNOTRA
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = (short)io.module.doCh;
-                    sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                    short bitCnt = (short)io.module.doCh;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         Protocol.toBinary(bval[0], io.module.doCh, DOBitArr);
@@ -2009,15 +2009,15 @@ namespace LANNOTRA
                 p = new CmdDebug();
                 p.cmdType = -1;
                 p.cmdName = "CF_ALARM_MODE_STATUS";
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cmd = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02", io.netAddress, cmd);
-                    byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02", io.netAddress, fnCode);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         if (mode == 1)
@@ -2046,8 +2046,8 @@ namespace LANNOTRA
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 2;
-                    sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                    short bitCnt = 2;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         if (mode == 1)
@@ -2135,33 +2135,33 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 5;
-                        ushort cmd = 0;
+                        ushort fnCode = 5;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (io.module.ID == "7084")
                             {
-                                cnt = 0x06;
-                                cmd = 0x01e9;
-                                p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
+                                fnCode = 0x06;
+                                addr = 0x01e9;
+                                p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
                                     (byte)(status / 0x100) & 0xff, (byte)(status % 0x100) & 0xff);
                             }
                             else
                             {
-                                cnt = 0x05;
+                                fnCode = 0x05;
                                 if (status == 0)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 00", io.netAddress, cnt, 0x86 + chIndex);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 00", io.netAddress, fnCode, 0x86 + chIndex);
                                 else
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, cnt, 0x86 + chIndex);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, fnCode, 0x86 + chIndex);
                             }
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -2178,14 +2178,14 @@ namespace LANNOTRA
                         {
                             if (io.module.ID == "7084")
                             {
-                                sysCode = ModFun.modWriteInt(io, ref p, cmd, status);
+                                sysCode = ModFun.modWriteInt(io, ref p, addr, status);
                             }
                             else
                             {
                                 if (status == 0)
-                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, false);
+                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, false);
                                 else
-                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, true);
+                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, true);
                             }
                         }
 
@@ -2304,33 +2304,33 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cmd = 0x01;
+                ushort fnCode = 0x01;
                 ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     if (io.module.ID == "7084")
                     {
-                        cmd = 0x0003;
+                        fnCode = 0x0003;
                         addr = 0x01e9;
                         ushort cnt = 0x0001;
-                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cmd, addr / 0x100, addr % 0x100, (byte)(cnt / 0x100) & 0xff, (byte)(cnt % 0x100) & 0xff);
+                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100, (byte)(cnt / 0x100) & 0xff, (byte)(cnt % 0x100) & 0xff);
                     }
                     else
                     {
-                        cmd = 0x01;
-                        p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, cmd, 0x86 + chIndex);
+                        fnCode = 0x01;
+                        p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, fnCode, 0x86 + chIndex);
                     }
 
-                    byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
-                        if (cmd == 0x03)
+                        if (fnCode == 0x03)
                             status = (short)(replyBuf[3] * 256 + replyBuf[4]);
                         else
                             status = replyBuf[3];
@@ -2349,7 +2349,7 @@ namespace LANNOTRA
                     if (io.module.ID == "7084")
                     {
                         ushort iVal = 0;
-                        sysCode = ModFun.modReadInt(io, ref p, cmd, addr, ref iVal);
+                        sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref iVal);
                         if (sysCode == 0)
                         {
                             status = (short)iVal;
@@ -2358,8 +2358,8 @@ namespace LANNOTRA
                     else
                     {
                         byte[] bval = new byte[1];
-                        short sval = 1;
-                        sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                        short bitCnt = 1;
+                        sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
 
                         if (sysCode == 0)
                         {
@@ -2424,33 +2424,33 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x0f;
+                        ushort fnCode = 0x0f;
                         ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             switch (isolate)
                             {
                                 case (short)0:
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 00", io.netAddress, cmd, 0x80);	//=> +-10V
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 00", io.netAddress, fnCode, 0x80);	//=> +-10V
                                     break;
                                 case (short)1:
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 03", io.netAddress, cmd, 0x80);	//=> 0-20mA
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 03", io.netAddress, fnCode, 0x80);	//=> 0-20mA
                                     break;
                                 case (short)2:
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 02", io.netAddress, cmd, 0x80);	//=> +-20mA
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 02", io.netAddress, fnCode, 0x80);	//=> +-20mA
                                     break;
                                 case (short)3:
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 01", io.netAddress, cmd, 0x80);	//=> 4-20mA
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 01", io.netAddress, fnCode, 0x80);	//=> 4-20mA
                                     break;
 
                             }
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -2466,7 +2466,7 @@ namespace LANNOTRA
                         else
                         {
                             byte[] bBuf = new byte[1];
-                            short coil = 2;
+                            short bitCnt = 2;
                             switch (isolate)
                             {
                                 case (short)0:
@@ -2482,7 +2482,7 @@ namespace LANNOTRA
                                     bBuf[0] = 0x01;	//=> 4-20mA
                                     break;
                             }
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, coil, 1, bBuf);
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -2560,20 +2560,20 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cmd = 0x02;
+                ushort fnCode = 0x02;
                 ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cmd = 0x02;
+                    fnCode = 0x02;
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, cmd, 0x80);		//=> address = 0x80
-                    byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, 0x80);		//=> address = 0x80
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         switch (replyBuf[3])
@@ -2607,8 +2607,8 @@ namespace LANNOTRA
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 2;
-                    sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                    short bitCnt = 2;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         switch (bval[0])
@@ -2709,20 +2709,20 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x06;
-                        ushort add = 0;
+                        ushort fnCode = 0x06;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref add))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x06;
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, cnt, (byte)(0xa2 + hilo), (byte)(t / 0x100) & 0xff, (byte)(t % 0x100) & 0xff);
+                            fnCode = 0x06;
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, (byte)(0xa2 + hilo), (byte)(t / 0x100) & 0xff, (byte)(t % 0x100) & 0xff);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -2737,7 +2737,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteInt(io, ref p, add, t);
+                            sysCode = ModFun.modWriteInt(io, ref p, addr, t);
                         }
 
                         break;
@@ -2842,19 +2842,19 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
-                ushort add = 0;
+                ushort fnCode = 0x00;
+                ushort addr = 0;
                 ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref add))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x03;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, cnt, (byte)(0xa2 + hilo));
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x03;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, fnCode, (byte)(0xa2 + hilo));
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         ushort tmp = (ushort)(replyBuf[3] * 256 + replyBuf[4]);
@@ -2872,7 +2872,7 @@ namespace LANNOTRA
                 else
                 {
                     ushort t = 0;
-                    sysCode = ModFun.modReadInt(io, ref p, cnt, add, ref t);
+                    sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref t);
                     if (sysCode == Err.Success)
                     {
                         trigger = t / 10.0F;
@@ -2948,21 +2948,21 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cmd = 0x06;
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, cmd, (byte)(0xa0 + hilo),
+                            fnCode = 0x06;
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, (byte)(0xa0 + hilo),
                                 (byte)(width / 0x100) & 0xff, (byte)(width % 0x100) & 0xff);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -3083,20 +3083,20 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
+                ushort fnCode = 0x00;
                 ushort addr = 0;
                 ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x03;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, cnt, 0xa0 + hilo);		//=> address = 0xa0
+                    fnCode = 0x03;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, fnCode, 0xa0 + hilo);		//=> address = 0xa0
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         width = (uint)(replyBuf[3] * 256 + replyBuf[4]);
@@ -3113,7 +3113,7 @@ namespace LANNOTRA
                 else
                 {
                     ushort t = 0;
-                    sysCode = ModFun.modReadInt(io, ref p, cnt, addr, ref t);
+                    sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref t);
                     if (sysCode == Err.Success)
                     {
                         width = t;
@@ -3177,20 +3177,20 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x0f;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x0f;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 82 00 02 01 {2:X2}", io.netAddress, cnt, (byte)(mode & 0xff));
+                            fnCode = 0x0f;
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 82 00 02 01 {2:X2}", io.netAddress, fnCode, (byte)(mode & 0xff));
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -3207,8 +3207,8 @@ namespace LANNOTRA
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)mode;
-                            short coil = 0x02;
-                            sysCode = ModFun.modWriteCoils(io, ref p, cmd, coil, 1, bBuf);
+                            short bitCnt = 0x02;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -3289,20 +3289,20 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cmd = 0x00;
+                ushort fnCode = 0x00;
                 ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cmd = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 82 00 02", io.netAddress, cmd);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 82 00 02", io.netAddress, fnCode);
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         mode = replyBuf[3];
@@ -3319,8 +3319,8 @@ namespace LANNOTRA
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 2;
-                    sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                    short bitCnt = 2;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         mode = bval[0];
@@ -3387,36 +3387,36 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x00;
+                            fnCode = 0x00;
                             if (io.module.ID == "7084")
                             {
-                                cnt = 0x0f;
-                                cmd = 0x0380;
-                                short c2 = io.module.cfCh;
-                                ushort d = 1;
-                                p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
-                                    (byte)(c2 / 0x100) & 0xff, (byte)(c2 % 0x100) & 0xff, (byte)d, status);
+                                fnCode = 0x0f;
+                                addr = 0x0380;
+                                short bitCnt = io.module.cfCh;
+                                ushort byteCnt = 1;
+                                p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                    (byte)(bitCnt / 0x100) & 0xff, (byte)(bitCnt % 0x100) & 0xff, (byte)byteCnt, status);
                             }
                             else
                             {
-                                cnt = 0x05;
+                                fnCode = 0x05;
                                 if (status == 0)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 8A 00 00", io.netAddress, cnt);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 8A 00 00", io.netAddress, fnCode);
                                 else
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 8A FF 00", io.netAddress, cnt);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 8A FF 00", io.netAddress, fnCode);
                             }
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -3435,16 +3435,16 @@ namespace LANNOTRA
                             {
                                 byte[] bBuf = new byte[1];
                                 bBuf[0] = (byte)status;
-                                short cnt2 = io.module.cfCh;
-                                sysCode = ModFun.modWriteCoils(io, ref p, cmd, cnt2, 1, bBuf);
+                                short bitCnt = io.module.cfCh;
+                                sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                             }
                             else
                             {
-                                cnt = 0x05;
+                                fnCode = 0x05;
                                 if (status == 0)
-                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, false);
+                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, false);
                                 else
-                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, true);
+                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, true);
                             }
                         }
 
@@ -3537,31 +3537,31 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
+                ushort fnCode = 0x00;
                 ushort addr = 0;
                 ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     if (io.module.ID == "7084")
                     {
-                        cnt = 0x01;
+                        fnCode = 0x01;
                         addr = 0x380;
-                        short cnt2 = io.module.cfCh;
-                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                            (byte)(cnt2 / 0x100), (byte)(cnt2 % 0x100));
+                        short bitCnt = io.module.cfCh;
+                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                            (byte)(bitCnt / 0x100), (byte)(bitCnt % 0x100));
                     }
                     else
                     {
-                        cnt = 0x01;
-                        p.cmd = string.Format("{0:X2} {1:X2} 00 8A 00 01", io.netAddress, cnt);
+                        fnCode = 0x01;
+                        p.cmd = string.Format("{0:X2} {1:X2} 00 8A 00 01", io.netAddress, fnCode);
                     }
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         status = replyBuf[3];
@@ -3578,17 +3578,17 @@ namespace LANNOTRA
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 1;
+                    short bitCnt = 1;
                     if (io.module.ID == "7084")
                     {
-                        sval = (short)io.module.cfCh;
+                        bitCnt = (short)io.module.cfCh;
                     }
                     else
                     {
-                        sval = 1;
+                        bitCnt = 1;
                     }
 
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, sval, 1, bval);
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         status = bval[0];
@@ -3616,23 +3616,23 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x05;
+                            fnCode = 0x05;
                             if (gateTimeType == 0)
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 8D 00 00", io.netAddress, cnt);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 8D 00 00", io.netAddress, fnCode);
                             else
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 8D FF 00", io.netAddress, cnt);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 8D FF 00", io.netAddress, fnCode);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -3648,9 +3648,9 @@ namespace LANNOTRA
                         else
                         {
                             if (gateTimeType == 0)
-                                sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, false);
+                                sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, false);
                             else
-                                sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, true);
+                                sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, true);
                         }
 
                         break;
@@ -3677,20 +3677,20 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
-                ushort cmd = 0;
+                ushort fnCode = 0x00;
+                ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 8D 00 01", io.netAddress, cnt);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 8D 00 01", io.netAddress, fnCode);
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         gateTimeType = replyBuf[3];
@@ -3707,8 +3707,8 @@ namespace LANNOTRA
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 1;
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, cmd, sval, 1, bval);
+                    short bitCnt = 1;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         gateTimeType = bval[0];
@@ -3758,23 +3758,23 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cmd = 0x05;
+                            fnCode = 0x05;
                             if (mode == 0)
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 8E 00 00", io.netAddress, cmd);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 8E 00 00", io.netAddress, fnCode);
                             else
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 8E FF 00", io.netAddress, cmd);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 8E FF 00", io.netAddress, fnCode);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -3842,20 +3842,20 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
-                ushort cmd = 0;
+                ushort fnCode = 0x00;
+                ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 8E 00 01", io.netAddress, cnt);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 8E 00 01", io.netAddress, fnCode);
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         mode = replyBuf[3];
@@ -3872,8 +3872,8 @@ namespace LANNOTRA
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 1;
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, cmd, sval, 1, bval);
+                    short bitCnt = 1;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == 0)
                     {
                         mode = bval[0];
@@ -4029,24 +4029,24 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
-                            cmd = 0x0340;
-                            short c2 = io.module.cfCh;
-                            ushort d = 1;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff, (byte)d, freqMode);
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            fnCode = 0x0f;
+                            addr = 0x0340;
+                            short bitCnt = io.module.cfCh;
+                            ushort byteCnt = 1;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff, (byte)byteCnt, freqMode);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -4063,8 +4063,8 @@ namespace LANNOTRA
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)freqMode;
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modWriteCoils(io, ref p, cmd, cnt2, 1, bBuf);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -4156,22 +4156,22 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x01;
+                            fnCode = 0x01;
                             addr = 0x0340;
-                            short c2 = io.module.cfCh;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff);
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            short bitCnt = io.module.cfCh;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 freqMode = replyBuf[3];
@@ -4188,8 +4188,8 @@ namespace LANNOTRA
                         else
                         {
                             byte[] bval = new byte[1];
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, cnt2, 1, bval);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                             if (sysCode == Err.Success)
                             {
                                 freqMode = bval[0];
@@ -4259,23 +4259,23 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x06;
-                            cmd = 0x00a0;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
+                            fnCode = 0x06;
+                            addr = 0x00a0;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
                                 (byte)(freqTimeout / 0x100) & 0xff,
                                 (byte)(freqTimeout % 0x100) & 0xff);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -4290,7 +4290,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteInt(io, ref p, cmd, freqTimeout);
+                            sysCode = ModFun.modWriteInt(io, ref p, addr, freqTimeout);
                         }
                         break;
                     }
@@ -4379,24 +4379,24 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x03;
+                            fnCode = 0x03;
                             addr = 0x00a0;
 
-                            ushort cnt2 = 1;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(cnt2 / 0x100) & 0xff,
-                                (byte)(cnt2 % 0x100) & 0xff);
+                            ushort cnt = 1;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(cnt / 0x100) & 0xff,
+                                (byte)(cnt % 0x100) & 0xff);
 
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 freqTimeout = (short)(replyBuf[3] * 256 + replyBuf[4]);
@@ -4413,7 +4413,7 @@ namespace LANNOTRA
                         else
                         {
                             ushort val = 0;
-                            sysCode = ModFun.modReadInt(io, ref p, cnt, addr, ref val);
+                            sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref val);
                             if (sysCode == Err.Success)
                             {
                                 freqTimeout = (short)val;
@@ -4482,24 +4482,24 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
-                            cmd = 0x03a0;
-                            short c2 = io.module.cfCh;
-                            ushort d = 1;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff, (byte)d, xor);
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            fnCode = 0x0f;
+                            addr = 0x03a0;
+                            short bitCnt = io.module.cfCh;
+                            ushort byteCnt = 1;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff, (byte)byteCnt, xor);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -4516,8 +4516,8 @@ namespace LANNOTRA
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)xor;
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modWriteCoils(io, ref p, cmd, cnt2, 1, bBuf);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -4606,22 +4606,22 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x01;
+                            fnCode = 0x01;
                             addr = 0x03a0;
-                            short c2 = io.module.cfCh;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff);
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            short bitCnt = io.module.cfCh;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 xor = replyBuf[3];
@@ -4638,8 +4638,8 @@ namespace LANNOTRA
                         else
                         {
                             byte[] bval = new byte[1];
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, cnt2, 1, bval);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                             if (sysCode == Err.Success)
                             {
                                 xor = bval[0];
@@ -4709,24 +4709,24 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
-                            cmd = 0x0360;
-                            short c2 = io.module.cfCh;
-                            ushort d = 1;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff, (byte)d, ovf);
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            fnCode = 0x0f;
+                            addr = 0x0360;
+                            short bitCnt = io.module.cfCh;
+                            ushort byteCnt = 1;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff, (byte)byteCnt, ovf);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -4743,8 +4743,8 @@ namespace LANNOTRA
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)ovf;
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modWriteCoils(io, ref p, cmd, cnt2, 1, bBuf);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -4834,22 +4834,22 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x01;
+                            fnCode = 0x01;
                             addr = 0x0360;
-                            short c2 = io.module.cfCh;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff);
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            short bitCnt = io.module.cfCh;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 ovf = replyBuf[3];
@@ -4866,8 +4866,8 @@ namespace LANNOTRA
                         else
                         {
                             byte[] bval = new byte[1];
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, cnt2, 1, bval);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                             if (sysCode == Err.Success)
                             {
                                 ovf = bval[0];
@@ -4937,39 +4937,39 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x0000;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x0000;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x06;
-                            cmd = 0xa1;
+                            fnCode = 0x06;
+                            addr = 0xa1;
                             switch (chIndex)
                             {
                                 case (short)0:
                                 case (short)1:
-                                    cmd = 0xa1;
+                                    addr = 0xa1;
                                     break;
                                 case (short)2:
                                 case (short)3:
-                                    cmd = 0xa2;
+                                    addr = 0xa2;
                                     break;
                                 case (short)4:
                                 case (short)5:
                                 case (short)6:
                                 case (short)7:		//4,5,6,7
-                                    cmd = 0xa3;
+                                    addr = 0xa3;
                                     break;
                             }
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
                                 (byte)(filter / 0x100) & 0xff, (byte)(filter % 0x100) & 0xff);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
@@ -4984,7 +4984,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteInt(io, ref p, cmd, (short)filter);
+                            sysCode = ModFun.modWriteInt(io, ref p, addr, (short)filter);
                         }
 
                         break;
@@ -5073,13 +5073,13 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x03;
+                            fnCode = 0x03;
                             addr = 0xa1;
                             switch (chIndex)
                             {
@@ -5098,14 +5098,14 @@ namespace LANNOTRA
                                     addr = 0xa3;
                                     break;
                             }
-                            ushort cnt2 = 0x01;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(cnt2 / 0x100) & 0xff, (byte)(cnt2 % 0x100) & 0xff);
+                            ushort cnt = 0x01;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(cnt / 0x100) & 0xff, (byte)(cnt % 0x100) & 0xff);
 
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 filter = (short)(replyBuf[3] * 256 + replyBuf[4]);
@@ -5122,7 +5122,7 @@ namespace LANNOTRA
                         else
                         {
                             ushort val = 0;
-                            sysCode = ModFun.modReadInt(io, ref p, cnt, addr, ref val);
+                            sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref val);
                             if (sysCode == Err.Success)
                             {
                                 filter = (short)val;
@@ -5521,24 +5521,24 @@ namespace LANNOTRA
                 p.cmdName = "CF_DI_XOR";
                 p.cmdType = -1;
 
-                ushort cnt = 0x01;
+                ushort fnCode = 0x01;
                 ushort addr = 0x0020;
-                ushort nreg = 0x0001;
+                ushort bitCnt = 0x0001;
                 string ret;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x01;
+                    fnCode = 0x01;
                     addr = 0x0020;
-                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                        (byte)(nreg / 0x100) & 0xff,
-                        (byte)(nreg % 0x100) & 0xff);
+                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                        (byte)(bitCnt / 0x100) & 0xff,
+                        (byte)(bitCnt % 0x100) & 0xff);
 
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         diXOR = replyBuf[3];
@@ -5555,35 +5555,35 @@ namespace LANNOTRA
                 else
                 {
 
-                    byte[] tmp = new byte[1];
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, io.module.cfCh, 1, tmp);
+                    byte[] bval = new byte[1];
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, io.module.cfCh, 1, bval);
                     if (sysCode == Err.Success)
                     {
-                        diXOR = tmp[0];
+                        diXOR = bval[0];
                         sysCode = Err.Success;
                     }
                 }
 
-                cnt = 0x01;
+                fnCode = 0x01;
                 addr = 0x0028;
-                nreg = 0x0001;
+                bitCnt = 0x0001;
                 p = new CmdDebug();
                 p.cmdName = "CF_DI_LOW_PASS_FILTER";
                 p.cmdType = -1;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x01;
+                    fnCode = 0x01;
                     addr = 0x0028;
-                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                        (byte)(nreg / 0x100) & 0xff,
-                        (byte)(nreg % 0x100) & 0xff);
+                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                        (byte)(bitCnt / 0x100) & 0xff,
+                        (byte)(bitCnt % 0x100) & 0xff);
 
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         diLPF = replyBuf[3];
@@ -5599,11 +5599,11 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    byte[] tmp = new byte[1];
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, io.module.cfCh, 1, tmp);
+                    byte[] bval = new byte[1];
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, io.module.cfCh, 1, bval);
                     if (sysCode == Err.Success)
                     {
-                        diLPF = tmp[0];
+                        diLPF = bval[0];
                         sysCode = Err.Success;
                     }
                 }
@@ -5665,19 +5665,19 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x0f;
+                        ushort fnCode = 0x0f;
                         ushort addr = 0x0300;
                         string ret = string.Empty;
 
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
+                            fnCode = 0x0f;
                             addr = 0x0300;
                         }
 
-                        short coil = io.module.cfCh;
+                        short bitCnt = io.module.cfCh;
                         byte[] bBuf = new byte[1];
                         bBuf[0] = (byte)status;
                         if (io.module.aoCh > 0)
@@ -5774,23 +5774,23 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x01;
+                        ushort fnCode = 0x01;
                         ushort addr = 0x0300;
                         ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x01;
+                            fnCode = 0x01;
                             addr = 0x0300;
                         }
 
                         byte[] bval = new byte[1];
 
                         if (io.module.aoCh > 0)
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, (short)io.module.aoCh, 1, bval);
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, (short)io.module.aoCh, 1, bval);
                         else
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, (short)io.module.cfCh, 1, bval);
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, (short)io.module.cfCh, 1, bval);
 
                         if (sysCode == Err.Success)
                         {
