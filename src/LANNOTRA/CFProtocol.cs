@@ -414,8 +414,8 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -602,14 +602,14 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 8);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 8);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -630,12 +630,12 @@ namespace LANNOTRA
                         {
                             int index = (int)-1;
                             string data;
-                            string s2;
-                            string s1;
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
-                            s1 = ret.Substring(3);
-                            s2 = "40P" + chIndex.ToString() + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, s2);
+                            string newEntry;
+                            string value;
+                            string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                            value = ret.Substring(3);
+                            newEntry = "40P" + chIndex.ToString() + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -706,8 +706,8 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -808,14 +808,14 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 8);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 8);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -836,12 +836,12 @@ namespace LANNOTRA
                         {
                             int index = (int)-1;
                             string data;
-                            string s2;
-                            string s1;
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
-                            s1 = ret.Substring(3);
-                            s2 = "243" + chIndex.ToString() + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, s2);
+                            string newEntry;
+                            string value;
+                            string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                            value = ret.Substring(3);
+                            newEntry = "243" + chIndex.ToString() + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -911,8 +911,8 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -992,14 +992,14 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(3, 1);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(3, 1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -1019,13 +1019,13 @@ namespace LANNOTRA
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string gCmd, data;
-                            string s1;
-                            string s2;
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
-                            s1 = ret.Substring(3);
-                            s2 = "7EA" + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, s2);
+                            string entry, data;
+                            string value;
+                            string newEntry;
+                            entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                            value = ret.Substring(3);
+                            newEntry = "7EA" + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -1161,8 +1161,8 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -1258,8 +1258,8 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -1358,14 +1358,14 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 8);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 8);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -1385,15 +1385,15 @@ namespace LANNOTRA
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string data, s1, s2;
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
-                            s1 = ret.Substring(3);
+                            string data, value, newEntry;
+                            string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                            value = ret.Substring(3);
                             if (chIndex == 0)
-                                s2 = "40PA" + s1 + "21F";
+                                newEntry = "40PA" + value + "21F";
                             else
-                                s2 = "40SA" + s1 + "21F";
+                                newEntry = "40SA" + value + "21F";
 
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, s2);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -1453,8 +1453,8 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -1571,8 +1571,8 @@ namespace LANNOTRA
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
                                     int index = (int)-1;
-                                    string s2 = cmd.Substring(3);
-                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
+                                    string param = cmd.Substring(3);
+                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                                     if (index < 0)
                                         sysCode = 15;
                                     else
@@ -1602,8 +1602,8 @@ namespace LANNOTRA
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
                                     int index = (int)-1;
-                                    string s2 = cmd2.Substring(3);
-                                    ret2 = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH1_CF_ALARM_STATUS", s2);
+                                    string param = cmd2.Substring(3);
+                                    ret2 = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH1_CF_ALARM_STATUS", param);
                                     if (index < 0)
                                         sysCode = 15;
                                     else
@@ -1641,8 +1641,8 @@ namespace LANNOTRA
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
                                     int index = (int)-1;
-                                    string s2 = cmd.Substring(3);
-                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH0_CF_ALARM_STATUS", s2);
+                                    string param = cmd.Substring(3);
+                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH0_CF_ALARM_STATUS", param);
                                     if (index < 0)
                                         sysCode = 15;
                                     else
@@ -1838,20 +1838,20 @@ namespace LANNOTRA
                     cmd = string.Format("@{0:X2}S{1:X1}DI", io.netAddress, io.slotLocate);
 
                 p.cmd = cmd;
-                string s1 = string.Empty;
-                string s2 = string.Empty;
+                string value = string.Empty;
+                string replyData = string.Empty;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        s1 = gCmd.Substring(4, 2);
-                        s2 = "0" + s1;
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s2);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        value = entry.Substring(4, 2);
+                        replyData = "0" + value;
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, replyData);
                         sysCode = Err.Success;
                     }
                 }
@@ -1872,7 +1872,7 @@ namespace LANNOTRA
                         Protocol.toBinary((uint)nVal, io.module.doCh, DOBitArr);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            string gCmd = string.Empty;
+                            string entry = string.Empty;
                             string data;
                             string smode;
                             int index = (int)-1;
@@ -1882,36 +1882,36 @@ namespace LANNOTRA
                                 switch (status)
                                 {
                                     case 0:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40DA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40DA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA021F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA121F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 1:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40EA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40DA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40EA021F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA121F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 2:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40DA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40EA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA021F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40EA121F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 3:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40EA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40EA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40EA021F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40EA121F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                 }
                             }
@@ -1920,39 +1920,39 @@ namespace LANNOTRA
                                 switch (status)
                                 {
                                     case 0:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40DA21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40DA21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 1:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40EAM21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40EAM21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40EAM21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40EAM21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 2:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40EAL21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
-                                        gCmd = "40EAL21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40EAL21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40EAL21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                 }
                             }
-                            if (gCmd == string.Empty || index < 0)
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                s1 = gCmd.Substring(4, 2);
-                                s2 = "0" + s1;
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s2);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                value = entry.Substring(4, 2);
+                                replyData = "0" + value;
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, replyData);
                                 sysCode = Err.Success;
                             }
                         }
@@ -2103,14 +2103,14 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
                             if (chIndex == -1)
-                                s1 = "ENABLE_COUNTSTATUS";
+                                name = "ENABLE_COUNTSTATUS";
                             else
-                                s1 = string.Format("CH{0}_COUNT_STATUS", chIndex);
+                                name = string.Format("CH{0}_COUNT_STATUS", chIndex);
 
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -2232,27 +2232,27 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string gCmd;
-                    string tmpCmd;
-                    tmpCmd = string.Empty;
+                    string entry;
+                    string name;
+                    name = string.Empty;
                     if (chIndex == -1)
-                        tmpCmd = "ENABLE_COUNTSTATUS";
+                        name = "ENABLE_COUNTSTATUS";
                     else
-                        tmpCmd = string.Format("CH{0}_COUNT_STATUS", chIndex);
+                        name = string.Format("CH{0}_COUNT_STATUS", chIndex);
 
-                    gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = string.Empty;
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = string.Empty;
                         if (chIndex == -1)
-                            s1 = gCmd.Substring(3, 2);
+                            value = entry.Substring(3, 2);
                         else
-                            s1 = gCmd.Substring(4, 1);
+                            value = entry.Substring(4, 1);
 
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -2276,25 +2276,25 @@ namespace LANNOTRA
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s1, s2, data;
-                            string gCmd;
-                            s1 = string.Empty;
-                            s2 = ret.Substring(3);
+                            string name, value, data;
+                            string entry;
+                            name = string.Empty;
+                            value = ret.Substring(3);
                             if (chIndex == -1)
                             {
-                                s1 = "ENABLE_COUNTSTATUS";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                gCmd = "245" + s2 + "21F";
+                                name = "ENABLE_COUNTSTATUS";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                entry = "245" + value + "21F";
                             }
                             else
                             {
-                                s1 = string.Format("CH{0}_COUNT_STATUS", chIndex);
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                gCmd = "245" + chIndex.ToString() + s2 + "21F";
+                                name = string.Format("CH{0}_COUNT_STATUS", chIndex);
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                entry = "245" + chIndex.ToString() + value + "21F";
                             }
 
 
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                         }
                         sysCode = Err.Success;
                     }
@@ -2398,8 +2398,8 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "INPUT_MODE", s2);
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "INPUT_MODE", param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -2517,14 +2517,14 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref index);
-                    if (gCmd == string.Empty || index < 0)
+                    string entry = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(3, 1);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(3, 1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -2544,13 +2544,13 @@ namespace LANNOTRA
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string gCmd, data;
-                            string s1;
-                            string s2;
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref index);
-                            s1 = ret.Substring(3);
-                            s2 = "24B" + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "INPUT_MODE", s2);
+                            string entry, data;
+                            string value;
+                            string newEntry;
+                            entry = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref index);
+                            value = ret.Substring(3);
+                            newEntry = "24B" + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "INPUT_MODE", newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -2680,11 +2680,11 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
+                            string param = cmd.Substring(3);
                             if (hilo == 0)
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_TRIGGER_LEVEL", s2);
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_TRIGGER_LEVEL", param);
                             else
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_TRIGGER_LEVEL", s2);
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_TRIGGER_LEVEL", param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -2782,20 +2782,20 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string tmpCmd;
-                    tmpCmd = string.Empty;
+                    string name;
+                    name = string.Empty;
                     if (hilo == 0)
-                        tmpCmd = "LOW_TRIGGER_LEVEL";
+                        name = "LOW_TRIGGER_LEVEL";
                     else
-                        tmpCmd = "HIGH_TRIGGER_LEVEL";
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                        name = "HIGH_TRIGGER_LEVEL";
+                    string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 2);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 2);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -2814,24 +2814,24 @@ namespace LANNOTRA
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s1, s2, s3, data;
-                            string gCmd;
-                            s1 = string.Empty;
-                            s2 = string.Empty;
-                            s3 = ret.Substring(3);
+                            string name, newEntry, value, data;
+                            string entry;
+                            name = string.Empty;
+                            newEntry = string.Empty;
+                            value = ret.Substring(3);
                             if (hilo == 0)
                             {
-                                s1 = "LOW_TRIGGER_LEVEL";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                s2 = "241L" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, s2);
+                                name = "LOW_TRIGGER_LEVEL";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                newEntry = "241L" + value + "21F";
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, newEntry);
                             }
                             else
                             {
-                                s1 = "HIGH_TRIGGER_LEVEL";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                s2 = "241H" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, s2);
+                                name = "HIGH_TRIGGER_LEVEL";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                newEntry = "241H" + value + "21F";
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, newEntry);
                             }
                         }
                         sysCode = Err.Success;
@@ -2919,11 +2919,11 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
+                            string param = cmd.Substring(3);
                             if (hilo == 0)
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_LEVEL_MIN_WIDTH", s2);
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_LEVEL_MIN_WIDTH", param);
                             else
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_LEVEL_MAX_WIDTH", s2);
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_LEVEL_MAX_WIDTH", param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -3023,20 +3023,20 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string tmpCmd;
-                    tmpCmd = string.Empty;
+                    string name;
+                    name = string.Empty;
                     if (hilo == 0)
-                        tmpCmd = "LOW_LEVEL_MIN_WIDTH";
+                        name = "LOW_LEVEL_MIN_WIDTH";
                     else
-                        tmpCmd = "HIGH_LEVEL_MAX_WIDTH";
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                        name = "HIGH_LEVEL_MAX_WIDTH";
+                    string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 5);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 5);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -3055,24 +3055,24 @@ namespace LANNOTRA
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s1, s2, s3, data;
-                            string gCmd;
-                            s1 = string.Empty;
-                            s2 = string.Empty;
-                            s3 = ret.Substring(3);
+                            string name, newEntry, value, data;
+                            string entry;
+                            name = string.Empty;
+                            newEntry = string.Empty;
+                            value = ret.Substring(3);
                             if (hilo == 0)
                             {
-                                s1 = "LOW_LEVEL_MIN_WIDTH";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                s2 = "240L" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, s2);
+                                name = "LOW_LEVEL_MIN_WIDTH";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                newEntry = "240L" + value + "21F";
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, newEntry);
                             }
                             else
                             {
-                                s1 = "HIGH_LEVEL_MAX_WIDTH";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                s2 = "240H" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, s2);
+                                name = "HIGH_LEVEL_MAX_WIDTH";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                newEntry = "240H" + value + "21F";
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, newEntry);
                             }
                         }
                         sysCode = Err.Success;
@@ -3150,9 +3150,9 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = "GATE_MODE";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            string param = cmd.Substring(3);
+                            string name = "GATE_MODE";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -3243,17 +3243,17 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string gCmd;
-                    gCmd = string.Empty;
-                    gCmd = "GATE_MODE";
-                    gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                    string entry;
+                    entry = string.Empty;
+                    entry = "GATE_MODE";
+                    entry = OffLineIO.GetCmd(io.slotLocate, entry, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(3, 1);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(3, 1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -3273,13 +3273,13 @@ namespace LANNOTRA
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string gCmd = string.Empty;
-                            string s1, s2, data;
-                            gCmd = "GATE_MODE";
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref index);
-                            s1 = ret.Substring(3);
-                            s2 = "24A" + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "GATE_MODE", s2);
+                            string entry = string.Empty;
+                            string value, newEntry, data;
+                            entry = "GATE_MODE";
+                            entry = OffLineIO.GetCmd(io.slotLocate, entry, ref index);
+                            value = ret.Substring(3);
+                            newEntry = "24A" + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "GATE_MODE", newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -3359,10 +3359,10 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "FILTER_STATUS";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "FILTER_STATUS";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -3482,21 +3482,21 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = (int)-1;
-                    string gCmd;
-                    gCmd = string.Empty;
-                    gCmd = "FILTER_STATUS";
-                    gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref index);
-                    if (gCmd == string.Empty || index < 0)
+                    string entry;
+                    entry = string.Empty;
+                    entry = "FILTER_STATUS";
+                    entry = OffLineIO.GetCmd(io.slotLocate, entry, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1;
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value;
                         if (io.module.cfCh == 8)
-                            s1 = gCmd.Substring(3, 2);
+                            value = entry.Substring(3, 2);
                         else
-                            s1 = gCmd.Substring(3, 1);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                            value = entry.Substring(3, 1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
@@ -3519,15 +3519,15 @@ namespace LANNOTRA
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s1, s2, data;
-                            string gCmd;
-                            s1 = string.Empty;
-                            s2 = string.Empty;
-                            s1 = "FILTER_STATUS";
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                            s2 = ret.Substring(3);
-                            gCmd = "244" + s2 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
+                            string name, value, data;
+                            string entry;
+                            name = string.Empty;
+                            value = string.Empty;
+                            name = "FILTER_STATUS";
+                            entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            value = ret.Substring(3);
+                            entry = "244" + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                         }
                         sysCode = Err.Success;
                     }
@@ -4001,10 +4001,10 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "MODULE_FREQMODE";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "MODULE_FREQMODE";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -4104,19 +4104,19 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
+                            string name;
+                            name = string.Empty;
 
-                            tmpCmd = "MODULE_FREQMODE";
+                            name = "MODULE_FREQMODE";
 
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
-                            if (gCmd == string.Empty || index < 0)
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
@@ -4138,15 +4138,15 @@ namespace LANNOTRA
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
                                     int index = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    s1 = string.Empty;
-                                    s2 = string.Empty;
-                                    s1 = "MODULE_FREQMODE";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "40FH" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
+                                    string name, value, data;
+                                    string entry;
+                                    name = string.Empty;
+                                    value = string.Empty;
+                                    name = "MODULE_FREQMODE";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "40FH" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -4231,10 +4231,10 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "MODULE_FREQTIMEOUT";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "MODULE_FREQTIMEOUT";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -4329,17 +4329,17 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
-                            tmpCmd = "MODULE_FREQTIMEOUT";
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
-                            if (gCmd == string.Empty || index < 0)
+                            string name;
+                            name = string.Empty;
+                            name = "MODULE_FREQTIMEOUT";
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
@@ -4361,15 +4361,15 @@ namespace LANNOTRA
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
                                     int index = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    s1 = string.Empty;
-                                    s2 = string.Empty;
-                                    s1 = "MODULE_FREQTIMEOUT";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "40FT" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
+                                    string name, value, data;
+                                    string entry;
+                                    name = string.Empty;
+                                    value = string.Empty;
+                                    name = "MODULE_FREQTIMEOUT";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "40FT" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -4454,10 +4454,10 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "MODULE_XOR";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "MODULE_XOR";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -4557,17 +4557,17 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
-                            tmpCmd = "MODULE_XOR";
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
-                            if (gCmd == string.Empty || index < 0)
+                            string name;
+                            name = string.Empty;
+                            name = "MODULE_XOR";
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(3, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(3, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
@@ -4589,15 +4589,15 @@ namespace LANNOTRA
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
                                     int index = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    gCmd = string.Empty;
-                                    s1 = string.Empty;
-                                    s1 = "MODULE_XOR";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "24X" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
+                                    string name, value, data;
+                                    string entry;
+                                    entry = string.Empty;
+                                    name = string.Empty;
+                                    name = "MODULE_XOR";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "24X" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -4681,10 +4681,10 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "MODULE_STOPONOVERFLOW";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "MODULE_STOPONOVERFLOW";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -4784,17 +4784,17 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
-                            tmpCmd = "MODULE_STOPONOVERFLOW";
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
-                            if (gCmd == string.Empty || index < 0)
+                            string name;
+                            name = string.Empty;
+                            name = "MODULE_STOPONOVERFLOW";
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
@@ -4816,15 +4816,15 @@ namespace LANNOTRA
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
                                     int index = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    gCmd = string.Empty;
-                                    s1 = string.Empty;
-                                    s1 = "MODULE_STOPONOVERFLOW";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "40SC" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
+                                    string name, value, data;
+                                    string entry;
+                                    entry = string.Empty;
+                                    name = string.Empty;
+                                    name = "MODULE_STOPONOVERFLOW";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "40SC" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -4909,10 +4909,10 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -5024,17 +5024,17 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
-                            tmpCmd = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref index);
-                            if (gCmd == string.Empty || index < 0)
+                            string name;
+                            name = string.Empty;
+                            name = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 5);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 5);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
@@ -5056,15 +5056,15 @@ namespace LANNOTRA
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
                                     int index = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    s1 = string.Empty;
-                                    s2 = string.Empty;
-                                    s1 = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "240" + chIndex + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
+                                    string name, value, data;
+                                    string entry;
+                                    name = string.Empty;
+                                    value = string.Empty;
+                                    name = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "240" + chIndex + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -5207,10 +5207,10 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string gCmd = cmd.Substring(3);
-                            string gCmd1 = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
-                            string gCmd2 = "CH" + chIndex.ToString() + "_ENCODER_MODE";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, gCmd1, gCmd2, gCmd);
+                            string param = cmd.Substring(3);
+                            string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
+                            string name = "CH" + chIndex.ToString() + "_ENCODER_MODE";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -5397,17 +5397,17 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string gCmd2 = "CH" + chIndex.ToString() + "_ENCODER_MODE";
+                            string name = "CH" + chIndex.ToString() + "_ENCODER_MODE";
                             if (chIndex < 3)
                             {
-                                string gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd2, ref index);
-                                if (gCmd == string.Empty || index < 0)
+                                string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                if (entry == string.Empty || index < 0)
                                     sysCode = 15;
                                 else
                                 {
-                                    string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                    string s1 = gCmd.Substring(4, 1);
-                                    ret = string.Format("{0}{1:X2}{2}0", head, io.netAddress, s1);
+                                    string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                    string value = entry.Substring(4, 1);
+                                    ret = string.Format("{0}{1:X2}{2}0", head, io.netAddress, value);
                                     sysCode = Err.Success;
                                 }
                             }
@@ -5442,11 +5442,11 @@ namespace LANNOTRA
                                     if (io.slotLocate >= 0 && !io.module.remote8K)
                                     {
                                         int index = (int)-1;
-                                        string gCmd2 = "CH" + chIndex.ToString() + "_ENCODER_MODE";
-                                        string gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd2, ref index);
-                                        string s1 = ret.Substring(3, 1);
-                                        gCmd = "24D" + chIndex.ToString() + s1 + "21F";
-                                        string data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, gCmd2, gCmd);
+                                        string name = "CH" + chIndex.ToString() + "_ENCODER_MODE";
+                                        string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                        string value = ret.Substring(3, 1);
+                                        entry = "24D" + chIndex.ToString() + value + "21F";
+                                        string data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                     }
                                 }
                                 sysCode = Err.Success;
@@ -5637,10 +5637,10 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "BATTERY_BACKUP_STATUS";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "BATTERY_BACKUP_STATUS";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
                             if (index < 0)
                                 sysCode = 15;
                             else
@@ -5725,17 +5725,17 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = (int)-1;
-                            string gCmd;
-                            gCmd = string.Empty;
-                            gCmd = "BATTERY_BACKUP_STATUS";
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref index);
-                            if (gCmd == string.Empty || index < 0)
+                            string entry;
+                            entry = string.Empty;
+                            entry = "BATTERY_BACKUP_STATUS";
+                            entry = OffLineIO.GetCmd(io.slotLocate, entry, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
@@ -5757,15 +5757,15 @@ namespace LANNOTRA
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
                                     int index = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    s1 = string.Empty;
-                                    s2 = string.Empty;
-                                    s1 = "BATTERY_BACKUP_STATUS";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref index);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "40BB" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, s1, gCmd);
+                                    string name, value, data;
+                                    string entry;
+                                    name = string.Empty;
+                                    value = string.Empty;
+                                    name = "BATTERY_BACKUP_STATUS";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "40BB" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
