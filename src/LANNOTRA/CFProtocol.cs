@@ -449,19 +449,19 @@ namespace LANNOTRA
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                             fnCode = 0x10;
-                            ushort u1 = 0;
-                            byte u1low = 0, u1high = 0, u2low = 0, u2high = 0;
+                            ushort word = 0;
+                            byte loWordHi = 0, loWordLo = 0, hiWordHi = 0, hiWordLo = 0;
 
-                            u1 = (UInt16)(preset % 0x10000);
-                            u1low = (byte)(u1 / 0x100 & 0xff);
-                            u1high = (byte)(u1 % 0x100 & 0xff);
+                            word = (UInt16)(preset % 0x10000);
+                            loWordHi = (byte)(word / 0x100 & 0xff);
+                            loWordLo = (byte)(word % 0x100 & 0xff);
 
-                            u1 = (UInt16)(preset / 0x10000);
-                            u2low = (byte)(u1 / 0x100 & 0xff);
-                            u2high = (byte)(u1 % 0x100 & 0xff);
+                            word = (UInt16)(preset / 0x10000);
+                            hiWordHi = (byte)(word / 0x100 & 0xff);
+                            hiWordLo = (byte)(word % 0x100 & 0xff);
 
                             p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}",
-                                io.netAddress, fnCode, 0x60 + chIndex * 2, u1low, u1high, u2low, u2high);
+                                io.netAddress, fnCode, 0x60 + chIndex * 2, loWordHi, loWordLo, hiWordHi, hiWordLo);
 
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
@@ -741,19 +741,19 @@ namespace LANNOTRA
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                             fnCode = 0x10;
-                            ushort u1 = 0;
-                            byte u1low = 0, u1high = 0, u2low = 0, u2high = 0;
+                            ushort word = 0;
+                            byte loWordHi = 0, loWordLo = 0, hiWordHi = 0, hiWordLo = 0;
 
-                            u1 = (UInt16)(max % 0x10000);
-                            u1low = (byte)(u1 / 0x100 & 0xff);
-                            u1high = (byte)(u1 % 0x100 & 0xff);
+                            word = (UInt16)(max % 0x10000);
+                            loWordHi = (byte)(word / 0x100 & 0xff);
+                            loWordLo = (byte)(word % 0x100 & 0xff);
 
-                            u1 = (UInt16)(max / 0x10000);
-                            u2low = (byte)(u1 / 0x100 & 0xff);
-                            u2high = (byte)(u1 % 0x100 & 0xff);
+                            word = (UInt16)(max / 0x10000);
+                            hiWordHi = (byte)(word / 0x100 & 0xff);
+                            hiWordLo = (byte)(word % 0x100 & 0xff);
 
                             p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}",
-                                io.netAddress, fnCode, 0x40 + chIndex * 2, u1low, u1high, u2low, u2high);
+                                io.netAddress, fnCode, 0x40 + chIndex * 2, loWordHi, loWordLo, hiWordHi, hiWordLo);
 
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
@@ -1285,19 +1285,19 @@ namespace LANNOTRA
                 case 3:
                     {
                         short fnCode = 0x10;
-                        UInt16 u1 = 0;
-                        byte u1low = 0, u1high = 0, u2low = 0, u2high = 0;
+                        UInt16 word = 0;
+                        byte loWordHi = 0, loWordLo = 0, hiWordHi = 0, hiWordLo = 0;
 
-                        u1 = (UInt16)(limit % 0x10000);
-                        u1low = (byte)(u1 / 0x100 & 0xff);
-                        u1high = (byte)(u1 % 0x100 & 0xff);
+                        word = (UInt16)(limit % 0x10000);
+                        loWordHi = (byte)(word / 0x100 & 0xff);
+                        loWordLo = (byte)(word % 0x100 & 0xff);
 
-                        u1 = (UInt16)(limit / 0x10000);
-                        u2low = (byte)(u1 / 0x100 & 0xff);
-                        u2high = (byte)(u1 % 0x100 & 0xff);
+                        word = (UInt16)(limit / 0x10000);
+                        hiWordHi = (byte)(word / 0x100 & 0xff);
+                        hiWordLo = (byte)(word % 0x100 & 0xff);
 
                         p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}",
-                            io.netAddress, fnCode, 0x80 + chIndex * 2, u1low, u1high, u2low, u2high);
+                            io.netAddress, fnCode, 0x80 + chIndex * 2, loWordHi, loWordLo, hiWordHi, hiWordLo);
 
                         byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
@@ -2645,13 +2645,13 @@ namespace LANNOTRA
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.HiLoStr[hilo] + "TRIGGER_LEVEL_VOLTAGE";
 
-            float tmp = trigger * 10;
-            if (tmp > 50.0F)
+            float tenths = trigger * 10;
+            if (tenths > 50.0F)
                 return 20;
             else if (trigger < 0.0F)
                 return 19;
 
-            short t = (short)tmp;
+            short t = (short)tenths;
 
             switch (io.useProtocol)
             {
@@ -2857,8 +2857,8 @@ namespace LANNOTRA
                     sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
-                        ushort tmp = (ushort)(replyBuf[3] * 256 + replyBuf[4]);
-                        trigger = tmp / 10.0F;
+                        ushort tenths = (ushort)(replyBuf[3] * 256 + replyBuf[4]);
+                        trigger = tenths / 10.0F;
                         p.responseTime = resTime;
                         p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
