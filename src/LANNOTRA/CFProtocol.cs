@@ -8,7 +8,7 @@ namespace LANNOTRA
         public static short GetCounter_Freq_CF(CIO io, ref CmdDebug p, short chIndex, short fmt, ref int CFVal)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -99,7 +99,7 @@ namespace LANNOTRA
         public static short GetSynEncoderData_CF(CIO io, ref CmdDebug p, short chIndex, ref int CFVal)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -184,7 +184,7 @@ namespace LANNOTRA
         public static short FloatFreq_CF(CIO io, ref CmdDebug p, short chIndex, ref float CFVal)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -274,7 +274,7 @@ namespace LANNOTRA
         public static short Get_CF_Overflow(CIO io, ref CmdDebug p, short chIndex, short fmt, ref short OVal)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -392,7 +392,7 @@ namespace LANNOTRA
         public static short SetPresetCounterValue_CF(CIO io, ref CmdDebug p, short chIndex, uint preset)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -413,7 +413,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
@@ -496,7 +496,7 @@ namespace LANNOTRA
         public static short Set_FloatFreq(CIO io, ref CmdDebug p, short en)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -537,7 +537,7 @@ namespace LANNOTRA
         public static short Get_FloatFreq(CIO io, ref CmdDebug p, ref short en)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -583,7 +583,7 @@ namespace LANNOTRA
         public static short GetPresetCounterValue_CF(CIO io, ref CmdDebug p, short chIndex, ref uint preset)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -601,7 +601,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                     if (entry == string.Empty || index < 0)
                         sysCode = 15;
@@ -628,7 +628,7 @@ namespace LANNOTRA
                         preset = Convert.ToUInt32(ret.Substring(3, 8), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string data;
                             string newEntry;
                             string value;
@@ -684,7 +684,7 @@ namespace LANNOTRA
         public static short SetMaxCounter_CF(CIO io, ref CmdDebug p, short chIndex, uint max)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -705,7 +705,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
@@ -789,7 +789,7 @@ namespace LANNOTRA
         public static short GetMaxCounter_CF(CIO io, ref CmdDebug p, short chIndex, ref uint max)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -807,7 +807,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                     if (entry == string.Empty || index < 0)
                         sysCode = 15;
@@ -834,7 +834,7 @@ namespace LANNOTRA
                         max = Convert.ToUInt32(ret.Substring(3, 8), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string data;
                             string newEntry;
                             string value;
@@ -890,7 +890,7 @@ namespace LANNOTRA
         public static short SetModuleMode_CF(CIO io, ref CmdDebug p, short mode)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CF_ALARM_MODE";
@@ -910,7 +910,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
@@ -974,7 +974,7 @@ namespace LANNOTRA
         public static short GetModuleMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "CF_ALARM_MODE";
@@ -991,7 +991,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                     if (entry == string.Empty || index < 0)
                         sysCode = 15;
@@ -1018,7 +1018,7 @@ namespace LANNOTRA
                         mode = Convert.ToInt16(ret.Substring(3, 1), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string entry, data;
                             string value;
                             string newEntry;
@@ -1063,7 +1063,7 @@ namespace LANNOTRA
         public static short ClearAlarmLatch_CF(CIO io, ref CmdDebug p)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.CLEAR;
             p.cmdName = "COUNTER_ALARM_LATCH";
@@ -1139,7 +1139,7 @@ namespace LANNOTRA
         public static short ClearCounter_CF(CIO io, ref CmdDebug p, short chIndex)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.CLEAR;
@@ -1160,7 +1160,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
@@ -1226,7 +1226,7 @@ namespace LANNOTRA
         public static short SetAlarmHiLimit_CF(CIO io, ref CmdDebug p, short chIndex, uint limit)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -1257,7 +1257,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
@@ -1329,7 +1329,7 @@ namespace LANNOTRA
         public static short GetAlarmHiLimit_CF(CIO io, ref CmdDebug p, short chIndex, ref uint limit)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -1357,7 +1357,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                     if (entry == string.Empty || index < 0)
                         sysCode = 15;
@@ -1384,7 +1384,7 @@ namespace LANNOTRA
                         limit = Convert.ToUInt32(ret.Substring(3, 8), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string data, value, newEntry;
                             string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                             value = ret.Substring(3);
@@ -1432,7 +1432,7 @@ namespace LANNOTRA
         public static short SetDOOutput_CF(CIO io, ref CmdDebug p, short DOut)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CF_DO_OUTPUT";
@@ -1452,7 +1452,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                             if (index < 0)
@@ -1508,7 +1508,7 @@ namespace LANNOTRA
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)(DOut & 0xff);
-                            short bitCnt = (short)io.module.doCh;
+                            short bitCnt = io.module.doCh;
                             sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
@@ -1526,7 +1526,7 @@ namespace LANNOTRA
         public static short SetAlarmStatus_CF(CIO io, ref CmdDebug p, byte mode, byte status)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             switch (io.useProtocol)
             {
@@ -1570,7 +1570,7 @@ namespace LANNOTRA
 
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
-                                    int index = (int)-1;
+                                    int index = -1;
                                     string param = cmd.Substring(3);
                                     ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
                                     if (index < 0)
@@ -1601,7 +1601,7 @@ namespace LANNOTRA
 
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
-                                    int index = (int)-1;
+                                    int index = -1;
                                     string param = cmd2.Substring(3);
                                     ret2 = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH1_CF_ALARM_STATUS", param);
                                     if (index < 0)
@@ -1640,7 +1640,7 @@ namespace LANNOTRA
 
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
-                                    int index = (int)-1;
+                                    int index = -1;
                                     string param = cmd.Substring(3);
                                     ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH0_CF_ALARM_STATUS", param);
                                     if (index < 0)
@@ -1823,7 +1823,7 @@ namespace LANNOTRA
         public static short GetOutputAlarmState_CF(CIO io, ref CmdDebug p, short mode, ref short status, byte[] DOBitArr)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             p.cmdName = "CF_ALARM_DO_STATUS";
@@ -1842,7 +1842,7 @@ namespace LANNOTRA
                 string replyData = string.Empty;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
                     if (entry == string.Empty || index < 0)
                         sysCode = 15;
@@ -1875,7 +1875,7 @@ namespace LANNOTRA
                             string entry = string.Empty;
                             string data;
                             string smode;
-                            int index = (int)-1;
+                            int index = -1;
                             smode = OffLineIO.GetCmd(io.slotLocate, "CF_ALARM_MODE", ref index);
                             if (smode.Substring(3, 1) == "0")
                             {
@@ -1996,7 +1996,7 @@ namespace LANNOTRA
                 else
                 {
                     byte[] bval = new byte[1];
-                    short bitCnt = (short)io.module.doCh;
+                    short bitCnt = io.module.doCh;
                     sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
@@ -2075,7 +2075,7 @@ namespace LANNOTRA
         public static short SetCounterStatus_CF(CIO io, ref CmdDebug p, short chIndex, short status)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -2102,7 +2102,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string name = string.Empty;
                             if (chIndex == -1)
@@ -2203,7 +2203,7 @@ namespace LANNOTRA
         public static short GetCounterStatus_CF(CIO io, ref CmdDebug p, short chIndex, ref short status)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -2231,7 +2231,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string entry;
                     string name;
                     name = string.Empty;
@@ -2275,7 +2275,7 @@ namespace LANNOTRA
 
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name, value, data;
                             string entry;
                             name = string.Empty;
@@ -2377,7 +2377,7 @@ namespace LANNOTRA
         public static short SetInputSignalMode_CF(CIO io, ref CmdDebug p, short chIndex, short isolate)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.CHStr(chIndex) + "INPUT_SIGNAL";
@@ -2397,7 +2397,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "INPUT_MODE", param);
                             if (index < 0)
@@ -2499,7 +2499,7 @@ namespace LANNOTRA
         public static short GetInputSignalMode_CF(CIO io, ref CmdDebug p, short chIndex, ref short signal)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.CHStr(chIndex) + "INPUT_SIGNAL";
@@ -2516,7 +2516,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string entry = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref index);
                     if (entry == string.Empty || index < 0)
                         sysCode = 15;
@@ -2543,7 +2543,7 @@ namespace LANNOTRA
                         signal = Convert.ToInt16(ret.Substring(3, 1), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string entry, data;
                             string value;
                             string newEntry;
@@ -2640,7 +2640,7 @@ namespace LANNOTRA
         public static short SetTriggerLevelVolt_CF(CIO io, ref CmdDebug p, byte hilo, float trigger)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.HiLoStr[hilo] + "TRIGGER_LEVEL_VOLTAGE";
@@ -2679,7 +2679,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             if (hilo == 0)
                                 ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_TRIGGER_LEVEL", param);
@@ -2754,7 +2754,7 @@ namespace LANNOTRA
         public static short GetTriggerLevelVolt_CF(CIO io, ref CmdDebug p, byte hilo, ref float trigger)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.HiLoStr[hilo] + "TRIGGER_LEVEL_VOLTAGE";
@@ -2781,7 +2781,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string name;
                     name = string.Empty;
                     if (hilo == 0)
@@ -2813,7 +2813,7 @@ namespace LANNOTRA
                         trigger = Convert.ToSingle(ret.Substring(3, 2), Var.provider) / 10.0F;
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name, newEntry, value, data;
                             string entry;
                             name = string.Empty;
@@ -2887,7 +2887,7 @@ namespace LANNOTRA
         public static short SetMinSignalWidth_CF(CIO io, ref CmdDebug p, byte hilo, uint width)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.HiLoStr[hilo] + "SIGNAL_WIDTH";
@@ -2918,7 +2918,7 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             if (hilo == 0)
                                 ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_LEVEL_MIN_WIDTH", param);
@@ -2994,7 +2994,7 @@ namespace LANNOTRA
         public static short GetMinSignalWidth_CF(CIO io, ref CmdDebug p, byte hilo, ref uint width)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.HiLoStr[hilo] + "SIGNAL_WIDTH";
@@ -3022,7 +3022,7 @@ namespace LANNOTRA
 
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string name;
                     name = string.Empty;
                     if (hilo == 0)
@@ -3054,7 +3054,7 @@ namespace LANNOTRA
                         width = Convert.ToUInt32(ret.Substring(3, 5));
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name, newEntry, value, data;
                             string entry;
                             name = string.Empty;
@@ -3129,7 +3129,7 @@ namespace LANNOTRA
         public static short SetGateMode_CF(CIO io, ref CmdDebug p, short mode)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "GATE_MODE";
@@ -3149,7 +3149,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string name = "GATE_MODE";
                             ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
@@ -3225,7 +3225,7 @@ namespace LANNOTRA
         public static short GetGateMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "GATE_MODE";
@@ -3242,7 +3242,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string entry;
                     entry = string.Empty;
                     entry = "GATE_MODE";
@@ -3272,7 +3272,7 @@ namespace LANNOTRA
                         mode = Convert.ToInt16(ret.Substring(3, 1));
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string entry = string.Empty;
                             string value, newEntry, data;
                             entry = "GATE_MODE";
@@ -3335,7 +3335,7 @@ namespace LANNOTRA
         public static short SetFilterStatus_CF(CIO io, ref CmdDebug p, short status)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "LOW_PASS_FILTER_ENABLE_STATUS";
@@ -3358,7 +3358,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string name = string.Empty;
                             name = "FILTER_STATUS";
@@ -3462,7 +3462,7 @@ namespace LANNOTRA
         public static short GetFilterStatus_CF(CIO io, ref CmdDebug p, ref short status)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "LOW_PASS_FILTER_ENABLE_STATUS";
@@ -3481,7 +3481,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int index = (int)-1;
+                    int index = -1;
                     string entry;
                     entry = string.Empty;
                     entry = "FILTER_STATUS";
@@ -3518,7 +3518,7 @@ namespace LANNOTRA
                             status = Convert.ToInt16(ret.Substring(3, 1));
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name, value, data;
                             string entry;
                             name = string.Empty;
@@ -3581,7 +3581,7 @@ namespace LANNOTRA
                     short bitCnt = 1;
                     if (io.module.ID == "7084")
                     {
-                        bitCnt = (short)io.module.cfCh;
+                        bitCnt = io.module.cfCh;
                     }
                     else
                     {
@@ -3603,7 +3603,7 @@ namespace LANNOTRA
         public static short SetFreqGateTime_CF(CIO io, ref CmdDebug p, short gateTimeType)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "FREQ_GATE_TIME";
@@ -3667,7 +3667,7 @@ namespace LANNOTRA
         public static short GetFreqGateTime_CF(CIO io, ref CmdDebug p, ref short gateTimeType)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "FREQ_GATE_TIME";
@@ -3723,7 +3723,7 @@ namespace LANNOTRA
         public static short SetLEDMode_CF(CIO io, ref CmdDebug p, short mode)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "LED_MODE";
@@ -3808,7 +3808,7 @@ namespace LANNOTRA
         public static short GetLEDMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "LED_MODE";
@@ -3888,7 +3888,7 @@ namespace LANNOTRA
         public static short SetLEDData_CF(CIO io, ref CmdDebug p, string data)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "LED_DATA";
@@ -3933,7 +3933,7 @@ namespace LANNOTRA
         public static short GetLEDData_CF(CIO io, ref CmdDebug p, ref short ledData)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "LED_DATA";
@@ -3980,7 +3980,7 @@ namespace LANNOTRA
         public static short SetFreqMode_CF(CIO io, ref CmdDebug p, short freqMode)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "FREQ_MODE";
@@ -4000,7 +4000,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string name = string.Empty;
                             name = "MODULE_FREQMODE";
@@ -4081,7 +4081,7 @@ namespace LANNOTRA
         public static short GetFreqMode_CF(CIO io, ref CmdDebug p, ref short freqMode)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "FREQ_MODE";
@@ -4103,7 +4103,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name;
                             name = string.Empty;
 
@@ -4137,7 +4137,7 @@ namespace LANNOTRA
                                 freqMode = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int index = (int)-1;
+                                    int index = -1;
                                     string name, value, data;
                                     string entry;
                                     name = string.Empty;
@@ -4210,7 +4210,7 @@ namespace LANNOTRA
         public static short SetFreqTimeout_CF(CIO io, ref CmdDebug p, short freqTimeout)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "FREQ_TIMEOUT";
@@ -4230,7 +4230,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string name = string.Empty;
                             name = "MODULE_FREQTIMEOUT";
@@ -4306,7 +4306,7 @@ namespace LANNOTRA
         public static short GetFreqTimeout_CF(CIO io, ref CmdDebug p, ref short freqTimeout)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "FREQ_TIMEOUT";
@@ -4328,7 +4328,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name;
                             name = string.Empty;
                             name = "MODULE_FREQTIMEOUT";
@@ -4360,7 +4360,7 @@ namespace LANNOTRA
                                 freqTimeout = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int index = (int)-1;
+                                    int index = -1;
                                     string name, value, data;
                                     string entry;
                                     name = string.Empty;
@@ -4433,7 +4433,7 @@ namespace LANNOTRA
         public static short SetXOR_CF(CIO io, ref CmdDebug p, short xor)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CF_XOR";
@@ -4453,7 +4453,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string name = string.Empty;
                             name = "MODULE_XOR";
@@ -4534,7 +4534,7 @@ namespace LANNOTRA
         public static short GetXOR_CF(CIO io, ref CmdDebug p, ref short xor)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "CF_XOR";
@@ -4556,7 +4556,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name;
                             name = string.Empty;
                             name = "MODULE_XOR";
@@ -4588,7 +4588,7 @@ namespace LANNOTRA
                                 xor = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int index = (int)-1;
+                                    int index = -1;
                                     string name, value, data;
                                     string entry;
                                     entry = string.Empty;
@@ -4660,7 +4660,7 @@ namespace LANNOTRA
         public static short SetStopCntOnOvflow_CF(CIO io, ref CmdDebug p, short ovf)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "STOP_ON_OVERFLOW";
@@ -4680,7 +4680,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string name = string.Empty;
                             name = "MODULE_STOPONOVERFLOW";
@@ -4761,7 +4761,7 @@ namespace LANNOTRA
         public static short GetStopCntOnOvflow_CF(CIO io, ref CmdDebug p, ref short ovf)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "STOP_ON_OVERFLOW";
@@ -4783,7 +4783,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name;
                             name = string.Empty;
                             name = "MODULE_STOPONOVERFLOW";
@@ -4815,7 +4815,7 @@ namespace LANNOTRA
                                 ovf = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int index = (int)-1;
+                                    int index = -1;
                                     string name, value, data;
                                     string entry;
                                     entry = string.Empty;
@@ -4888,7 +4888,7 @@ namespace LANNOTRA
         public static short SetLowPassFilter_CF(CIO io, ref CmdDebug p, short chIndex, int filter)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CH" + chIndex.ToString() + "_LOW_PASS_FILTER";
@@ -4908,7 +4908,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string name = string.Empty;
                             name = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
@@ -5001,7 +5001,7 @@ namespace LANNOTRA
         public static short GetLowPassFilter_CF(CIO io, ref CmdDebug p, short chIndex, ref int filter)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.CHStr(chIndex) + "LOW_PASS_FILTER";
@@ -5023,7 +5023,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name;
                             name = string.Empty;
                             name = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
@@ -5055,7 +5055,7 @@ namespace LANNOTRA
                                 filter = Convert.ToUInt16(ret.Substring(3, 5));
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int index = (int)-1;
+                                    int index = -1;
                                     string name, value, data;
                                     string entry;
                                     name = string.Empty;
@@ -5143,7 +5143,7 @@ namespace LANNOTRA
         public static short RecoverDefault_CF(CIO io, ref CmdDebug p)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             switch (io.useProtocol)
             {
@@ -5186,7 +5186,7 @@ namespace LANNOTRA
         public static short SetEncoderMode_CF(CIO io, ref CmdDebug p, short chIndex, byte mode)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.CHStr(chIndex) + "ENCODER_MODE";
@@ -5206,7 +5206,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
                             string name = "CH" + chIndex.ToString() + "_ENCODER_MODE";
@@ -5245,7 +5245,7 @@ namespace LANNOTRA
         public static short SetSync(CIO io, ref CmdDebug p)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.NoType;
             switch (io.useProtocol)
@@ -5280,7 +5280,7 @@ namespace LANNOTRA
         public static short GetWriteCnt(CIO io, ref CmdDebug p, ref ushort cnt)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             switch (io.useProtocol)
@@ -5328,7 +5328,7 @@ namespace LANNOTRA
         public static short Get93ZIndex(CIO io, ref CmdDebug p, short chIndex, ref short status)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             switch (io.useProtocol)
@@ -5377,7 +5377,7 @@ namespace LANNOTRA
         public static short GetEncoderMode_CF(CIO io, ref CmdDebug p, short chIndex, byte[] mode, byte[] status)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             p.cmdName = "ENCODER_MODE";
@@ -5396,7 +5396,7 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string name = "CH" + chIndex.ToString() + "_ENCODER_MODE";
                             if (chIndex < 3)
                             {
@@ -5441,7 +5441,7 @@ namespace LANNOTRA
                                 {
                                     if (io.slotLocate >= 0 && !io.module.remote8K)
                                     {
-                                        int index = (int)-1;
+                                        int index = -1;
                                         string name = "CH" + chIndex.ToString() + "_ENCODER_MODE";
                                         string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
                                         string value = ret.Substring(3, 1);
@@ -5467,7 +5467,7 @@ namespace LANNOTRA
         public static short ReadDI_XOR_LPF(CIO io, ref CmdDebug p, ref uint diXOR, ref uint diLPF, byte[] diXORBit, byte[] diLPFBit)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             p.cmdName = "DI_XOR_LOW_PASS_FILTER";
@@ -5618,7 +5618,7 @@ namespace LANNOTRA
         public static short EnableBatteryBackup_CF(CIO io, ref CmdDebug p, short status)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "BATTERY_BACKUP_ENABLE_STATUS";
@@ -5636,7 +5636,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string param = cmd.Substring(3);
                             string name = string.Empty;
                             name = "BATTERY_BACKUP_STATUS";
@@ -5681,9 +5681,9 @@ namespace LANNOTRA
                         byte[] bBuf = new byte[1];
                         bBuf[0] = (byte)status;
                         if (io.module.aoCh > 0)
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, (short)io.module.aoCh, 1, bBuf);
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, io.module.aoCh, 1, bBuf);
                         else
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, (short)io.module.cfCh, 1, bBuf);
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, io.module.cfCh, 1, bBuf);
 
                         if (sysCode == Err.Success)
                         {
@@ -5703,7 +5703,7 @@ namespace LANNOTRA
         public static short GetBatteryBackup_CF(CIO io, ref CmdDebug p, ref int status)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "BATTERY_BACKUP_ENABLE_STATUS";
@@ -5724,7 +5724,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int index = (int)-1;
+                            int index = -1;
                             string entry;
                             entry = string.Empty;
                             entry = "BATTERY_BACKUP_STATUS";
@@ -5756,7 +5756,7 @@ namespace LANNOTRA
                                 status = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int index = (int)-1;
+                                    int index = -1;
                                     string name, value, data;
                                     string entry;
                                     name = string.Empty;
@@ -5788,9 +5788,9 @@ namespace LANNOTRA
                         byte[] bval = new byte[1];
 
                         if (io.module.aoCh > 0)
-                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, (short)io.module.aoCh, 1, bval);
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, io.module.aoCh, 1, bval);
                         else
-                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, (short)io.module.cfCh, 1, bval);
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, io.module.cfCh, 1, bval);
 
                         if (sysCode == Err.Success)
                         {
@@ -5811,7 +5811,7 @@ namespace LANNOTRA
         public static short GetSync_Encode(CIO io, ref CmdDebug p, short chIndex, ref int EncoderVal)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             switch (io.useProtocol)
@@ -5861,7 +5861,7 @@ namespace LANNOTRA
         public static short SetSyncData(CIO io, ref CmdDebug p)
         {
             short len = 0;
-            short sysCode = (short)0, resTime = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.NoType;
             switch (io.useProtocol)
