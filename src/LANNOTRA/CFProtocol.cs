@@ -28,7 +28,7 @@ namespace LANNOTRA
 
                 if (io.isOffline)
                 {
-                    sysCode = 0;
+                    sysCode = Err.Success;
                     CFVal = 0;
                 }
                 else
@@ -116,7 +116,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if (io.isOffline)
                 {
-                    sysCode = 0;
+                    sysCode = Err.Success;
                     CFVal = 0;
                 }
                 else
@@ -202,7 +202,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if (io.isOffline)
                 {
-                    sysCode = 0;
+                    sysCode = Err.Success;
                     CFVal = 0.0f;
                 }
                 else
@@ -304,7 +304,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if (io.isOffline)
                 {
-                    sysCode = 0;
+                    sysCode = Err.Success;
                     OVal = 0;
                 }
                 else
@@ -1549,7 +1549,7 @@ namespace LANNOTRA
                                 }
                                 else if (status == 1)
                                 {
-                                    cmd = string.Format("@{0:X2}EA0", io.netAddress); ;
+                                    cmd = string.Format("@{0:X2}EA0", io.netAddress);
                                     cmd2 = string.Format("@{0:X2}DA1", io.netAddress);
                                 }
                                 else if (status == 2)
@@ -2271,7 +2271,7 @@ namespace LANNOTRA
                         if (io.module.cfCh == 8 && !io.module.remote8K)
                             status = Convert.ToInt16(ret.Substring(3, 2), 16);
                         else
-                            status = Convert.ToInt16(ret.Substring(3, 1), 16); ;
+                            status = Convert.ToInt16(ret.Substring(3, 1), 16);
 
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
@@ -2350,7 +2350,7 @@ namespace LANNOTRA
                     {
                         ushort iVal = 0;
                         sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref iVal);
-                        if (sysCode == 0)
+                        if (sysCode == Err.Success)
                         {
                             status = (short)iVal;
                         }
@@ -2361,7 +2361,7 @@ namespace LANNOTRA
                         short bitCnt = 1;
                         sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
 
-                        if (sysCode == 0)
+                        if (sysCode == Err.Success)
                         {
                             status = bval[0];
                             sysCode = Err.Success;
@@ -3874,7 +3874,7 @@ namespace LANNOTRA
                     byte[] bval = new byte[1];
                     short bitCnt = 1;
                     sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
-                    if (sysCode == 0)
+                    if (sysCode == Err.Success)
                     {
                         mode = bval[0];
                     }
