@@ -500,7 +500,7 @@ namespace LANNOTRA
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
-            p.cmdName = string.Format("En_Float_Freq");
+            p.cmdName = "En_Float_Freq";
             switch (io.useProtocol)
             {
                 case -1:
@@ -541,7 +541,7 @@ namespace LANNOTRA
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
-            p.cmdName = string.Format("En_Float_Freq");
+            p.cmdName = "En_Float_Freq";
             switch (io.useProtocol)
             {
                 case -1:
@@ -5677,7 +5677,6 @@ namespace LANNOTRA
                             addr = 0x0300;
                         }
 
-                        short bitCnt = io.module.cfCh;
                         byte[] bBuf = new byte[1];
                         bBuf[0] = (byte)status;
                         if (io.module.aoCh > 0)
