@@ -7,8 +7,8 @@ namespace LANNOTRA
     {
         public static short GetCounter_Freq_CF(CIO io, ref CmdDebug p, short chIndex, short fmt, ref int CFVal)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -28,12 +28,12 @@ namespace LANNOTRA
 
                 if (io.isOffline)
                 {
-                    sysCode = 0;
+                    sysCode = Err.Success;
                     CFVal = 0;
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
@@ -59,36 +59,36 @@ namespace LANNOTRA
             }
             else //modbus protocol
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         CFVal = (replyBuf[3] << 8) + replyBuf[4] + (replyBuf[5] << 24) + (replyBuf[6] << 16);
                         sysCode = Err.Success;
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         return Err.Success;
                     }
 
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
                 else
                 {
                     uint val = 0;
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref val, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref val, false);
                     CFVal = (int)val;
                 }
 
@@ -98,8 +98,8 @@ namespace LANNOTRA
 
         public static short GetSynEncoderData_CF(CIO io, ref CmdDebug p, short chIndex, ref int CFVal)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -116,12 +116,12 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if (io.isOffline)
                 {
-                    sysCode = 0;
+                    sysCode = Err.Success;
                     CFVal = 0;
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
@@ -144,36 +144,36 @@ namespace LANNOTRA
             }
             else //modbus protocol
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         CFVal = (replyBuf[3] << 8) + replyBuf[4] + (replyBuf[5] << 24) + (replyBuf[6] << 16);
                         sysCode = Err.Success;
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         return Err.Success;
                     }
 
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
                 else
                 {
                     uint val = 0;
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref val, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref val, false);
                     CFVal = (int)val;
                 }
 
@@ -183,8 +183,8 @@ namespace LANNOTRA
 
         public static short FloatFreq_CF(CIO io, ref CmdDebug p, short chIndex, ref float CFVal)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -202,12 +202,12 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if (io.isOffline)
                 {
-                    sysCode = 0;
+                    sysCode = Err.Success;
                     CFVal = 0.0f;
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
@@ -230,21 +230,21 @@ namespace LANNOTRA
             }
             else //modbus protocol
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
                     float[] fOut = new float[1];
                     uint[] rOut = new uint[1];
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         rOut[0] = (uint)(replyBuf[3] << 8) + replyBuf[4] + ((uint)replyBuf[5] << 24) + ((uint)replyBuf[6] << 16);
@@ -253,17 +253,17 @@ namespace LANNOTRA
                         sysCode = Err.Success;
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         return Err.Success;
                     }
 
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
                 else
                 {
                     uint val = 0;
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref val, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref val, false);
                     CFVal = Utility.Hex2Float(val);
                 }
 
@@ -273,8 +273,8 @@ namespace LANNOTRA
 
         public static short Get_CF_Overflow(CIO io, ref CmdDebug p, short chIndex, short fmt, ref short OVal)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -304,12 +304,12 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if (io.isOffline)
                 {
-                    sysCode = 0;
+                    sysCode = Err.Success;
                     OVal = 0;
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
@@ -346,38 +346,38 @@ namespace LANNOTRA
             else //modbus protocol
             {
                 //read output register
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0001;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, addr, 0x40 + chIndex);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0001;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, fnCode, 0x40 + chIndex);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         OVal = replyBuf[3];
                         sysCode = Err.Success;
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 1;
-                    sysCode = ModFun.modReadCoils(io, ref p, addr, cnt, sval, 1, bval);
+                    short bitCnt = 1;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         OVal = bval[0];
@@ -391,8 +391,8 @@ namespace LANNOTRA
         //Set preset counter value while counter overflow
         public static short SetPresetCounterValue_CF(CIO io, ref CmdDebug p, short chIndex, uint preset)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -413,17 +413,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -440,47 +440,47 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
+                        ushort fnCode = 0;
                         ushort addr = 0;
-                        ushort cnt = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            addr = 0x10;
-                            ushort u1 = 0;
-                            byte u1low = 0, u1high = 0, u2low = 0, u2high = 0;
+                            fnCode = 0x10;
+                            ushort word = 0;
+                            byte loWordHi = 0, loWordLo = 0, hiWordHi = 0, hiWordLo = 0;
 
-                            u1 = (UInt16)(preset % 0x10000);
-                            u1low = (byte)(u1 / 0x100 & 0xff);
-                            u1high = (byte)(u1 % 0x100 & 0xff);
+                            word = (UInt16)(preset % 0x10000);
+                            loWordHi = (byte)(word / 0x100 & 0xff);
+                            loWordLo = (byte)(word % 0x100 & 0xff);
 
-                            u1 = (UInt16)(preset / 0x10000);
-                            u2low = (byte)(u1 / 0x100 & 0xff);
-                            u2high = (byte)(u1 % 0x100 & 0xff);
+                            word = (UInt16)(preset / 0x10000);
+                            hiWordHi = (byte)(word / 0x100 & 0xff);
+                            hiWordLo = (byte)(word % 0x100 & 0xff);
 
                             p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}",
-                                io.netAddress, addr, 0x60 + chIndex * 2, u1low, u1high, u2low, u2high);
+                                io.netAddress, fnCode, 0x60 + chIndex * 2, loWordHi, loWordLo, hiWordHi, hiWordLo);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteLong(io, ref p, cnt, preset, false);
+                            sysCode = ModFun.modWriteLong(io, ref p, addr, preset, false);
                         }
 
                         break;
@@ -495,12 +495,12 @@ namespace LANNOTRA
 
         public static short Set_FloatFreq(CIO io, ref CmdDebug p, short en)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
-            p.cmdName = string.Format("En_Float_Freq");
+            p.cmdName = "En_Float_Freq";
             switch (io.useProtocol)
             {
                 case -1:
@@ -516,7 +516,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -536,12 +536,12 @@ namespace LANNOTRA
 
         public static short Get_FloatFreq(CIO io, ref CmdDebug p, ref short en)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
-            p.cmdName = string.Format("En_Float_Freq");
+            p.cmdName = "En_Float_Freq";
             switch (io.useProtocol)
             {
                 case -1:
@@ -557,7 +557,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -582,8 +582,8 @@ namespace LANNOTRA
         //Get preset counter value while counter overflow
         public static short GetPresetCounterValue_CF(CIO io, ref CmdDebug p, short chIndex, ref uint preset)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -601,21 +601,21 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = -1;
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 8);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 8);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -628,14 +628,14 @@ namespace LANNOTRA
                         preset = Convert.ToUInt32(ret.Substring(3, 8), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = -1;
                             string data;
-                            string s2;
-                            string s1;
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                            s1 = ret.Substring(3);
-                            s2 = "40P" + chIndex.ToString() + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, p.cmdName, s2);
+                            string newEntry;
+                            string value;
+                            string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                            value = ret.Substring(3);
+                            newEntry = "40P" + chIndex.ToString() + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -645,35 +645,35 @@ namespace LANNOTRA
             }
             else
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, 0x60 + chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, 0x60 + chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         preset = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref preset, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref preset, false);
                 }
             }
 
@@ -683,8 +683,8 @@ namespace LANNOTRA
         //Set maximum counter value while counter overflow
         public static short SetMaxCounter_CF(CIO io, ref CmdDebug p, short chIndex, uint max)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -705,17 +705,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -732,47 +732,47 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
+                        ushort fnCode = 0;
                         ushort addr = 0;
-                        ushort cnt = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            addr = 0x10;
-                            ushort u1 = 0;
-                            byte u1low = 0, u1high = 0, u2low = 0, u2high = 0;
+                            fnCode = 0x10;
+                            ushort word = 0;
+                            byte loWordHi = 0, loWordLo = 0, hiWordHi = 0, hiWordLo = 0;
 
-                            u1 = (UInt16)(max % 0x10000);
-                            u1low = (byte)(u1 / 0x100 & 0xff);
-                            u1high = (byte)(u1 % 0x100 & 0xff);
+                            word = (UInt16)(max % 0x10000);
+                            loWordHi = (byte)(word / 0x100 & 0xff);
+                            loWordLo = (byte)(word % 0x100 & 0xff);
 
-                            u1 = (UInt16)(max / 0x10000);
-                            u2low = (byte)(u1 / 0x100 & 0xff);
-                            u2high = (byte)(u1 % 0x100 & 0xff);
+                            word = (UInt16)(max / 0x10000);
+                            hiWordHi = (byte)(word / 0x100 & 0xff);
+                            hiWordLo = (byte)(word % 0x100 & 0xff);
 
                             p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}",
-                                io.netAddress, addr, 0x40 + chIndex * 2, u1low, u1high, u2low, u2high);
+                                io.netAddress, fnCode, 0x40 + chIndex * 2, loWordHi, loWordLo, hiWordHi, hiWordLo);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteLong(io, ref p, cnt, max, false);
+                            sysCode = ModFun.modWriteLong(io, ref p, addr, max, false);
                         }
 
                         break;
@@ -788,8 +788,8 @@ namespace LANNOTRA
         //Get maximum counter value while counter overflow
         public static short GetMaxCounter_CF(CIO io, ref CmdDebug p, short chIndex, ref uint max)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -807,21 +807,21 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = -1;
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 8);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 8);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -834,14 +834,14 @@ namespace LANNOTRA
                         max = Convert.ToUInt32(ret.Substring(3, 8), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
+                            int index = -1;
                             string data;
-                            string s2;
-                            string s1;
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                            s1 = ret.Substring(3);
-                            s2 = "243" + chIndex.ToString() + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, p.cmdName, s2);
+                            string newEntry;
+                            string value;
+                            string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                            value = ret.Substring(3);
+                            newEntry = "243" + chIndex.ToString() + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -851,35 +851,35 @@ namespace LANNOTRA
             }
             else
             {
+                ushort fnCode = 0;
                 ushort addr = 0;
-                ushort cnt = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref addr, ref cnt))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    addr = 0x0003;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, addr, 0x40 + chIndex * 2);
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x0003;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, 0x40 + chIndex * 2);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         max = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
-                    sysCode = ModFun.modReadLong(io, ref p, addr, cnt, ref max, false);
+                    sysCode = ModFun.modReadLong(io, ref p, fnCode, addr, ref max, false);
                 }
             }
 
@@ -889,8 +889,8 @@ namespace LANNOTRA
         //Set module mode
         public static short SetModuleMode_CF(CIO io, ref CmdDebug p, short mode)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CF_ALARM_MODE";
@@ -910,17 +910,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -937,27 +937,27 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        short cnt = 0x05;
+                        short fnCode = 0x05;
 
                         if (mode == 0)
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 8B 00 00", io.netAddress, cnt);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 8B 00 00", io.netAddress, fnCode);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 8B FF 00", io.netAddress, cnt);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 8B FF 00", io.netAddress, fnCode);
 
-                        byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             sysCode = Err.Success;
                         }
                         else
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         }
 
                         break;
@@ -973,8 +973,8 @@ namespace LANNOTRA
         //Get module mode
         public static short GetModuleMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "CF_ALARM_MODE";
@@ -991,21 +991,21 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = -1;
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(3, 1);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(3, 1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -1018,14 +1018,14 @@ namespace LANNOTRA
                         mode = Convert.ToInt16(ret.Substring(3, 1), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string gCmd, data;
-                            string s1;
-                            string s2;
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                            s1 = ret.Substring(3);
-                            s2 = "7EA" + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, p.cmdName, s2);
+                            int index = -1;
+                            string entry, data;
+                            string value;
+                            string newEntry;
+                            entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                            value = ret.Substring(3);
+                            newEntry = "7EA" + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -1035,24 +1035,24 @@ namespace LANNOTRA
             }
             else
             {
-                short cnt = 0x01;
-                p.cmd = string.Format("{0:X2} {1:X2} 00 8B 00 01", io.netAddress, cnt);
+                short fnCode = 0x01;
+                p.cmd = string.Format("{0:X2} {1:X2} 00 8B 00 01", io.netAddress, fnCode);
 
-                byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                byte[] req = Protocol.ModbusStrToByte(p.cmd);
                 byte[] replyBuf = new byte[1024];
 
-                sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                 if (sysCode == Err.Success)
                 {
                     mode = replyBuf[3];
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     sysCode = Err.Success;
                 }
                 else
                 {
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
             }
 
@@ -1062,8 +1062,8 @@ namespace LANNOTRA
         //Clear latch status of external DO module
         public static short ClearAlarmLatch_CF(CIO io, ref CmdDebug p)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.CLEAR;
             p.cmdName = "COUNTER_ALARM_LATCH";
@@ -1088,7 +1088,7 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                             if (sysCode == Err.Success)
                             {
@@ -1105,24 +1105,24 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        short cnt = 0x05;
+                        short fnCode = 0x05;
 
-                        p.cmd = string.Format("{0:X2} {1:X2} 00 8C FF 00", io.netAddress, cnt);
+                        p.cmd = string.Format("{0:X2} {1:X2} 00 8C FF 00", io.netAddress, fnCode);
 
-                        byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             sysCode = Err.Success;
                         }
                         else
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         }
 
                         break;
@@ -1138,8 +1138,8 @@ namespace LANNOTRA
         //Clear counter of module
         public static short ClearCounter_CF(CIO io, ref CmdDebug p, short chIndex)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.CLEAR;
@@ -1160,17 +1160,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -1187,29 +1187,29 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        short cnt = 0x05;
+                        short fnCode = 0x05;
 
                         if (io.module.ID.IndexOf("7088") >= 0)
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, cnt, 0x40 + (byte)chIndex);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, fnCode, 0x40 + (byte)chIndex);
                         else if (io.module.ID == "7084")
-                            p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} FF 00", io.netAddress, cnt, (byte)chIndex);
+                            p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} FF 00", io.netAddress, fnCode, (byte)chIndex);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, cnt, 0x84 + (byte)chIndex);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, fnCode, 0x84 + (byte)chIndex);
 
-                        byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             sysCode = Err.Success;
                         }
                         else
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         }
 
                         break;
@@ -1225,8 +1225,8 @@ namespace LANNOTRA
         //Set high limit value of alarm
         public static short SetAlarmHiLimit_CF(CIO io, ref CmdDebug p, short chIndex, uint limit)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -1257,17 +1257,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -1284,35 +1284,35 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        short cnt = 0x10;
-                        UInt16 u1 = 0;
-                        byte u1low = 0, u1high = 0, u2low = 0, u2high = 0;
+                        short fnCode = 0x10;
+                        UInt16 word = 0;
+                        byte loWordHi = 0, loWordLo = 0, hiWordHi = 0, hiWordLo = 0;
 
-                        u1 = (UInt16)(limit % 0x10000);
-                        u1low = (byte)(u1 / 0x100 & 0xff);
-                        u1high = (byte)(u1 % 0x100 & 0xff);
+                        word = (UInt16)(limit % 0x10000);
+                        loWordHi = (byte)(word / 0x100 & 0xff);
+                        loWordLo = (byte)(word % 0x100 & 0xff);
 
-                        u1 = (UInt16)(limit / 0x10000);
-                        u2low = (byte)(u1 / 0x100 & 0xff);
-                        u2high = (byte)(u1 % 0x100 & 0xff);
+                        word = (UInt16)(limit / 0x10000);
+                        hiWordHi = (byte)(word / 0x100 & 0xff);
+                        hiWordLo = (byte)(word % 0x100 & 0xff);
 
                         p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}",
-                            io.netAddress, cnt, 0x80 + chIndex * 2, u1low, u1high, u2low, u2high);
+                            io.netAddress, fnCode, 0x80 + chIndex * 2, loWordHi, loWordLo, hiWordHi, hiWordLo);
 
-                        byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                         if (sysCode == Err.Success)
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             sysCode = Err.Success;
                         }
                         else
                         {
                             p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         }
 
                         break;
@@ -1328,8 +1328,8 @@ namespace LANNOTRA
         //Get high limit value of alarm
         public static short GetAlarmHiLimit_CF(CIO io, ref CmdDebug p, short chIndex, ref uint limit)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -1357,21 +1357,21 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = -1;
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 8);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 8);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -1384,16 +1384,16 @@ namespace LANNOTRA
                         limit = Convert.ToUInt32(ret.Substring(3, 8), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string data, s1, s2;
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                            s1 = ret.Substring(3);
+                            int index = -1;
+                            string data, value, newEntry;
+                            string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                            value = ret.Substring(3);
                             if (chIndex == 0)
-                                s2 = "40PA" + s1 + "21F";
+                                newEntry = "40PA" + value + "21F";
                             else
-                                s2 = "40SA" + s1 + "21F";
+                                newEntry = "40SA" + value + "21F";
 
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, p.cmdName, s2);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, p.cmdName, newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -1404,24 +1404,24 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x03;
-                p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, cnt, (byte)(0x80 + chIndex * 2));
+                ushort fnCode = 0x03;
+                p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, (byte)(0x80 + chIndex * 2));
 
-                byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                byte[] req = Protocol.ModbusStrToByte(p.cmd);
                 byte[] replyBuf = new byte[1024];
 
-                sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                 if (sysCode == Err.Success)
                 {
                     limit = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     sysCode = Err.Success;
                 }
                 else
                 {
                     p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                 }
             }
 
@@ -1431,8 +1431,8 @@ namespace LANNOTRA
         //Set arbitray status of DO channel
         public static short SetDOOutput_CF(CIO io, ref CmdDebug p, short DOut)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CF_DO_OUTPUT";
@@ -1452,17 +1452,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -1479,37 +1479,37 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x0f;
+                        ushort fnCode = 0x0f;
                         ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2} 01 {3:X2}", io.netAddress, cmd, io.module.doCh, (byte)(DOut & 0xff));
-                            byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2} 01 {3:X2}", io.netAddress, fnCode, io.module.doCh, (byte)(DOut & 0xff));
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)(DOut & 0xff);
-                            short coil = (short)io.module.doCh;
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, coil, 1, bBuf);
+                            short bitCnt = io.module.doCh;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -1525,8 +1525,8 @@ namespace LANNOTRA
         //Set alarm status of alarm mode. 
         public static short SetAlarmStatus_CF(CIO io, ref CmdDebug p, byte mode, byte status)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             switch (io.useProtocol)
             {
@@ -1549,7 +1549,7 @@ namespace LANNOTRA
                                 }
                                 else if (status == 1)
                                 {
-                                    cmd = string.Format("@{0:X2}EA0", io.netAddress); ;
+                                    cmd = string.Format("@{0:X2}EA0", io.netAddress);
                                     cmd2 = string.Format("@{0:X2}DA1", io.netAddress);
                                 }
                                 else if (status == 2)
@@ -1570,17 +1570,17 @@ namespace LANNOTRA
 
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
-                                    string s2 = cmd.Substring(3);
-                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, s2);
-                                    if (iRet < 0)
+                                    int index = -1;
+                                    string param = cmd.Substring(3);
+                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), p.cmdName, param);
+                                    if (index < 0)
                                         sysCode = 15;
                                     else
                                         sysCode = Err.Success;
                                 }
                                 if (!io.isOffline)
                                 {
-                                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                                 }
 
                                 if (sysCode == Err.Success)
@@ -1601,17 +1601,17 @@ namespace LANNOTRA
 
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
-                                    string s2 = cmd2.Substring(3);
-                                    ret2 = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH1_CF_ALARM_STATUS", s2);
-                                    if (iRet < 0)
+                                    int index = -1;
+                                    string param = cmd2.Substring(3);
+                                    ret2 = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH1_CF_ALARM_STATUS", param);
+                                    if (index < 0)
                                         sysCode = 15;
                                     else
                                         sysCode = Err.Success;
                                 }
                                 if (!io.isOffline)
                                 {
-                                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd2, ref ret2, ref resTime);
+                                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd2, ref ret2, ref resTime);
                                 }
 
                                 if (sysCode == Err.Success)
@@ -1640,17 +1640,17 @@ namespace LANNOTRA
 
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
-                                    string s2 = cmd.Substring(3);
-                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH0_CF_ALARM_STATUS", s2);
-                                    if (iRet < 0)
+                                    int index = -1;
+                                    string param = cmd.Substring(3);
+                                    ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH0_CF_ALARM_STATUS", param);
+                                    if (index < 0)
                                         sysCode = 15;
                                     else
                                         sysCode = Err.Success;
                                 }
                                 if (!io.isOffline)
                                 {
-                                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                                 }
 
                                 if (sysCode == Err.Success)
@@ -1692,7 +1692,7 @@ namespace LANNOTRA
                                 p.cmd = cmd;
                                 p.cmdType = (int)Define.ModuleCmdType.SET;
                                 p.cmdName = "CH0_CF_ALARM_STATUS";
-                                sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                                sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                                 if (sysCode == Err.Success)
                                 {
                                     p.responseTime = resTime;
@@ -1708,7 +1708,7 @@ namespace LANNOTRA
                                 p.cmd = cmd2;
                                 p.cmdType = (int)Define.ModuleCmdType.SET;
                                 p.cmdName = "CH1_CF_ALARM_STATUS";
-                                sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd2, ref ret2, ref resTime);
+                                sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd2, ref ret2, ref resTime);
                                 if (sysCode == Err.Success)
                                 {
                                     p.responseTime = resTime;
@@ -1731,7 +1731,7 @@ namespace LANNOTRA
                                 p.cmd = cmd;
                                 p.cmdType = (int)Define.ModuleCmdType.SET;
                                 p.cmdName = "CH0_CF_ALARM_STATUS";
-                                sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                                sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                                 if (sysCode == Err.Success)
                                 {
                                     p.responseTime = resTime;
@@ -1748,49 +1748,49 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
                         string ret = string.Empty;
 
                         p.cmdType = (int)Define.ModuleCmdType.SET;
                         p.cmdName = "CF_ALARM_MODE_STATUS";
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cmd = 0x0f;
+                            fnCode = 0x0f;
 
                             if (mode == 0)
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 {2:X2}", io.netAddress, cmd, status);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 {2:X2}", io.netAddress, fnCode, status);
                             else
                             {
                                 if (status == 0)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 00", io.netAddress, cmd);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 00", io.netAddress, fnCode);
                                 else if (status == 77)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 01", io.netAddress, cmd);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 01", io.netAddress, fnCode);
                                 else if (status == 76)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 03", io.netAddress, cmd);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02 01 03", io.netAddress, fnCode);
                             }
 
-                            byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
-                            short nreg = 0x02;
-                            short coil = 0x01;
+                            short bitCnt = 0x02;
+                            short byteCnt = 0x01;
                             byte[] bBuf = new byte[1];
 
                             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -1806,7 +1806,7 @@ namespace LANNOTRA
                                     bBuf[0] = 0x03;
                             }
 
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, nreg, coil, bBuf);
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, byteCnt, bBuf);
                         }
 
                         break;
@@ -1822,8 +1822,8 @@ namespace LANNOTRA
         //Read status of alarm mode and its output.
         public static short GetOutputAlarmState_CF(CIO io, ref CmdDebug p, short mode, ref short status, byte[] DOBitArr)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             p.cmdName = "CF_ALARM_DO_STATUS";
@@ -1838,26 +1838,26 @@ namespace LANNOTRA
                     cmd = string.Format("@{0:X2}S{1:X1}DI", io.netAddress, io.slotLocate);
 
                 p.cmd = cmd;
-                string s1 = string.Empty;
-                string s2 = string.Empty;
+                string value = string.Empty;
+                string replyData = string.Empty;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = -1;
+                    string entry = OffLineIO.GetCmd(io.slotLocate, p.cmdName, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        s1 = gCmd.Substring(4, 2);
-                        s2 = "0" + s1;
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s2);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        value = entry.Substring(4, 2);
+                        replyData = "0" + value;
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, replyData);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -1872,46 +1872,46 @@ namespace LANNOTRA
                         Protocol.toBinary((uint)nVal, io.module.doCh, DOBitArr);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            string gCmd = string.Empty;
+                            string entry = string.Empty;
                             string data;
                             string smode;
-                            int iRet = (int)-1;
-                            smode = OffLineIO.GetCmd(io.slotLocate, "CF_ALARM_MODE", ref iRet);
+                            int index = -1;
+                            smode = OffLineIO.GetCmd(io.slotLocate, "CF_ALARM_MODE", ref index);
                             if (smode.Substring(3, 1) == "0")
                             {
                                 switch (status)
                                 {
                                     case 0:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40DA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40DA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA021F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA121F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 1:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40EA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40DA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40EA021F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA121F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 2:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40DA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40EA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA021F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40EA121F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 3:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40EA021F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40EA121F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40EA021F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40EA121F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                 }
                             }
@@ -1920,39 +1920,39 @@ namespace LANNOTRA
                                 switch (status)
                                 {
                                     case 0:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40DA21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40DA21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40DA21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 1:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40EAM21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40EAM21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40EAM21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40EAM21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                     case 2:
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40EAL21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH0_CF_ALARM_STATUS", gCmd);
-                                        gCmd = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref iRet);
-                                        gCmd = "40EAL21F";
-                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "CH1_CF_ALARM_STATUS", gCmd);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH0_CF_ALARM_STATUS", ref index);
+                                        entry = "40EAL21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH0_CF_ALARM_STATUS", entry);
+                                        entry = OffLineIO.GetCmd(io.slotLocate, "CH1_CF_ALARM_STATUS", ref index);
+                                        entry = "40EAL21F";
+                                        data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "CH1_CF_ALARM_STATUS", entry);
                                         break;
                                 }
                             }
-                            if (gCmd == string.Empty || iRet < 0)
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                s1 = gCmd.Substring(4, 2);
-                                s2 = "0" + s1;
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s2);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                value = entry.Substring(4, 2);
+                                replyData = "0" + value;
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, replyData);
                                 sysCode = Err.Success;
                             }
                         }
@@ -1967,37 +1967,37 @@ namespace LANNOTRA
                 p = new CmdDebug();
                 p.cmdType = -1;
                 p.cmdName = "CF_ALARM_DO_STATUS";
-                ushort cmd = 0x0;
+                ushort fnCode = 0x0;
                 ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cmd = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 02", io.netAddress, cmd);
-                    byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 02", io.netAddress, fnCode);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         Protocol.toBinary(replyBuf[3], io.module.doCh, DOBitArr);
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = (short)io.module.doCh;
-                    sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                    short bitCnt = io.module.doCh;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         Protocol.toBinary(bval[0], io.module.doCh, DOBitArr);
@@ -2009,15 +2009,15 @@ namespace LANNOTRA
                 p = new CmdDebug();
                 p.cmdType = -1;
                 p.cmdName = "CF_ALARM_MODE_STATUS";
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cmd = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02", io.netAddress, cmd);
-                    byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 88 00 02", io.netAddress, fnCode);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         if (mode == 1)
@@ -2034,20 +2034,20 @@ namespace LANNOTRA
                             status = replyBuf[3];
                         }
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 2;
-                    sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                    short bitCnt = 2;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         if (mode == 1)
@@ -2074,8 +2074,8 @@ namespace LANNOTRA
         //Set enable or disable status of counter
         public static short SetCounterStatus_CF(CIO io, ref CmdDebug p, short chIndex, short status)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -2102,23 +2102,23 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
                             if (chIndex == -1)
-                                s1 = "ENABLE_COUNTSTATUS";
+                                name = "ENABLE_COUNTSTATUS";
                             else
-                                s1 = string.Format("CH{0}_COUNT_STATUS", chIndex);
+                                name = string.Format("CH{0}_COUNT_STATUS", chIndex);
 
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -2135,57 +2135,57 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 5;
-                        ushort cmd = 0;
+                        ushort fnCode = 5;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (io.module.ID == "7084")
                             {
-                                cnt = 0x06;
-                                cmd = 0x01e9;
-                                p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
+                                fnCode = 0x06;
+                                addr = 0x01e9;
+                                p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
                                     (byte)(status / 0x100) & 0xff, (byte)(status % 0x100) & 0xff);
                             }
                             else
                             {
-                                cnt = 0x05;
+                                fnCode = 0x05;
                                 if (status == 0)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 00", io.netAddress, cnt, 0x86 + chIndex);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 00", io.netAddress, fnCode, 0x86 + chIndex);
                                 else
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, cnt, 0x86 + chIndex);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} FF 00", io.netAddress, fnCode, 0x86 + chIndex);
                             }
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             if (io.module.ID == "7084")
                             {
-                                sysCode = ModFun.modWriteInt(io, ref p, cmd, status);
+                                sysCode = ModFun.modWriteInt(io, ref p, addr, status);
                             }
                             else
                             {
                                 if (status == 0)
-                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, false);
+                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, false);
                                 else
-                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, true);
+                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, true);
                             }
                         }
 
@@ -2202,8 +2202,8 @@ namespace LANNOTRA
         //Read status of enable or disable counter
         public static short GetCounterStatus_CF(CIO io, ref CmdDebug p, short chIndex, ref short status)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -2231,34 +2231,34 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd;
-                    string tmpCmd;
-                    tmpCmd = string.Empty;
+                    int index = -1;
+                    string entry;
+                    string name;
+                    name = string.Empty;
                     if (chIndex == -1)
-                        tmpCmd = "ENABLE_COUNTSTATUS";
+                        name = "ENABLE_COUNTSTATUS";
                     else
-                        tmpCmd = string.Format("CH{0}_COUNT_STATUS", chIndex);
+                        name = string.Format("CH{0}_COUNT_STATUS", chIndex);
 
-                    gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = string.Empty;
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = string.Empty;
                         if (chIndex == -1)
-                            s1 = gCmd.Substring(3, 2);
+                            value = entry.Substring(3, 2);
                         else
-                            s1 = gCmd.Substring(4, 1);
+                            value = entry.Substring(4, 1);
 
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -2271,30 +2271,30 @@ namespace LANNOTRA
                         if (io.module.cfCh == 8 && !io.module.remote8K)
                             status = Convert.ToInt16(ret.Substring(3, 2), 16);
                         else
-                            status = Convert.ToInt16(ret.Substring(3, 1), 16); ;
+                            status = Convert.ToInt16(ret.Substring(3, 1), 16);
 
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s1, s2, data;
-                            string gCmd;
-                            s1 = string.Empty;
-                            s2 = ret.Substring(3);
+                            int index = -1;
+                            string name, value, data;
+                            string entry;
+                            name = string.Empty;
+                            value = ret.Substring(3);
                             if (chIndex == -1)
                             {
-                                s1 = "ENABLE_COUNTSTATUS";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                gCmd = "245" + s2 + "21F";
+                                name = "ENABLE_COUNTSTATUS";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                entry = "245" + value + "21F";
                             }
                             else
                             {
-                                s1 = string.Format("CH{0}_COUNT_STATUS", chIndex);
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                gCmd = "245" + chIndex.ToString() + s2 + "21F";
+                                name = string.Format("CH{0}_COUNT_STATUS", chIndex);
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                entry = "245" + chIndex.ToString() + value + "21F";
                             }
 
 
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                         }
                         sysCode = Err.Success;
                     }
@@ -2304,44 +2304,44 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cmd = 0x01;
+                ushort fnCode = 0x01;
                 ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     if (io.module.ID == "7084")
                     {
-                        cmd = 0x0003;
+                        fnCode = 0x0003;
                         addr = 0x01e9;
                         ushort cnt = 0x0001;
-                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cmd, addr / 0x100, addr % 0x100, (byte)(cnt / 0x100) & 0xff, (byte)(cnt % 0x100) & 0xff);
+                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100, (byte)(cnt / 0x100) & 0xff, (byte)(cnt % 0x100) & 0xff);
                     }
                     else
                     {
-                        cmd = 0x01;
-                        p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, cmd, 0x86 + chIndex);
+                        fnCode = 0x01;
+                        p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, fnCode, 0x86 + chIndex);
                     }
 
-                    byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
-                        if (cmd == 0x03)
+                        if (fnCode == 0x03)
                             status = (short)(replyBuf[3] * 256 + replyBuf[4]);
                         else
                             status = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
@@ -2349,8 +2349,8 @@ namespace LANNOTRA
                     if (io.module.ID == "7084")
                     {
                         ushort iVal = 0;
-                        sysCode = ModFun.modReadInt(io, ref p, cmd, addr, ref iVal);
-                        if (sysCode == 0)
+                        sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref iVal);
+                        if (sysCode == Err.Success)
                         {
                             status = (short)iVal;
                         }
@@ -2358,10 +2358,10 @@ namespace LANNOTRA
                     else
                     {
                         byte[] bval = new byte[1];
-                        short sval = 1;
-                        sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                        short bitCnt = 1;
+                        sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
 
-                        if (sysCode == 0)
+                        if (sysCode == Err.Success)
                         {
                             status = bval[0];
                             sysCode = Err.Success;
@@ -2376,8 +2376,8 @@ namespace LANNOTRA
         //Set mode of input signal. 
         public static short SetInputSignalMode_CF(CIO io, ref CmdDebug p, short chIndex, short isolate)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.CHStr(chIndex) + "INPUT_SIGNAL";
@@ -2397,17 +2397,17 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "INPUT_MODE", s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "INPUT_MODE", param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -2424,49 +2424,49 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x0f;
+                        ushort fnCode = 0x0f;
                         ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             switch (isolate)
                             {
                                 case (short)0:
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 00", io.netAddress, cmd, 0x80);	//=> +-10V
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 00", io.netAddress, fnCode, 0x80);	//=> +-10V
                                     break;
                                 case (short)1:
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 03", io.netAddress, cmd, 0x80);	//=> 0-20mA
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 03", io.netAddress, fnCode, 0x80);	//=> 0-20mA
                                     break;
                                 case (short)2:
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 02", io.netAddress, cmd, 0x80);	//=> +-20mA
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 02", io.netAddress, fnCode, 0x80);	//=> +-20mA
                                     break;
                                 case (short)3:
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 01", io.netAddress, cmd, 0x80);	//=> 4-20mA
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02 01 01", io.netAddress, fnCode, 0x80);	//=> 4-20mA
                                     break;
 
                             }
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             byte[] bBuf = new byte[1];
-                            short coil = 2;
+                            short bitCnt = 2;
                             switch (isolate)
                             {
                                 case (short)0:
@@ -2482,7 +2482,7 @@ namespace LANNOTRA
                                     bBuf[0] = 0x01;	//=> 4-20mA
                                     break;
                             }
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, coil, 1, bBuf);
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -2498,8 +2498,8 @@ namespace LANNOTRA
         //Read mode of input signal.
         public static short GetInputSignalMode_CF(CIO io, ref CmdDebug p, short chIndex, ref short signal)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.CHStr(chIndex) + "INPUT_SIGNAL";
@@ -2516,21 +2516,21 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = -1;
+                    string entry = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(3, 1);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(3, 1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -2543,14 +2543,14 @@ namespace LANNOTRA
                         signal = Convert.ToInt16(ret.Substring(3, 1), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string gCmd, data;
-                            string s1;
-                            string s2;
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref iRet);
-                            s1 = ret.Substring(3);
-                            s2 = "24B" + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "INPUT_MODE", s2);
+                            int index = -1;
+                            string entry, data;
+                            string value;
+                            string newEntry;
+                            entry = OffLineIO.GetCmd(io.slotLocate, "INPUT_MODE", ref index);
+                            value = ret.Substring(3);
+                            newEntry = "24B" + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "INPUT_MODE", newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -2560,20 +2560,20 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cmd = 0x02;
+                ushort fnCode = 0x02;
                 ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cmd = 0x02;
+                    fnCode = 0x02;
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, cmd, 0x80);		//=> address = 0x80
-                    byte[] hex = Protocol.ModbusStrToByte(p.cmd);
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 02", io.netAddress, fnCode, 0x80);		//=> address = 0x80
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)hex.Length, hex, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         switch (replyBuf[3])
@@ -2596,19 +2596,19 @@ namespace LANNOTRA
                         }
 
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 2;
-                    sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                    short bitCnt = 2;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         switch (bval[0])
@@ -2639,19 +2639,19 @@ namespace LANNOTRA
         //Set high/low trigger level voltage.
         public static short SetTriggerLevelVolt_CF(CIO io, ref CmdDebug p, byte hilo, float trigger)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.HiLoStr[hilo] + "TRIGGER_LEVEL_VOLTAGE";
 
-            float tmp = trigger * 10;
-            if (tmp > 50.0F)
+            float tenths = trigger * 10;
+            if (tenths > 50.0F)
                 return 20;
             else if (trigger < 0.0F)
                 return 19;
 
-            short t = (short)tmp;
+            short t = (short)tenths;
 
             switch (io.useProtocol)
             {
@@ -2679,20 +2679,20 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
+                            int index = -1;
+                            string param = cmd.Substring(3);
                             if (hilo == 0)
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_TRIGGER_LEVEL", s2);
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_TRIGGER_LEVEL", param);
                             else
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_TRIGGER_LEVEL", s2);
-                            if (iRet < 0)
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_TRIGGER_LEVEL", param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -2709,35 +2709,35 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x06;
-                        ushort add = 0;
+                        ushort fnCode = 0x06;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref add))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x06;
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, cnt, (byte)(0xa2 + hilo), (byte)(t / 0x100) & 0xff, (byte)(t % 0x100) & 0xff);
+                            fnCode = 0x06;
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, (byte)(0xa2 + hilo), (byte)(t / 0x100) & 0xff, (byte)(t % 0x100) & 0xff);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteInt(io, ref p, add, t);
+                            sysCode = ModFun.modWriteInt(io, ref p, addr, t);
                         }
 
                         break;
@@ -2753,8 +2753,8 @@ namespace LANNOTRA
         //Get high/low trigger level voltage.
         public static short GetTriggerLevelVolt_CF(CIO io, ref CmdDebug p, byte hilo, ref float trigger)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.HiLoStr[hilo] + "TRIGGER_LEVEL_VOLTAGE";
@@ -2781,27 +2781,27 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string tmpCmd;
-                    tmpCmd = string.Empty;
+                    int index = -1;
+                    string name;
+                    name = string.Empty;
                     if (hilo == 0)
-                        tmpCmd = "LOW_TRIGGER_LEVEL";
+                        name = "LOW_TRIGGER_LEVEL";
                     else
-                        tmpCmd = "HIGH_TRIGGER_LEVEL";
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                        name = "HIGH_TRIGGER_LEVEL";
+                    string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 2);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 2);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -2813,25 +2813,25 @@ namespace LANNOTRA
                         trigger = Convert.ToSingle(ret.Substring(3, 2), Var.provider) / 10.0F;
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s1, s2, s3, data;
-                            string gCmd;
-                            s1 = string.Empty;
-                            s2 = string.Empty;
-                            s3 = ret.Substring(3);
+                            int index = -1;
+                            string name, newEntry, value, data;
+                            string entry;
+                            name = string.Empty;
+                            newEntry = string.Empty;
+                            value = ret.Substring(3);
                             if (hilo == 0)
                             {
-                                s1 = "LOW_TRIGGER_LEVEL";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                s2 = "241L" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
+                                name = "LOW_TRIGGER_LEVEL";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                newEntry = "241L" + value + "21F";
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, newEntry);
                             }
                             else
                             {
-                                s1 = "HIGH_TRIGGER_LEVEL";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                s2 = "241H" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
+                                name = "HIGH_TRIGGER_LEVEL";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                newEntry = "241H" + value + "21F";
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, newEntry);
                             }
                         }
                         sysCode = Err.Success;
@@ -2842,37 +2842,37 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
-                ushort add = 0;
+                ushort fnCode = 0x00;
+                ushort addr = 0;
                 ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref add))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x03;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, cnt, (byte)(0xa2 + hilo));
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    fnCode = 0x03;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, fnCode, (byte)(0xa2 + hilo));
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
-                        ushort tmp = (ushort)(replyBuf[3] * 256 + replyBuf[4]);
-                        trigger = tmp / 10.0F;
+                        ushort tenths = (ushort)(replyBuf[3] * 256 + replyBuf[4]);
+                        trigger = tenths / 10.0F;
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     ushort t = 0;
-                    sysCode = ModFun.modReadInt(io, ref p, cnt, add, ref t);
+                    sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref t);
                     if (sysCode == Err.Success)
                     {
                         trigger = t / 10.0F;
@@ -2886,8 +2886,8 @@ namespace LANNOTRA
         //Set minimum input signal width.
         public static short SetMinSignalWidth_CF(CIO io, ref CmdDebug p, byte hilo, uint width)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.HiLoStr[hilo] + "SIGNAL_WIDTH";
@@ -2918,20 +2918,20 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
+                            int index = -1;
+                            string param = cmd.Substring(3);
                             if (hilo == 0)
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_LEVEL_MIN_WIDTH", s2);
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "LOW_LEVEL_MIN_WIDTH", param);
                             else
-                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_LEVEL_MAX_WIDTH", s2);
-                            if (iRet < 0)
+                                ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "HIGH_LEVEL_MAX_WIDTH", param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -2948,31 +2948,31 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cmd = 0x06;
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, cmd, (byte)(0xa0 + hilo),
+                            fnCode = 0x06;
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, (byte)(0xa0 + hilo),
                                 (byte)(width / 0x100) & 0xff, (byte)(width % 0x100) & 0xff);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -2993,8 +2993,8 @@ namespace LANNOTRA
         //Get minimum input signal width.
         public static short GetMinSignalWidth_CF(CIO io, ref CmdDebug p, byte hilo, ref uint width)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.HiLoStr[hilo] + "SIGNAL_WIDTH";
@@ -3022,27 +3022,27 @@ namespace LANNOTRA
 
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string tmpCmd;
-                    tmpCmd = string.Empty;
+                    int index = -1;
+                    string name;
+                    name = string.Empty;
                     if (hilo == 0)
-                        tmpCmd = "LOW_LEVEL_MIN_WIDTH";
+                        name = "LOW_LEVEL_MIN_WIDTH";
                     else
-                        tmpCmd = "HIGH_LEVEL_MAX_WIDTH";
-                    string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                        name = "HIGH_LEVEL_MAX_WIDTH";
+                    string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(4, 5);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(4, 5);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -3054,25 +3054,25 @@ namespace LANNOTRA
                         width = Convert.ToUInt32(ret.Substring(3, 5));
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s1, s2, s3, data;
-                            string gCmd;
-                            s1 = string.Empty;
-                            s2 = string.Empty;
-                            s3 = ret.Substring(3);
+                            int index = -1;
+                            string name, newEntry, value, data;
+                            string entry;
+                            name = string.Empty;
+                            newEntry = string.Empty;
+                            value = ret.Substring(3);
                             if (hilo == 0)
                             {
-                                s1 = "LOW_LEVEL_MIN_WIDTH";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                s2 = "240L" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
+                                name = "LOW_LEVEL_MIN_WIDTH";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                newEntry = "240L" + value + "21F";
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, newEntry);
                             }
                             else
                             {
-                                s1 = "HIGH_LEVEL_MAX_WIDTH";
-                                gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                s2 = "240H" + s3 + "21F";
-                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, s2);
+                                name = "HIGH_LEVEL_MAX_WIDTH";
+                                entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                newEntry = "240H" + value + "21F";
+                                data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, newEntry);
                             }
                         }
                         sysCode = Err.Success;
@@ -3083,37 +3083,37 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
+                ushort fnCode = 0x00;
                 ushort addr = 0;
                 ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x03;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, cnt, 0xa0 + hilo);		//=> address = 0xa0
+                    fnCode = 0x03;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, fnCode, 0xa0 + hilo);		//=> address = 0xa0
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         width = (uint)(replyBuf[3] * 256 + replyBuf[4]);
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     ushort t = 0;
-                    sysCode = ModFun.modReadInt(io, ref p, cnt, addr, ref t);
+                    sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref t);
                     if (sysCode == Err.Success)
                     {
                         width = t;
@@ -3128,8 +3128,8 @@ namespace LANNOTRA
         //Set mode of gate signal. 
         public static short SetGateMode_CF(CIO io, ref CmdDebug p, short mode)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "GATE_MODE";
@@ -3149,18 +3149,18 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = "GATE_MODE";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string name = "GATE_MODE";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -3177,38 +3177,38 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x0f;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x0f;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 82 00 02 01 {2:X2}", io.netAddress, cnt, (byte)(mode & 0xff));
+                            fnCode = 0x0f;
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 82 00 02 01 {2:X2}", io.netAddress, fnCode, (byte)(mode & 0xff));
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)mode;
-                            short coil = 0x02;
-                            sysCode = ModFun.modWriteCoils(io, ref p, cmd, coil, 1, bBuf);
+                            short bitCnt = 0x02;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -3224,8 +3224,8 @@ namespace LANNOTRA
         //Read mode of gate signal.
         public static short GetGateMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "GATE_MODE";
@@ -3242,24 +3242,24 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd;
-                    gCmd = string.Empty;
-                    gCmd = "GATE_MODE";
-                    gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = -1;
+                    string entry;
+                    entry = string.Empty;
+                    entry = "GATE_MODE";
+                    entry = OffLineIO.GetCmd(io.slotLocate, entry, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1 = gCmd.Substring(3, 1);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value = entry.Substring(3, 1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -3272,14 +3272,14 @@ namespace LANNOTRA
                         mode = Convert.ToInt16(ret.Substring(3, 1));
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string gCmd = string.Empty;
-                            string s1, s2, data;
-                            gCmd = "GATE_MODE";
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref iRet);
-                            s1 = ret.Substring(3);
-                            s2 = "24A" + s1 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, "GATE_MODE", s2);
+                            int index = -1;
+                            string entry = string.Empty;
+                            string value, newEntry, data;
+                            entry = "GATE_MODE";
+                            entry = OffLineIO.GetCmd(io.slotLocate, entry, ref index);
+                            value = ret.Substring(3);
+                            newEntry = "24A" + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "GATE_MODE", newEntry);
                         }
                         sysCode = Err.Success;
                     }
@@ -3289,38 +3289,38 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cmd = 0x00;
+                ushort fnCode = 0x00;
                 ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cmd = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 82 00 02", io.netAddress, cmd);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 82 00 02", io.netAddress, fnCode);
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         mode = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 2;
-                    sysCode = ModFun.modReadCoils(io, ref p, cmd, addr, sval, 1, bval);
+                    short bitCnt = 2;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         mode = bval[0];
@@ -3334,8 +3334,8 @@ namespace LANNOTRA
         //Set mode of digital filter (低通濾波器).
         public static short SetFilterStatus_CF(CIO io, ref CmdDebug p, short status)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "LOW_PASS_FILTER_ENABLE_STATUS";
@@ -3358,19 +3358,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "FILTER_STATUS";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "FILTER_STATUS";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -3387,46 +3387,46 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x00;
+                            fnCode = 0x00;
                             if (io.module.ID == "7084")
                             {
-                                cnt = 0x0f;
-                                cmd = 0x0380;
-                                short c2 = io.module.cfCh;
-                                ushort d = 1;
-                                p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
-                                    (byte)(c2 / 0x100) & 0xff, (byte)(c2 % 0x100) & 0xff, (byte)d, status);
+                                fnCode = 0x0f;
+                                addr = 0x0380;
+                                short bitCnt = io.module.cfCh;
+                                ushort byteCnt = 1;
+                                p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                    (byte)(bitCnt / 0x100) & 0xff, (byte)(bitCnt % 0x100) & 0xff, (byte)byteCnt, status);
                             }
                             else
                             {
-                                cnt = 0x05;
+                                fnCode = 0x05;
                                 if (status == 0)
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 8A 00 00", io.netAddress, cnt);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 8A 00 00", io.netAddress, fnCode);
                                 else
-                                    p.cmd = string.Format("{0:X2} {1:X2} 00 8A FF 00", io.netAddress, cnt);
+                                    p.cmd = string.Format("{0:X2} {1:X2} 00 8A FF 00", io.netAddress, fnCode);
                             }
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -3435,16 +3435,16 @@ namespace LANNOTRA
                             {
                                 byte[] bBuf = new byte[1];
                                 bBuf[0] = (byte)status;
-                                short cnt2 = io.module.cfCh;
-                                sysCode = ModFun.modWriteCoils(io, ref p, cmd, cnt2, 1, bBuf);
+                                short bitCnt = io.module.cfCh;
+                                sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                             }
                             else
                             {
-                                cnt = 0x05;
+                                fnCode = 0x05;
                                 if (status == 0)
-                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, false);
+                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, false);
                                 else
-                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, true);
+                                    sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, true);
                             }
                         }
 
@@ -3461,8 +3461,8 @@ namespace LANNOTRA
         //Read mode of digital filter (低通濾波器).
         public static short GetFilterStatus_CF(CIO io, ref CmdDebug p, ref short status)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "LOW_PASS_FILTER_ENABLE_STATUS";
@@ -3481,28 +3481,28 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int iRet = (int)-1;
-                    string gCmd;
-                    gCmd = string.Empty;
-                    gCmd = "FILTER_STATUS";
-                    gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref iRet);
-                    if (gCmd == string.Empty || iRet < 0)
+                    int index = -1;
+                    string entry;
+                    entry = string.Empty;
+                    entry = "FILTER_STATUS";
+                    entry = OffLineIO.GetCmd(io.slotLocate, entry, ref index);
+                    if (entry == string.Empty || index < 0)
                         sysCode = 15;
                     else
                     {
-                        string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                        string s1;
+                        string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                        string value;
                         if (io.module.cfCh == 8)
-                            s1 = gCmd.Substring(3, 2);
+                            value = entry.Substring(3, 2);
                         else
-                            s1 = gCmd.Substring(3, 1);
-                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                            value = entry.Substring(3, 1);
+                        ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                         sysCode = Err.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -3518,16 +3518,16 @@ namespace LANNOTRA
                             status = Convert.ToInt16(ret.Substring(3, 1));
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s1, s2, data;
-                            string gCmd;
-                            s1 = string.Empty;
-                            s2 = string.Empty;
-                            s1 = "FILTER_STATUS";
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                            s2 = ret.Substring(3);
-                            gCmd = "244" + s2 + "21F";
-                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                            int index = -1;
+                            string name, value, data;
+                            string entry;
+                            name = string.Empty;
+                            value = string.Empty;
+                            name = "FILTER_STATUS";
+                            entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            value = ret.Substring(3);
+                            entry = "244" + value + "21F";
+                            data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                         }
                         sysCode = Err.Success;
                     }
@@ -3537,58 +3537,58 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
+                ushort fnCode = 0x00;
                 ushort addr = 0;
                 ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     if (io.module.ID == "7084")
                     {
-                        cnt = 0x01;
+                        fnCode = 0x01;
                         addr = 0x380;
-                        short cnt2 = io.module.cfCh;
-                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                            (byte)(cnt2 / 0x100), (byte)(cnt2 % 0x100));
+                        short bitCnt = io.module.cfCh;
+                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                            (byte)(bitCnt / 0x100), (byte)(bitCnt % 0x100));
                     }
                     else
                     {
-                        cnt = 0x01;
-                        p.cmd = string.Format("{0:X2} {1:X2} 00 8A 00 01", io.netAddress, cnt);
+                        fnCode = 0x01;
+                        p.cmd = string.Format("{0:X2} {1:X2} 00 8A 00 01", io.netAddress, fnCode);
                     }
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         status = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 1;
+                    short bitCnt = 1;
                     if (io.module.ID == "7084")
                     {
-                        sval = (short)io.module.cfCh;
+                        bitCnt = io.module.cfCh;
                     }
                     else
                     {
-                        sval = 1;
+                        bitCnt = 1;
                     }
 
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, sval, 1, bval);
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         status = bval[0];
@@ -3602,8 +3602,8 @@ namespace LANNOTRA
         //Set response time of frequency control (0:slow gate, 1:fast gate).
         public static short SetFreqGateTime_CF(CIO io, ref CmdDebug p, short gateTimeType)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "FREQ_GATE_TIME";
@@ -3616,41 +3616,41 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x05;
+                            fnCode = 0x05;
                             if (gateTimeType == 0)
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 8D 00 00", io.netAddress, cnt);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 8D 00 00", io.netAddress, fnCode);
                             else
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 8D FF 00", io.netAddress, cnt);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 8D FF 00", io.netAddress, fnCode);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             if (gateTimeType == 0)
-                                sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, false);
+                                sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, false);
                             else
-                                sysCode = ModFun.modWriteSingleCoil(io, ref p, cmd, true);
+                                sysCode = ModFun.modWriteSingleCoil(io, ref p, addr, true);
                         }
 
                         break;
@@ -3666,8 +3666,8 @@ namespace LANNOTRA
         //response time of frequency control (0:slow gate, 1:fast gate).
         public static short GetFreqGateTime_CF(CIO io, ref CmdDebug p, ref short gateTimeType)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "FREQ_GATE_TIME";
@@ -3677,38 +3677,38 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
-                ushort cmd = 0;
+                ushort fnCode = 0x00;
+                ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 8D 00 01", io.netAddress, cnt);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 8D 00 01", io.netAddress, fnCode);
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         gateTimeType = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 1;
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, cmd, sval, 1, bval);
+                    short bitCnt = 1;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                     if (sysCode == Err.Success)
                     {
                         gateTimeType = bval[0];
@@ -3722,8 +3722,8 @@ namespace LANNOTRA
         //Set mode of 8-LED module.
         public static short SetLEDMode_CF(CIO io, ref CmdDebug p, short mode)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "LED_MODE";
@@ -3742,7 +3742,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -3758,33 +3758,33 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cmd = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmd, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cmd = 0x05;
+                            fnCode = 0x05;
                             if (mode == 0)
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 8E 00 00", io.netAddress, cmd);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 8E 00 00", io.netAddress, fnCode);
                             else
-                                p.cmd = string.Format("{0:X2} {1:X2} 00 8E FF 00", io.netAddress, cmd);
+                                p.cmd = string.Format("{0:X2} {1:X2} 00 8E FF 00", io.netAddress, fnCode);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
@@ -3807,8 +3807,8 @@ namespace LANNOTRA
         //Read mode of 8-LED module.
         public static short GetLEDMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "LED_MODE";
@@ -3824,7 +3824,7 @@ namespace LANNOTRA
 
                 p.cmd = cmd;
 
-                sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                 if (sysCode == Err.Success)
                 {
@@ -3842,39 +3842,39 @@ namespace LANNOTRA
             }
             else
             {
-                ushort cnt = 0x00;
-                ushort cmd = 0;
+                ushort fnCode = 0x00;
+                ushort addr = 0;
                 string ret = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x01;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 8E 00 01", io.netAddress, cnt);
+                    fnCode = 0x01;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 8E 00 01", io.netAddress, fnCode);
 
-                    byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         mode = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
                     byte[] bval = new byte[1];
-                    short sval = 1;
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, cmd, sval, 1, bval);
-                    if (sysCode == 0)
+                    short bitCnt = 1;
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
+                    if (sysCode == Err.Success)
                     {
                         mode = bval[0];
                     }
@@ -3887,8 +3887,8 @@ namespace LANNOTRA
         //Set LED data of LED module.
         public static short SetLEDData_CF(CIO io, ref CmdDebug p, string data)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "LED_DATA";
@@ -3907,7 +3907,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -3932,8 +3932,8 @@ namespace LANNOTRA
         //Read LED data of LED module.
         public static short GetLEDData_CF(CIO io, ref CmdDebug p, ref short ledData)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "LED_DATA";
@@ -3952,7 +3952,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -3979,8 +3979,8 @@ namespace LANNOTRA
         //Set measurement range of FREQ module.
         public static short SetFreqMode_CF(CIO io, ref CmdDebug p, short freqMode)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "FREQ_MODE";
@@ -4000,19 +4000,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "MODULE_FREQMODE";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "MODULE_FREQMODE";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4029,42 +4029,42 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
-                            cmd = 0x0340;
-                            short c2 = io.module.cfCh;
-                            ushort d = 1;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff, (byte)d, freqMode);
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            fnCode = 0x0f;
+                            addr = 0x0340;
+                            short bitCnt = io.module.cfCh;
+                            ushort byteCnt = 1;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff, (byte)byteCnt, freqMode);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)freqMode;
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modWriteCoils(io, ref p, cmd, cnt2, 1, bBuf);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -4080,8 +4080,8 @@ namespace LANNOTRA
         //Read measurement range of FREQ module.
         public static short GetFreqMode_CF(CIO io, ref CmdDebug p, ref short freqMode)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "FREQ_MODE";
@@ -4103,26 +4103,26 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
+                            int index = -1;
+                            string name;
+                            name = string.Empty;
 
-                            tmpCmd = "MODULE_FREQMODE";
+                            name = "MODULE_FREQMODE";
 
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4137,16 +4137,16 @@ namespace LANNOTRA
                                 freqMode = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    s1 = string.Empty;
-                                    s2 = string.Empty;
-                                    s1 = "MODULE_FREQMODE";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "40FH" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    int index = -1;
+                                    string name, value, data;
+                                    string entry;
+                                    name = string.Empty;
+                                    value = string.Empty;
+                                    name = "MODULE_FREQMODE";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "40FH" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -4156,40 +4156,40 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x01;
+                            fnCode = 0x01;
                             addr = 0x0340;
-                            short c2 = io.module.cfCh;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff);
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            short bitCnt = io.module.cfCh;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 freqMode = replyBuf[3];
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             byte[] bval = new byte[1];
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, cnt2, 1, bval);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                             if (sysCode == Err.Success)
                             {
                                 freqMode = bval[0];
@@ -4209,8 +4209,8 @@ namespace LANNOTRA
         //Set measurement timeout of FREQ module.
         public static short SetFreqTimeout_CF(CIO io, ref CmdDebug p, short freqTimeout)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "FREQ_TIMEOUT";
@@ -4230,19 +4230,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "MODULE_FREQTIMEOUT";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "MODULE_FREQTIMEOUT";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4259,38 +4259,38 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x06;
-                            cmd = 0x00a0;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
+                            fnCode = 0x06;
+                            addr = 0x00a0;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
                                 (byte)(freqTimeout / 0x100) & 0xff,
                                 (byte)(freqTimeout % 0x100) & 0xff);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteInt(io, ref p, cmd, freqTimeout);
+                            sysCode = ModFun.modWriteInt(io, ref p, addr, freqTimeout);
                         }
                         break;
                     }
@@ -4305,8 +4305,8 @@ namespace LANNOTRA
         //Read measurement timeout of FREQ module.
         public static short GetFreqTimeout_CF(CIO io, ref CmdDebug p, ref short freqTimeout)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "FREQ_TIMEOUT";
@@ -4328,24 +4328,24 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
-                            tmpCmd = "MODULE_FREQTIMEOUT";
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            int index = -1;
+                            string name;
+                            name = string.Empty;
+                            name = "MODULE_FREQTIMEOUT";
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4360,16 +4360,16 @@ namespace LANNOTRA
                                 freqTimeout = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    s1 = string.Empty;
-                                    s2 = string.Empty;
-                                    s1 = "MODULE_FREQTIMEOUT";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "40FT" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    int index = -1;
+                                    string name, value, data;
+                                    string entry;
+                                    name = string.Empty;
+                                    value = string.Empty;
+                                    name = "MODULE_FREQTIMEOUT";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "40FT" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -4379,41 +4379,41 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x03;
+                            fnCode = 0x03;
                             addr = 0x00a0;
 
-                            ushort cnt2 = 1;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(cnt2 / 0x100) & 0xff,
-                                (byte)(cnt2 % 0x100) & 0xff);
+                            ushort cnt = 1;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(cnt / 0x100) & 0xff,
+                                (byte)(cnt % 0x100) & 0xff);
 
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 freqTimeout = (short)(replyBuf[3] * 256 + replyBuf[4]);
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             ushort val = 0;
-                            sysCode = ModFun.modReadInt(io, ref p, cnt, addr, ref val);
+                            sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref val);
                             if (sysCode == Err.Success)
                             {
                                 freqTimeout = (short)val;
@@ -4432,8 +4432,8 @@ namespace LANNOTRA
         //Set mode of counter="XOR"
         public static short SetXOR_CF(CIO io, ref CmdDebug p, short xor)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CF_XOR";
@@ -4453,19 +4453,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "MODULE_XOR";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "MODULE_XOR";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4482,42 +4482,42 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
-                            cmd = 0x03a0;
-                            short c2 = io.module.cfCh;
-                            ushort d = 1;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff, (byte)d, xor);
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            fnCode = 0x0f;
+                            addr = 0x03a0;
+                            short bitCnt = io.module.cfCh;
+                            ushort byteCnt = 1;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff, (byte)byteCnt, xor);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)xor;
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modWriteCoils(io, ref p, cmd, cnt2, 1, bBuf);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -4533,8 +4533,8 @@ namespace LANNOTRA
         //Read mode of counter="XOR".
         public static short GetXOR_CF(CIO io, ref CmdDebug p, ref short xor)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "CF_XOR";
@@ -4556,24 +4556,24 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
-                            tmpCmd = "MODULE_XOR";
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            int index = -1;
+                            string name;
+                            name = string.Empty;
+                            name = "MODULE_XOR";
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(3, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(3, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4588,16 +4588,16 @@ namespace LANNOTRA
                                 xor = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    gCmd = string.Empty;
-                                    s1 = string.Empty;
-                                    s1 = "MODULE_XOR";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "24X" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    int index = -1;
+                                    string name, value, data;
+                                    string entry;
+                                    entry = string.Empty;
+                                    name = string.Empty;
+                                    name = "MODULE_XOR";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "24X" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -4606,40 +4606,40 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x01;
+                            fnCode = 0x01;
                             addr = 0x03a0;
-                            short c2 = io.module.cfCh;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff);
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            short bitCnt = io.module.cfCh;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 xor = replyBuf[3];
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             byte[] bval = new byte[1];
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, cnt2, 1, bval);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                             if (sysCode == Err.Success)
                             {
                                 xor = bval[0];
@@ -4659,8 +4659,8 @@ namespace LANNOTRA
         //Set stop counter on overflow="SC"
         public static short SetStopCntOnOvflow_CF(CIO io, ref CmdDebug p, short ovf)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "STOP_ON_OVERFLOW";
@@ -4680,19 +4680,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "MODULE_STOPONOVERFLOW";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "MODULE_STOPONOVERFLOW";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4709,42 +4709,42 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x00;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
-                            cmd = 0x0360;
-                            short c2 = io.module.cfCh;
-                            ushort d = 1;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff, (byte)d, ovf);
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            fnCode = 0x0f;
+                            addr = 0x0360;
+                            short bitCnt = io.module.cfCh;
+                            ushort byteCnt = 1;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff, (byte)byteCnt, ovf);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             byte[] bBuf = new byte[1];
                             bBuf[0] = (byte)ovf;
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modWriteCoils(io, ref p, cmd, cnt2, 1, bBuf);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, bitCnt, 1, bBuf);
                         }
 
                         break;
@@ -4760,8 +4760,8 @@ namespace LANNOTRA
         //Read mode of stop counter on overflow="SC"
         public static short GetStopCntOnOvflow_CF(CIO io, ref CmdDebug p, ref short ovf)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "STOP_ON_OVERFLOW";
@@ -4783,24 +4783,24 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
-                            tmpCmd = "MODULE_STOPONOVERFLOW";
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            int index = -1;
+                            string name;
+                            name = string.Empty;
+                            name = "MODULE_STOPONOVERFLOW";
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4815,16 +4815,16 @@ namespace LANNOTRA
                                 ovf = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    gCmd = string.Empty;
-                                    s1 = string.Empty;
-                                    s1 = "MODULE_STOPONOVERFLOW";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "40SC" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    int index = -1;
+                                    string name, value, data;
+                                    string entry;
+                                    entry = string.Empty;
+                                    name = string.Empty;
+                                    name = "MODULE_STOPONOVERFLOW";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "40SC" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -4834,40 +4834,40 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x01;
+                            fnCode = 0x01;
                             addr = 0x0360;
-                            short c2 = io.module.cfCh;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(c2 / 0x100) & 0xff,
-                                (byte)(c2 % 0x100) & 0xff);
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            short bitCnt = io.module.cfCh;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(bitCnt / 0x100) & 0xff,
+                                (byte)(bitCnt % 0x100) & 0xff);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 ovf = replyBuf[3];
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             byte[] bval = new byte[1];
-                            short cnt2 = io.module.cfCh;
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, cnt2, 1, bval);
+                            short bitCnt = io.module.cfCh;
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, bitCnt, 1, bval);
                             if (sysCode == Err.Success)
                             {
                                 ovf = bval[0];
@@ -4887,8 +4887,8 @@ namespace LANNOTRA
         //Set digital filter (低通濾波器)
         public static short SetLowPassFilter_CF(CIO io, ref CmdDebug p, short chIndex, int filter)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CH" + chIndex.ToString() + "_LOW_PASS_FILTER";
@@ -4908,19 +4908,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -4937,54 +4937,54 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x0000;
-                        ushort cmd = 0;
+                        ushort fnCode = 0x0000;
+                        ushort addr = 0;
                         string ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cnt, ref cmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x06;
-                            cmd = 0xa1;
+                            fnCode = 0x06;
+                            addr = 0xa1;
                             switch (chIndex)
                             {
                                 case (short)0:
                                 case (short)1:
-                                    cmd = 0xa1;
+                                    addr = 0xa1;
                                     break;
                                 case (short)2:
                                 case (short)3:
-                                    cmd = 0xa2;
+                                    addr = 0xa2;
                                     break;
                                 case (short)4:
                                 case (short)5:
                                 case (short)6:
                                 case (short)7:		//4,5,6,7
-                                    cmd = 0xa3;
+                                    addr = 0xa3;
                                     break;
                             }
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, cmd / 0x100, cmd % 0x100,
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
                                 (byte)(filter / 0x100) & 0xff, (byte)(filter % 0x100) & 0xff);
 
-                            byte[] tcmd = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)tcmd.Length, tcmd, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
-                            sysCode = ModFun.modWriteInt(io, ref p, cmd, (short)filter);
+                            sysCode = ModFun.modWriteInt(io, ref p, addr, (short)filter);
                         }
 
                         break;
@@ -5000,8 +5000,8 @@ namespace LANNOTRA
         //Read digital filter (低通濾波器)
         public static short GetLowPassFilter_CF(CIO io, ref CmdDebug p, short chIndex, ref int filter)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.CHStr(chIndex) + "LOW_PASS_FILTER";
@@ -5023,24 +5023,24 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string tmpCmd;
-                            tmpCmd = string.Empty;
-                            tmpCmd = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
-                            string gCmd = OffLineIO.GetCmd(io.slotLocate, tmpCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            int index = -1;
+                            string name;
+                            name = string.Empty;
+                            name = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
+                            string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 5);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 5);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5055,16 +5055,16 @@ namespace LANNOTRA
                                 filter = Convert.ToUInt16(ret.Substring(3, 5));
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    s1 = string.Empty;
-                                    s2 = string.Empty;
-                                    s1 = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "240" + chIndex + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    int index = -1;
+                                    string name, value, data;
+                                    string entry;
+                                    name = string.Empty;
+                                    value = string.Empty;
+                                    name = String.Format("CH{0}_LOWPASS_FILTERTIME", chIndex);
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "240" + chIndex + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -5073,13 +5073,13 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x00;
+                        ushort fnCode = 0x00;
                         ushort addr = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x03;
+                            fnCode = 0x03;
                             addr = 0xa1;
                             switch (chIndex)
                             {
@@ -5098,31 +5098,31 @@ namespace LANNOTRA
                                     addr = 0xa3;
                                     break;
                             }
-                            ushort cnt2 = 0x01;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                                (byte)(cnt2 / 0x100) & 0xff, (byte)(cnt2 % 0x100) & 0xff);
+                            ushort cnt = 0x01;
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                                (byte)(cnt / 0x100) & 0xff, (byte)(cnt % 0x100) & 0xff);
 
-                            byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
+                            byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref retryCnt, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                             if (sysCode == Err.Success)
                             {
                                 filter = (short)(replyBuf[3] * 256 + replyBuf[4]);
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                                 sysCode = Err.Success;
                             }
                             else
                             {
                                 p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                             }
                         }
                         else
                         {
                             ushort val = 0;
-                            sysCode = ModFun.modReadInt(io, ref p, cnt, addr, ref val);
+                            sysCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref val);
                             if (sysCode == Err.Success)
                             {
                                 filter = (short)val;
@@ -5142,8 +5142,8 @@ namespace LANNOTRA
         //Recover default.
         public static short RecoverDefault_CF(CIO io, ref CmdDebug p)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             switch (io.useProtocol)
             {
@@ -5160,7 +5160,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -5185,8 +5185,8 @@ namespace LANNOTRA
         //Set encoder mode.
         public static short SetEncoderMode_CF(CIO io, ref CmdDebug p, short chIndex, byte mode)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.CHStr(chIndex) + "ENCODER_MODE";
@@ -5206,19 +5206,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string gCmd = cmd.Substring(3);
-                            string gCmd1 = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
-                            string gCmd2 = "CH" + chIndex.ToString() + "_ENCODER_MODE";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, gCmd1, gCmd2, gCmd);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
+                            string name = "CH" + chIndex.ToString() + "_ENCODER_MODE";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5244,8 +5244,8 @@ namespace LANNOTRA
         //Sync.encoder
         public static short SetSync(CIO io, ref CmdDebug p)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.NoType;
             switch (io.useProtocol)
@@ -5263,7 +5263,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
                         io.delayTime = 20;
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         break;
                     }
@@ -5279,8 +5279,8 @@ namespace LANNOTRA
         //Read write eeprom counter
         public static short GetWriteCnt(CIO io, ref CmdDebug p, ref ushort cnt)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             switch (io.useProtocol)
@@ -5298,7 +5298,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -5327,8 +5327,8 @@ namespace LANNOTRA
         //Read sync. index
         public static short Get93ZIndex(CIO io, ref CmdDebug p, short chIndex, ref short status)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             switch (io.useProtocol)
@@ -5346,7 +5346,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -5376,8 +5376,8 @@ namespace LANNOTRA
         //Read encoder mode.
         public static short GetEncoderMode_CF(CIO io, ref CmdDebug p, short chIndex, byte[] mode, byte[] status)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             p.cmdName = "ENCODER_MODE";
@@ -5396,18 +5396,18 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string gCmd2 = "CH" + chIndex.ToString() + "_ENCODER_MODE";
+                            int index = -1;
+                            string name = "CH" + chIndex.ToString() + "_ENCODER_MODE";
                             if (chIndex < 3)
                             {
-                                string gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd2, ref iRet);
-                                if (gCmd == string.Empty || iRet < 0)
+                                string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                if (entry == string.Empty || index < 0)
                                     sysCode = 15;
                                 else
                                 {
-                                    string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                    string s1 = gCmd.Substring(4, 1);
-                                    ret = string.Format("{0}{1:X2}{2}0", head, io.netAddress, s1);
+                                    string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                    string value = entry.Substring(4, 1);
+                                    ret = string.Format("{0}{1:X2}{2}0", head, io.netAddress, value);
                                     sysCode = Err.Success;
                                 }
                             }
@@ -5421,7 +5421,7 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5441,12 +5441,12 @@ namespace LANNOTRA
                                 {
                                     if (io.slotLocate >= 0 && !io.module.remote8K)
                                     {
-                                        int iRet = (int)-1;
-                                        string gCmd2 = "CH" + chIndex.ToString() + "_ENCODER_MODE";
-                                        string gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd2, ref iRet);
-                                        string s1 = ret.Substring(3, 1);
-                                        gCmd = "24D" + chIndex.ToString() + s1 + "21F";
-                                        string data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, gCmd2, gCmd);
+                                        int index = -1;
+                                        string name = "CH" + chIndex.ToString() + "_ENCODER_MODE";
+                                        string entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                        string value = ret.Substring(3, 1);
+                                        entry = "24D" + chIndex.ToString() + value + "21F";
+                                        string data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                     }
                                 }
                                 sysCode = Err.Success;
@@ -5466,8 +5466,8 @@ namespace LANNOTRA
 
         public static short ReadDI_XOR_LPF(CIO io, ref CmdDebug p, ref uint diXOR, ref uint diLPF, byte[] diXORBit, byte[] diLPFBit)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             p.cmdName = "DI_XOR_LOW_PASS_FILTER";
@@ -5491,7 +5491,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                 }
 
                 if (sysCode == Err.Success)
@@ -5521,89 +5521,89 @@ namespace LANNOTRA
                 p.cmdName = "CF_DI_XOR";
                 p.cmdType = -1;
 
-                ushort cnt = 0x01;
+                ushort fnCode = 0x01;
                 ushort addr = 0x0020;
-                ushort nreg = 0x0001;
+                ushort bitCnt = 0x0001;
                 string ret;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x01;
+                    fnCode = 0x01;
                     addr = 0x0020;
-                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                        (byte)(nreg / 0x100) & 0xff,
-                        (byte)(nreg % 0x100) & 0xff);
+                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                        (byte)(bitCnt / 0x100) & 0xff,
+                        (byte)(bitCnt % 0x100) & 0xff);
 
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         diXOR = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
 
-                    byte[] tmp = new byte[1];
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, io.module.cfCh, 1, tmp);
+                    byte[] bval = new byte[1];
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, io.module.cfCh, 1, bval);
                     if (sysCode == Err.Success)
                     {
-                        diXOR = tmp[0];
+                        diXOR = bval[0];
                         sysCode = Err.Success;
                     }
                 }
 
-                cnt = 0x01;
+                fnCode = 0x01;
                 addr = 0x0028;
-                nreg = 0x0001;
+                bitCnt = 0x0001;
                 p = new CmdDebug();
                 p.cmdName = "CF_DI_LOW_PASS_FILTER";
                 p.cmdType = -1;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    cnt = 0x01;
+                    fnCode = 0x01;
                     addr = 0x0028;
-                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, cnt, addr / 0x100, addr % 0x100,
-                        (byte)(nreg / 0x100) & 0xff,
-                        (byte)(nreg % 0x100) & 0xff);
+                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, addr / 0x100, addr % 0x100,
+                        (byte)(bitCnt / 0x100) & 0xff,
+                        (byte)(bitCnt % 0x100) & 0xff);
 
-                    byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retryCnt, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
                     if (sysCode == Err.Success)
                     {
                         diLPF = replyBuf[3];
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                         sysCode = Err.Success;
                     }
                     else
                     {
                         p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, retryCnt);
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
                     }
                 }
                 else
                 {
-                    byte[] tmp = new byte[1];
-                    sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, io.module.cfCh, 1, tmp);
+                    byte[] bval = new byte[1];
+                    sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, io.module.cfCh, 1, bval);
                     if (sysCode == Err.Success)
                     {
-                        diLPF = tmp[0];
+                        diLPF = bval[0];
                         sysCode = Err.Success;
                     }
                 }
@@ -5617,8 +5617,8 @@ namespace LANNOTRA
 
         public static short EnableBatteryBackup_CF(CIO io, ref CmdDebug p, short status)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "BATTERY_BACKUP_ENABLE_STATUS";
@@ -5636,19 +5636,19 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string s2 = cmd.Substring(3);
-                            string s1 = string.Empty;
-                            s1 = "BATTERY_BACKUP_STATUS";
-                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref iRet, string.Format("{0:X2}", Convert.ToByte(cmd[0])), s1, s2);
-                            if (iRet < 0)
+                            int index = -1;
+                            string param = cmd.Substring(3);
+                            string name = string.Empty;
+                            name = "BATTERY_BACKUP_STATUS";
+                            ret = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), name, param);
+                            if (index < 0)
                                 sysCode = 15;
                             else
                                 sysCode = Err.Success;
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5665,25 +5665,24 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x0f;
+                        ushort fnCode = 0x0f;
                         ushort addr = 0x0300;
                         string ret = string.Empty;
 
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x0f;
+                            fnCode = 0x0f;
                             addr = 0x0300;
                         }
 
-                        short coil = io.module.cfCh;
                         byte[] bBuf = new byte[1];
                         bBuf[0] = (byte)status;
                         if (io.module.aoCh > 0)
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, (short)io.module.aoCh, 1, bBuf);
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, io.module.aoCh, 1, bBuf);
                         else
-                            sysCode = ModFun.modWriteCoils(io, ref p, addr, (short)io.module.cfCh, 1, bBuf);
+                            sysCode = ModFun.modWriteCoils(io, ref p, addr, io.module.cfCh, 1, bBuf);
 
                         if (sysCode == Err.Success)
                         {
@@ -5702,8 +5701,8 @@ namespace LANNOTRA
 
         public static short GetBatteryBackup_CF(CIO io, ref CmdDebug p, ref int status)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "BATTERY_BACKUP_ENABLE_STATUS";
@@ -5724,24 +5723,24 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int iRet = (int)-1;
-                            string gCmd;
-                            gCmd = string.Empty;
-                            gCmd = "BATTERY_BACKUP_STATUS";
-                            gCmd = OffLineIO.GetCmd(io.slotLocate, gCmd, ref iRet);
-                            if (gCmd == string.Empty || iRet < 0)
+                            int index = -1;
+                            string entry;
+                            entry = string.Empty;
+                            entry = "BATTERY_BACKUP_STATUS";
+                            entry = OffLineIO.GetCmd(io.slotLocate, entry, ref index);
+                            if (entry == string.Empty || index < 0)
                                 sysCode = 15;
                             else
                             {
-                                string head = Convert.ToChar(Convert.ToByte(gCmd.Substring(gCmd.Length - 3, 2), 16)).ToString();
-                                string s1 = gCmd.Substring(4, 2);
-                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, s1);
+                                string head = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+                                string value = entry.Substring(4, 2);
+                                ret = string.Format("{0}{1:X2}{2}", head, io.netAddress, value);
                                 sysCode = Err.Success;
                             }
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
                         }
 
                         if (sysCode == Err.Success)
@@ -5756,16 +5755,16 @@ namespace LANNOTRA
                                 status = Convert.ToInt16(ret.Substring(3, 2), 16);
                                 if (io.slotLocate >= 0 && !io.module.remote8K)
                                 {
-                                    int iRet = (int)-1;
-                                    string s1, s2, data;
-                                    string gCmd;
-                                    s1 = string.Empty;
-                                    s2 = string.Empty;
-                                    s1 = "BATTERY_BACKUP_STATUS";
-                                    gCmd = OffLineIO.GetCmd(io.slotLocate, s1, ref iRet);
-                                    s2 = ret.Substring(3);
-                                    gCmd = "40BB" + s2 + "21F";
-                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref iRet, s1, gCmd);
+                                    int index = -1;
+                                    string name, value, data;
+                                    string entry;
+                                    name = string.Empty;
+                                    value = string.Empty;
+                                    name = "BATTERY_BACKUP_STATUS";
+                                    entry = OffLineIO.GetCmd(io.slotLocate, name, ref index);
+                                    value = ret.Substring(3);
+                                    entry = "40BB" + value + "21F";
+                                    data = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, name, entry);
                                 }
                             }
                         }
@@ -5774,23 +5773,23 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                     {
-                        ushort cnt = 0x01;
+                        ushort fnCode = 0x01;
                         ushort addr = 0x0300;
                         ret = string.Empty;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cnt, ref addr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            cnt = 0x01;
+                            fnCode = 0x01;
                             addr = 0x0300;
                         }
 
                         byte[] bval = new byte[1];
 
                         if (io.module.aoCh > 0)
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, (short)io.module.aoCh, 1, bval);
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, io.module.aoCh, 1, bval);
                         else
-                            sysCode = ModFun.modReadCoils(io, ref p, cnt, addr, (short)io.module.cfCh, 1, bval);
+                            sysCode = ModFun.modReadCoils(io, ref p, fnCode, addr, io.module.cfCh, 1, bval);
 
                         if (sysCode == Err.Success)
                         {
@@ -5810,8 +5809,8 @@ namespace LANNOTRA
         //Read sync. encoder
         public static short GetSync_Encode(CIO io, ref CmdDebug p, short chIndex, ref int EncoderVal)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = -1;
             switch (io.useProtocol)
@@ -5831,7 +5830,7 @@ namespace LANNOTRA
                             sysCode = 15;
                         }
                         else
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
 
                         if (sysCode == Err.Success)
                         {
@@ -5860,8 +5859,8 @@ namespace LANNOTRA
         //Set sync.
         public static short SetSyncData(CIO io, ref CmdDebug p)
         {
-            short retryCnt = 0;
-            short sysCode = (short)0, resTime = 0;
+            short len = 0;
+            short sysCode = 0, resTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.NoType;
             switch (io.useProtocol)
@@ -5882,7 +5881,7 @@ namespace LANNOTRA
                         {
                         }
                         else
-                            sysCode = IOAPI.doDCONCmd(io, p, ref retryCnt, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
 
                         sysCode = Err.Success;
 
