@@ -7,7 +7,7 @@ namespace LANNOTRA
     {
         static public short ReadAI(CIO io, ref CmdDebug p, short chIndex, short format, short typeCode, ref float fValue, ref short hValue)
         {
-            short timeout = 0;
+            short resLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -58,7 +58,7 @@ namespace LANNOTRA
                     hValue = 0;
                     return (short)0;
                 }
-                errCode = IOAPI.doDCONCmd(io, p, ref timeout, cmd, ref rec, ref responseTime);
+                errCode = IOAPI.doDCONCmd(io, p, ref resLen, cmd, ref rec, ref responseTime);
                 if (errCode != (short)ErrorCode.Success) return errCode;
                 if (errCode == (short)ErrorCode.Success)
                 {
@@ -153,19 +153,19 @@ namespace LANNOTRA
             else//modbus
             {
                 //first, we get module address
-                ushort modbusStartAddress = 4;
-                ushort outputAddress3x = 0;
+                ushort fc = 4;
+                ushort addr = 0;
                 ushort outputAddress4x = 1;
 
                 string modbusPage30001 = string.Empty;
                 byte[] rec, cmdByteArray;
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (ushort)1, ref modbusStartAddress, ref outputAddress3x))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (ushort)1, ref fc, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     p.cmd = string.Format("{0:X2} 04 00 {1:X2} 00 01", io.netAddress, chIndex);
                     cmdByteArray = Protocol.ModbusStrToByte(p.cmd);
                     rec = new byte[1024];
-                    errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref timeout,
+                    errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref resLen,
                         rec, ref responseTime);
                     if (errCode == (short)ErrorCode.Success)
                     {
@@ -194,18 +194,18 @@ namespace LANNOTRA
                             fValue = Protocol.ScaleHexToFloat(io, 1, typeCode, hValue);
                         }
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, timeout);
+                        p.rec = Protocol.ModbusByteToStr(rec, resLen);
                         return errCode;
                     }
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec, timeout);
+                    p.rec = Protocol.ModbusByteToStr(rec, resLen);
                     return errCode;
                 }
-                ushort tmpH = 0;
-                errCode = ModFun.modReadInt(io, ref p, modbusStartAddress, outputAddress3x, ref tmpH);
+                ushort rawValue = 0;
+                errCode = ModFun.modReadInt(io, ref p, fc, addr, ref rawValue);
                 if (errCode == (short)ErrorCode.Success)
                 {
-                    hValue = (short)tmpH;
+                    hValue = (short)rawValue;
                     if ((typeCode >= 0x0e && typeCode <= 0x19)
                         || (typeCode >= 0x20 && typeCode <= 0x2f) || (typeCode >= 0x60 && typeCode <= 0x6c)
                         || (typeCode >= 0x70 && typeCode <= 0x77) || (typeCode >= 0x80 && typeCode <= 0x83) || typeCode==240)
@@ -254,9 +254,9 @@ namespace LANNOTRA
 
         static public short Set17ZSingleEnded(CIO io, ref CmdDebug p, byte ifSingleEnded)
         {
-            short timeout = 0;
-            short errCode = 0;
+            short resLen = 0;
             short responseTime = 0;
+            short errCode = 0;
 
             p.cmdType = (short)CmdType.writecmd;
             string cmd = string.Empty;
@@ -268,41 +268,41 @@ namespace LANNOTRA
                 case (short)0:
                     if (io.module.moduleType == -1 || io.slotLocate >= 0) // 單機或遠端
                     {
+                        string cmdStr = string.Empty;
                         string rec = string.Empty;
-                        string outputString = string.Empty;
                         if (io.module.moduleType == -1) // 單機
                         {
-                            rec = string.Format("@{0:X2}S{1:X1}", io.netAddress, ifSingleEnded);
+                            cmdStr = string.Format("@{0:X2}S{1:X1}", io.netAddress, ifSingleEnded);
                         }
                         else  // 遠端 1~7指令集
                         {
-                            rec = string.Format("@{0:X2}S{1}S{2:X1}", io.netAddress, io.slotLocate, ifSingleEnded);
+                            cmdStr = string.Format("@{0:X2}S{1}S{2:X1}", io.netAddress, io.slotLocate, ifSingleEnded);
                         }
-                        p.cmd = rec;
+                        p.cmd = cmdStr;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = -1;
-                            string funcCode = rec.Substring(3);
+                            string cmdParam = cmdStr.Substring(3);
                             string bufferName = string.Format("SINGLEENDED_DIFFERENTIAL");
-                            outputString = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate,
-                                ref index, string.Format("{0:X2}", Convert.ToByte(rec[0])), bufferName, funcCode);
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate,
+                                ref index, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), bufferName, cmdParam);
                             if (index < 0)
-                                responseTime = (short)ErrorCode.OffLineNoSendCmd;
+                                errCode = (short)ErrorCode.OffLineNoSendCmd;
                             else
-                                responseTime = (short)ErrorCode.Success;
+                                errCode = (short)ErrorCode.Success;
                         }
 
                         if (!io.isOffline)
                         {
-                            responseTime = IOAPI.doDCONCmd(io, p, ref timeout, rec, ref outputString, ref errCode);
+                            errCode = IOAPI.doDCONCmd(io, p, ref resLen, cmdStr, ref rec, ref responseTime);
                         }
-                        if (responseTime == (short)ErrorCode.Success)
+                        if (errCode == (short)ErrorCode.Success)
                         {
-                            p.responseTime = errCode;
-                            p.rec = outputString;
-                            if (outputString[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
-                                responseTime = (short)ErrorCode.ResponseFormatError;
+                                errCode = (short)ErrorCode.ResponseFormatError;
                             }
                         }
                         else
@@ -311,39 +311,39 @@ namespace LANNOTRA
                     break;
                 case (short)1:
                 case (short)3:
-                    ushort modbusStartAddress = 5;
-                    ushort outputAddress2x = 0x114;
+                    ushort fc = 5;
+                    ushort addr = 0x114;
                     ushort[] rec0 = new ushort[14];
                     string rec2 = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref modbusStartAddress, ref outputAddress2x))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref fc, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     }
                     if (ifSingleEnded == 1)
-                        responseTime = ModFun.modWriteSingleCoil(io, ref p, outputAddress2x, true);
+                        errCode = ModFun.modWriteSingleCoil(io, ref p, addr, true);
                     else
-                        responseTime = ModFun.modWriteSingleCoil(io, ref p, outputAddress2x, false);
-                    if (responseTime == 0)
+                        errCode = ModFun.modWriteSingleCoil(io, ref p, addr, false);
+                    if (errCode == 0)
                     {
-                        responseTime = (short)ErrorCode.Success;
+                        errCode = (short)ErrorCode.Success;
                     }
                     break;
                 default:
-                    responseTime = (short)ErrorCode.UnknowFormat;
+                    errCode = (short)ErrorCode.UnknowFormat;
                     break;
             }
-            return responseTime;
+            return errCode;
         }
 
         static public short Get17ZSingleEnded(CIO io, ref CmdDebug p, ref byte ifSingleEnded)
         {
-            short timeout = 0;
-            short errCode = 0;
+            short resLen = 0;
             short responseTime = 0;
+            short errCode = 0;
 
             p.cmdType = -1;
             p.cmdName = "17Z_SINGLE_ENDED";
-            string outputAddress2x = string.Empty;
+            string storedCmd = string.Empty;
             if (io.useProtocol < (short)1)
             {
                 string cmd = string.Empty;
@@ -360,16 +360,16 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = -1;
-                    outputAddress2x = OffLineIO.GetCmd(io.slotLocate, "SINGLEENDED_DIFFERENTIAL", ref index);
-                    if (outputAddress2x == string.Empty || index < 0)
-                        responseTime = (short)ErrorCode.OffLineNoSendCmd;
+                    storedCmd = OffLineIO.GetCmd(io.slotLocate, "SINGLEENDED_DIFFERENTIAL", ref index);
+                    if (storedCmd == string.Empty || index < 0)
+                        errCode = (short)ErrorCode.OffLineNoSendCmd;
                     else
                     {
-                        string outputString2 = Convert.ToChar(Convert.ToByte(outputAddress2x.Substring(
-                            outputAddress2x.Length - 3, 2), 16)).ToString();
-                        string outputString3 = outputAddress2x.Substring(3, 1);
-                        rec = string.Format("{0}{1:X2}{2}", outputString2, io.netAddress, outputString3);
-                        responseTime = (short)ErrorCode.Success;
+                        string replyChar = Convert.ToChar(Convert.ToByte(storedCmd.Substring(
+                            storedCmd.Length - 3, 2), 16)).ToString();
+                        string storedValue = storedCmd.Substring(3, 1);
+                        rec = string.Format("{0}{1:X2}{2}", replyChar, io.netAddress, storedValue);
+                        errCode = (short)ErrorCode.Success;
                     }
                 }
                 if (io.isOffline)
@@ -377,7 +377,7 @@ namespace LANNOTRA
                     if (io.slotLocate >= 0 && (io.module.ID.IndexOf("87017Z") >= 0 || io.module.ID.IndexOf("87017D") >= 0 ||
                         io.module.ID.IndexOf("97017Z") >= 0))
                     {
-                        responseTime = (short)ErrorCode.Success;
+                        errCode = (short)ErrorCode.Success;
                         if (io.module.ID.IndexOf("87017D") >= 0)
                         {
                             if (OffLineIO.AutoConfigCmd[(int)io.slotLocate].Count == 10)
@@ -396,11 +396,11 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    responseTime = IOAPI.doDCONCmd(io, p, ref timeout, p.cmd, ref rec, ref errCode);
+                    errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
                 }
-                if (responseTime == (short)ErrorCode.Success)
+                if (errCode == (short)ErrorCode.Success)
                 {
-                    p.responseTime = errCode;
+                    p.responseTime = responseTime;
                     p.rec = rec;
                     if (rec[0] == '!')
                     {
@@ -408,62 +408,62 @@ namespace LANNOTRA
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
                             int index = -1;
-                            string value2 = rec.Substring(3);
-                            outputAddress2x = "40S" + value2 + "21F";
-                            string outputString3 = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate,
-                                ref index, "SINGLEENDED_DIFFERENTIAL", outputAddress2x);
+                            string replyValue = rec.Substring(3);
+                            storedCmd = "40S" + replyValue + "21F";
+                            string updateReply = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate,
+                                ref index, "SINGLEENDED_DIFFERENTIAL", storedCmd);
                         }
-                        responseTime = (short)ErrorCode.Success;
+                        errCode = (short)ErrorCode.Success;
                     }
                     else
-                        responseTime = (short)ErrorCode.ResponseFormatError;
+                        errCode = (short)ErrorCode.ResponseFormatError;
                 }
             }
             else
             {
-                ushort modbusStartAddress = 0x0001;
-                ushort modbusStartAddress2 = (ushort)0x0020;
+                ushort fc = 0x0001;
+                ushort addr = (ushort)0x0020;
                 string rec2 = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref modbusStartAddress, ref modbusStartAddress2))
+                if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref fc, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    p.cmd = string.Format("{0:X2} {1:X2} 01 14 00 01", io.netAddress, modbusStartAddress);
+                    p.cmd = string.Format("{0:X2} {1:X2} 01 14 00 01", io.netAddress, fc);
                     byte[] rec,byteCmd;
                     byteCmd = Protocol.ModbusStrToByte(p.cmd);
                     rec = new byte[1024];
-                    responseTime = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref timeout,
-                        rec, ref errCode);
-                    if (responseTime == (short)ErrorCode.Success)
+                    errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref resLen,
+                        rec, ref responseTime);
+                    if (errCode == (short)ErrorCode.Success)
                     {
                         ifSingleEnded = rec[3];
-                        p.responseTime = errCode;
-                        p.rec = Protocol.ModbusByteToStr(rec, timeout);
-                        responseTime = (short)ErrorCode.Success;
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rec, resLen);
+                        errCode = (short)ErrorCode.Success;
                     }
                     else
                     {
-                        p.responseTime = errCode;
-                        p.rec = Protocol.ModbusByteToStr(rec, timeout);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(rec, resLen);
                     }
                 }
                 else
                 {
                     byte[] rec = new byte[1];
-                    responseTime = ModFun.modReadCoils(io, ref p, modbusStartAddress, modbusStartAddress2, 1, 1, rec);           
-                    if (responseTime == (short)ErrorCode.Success)
+                    errCode = ModFun.modReadCoils(io, ref p, fc, addr, 1, 1, rec);           
+                    if (errCode == (short)ErrorCode.Success)
                     {
                         ifSingleEnded = rec[0];
-                        responseTime = (short)ErrorCode.Success;
+                        errCode = (short)ErrorCode.Success;
                     }
                 }            
             }
-            return responseTime;
+            return errCode;
         }
 
         static public short SetCJCStatus(CIO io, ref CmdDebug p, short CJCStatus)
         {
-            short timeout = 0;
+            short resLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -487,9 +487,9 @@ namespace LANNOTRA
                     if (io.isOffline)
                     {
                         int index = -1;
-                        string funcCode = cmd.Substring(3);
+                        string cmdParam = cmd.Substring(3);
                         rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate,
-                            ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CJC_ENABLE_STATUS", funcCode);
+                            ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), "CJC_ENABLE_STATUS", cmdParam);
                         if (index < 0)
                             errCode = (short)ErrorCode.OffLineNoSendCmd;
                         else
@@ -497,7 +497,7 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        errCode = IOAPI.doDCONCmd(io, p, ref timeout, p.cmd, ref rec, ref responseTime);
+                        errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
                     }
                     if (errCode == (short)ErrorCode.Success)
                     {
@@ -511,23 +511,23 @@ namespace LANNOTRA
                     break;
                 case (short)1:
                 case (short)3:
-                    short modbusStartAddress = 70;
-                    p.cmd = string.Format("{0:X2} {1:X2} 2E 00 {2:X2}", io.netAddress, modbusStartAddress, CJCStatus);
+                    short fc = 70;
+                    p.cmd = string.Format("{0:X2} {1:X2} 2E 00 {2:X2}", io.netAddress, fc, CJCStatus);
                     byte[] rec0, byteCmd;
                     byteCmd = Protocol.ModbusStrToByte(p.cmd);
                     rec0 = new byte[1024];
-                    errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref timeout,
+                    errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref resLen,
                         rec0, ref responseTime);
                     if (errCode == (short)ErrorCode.Success)
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec0, timeout);
+                        p.rec = Protocol.ModbusByteToStr(rec0, resLen);
                         errCode = (short)ErrorCode.Success;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec0, timeout);
+                        p.rec = Protocol.ModbusByteToStr(rec0, resLen);
                     }
                     break;
                 default:
@@ -539,7 +539,7 @@ namespace LANNOTRA
 
         static public short GetCJCStatus(CIO io, ref CmdDebug p, ref short CJCStatus)
         {
-            short timeout = 0;
+            short resLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -561,21 +561,21 @@ namespace LANNOTRA
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
                     int index = -1;
-                    string outputAddress2x = OffLineIO.GetCmd(io.slotLocate, "CJC_ENABLE_STATUS", ref index);
-                    if (outputAddress2x == string.Empty || index < 0)
+                    string storedCmd = OffLineIO.GetCmd(io.slotLocate, "CJC_ENABLE_STATUS", ref index);
+                    if (storedCmd == string.Empty || index < 0)
                         errCode = (short)ErrorCode.OffLineNoSendCmd;
                     else
                     {
-                        string outputString2 = Convert.ToChar(Convert.ToByte(outputAddress2x.Substring(
-                            outputAddress2x.Length - 3, 2), 16)).ToString();
-                        string outputString3 = outputAddress2x.Substring(3, 1);
-                        rec = string.Format("{0}{1:X2}{2}", outputString2, io.netAddress, outputString3);
+                        string replyChar = Convert.ToChar(Convert.ToByte(storedCmd.Substring(
+                            storedCmd.Length - 3, 2), 16)).ToString();
+                        string storedValue = storedCmd.Substring(3, 1);
+                        rec = string.Format("{0}{1:X2}{2}", replyChar, io.netAddress, storedValue);
                         errCode = (short)ErrorCode.Success;
                     }
                 }                
                 if (!io.isOffline)
                 {
-                    errCode = IOAPI.doDCONCmd(io, p, ref timeout, p.cmd, ref rec, ref responseTime);
+                    errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
                 }
                 if (errCode == (short)ErrorCode.Success)
                 {
@@ -587,11 +587,11 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = -1;
-                            string outputAddress2x = OffLineIO.GetCmd(io.slotLocate, "CJC_ENABLE_STATUS", ref index);
+                            string storedCmd = OffLineIO.GetCmd(io.slotLocate, "CJC_ENABLE_STATUS", ref index);
                             string value = rec.Substring(3);
-                            outputAddress2x = "7EC" + value + "21F";
-                            string outputString3 = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate,
-                                ref index, "CJC_ENABLE_STATUS", outputAddress2x);
+                            storedCmd = "7EC" + value + "21F";
+                            string updateReply = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate,
+                                ref index, "CJC_ENABLE_STATUS", storedCmd);
                         }
                         errCode = (short)ErrorCode.Success;
                     }
@@ -601,30 +601,30 @@ namespace LANNOTRA
             }
             else
             {
-                ushort modbusStartAddress = 70;
-                ushort modbusStartAddress2 = 0;
+                ushort fc = 70;
+                ushort addr = 0;
                 string rec2 = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref modbusStartAddress, ref modbusStartAddress2))
+                if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref fc, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                 }
-                p.cmd = string.Format("{0:X2} {1:X2} 2D 00", io.netAddress, modbusStartAddress);
+                p.cmd = string.Format("{0:X2} {1:X2} 2D 00", io.netAddress, fc);
                 byte[] rec0, byteCmd;
                 byteCmd = Protocol.ModbusStrToByte(p.cmd);
                 rec0 = new byte[1024];
-                errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref timeout,
+                errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref resLen,
                     rec0, ref responseTime);
                 if (errCode == (short)ErrorCode.Success)
                 {
                     CJCStatus = rec0[3];
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec0, timeout);
+                    p.rec = Protocol.ModbusByteToStr(rec0, resLen);
                     errCode = (short)ErrorCode.Success;
                 }
                 else
                 {
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec0, timeout);
+                    p.rec = Protocol.ModbusByteToStr(rec0, resLen);
                 }
             }
             return errCode;
@@ -632,7 +632,7 @@ namespace LANNOTRA
 
         static public short SetCJCOffset(CIO io, ref CmdDebug p, short chIndex, short CJCOffset)
         {
-            short timeout = 0;
+            short resLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -702,14 +702,14 @@ namespace LANNOTRA
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
                         int index = -1;
-                        string funcCode = cmd.Substring(3);
+                        string cmdParam = cmd.Substring(3);
                         string bufferName = string.Empty;
                         if (chIndex == (short)-1)
                             bufferName = "MODULE_CJC_OFFSET";
                         else
                             bufferName = "CH" + chIndex + "_CJC_OFFSET";
                         rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate,
-                            ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), bufferName, funcCode);
+                            ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), bufferName, cmdParam);
                         if (index < 0)
                             errCode = (short)ErrorCode.OffLineNoSendCmd;
                         else
@@ -717,7 +717,7 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        errCode = IOAPI.doDCONCmd(io, p, ref timeout, p.cmd, ref rec, ref responseTime);
+                        errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
                     }
                     if (errCode == (short)ErrorCode.Success)
                     {
@@ -732,46 +732,46 @@ namespace LANNOTRA
                 case (short)1:
                 case (short)3:
                     short value = (short)0;
-                    ushort modbusStartAddress = 70;
-                    ushort modbusStartAddress2 = 0;
+                    ushort fc = 70;
+                    ushort addr = 0;
                     string tmpS1 = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (ushort)1, ref modbusStartAddress, ref modbusStartAddress2))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (ushort)1, ref fc, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");                        
                     }
                     value = CJCOffset;                    
                     if (chIndex == (short)-1)
                     {
-                        p.cmd = string.Format("{0:X2} {1:X2} 2C 00 {2:X2} {3:X2}", io.netAddress, modbusStartAddress, ((value >> 8) & 0xff), (value & 0xff));                                                
+                        p.cmd = string.Format("{0:X2} {1:X2} 2C 00 {2:X2} {3:X2}", io.netAddress, fc, ((value >> 8) & 0xff), (value & 0xff));                                                
                     }
                     else
                     {
                         if (io.module.ID.IndexOf("7019") >= 0)
                         {
-                            p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} {3:X2} {4:X2}", io.netAddress, modbusStartAddress,
+                            p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} {3:X2} {4:X2}", io.netAddress, fc,
                                (128 + (short)chIndex), ((value >> 8) & 0xff), (value & 0xff));
                         }
                         else
                         {
-                            p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} 00 {3:X2}", io.netAddress, modbusStartAddress,
+                            p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} 00 {3:X2}", io.netAddress, fc,
                                 (128 + (short)chIndex), (value & 0xff));                            
                         }
                     }
                     byte[] rec0,cmdByteArray;
                     cmdByteArray = Protocol.ModbusStrToByte(p.cmd);
                     rec0 = new byte[1024];
-                    errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref timeout, 
+                    errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref resLen, 
                         rec0, ref responseTime);
                     if (errCode == (short)ErrorCode.Success)
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec0, timeout);
+                        p.rec = Protocol.ModbusByteToStr(rec0, resLen);
                         errCode = (short)ErrorCode.Success;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec0, timeout);
+                        p.rec = Protocol.ModbusByteToStr(rec0, resLen);
                     }
                     break;
                 default:
@@ -783,7 +783,7 @@ namespace LANNOTRA
 
         static public short GetCJCOffset(CIO io, ref CmdDebug p, short chIndex, ref float CJCOffset)
         {
-            short timeout = 0;
+            short resLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -828,21 +828,21 @@ namespace LANNOTRA
                         bufferName = "MODULE_CJC_OFFSET";
                     else
                         bufferName = "CH" + chIndex + "_CJC_OFFSET";
-                    string outputAddress2x = OffLineIO.GetCmd(io.slotLocate, bufferName, ref index);
-                    if (outputAddress2x == string.Empty || index < 0)
+                    string storedCmd = OffLineIO.GetCmd(io.slotLocate, bufferName, ref index);
+                    if (storedCmd == string.Empty || index < 0)
                         errCode = (short)ErrorCode.OffLineNoSendCmd;
                     else
                     {               
-                        string value1 = Convert.ToChar(Convert.ToByte(outputAddress2x.Substring(
-                           outputAddress2x.Length - 3, 2), 16)).ToString();
-                        string value2 = outputAddress2x.Substring(3, 5);
-                        rec = string.Format("{0}{1:X2}{2}", value1, io.netAddress, value2);
+                        string replyChar = Convert.ToChar(Convert.ToByte(storedCmd.Substring(
+                           storedCmd.Length - 3, 2), 16)).ToString();
+                        string storedValue = storedCmd.Substring(3, 5);
+                        rec = string.Format("{0}{1:X2}{2}", replyChar, io.netAddress, storedValue);
                         errCode = (short)ErrorCode.Success;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    errCode = IOAPI.doDCONCmd(io, p, ref timeout, p.cmd, ref rec, ref responseTime);
+                    errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
                 }
                 if (errCode == (short)ErrorCode.Success)
                 {
@@ -888,14 +888,14 @@ namespace LANNOTRA
                             else
                                 bufferName = "CH" + chIndex + "_CJC_OFFSET";
 
-                            string outputAddress2x = OffLineIO.GetCmd(io.slotLocate, bufferName, ref index);                                
-                            string value2 = rec.Substring(3);
+                            string storedCmd = OffLineIO.GetCmd(io.slotLocate, bufferName, ref index);                                
+                            string replyValue = rec.Substring(3);
                             if (chIndex == (short)-1)
-                                outputAddress2x = "249" + value2 + "21F";
+                                storedCmd = "249" + replyValue + "21F";
                             else
-                                outputAddress2x = "249" + value2 + "C" + chIndex + "21F";
-                            string outputString3 = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate,
-                                ref index, bufferName, outputAddress2x);
+                                storedCmd = "249" + replyValue + "C" + chIndex + "21F";
+                            string updateReply = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate,
+                                ref index, bufferName, storedCmd);
                         }
                         errCode = (short)ErrorCode.Success;
                     }
@@ -905,20 +905,20 @@ namespace LANNOTRA
             }
             else
             {
-                short modbusStartAddress = 70;
+                short fc = 70;
                 if (chIndex == (short)-1)
                 {
-                    p.cmd = string.Format("{0:X2} {1:X2} 2B 00", io.netAddress, modbusStartAddress);
+                    p.cmd = string.Format("{0:X2} {1:X2} 2B 00", io.netAddress, fc);
                 }
                 else
                 {
-                    p.cmd = string.Format("{0:X2} {1:X2} 2B {2:X2}", io.netAddress, modbusStartAddress,
+                    p.cmd = string.Format("{0:X2} {1:X2} 2B {2:X2}", io.netAddress, fc,
                           (128 + (short)chIndex));
                 }
                 byte[] rec0, cmdByteArray;
                 cmdByteArray = Protocol.ModbusStrToByte(p.cmd);
                 rec0 = new byte[1024];
-                errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref timeout,
+                errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref resLen,
                     rec0, ref responseTime);
                 if (errCode == (short)ErrorCode.Success)
                 {
@@ -942,13 +942,13 @@ namespace LANNOTRA
                         }
                     }
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec0, timeout);
+                    p.rec = Protocol.ModbusByteToStr(rec0, resLen);
                     errCode = (short)ErrorCode.Success;                    
                 }
                 else
                 {
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec0, timeout);
+                    p.rec = Protocol.ModbusByteToStr(rec0, resLen);
                 }
             }
             return errCode;
