@@ -33,7 +33,7 @@ namespace LANNOTRA
         public static Int16 GetSimpleAI_AlarmLimit(CIO io, ref CmdDebug p,
                                     Int16 chIndex, Int16 HiLo, ref Single limit)
         {
-            Int16 EC = 0;
+            Int16 resLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
@@ -96,7 +96,7 @@ namespace LANNOTRA
 
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int _ret = -1;
+                    int index = -1;
 
                     string Offcmd = string.Empty;
                     if (chIndex == -1)
@@ -110,19 +110,19 @@ namespace LANNOTRA
                         else Offcmd = "CH" + chIndex.ToString() + "_HIGH_ALARM_LIMIT";
                     }
 
-                    string cmd1 = OffLineIO.GetCmd(
+                    string storedCmd = OffLineIO.GetCmd(
                                 io.slotLocate,
-                                Offcmd, ref _ret);
+                                Offcmd, ref index);
 
-                    if (cmd1 == string.Empty || _ret < 0)
+                    if (storedCmd == string.Empty || index < 0)
                         rc = Var.ERR_IO_SLOT_IO_ERR;
                     else
                     {
                         string startC =
                             Convert.ToChar(Convert.ToByte(
-                            cmd1.Substring(cmd1.Length - 3, 2), 16)).ToString();
+                            storedCmd.Substring(storedCmd.Length - 3, 2), 16)).ToString();
 
-                        string LimitT = cmd1.Substring(4, 7);
+                        string LimitT = storedCmd.Substring(4, 7);
                         
                         AnsC = string.Format("{0}{1:X2}{2}",
                                                        startC, io.netAddress, LimitT);
@@ -133,7 +133,7 @@ namespace LANNOTRA
                 }
                 if (io.isOffline == false)
                 {
-                    rc = IOAPI.doDCONCmd(io, p, ref EC, p.cmd, ref AnsC, ref rt);
+                    rc = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref AnsC, ref rt);
                 }
                 else if (io.module.remote8K)
                     rc = Var.ERR_IO_SLOT_IO_ERR;
@@ -147,36 +147,36 @@ namespace LANNOTRA
                         limit = Convert.ToSingle(AnsC.Substring(3), Var.provider);
                         if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                         {
-                            int _ret = -1;
+                            int index = -1;
                             string Offcmd = string.Empty;
-                            string Offcmd1 = string.Empty;
-                            string AnsG = string.Empty;
-                            string InS = string.Empty;
+                            string storedCmd = string.Empty;
+                            string updateReply = string.Empty;
+                            string replyValue = string.Empty;
                             if (chIndex == -1)
                             {
                                 if (HiLo == 0)
                                 {
                                     Offcmd = "SET_LOW_ALARM_LIMIT";
-                                    Offcmd1 = OffLineIO.GetCmd(
+                                    storedCmd = OffLineIO.GetCmd(
                                                 io.slotLocate,
-                                                Offcmd, ref _ret);
-                                    InS = AnsC.Substring(3);
-                                    Offcmd1 = "40LO" + InS + "21F";
-                                    AnsG = OffLineIO.UpdateCmd(
+                                                Offcmd, ref index);
+                                    replyValue = AnsC.Substring(3);
+                                    storedCmd = "40LO" + replyValue + "21F";
+                                    updateReply = OffLineIO.UpdateCmd(
                                                 io, io.netAddress, io.slotLocate,
-                                                ref _ret, Offcmd, Offcmd1);
+                                                ref index, Offcmd, storedCmd);
                                 }
                                 else
                                 {
                                     Offcmd = "SET_HIGH_ALARM_LIMIT";
-                                    Offcmd1 = OffLineIO.GetCmd(
+                                    storedCmd = OffLineIO.GetCmd(
                                                 io.slotLocate,
-                                                Offcmd, ref _ret);
-                                    InS = AnsC.Substring(3);
-                                    Offcmd1 = "40HI" + InS + "21F";
-                                    AnsG = OffLineIO.UpdateCmd(
+                                                Offcmd, ref index);
+                                    replyValue = AnsC.Substring(3);
+                                    storedCmd = "40HI" + replyValue + "21F";
+                                    updateReply = OffLineIO.UpdateCmd(
                                                 io, io.netAddress, io.slotLocate,
-                                                ref _ret, Offcmd, Offcmd1);
+                                                ref index, Offcmd, storedCmd);
                                 }
                             }
                             else
@@ -184,26 +184,26 @@ namespace LANNOTRA
                                 if (HiLo == 0)
                                 {
                                     Offcmd = "CH" + chIndex.ToString() + "_LOW_ALARM_LIMIT";
-                                    Offcmd1 = OffLineIO.GetCmd(
+                                    storedCmd = OffLineIO.GetCmd(
                                                 io.slotLocate,
-                                                Offcmd, ref _ret);
-                                    InS = AnsC.Substring(3);
-                                    Offcmd1 = "40LO" + InS + "C" + chIndex.ToString() + "21F";
-                                    AnsG = OffLineIO.UpdateCmd(
+                                                Offcmd, ref index);
+                                    replyValue = AnsC.Substring(3);
+                                    storedCmd = "40LO" + replyValue + "C" + chIndex.ToString() + "21F";
+                                    updateReply = OffLineIO.UpdateCmd(
                                                 io, io.netAddress, io.slotLocate,
-                                                ref _ret, Offcmd, Offcmd1);
+                                                ref index, Offcmd, storedCmd);
                                 }
                                 else
                                 {
                                     Offcmd = "CH" + chIndex.ToString() + "_HIGH_ALARM_LIMIT";
-                                    Offcmd1 = OffLineIO.GetCmd(
+                                    storedCmd = OffLineIO.GetCmd(
                                                 io.slotLocate,
-                                                Offcmd, ref _ret);
-                                    InS = AnsC.Substring(3);
-                                    Offcmd1 = "40HI" + InS + "C" + chIndex.ToString() + "21F";
-                                    AnsG = OffLineIO.UpdateCmd(
+                                                Offcmd, ref index);
+                                    replyValue = AnsC.Substring(3);
+                                    storedCmd = "40HI" + replyValue + "C" + chIndex.ToString() + "21F";
+                                    updateReply = OffLineIO.UpdateCmd(
                                                 io, io.netAddress, io.slotLocate,
-                                                ref _ret, Offcmd, Offcmd1);
+                                                ref index, Offcmd, storedCmd);
                                 }
                             }
                         }
@@ -279,27 +279,27 @@ namespace LANNOTRA
         public static Int16 SetLinearAI_AlarmLimit(CIO io, ref CmdDebug p,
                                     Int16 HiLo, Single limit)
         {
-            Int16 EC = 0;
+            Int16 resLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
-            Int16 MaskAI = 0;
-            string limit1 = string.Empty;
-            float limit2 = 0.0F;
+            Int16 limitFormat = 0;
+            string limitStr = string.Empty;
+            float absLimit = 0.0F;
 
-            if (limit >= 0) limit2 = limit;
-            else limit2 = -1 * limit;
+            if (limit >= 0) absLimit = limit;
+            else absLimit = -1 * limit;
 
-            if (limit2 >= 0.0 && limit2 < 10.0)
-                MaskAI = 4;
-            else if (limit2 >= 10.0 && limit2 < 100.0)
-                MaskAI = 3;
-            else if (limit2 >= 100.0 && limit2 < 1000.0)
-                MaskAI = 2;
-            else if (limit2 >= 1000.0 && limit2 < 10000.0)
-                MaskAI = 1;
-            else if (limit2 >= 10000.0 && limit2 < 20000.0)
-                MaskAI = 0;
+            if (absLimit >= 0.0 && absLimit < 10.0)
+                limitFormat = 4;
+            else if (absLimit >= 10.0 && absLimit < 100.0)
+                limitFormat = 3;
+            else if (absLimit >= 100.0 && absLimit < 1000.0)
+                limitFormat = 2;
+            else if (absLimit >= 1000.0 && absLimit < 10000.0)
+                limitFormat = 1;
+            else if (absLimit >= 10000.0 && absLimit < 20000.0)
+                limitFormat = 0;
 
 
             string cmd = string.Empty;
@@ -316,7 +316,7 @@ namespace LANNOTRA
 
                     #region DCON
 
-                    /// MaskAI=0 +/-XXXXX.X
+                    /// limitFormat=0 +/-XXXXX.X
                         //正值前面加＂＋＂號， 負值不用加＂－＂號
                     ///    1 =+/-XXXX.XX
                     ///    2 =+/-XXX.XXX
@@ -325,31 +325,31 @@ namespace LANNOTRA
 
                     if (io.module.moduleType == Var.AIU || io.module.moduleType == Var.AI)
                     {
-                        switch (MaskAI)
+                        switch (limitFormat)
                         {
                             case 1:
                                 if (limit >= 0)
-                                    limit1 = string.Format(Var.provider, "+{0:0000.0}", limit);
+                                    limitStr = string.Format(Var.provider, "+{0:0000.0}", limit);
                                 else
-                                    limit1 = string.Format(Var.provider, "{0:0000.0}", limit);
+                                    limitStr = string.Format(Var.provider, "{0:0000.0}", limit);
                                 break;
                             case 2:
                                 if (limit >= 0)
-                                    limit1 = string.Format(Var.provider, "+{0:000.00}", limit);
+                                    limitStr = string.Format(Var.provider, "+{0:000.00}", limit);
                                 else
-                                    limit1 = string.Format(Var.provider, "{0:000.00}", limit);
+                                    limitStr = string.Format(Var.provider, "{0:000.00}", limit);
                                 break;
                             case 3:
                                 if (limit >= 0)
-                                    limit1 = string.Format(Var.provider, "+{0:00.000}", limit);
+                                    limitStr = string.Format(Var.provider, "+{0:00.000}", limit);
                                 else
-                                    limit1 = string.Format(Var.provider, "{0:00.000}", limit);
+                                    limitStr = string.Format(Var.provider, "{0:00.000}", limit);
                                 break;
                             case 4:
                                 if (limit >= 0)
-                                    limit1 = string.Format(Var.provider, "+{0:0.0000}", limit);
+                                    limitStr = string.Format(Var.provider, "+{0:0.0000}", limit);
                                 else
-                                    limit1 = string.Format(Var.provider, "{0:0.0000}", limit);
+                                    limitStr = string.Format(Var.provider, "{0:0.0000}", limit);
                                 break;
                             default:
                                 return Var.ERR_AI_DISABLE;
@@ -358,12 +358,12 @@ namespace LANNOTRA
                         if (HiLo == 0)  //Low Alarm Limite
                         {
                             cmd = string.Format("@{0:X2}LO{1}", io.netAddress,
-                                                limit1);
+                                                limitStr);
                         }
                         else  //High Alarm Limite
                         {
                             cmd = string.Format("@{0:X2}HI{1}", io.netAddress,
-                                                limit1);
+                                                limitStr);
                         }
                     }
                     p.cmd = cmd;
@@ -371,18 +371,18 @@ namespace LANNOTRA
                     if ((io.slotLocate >= 0 || io.isOffline) 
                         && io.module.remote8K == false)
                     {
-                        int _ret = -1;
+                        int index = -1;
 
-                        string inStr = cmd.Substring(3);
+                        string cmdParam = cmd.Substring(3);
                         string Offcmd = string.Empty;
                         if (HiLo == 0) Offcmd = "SET_LOW_ALARM_LIMIT";
                         else Offcmd = "SET_HIGH_ALARM_LIMIT";
 
-                        AnsC = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref _ret,
+                        AnsC = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
                                     string.Format("{0:X2}", Convert.ToByte(cmd[0])),
-                                    Offcmd, inStr);
+                                    Offcmd, cmdParam);
 
-                        if (_ret < 0)
+                        if (index < 0)
                             rc = Var.ERR_IO_SLOT_IO_ERR;
                         else
                             rc = Var.OK;
@@ -391,7 +391,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        rc = IOAPI.doDCONCmd(io, p, ref EC, p.cmd, ref AnsC, ref rt);
+                        rc = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref AnsC, ref rt);
                     }
                     else if (io.module.remote8K)
                         rc = Var.ERR_IO_SLOT_IO_ERR;
@@ -433,17 +433,17 @@ namespace LANNOTRA
 
                         byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] b_rec = new byte[Var.RCL];
-                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref EC, b_rec, ref rt);
+                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
                         if (rc == Var.OK)
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                             rc = Var.OK;
                         }
                         else
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                         }
                     }
                     else
@@ -471,7 +471,7 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short SetSoftWDT(CIO io, ref CmdDebug p, Int16 EnStatus)
         {
-            Int16 EC = 0;
+            Int16 resLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
@@ -510,17 +510,17 @@ namespace LANNOTRA
 
                             byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] b_rec = new byte[Var.RCL];
-                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref EC, b_rec, ref rt);
+                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
                             if (rc == Var.OK)
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                                 rc = Var.OK;
                             }
                             else
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                             }
                         }
                         else
@@ -544,7 +544,7 @@ namespace LANNOTRA
 
         public static short GetSoftWDT(CIO io, ref CmdDebug p, ref Int16 EnStatus)
         {
-            Int16 EC = 0;
+            Int16 resLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
@@ -583,7 +583,7 @@ namespace LANNOTRA
                             }
 
                             p.cmd = cmd;
-                            rc = IOAPI.doDCONCmd(io, p, ref EC, cmd, ref AnsC, ref rt);
+                            rc = IOAPI.doDCONCmd(io, p, ref resLen, cmd, ref AnsC, ref rt);
                             if (rc == Var.OK)
                             {
                                 p.responseTime = rt;
@@ -618,19 +618,19 @@ namespace LANNOTRA
 
                             byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] b_rec = new byte[Var.RCL];
-                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref EC, b_rec, ref rt);
+                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
                             if (rc == Var.OK)
                             {
                                 EnStatus = b_rec[3];
 
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                                 rc = Var.OK;
                             }
                             else
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                             }
                         }
                         else
@@ -673,7 +673,7 @@ namespace LANNOTRA
                                             Int16 HiLo, Int16 chIndex, 
                                             ref Single limit, ref Int16 alarmMode, ref Int16 alarmDOCh)
         {
-            Int16 EC = 0;
+            Int16 resLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
@@ -720,37 +720,37 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                         {
-                            int _ret = -1;
+                            int index = -1;
                             string OffCmd = string.Empty;
                             if (HiLo == 0) OffCmd = string.Format("CH{0}_LOW_ALARM", chIndex);
                             else OffCmd = string.Format("CH{0}_HIGH_ALARM", chIndex);
 
-                            string cmd1 = OffLineIO.GetCmd(
+                            string storedCmd = OffLineIO.GetCmd(
                                         io.slotLocate,
-                                        OffCmd, ref _ret);
+                                        OffCmd, ref index);
 
-                            if (cmd1 == string.Empty || _ret < 0)
+                            if (storedCmd == string.Empty || index < 0)
                                 rc = Var.ERR_IO_SLOT_IO_ERR;
                             else
                             {
                                 string startC =
                                     Convert.ToChar(Convert.ToByte(
-                                    cmd1.Substring(cmd1.Length - 3, 2), 16)).ToString();
+                                    storedCmd.Substring(storedCmd.Length - 3, 2), 16)).ToString();
 
                                 string limitAlarm = string.Empty;
-                                if (cmd1.Substring(2, 2) == "DL" || cmd1.Substring(2, 2) == "DH")
+                                if (storedCmd.Substring(2, 2) == "DL" || storedCmd.Substring(2, 2) == "DH")
                                 {
-                                    if (cmd1.Substring(2, 2) == "DL")
+                                    if (storedCmd.Substring(2, 2) == "DL")
                                         limitAlarm = "-010.000O0";
                                     else
                                         limitAlarm = "+010.000O0";
                                 }
-                                else if (cmd1.Substring(2, 2) == "LO" || cmd1.Substring(2, 2) == "HI")
+                                else if (storedCmd.Substring(2, 2) == "LO" || storedCmd.Substring(2, 2) == "HI")
                                 {
-                                    if (cmd1.Substring(13, 1) == "M")
-                                        limitAlarm = cmd1.Substring(4, 7) + "1O" + cmd1.Substring(15, 1);
-                                    else if (cmd1.Substring(13, 1) == "L")
-                                        limitAlarm = cmd1.Substring(4, 7) + "2O" + cmd1.Substring(15, 1);
+                                    if (storedCmd.Substring(13, 1) == "M")
+                                        limitAlarm = storedCmd.Substring(4, 7) + "1O" + storedCmd.Substring(15, 1);
+                                    else if (storedCmd.Substring(13, 1) == "L")
+                                        limitAlarm = storedCmd.Substring(4, 7) + "2O" + storedCmd.Substring(15, 1);
                                 }
 
                                 //+002.500[1/2][0/1/2][0/1]
@@ -763,7 +763,7 @@ namespace LANNOTRA
 
                         if (io.isOffline == false)
                         {
-                            rc = IOAPI.doDCONCmd(io, p, ref EC, p.cmd, ref AnsC, ref rt);
+                            rc = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref AnsC, ref rt);
                         }
                         else if (io.module.remote8K)
                             rc = Var.ERR_IO_SLOT_IO_ERR;
@@ -780,41 +780,41 @@ namespace LANNOTRA
 
                                 if (io.slotLocate >= 0 && io.module.remote8K == false)
                                 {
-                                    int _ret = -1;
+                                    int index = -1;
 
                                     string Offcmd = string.Empty;
-                                    string Offcmd1 = string.Empty;
-                                    string AnsG = string.Empty;
+                                    string storedCmd = string.Empty;
+                                    string updateReply = string.Empty;
 
                                     if (HiLo == 0)
                                     {
                                         Offcmd = string.Format("CH{0}_LOW_ALARM", chIndex);
 
                                         if (alarmMode == 0)  
-                                            Offcmd1 = "40DLC"+ chIndex.ToString() +"21F";
+                                            storedCmd = "40DLC"+ chIndex.ToString() +"21F";
                                         else if(alarmMode == 1)
-                                            Offcmd1 = "40LO" + AnsC.Substring(3, 7) + "C" +chIndex.ToString()+"MO"+AnsC.Substring(12,1)+ "21F";
+                                            storedCmd = "40LO" + AnsC.Substring(3, 7) + "C" +chIndex.ToString()+"MO"+AnsC.Substring(12,1)+ "21F";
                                         else    //2
-                                            Offcmd1 = "40LO" + AnsC.Substring(3, 7) + "C" + chIndex.ToString() + "LO" + AnsC.Substring(12, 1) + "21F";
+                                            storedCmd = "40LO" + AnsC.Substring(3, 7) + "C" + chIndex.ToString() + "LO" + AnsC.Substring(12, 1) + "21F";
 
-                                        AnsG = OffLineIO.UpdateCmd(
+                                        updateReply = OffLineIO.UpdateCmd(
                                                     io, io.netAddress, io.slotLocate,
-                                                    ref _ret, Offcmd, Offcmd1);
+                                                    ref index, Offcmd, storedCmd);
                                     }
                                     else
                                     {
                                         Offcmd = string.Format("CH{0}_HIGH_ALARM", chIndex);
                                         
                                         if (alarmMode == 0)
-                                            Offcmd1 = "40DHC" + chIndex.ToString() + "21F";
+                                            storedCmd = "40DHC" + chIndex.ToString() + "21F";
                                         else if (alarmMode == 1)
-                                            Offcmd1 = "40HI" + AnsC.Substring(3, 7) + "C" + chIndex.ToString() + "MO" + AnsC.Substring(12, 1) + "21F";
+                                            storedCmd = "40HI" + AnsC.Substring(3, 7) + "C" + chIndex.ToString() + "MO" + AnsC.Substring(12, 1) + "21F";
                                         else    //2
-                                            Offcmd1 = "40HI" + AnsC.Substring(3, 7) + "C" + chIndex.ToString() + "LO" + AnsC.Substring(12, 1) + "21F";
+                                            storedCmd = "40HI" + AnsC.Substring(3, 7) + "C" + chIndex.ToString() + "LO" + AnsC.Substring(12, 1) + "21F";
                                         
-                                        AnsG = OffLineIO.UpdateCmd(
+                                        updateReply = OffLineIO.UpdateCmd(
                                                     io, io.netAddress, io.slotLocate,
-                                                    ref _ret, Offcmd, Offcmd1);
+                                                    ref index, Offcmd, storedCmd);
                                     }
 
                                 }
@@ -863,18 +863,18 @@ namespace LANNOTRA
                                             io.netAddress, fc, cAdr / 0x100, (cAdr % 0x100) + chIndex);
                         byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] b_rec = new byte[Var.RCL];
-                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref EC, b_rec, ref rt);
+                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
                         if (rc == Var.OK)
                         {
                             alarmEnable = b_rec[3];
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                             rc = Var.OK;
                         }
                         else
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                         }
                     }
                     else
@@ -924,18 +924,18 @@ namespace LANNOTRA
                                                 io.netAddress, fc, cAdr / 0x100, (cAdr % 0x100));
                             byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] b_rec = new byte[Var.RCL];
-                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref EC, b_rec, ref rt);
+                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
                             if (rc == Var.OK)
                             {
                                 alarmMode = (Int16)(b_rec[3] + 1);
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                                 rc = Var.OK;
                             }
                             else
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                             }
                         }
                         else
@@ -980,18 +980,18 @@ namespace LANNOTRA
                                             io.netAddress, fc, cAdr / 0x100, cAdr % 0x100);
                         byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] b_rec = new byte[Var.RCL];
-                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref EC, b_rec, ref rt);
+                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
                         if (rc == Var.OK)
                         {
                             limit = (Int16)(b_rec[3] * 0x100 + b_rec[4]);
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                             rc = Var.OK;
                         }
                         else
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                         }
                     }
                     else
@@ -1025,18 +1025,18 @@ namespace LANNOTRA
                                             io.netAddress, fc, cAdr / 0x100, cAdr % 0x100);
                         byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] b_rec = new byte[Var.RCL];
-                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref EC, b_rec, ref rt);
+                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
                         if (rc == Var.OK)
                         {
                             alarmDOCh = b_rec[4];
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                             rc = Var.OK;
                         }
                         else
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                         }
                     }
                     else
@@ -1075,7 +1075,7 @@ namespace LANNOTRA
         public static Int16 DisableAI_Alarm(CIO io, ref CmdDebug p,
                                     Int16 hilo, Int16 chIndex)
         {
-            Int16 EC = 0;
+            Int16 resLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
             p.cmdType = Var.RW;   //是寫入but不是讀取
@@ -1129,15 +1129,15 @@ namespace LANNOTRA
 
                             if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                             {
-                                int _ret = -1;
+                                int index = -1;
                                 string OffCmd = string.Empty;
 
-                                string inStr = cmd.Substring(3);
+                                string cmdParam = cmd.Substring(3);
 
                                 if (chIndex == -1)
-                                    AnsC = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref _ret,
+                                    AnsC = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
                                                 string.Format("{0:X2}", Convert.ToByte(cmd[0])),
-                                                "SET_ALARM_STATUS", inStr);
+                                                "SET_ALARM_STATUS", cmdParam);
                                 else
                                 {
                                     if (hilo == 0)
@@ -1149,12 +1149,12 @@ namespace LANNOTRA
                                         OffCmd = string.Format("CH{0}_HIGH_ALARM", chIndex);
                                     }
 
-                                    AnsC = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref _ret,
+                                    AnsC = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
                                                 string.Format("{0:X2}", Convert.ToByte(cmd[0])),
-                                                OffCmd, inStr);
+                                                OffCmd, cmdParam);
                                 }
 
-                                if (_ret < 0)
+                                if (index < 0)
                                     rc = Var.ERR_IO_SLOT_IO_ERR;
                                 else
                                     rc = Var.OK;
@@ -1163,7 +1163,7 @@ namespace LANNOTRA
 
                             if (io.isOffline == false)
                             {
-                                rc = IOAPI.doDCONCmd(io, p, ref EC, p.cmd, ref AnsC, ref rt);
+                                rc = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref AnsC, ref rt);
                             }
                             else if (io.module.remote8K)
                                 rc = Var.ERR_IO_SLOT_IO_ERR;
@@ -1219,17 +1219,17 @@ namespace LANNOTRA
 
                             byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] b_rec = new byte[Var.RCL];
-                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref EC, b_rec, ref rt);
+                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
                             if (rc == Var.OK)
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                                 rc = Var.OK;
                             }
                             else
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, EC);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
                             }
                         }
                         else
