@@ -288,7 +288,7 @@ namespace LANNOTRA
 				if( ( io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K )
 				{
 					int index = -1;
-					string errMsg = string.Empty;
+					string cmdName = string.Empty;
 					
 					if( io.module.ID == "87002" || io.module.ID == "tAD4P2C2" )
 					{
@@ -297,12 +297,12 @@ namespace LANNOTRA
 					}
 					else
 					{
-						errMsg = "SET_ALARM_STATUS";
-						string remoteCmd = OffLineIO.GetCmd( io.slotLocate , errMsg , ref index );
+						cmdName = "SET_ALARM_STATUS";
+						string remoteCmd = OffLineIO.GetCmd( io.slotLocate , cmdName , ref index );
 						if( remoteCmd == string.Empty || index < 0 ) r = 15;
 						else
 						{
-							string val = System.Convert.ToChar( System.Convert.ToByte( remoteCmd.Substring( remoteCmd.Length - 3 , 2 ) , 16 ) ).ToString();
+							string replyChar = System.Convert.ToChar( System.Convert.ToByte( remoteCmd.Substring( remoteCmd.Length - 3 , 2 ) , 16 ) ).ToString();
 
 							if( remoteCmd.Substring( 2 , 1 ) == "D" ) res = "!0100000";
 							else if( remoteCmd.IndexOf( "M" ) >= 0 ) res = "!0110000";
@@ -333,21 +333,21 @@ namespace LANNOTRA
 						if( ( io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K )
 						{
 							int index = -1;
-							string errMsg = string.Empty;
+							string cmdName = string.Empty;
 							
 							if( io.module.ID == "87002" || io.module.ID == "tAD4P2C2" )
 							{
 							}
 							else
 							{
-								errMsg = "SET_ALARM_STATUS";
-								string remoteCmd = OffLineIO.GetCmd( io.slotLocate , errMsg , ref index );
+								cmdName = "SET_ALARM_STATUS";
+								string remoteCmd = OffLineIO.GetCmd( io.slotLocate , cmdName , ref index );
 								
 								if( AlarmStatus == 0 ) remoteCmd = "40DA21F";
 								else if( AlarmStatus == 1 ) remoteCmd = "40EAM21F";
 								else remoteCmd = "40EAL21F";
 								
-								string ret = OffLineIO.UpdateCmd( io , io.netAddress , io.slotLocate , ref index , errMsg , remoteCmd );
+								string updateReply = OffLineIO.UpdateCmd( io , io.netAddress , io.slotLocate , ref index , cmdName , remoteCmd );
 							}
 							
 							r = 0;
@@ -631,13 +631,13 @@ namespace LANNOTRA
 				if( ( io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K )
 				{
 					int index = -1;
-					string errMsg = string.Empty;
-					errMsg = "CH" + chIndex.ToString() + "_ALARM_MODE";
-					string remoteCmd = OffLineIO.GetCmd( io.slotLocate , errMsg , ref index );
+					string cmdName = string.Empty;
+					cmdName = "CH" + chIndex.ToString() + "_ALARM_MODE";
+					string remoteCmd = OffLineIO.GetCmd( io.slotLocate , cmdName , ref index );
 					if( remoteCmd == string.Empty || index < 0 ) r = 15;
 					else
 					{
-						string val = System.Convert.ToChar( System.Convert.ToByte( remoteCmd.Substring( remoteCmd.Length - 3 , 2 ) , 16 ) ).ToString();
+						string replyChar = System.Convert.ToChar( System.Convert.ToByte( remoteCmd.Substring( remoteCmd.Length - 3 , 2 ) , 16 ) ).ToString();
 						
 						if( remoteCmd.Substring( 2 , 1 ) == "D" ) res = "!010";
 						else if( remoteCmd.IndexOf( "M" ) >= 0 ) res = "!011";
@@ -665,15 +665,15 @@ namespace LANNOTRA
 						if( ( io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K )
 						{
 							int index = -1;
-							string errMsg = string.Empty;
-							errMsg = "CH" + chIndex.ToString() + "_ALARM_MODE";
-							string remoteCmd = OffLineIO.GetCmd( io.slotLocate , errMsg , ref index );
+							string cmdName = string.Empty;
+							cmdName = "CH" + chIndex.ToString() + "_ALARM_MODE";
+							string remoteCmd = OffLineIO.GetCmd( io.slotLocate , cmdName , ref index );
 							
 							if( AlarmMode == 0 ) remoteCmd = "40DAC" + chIndex.ToString() +"21F";
 							else if( AlarmMode == 1 ) remoteCmd = "40EAMC" + chIndex.ToString() + "21F";
 							else remoteCmd = "40EALC" + chIndex.ToString() +"21F";
 							
-							string ret = OffLineIO.UpdateCmd( io , io.netAddress , io.slotLocate , ref index , errMsg , remoteCmd );
+							string updateReply = OffLineIO.UpdateCmd( io , io.netAddress , io.slotLocate , ref index , cmdName , remoteCmd );
 							
 							r = 0;
 						}
@@ -812,9 +812,9 @@ namespace LANNOTRA
 						if( io.slotLocate >= 0 && !io.module.remote8K )
 						{
 							int index = -1;
-							string errMsg = string.Empty;
-							errMsg = "CH" + chIndex.ToString() + "_LOW_ALARM";
-							string remoteCmd = OffLineIO.GetCmd( io.slotLocate , errMsg , ref index );
+							string cmdName = string.Empty;
+							cmdName = "CH" + chIndex.ToString() + "_LOW_ALARM";
+							string remoteCmd = OffLineIO.GetCmd( io.slotLocate , cmdName , ref index );
 							
 							if( remoteCmd.Length == 9 )
 							{
@@ -823,8 +823,8 @@ namespace LANNOTRA
 							{
 							}
 							
-							errMsg = "CH" + chIndex.ToString() + "_HIGH_ALARM";
-							remoteCmd = OffLineIO.GetCmd( io.slotLocate , errMsg , ref index );
+							cmdName = "CH" + chIndex.ToString() + "_HIGH_ALARM";
+							remoteCmd = OffLineIO.GetCmd( io.slotLocate , cmdName , ref index );
 							if( remoteCmd.Length == 9 )
 							{
 							} 
@@ -874,14 +874,14 @@ namespace LANNOTRA
 				}
 				else
 				{
-					ushort resbyte = 0;
-					r = ModFun.modReadInt( io , ref p , fc , addr , ref resbyte);
+					ushort nResp = 0;
+					r = ModFun.modReadInt( io , ref p , fc , addr , ref nResp);
 					
 					if( r == 0 )
 					{
-						HiCh = ( short ) ( resbyte >> 8 );
+						HiCh = ( short ) ( nResp >> 8 );
 						Protocol.toBinary( ( uint ) HiCh , io.module.aiCh , HiBitArr );
-						LoCh = ( short ) ( resbyte & 0xFF );
+						LoCh = ( short ) ( nResp & 0xFF );
 						Protocol.toBinary( ( uint ) LoCh , io.module.aiCh , LoBitArr );
 						
 						r = 0;
