@@ -43,9 +43,9 @@ namespace LANNOTRA
                     else
                     {
                         string chr = Convert.ToChar(Convert.ToByte(cmdb.Substring(cmdb.Length - 3, 2), 16)).ToString();
-                        string checkSum = cmdb.Substring(3, 1);
+                        string storedValue = cmdb.Substring(3, 1);
 
-                        recString = string.Format("{0}{1:X2}{2}", chr, io.netAddress, checkSum);
+                        recString = string.Format("{0}{1:X2}{2}", chr, io.netAddress, storedValue);
 
                         ret = 0;
                     }
@@ -69,20 +69,20 @@ namespace LANNOTRA
                         {
                             int index = -1;
                             string cmdb = string.Empty;
-                            string swCmd = string.Empty;
+                            string cmdName = string.Empty;
 
                             if (io.module.ID.IndexOf("7014") >= 0) // old 7014 and 7018
-                                swCmd = "7014_LINEAR_MAPPING_STATUS";
+                                cmdName = "7014_LINEAR_MAPPING_STATUS";
                             else
-                                swCmd = "LINEAR_MAPPING_STATUS";
+                                cmdName = "LINEAR_MAPPING_STATUS";
 
-                            cmdb = OffLineIO.GetCmd(io.slotLocate, swCmd, ref index);
+                            cmdb = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-                            string checkSum = recString.Substring(3);
-                            cmdb = "40A" + checkSum + "21F";
+                            string replyValue = recString.Substring(3);
+                            cmdb = "40A" + replyValue + "21F";
 
-                            string getData = OffLineIO.UpdateCmd(io, io.netAddress,
-                                io.slotLocate, ref index, swCmd, cmdb);
+                            string updateReply = OffLineIO.UpdateCmd(io, io.netAddress,
+                                io.slotLocate, ref index, cmdName, cmdb);
                         }
 
                         ret = 0;
@@ -94,15 +94,15 @@ namespace LANNOTRA
             else   // Use Modbus protocol
             {
                 // read
-                ushort devIO = 1;
+                ushort fc = 1;
                 ushort devAddr = 264;
 
                 string tmp = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref devIO, ref devAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 01", io.netAddress, devIO);
+                    p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 01", io.netAddress, fc);
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
                     byte[] rec = new byte[1024];
@@ -125,7 +125,7 @@ namespace LANNOTRA
                 else
                 {
                     byte[] dt = new byte[1];
-                    ret = ModFun.modReadCoils(io, ref p, devIO, devAddr, 1, 1, dt);
+                    ret = ModFun.modReadCoils(io, ref p, fc, devAddr, 1, 1, dt);
                     if (ret == 0)
                     {
                         LinearMode = dt[0];
@@ -192,19 +192,19 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                 {
-                    ushort devIO = 6;
+                    ushort fc = 6;
                     ushort devAddr = 495;
                     string tmp = string.Empty;
-                    string[] cc = ledStr.Split('.');
-                    if (cc.Length > 1)
-                        ledStr = cc[0] + cc[1];
+                    string[] parts = ledStr.Split('.');
+                    if (parts.Length > 1)
+                        ledStr = parts[0] + parts[1];
                     ushort val = (ushort)Convert.ToSingle(ledStr, Var.provider);
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref devIO, ref devAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                        p.cmd = string.Format("{0:X2} {1:X2} 01 EF {2:X2} {3:X2}", io.netAddress, devIO, val / 256, val % 256);
+                        p.cmd = string.Format("{0:X2} {1:X2} 01 EF {2:X2} {3:X2}", io.netAddress, fc, val / 256, val % 256);
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
                         byte[] rec = new byte[1024];
@@ -261,9 +261,9 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = -1;
-                            string tmp = cmdString.Substring(3);
+                            string cmdParam = cmdString.Substring(3);
                             recString = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
-                                string.Format("{0:X2}", Convert.ToByte(cmdString[0])), "SET_LED_MODE", tmp);
+                                string.Format("{0:X2}", Convert.ToByte(cmdString[0])), "SET_LED_MODE", cmdParam);
 
                             if (index < 0)
                                 ret = 15;
@@ -294,21 +294,21 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                 {
-                    ushort devIO = 6;
+                    ushort fc = 6;
                     ushort devAddr = 494;
                     string tmp = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref devIO, ref devAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         if (io.module.ID.IndexOf("7033") >= 0)
                         {
-                            devIO = 0x46;
-                            p.cmd = string.Format("{0:X2} {1:X2} 32 {2:X2} {3:X2}", io.netAddress, devIO, ledMode, ledFormat);
+                            fc = 0x46;
+                            p.cmd = string.Format("{0:X2} {1:X2} 32 {2:X2} {3:X2}", io.netAddress, fc, ledMode, ledFormat);
                         }
                         else
                         {
-                            devIO = 6;
-                            p.cmd = string.Format("{0:X2} {1:X2} 01 EE 00 {2:X2}", io.netAddress, devIO, ledMode);
+                            fc = 6;
+                            p.cmd = string.Format("{0:X2} {1:X2} 01 EE 00 {2:X2}", io.netAddress, fc, ledMode);
                         }
                         
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
@@ -330,9 +330,9 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        if (devIO == 0x46)
+                        if (fc == 0x46)
                         {
-                            p.cmd = string.Format("{0:X2} {1:X2} 32 {2:X2} {3:X2}", io.netAddress, devIO, ledMode, ledFormat);
+                            p.cmd = string.Format("{0:X2} {1:X2} 32 {2:X2} {3:X2}", io.netAddress, fc, ledMode, ledFormat);
 
                             byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
@@ -393,10 +393,10 @@ namespace LANNOTRA
                     else
                     {
                         string chr = Convert.ToChar(Convert.ToByte(cmdb.Substring(cmdb.Length - 3, 2), 16)).ToString();
-                        string tmp = string.Empty;
+                        string storedValue = string.Empty;
 
-                        tmp = cmdb.Substring(3, 1);
-                        recString = string.Format("{0}{1:X2}{2}", chr, io.netAddress, tmp);
+                        storedValue = cmdb.Substring(3, 1);
+                        recString = string.Format("{0}{1:X2}{2}", chr, io.netAddress, storedValue);
 
                         ret = 0;    // not query from modules, but from offline models
                     }
@@ -421,11 +421,11 @@ namespace LANNOTRA
                             int index = -1;
                             string cmdb = OffLineIO.GetCmd(io.slotLocate, "SET_LED_MODE", ref index);
 
-                            string tmp = recString.Substring(3);
+                            string replyValue = recString.Substring(3);
                             // update cmd
-                            cmdb = "248" + tmp + "21F";
+                            cmdb = "248" + replyValue + "21F";
 
-                            string getData = OffLineIO.UpdateCmd(io, io.netAddress,
+                            string updateReply = OffLineIO.UpdateCmd(io, io.netAddress,
                                 io.slotLocate, ref index, "SET_LED_MODE", cmdb);
                         }
 
@@ -438,22 +438,22 @@ namespace LANNOTRA
             }
             else   // Use Modbus protocol
             {
-                ushort devIO = 3;
+                ushort fc = 3;
                 ushort devAddr = 494;
 
                 string tmp = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref devIO, ref devAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     if (io.module.ID.IndexOf("7033") >= 0)
                     {
-                        devIO = 0x46;
-                        p.cmd = string.Format("{0:X2} {1:X2} 31", io.netAddress, devIO);
+                        fc = 0x46;
+                        p.cmd = string.Format("{0:X2} {1:X2} 31", io.netAddress, fc);
                     }
                     else
                     {
-                        devIO = 0x03;
-                        p.cmd = string.Format("{0:X2} {1:X2} 01 EE 00 01", io.netAddress, devIO);
+                        fc = 0x03;
+                        p.cmd = string.Format("{0:X2} {1:X2} 01 EE 00 01", io.netAddress, fc);
                     }
 
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
@@ -483,9 +483,9 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    if (devIO == 0x46)
+                    if (fc == 0x46)
                     {
-                        p.cmd = string.Format("{0:X2} {1:X2} 31", io.netAddress, devIO);
+                        p.cmd = string.Format("{0:X2} {1:X2} 31", io.netAddress, fc);
 
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
@@ -510,7 +510,7 @@ namespace LANNOTRA
                     else
                     {
                         ushort tmpData = 0;
-                        ret = ModFun.modReadInt(io, ref p, devIO, devAddr, ref tmpData);
+                        ret = ModFun.modReadInt(io, ref p, fc, devAddr, ref tmpData);
                         if (ret == 0)
                         {
                             ledMode = (short)tmpData;
@@ -553,9 +553,9 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = -1;
-                            string tmp = cmdString.Substring(3);
+                            string cmdParam = cmdString.Substring(3);
                             recString = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
-                                string.Format("{0:X2}", Convert.ToByte(cmdString[0])), "TEMPERATURE_FORMAT", tmp);
+                                string.Format("{0:X2}", Convert.ToByte(cmdString[0])), "TEMPERATURE_FORMAT", cmdParam);
 
                             if (index < 0)
                                 ret = 15;
@@ -586,11 +586,11 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                 {
-                    ushort devIO = 5;
+                    ushort fc = 5;
                     byte[] dt = new byte[1];
                     ushort devAddr = 266;
                     string tmp = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref devIO, ref devAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     }
@@ -643,13 +643,13 @@ namespace LANNOTRA
                     else
                     {
                         string chr = Convert.ToChar(Convert.ToByte(cmdb.Substring(cmdb.Length - 3, 2), 16)).ToString();
-                        string tmp = string.Empty;
+                        string storedValue = string.Empty;
 
                         if (cmdb.Substring(3, 1) == "C")
-                            tmp = "0";
+                            storedValue = "0";
                         else
-                            tmp = "1";
-                        recString = string.Format("{0}{1:X2}{2}", chr, io.netAddress, tmp);
+                            storedValue = "1";
+                        recString = string.Format("{0}{1:X2}{2}", chr, io.netAddress, storedValue);
 
                         ret = 0;    // not query from modules, but from offline models
                     }
@@ -674,13 +674,13 @@ namespace LANNOTRA
                             int index = -1;
                             string cmdb = OffLineIO.GetCmd(io.slotLocate, "TEMPERATURE_FORMAT", ref index);
 
-                            string tmp = recString.Substring(3);
-                            if (tmp == "0")
+                            string replyValue = recString.Substring(3);
+                            if (replyValue == "0")
                                 cmdb = "7EDC21F";
                             else
                                 cmdb = "7EDF21F";
 
-                            string getData = OffLineIO.UpdateCmd(io, io.netAddress,
+                            string updateReply = OffLineIO.UpdateCmd(io, io.netAddress,
                                 io.slotLocate, ref index, "TEMPERATURE_FORMAT", cmdb);
                         }
 
@@ -692,15 +692,15 @@ namespace LANNOTRA
             }
             else   // Use Modbus protocol
             {
-                ushort devIO = 1;
+                ushort fc = 1;
                 byte[] dt = new byte[1];
                 ushort devAddr = 266;
                 string tmp = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref devIO, ref devAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 01 0A 00 01", io.netAddress, devIO);
+                    p.cmd = string.Format("{0:X2} {1:X2} 01 0A 00 01", io.netAddress, fc);
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
                     byte[] rec = new byte[1024];
@@ -722,7 +722,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    ret = ModFun.modReadCoils(io, ref p, devIO, devAddr, 1, 1, dt);
+                    ret = ModFun.modReadCoils(io, ref p, fc, devAddr, 1, 1, dt);
                     if (ret == 0)
                         CF = dt[0];
                 }
@@ -760,9 +760,9 @@ namespace LANNOTRA
                 else
                 {
                     string chr = Convert.ToChar(Convert.ToByte(cmdb.Substring(cmdb.Length - 3, 2), 16)).ToString();
-                    string tmp = cmdb.Substring(3, 2);
+                    string storedValue = cmdb.Substring(3, 2);
 
-                    recString = string.Format("{0}{1:X2}{2}", chr, io.netAddress, tmp);
+                    recString = string.Format("{0}{1:X2}{2}", chr, io.netAddress, storedValue);
 
                     ret = 0;    // not query from modules, but from offline models
                 }
@@ -790,11 +790,11 @@ namespace LANNOTRA
                         int index = -1;
                         string cmdb = OffLineIO.GetCmd(io.slotLocate, "MODULE_SAMPLERATE", ref index);
 
-                        string tmp = recString.Substring(3);
+                        string replyValue = recString.Substring(3);
                         // update cmd
-                        cmdb = "7ED" + tmp + "21F";
+                        cmdb = "7ED" + replyValue + "21F";
 
-                        string getData = OffLineIO.UpdateCmd(io, io.netAddress,
+                        string updateReply = OffLineIO.UpdateCmd(io, io.netAddress,
                             io.slotLocate, ref index, "MODULE_SAMPLERATE", cmdb);
                     }
 
@@ -830,9 +830,9 @@ namespace LANNOTRA
             if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
             {
                 int index = -1;
-                string tmp = cmdString.Substring(3);
+                string cmdParam = cmdString.Substring(3);
                 recString = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
-                    string.Format("{0:X2}", Convert.ToByte(cmdString[0])), "MODULE_SAMPLERATE", tmp);
+                    string.Format("{0:X2}", Convert.ToByte(cmdString[0])), "MODULE_SAMPLERATE", cmdParam);
 
                 if (index < 0)
                     ret = 15;
