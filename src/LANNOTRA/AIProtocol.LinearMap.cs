@@ -21,8 +21,8 @@ namespace LANNOTRA
             short status = 0;
             short integerAndDec;
             string sendStr = string.Empty;
-            string sendStrSource = string.Empty;
-            string sendStrTarget = string.Empty;
+            string strTargetLow = string.Empty;
+            string strTargetHigh = string.Empty;
 
             p.cmdType = 11;
 
@@ -184,30 +184,30 @@ namespace LANNOTRA
             if (absTargetLow >= 1000)
             {
                 if (fTargetLow >= 0)
-                    sendStrSource = string.Format(Var.provider, "+{0:0000.0}", fTargetLow);
+                    strTargetLow = string.Format(Var.provider, "+{0:0000.0}", fTargetLow);
                 else
-                    sendStrSource = string.Format(Var.provider, "{0:0000.0}", fTargetLow);
+                    strTargetLow = string.Format(Var.provider, "{0:0000.0}", fTargetLow);
             }
             else if (absTargetLow >= 100)
             {
                 if (fTargetLow >= 0)
-                    sendStrSource = string.Format(Var.provider, "+{0:000.00}", fTargetLow);
+                    strTargetLow = string.Format(Var.provider, "+{0:000.00}", fTargetLow);
                 else
-                    sendStrSource = string.Format(Var.provider, "{0:000.00}", fTargetLow);
+                    strTargetLow = string.Format(Var.provider, "{0:000.00}", fTargetLow);
             }
             else if (absTargetLow >= 10)
             {
                 if (fTargetLow >= 0)
-                    sendStrSource = string.Format(Var.provider, "+{0:00.000}", fTargetLow);
+                    strTargetLow = string.Format(Var.provider, "+{0:00.000}", fTargetLow);
                 else
-                    sendStrSource = string.Format(Var.provider, "{0:00.000}", fTargetLow);
+                    strTargetLow = string.Format(Var.provider, "{0:00.000}", fTargetLow);
             }
             else if (absTargetLow >= 0)
             {
                 if (fTargetLow >= 0)
-                    sendStrSource = string.Format(Var.provider, "+{0:0.0000}", fTargetLow);
+                    strTargetLow = string.Format(Var.provider, "+{0:0.0000}", fTargetLow);
                 else
-                    sendStrSource = string.Format(Var.provider, "{0:0.0000}", fTargetLow);
+                    strTargetLow = string.Format(Var.provider, "{0:0.0000}", fTargetLow);
             }
 
             float absTargetHigh = Math.Abs(fTargetHigh);
@@ -222,30 +222,30 @@ namespace LANNOTRA
             if (absTargetHigh >= 1000)
             {
                 if (fTargetHigh >= 0)
-                    sendStrTarget = string.Format(Var.provider, "+{0:0000.0}", fTargetHigh);
+                    strTargetHigh = string.Format(Var.provider, "+{0:0000.0}", fTargetHigh);
                 else
-                    sendStrTarget = string.Format(Var.provider, "{0:0000.0}", fTargetHigh);
+                    strTargetHigh = string.Format(Var.provider, "{0:0000.0}", fTargetHigh);
             }
             else if (absTargetHigh >= 100)
             {
                 if (fTargetHigh >= 0)
-                    sendStrTarget = string.Format(Var.provider, "+{0:000.00}", fTargetHigh);
+                    strTargetHigh = string.Format(Var.provider, "+{0:000.00}", fTargetHigh);
                 else
-                    sendStrTarget = string.Format(Var.provider, "{0:000.00}", fTargetHigh);
+                    strTargetHigh = string.Format(Var.provider, "{0:000.00}", fTargetHigh);
             }
             else if (absTargetHigh >= 10)
             {
                 if (fTargetHigh >= 0)
-                    sendStrTarget = string.Format(Var.provider, "+{0:00.000}", fTargetHigh);
+                    strTargetHigh = string.Format(Var.provider, "+{0:00.000}", fTargetHigh);
                 else
-                    sendStrTarget = string.Format(Var.provider, "{0:00.000}", fTargetHigh);
+                    strTargetHigh = string.Format(Var.provider, "{0:00.000}", fTargetHigh);
             }
             else if (absTargetHigh >= 0)
             {
                 if (fTargetHigh >= 0)
-                    sendStrTarget = string.Format(Var.provider, "+{0:0.0000}", fTargetHigh);
+                    strTargetHigh = string.Format(Var.provider, "+{0:0.0000}", fTargetHigh);
                 else
-                    sendStrTarget = string.Format(Var.provider, "{0:0.0000}", fTargetHigh);
+                    strTargetHigh = string.Format(Var.provider, "{0:0.0000}", fTargetHigh);
             }
 
 
@@ -279,23 +279,23 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int cmdIndex = -1;
-                            string offsetStrAddr = string.Empty;
+                            string cmdParam = string.Empty;
                             string cmdName = string.Empty;
 
                             if (io.module.ID == "87016")
                             {
-                                offsetStrAddr = string.Format("6C{0:X1}L{1}", chIndex, strLow);
+                                cmdParam = string.Format("6C{0:X1}L{1}", chIndex, strLow);
                                 cmdName = "CH" + chIndex.ToString() + "_LO_SOURCE_LINEAR_MAP";
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, cmdParam);
                                 if (cmdIndex < 0)
                                     status = 15;
                                 else
                                     status = 0;
 
                                 cmdIndex = -1;
-                                offsetStrAddr = string.Format("6C{0:X1}H{1}", chIndex, strHigh);
+                                cmdParam = string.Format("6C{0:X1}H{1}", chIndex, strHigh);
                                 cmdName = "CH" + chIndex.ToString() + "_HI_SOURCE_LINEAR_MAP";
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, cmdParam);
                                 if (cmdIndex < 0)
                                     status = 15;
                                 else
@@ -303,9 +303,9 @@ namespace LANNOTRA
                             }
                             else if (io.module.ID.Substring(0, 4) == "7016")
                             {
-                                offsetStrAddr = string.Format("6{0}{1}", strLow, strHigh);
+                                cmdParam = string.Format("6{0}{1}", strLow, strHigh);
                                 cmdName = "7016_SOURCE_LINEAR_MAP";
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, cmdParam);
                                 if (cmdIndex < 0)
                                     status = 15;
                                 else
@@ -316,9 +316,9 @@ namespace LANNOTRA
                             }
                             else if (io.module.ID.Substring(0, 4) == "7014")
                             {
-                                offsetStrAddr = string.Format("6{0}{1}", strLow, strHigh);
+                                cmdParam = string.Format("6{0}{1}", strLow, strHigh);
                                 cmdName = "7014_SOURCE_LINEAR_MAP";
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, cmdParam);
                                 if (cmdIndex < 0)
                                     status = 15;
                                 else
@@ -353,14 +353,14 @@ namespace LANNOTRA
                         {
                             if (io.module.ID.Substring(0, 4) == "7014")
                             {
-                                cmdStr = string.Format("${0:X2}7{1}", io.netAddress, sendStrSource + sendStrTarget);
+                                cmdStr = string.Format("${0:X2}7{1}", io.netAddress, strTargetLow + strTargetHigh);
                             }
                             else if (io.module.ID == "87016")
                             {
-                                cmdStr = string.Format("@{0:X2}7C{1:X1}{2}", io.netAddress, chIndex, sendStrSource + sendStrTarget);
+                                cmdStr = string.Format("@{0:X2}7C{1:X1}{2}", io.netAddress, chIndex, strTargetLow + strTargetHigh);
                             }
                             else
-                                cmdStr = string.Format("@{0:X2}7{1}", io.netAddress, sendStrSource + sendStrTarget);
+                                cmdStr = string.Format("@{0:X2}7{1}", io.netAddress, strTargetLow + strTargetHigh);
                         }
 
                         p.cmd = cmdStr;
@@ -368,23 +368,23 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int cmdIndex = -1;
-                            string offsetStrAddr = string.Empty;
+                            string cmdParam = string.Empty;
                             string cmdName = string.Empty;
 
                             if (io.module.ID == "87016")
                             {
-                                offsetStrAddr = string.Format("7C{0:X1}L{1}", chIndex, sendStrSource);
+                                cmdParam = string.Format("7C{0:X1}L{1}", chIndex, strTargetLow);
                                 cmdName = "CH" + chIndex.ToString() + "_LO_TARGET_LINEAR_MAP";
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, cmdParam);
                                 if (cmdIndex < 0)
                                     status = 15;
                                 else
                                     status = 0;
 
                                 cmdIndex = -1;
-                                offsetStrAddr = string.Format("7C{0:X1}H{1}", chIndex, sendStrTarget);
+                                cmdParam = string.Format("7C{0:X1}H{1}", chIndex, strTargetHigh);
                                 cmdName = "CH" + chIndex.ToString() + "_HI_TARGET_LINEAR_MAP";
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, cmdParam);
                                 if (cmdIndex < 0)
                                     status = 15;
                                 else
@@ -392,9 +392,9 @@ namespace LANNOTRA
                             }
                             else if (io.module.ID.Substring(0, 4) == "7016")
                             {
-                                offsetStrAddr = string.Format("7{0}{1}", sendStrSource, sendStrTarget);
+                                cmdParam = string.Format("7{0}{1}", strTargetLow, strTargetHigh);
                                 cmdName = "7016_TARGET_LINEAR_MAP";
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, cmdParam);
                                 if (cmdIndex < 0)
                                     status = 15;
                                 else
@@ -402,16 +402,16 @@ namespace LANNOTRA
                             }
                             else if (io.module.ID.Substring(0, 4) == "7014")
                             {
-                                offsetStrAddr = string.Format("7{0}{1}",sendStrSource, sendStrTarget);
+                                cmdParam = string.Format("7{0}{1}",strTargetLow, strTargetHigh);
                                 cmdName = "7014_TARGET_LINEAR_MAP";
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, cmdParam);
                                 if (cmdIndex < 0)
                                     status = 15;
                                 else
                                     status = 0;
                             }
 
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, offsetStrAddr);
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), cmdName, cmdParam);
                             if (cmdIndex < 0)
                                 status = 15;
                             else
@@ -437,10 +437,10 @@ namespace LANNOTRA
                     break;
                 case 1: //pure modbus protocol
                 case 3:
-                    ushort cmdID = 0x10;
+                    ushort fc = 0x10;
                     ushort offsetAddr = 0xA0;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cmdID, ref offsetAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fc, ref offsetAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
@@ -511,8 +511,8 @@ namespace LANNOTRA
                     int cmdIndex = -1;
                     string cmdName = string.Empty;
                     string cmdValue = string.Empty;
-                    string offset = string.Empty;
-                    string offSetSourceAddr = string.Empty;
+                    string replyChar = string.Empty;
+                    string storedValue = string.Empty;
 
                     if (io.module.ID == "87016")
                     {
@@ -523,10 +523,10 @@ namespace LANNOTRA
                             status = 15;
                         else
                         {
-                            offset = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
-                            offSetSourceAddr = cmdValue.Substring(6, 7);
+                            replyChar = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
+                            storedValue = cmdValue.Substring(6, 7);
 
-                            recOut = string.Format("{0}{1:X2}{2}", offset, io.netAddress, offSetSourceAddr);
+                            recOut = string.Format("{0}{1:X2}{2}", replyChar, io.netAddress, storedValue);
                             status = 0;
                         }
 
@@ -538,10 +538,10 @@ namespace LANNOTRA
                             status = 15;
                         else
                         {
-                            offset = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
-                            offSetSourceAddr = cmdValue.Substring(6, 7);
+                            replyChar = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
+                            storedValue = cmdValue.Substring(6, 7);
 
-                            recOut += offSetSourceAddr;
+                            recOut += storedValue;
 
                             status = 0;
                         }
@@ -555,10 +555,10 @@ namespace LANNOTRA
                             status = 15;
                         else
                         {
-                            offset = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
-                            offSetSourceAddr = cmdValue.Substring(3, 14);
+                            replyChar = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
+                            storedValue = cmdValue.Substring(3, 14);
 
-                            recOut = string.Format("{0}{1:X2}{2}",offset,io.netAddress, offSetSourceAddr);
+                            recOut = string.Format("{0}{1:X2}{2}",replyChar,io.netAddress, storedValue);
                             status = 0;
                         }
                     }
@@ -571,10 +571,10 @@ namespace LANNOTRA
                             status = 15;
                         else
                         {
-                            offset = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
-                            offSetSourceAddr = cmdValue.Substring(3, 14);
+                            replyChar = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
+                            storedValue = cmdValue.Substring(3, 14);
 
-                            recOut = string.Format("{0}{1:X2}{2}", offset, io.netAddress, offSetSourceAddr);
+                            recOut = string.Format("{0}{1:X2}{2}", replyChar, io.netAddress, storedValue);
                             status = 0;
                         }
                     }
@@ -676,9 +676,9 @@ namespace LANNOTRA
                     int cmdIndex = -1;
                     string cmdName = string.Empty;
                     string cmdValue = string.Empty;
-                    string offset = string.Empty;
-                    string offSetSourceAddr = string.Empty;
-                    string offSetTargetAddr = string.Empty;
+                    string replyChar = string.Empty;
+                    string storedValue = string.Empty;
+                    string storedHighValue = string.Empty;
 
                     if (io.module.ID == "87016")
                     {
@@ -689,10 +689,10 @@ namespace LANNOTRA
                             status = 15;
                         else
                         {
-                            offset = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
-                            offSetSourceAddr = cmdValue.Substring(6, 7);
+                            replyChar = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
+                            storedValue = cmdValue.Substring(6, 7);
 
-                            recOut = string.Format("{0}{1:X2}{2}", offset, io.netAddress, offSetSourceAddr);
+                            recOut = string.Format("{0}{1:X2}{2}", replyChar, io.netAddress, storedValue);
                             status = 0;
                         }
 
@@ -704,10 +704,10 @@ namespace LANNOTRA
                             status = 15;
                         else
                         {
-                            offset = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
-                            offSetTargetAddr = cmdValue.Substring(6, 7);
+                            replyChar = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
+                            storedHighValue = cmdValue.Substring(6, 7);
 
-                            recOut += offSetTargetAddr;
+                            recOut += storedHighValue;
 
                             status = 0;
                         }
@@ -721,10 +721,10 @@ namespace LANNOTRA
                             status = 15;
                         else
                         {
-                            offset = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
-                            offSetSourceAddr = cmdValue.Substring(3, 14);
+                            replyChar = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
+                            storedValue = cmdValue.Substring(3, 14);
 
-                            recOut = string.Format("{0}{1:X2}{2}", offset, io.netAddress, offSetSourceAddr);
+                            recOut = string.Format("{0}{1:X2}{2}", replyChar, io.netAddress, storedValue);
                             status = 0;
                         }
                     }
@@ -737,10 +737,10 @@ namespace LANNOTRA
                             status = 15;
                         else
                         {
-                            offset = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
-                            offSetSourceAddr = cmdValue.Substring(3, 14);
+                            replyChar = Convert.ToChar(Convert.ToByte(cmdValue.Substring(cmdValue.Length - 3, 2), 16)).ToString();
+                            storedValue = cmdValue.Substring(3, 14);
 
-                            recOut = string.Format("{0}{1:X2}{2}", offset, io.netAddress, offSetSourceAddr);
+                            recOut = string.Format("{0}{1:X2}{2}", replyChar, io.netAddress, storedValue);
                             status = 0;
                         }
                     }
@@ -820,14 +820,14 @@ namespace LANNOTRA
             }
             else
             {//pure modbus protocol
-                ushort cmdID = 0x03;
+                ushort fc = 0x03;
                 ushort offsetAddr = 0xA0;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref cmdID, ref offsetAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fc, ref offsetAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 A0 00 04", io.netAddress, cmdID);
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 A0 00 04", io.netAddress, fc);
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rec = new byte[1024];
 
@@ -853,7 +853,7 @@ namespace LANNOTRA
                 {
                     ushort[] inDat = new ushort[14];
 
-                    status = ModFun.modReadRegisters(io, ref p, cmdID, offsetAddr, (short)4, inDat);
+                    status = ModFun.modReadRegisters(io, ref p, fc, offsetAddr, (short)4, inDat);
                     if (status == 0)
                     {
                         fSourceLow = (short)inDat[0];
@@ -908,12 +908,12 @@ namespace LANNOTRA
                         {
                             int cmdIndex = -1;
 
-                            string offsetStrAddr = cmdStr.Substring(3);
+                            string cmdParam = cmdStr.Substring(3);
 
                             if (io.module.ID.Substring(0, 4) == "7014")
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), "7014_LINEAR_MAPPING_STATUS", offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), "7014_LINEAR_MAPPING_STATUS", cmdParam);
                             else
-                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), "LINEAR_MAPPING_STATUS", offsetStrAddr);
+                                rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref cmdIndex, string.Format("{0:X2}", Convert.ToByte(cmdStr[0])), "LINEAR_MAPPING_STATUS", cmdParam);
 
                             if (cmdIndex < 0)
                                 status = 15;
@@ -942,17 +942,17 @@ namespace LANNOTRA
                     break;
                 case 1: //pure modbus protocol
                 case 3:
-                    ushort cmdID = 0x05;
+                    ushort fc = 0x05;
                     ushort offsetAddr = 0x20;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref cmdID, ref offsetAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref offsetAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                         if (LinearMode > 0)
-                            p.cmd = string.Format("{0:X2} {1:X2} 01 08 FF 00", io.netAddress, cmdID);
+                            p.cmd = string.Format("{0:X2} {1:X2} 01 08 FF 00", io.netAddress, fc);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 00", io.netAddress, cmdID);
+                            p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 00", io.netAddress, fc);
 
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] rec = new byte[1024];
