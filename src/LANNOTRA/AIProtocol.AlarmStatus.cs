@@ -761,7 +761,7 @@ namespace LANNOTRA
 				if( ( io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K )
 				{
 					float paramValue = 0.0f;
-					byte[,] aydata = new byte[( short ) io.module.doCh , ( short ) io.module.aiCh];
+					byte[,] aydata = new byte[io.module.doCh , io.module.aiCh];
 					short paramEnable = 0;
 					short doCh = 0;
 					
@@ -774,7 +774,7 @@ namespace LANNOTRA
 						LoBitArr[i] = aydata[doCh , i];
 					}
 
-					aydata = new byte[( short ) io.module.doCh , ( short ) io.module.aiCh];
+					aydata = new byte[io.module.doCh , io.module.aiCh];
 					HiCh = 0;
 					for( short i = 0 ; i < io.module.aiCh ; i ++ )
 					{

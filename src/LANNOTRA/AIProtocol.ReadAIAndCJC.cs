@@ -749,12 +749,12 @@ namespace LANNOTRA
                         if (io.module.ID.IndexOf("7019") >= 0)
                         {
                             p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} {3:X2} {4:X2}", io.netAddress, fc,
-                               (128 + (short)chIndex), ((value >> 8) & 0xff), (value & 0xff));
+                               (128 + chIndex), ((value >> 8) & 0xff), (value & 0xff));
                         }
                         else
                         {
                             p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} 00 {3:X2}", io.netAddress, fc,
-                                (128 + (short)chIndex), (value & 0xff));                            
+                                (128 + chIndex), (value & 0xff));                            
                         }
                     }
                     byte[] rec0,cmdByteArray;
@@ -913,7 +913,7 @@ namespace LANNOTRA
                 else
                 {
                     p.cmd = string.Format("{0:X2} {1:X2} 2B {2:X2}", io.netAddress, fc,
-                          (128 + (short)chIndex));
+                          (128 + chIndex));
                 }
                 byte[] rec0, cmdByteArray;
                 cmdByteArray = Protocol.ModbusStrToByte(p.cmd);
