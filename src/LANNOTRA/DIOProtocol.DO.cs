@@ -16,8 +16,8 @@ namespace LANNOTRA
         /// <returns>错误代码</returns>
         public static Int16 WriteDO(CIO io, ref CmdDebug p, UInt32 doValue)
         {
-            Int16 commandLen = 0;
-            Int16 responseLen = 0;
+            Int16 recLen = 0;
+            Int16 responseTime = 0;
             Int16 byteLen = 0;
             Int16 ret = 0;
             byteLen = toByte((Int16)io.module.doCh);
@@ -65,12 +65,12 @@ namespace LANNOTRA
 
                 p.cmd = cmdStr;
 
-                ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr,
-                    ref responseStr, ref responseLen);
+                ret = IOAPI.doDCONCmd(io, p, ref recLen, cmdStr,
+                    ref responseStr, ref responseTime);
 
                 if (ret == 0)
                 {
-                    p.responseTime = responseLen;
+                    p.responseTime = responseTime;
                     p.rec = responseStr;
                     if (io.module.ID == "7024U")
                     {
@@ -107,9 +107,9 @@ namespace LANNOTRA
             }
             else
             {
-                UInt16 addrFun = 0;
+                UInt16 fnCode = 0;
                 UInt16 addrRef = 0;
-                if (ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addrFun, ref addrRef) == false)
+                if (ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addrRef) == false)
                 {
                     //Modbus 
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -123,20 +123,20 @@ namespace LANNOTRA
                     Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     Byte[] recvBytes = new Byte[1024];
 
-                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
+                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref recLen, recvBytes, ref responseTime);
 
                     if (ret == 0)
                     {
-                        p.responseTime = responseLen;
-                        p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                         if (io.wdtTimeout) EventCenter.ConfigEvent(EventLevel.EVENT_WARNING, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
                         ret = 0;
                     }
                     else
                     {
                         if (io.wdtTimeout) EventCenter.ConfigEvent(EventLevel.EVENT_WARNING, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
-                        p.responseTime = responseLen;
-                        p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                     }
                 }
                 else //Modbus modWriteCoils
@@ -172,8 +172,8 @@ namespace LANNOTRA
         /// <returns>错误代码</returns>
         public static Int16 WriteDOBit(CIO io, ref CmdDebug p, Int32 chIndex, Int32 bitValue)
         {
-            Int16 commandLen = 0;
-            Int16 responseLen = 0;
+            Int16 recLen = 0;
+            Int16 responseTime = 0;
             Int16 byteLen = 0;
             Int16 ret = 0;
             byteLen = toByte((Int16)io.module.doCh);
@@ -214,11 +214,11 @@ namespace LANNOTRA
 
                 p.cmd = cmdStr;
 
-                ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr, ref responseStr, ref responseLen);
+                ret = IOAPI.doDCONCmd(io, p, ref recLen, cmdStr, ref responseStr, ref responseTime);
 
                 if (ret == 0)
                 {
-                    p.responseTime = responseLen;
+                    p.responseTime = responseTime;
                     p.rec = responseStr;
                     if (responseStr[0] == '>')
                     {
@@ -233,9 +233,9 @@ namespace LANNOTRA
             }
             else
             {
-                UInt16 addrFun = 0;
+                UInt16 fnCode = 0;
                 UInt16 addrRef = 0;
-                if (ModbusTool.GetModbusCmd(io, ref p, (Int16)chIndex, 1, ref addrFun, ref addrRef) == false)
+                if (ModbusTool.GetModbusCmd(io, ref p, (Int16)chIndex, 1, ref fnCode, ref addrRef) == false)
                 {
                     //Modbus 
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -247,20 +247,20 @@ namespace LANNOTRA
 
                     Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     Byte[] recvBytes = new Byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
+                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref recLen, recvBytes, ref responseTime);
 
                     if (ret == 0)
                     {
                         if (io.wdtTimeout) EventCenter.ConfigEvent(EventLevel.EVENT_WARNING, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
-                        p.responseTime = responseLen;
-                        p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                         return 0;
                     }
                     else
                     {
                         if (io.wdtTimeout) EventCenter.ConfigEvent(EventLevel.EVENT_WARNING, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
-                        p.responseTime = responseLen;
-                        p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                     }
                 }
                 else //Modbus modWriteSingleCoil
@@ -285,8 +285,8 @@ namespace LANNOTRA
         /// <returns>错误代码</returns>
         public static Int16 ReadDO(CIO io, ref CmdDebug p, ref UInt32 doValue, Byte[] doBitArr)
         {
-            Int16 commandLen = 0;
-            Int16 responseLen = 0;
+            Int16 recLen = 0;
+            Int16 responseTime = 0;
             Int16 byteLen = 0;
             Int16 ret = 0;
             byteLen = toByte((Int16)io.module.doCh);
@@ -317,15 +317,15 @@ namespace LANNOTRA
                 {
                     if (io.module.remote8K == false)
                     {
-                        int err = -1;
-                        string tmpStr = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_VALUE", ref err);
-                        if (tmpStr == String.Empty || err < 0)
+                        int index = -1;
+                        string offlineStr = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_VALUE", ref index);
+                        if (offlineStr == String.Empty || index < 0)
                             ret = 15;
                         else
                         {
-                            string addr = Convert.ToChar(Convert.ToByte(tmpStr.Substring(tmpStr.Length - 3, 2), 16)).ToString();
-                            string outPutValueStr = tmpStr.Substring(2, tmpStr.Length - 5);
-                            responseStr = string.Format("{0}{1:X2}{2}", addr, io.netAddress, outPutValueStr);
+                            string replyHead = Convert.ToChar(Convert.ToByte(offlineStr.Substring(offlineStr.Length - 3, 2), 16)).ToString();
+                            string outPutValueStr = offlineStr.Substring(2, offlineStr.Length - 5);
+                            responseStr = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, outPutValueStr);
                             ret = 0;
                         }
                     }
@@ -334,13 +334,13 @@ namespace LANNOTRA
                 }
                 if (io.isOffline == false)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr,
-                    ref responseStr, ref responseLen);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmdStr,
+                    ref responseStr, ref responseTime);
                 }
 
                 if (ret == 0)
                 {
-                    p.responseTime = responseLen;
+                    p.responseTime = responseTime;
                     p.rec = responseStr;
                     if (io.module.moduleType == ModuleType.MODULE_NORMAL)
                     {
@@ -387,9 +387,9 @@ namespace LANNOTRA
             }
             else
             {
-                UInt16 addrFun = 0;
+                UInt16 fnCode = 0;
                 UInt16 addrRef = 0;
-                if (ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addrFun, ref addrRef) == false)
+                if (ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addrRef) == false)
                 {
                     //Modbus 
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -397,7 +397,7 @@ namespace LANNOTRA
                     Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     Byte[] recvBytes = new Byte[1024];
 
-                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
+                    ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref recLen, recvBytes, ref responseTime);
 
                     if (ret == 0)
                     {
@@ -405,13 +405,13 @@ namespace LANNOTRA
                             doValue += (UInt32)(recvBytes[3 + i] << (i * 8));
                         //转换数据值成BIT数组值doBitArr
                         Protocol.toBinary(doValue, io.module.doCh, doBitArr);
-                        p.responseTime = responseLen;
-                        p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                     }
                     else
                     {
-                        p.responseTime = responseLen;
-                        p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                     }
                 }
                 else //Modbus modReadCoils
@@ -419,7 +419,7 @@ namespace LANNOTRA
                     Byte[] recvBytes = new Byte[byteLen];
                     Int16 addrRefto = io.module.doCh;
 
-                    ret = ModFun.modReadCoils(io, ref p, addrFun, addrRef, addrRefto, byteLen, recvBytes);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, addrRef, addrRefto, byteLen, recvBytes);
 
                     if (ret == 0)
                     {
@@ -443,8 +443,8 @@ namespace LANNOTRA
         /// <returns>错误代码</returns>
         public static Int16 SetDOPowerON(CIO io, ref CmdDebug p, UInt32 poweron)
         {
-            Int16 commandLen = 0;
-            Int16 responseLen = 0;
+            Int16 recLen = 0;
+            Int16 responseTime = 0;
             Int16 byteLen = 0;
             Int16 ret = 0;
             byteLen = toByte((Int16)io.module.doCh);
@@ -471,7 +471,7 @@ namespace LANNOTRA
                 {
                     if (io.module.remote8K == false)
                     {
-                        int err = -1;
+                        int index = -1;
                         string setdo = string.Empty;
                         string cmdcompare = string.Empty;
                         if (io.module.doCh <= 4)
@@ -505,20 +505,20 @@ namespace LANNOTRA
                         if (io.module.doCh <= 4)
                         {
                             if (io.module.ID == "87211" || io.module.ID == "GPS721")
-                                responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref err, string.Format("{0:X2}", Convert.ToByte('@')), "COMPARE_DO_POWER", cmdcompare);
+                                responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('@')), "COMPARE_DO_POWER", cmdcompare);
 
                             else
-                                responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref err, string.Format("{0:X2}", Convert.ToByte('@')), "COMPARE_DO_POWER", cmdcompare);
+                                responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('@')), "COMPARE_DO_POWER", cmdcompare);
                         }
                         else
                         {
-                            responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref err, string.Format("{0:X2}", Convert.ToByte('@')), "COMPARE_DO_POWER", cmdcompare);
+                            responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('@')), "COMPARE_DO_POWER", cmdcompare);
                         }
 
 
-                        responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref err, string.Format("{0:X2}", Convert.ToByte('@')), "DO_POWER_ON_VALUE", setdo);
-                        responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref err, string.Format("{0:X2}", Convert.ToByte('~')), "SET_DO_POWER_ON_VALUE_EEP", "6P" + setdo);
-                        if (err < 0)
+                        responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('@')), "DO_POWER_ON_VALUE", setdo);
+                        responseStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('~')), "SET_DO_POWER_ON_VALUE_EEP", "6P" + setdo);
+                        if (index < 0)
                             ret = 15;
                         else
                             ret = 0;
@@ -528,13 +528,13 @@ namespace LANNOTRA
                 }
                 if (io.isOffline == false)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr,
-                    ref responseStr, ref responseLen);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmdStr,
+                    ref responseStr, ref responseTime);
                 }
 
                 if (ret == 0)
                 {
-                    p.responseTime = responseLen;
+                    p.responseTime = responseTime;
                     p.rec = responseStr;
                     if (responseStr.Substring(0, 1) == "!")
                     {
@@ -552,9 +552,9 @@ namespace LANNOTRA
             }
             else
             {
-                UInt16 addrFun = 0;
+                UInt16 fnCode = 0;
                 UInt16 addrRef = 0;
-                if (ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addrFun, ref addrRef) == false)
+                if (ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addrRef) == false)
                 {
                     //Modbus 
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -588,24 +588,24 @@ namespace LANNOTRA
                         Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         Byte[] recvBytes = new Byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref recLen, recvBytes, ref responseTime);
 
                         if (ret == 0)
                         {
-                            p.responseTime = responseLen;
-                            p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = responseLen;
-                            p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                         }
                     }
                 }
                 else //Modbus modWriteCoils 
                 {
-                    if (addrFun == 0x46)
+                    if (fnCode == 0x46)
                     {
                         string doValueStr = string.Empty;
                         if (io.module.ID == "7045")
@@ -626,18 +626,18 @@ namespace LANNOTRA
                         Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         Byte[] recvBytes = new Byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref recLen, recvBytes, ref responseTime);
 
                         if (ret == 0)
                         {
-                            p.responseTime = responseLen;
-                            p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = responseLen;
-                            p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                         }
                     }
                     else
@@ -664,8 +664,8 @@ namespace LANNOTRA
         /// <returns>错误代码</returns>
         public static Int16 GetDOPowerON(CIO io, ref CmdDebug p, ref UInt32 poweron, Byte[] bitArr)
         {
-            Int16 commandLen = 0;
-            Int16 responseLen = 0;
+            Int16 recLen = 0;
+            Int16 responseTime = 0;
             string firmware = string.Empty;
             Int16 jumper = 0;
             Int16 ret = 0;
@@ -696,13 +696,13 @@ namespace LANNOTRA
                 {
                     if (io.module.remote8K == false)
                     {
-                        int err = -1;
-                        string cmpstr = OffLineIO.GetCmd(io.slotLocate, "COMPARE_DO_POWER", ref err);
-                        if (cmpstr == String.Empty || err < 0)
+                        int index = -1;
+                        string cmpstr = OffLineIO.GetCmd(io.slotLocate, "COMPARE_DO_POWER", ref index);
+                        if (cmpstr == String.Empty || index < 0)
                             ret = 15;
                         else
                         {
-                            string addr = Convert.ToChar(Convert.ToByte(cmpstr.Substring(cmpstr.Length - 3, 2), 16)).ToString();
+                            string replyHead = Convert.ToChar(Convert.ToByte(cmpstr.Substring(cmpstr.Length - 3, 2), 16)).ToString();
                             string cmpValueStr = cmpstr.Substring(2, cmpstr.Length - 5);
                             if (io.module.ID == "tDA1P1R1" || io.module.ID == "LC221")
                                 responseStr = string.Format("{0}{1:X2}0{2}00", "!", io.netAddress, cmpValueStr);
@@ -716,13 +716,13 @@ namespace LANNOTRA
                 }
                 if (io.isOffline == false)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref commandLen, cmdStr,
-                    ref responseStr, ref responseLen);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmdStr,
+                    ref responseStr, ref responseTime);
                 }
 
                 if (ret == 0)
                 {
-                    p.responseTime = responseLen;
+                    p.responseTime = responseTime;
                     p.rec = responseStr;
                     if (responseStr.Substring(0, 1) == "!")
                     {
@@ -734,20 +734,20 @@ namespace LANNOTRA
                         {
                             if (io.module.ID == "87057" || io.module.ID == "87061" || io.module.ID == "87037")
                             {
-                                UInt32 jxvalue = 0;
+                                UInt32 fwVersion = 0;
                                 if (io.isOffline == true)
-                                    jxvalue = 0;
+                                    fwVersion = 0;
                                 else
                                 {
                                     Protocol.GetFirmware(io, ref firmware);
                                     string[] versionParts = firmware.Split('.');
-                                    jxvalue = 0;
+                                    fwVersion = 0;
                                     if (versionParts.Length == 2)
-                                        jxvalue = (Convert.ToUInt32(versionParts[0], 16) << 8) + Convert.ToUInt32(versionParts[1], 16);
+                                        fwVersion = (Convert.ToUInt32(versionParts[0], 16) << 8) + Convert.ToUInt32(versionParts[1], 16);
                                     else if (versionParts.Length == 1)
-                                        UInt32.TryParse(firmware, System.Globalization.NumberStyles.HexNumber, null, out jxvalue);
+                                        UInt32.TryParse(firmware, System.Globalization.NumberStyles.HexNumber, null, out fwVersion);
                                 }
-                                if (jxvalue < 0xA200)
+                                if (fwVersion < 0xA200)
                                 {
                                     poweron = Convert.ToUInt32(responseStr.Substring(5, 2) + responseStr.Substring(3, 2), 16);
                                 }
@@ -789,19 +789,19 @@ namespace LANNOTRA
             }                     
             else
             {
-                UInt16 addrFun = 0x01;
+                UInt16 fnCode = 0x01;
                 UInt16 addrRef = 0xa0;
 
-                if (ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addrFun, ref addrRef) == false)
+                if (ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addrRef) == false)
                 {
                     //Modbus 
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     if (io.module.ID.IndexOf("LC") >= 0 || io.module.ID.IndexOf("SC") >= 0 || io.module.ID == "7024U")
                     {
-                        addrFun = 0x01;
+                        fnCode = 0x01;
                         addrRef = 0xa0;
                         Byte[] recvBytes = new Byte[4];
-                        ret = ModFun.modReadCoils(io, ref p, addrFun, addrRef, io.module.doCh, byteLen, recvBytes);
+                        ret = ModFun.modReadCoils(io, ref p, fnCode, addrRef, io.module.doCh, byteLen, recvBytes);
 
                         if (ret == 0)
                         {
@@ -819,7 +819,7 @@ namespace LANNOTRA
                         Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         Byte[] recvBytes = new Byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref recLen, recvBytes, ref responseTime);
 
                         if (ret == 0)
                         {
@@ -827,26 +827,26 @@ namespace LANNOTRA
                                 poweron += (UInt32)(recvBytes[3 + i] << (i * 8));
                             //转换数据值成BIT数组值doBitArr
                             Protocol.toBinary(poweron, io.module.doCh, bitArr);
-                            p.responseTime = responseLen;
-                            p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = responseLen;
-                            p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                         }
                     }
                 }
                 else // modReadCoils
                 {
-                    if (addrFun == 0x46)
+                    if (fnCode == 0x46)
                     {
                         p.cmd = string.Format("{0:X2}", io.netAddress) + " 46 28";
                         Byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         Byte[] recvBytes = new Byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref commandLen, recvBytes, ref responseLen);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)cmd.Length, cmd, ref recLen, recvBytes, ref responseTime);
 
                         if (ret == 0)
                         {
@@ -859,20 +859,20 @@ namespace LANNOTRA
                             }
                             //转换数据值成BIT数组值doBitArr
                             Protocol.toBinary(poweron, io.module.doCh, bitArr);
-                            p.responseTime = responseLen;
-                            p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = responseLen;
-                            p.rec = Protocol.ModbusByteToStr(recvBytes, commandLen);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recvBytes, recLen);
                         }
                     }
                     else
                     {
                         Byte[] recvBytes = new Byte[4];
-                        ret = ModFun.modReadCoils(io, ref p, addrFun, addrRef, io.module.doCh, byteLen, recvBytes);
+                        ret = ModFun.modReadCoils(io, ref p, fnCode, addrRef, io.module.doCh, byteLen, recvBytes);
 
                         if (ret == 0)
                         {
