@@ -225,11 +225,11 @@ namespace LANNOTRA
 					return 13;
 				p.cmd = linestr;
 				if( (io.slotLocate>=0 || io.isOffline) && !io.module.remote8K ) {
-					int len=-1;
+					int index=-1;
 					string sendstr;
 					sendstr = linestr.Substring(3);
-					recstr = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate, ref len, string.Format("{0:X2}", Convert.ToByte(linestr[0])), "SET_WDT_STATUS_TIMER", sendstr);
-					if (len < 0)
+					recstr = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(linestr[0])), "SET_WDT_STATUS_TIMER", sendstr);
+					if (index < 0)
 						errorCode = 15;
 					else
 						errorCode = 0;
@@ -255,10 +255,10 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 11;
 				p.cmdName = "WDT_TIMER";
-				ushort modbusStartRegAddr = 0;
+				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/12/13 add
 				string modbusCmd = string.Empty; // 2013/12/13 add
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					p.cmd = string.Format("{0:X2} 06 01 E8 00 {1:X2}", io.netAddress, wdtTime);
@@ -287,7 +287,7 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 11;
 				p.cmdName = "WDT_ENABLE";
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					if (wdtEnable > 0)
@@ -338,14 +338,14 @@ namespace LANNOTRA
 				linestr = string.Format("~{0:X2}2", io.netAddress);
 				p.cmd = linestr;
 				if( io.isOffline ) {
-					int len=-1;
-					recstr = OffLineIO.GetCmd(io.slotLocate,"SET_WDT_STATUS_TIMER",ref len);
-					if (recstr == string.Empty || len < 0)
+					int index=-1;
+					recstr = OffLineIO.GetCmd(io.slotLocate,"SET_WDT_STATUS_TIMER",ref index);
+					if (recstr == string.Empty || index < 0)
 						return  15;
 					else {
-						var cmdHead=Convert.ToChar(Convert.ToByte(recstr.Substring(recstr.Length-3,2),16)).ToString();
+						var replyHead=Convert.ToChar(Convert.ToByte(recstr.Substring(recstr.Length-3,2),16)).ToString();
 						var readstr = recstr.Substring(3,recstr.Length-6);
-						recstr = string.Format("{0}{1:X2}{2}",cmdHead,io.netAddress,readstr);
+						recstr = string.Format("{0}{1:X2}{2}",replyHead,io.netAddress,readstr);
 						errorCode = 0;
 					}
 				}
@@ -391,10 +391,10 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 10;
 				p.cmdName = "WDT_TIMER";
-				ushort modbusStartRegAddr = 0;
+				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/12/13 add
 				string modbusCmd = string.Empty; // 2013/12/13 add
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					p.cmd = string.Format("{0:X2} 03 01 E8 00 01", io.netAddress);
@@ -416,7 +416,7 @@ namespace LANNOTRA
 				else
 				{
 					ushort wdtTimeLocal = 0;
-					errorCode = ModFun.modReadInt(io, ref p, modbusStartRegAddr, regAddr, ref wdtTimeLocal);
+					errorCode = ModFun.modReadInt(io, ref p, fnCode, regAddr, ref wdtTimeLocal);
 				    if (errorCode == 0)
 						wdtTime = (short)wdtTimeLocal;
 				}
@@ -427,7 +427,7 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 10;
 				p.cmdName = "WDT_ENABLE";
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					p.cmd = string.Format("{0:X2} 01 01 04 00 01", io.netAddress);
@@ -450,7 +450,7 @@ namespace LANNOTRA
 				{
 					byte[] modbusValue = new byte[1];
 					short modbusLen = 1;
-					errorCode = ModFun.modReadCoils(io, ref p, modbusStartRegAddr, regAddr, modbusLen, 1, modbusValue);
+					errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 					if (errorCode == 0)
 					{
 						wdtEnable = modbusValue[0];
@@ -471,10 +471,10 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 11;
 				p.cmdName = "WDT_OVERWRITE";
-				ushort modbusStartRegAddr = 0;
+				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/11/25 add
 				string modbusCmd = string.Empty; // 2013/11/25 add
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					return 13;
@@ -503,17 +503,17 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 10;
 				p.cmdName = "WDT_OVERWRITE";
-				ushort modbusStartRegAddr = 0;
+				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/11/25 add
 				string modbusCmd = string.Empty; // 2013/11/25 add
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					return 13;
 				}
 				byte[] modbusValue = new byte[1];
 				short modbusLen = 1;
-				errorCode = ModFun.modReadCoils(io, ref p, modbusStartRegAddr, regAddr, modbusLen, 1, modbusValue);
+				errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 				if (errorCode == 0)
 				{
 					wdtOverwrite = modbusValue[0];
@@ -562,13 +562,13 @@ namespace LANNOTRA
 			}
 			else
 			{
-				ushort  startRegAdd=1,  addRes=0;
+				ushort  fnCode=1,  regAddr=0;
 				string modbusCmd = string.Empty; // 2013/11/25 add
 				short errorCode = 0;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref startRegAdd, ref addRes))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					p.cmd = string.Format("{0:X2} {1:X2} 01 0D 00 01", io.netAddress, startRegAdd);
+					p.cmd = string.Format("{0:X2} {1:X2} 01 0D 00 01", io.netAddress, fnCode);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
 					byte[] cmdData = new byte[1024];
@@ -591,7 +591,7 @@ namespace LANNOTRA
 				{
 					byte[] modbusValue = new byte[1];
 					short modbusLen = 1;
-					errorCode = ModFun.modReadCoils(io, ref p, startRegAdd, addRes, modbusLen, 1, modbusValue);
+					errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 					if (errorCode == 0)
 					{
 						if (modbusValue[0] > 0)
@@ -640,10 +640,10 @@ namespace LANNOTRA
 			}
 			else
 			{
-				ushort startRegAdd=5,  addRes=270;       
+				ushort fnCode=5,  regAddr=270;       
 				string modbusCmd = string.Empty; // 2013/16/13 add
 				short errorCode = 0;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref startRegAdd, ref addRes))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					p.cmd = string.Format("{0:X2} 05 01 0D FF 00", io.netAddress);
@@ -663,7 +663,7 @@ namespace LANNOTRA
 				}
 				else
 				{
-					errorCode=ModFun.modWriteSingleCoil(io, ref p, addRes, true);
+					errorCode=ModFun.modWriteSingleCoil(io, ref p, regAddr, true);
 				}
 				return errorCode;
 			}
@@ -690,11 +690,11 @@ namespace LANNOTRA
 
 			p.cmd = linestr;
 			if( (io.slotLocate>=0 || io.isOffline) && !io.module.remote8K ) {
-				int len=-1;
+				int index=-1;
 				string sendstr;
 				sendstr = linestr.Substring(3);
-				recstr = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate, ref len, string.Format("{0:X2}", Convert.ToByte(linestr[0])), "DIO_CONFIG", sendstr);
-				if (len < 0)
+				recstr = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(linestr[0])), "DIO_CONFIG", sendstr);
+				if (index < 0)
 					errorCode = 15;
 				else
 					errorCode = 0;
@@ -740,24 +740,24 @@ namespace LANNOTRA
 				case (short)ProtocolType.utpModbusASC: // 2013/11/25 add
 					p.cmdType=11;
 					{
-						ushort modbusStartRegAddr=0;
+						ushort fnCode=0;
 						ushort regAddr=0; // 2013/11/25 add
 						string modbusCmd=String.Empty; // 2013/11/25 add
-						if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref modbusStartRegAddr,ref regAddr) ) {
+						if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref fnCode,ref regAddr) ) {
 							Document.TLog(io.module.ID, p.cmdName+" not supported");
-							modbusStartRegAddr=5;
+							fnCode=5;
 							if(io.module.ID=="7088" || io.module.ID.IndexOf("2026") >= 0 ) {
-								modbusStartRegAddr=5;
+								fnCode=5;
 								if( Flag == 1 )
-									p.cmd = string.Format("{0:X2} {1:X2} 01 15 FF 00", io.netAddress, modbusStartRegAddr);
+									p.cmd = string.Format("{0:X2} {1:X2} 01 15 FF 00", io.netAddress, fnCode);
 								else
-									p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 00", io.netAddress, modbusStartRegAddr);
+									p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 00", io.netAddress, fnCode);
 							} else if (io.module.ID == "7024U" || io.module.ID == "LC103" || io.module.ID == "7026" || io.module.ID == "7002") {
-								modbusStartRegAddr = 5;
+								fnCode = 5;
 								if (Flag == 1)
-									p.cmd = string.Format("{0:X2} {1:X2} 01 08 FF 00", io.netAddress, modbusStartRegAddr);
+									p.cmd = string.Format("{0:X2} {1:X2} 01 08 FF 00", io.netAddress, fnCode);
 								else
-									p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 00", io.netAddress, modbusStartRegAddr);
+									p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 00", io.netAddress, fnCode);
 							} else {
 								if( io.module.aiCh > 0 || io.module.aoCh > 0) {
 									p.cmd = string.Format("{0:X2} 46 2A {1}", io.netAddress, Flag); //REV_DI
@@ -779,7 +779,7 @@ namespace LANNOTRA
 								p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
 							}
 						} else {
-							if( modbusStartRegAddr== 70 ) {
+							if( fnCode== 70 ) {
 								if( io.module.aiCh > 0 || io.module.aoCh > 0) {
 									p.cmd = string.Format("{0:X2} 46 2A {1}", io.netAddress, Flag); //REV_DI
 								} else {
@@ -826,14 +826,14 @@ namespace LANNOTRA
 				}
 				p.cmd = linestr;
 				if( (io.slotLocate>=0 || io.isOffline) && !io.module.remote8K ) {
-					int len=-1;
-					recstr = OffLineIO.GetCmd(io.slotLocate,"DIO_CONFIG",ref len);
-					if (recstr == string.Empty || len < 0)
+					int index=-1;
+					recstr = OffLineIO.GetCmd(io.slotLocate,"DIO_CONFIG",ref index);
+					if (recstr == string.Empty || index < 0)
 						errorCode = 15;
 					else {
-						var cmdHead=Convert.ToChar(Convert.ToByte(recstr.Substring(recstr.Length-3,2),16)).ToString();
+						var replyHead=Convert.ToChar(Convert.ToByte(recstr.Substring(recstr.Length-3,2),16)).ToString();
 						var readstr = recstr.Substring(3,2);
-						recstr = string.Format("{0}{1:X2}{2}",cmdHead,io.netAddress,readstr);
+						recstr = string.Format("{0}{1:X2}{2}",replyHead,io.netAddress,readstr);
 						errorCode = 0;
 					}
 				}
@@ -853,10 +853,10 @@ namespace LANNOTRA
 					Protocol.toBinary((ushort)Flag, 8, io.module.dioConfig);                
 					if (io.slotLocate >= 0 && !io.module.remote8K)
 					{
-						int len = -1;
-						string offlineStr = OffLineIO.GetCmd(io.slotLocate, "DIO_CONFIG", ref len);
+						int index = -1;
+						string offlineStr = OffLineIO.GetCmd(io.slotLocate, "DIO_CONFIG", ref index);
 						offlineStr = "7ED" + recstr.Substring(3) + "21F";
-						OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref len, "DIO_CONFIG", offlineStr);
+						OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "DIO_CONFIG", offlineStr);
 					}
 				}
 			}
@@ -878,10 +878,10 @@ namespace LANNOTRA
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort addSt=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
 					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref addSt, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
 						if (dimCh == 0)
@@ -910,15 +910,15 @@ namespace LANNOTRA
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort addSt=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
 					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref addSt, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
 						byte[] modbusValue = new byte[1];
 						short modbusLen = 1;
-						errorCode = ModFun.modReadCoils(io, ref p, addSt, regAddr, modbusLen, 1, modbusValue);
+						errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 						if (errorCode == 0)
 						{
 							dimCh = modbusValue[0];
@@ -944,10 +944,10 @@ namespace LANNOTRA
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort addSt=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
 					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref addSt, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
 						if (type == 0)
@@ -975,15 +975,15 @@ namespace LANNOTRA
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort addSt=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
 					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref addSt, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");					
 					} else {
 						byte[] modbusValue = new byte[1];
 						short modbusLen = 1;
-						errorCode = ModFun.modReadCoils(io, ref p, addSt, regAddr, modbusLen, 1, modbusValue);
+						errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 						if (errorCode == 0)
 						{
 							type = modbusValue[0];
@@ -1030,10 +1030,10 @@ namespace LANNOTRA
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort modbusStartRegAddr=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
 					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref modbusStartRegAddr, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
 						errorCode=ModFun.modWriteInt(io, ref p, regAddr, (short)(range & 0xFF));
