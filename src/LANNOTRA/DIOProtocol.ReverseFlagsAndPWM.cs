@@ -25,14 +25,14 @@ namespace LANNOTRA {
                     break;
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
                         ushort  rangeVal = 0;
-                        err = ModFun.modReadInt(io, ref p, 3, (ushort)shortAddr, ref rangeVal);
+                        err = ModFun.modReadInt(io, ref p, 3, (ushort)regAddr, ref rangeVal);
                         range = (short)rangeVal;
                     }
                     break;
@@ -53,13 +53,13 @@ namespace LANNOTRA {
                     break;
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
-                        err = ModFun.modWriteInt(io, ref p, shortAddr, offtime);
+                        err = ModFun.modWriteInt(io, ref p, regAddr, offtime);
                     }
                     break;
             }//switch
@@ -78,15 +78,15 @@ namespace LANNOTRA {
                     break;
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
-                        ushort boardInfo = 0;
-                        err = ModFun.modReadInt(io, ref p, 3, (ushort)shortAddr, ref boardInfo);
-                        offtime = (short)boardInfo;
+                        ushort offtimeVal = 0;
+                        err = ModFun.modReadInt(io, ref p, 3, (ushort)regAddr, ref offtimeVal);
+                        offtime = (short)offtimeVal;
                     }
                     break;
             }//switch
@@ -105,13 +105,13 @@ namespace LANNOTRA {
                     break;
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
-                        err = ModFun.modWriteInt(io, ref p, shortAddr, voltage);
+                        err = ModFun.modWriteInt(io, ref p, regAddr, voltage);
                     }
                     break;
             }//switch
@@ -131,15 +131,15 @@ namespace LANNOTRA {
                     break;
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
-                        ushort boardInfo = 0;
-                        err = ModFun.modReadInt(io, ref p, 3, (ushort)shortAddr, ref boardInfo);
-                        voltage = (short)boardInfo;
+                        ushort voltageVal = 0;
+                        err = ModFun.modReadInt(io, ref p, 3, (ushort)regAddr, ref voltageVal);
+                        voltage = (short)voltageVal;
                     }
                     break;
             }//switch
@@ -157,28 +157,28 @@ namespace LANNOTRA {
         /// <returns></returns>
         public static short GetDIReverseFlag(CIO io, ref CmdDebug p, ref short DIFlag) {
             short err = Err.OK;//Get DCON/MODBUS error code
-            short aiNum = 0;//Get responseTime
-            short ret = 0;
+            short responseTime = 0;//Get responseTime
+            short recLen = 0;
 
             p.cmdType = 10;
             p.cmdName = "DI_REVERSE";
 
             if (io.useProtocol < Protocol_Idx.MODBUS_RTU) {
-                err = GetDIOConfig(io, ref p, ref ret);
+                err = GetDIOConfig(io, ref p, ref recLen);
                 DIFlag = io.module.dioConfig[Var.dioChIndex_DI_Reverse];
             } else {
-                ushort longAddr = 0;
-                ushort shortAddr = 0;
+                ushort fnCode = 0;
+                ushort regAddr = 0;
                 string properties = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    longAddr = 1;
+                    fnCode = 1;
                     if (io.module.ID == "7088" || io.module.ID.IndexOf("2026") >= 0) {
-                        longAddr = 1;
-                        p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 01", io.netAddress, longAddr);
+                        fnCode = 1;
+                        p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 01", io.netAddress, fnCode);
                     } else if (io.module.ID == "7024U" || io.module.ID == "LC103" || io.module.ID == "7026" || io.module.ID == "7002") {
-                        longAddr = 1;
-                        p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 01", io.netAddress, longAddr);
+                        fnCode = 1;
+                        p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 01", io.netAddress, fnCode);
                     }else{
                         if (io.module.aiCh > 0) {
                             p.cmd = string.Format("{0:X2} 46 29", io.netAddress);
@@ -188,18 +188,18 @@ namespace LANNOTRA {
                     }
                     byte[] sendData = Protocol.ModbusStrToByte(p.cmd);
                     byte[] recData = new byte[Var.commandSzieMax];
-                    err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref ret, recData, ref aiNum);
+                    err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                     if (err == Err.OK) {
                         DIFlag = recData[3];
-                        p.responseTime = aiNum;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                         err = Err.OK;
                     } else {
-                        p.responseTime = aiNum;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                     }
                 } else {
-                    if (longAddr == 70) {
+                    if (fnCode == 70) {
                         if (io.module.aiCh > 0) {
                             p.cmd = string.Format("{0:X2} 46 29", io.netAddress);
                         } else {
@@ -207,20 +207,20 @@ namespace LANNOTRA {
                         }
                         byte[] sendData = Protocol.ModbusStrToByte(p.cmd);
                         byte[] recData = new byte[Var.commandSzieMax];
-                        err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref ret, recData, ref aiNum);
+                        err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                         if (err == Err.OK) {
                             DIFlag = recData[3];
-                            p.responseTime = aiNum;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                             err = Err.OK;
                         } else {
-                            p.responseTime = aiNum;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                         }
                     } else {
                         byte[] diReverseFlag = new byte[1];
                         short num = 1;
-                        err = ModFun.modReadCoils(io, ref p, longAddr, (ushort)shortAddr, (short)num, 1, diReverseFlag);
+                        err = ModFun.modReadCoils(io, ref p, fnCode, (ushort)regAddr, (short)num, 1, diReverseFlag);
                         if (err == Err.OK) {
                             DIFlag = diReverseFlag[0];
                         }
@@ -255,16 +255,16 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
                     p.cmdType = 11;
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         return err;
                     }
                     if(Flag == 1)
-                        err = ModFun.modWriteSingleCoil(io, ref p, (ushort)shortAddr, true);
+                        err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, true);
                     else
-                        err = ModFun.modWriteSingleCoil(io, ref p, (ushort)shortAddr, false);
+                        err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, false);
                     break;
                 default:
                     err = Err.UN_EXIST_CMD;
@@ -275,7 +275,7 @@ namespace LANNOTRA {
         }
         public static short GetDOReverseFlag(CIO io, ref CmdDebug p, ref short DOFlag) {
             short err = Err.OK;//Get DCON/MODBUS error code
-            short aiNum = 0;//Get responseTime
+            short responseTime = 0;//Get responseTime
             short ret = 0;
 
             p.cmdType = 10;
@@ -284,15 +284,15 @@ namespace LANNOTRA {
             if (io.useProtocol < Protocol_Idx.MODBUS_RTU) {
                 return Err.UN_EXIST_CMD;
             } else {
-                ushort longAddr = 0;
-                ushort shortAddr = 0;
+                ushort fnCode = 0;
+                ushort regAddr = 0;
                 string properties = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                 } else {
                     byte[] doReverseFlag = new byte[1];
                     short num = 1;
-                    err = ModFun.modReadCoils(io, ref p, longAddr, (ushort)shortAddr, (short)num, 1, doReverseFlag);
+                    err = ModFun.modReadCoils(io, ref p, fnCode, (ushort)regAddr, (short)num, 1, doReverseFlag);
                     if (err == Err.OK) {
                         DOFlag = doReverseFlag[0];
                     }
@@ -327,16 +327,16 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
                     p.cmdType = 11;
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
                         if (enVal == Var.dioCfg_DI_ScarpQuadCntEn0)
-                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)shortAddr, true);
+                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, true);
                         else if ((enVal & Var.dioCfg_DI_ScarpQuadCntEn1) == 0)
-                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)shortAddr, false);
+                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, false);
                         else
                             err = Err.DIO_ENABLE_DI_16BIT_OVERFLOW;
                     }
@@ -351,30 +351,30 @@ namespace LANNOTRA {
             return err;
         }
         public static short Get32BitEnVal(CIO io, ref CmdDebug p, ref short enVal) {
-            short err = Err.OK;//Get DCON/MODBUS error code
+            short dioFlag = 0;
             short ret = 0;
-            short aiNum = 0;
+            short responseTime = 0;
 
             p.cmdType = 10;
             p.cmdName = "32BIT_DICNT";
 
             if (io.useProtocol < Protocol_Idx.MODBUS_RTU) {
-                ret = GetDIOConfig(io, ref p, ref err);
+                ret = GetDIOConfig(io, ref p, ref dioFlag);
                 if (ret == Err.OK)
                     enVal = io.module.dioConfig[Var.dioIndex_DIScarpQuadCntEn];
                 else enVal = 0;
             } else {
-                ushort longAddr = 0;
-                ushort shortAddr = 0;
+                ushort fnCode = 0;
+                ushort regAddr = 0;
                 string properties = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref longAddr, ref shortAddr)) {
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                 } else {
-                    byte[] max = new byte[1];
+                    byte[] coilValue = new byte[1];
                     short num = 1;
-                    ret = ModFun.modReadCoils(io, ref p, longAddr, (ushort)shortAddr, (short)num, 1, max);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, (ushort)regAddr, (short)num, 1, coilValue);
                     if (ret == Err.OK) {
-                        enVal = max[0];
+                        enVal = coilValue[0];
                         io.module.dioConfig[Var.dioIndex_DIScarpQuadCntEn] = (byte)enVal;
                     }
                 }
@@ -383,9 +383,9 @@ namespace LANNOTRA {
             return ret;
         }
         public static short HostOK(CIO io, ref CmdDebug p){
-            short err = Err.OK;//Get DCON/MODBUS error code
+            short recLen = 0;
             short ret = 0;
-            short aiNum = 0;
+            short responseTime = 0;
             p.cmdType = 0xFF;
             p.cmdName = "HOST_OK";
             if (io.useProtocol < Protocol_Idx.MODBUS_RTU) {
@@ -395,8 +395,8 @@ namespace LANNOTRA {
                 p.cmd = cmd;
                 io.delayTime = 20;
                 ret = IOAPI.doDCONCmd(io, p
-                , ref err, cmd
-                , ref rec, ref aiNum);
+                , ref recLen, cmd
+                , ref rec, ref responseTime);
 
             } else {
                 ret = Protocol.GetModuleName(io, ref p.rec);
@@ -421,8 +421,8 @@ namespace LANNOTRA {
         
         public static short SetPWMDuty(CIO io, ref CmdDebug p, short chIndex, float duty) {
             short err = Err.OK;//Get DCON/MODBUS error code
-            short ret = 0;
-            short aiNum = 0;
+            short recLen = 0;
+            short responseTime = 0;
             p.cmdType = 11;
             p.cmdName = Var.CHStr(chIndex) + "PWM_DUTY";
             switch (io.useProtocol) {
@@ -437,14 +437,14 @@ namespace LANNOTRA {
                     }
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K) {
-                        int oldTimeout = -1;
+                        int index = -1;
                         string cmd_new = string.Empty;
                         string key = string.Empty;
                         cmd_new = cmd;
                         cmd_new = cmd_new.Substring(3);
                         key = string.Format("CH{0}_PWM_DUTY", chIndex);
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref oldTimeout, string.Format("{0:X2}", Convert.ToByte(cmd[0])), key, cmd_new);
-                        if (oldTimeout < 0)
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), key, cmd_new);
+                        if (index < 0)
                             err = Err.OFFLINE_CMD_NOT_READY;
                         else
                             err = Err.OK;
@@ -454,11 +454,11 @@ namespace LANNOTRA {
    
                     if (!io.isOffline) {
                         err = IOAPI.doDCONCmd(io, p
-                        , ref ret, p.cmd
-                        , ref rec, ref aiNum);
+                        , ref recLen, p.cmd
+                        , ref rec, ref responseTime);
                     }                   
                     if (err == Err.OK) {
-                        p.responseTime = aiNum;
+                        p.responseTime = responseTime;
                         p.rec = rec;
                         if (rec[0] != Var.D_CorrectHead) {
                             err = Err.DIO_DUTY_RET_ERROR;
@@ -467,27 +467,27 @@ namespace LANNOTRA {
                     break;
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        longAddr = 6;
-                        p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} {3:X2} {4:X2}", io.netAddress, longAddr, 0xC0 + chIndex, (int)(duty * 10 / 256), (int)(duty * 10) % 256);
+                        fnCode = 6;
+                        p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, 0xC0 + chIndex, (int)(duty * 10 / 256), (int)(duty * 10) % 256);
                         byte[] sendData = Protocol.ModbusStrToByte(p.cmd);
                         byte[] recData = new byte[Var.commandSzieMax];
-                        err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref ret, recData, ref aiNum);
+                        err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                         if (err == Err.OK) {
-                            p.responseTime = aiNum;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                             err = Err.OK;
                         } else {
-                            p.responseTime = aiNum;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                         }
 
                     } else {
-                        err = ModFun.modWriteInt(io, ref p, shortAddr, (short)(duty * 10));
+                        err = ModFun.modWriteInt(io, ref p, regAddr, (short)(duty * 10));
                     }
                     break;
                 default:
@@ -500,8 +500,8 @@ namespace LANNOTRA {
         
         public static short GetPWMDuty(CIO io, ref CmdDebug p, short chIndex, ref float duty) {
             short err = Err.OK;//Get DCON/MODBUS error code
-            short ret = 0;
-            short aiNum = 0;
+            short recLen = 0;
+            short responseTime = 0;
             p.cmdType = 10;
             p.cmdName = Var.CHStr(chIndex) + "PWM_DUTY";
             if (io.useProtocol < Protocol_Idx.MODBUS_RTU) {
@@ -514,18 +514,18 @@ namespace LANNOTRA {
                 }
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K) {
-                    int oldTimeout = -1;
+                    int index = -1;
                     string cmd_new = string.Empty;
-                    string subCmd_old = string.Empty;
+                    string replyHead = string.Empty;
                     string key = string.Empty;
                     key = string.Format("CH{0}_PWM_DUTY", chIndex);
-                    cmd_new = OffLineIO.GetCmd(io.slotLocate, key, ref oldTimeout);
-                    if (cmd_new == string.Empty || oldTimeout < 0)
+                    cmd_new = OffLineIO.GetCmd(io.slotLocate, key, ref index);
+                    if (cmd_new == string.Empty || index < 0)
                         err = Err.OFFLINE_CMD_NOT_READY;
                     else {
-                        subCmd_old = Convert.ToChar(Convert.ToByte(cmd_new.Substring(cmd_new.Length - 3, 2), 16)).ToString();
+                        replyHead = Convert.ToChar(Convert.ToByte(cmd_new.Substring(cmd_new.Length - 3, 2), 16)).ToString();
                         cmd_new = cmd_new.Substring(5, 4);
-                        rec = string.Format("{0}{1:X2}{2}", subCmd_old, io.netAddress, cmd_new);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, cmd_new);
                         err = Err.OK;
                     }// end if
                 }
@@ -533,26 +533,26 @@ namespace LANNOTRA {
 
                 if (!io.isOffline) {
                     err = IOAPI.doDCONCmd(io, p
-                    , ref ret, p.cmd
-                    , ref rec, ref aiNum);
+                    , ref recLen, p.cmd
+                    , ref rec, ref responseTime);
                 }                   
                 if (err == Err.OK) {
-                    p.responseTime = aiNum;
+                    p.responseTime = responseTime;
                     p.rec = rec;
                     if (rec[0] == Var.D_CorrectHead) {
                         duty = Convert.ToSingle(rec.Substring(3, 4), Var.provider);
                         if (io.slotLocate >= 0 && !io.module.remote8K) {
                             
-                            int oldTimeout = -1;
+                            int index = -1;
                             string cmd_new = string.Empty;
                             string rec_new = string.Empty;
-                            string subCmd_old = string.Empty;
+                            string replyHead = string.Empty;
                             string key = string.Empty;
                             key = string.Format("CH{0}_PWM_DUTY", chIndex);
-                            cmd_new=OffLineIO.GetCmd(io.slotLocate,key,ref oldTimeout);
+                            cmd_new=OffLineIO.GetCmd(io.slotLocate,key,ref index);
                             rec_new = rec.Substring(3);
                             cmd_new = "24C" + chIndex.ToString() + "D" + rec_new + "21F";
-                            rec_new=OffLineIO.UpdateCmd(io,io.netAddress,io.slotLocate,ref oldTimeout,key,cmd_new);
+                            rec_new=OffLineIO.UpdateCmd(io,io.netAddress,io.slotLocate,ref index,key,cmd_new);
 
                         }
                         err = Err.OK;
@@ -561,29 +561,29 @@ namespace LANNOTRA {
                     
                 }// end if                    
             } else {
-                ushort longAddr = 0;
-                ushort shortAddr = 0;
+                ushort fnCode = 0;
+                ushort regAddr = 0;
                 string properties = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref longAddr, ref shortAddr)) {
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    longAddr = 3;
-                    p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} 00 01", io.netAddress, longAddr, 0xC0 + chIndex);
+                    fnCode = 3;
+                    p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} 00 01", io.netAddress, fnCode, 0xC0 + chIndex);
                     byte[] sendData = Protocol.ModbusStrToByte(p.cmd);
                     byte[] recData = new byte[Var.commandSzieMax];
-                    err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref ret, recData, ref aiNum);
+                    err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                     if (err == Err.OK) {
                         duty = (recData[3] * 256 + recData[4]) / 10.0f;
-                        p.responseTime = aiNum;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                         err = Err.OK;
                     } else {
-                        p.responseTime = aiNum;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                     }
 
                 } else {
                     ushort dutyVal = 0;
-                    err = ModFun.modReadInt(io, ref p, longAddr, (ushort)shortAddr, ref dutyVal);
+                    err = ModFun.modReadInt(io, ref p, fnCode, (ushort)regAddr, ref dutyVal);
                     if (err == Err.OK) {
                         duty = (short)dutyVal / 10.0f;
                     }
@@ -595,8 +595,8 @@ namespace LANNOTRA {
 
         public static short SetPWMFrequency(CIO io, ref CmdDebug p, short chIndex, uint freq) {
             short err = Err.OK;//Get DCON/MODBUS error code
-            short ret = 0;
-            short aiNum = 0;
+            short recLen = 0;
+            short responseTime = 0;
             p.cmdType = 11;
             p.cmdName = Var.CHStr(chIndex) + "PWM_FREQ";
             switch (io.useProtocol) {
@@ -611,14 +611,14 @@ namespace LANNOTRA {
                     }
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K) {
-                        int oldTimeout = -1;
+                        int index = -1;
                         string cmd_new = string.Empty;
                         string key = string.Empty;
                         cmd_new = cmd;
                         cmd_new = cmd_new.Substring(3);
                         key = string.Format("CH{0}_PWM_FREQUENCY", chIndex);
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref oldTimeout, string.Format("{0:X2}", Convert.ToByte(cmd[0])), key, cmd_new);
-                        if (oldTimeout < 0)
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), key, cmd_new);
+                        if (index < 0)
                             err = Err.OFFLINE_CMD_NOT_READY;
                         else
                             err = Err.OK;
@@ -628,11 +628,11 @@ namespace LANNOTRA {
                     
                     if (!io.isOffline) {
                         err = IOAPI.doDCONCmd(io, p
-                        , ref ret, p.cmd
-                        , ref rec, ref aiNum);
+                        , ref recLen, p.cmd
+                        , ref rec, ref responseTime);
                     }
                     if (err == Err.OK) {
-                        p.responseTime = aiNum;
+                        p.responseTime = responseTime;
                         p.rec = rec;
                         if (rec[0] != Var.D_CorrectHead) {
                             err = Err.DIO_DUTY_RET_ERROR;
@@ -641,36 +641,36 @@ namespace LANNOTRA {
                     break;
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        longAddr = 16;
+                        fnCode = 16;
 
                         ushort HiWord = (ushort)(freq / 65536);
                         ushort LoWord = (ushort)(freq % 65536);
 
                         p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} 00 02 04 {3:X2} {4:X2} {5:X2} {6:X2}"
-                        , io.netAddress, longAddr
+                        , io.netAddress, fnCode
                         , 0xe0 + chIndex * 2
                         , LoWord / 256, LoWord % 256
                         , HiWord / 256, HiWord % 256
                         );
                         byte[] sendData = Protocol.ModbusStrToByte(p.cmd);
                         byte[] recData = new byte[Var.commandSzieMax];
-                        err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref ret, recData, ref aiNum);
+                        err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                         if (err == Err.OK) {
-                            p.responseTime = aiNum;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                             err = Err.OK;
                         } else {
-                            p.responseTime = aiNum;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                         }
 
                     } else {
-                        err = ModFun.modWriteLong(io, ref p, (ushort)shortAddr, freq, false);
+                        err = ModFun.modWriteLong(io, ref p, (ushort)regAddr, freq, false);
                     }
                     break;
                 default:
@@ -682,8 +682,8 @@ namespace LANNOTRA {
         }
         public static short GetPWMFrequency(CIO io, ref CmdDebug p, short chIndex, ref uint freq) {
             short err = Err.OK;//Get DCON/MODBUS error code
-            short ret = 0;
-            short aiNum = 0;
+            short recLen = 0;
+            short responseTime = 0;
             p.cmdType = 10;
             p.cmdName = Var.CHStr(chIndex) + "PWM_FREQ";
             if (io.useProtocol < Protocol_Idx.MODBUS_RTU) {
@@ -696,18 +696,18 @@ namespace LANNOTRA {
                 }
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K) {
-                    int oldTimeout = -1;
+                    int index = -1;
                     string cmd_new = string.Empty;
-                    string subCmd_old = string.Empty;
+                    string replyHead = string.Empty;
                     string key = string.Empty;
                     key = string.Format("CH{0}_PWM_FREQUENCY", chIndex);
-                    cmd_new = OffLineIO.GetCmd(io.slotLocate, key, ref oldTimeout);
-                    if (cmd_new == string.Empty || oldTimeout < 0)
+                    cmd_new = OffLineIO.GetCmd(io.slotLocate, key, ref index);
+                    if (cmd_new == string.Empty || index < 0)
                         err = Err.OFFLINE_CMD_NOT_READY;
                     else {
-                        subCmd_old = Convert.ToChar(Convert.ToByte(cmd_new.Substring(cmd_new.Length - 3, 2), 16)).ToString();
+                        replyHead = Convert.ToChar(Convert.ToByte(cmd_new.Substring(cmd_new.Length - 3, 2), 16)).ToString();
                         cmd_new = cmd_new.Substring(5, 6);
-                        rec = string.Format("{0}{1:X2}{2}", subCmd_old, io.netAddress, cmd_new);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, cmd_new);
                         err = Err.OK;
                     }
                 }
@@ -715,26 +715,26 @@ namespace LANNOTRA {
                 
                 if (!io.isOffline) {
                     err = IOAPI.doDCONCmd(io, p
-                    , ref ret, p.cmd
-                    , ref rec, ref aiNum);
+                    , ref recLen, p.cmd
+                    , ref rec, ref responseTime);
                 }
                 if (err == Err.OK) {
-                    p.responseTime = aiNum;
+                    p.responseTime = responseTime;
                     p.rec = rec;
                     if (rec[0] == Var.D_CorrectHead) {
                         freq = Convert.ToUInt32(rec.Substring(3, 6));
                         if (io.slotLocate >= 0 && !io.module.remote8K) {
 
-                            int oldTimeout = -1;
+                            int index = -1;
                             string cmd_new = string.Empty;
                             string rec_new = string.Empty;
-                            string subCmd_old = string.Empty;
+                            string replyHead = string.Empty;
                             string key = string.Empty;
                             key = string.Format("CH{0}_PWM_FREQUENCY", chIndex);
-                            cmd_new = OffLineIO.GetCmd(io.slotLocate, key, ref oldTimeout);
+                            cmd_new = OffLineIO.GetCmd(io.slotLocate, key, ref index);
                             rec_new = rec.Substring(3);
                             cmd_new = "24C" + chIndex.ToString() + "F"+ rec_new + "21F";
-                            rec_new = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref oldTimeout, key, cmd_new);
+                            rec_new = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, key, cmd_new);
 
                         }
                         err = Err.OK;
@@ -743,31 +743,31 @@ namespace LANNOTRA {
 
                 }
             } else {
-                ushort longAddr = 0;
-                ushort shortAddr = 0;
+                ushort fnCode = 0;
+                ushort regAddr = 0;
                 string properties = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref longAddr, ref shortAddr)) {
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    longAddr = 3;
+                    fnCode = 3;
                     p.cmd = string.Format("{0:X2} {1:X2} 02 {2:X2} 00 02"
-                        , io.netAddress, longAddr
+                        , io.netAddress, fnCode
                         , 0xe0 + chIndex * 2
                     );
                     byte[] sendData = Protocol.ModbusStrToByte(p.cmd);
                     byte[] recData = new byte[Var.commandSzieMax];
-                    err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref ret, recData, ref aiNum);
+                    err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                     if (err == Err.OK) {
                         freq = (uint)recData[3] * 256 + recData[4] + (uint)recData[5] * 16777216 + (uint)recData[6] * 65536;
-                        p.responseTime = aiNum;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                         err = Err.OK;
                     } else {
-                        p.responseTime = aiNum;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                     }
                 } else {
                     uint freqVal = 0;
-                    err = ModFun.modReadLong(io, ref p, (ushort)longAddr, (ushort)shortAddr, ref freqVal, false);
+                    err = ModFun.modReadLong(io, ref p, (ushort)fnCode, (ushort)regAddr, ref freqVal, false);
                     if (err == Err.OK) {
                         freq = freqVal;
                     }
@@ -778,8 +778,8 @@ namespace LANNOTRA {
         }
         public static short SetPWMContinueMode(CIO io, ref CmdDebug p, short chIndex, short mode) {
             short err = Err.OK;//Get DCON/MODBUS error code
-            short ret = 0;
-            short aiNum = 0;
+            short recLen = 0;
+            short responseTime = 0;
             p.cmdType = 11;
             p.cmdName = Var.CHStr(chIndex) + "PWM_PULSE_MODE";
             switch (io.useProtocol) {
@@ -794,14 +794,14 @@ namespace LANNOTRA {
                     }
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K) {
-                        int oldTimeout = -1;
+                        int index = -1;
                         string cmd_new = string.Empty;
                         string key = string.Empty;
                         cmd_new = cmd;
                         cmd_new = cmd_new.Substring(3);
                         key = string.Format("CH{0}_PWM_PULSEMODE",chIndex);
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref oldTimeout, string.Format("{0:X2}", Convert.ToByte(cmd[0])), key, cmd_new);
-                        if (oldTimeout < 0)
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), key, cmd_new);
+                        if (index < 0)
                             err = Err.OFFLINE_CMD_NOT_READY;
                         else
                             err = Err.OK;
@@ -811,11 +811,11 @@ namespace LANNOTRA {
                     
                     if (!io.isOffline) {
                         err = IOAPI.doDCONCmd(io, p
-                        , ref ret, p.cmd
-                        , ref rec, ref aiNum);
+                        , ref recLen, p.cmd
+                        , ref rec, ref responseTime);
                     }
                     if (err == Err.OK) {
-                        p.responseTime = aiNum;
+                        p.responseTime = responseTime;
                         p.rec = rec;
                         if (rec[0] != Var.D_CorrectHead) {
                             err = Err.DIO_DUTY_RET_ERROR;
@@ -824,32 +824,32 @@ namespace LANNOTRA {
                     break;
                 case Protocol_Idx.MODBUS_RTU:
                 case Protocol_Idx.MODBUS_TCP:
-                    ushort longAddr = 0;
-                    ushort shortAddr = 0;
+                    ushort fnCode = 0;
+                    ushort regAddr = 0;
                     string properties = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref longAddr, ref shortAddr)) {
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        longAddr = 5;
+                        fnCode = 5;
                         if (mode == 1)
-                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, longAddr, 0x60 + chIndex);
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, fnCode, 0x60 + chIndex);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, longAddr, 0x60 + chIndex);
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, fnCode, 0x60 + chIndex);
                         byte[] sendData = Protocol.ModbusStrToByte(p.cmd);
                         byte[] recData = new byte[Var.commandSzieMax];
-                        err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref ret, recData, ref aiNum);
+                        err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                         if (err == Err.OK) {
-                            p.responseTime = aiNum;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                             err = Err.OK;
                         } else {
-                            p.responseTime = aiNum;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)ret);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
                         }
                     } else {
                         if (mode == 1)
-                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)shortAddr, true);
+                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, true);
                         else
-                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)shortAddr, false);
+                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, false);
                     }
                     break;
                 default:
