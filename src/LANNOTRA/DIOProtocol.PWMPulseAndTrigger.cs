@@ -13,44 +13,44 @@ namespace LANNOTRA
             p.cmdType = 10;
             p.cmdName = Var.CHStr(chIndex) + "PWM_PULSE_MODE";
 
-            string strPassword, rec;
+            string cmdStr, rec;
 
 
             if (io.useProtocol < EnumProtocol.Modbus)
             {
-                strPassword = string.Empty;
+                cmdStr = string.Empty;
                 rec = string.Empty;
 
                 //命令格式
                 if (io.module.moduleType == EnumIoType.Remote8K)
                 {//远程8K没有#CmdPassword,
-                    strPassword = string.Format("${0:X2}C{1:X1}M", io.netAddress, chIndex);
+                    cmdStr = string.Format("${0:X2}C{1:X1}M", io.netAddress, chIndex);
                 }
                 else
                 {
-                    strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}M", io.netAddress, io.slotLocate, chIndex);
+                    cmdStr = string.Format("${0:X2}S{1:X1}C{2:X1}M", io.netAddress, io.slotLocate, chIndex);
                 }
 
-                p.cmd = strPassword;
+                p.cmd = cmdStr;
 
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int outVLen = -1;
+                    int index = -1;
 
                     string varName = string.Empty;
                     varName = string.Format("CH{0}_PWM_PULSEMODE", chIndex);
-                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref index);
 
 
-                    if (memBuf == string.Empty || outVLen < 0)
+                    if (memBuf == string.Empty || index < 0)
                         err = RetCode.ErrNoReal;
                     else
                     {
                         
-                        string moduleAddr = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
-                        string memNo = memBuf.Substring(5, 1);
+                        string replyHead = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
+                        string valueStr = memBuf.Substring(5, 1);
 
-                        rec = string.Format("{0}{1:X2}{2}", moduleAddr, io.netAddress, memNo);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, valueStr);
 
                         err = RetCode.Ok;
                     }
@@ -80,16 +80,16 @@ namespace LANNOTRA
                        
                         if ((io.slotLocate >= 0 || io.isOffline) &&  !io.module.remote8K)
                         {
-                            int outVLen = -1;
+                            int index = -1;
                           
                             string varName = string.Empty;
                             varName = string.Format("CH{0}_PWM_PULSEMODE", chIndex);
-                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref index);
 
                            
-                            string memNo = rec.Substring(3);
-                            memBuf = "24C" + ((chIndex).ToString() + "M" + memNo + "21F");
-                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outVLen, varName, memBuf);
+                            string valueStr = rec.Substring(3);
+                            memBuf = "24C" + ((chIndex).ToString() + "M" + valueStr + "21F");
+                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, varName, memBuf);
    
                         }
                         err = RetCode.Ok;
@@ -99,16 +99,16 @@ namespace LANNOTRA
             }
             else
             {
-                UInt16 coilAddr =0;
-                UInt16 coilLen = 0 ;
+                UInt16 fnCode =0;
+                UInt16 coilAddr = 0 ;
                 String strBuf = String.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    coilAddr = 0x0001;
+                    fnCode = 0x0001;
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 01", io.netAddress, coilAddr, chIndex + 96);
+                    p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 01", io.netAddress, fnCode, chIndex + 96);
 
                     byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                     byte[]readBuf = new byte[1024];
@@ -132,7 +132,7 @@ namespace LANNOTRA
                     byte[] readData = new byte[1];
                     Int16 count = 1;
 
-                    err = ModFun.modReadCoils(io, ref p, coilAddr, coilLen, count, 1, readData);
+                    err = ModFun.modReadCoils(io, ref p, fnCode, coilAddr, count, 1, readData);
 
 
                     if (err == RetCode.Ok)
@@ -154,45 +154,45 @@ namespace LANNOTRA
             p.cmdType = 11;
             p.cmdName = Var.CHStr(chIndex) + "PULSE_COUNT";
 
-            string strPassword, rec;
-            int outVLen = -1;
+            string cmdStr, rec;
+            int index = -1;
            
             switch (io.useProtocol)
             {
                 case EnumProtocol.OffLine :
                 case EnumProtocol.NoUseCmdPassword:
-                    strPassword = string.Empty;
+                    cmdStr = string.Empty;
                     rec = string.Empty;
 
                     //命令格式
                     if (io.module.moduleType == EnumIoType.Remote8K)
                     {//远程8K没有#CmdPassword,
-                        strPassword = string.Format("${0:X2}C{1:X1}P{2:X4}", io.netAddress, chIndex, cnt);
+                        cmdStr = string.Format("${0:X2}C{1:X1}P{2:X4}", io.netAddress, chIndex, cnt);
                     }
                     else
                     {
-                        strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}P{3:X4}", io.netAddress, io.slotLocate, chIndex, cnt);
+                        cmdStr = string.Format("${0:X2}S{1:X1}C{2:X1}P{3:X4}", io.netAddress, io.slotLocate, chIndex, cnt);
                     }
 
-                    p.cmd = strPassword;
+                    p.cmd = cmdStr;
 
                     
 
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
                     
-                        outVLen = -1;
+                        index = -1;
 
-                        string varName = string.Empty;
+                        string cmdParam = string.Empty;
 
-                        varName = p.cmd.Substring(3);
+                        cmdParam = p.cmd.Substring(3);
                         
 
-                          string varBufname = string.Empty;
-                        varBufname = string.Format("CH{0}_PWM_PULSECNT", chIndex);
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outVLen,string.Format("{0:X2}", Convert.ToByte(p.cmd[0])), varBufname, varName);
+                          string varName = string.Empty;
+                        varName = string.Format("CH{0}_PWM_PULSECNT", chIndex);
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,string.Format("{0:X2}", Convert.ToByte(p.cmd[0])), varName, cmdParam);
 
-                        if (outVLen < 0)
+                        if (index < 0)
                             err = RetCode.ErrNoReal;
                         else
                             err = RetCode.Ok;
@@ -225,17 +225,17 @@ namespace LANNOTRA
                 case EnumProtocol.Modbus:
                 case EnumProtocol.ModbusASCII:
 
+                    UInt16 fnCode = 0;
                     UInt16 regAddr = 0;
-                    UInt16 regLen = 0;
                     String strBuf = String.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref regAddr, ref regLen))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        regAddr = 0x0006;
+                        fnCode = 0x0006;
                         UInt16 byteHi = (UInt16)(cnt / 256);
                         UInt16 byteLo = (UInt16)(cnt % 256);
-                        p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} {3:X2} {4:X2}", io.netAddress, regAddr, 32 + chIndex, (UInt16)(cnt / 256), (UInt16)(cnt) % 256);
+                        p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, 32 + chIndex, (UInt16)(cnt / 256), (UInt16)(cnt) % 256);
 
                         byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                         byte[] readBuf = new byte[1024];
@@ -256,7 +256,7 @@ namespace LANNOTRA
                     }
                     else
                     {
-                         err = ModFun.modWriteInt(io, ref p, regLen, (Int16)cnt);
+                         err = ModFun.modWriteInt(io, ref p, regAddr, (Int16)cnt);
                         
                     }
                     break;
@@ -276,44 +276,44 @@ namespace LANNOTRA
             p.cmdType = 10;
             p.cmdName = Var.CHStr(chIndex) + "PULSE_COUNT";
 
-            string strPassword, rec;
+            string cmdStr, rec;
 
 
             if (io.useProtocol < EnumProtocol.Modbus)
             {
-                strPassword = string.Empty;
+                cmdStr = string.Empty;
                 rec = string.Empty;
 
                 //命令格式
                 if (io.module.moduleType == EnumIoType.Remote8K)
                 {//远程8K没有#CmdPassword,
-                    strPassword = string.Format("${0:X2}C{1:X1}P", io.netAddress, chIndex);
+                    cmdStr = string.Format("${0:X2}C{1:X1}P", io.netAddress, chIndex);
                 }
                 else
                 {
-                    strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}P", io.netAddress, io.slotLocate,chIndex);
+                    cmdStr = string.Format("${0:X2}S{1:X1}C{2:X1}P", io.netAddress, io.slotLocate,chIndex);
                 }
 
-                p.cmd = strPassword;
+                p.cmd = cmdStr;
 
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int outVLen = -1;
+                    int index = -1;
 
                     string varName = string.Empty;
                     varName = string.Format("CH{0}_PWM_PULSECNT", chIndex);
-                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref index);
 
 
-                    if (memBuf == string.Empty || outVLen < 0)
+                    if (memBuf == string.Empty || index < 0)
                         err = RetCode.ErrNoReal;
                     else
                     {
 
-                        string moduleAddr = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
-                        string memNo = memBuf.Substring(5, 4);
+                        string replyHead = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
+                        string valueStr = memBuf.Substring(5, 4);
 
-                        rec = string.Format("{0}{1:X2}{2}", moduleAddr, io.netAddress, memNo);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, valueStr);
 
                         err = RetCode.Ok;
                     }
@@ -345,15 +345,15 @@ namespace LANNOTRA
                         //因为地址段更改了，需更新实际内存
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int outVLen = -1;
+                            int index = -1;
 
                             string varName = string.Empty;
                             varName = string.Format("CH{0}_PWM_PULSECNT", chIndex);
-                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref index);
                            
-                            string memNo = rec.Substring(3);
-                            memBuf = "24C" + ((chIndex).ToString() + "P" + memNo + "21F");
-                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outVLen, varName, memBuf);
+                            string valueStr = rec.Substring(3);
+                            memBuf = "24C" + ((chIndex).ToString() + "P" + valueStr + "21F");
+                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, varName, memBuf);
     
                         }
                         err = RetCode.Ok;
@@ -362,16 +362,16 @@ namespace LANNOTRA
             }
             else
             {
+                UInt16 fnCode = 0;
                 UInt16 regAddr = 0;
-                UInt16 regLen = 0;
                 String strBuf = String.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref regAddr, ref regLen))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    regAddr = 0x0003;
+                    fnCode = 0x0003;
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 01", io.netAddress, regAddr, 32 + chIndex );
+                    p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 01", io.netAddress, fnCode, 32 + chIndex );
 
                     byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                     byte[] readBuf = new byte[1024];
@@ -393,7 +393,7 @@ namespace LANNOTRA
                 else
                 {
                     UInt16 readData = 0;
-                    err = ModFun.modReadInt(io, ref p, regAddr, regLen, ref readData);
+                    err = ModFun.modReadInt(io, ref p, fnCode, regAddr, ref readData);
 
                     if (err == RetCode.Ok)
                     {
@@ -414,39 +414,39 @@ namespace LANNOTRA
             p.cmdType = 11;
             p.cmdName = Var.CHStr(chIndex) + "DI_TRIGGER_CONFIG";
 
-            string strPassword, rec;
+            string cmdStr, rec;
 
             switch (io.useProtocol)
             {
                 case EnumProtocol.OffLine :
                 case EnumProtocol.NoUseCmdPassword:
-                    strPassword = string.Empty;
+                    cmdStr = string.Empty;
                     rec = string.Empty;
 
                     //命令格式
                     if (io.module.moduleType == EnumIoType.Remote8K)
                     {//远程8K没有#CmdPassword,
-                        strPassword = string.Format("${0:X2}C{1:X1}T{2:X1}", io.netAddress, chIndex, config);
+                        cmdStr = string.Format("${0:X2}C{1:X1}T{2:X1}", io.netAddress, chIndex, config);
                     }
                     else
                     {
-                        strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}T{3:X1}", io.netAddress, io.slotLocate, chIndex, config);
+                        cmdStr = string.Format("${0:X2}S{1:X1}C{2:X1}T{3:X1}", io.netAddress, io.slotLocate, chIndex, config);
                     }
 
-                    p.cmd = strPassword;
+                    p.cmd = cmdStr;
 
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int outVLen = -1;
+                        int index = -1;
                        
+                        string cmdParam = string.Empty;
+                        cmdParam = p.cmd.Substring(3);
+
                         string varName = string.Empty;
-                        varName = p.cmd.Substring(3);
+                        varName = string.Format("CH{0}_PWM_TRIGSTATE", chIndex);
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(p.cmd[0])), varName, cmdParam);
 
-                        string varBufname = string.Empty;
-                        varBufname = string.Format("CH{0}_PWM_TRIGSTATE", chIndex);
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outVLen, string.Format("{0:X2}", Convert.ToByte(p.cmd[0])), varBufname, varName);
-
-                        if (outVLen < 0)
+                        if (index < 0)
                             err = RetCode.ErrNoReal;
                         else
                             err = RetCode.Ok;
@@ -477,21 +477,21 @@ namespace LANNOTRA
                     break;
                 case EnumProtocol.Modbus:
                 case EnumProtocol.ModbusASCII:
+                    UInt16 fnCode = 0;
                     UInt16 coilAddr = 0;
-                    UInt16 coilLen = 0;
                     String strBuf = String.Empty;
 
                     p = new CmdDebug("");
                     p.cmdType = 11;
                     p.cmdName = Var.CHStr(chIndex) + "ENABLE_DI_TRIGGER";
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        coilAddr = 0x0005;
+                        fnCode = 0x0005;
                         if (config == 0)
-                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, coilAddr, chIndex + 128 );
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, fnCode, chIndex + 128 );
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, coilAddr, chIndex + 128);
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, fnCode, chIndex + 128);
 
                         byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                         byte[] readBuf = new byte[1024];
@@ -513,9 +513,9 @@ namespace LANNOTRA
                     else
                     {
                         if (config == 0)
-                            err = ModFun.modWriteSingleCoil(io, ref p, coilLen, false);
+                            err = ModFun.modWriteSingleCoil(io, ref p, coilAddr, false);
                         else
-                            err = ModFun.modWriteSingleCoil(io, ref p, coilLen, true);
+                            err = ModFun.modWriteSingleCoil(io, ref p, coilAddr, true);
                     }
 
                     p = new CmdDebug("");
@@ -523,14 +523,14 @@ namespace LANNOTRA
                     p.cmdName = Var.CHStr(chIndex) + "DI_TRIGGER_STATE";
                     if (config > 0 && err == RetCode.Ok)
                     {
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                             if (config == 2)
-                                p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, coilAddr, chIndex + 160);
+                                p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, fnCode, chIndex + 160);
                             else
-                                p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, coilAddr, chIndex + 160);
+                                p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, fnCode, chIndex + 160);
 
                             byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                             byte[] readBuf = new byte[1024];
@@ -552,9 +552,9 @@ namespace LANNOTRA
                         else
                         {
                             if (config == 2)
-                                err = ModFun.modWriteSingleCoil(io, ref p, coilLen, false);
+                                err = ModFun.modWriteSingleCoil(io, ref p, coilAddr, false);
                             else
-                                err = ModFun.modWriteSingleCoil(io, ref p, coilLen, true);
+                                err = ModFun.modWriteSingleCoil(io, ref p, coilAddr, true);
                         }
                     }
 
@@ -575,44 +575,44 @@ namespace LANNOTRA
             p.cmdType = 10;
             p.cmdName = Var.CHStr(chIndex) + "DI_TRIGGER_CONFIG";
 
-            string strPassword, rec;
+            string cmdStr, rec;
 
 
             if (io.useProtocol < EnumProtocol.Modbus)
             {
-                strPassword = string.Empty;
+                cmdStr = string.Empty;
                 rec = string.Empty;
 
                 //命令格式
                 if (io.module.moduleType == EnumIoType.Remote8K)
                 {
-                    strPassword = string.Format("${0:X2}C{1:X1}T", io.netAddress, chIndex);
+                    cmdStr = string.Format("${0:X2}C{1:X1}T", io.netAddress, chIndex);
                 }
                 else
                 {
-                    strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}T", io.netAddress, io.slotLocate, chIndex);
+                    cmdStr = string.Format("${0:X2}S{1:X1}C{2:X1}T", io.netAddress, io.slotLocate, chIndex);
                 }
 
-                p.cmd = strPassword;
+                p.cmd = cmdStr;
 
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int outVLen = -1;
+                    int index = -1;
 
                     string varName = string.Empty;
                     varName = string.Format("CH{0}_PWM_TRIGSTATE", chIndex);
-                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref index);
 
 
-                    if (memBuf == string.Empty || outVLen < 0)
+                    if (memBuf == string.Empty || index < 0)
                         err = RetCode.ErrNoReal;
                     else
                     {
 
-                        string moduleAddr = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
-                        string memNo = memBuf.Substring(5, 1);
+                        string replyHead = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
+                        string valueStr = memBuf.Substring(5, 1);
 
-                        rec = string.Format("{0}{1:X2}{2}", moduleAddr, io.netAddress, memNo);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, valueStr);
 
                         err = RetCode.Ok;
                     }
@@ -643,16 +643,16 @@ namespace LANNOTRA
                        
                         if ((io.slotLocate >= 0 || io.isOffline) &&  !io.module.remote8K)
                         {
-                            int outVLen = -1;
+                            int index = -1;
 
                             string varName = string.Empty;
                             varName = string.Format("CH{0}_PWM_TRIGSTATE", chIndex);
-                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref index);
 
 
-                            string memNo = rec.Substring(3);
-                            memBuf = "24C" + ((chIndex).ToString() + "T" + memNo + "21F");
-                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outVLen, varName, memBuf);
+                            string valueStr = rec.Substring(3);
+                            memBuf = "24C" + ((chIndex).ToString() + "T" + valueStr + "21F");
+                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, varName, memBuf);
     
                         }
 
@@ -662,19 +662,19 @@ namespace LANNOTRA
             }
             else
             {
+                UInt16 fnCode = 0;
                 UInt16 coilAddr = 0;
-                UInt16 coilLen = 0;
                 String strBuf = String.Empty;
 
                 p = new CmdDebug("");
                 p.cmdType = 10;
                 p.cmdName = Var.CHStr(chIndex) + "ENABLE_DI_TRIGGER";
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    coilAddr = 0x0001;
+                    fnCode = 0x0001;
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 03 80 00 08", io.netAddress, coilAddr );
+                    p.cmd = string.Format("{0:X2} {1:X2} 03 80 00 08", io.netAddress, fnCode );
 
                     byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                     byte[] readBuf = new byte[1024];
@@ -696,7 +696,7 @@ namespace LANNOTRA
                         err = RetCode.Ok;
                         if (config == 1)
                         {
-                            err = ModFun.modReadCoils(io, ref p, coilAddr, (UInt16)(0x3A0 + chIndex), 1, 1, buf);
+                            err = ModFun.modReadCoils(io, ref p, fnCode, (UInt16)(0x3A0 + chIndex), 1, 1, buf);
                             if (err == RetCode.Ok && buf[0] == 0)
                                 config = 2;
                         }
@@ -710,7 +710,7 @@ namespace LANNOTRA
                     byte trigger = 0;
                     byte state = 0;
 
-                    err = ModFun.modReadCoils(io, ref p, coilAddr, coilLen, count, 1, readData);
+                    err = ModFun.modReadCoils(io, ref p, fnCode, coilAddr, count, 1, readData);
 
 
 
@@ -722,10 +722,10 @@ namespace LANNOTRA
                            p = new CmdDebug("");
                           p.cmdType = 10;
                           p.cmdName = Var.CHStr(chIndex) + "DI_TRIGGER_STATE";
-                          ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen);
+                          ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr);
 
 
-                          err = ModFun.modReadCoils(io,ref p,coilAddr,coilLen,count,1,readData);
+                          err = ModFun.modReadCoils(io,ref p,fnCode,coilAddr,count,1,readData);
                           state = readData[0];
                           if (state == 1)
                               config = 1;
@@ -753,20 +753,20 @@ namespace LANNOTRA
             {               
                 case EnumProtocol.OffLine:
                 case EnumProtocol.NoUseCmdPassword:
-                    string strPassword= string.Empty;
+                    string cmdStr= string.Empty;
                     string rec= string.Empty;
                     
                     //命令格式
                     if (io.module.moduleType == EnumIoType.Remote8K)
                     {
-                        strPassword = string.Format("@{0:X2}DO{1:X2}", io.netAddress, enStatus);
+                        cmdStr = string.Format("@{0:X2}DO{1:X2}", io.netAddress, enStatus);
                     }
                     else
                     {
-                        strPassword = string.Format("@{0:X2}S{1}DO{2:X2}", io.netAddress, io.slotLocate, enStatus);
+                        cmdStr = string.Format("@{0:X2}S{1}DO{2:X2}", io.netAddress, io.slotLocate, enStatus);
                     }
 
-                    p.cmd = strPassword;
+                    p.cmd = cmdStr;
 
                     if (io.isOffline)
                     {
@@ -776,7 +776,7 @@ namespace LANNOTRA
                     else
                     {
                         //DCON指令被通讯协议收到
-                        err = IOAPI.doDCONCmd(io, p, ref outLen, strPassword, ref rec, ref responseTime);
+                        err = IOAPI.doDCONCmd(io, p, ref outLen, cmdStr, ref rec, ref responseTime);
 
                         if (err == RetCode.Ok)
                         {
@@ -800,17 +800,17 @@ namespace LANNOTRA
                 case EnumProtocol.Modbus:
                 case EnumProtocol.ModbusASCII:
 
+                    UInt16 fnCode = 0;
                     UInt16 regAddr = 0;
-                    UInt16 regLen = 0;
                     String strBuf = String.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref regAddr, ref regLen))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
                     {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
-                      regAddr = 0x000f;
+                      fnCode = 0x000f;
                     Int16 func = 0x0001;
 
-                     p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2} {3:X2} {4:X2}", io.netAddress, regAddr, io.module.pwmCh, func, enStatus & 0x00ff);
+                     p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, io.module.pwmCh, func, enStatus & 0x00ff);
 
                    byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                    byte[] readBuf = new byte[1024];
@@ -845,7 +845,7 @@ namespace LANNOTRA
                    writeData[0] = (byte)(enStatus);
                    Int16 count = io.module.pwmCh;
 
-                   err = ModFun.modWriteCoils(io, ref p, regLen, count, 1, writeData);
+                   err = ModFun.modWriteCoils(io, ref p, regAddr, count, 1, writeData);
                    if (err != RetCode.Ok)
                    {
 
@@ -884,36 +884,36 @@ namespace LANNOTRA
             p.cmdType = 11;
             p.cmdName = Var.CHStr(chIndex) + "SYNC_PWM";
 
-            string strPassword, rec;
+            string cmdStr, rec;
            
             switch (io.useProtocol)
             {   
                 case EnumProtocol.OffLine :
                 case EnumProtocol.NoUseCmdPassword:
-                    strPassword = string.Empty;
+                    cmdStr = string.Empty;
                     rec = string.Empty;
 
                     //命令格式
                     if (io.module.moduleType == EnumIoType.Remote8K)
                     {
-                        strPassword = string.Format("${0:X2}C{1:X1}N{2}", io.netAddress, chIndex, enStatus & 0x1);
+                        cmdStr = string.Format("${0:X2}C{1:X1}N{2}", io.netAddress, chIndex, enStatus & 0x1);
                     }
                     else
                     {
-                        strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}N{3}", io.netAddress, io.slotLocate, chIndex, enStatus & 0x1);
+                        cmdStr = string.Format("${0:X2}S{1:X1}C{2:X1}N{3}", io.netAddress, io.slotLocate, chIndex, enStatus & 0x1);
                     }
 
-                    p.cmd = strPassword;
+                    p.cmd = cmdStr;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int outVLen = -1;
-                        string varName = string.Empty;                       
-                        varName = p.cmd.Substring(3);
+                        int index = -1;
+                        string cmdParam = string.Empty;                       
+                        cmdParam = p.cmd.Substring(3);
 
-                        string varBufname = string.Empty;
-                        varBufname = string.Format("CH{0}_PWM_SYNCSTATE", chIndex);
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outVLen, string.Format("{0:X2}", Convert.ToByte(p.cmd[0])), varBufname, varName);
-                        if (outVLen < 0)
+                        string varName = string.Empty;
+                        varName = string.Format("CH{0}_PWM_SYNCSTATE", chIndex);
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(p.cmd[0])), varName, cmdParam);
+                        if (index < 0)
                             err = RetCode.ErrNoReal;
                         else
                             err = RetCode.Ok;
@@ -947,18 +947,18 @@ namespace LANNOTRA
                 case EnumProtocol.Modbus:
                 case EnumProtocol.ModbusASCII:
 
+                    UInt16 fnCode = 0;
                     UInt16 coilAddr = 0;
-                    UInt16 coilLen = 0;
                     String strBuf = String.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        coilAddr = 0x0005;
+                        fnCode = 0x0005;
                         if (enStatus == 1)
-                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, coilAddr, chIndex + 192);
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} ff 00", io.netAddress, fnCode, chIndex + 192);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, coilAddr, chIndex + 192);
+                            p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} 00 00", io.netAddress, fnCode, chIndex + 192);
 
                         byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                         byte[] readBuf = new byte[1024];
@@ -980,9 +980,9 @@ namespace LANNOTRA
                     else
                     {
                         if (enStatus == 1)
-                            err = ModFun.modWriteSingleCoil(io, ref p, coilLen, true);
+                            err = ModFun.modWriteSingleCoil(io, ref p, coilAddr, true);
                         else
-                            err = ModFun.modWriteSingleCoil(io, ref p, coilLen, false);
+                            err = ModFun.modWriteSingleCoil(io, ref p, coilAddr, false);
                     }
                     break;
                 default:
@@ -1001,44 +1001,44 @@ namespace LANNOTRA
             p.cmdType = 10;
             p.cmdName = Var.CHStr(chIndex) + "SYNC_PWM";
 
-            string strPassword, rec;
+            string cmdStr, rec;
 
 
             if (io.useProtocol < EnumProtocol.Modbus)
             {
-                strPassword = string.Empty;
+                cmdStr = string.Empty;
                 rec = string.Empty;
 
                 //命令格式
                 if (io.module.moduleType == EnumIoType.Remote8K)
                 {//远程8K没有#CmdPassword,
-                    strPassword = string.Format("${0:X2}C{1:X1}N", io.netAddress, chIndex);
+                    cmdStr = string.Format("${0:X2}C{1:X1}N", io.netAddress, chIndex);
                 }
                 else
                 {
-                    strPassword = string.Format("${0:X2}S{1:X1}C{2:X1}N", io.netAddress, io.slotLocate, chIndex);
+                    cmdStr = string.Format("${0:X2}S{1:X1}C{2:X1}N", io.netAddress, io.slotLocate, chIndex);
                 }
 
-                p.cmd = strPassword;
+                p.cmd = cmdStr;
 
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int outVLen = -1;
+                    int index = -1;
                    
                     string varName = string.Empty;
                     varName = string.Format("CH{0}_PWM_SYNCSTATE", chIndex);
-                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+                    string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref index);
 
 
-                    if (memBuf == string.Empty || outVLen < 0)
+                    if (memBuf == string.Empty || index < 0)
                         err = RetCode.ErrNoReal;
                     else
                     {
 
-                        string moduleAddr = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
-                        string memNo = memBuf.Substring(5, 1);
+                        string replyHead = Convert.ToChar(Convert.ToByte(memBuf.Substring(memBuf.Length - 3, 2), 16)).ToString();
+                        string valueStr = memBuf.Substring(5, 1);
 
-                        rec = string.Format("{0}{1:X2}{2}", moduleAddr, io.netAddress, memNo);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, valueStr);
 
                         err = RetCode.Ok;
                     }
@@ -1069,16 +1069,16 @@ namespace LANNOTRA
                         
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int outVLen = -1;
+                            int index = -1;
 
                             string varName = string.Empty;
                             varName = string.Format("CH{0}_PWM_SYNCSTATE", chIndex);
-                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref outVLen);
+                            string memBuf = OffLineIO.GetCmd(io.slotLocate, varName, ref index);
 
 
-                            string memNo = rec.Substring(3);
-                            memBuf = "24C" + ((chIndex).ToString() + "N" + memNo + "21F");
-                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outVLen, varName, memBuf);
+                            string valueStr = rec.Substring(3);
+                            memBuf = "24C" + ((chIndex).ToString() + "N" + valueStr + "21F");
+                            string memBufOld = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, varName, memBuf);
     
                         }
                         err = RetCode.Ok;
@@ -1087,16 +1087,16 @@ namespace LANNOTRA
             }
             else
             {
+                UInt16 fnCode = 0;
                 UInt16 coilAddr = 0;
-                UInt16 coilLen = 0;
                 String strBuf = String.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref coilAddr, ref coilLen))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    coilAddr = 0x0001;
+                    fnCode = 0x0001;
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 03 C0 00 08", io.netAddress, coilAddr );
+                    p.cmd = string.Format("{0:X2} {1:X2} 03 C0 00 08", io.netAddress, fnCode );
 
                     byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                     byte[] readBuf = new byte[1024];
@@ -1123,7 +1123,7 @@ namespace LANNOTRA
                     byte[] readData = new byte[1];
                     Int16 count = 1;
 
-                    err = ModFun.modReadCoils(io, ref p, coilAddr, coilLen, count, 1, readData);
+                    err = ModFun.modReadCoils(io, ref p, fnCode, coilAddr, count, 1, readData);
 
 
                     if (err == RetCode.Ok)
