@@ -101,7 +101,6 @@ namespace LANNOTRA
             {
                 UInt16 fnCode =0;
                 UInt16 coilAddr = 0 ;
-                String strBuf = String.Empty;
 
                 if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr))
                 {
@@ -227,14 +226,11 @@ namespace LANNOTRA
 
                     UInt16 fnCode = 0;
                     UInt16 regAddr = 0;
-                    String strBuf = String.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         fnCode = 0x0006;
-                        UInt16 byteHi = (UInt16)(cnt / 256);
-                        UInt16 byteLo = (UInt16)(cnt % 256);
                         p.cmd = string.Format("{0:X2} {1:X2} 03 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, 32 + chIndex, (UInt16)(cnt / 256), (UInt16)(cnt) % 256);
 
                         byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
@@ -364,7 +360,6 @@ namespace LANNOTRA
             {
                 UInt16 fnCode = 0;
                 UInt16 regAddr = 0;
-                String strBuf = String.Empty;
 
                 if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr))
                 {
@@ -479,7 +474,6 @@ namespace LANNOTRA
                 case EnumProtocol.ModbusASCII:
                     UInt16 fnCode = 0;
                     UInt16 coilAddr = 0;
-                    String strBuf = String.Empty;
 
                     p = new CmdDebug("");
                     p.cmdType = 11;
@@ -664,7 +658,6 @@ namespace LANNOTRA
             {
                 UInt16 fnCode = 0;
                 UInt16 coilAddr = 0;
-                String strBuf = String.Empty;
 
                 p = new CmdDebug("");
                 p.cmdType = 10;
@@ -802,7 +795,6 @@ namespace LANNOTRA
 
                     UInt16 fnCode = 0;
                     UInt16 regAddr = 0;
-                    String strBuf = String.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
                     {
@@ -949,7 +941,6 @@ namespace LANNOTRA
 
                     UInt16 fnCode = 0;
                     UInt16 coilAddr = 0;
-                    String strBuf = String.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr))
                     {
@@ -1089,7 +1080,6 @@ namespace LANNOTRA
             {
                 UInt16 fnCode = 0;
                 UInt16 coilAddr = 0;
-                String strBuf = String.Empty;
 
                 if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref coilAddr))
                 {

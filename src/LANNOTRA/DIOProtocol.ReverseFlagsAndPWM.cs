@@ -27,7 +27,6 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_TCP:
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
@@ -55,7 +54,6 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_TCP:
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
@@ -80,7 +78,6 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_TCP:
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
@@ -107,7 +104,6 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_TCP:
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
@@ -133,7 +129,6 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_TCP:
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
@@ -169,7 +164,6 @@ namespace LANNOTRA {
             } else {
                 ushort fnCode = 0;
                 ushort regAddr = 0;
-                string properties = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     fnCode = 1;
@@ -242,8 +236,6 @@ namespace LANNOTRA {
         /// <returns></returns>
         public static short SetDOReverseFlag(CIO io, ref CmdDebug p, short Flag) {
             short err = Err.OK;//Get DCON/MODBUS error code
-            short ret = 0;
-            byte err1 = 0;
             p.cmdName = "DO_REVERSE";
 
             switch (io.useProtocol) {
@@ -257,7 +249,6 @@ namespace LANNOTRA {
                     p.cmdType = 11;
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         return err;
                     }
@@ -275,8 +266,6 @@ namespace LANNOTRA {
         }
         public static short GetDOReverseFlag(CIO io, ref CmdDebug p, ref short DOFlag) {
             short err = Err.OK;//Get DCON/MODBUS error code
-            short responseTime = 0;//Get responseTime
-            short ret = 0;
 
             p.cmdType = 10;
             p.cmdName = "DO_REVERSE";
@@ -286,7 +275,6 @@ namespace LANNOTRA {
             } else {
                 ushort fnCode = 0;
                 ushort regAddr = 0;
-                string properties = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                 } else {
@@ -329,7 +317,6 @@ namespace LANNOTRA {
                     p.cmdType = 11;
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
@@ -353,7 +340,6 @@ namespace LANNOTRA {
         public static short Get32BitEnVal(CIO io, ref CmdDebug p, ref short enVal) {
             short dioFlag = 0;
             short ret = 0;
-            short responseTime = 0;
 
             p.cmdType = 10;
             p.cmdName = "32BIT_DICNT";
@@ -366,7 +352,6 @@ namespace LANNOTRA {
             } else {
                 ushort fnCode = 0;
                 ushort regAddr = 0;
-                string properties = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                 } else {
@@ -469,7 +454,6 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_TCP:
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         fnCode = 6;
@@ -563,7 +547,6 @@ namespace LANNOTRA {
             } else {
                 ushort fnCode = 0;
                 ushort regAddr = 0;
-                string properties = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     fnCode = 3;
@@ -643,7 +626,6 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_TCP:
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         fnCode = 16;
@@ -745,7 +727,6 @@ namespace LANNOTRA {
             } else {
                 ushort fnCode = 0;
                 ushort regAddr = 0;
-                string properties = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     fnCode = 3;
@@ -826,7 +807,6 @@ namespace LANNOTRA {
                 case Protocol_Idx.MODBUS_TCP:
                     ushort fnCode = 0;
                     ushort regAddr = 0;
-                    string properties = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref regAddr)) {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         fnCode = 5;

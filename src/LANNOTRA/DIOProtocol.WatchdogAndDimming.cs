@@ -99,7 +99,6 @@ namespace LANNOTRA
 		{
 			short responseTime = 0;
 			short retLen = 0, errorCode=0;
-			float data = 0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
 			{
@@ -124,7 +123,6 @@ namespace LANNOTRA
 		{
 			short responseTime = 0;
 			short retLen = 0, errorCode=0;
-			float dataTmp = 0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
 			{
@@ -149,7 +147,6 @@ namespace LANNOTRA
 		{
 			short responseTime = 0;
 			short retLen = 0, errorCode=0;
-			float data=0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
 			{
@@ -257,7 +254,6 @@ namespace LANNOTRA
 				p.cmdName = "WDT_TIMER";
 				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/12/13 add
-				string modbusCmd = string.Empty; // 2013/12/13 add
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -393,7 +389,6 @@ namespace LANNOTRA
 				p.cmdName = "WDT_TIMER";
 				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/12/13 add
-				string modbusCmd = string.Empty; // 2013/12/13 add
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -473,7 +468,6 @@ namespace LANNOTRA
 				p.cmdName = "WDT_OVERWRITE";
 				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/11/25 add
-				string modbusCmd = string.Empty; // 2013/11/25 add
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -505,7 +499,6 @@ namespace LANNOTRA
 				p.cmdName = "WDT_OVERWRITE";
 				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/11/25 add
-				string modbusCmd = string.Empty; // 2013/11/25 add
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -563,7 +556,6 @@ namespace LANNOTRA
 			else
 			{
 				ushort  fnCode=1,  regAddr=0;
-				string modbusCmd = string.Empty; // 2013/11/25 add
 				short errorCode = 0;
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
@@ -641,7 +633,6 @@ namespace LANNOTRA
 			else
 			{
 				ushort fnCode=5,  regAddr=270;       
-				string modbusCmd = string.Empty; // 2013/16/13 add
 				short errorCode = 0;
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
@@ -742,7 +733,6 @@ namespace LANNOTRA
 					{
 						ushort fnCode=0;
 						ushort regAddr=0; // 2013/11/25 add
-						string modbusCmd=String.Empty; // 2013/11/25 add
 						if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref fnCode,ref regAddr) ) {
 							Document.TLog(io.module.ID, p.cmdName+" not supported");
 							fnCode=5;
@@ -880,7 +870,6 @@ namespace LANNOTRA
 				case (short)ProtocolType.utpModbusASC:
 					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
 					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
@@ -912,7 +901,6 @@ namespace LANNOTRA
 				case (short)ProtocolType.utpModbusASC:
 					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
 					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
@@ -946,7 +934,6 @@ namespace LANNOTRA
 				case (short)ProtocolType.utpModbusASC:
 					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
 					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
@@ -977,7 +964,6 @@ namespace LANNOTRA
 				case (short)ProtocolType.utpModbusASC:
 					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
 					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");					
 					} else {
@@ -1032,7 +1018,6 @@ namespace LANNOTRA
 				case (short)ProtocolType.utpModbusASC:
 					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
 					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
