@@ -20,7 +20,7 @@ namespace LANNOTRA
             Int16 responseTime = 0;
             Int16 byteLen = 0;
             Int16 ret = 0;
-            byteLen = toByte((Int16)io.module.doCh);
+            byteLen = toByte(io.module.doCh);
             p.cmdType = (Int16)CmdType.CMD_TYPE_DO;
             p.cmdName = "DO";
 
@@ -176,7 +176,7 @@ namespace LANNOTRA
             Int16 responseTime = 0;
             Int16 byteLen = 0;
             Int16 ret = 0;
-            byteLen = toByte((Int16)io.module.doCh);
+            byteLen = toByte(io.module.doCh);
             p.cmdType = (Int16)CmdType.CMD_TYPE_DO;
             p.cmdName = Var.CHStr(chIndex) + "DO_BIT";
 
@@ -289,7 +289,7 @@ namespace LANNOTRA
             Int16 responseTime = 0;
             Int16 byteLen = 0;
             Int16 ret = 0;
-            byteLen = toByte((Int16)io.module.doCh);
+            byteLen = toByte(io.module.doCh);
             if (io.module.doCh < 8) byteLen = 1;
             p.cmdType = (Int16)CmdType.CMD_TYPE_SY;
             p.cmdName = "DO";
@@ -447,7 +447,7 @@ namespace LANNOTRA
             Int16 responseTime = 0;
             Int16 byteLen = 0;
             Int16 ret = 0;
-            byteLen = toByte((Int16)io.module.doCh);
+            byteLen = toByte(io.module.doCh);
             p.cmdType = (Int16)CmdType.CMD_TYPE_CM;
             p.cmdName = "DO_POWER_ON";
             if (io.useProtocol <= ProtocolSpec.PROTOCOL_NORMAL)
@@ -670,7 +670,7 @@ namespace LANNOTRA
             Int16 jumper = 0;
             Int16 ret = 0;
             Int16 byteLen = 0;
-            byteLen = toByte((Int16)io.module.doCh);
+            byteLen = toByte(io.module.doCh);
             if (io.module.doCh < 8) byteLen = 1;
             poweron = 0;
             p.cmdType = (Int16)CmdType.CMD_TYPE_SY;

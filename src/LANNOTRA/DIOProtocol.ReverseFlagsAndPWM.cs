@@ -31,7 +31,7 @@ namespace LANNOTRA {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
                         ushort  rangeVal = 0;
-                        err = ModFun.modReadInt(io, ref p, 3, (ushort)regAddr, ref rangeVal);
+                        err = ModFun.modReadInt(io, ref p, 3, regAddr, ref rangeVal);
                         range = (short)rangeVal;
                     }
                     break;
@@ -82,7 +82,7 @@ namespace LANNOTRA {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
                         ushort offtimeVal = 0;
-                        err = ModFun.modReadInt(io, ref p, 3, (ushort)regAddr, ref offtimeVal);
+                        err = ModFun.modReadInt(io, ref p, 3, regAddr, ref offtimeVal);
                         offtime = (short)offtimeVal;
                     }
                     break;
@@ -133,7 +133,7 @@ namespace LANNOTRA {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
                         ushort voltageVal = 0;
-                        err = ModFun.modReadInt(io, ref p, 3, (ushort)regAddr, ref voltageVal);
+                        err = ModFun.modReadInt(io, ref p, 3, regAddr, ref voltageVal);
                         voltage = (short)voltageVal;
                     }
                     break;
@@ -186,11 +186,11 @@ namespace LANNOTRA {
                     if (err == Err.OK) {
                         DIFlag = recData[3];
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                        p.rec = Protocol.ModbusByteToStr(recData, recLen);
                         err = Err.OK;
                     } else {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                        p.rec = Protocol.ModbusByteToStr(recData, recLen);
                     }
                 } else {
                     if (fnCode == 70) {
@@ -205,16 +205,16 @@ namespace LANNOTRA {
                         if (err == Err.OK) {
                             DIFlag = recData[3];
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                            p.rec = Protocol.ModbusByteToStr(recData, recLen);
                             err = Err.OK;
                         } else {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                            p.rec = Protocol.ModbusByteToStr(recData, recLen);
                         }
                     } else {
                         byte[] diReverseFlag = new byte[1];
                         short num = 1;
-                        err = ModFun.modReadCoils(io, ref p, fnCode, (ushort)regAddr, (short)num, 1, diReverseFlag);
+                        err = ModFun.modReadCoils(io, ref p, fnCode, regAddr, num, 1, diReverseFlag);
                         if (err == Err.OK) {
                             DIFlag = diReverseFlag[0];
                         }
@@ -253,9 +253,9 @@ namespace LANNOTRA {
                         return err;
                     }
                     if(Flag == 1)
-                        err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, true);
+                        err = ModFun.modWriteSingleCoil(io, ref p, regAddr, true);
                     else
-                        err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, false);
+                        err = ModFun.modWriteSingleCoil(io, ref p, regAddr, false);
                     break;
                 default:
                     err = Err.UN_EXIST_CMD;
@@ -280,7 +280,7 @@ namespace LANNOTRA {
                 } else {
                     byte[] doReverseFlag = new byte[1];
                     short num = 1;
-                    err = ModFun.modReadCoils(io, ref p, fnCode, (ushort)regAddr, (short)num, 1, doReverseFlag);
+                    err = ModFun.modReadCoils(io, ref p, fnCode, regAddr, num, 1, doReverseFlag);
                     if (err == Err.OK) {
                         DOFlag = doReverseFlag[0];
                     }
@@ -321,9 +321,9 @@ namespace LANNOTRA {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     } else {
                         if (enVal == Var.dioCfg_DI_ScarpQuadCntEn0)
-                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, true);
+                            err = ModFun.modWriteSingleCoil(io, ref p, regAddr, true);
                         else if ((enVal & Var.dioCfg_DI_ScarpQuadCntEn1) == 0)
-                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, false);
+                            err = ModFun.modWriteSingleCoil(io, ref p, regAddr, false);
                         else
                             err = Err.DIO_ENABLE_DI_16BIT_OVERFLOW;
                     }
@@ -357,7 +357,7 @@ namespace LANNOTRA {
                 } else {
                     byte[] coilValue = new byte[1];
                     short num = 1;
-                    ret = ModFun.modReadCoils(io, ref p, fnCode, (ushort)regAddr, (short)num, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, regAddr, num, 1, coilValue);
                     if (ret == Err.OK) {
                         enVal = coilValue[0];
                         io.module.dioConfig[Var.dioIndex_DIScarpQuadCntEn] = (byte)enVal;
@@ -463,11 +463,11 @@ namespace LANNOTRA {
                         err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                         if (err == Err.OK) {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                            p.rec = Protocol.ModbusByteToStr(recData, recLen);
                             err = Err.OK;
                         } else {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                            p.rec = Protocol.ModbusByteToStr(recData, recLen);
                         }
 
                     } else {
@@ -557,16 +557,16 @@ namespace LANNOTRA {
                     if (err == Err.OK) {
                         duty = (recData[3] * 256 + recData[4]) / 10.0f;
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                        p.rec = Protocol.ModbusByteToStr(recData, recLen);
                         err = Err.OK;
                     } else {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                        p.rec = Protocol.ModbusByteToStr(recData, recLen);
                     }
 
                 } else {
                     ushort dutyVal = 0;
-                    err = ModFun.modReadInt(io, ref p, fnCode, (ushort)regAddr, ref dutyVal);
+                    err = ModFun.modReadInt(io, ref p, fnCode, regAddr, ref dutyVal);
                     if (err == Err.OK) {
                         duty = (short)dutyVal / 10.0f;
                     }
@@ -644,15 +644,15 @@ namespace LANNOTRA {
                         err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                         if (err == Err.OK) {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                            p.rec = Protocol.ModbusByteToStr(recData, recLen);
                             err = Err.OK;
                         } else {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                            p.rec = Protocol.ModbusByteToStr(recData, recLen);
                         }
 
                     } else {
-                        err = ModFun.modWriteLong(io, ref p, (ushort)regAddr, freq, false);
+                        err = ModFun.modWriteLong(io, ref p, regAddr, freq, false);
                     }
                     break;
                 default:
@@ -740,15 +740,15 @@ namespace LANNOTRA {
                     if (err == Err.OK) {
                         freq = (uint)recData[3] * 256 + recData[4] + (uint)recData[5] * 16777216 + (uint)recData[6] * 65536;
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                        p.rec = Protocol.ModbusByteToStr(recData, recLen);
                         err = Err.OK;
                     } else {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                        p.rec = Protocol.ModbusByteToStr(recData, recLen);
                     }
                 } else {
                     uint freqVal = 0;
-                    err = ModFun.modReadLong(io, ref p, (ushort)fnCode, (ushort)regAddr, ref freqVal, false);
+                    err = ModFun.modReadLong(io, ref p, fnCode, regAddr, ref freqVal, false);
                     if (err == Err.OK) {
                         freq = freqVal;
                     }
@@ -819,17 +819,17 @@ namespace LANNOTRA {
                         err = IOAPI.doModbusCmd(io, p, (short)sendData.Length, sendData, ref recLen, recData, ref responseTime);
                         if (err == Err.OK) {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                            p.rec = Protocol.ModbusByteToStr(recData, recLen);
                             err = Err.OK;
                         } else {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(recData, (short)recLen);
+                            p.rec = Protocol.ModbusByteToStr(recData, recLen);
                         }
                     } else {
                         if (mode == 1)
-                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, true);
+                            err = ModFun.modWriteSingleCoil(io, ref p, regAddr, true);
                         else
-                            err = ModFun.modWriteSingleCoil(io, ref p, (ushort)regAddr, false);
+                            err = ModFun.modWriteSingleCoil(io, ref p, regAddr, false);
                     }
                     break;
                 default:

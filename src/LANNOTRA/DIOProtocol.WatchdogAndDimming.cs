@@ -46,40 +46,40 @@ namespace LANNOTRA
 						fArray[4] = (float)(data * 0.0466 - 6.853);
 
 						data = Convert.ToInt16(recString.Substring(18, 2), 16);
-						fArray[5] = (float)data;
+						fArray[5] = data;
 
 						data = Convert.ToInt16(recString.Substring(21, 2), 16);
-						fArray[6] = (float)data;
+						fArray[6] = data;
 
 						data = Convert.ToInt16(recString.Substring(24, 2), 16);
-						fArray[7] = (float)data;
+						fArray[7] = data;
 
 						data = Convert.ToInt16(recString.Substring(27, 2), 16);
 						if (data == 255)
 							fArray[8] = 0;
 						else
-							fArray[8] = (float)(67550 / data);
+							fArray[8] = 67550 / data;
 
 						data = Convert.ToInt16(recString.Substring(30, 2), 16);
 						if (data == 255)
 							fArray[9] = 0;
 						else
-							fArray[9] = (float)(67550 / data);
+							fArray[9] = 67550 / data;
 
 						data = Convert.ToInt16(recString.Substring(33, 2), 16);
 						if (data == 255)
 							fArray[10] = 0;
 						else
-							fArray[10] = (float)(67550 / data);
+							fArray[10] = 67550 / data;
 
 						data = Convert.ToInt16(recString.Substring(36, 2), 16);
-						fArray[11] = (float)data;
+						fArray[11] = data;
 
 						data = Convert.ToInt16(recString.Substring(39, 2), 16);
-						fArray[12] = (float)data;
+						fArray[12] = data;
 
 						data = Convert.ToInt16(recString.Substring(42, 2), 16);
-						fArray[13] = (float)data;
+						fArray[13] = data;
 
 						errorCode = 0;
 					}
@@ -206,7 +206,7 @@ namespace LANNOTRA
 				p.cmdName = "WDT_TIMER_ENABLE";
                 string linestr=string.Empty;
 				string recstr = string.Empty;
-				if (io.module.moduleType == (int)ModuleType.tDCON)
+				if (io.module.moduleType == ModuleType.tDCON)
 				{
 					if(io.module.ID == "WDT03")
 						linestr = string.Format("~{0:X2}3{1}{2:X4}",io.netAddress,wdtEnable,wdtTime);
@@ -356,7 +356,7 @@ namespace LANNOTRA
 					if (recstr[0] == '!')
 					{
 						wdtEnable = Convert.ToInt16(recstr.Substring(3, 1));
-						if (io.module.moduleType == (int)ModuleType.tDCON)
+						if (io.module.moduleType == ModuleType.tDCON)
 						{
 							if (io.module.ID == "WDT03")
 							{
@@ -672,7 +672,7 @@ namespace LANNOTRA
 			string recstr = string.Empty;
 			for (int i = 0; i < 8; i++)
 				dioconfig += (short)(io.module.dioConfig[i] << i);
-			if (io.module.moduleType == (int)ModuleType.tDCON)
+			if (io.module.moduleType == ModuleType.tDCON)
 			{
 				linestr = string.Format("~{0:X2}D{1:X2}", io.netAddress, dioconfig);
 			}
@@ -721,7 +721,7 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
 						p.cmdType = 1;
 						errorCode = SetDIOConfig(io, ref p);
@@ -810,7 +810,7 @@ namespace LANNOTRA
 			string recstr = string.Empty;
 			p.cmdType = 10;
 			if( io.useProtocol < 1 ) {
-				if (io.module.moduleType == (int)ModuleType.tDCON)
+				if (io.module.moduleType == ModuleType.tDCON)
 				{
 					linestr = string.Format("~{0:X2}D", io.netAddress);
 				}
@@ -861,7 +861,7 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
                     }
@@ -892,7 +892,7 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
                     }
@@ -925,7 +925,7 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
 					}
@@ -955,7 +955,7 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
                     }
@@ -1009,7 +1009,7 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
                     }
