@@ -147,9 +147,8 @@ namespace LANNOTRA
                         byteArr[i] = (Byte)(doValue % 256 & 0xff);
                         doValue /= 256;
                     }
-                    Int16 addrRefto = io.module.doCh;
 
-                    ret = ModFun.modWriteCoils(io, ref p, addrRef, addrRefto, byteLen, byteArr);
+                    ret = ModFun.modWriteCoils(io, ref p, addrRef, io.module.doCh, byteLen, byteArr);
 
                     if (ret == 0)
                     {
@@ -417,9 +416,8 @@ namespace LANNOTRA
                 else //Modbus modReadCoils
                 {
                     Byte[] recvBytes = new Byte[byteLen];
-                    Int16 addrRefto = io.module.doCh;
 
-                    ret = ModFun.modReadCoils(io, ref p, fnCode, addrRef, addrRefto, byteLen, recvBytes);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, addrRef, io.module.doCh, byteLen, recvBytes);
 
                     if (ret == 0)
                     {

@@ -479,8 +479,7 @@ namespace LANNOTRA
 					modbusValue[0] = 1;
 				else
 					modbusValue[0] = 0;
-				short errorCode = ModFun.modWriteCoils(io, ref p, regAddr, 1, 1, modbusValue);
-				return errorCode;
+				return ModFun.modWriteCoils(io, ref p, regAddr, 1, 1, modbusValue);
 			}
 			
 		}
