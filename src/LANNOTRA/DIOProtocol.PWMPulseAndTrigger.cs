@@ -800,9 +800,9 @@ namespace LANNOTRA
                     {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
                       fnCode = 0x000f;
-                    Int16 func = 0x0001;
+                    Int16 byteCnt = 0x0001;
 
-                     p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, io.module.pwmCh, func, enStatus & 0x00ff);
+                     p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode, io.module.pwmCh, byteCnt, enStatus & 0x00ff);
 
                    byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                    byte[] readBuf = new byte[1024];

@@ -260,16 +260,16 @@ namespace LANNOTRA
 					p.cmd = string.Format("{0:X2} 06 01 E8 00 {1:X2}", io.netAddress, wdtTime);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
@@ -292,17 +292,17 @@ namespace LANNOTRA
 						p.cmd = string.Format("{0:X2} 0F 01 03 00 02 01 00", io.netAddress);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode  = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode  = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 						return 0;
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 						return errorCode;
 					}
 				}
@@ -395,17 +395,17 @@ namespace LANNOTRA
 					p.cmd = string.Format("{0:X2} 03 01 E8 00 01", io.netAddress);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
-						wdtTime = (short)((cmdData[3] << 8) + cmdData[4]);
+						wdtTime = (short)((recData[3] << 8) + recData[4]);
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
@@ -428,17 +428,17 @@ namespace LANNOTRA
 					p.cmd = string.Format("{0:X2} 01 01 04 00 01", io.netAddress);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
-						wdtEnable = cmdData[3];
+						wdtEnable = recData[3];
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
@@ -562,20 +562,20 @@ namespace LANNOTRA
 					p.cmd = string.Format("{0:X2} {1:X2} 01 0D 00 01", io.netAddress, fnCode);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
-						if (cmdData[3] > 0)
+						if (recData[3] > 0)
 							wdtStatus = true;
 						else
 							wdtStatus = false;
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
@@ -639,16 +639,16 @@ namespace LANNOTRA
 					p.cmd = string.Format("{0:X2} 05 01 0D FF 00", io.netAddress);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0 )
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0 )
 					{					
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
@@ -755,17 +755,17 @@ namespace LANNOTRA
 								}
 							}
 							byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
-							byte[] cmdData = new byte[1024];
-							if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+							byte[] recData = new byte[1024];
+							if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 							{
 								p.responseTime=responseTime;
-								p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+								p.rec = Protocol.ModbusByteToStr(recData, retLen);
 								errorCode = 0;
 							}
 							else
 							{
 								p.responseTime=responseTime;
-								p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+								p.rec = Protocol.ModbusByteToStr(recData, retLen);
 							}
 						} else {
 							if( fnCode== 70 ) {
@@ -775,14 +775,14 @@ namespace LANNOTRA
 									p.cmd = string.Format("{0:X2} 46 29 {1}", io.netAddress, Flag); //REV_DI
 								}
 								byte[] cmd=Protocol.ModbusStrToByte(p.cmd);
-								byte[] cmdData=new byte[1024];
-								if( (errorCode = IOAPI.doModbusCmd(io,p,(short)cmd.Length, cmd,ref retLen, cmdData,ref responseTime))==0 ) {
+								byte[] recData=new byte[1024];
+								if( (errorCode = IOAPI.doModbusCmd(io,p,(short)cmd.Length, cmd,ref retLen, recData,ref responseTime))==0 ) {
 									p.responseTime=responseTime;
-									p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+									p.rec = Protocol.ModbusByteToStr(recData, retLen);
 									errorCode = 0;
 								} else {
 									p.responseTime=responseTime;
-									p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+									p.rec = Protocol.ModbusByteToStr(recData, retLen);
 								}
 							} else {
 								if(Flag==1)
