@@ -46,40 +46,40 @@ namespace LANNOTRA
 						fArray[4] = (float)(data * 0.0466 - 6.853);
 
 						data = Convert.ToInt16(recString.Substring(18, 2), 16);
-						fArray[5] = (float)data;
+						fArray[5] = data;
 
 						data = Convert.ToInt16(recString.Substring(21, 2), 16);
-						fArray[6] = (float)data;
+						fArray[6] = data;
 
 						data = Convert.ToInt16(recString.Substring(24, 2), 16);
-						fArray[7] = (float)data;
+						fArray[7] = data;
 
 						data = Convert.ToInt16(recString.Substring(27, 2), 16);
 						if (data == 255)
 							fArray[8] = 0;
 						else
-							fArray[8] = (float)(67550 / data);
+							fArray[8] = 67550 / data;
 
 						data = Convert.ToInt16(recString.Substring(30, 2), 16);
 						if (data == 255)
 							fArray[9] = 0;
 						else
-							fArray[9] = (float)(67550 / data);
+							fArray[9] = 67550 / data;
 
 						data = Convert.ToInt16(recString.Substring(33, 2), 16);
 						if (data == 255)
 							fArray[10] = 0;
 						else
-							fArray[10] = (float)(67550 / data);
+							fArray[10] = 67550 / data;
 
 						data = Convert.ToInt16(recString.Substring(36, 2), 16);
-						fArray[11] = (float)data;
+						fArray[11] = data;
 
 						data = Convert.ToInt16(recString.Substring(39, 2), 16);
-						fArray[12] = (float)data;
+						fArray[12] = data;
 
 						data = Convert.ToInt16(recString.Substring(42, 2), 16);
-						fArray[13] = (float)data;
+						fArray[13] = data;
 
 						errorCode = 0;
 					}
@@ -99,7 +99,6 @@ namespace LANNOTRA
 		{
 			short responseTime = 0;
 			short retLen = 0, errorCode=0;
-			float data = 0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
 			{
@@ -124,7 +123,6 @@ namespace LANNOTRA
 		{
 			short responseTime = 0;
 			short retLen = 0, errorCode=0;
-			float dataTmp = 0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
 			{
@@ -149,7 +147,6 @@ namespace LANNOTRA
 		{
 			short responseTime = 0;
 			short retLen = 0, errorCode=0;
-			float data=0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
 			{
@@ -209,7 +206,7 @@ namespace LANNOTRA
 				p.cmdName = "WDT_TIMER_ENABLE";
                 string linestr=string.Empty;
 				string recstr = string.Empty;
-				if (io.module.moduleType == (int)ModuleType.tDCON)
+				if (io.module.moduleType == ModuleType.tDCON)
 				{
 					if(io.module.ID == "WDT03")
 						linestr = string.Format("~{0:X2}3{1}{2:X4}",io.netAddress,wdtEnable,wdtTime);
@@ -225,11 +222,11 @@ namespace LANNOTRA
 					return 13;
 				p.cmd = linestr;
 				if( (io.slotLocate>=0 || io.isOffline) && !io.module.remote8K ) {
-					int len=-1;
+					int index=-1;
 					string sendstr;
 					sendstr = linestr.Substring(3);
-					recstr = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate, ref len, string.Format("{0:X2}", Convert.ToByte(linestr[0])), "SET_WDT_STATUS_TIMER", sendstr);
-					if (len < 0)
+					recstr = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(linestr[0])), "SET_WDT_STATUS_TIMER", sendstr);
+					if (index < 0)
 						errorCode = 15;
 					else
 						errorCode = 0;
@@ -255,25 +252,24 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 11;
 				p.cmdName = "WDT_TIMER";
-				ushort modbusStartRegAddr = 0;
+				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/12/13 add
-				string modbusCmd = string.Empty; // 2013/12/13 add
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					p.cmd = string.Format("{0:X2} 06 01 E8 00 {1:X2}", io.netAddress, wdtTime);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
@@ -287,7 +283,7 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 11;
 				p.cmdName = "WDT_ENABLE";
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					if (wdtEnable > 0)
@@ -296,17 +292,17 @@ namespace LANNOTRA
 						p.cmd = string.Format("{0:X2} 0F 01 03 00 02 01 00", io.netAddress);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode  = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode  = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 						return 0;
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 						return errorCode;
 					}
 				}
@@ -338,14 +334,14 @@ namespace LANNOTRA
 				linestr = string.Format("~{0:X2}2", io.netAddress);
 				p.cmd = linestr;
 				if( io.isOffline ) {
-					int len=-1;
-					recstr = OffLineIO.GetCmd(io.slotLocate,"SET_WDT_STATUS_TIMER",ref len);
-					if (recstr == string.Empty || len < 0)
+					int index=-1;
+					recstr = OffLineIO.GetCmd(io.slotLocate,"SET_WDT_STATUS_TIMER",ref index);
+					if (recstr == string.Empty || index < 0)
 						return  15;
 					else {
-						var cmdHead=Convert.ToChar(Convert.ToByte(recstr.Substring(recstr.Length-3,2),16)).ToString();
+						var replyHead=Convert.ToChar(Convert.ToByte(recstr.Substring(recstr.Length-3,2),16)).ToString();
 						var readstr = recstr.Substring(3,recstr.Length-6);
-						recstr = string.Format("{0}{1:X2}{2}",cmdHead,io.netAddress,readstr);
+						recstr = string.Format("{0}{1:X2}{2}",replyHead,io.netAddress,readstr);
 						errorCode = 0;
 					}
 				}
@@ -360,7 +356,7 @@ namespace LANNOTRA
 					if (recstr[0] == '!')
 					{
 						wdtEnable = Convert.ToInt16(recstr.Substring(3, 1));
-						if (io.module.moduleType == (int)ModuleType.tDCON)
+						if (io.module.moduleType == ModuleType.tDCON)
 						{
 							if (io.module.ID == "WDT03")
 							{
@@ -391,32 +387,31 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 10;
 				p.cmdName = "WDT_TIMER";
-				ushort modbusStartRegAddr = 0;
+				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/12/13 add
-				string modbusCmd = string.Empty; // 2013/12/13 add
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					p.cmd = string.Format("{0:X2} 03 01 E8 00 01", io.netAddress);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
-						wdtTime = (short)((cmdData[3] << 8) + cmdData[4]);
+						wdtTime = (short)((recData[3] << 8) + recData[4]);
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
 				{
 					ushort wdtTimeLocal = 0;
-					errorCode = ModFun.modReadInt(io, ref p, modbusStartRegAddr, regAddr, ref wdtTimeLocal);
+					errorCode = ModFun.modReadInt(io, ref p, fnCode, regAddr, ref wdtTimeLocal);
 				    if (errorCode == 0)
 						wdtTime = (short)wdtTimeLocal;
 				}
@@ -427,30 +422,30 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 10;
 				p.cmdName = "WDT_ENABLE";
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					p.cmd = string.Format("{0:X2} 01 01 04 00 01", io.netAddress);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
-						wdtEnable = cmdData[3];
+						wdtEnable = recData[3];
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
 				{
 					byte[] modbusValue = new byte[1];
 					short modbusLen = 1;
-					errorCode = ModFun.modReadCoils(io, ref p, modbusStartRegAddr, regAddr, modbusLen, 1, modbusValue);
+					errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 					if (errorCode == 0)
 					{
 						wdtEnable = modbusValue[0];
@@ -471,10 +466,9 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 11;
 				p.cmdName = "WDT_OVERWRITE";
-				ushort modbusStartRegAddr = 0;
+				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/11/25 add
-				string modbusCmd = string.Empty; // 2013/11/25 add
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					return 13;
@@ -485,8 +479,7 @@ namespace LANNOTRA
 					modbusValue[0] = 1;
 				else
 					modbusValue[0] = 0;
-				short errorCode = ModFun.modWriteCoils(io, ref p, regAddr, 1, 1, modbusValue);
-				return errorCode;
+				return ModFun.modWriteCoils(io, ref p, regAddr, 1, 1, modbusValue);
 			}
 			
 		}
@@ -503,17 +496,16 @@ namespace LANNOTRA
 				p = new CmdDebug("");
 				p.cmdType = 10;
 				p.cmdName = "WDT_OVERWRITE";
-				ushort modbusStartRegAddr = 0;
+				ushort fnCode = 0;
 				ushort regAddr = 0; // 2013/11/25 add
-				string modbusCmd = string.Empty; // 2013/11/25 add
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusStartRegAddr, ref regAddr))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					return 13;
 				}
 				byte[] modbusValue = new byte[1];
 				short modbusLen = 1;
-				errorCode = ModFun.modReadCoils(io, ref p, modbusStartRegAddr, regAddr, modbusLen, 1, modbusValue);
+				errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 				if (errorCode == 0)
 				{
 					wdtOverwrite = modbusValue[0];
@@ -562,36 +554,35 @@ namespace LANNOTRA
 			}
 			else
 			{
-				ushort  startRegAdd=1,  addRes=0;
-				string modbusCmd = string.Empty; // 2013/11/25 add
+				ushort  fnCode=1,  regAddr=0;
 				short errorCode = 0;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref startRegAdd, ref addRes))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					p.cmd = string.Format("{0:X2} {1:X2} 01 0D 00 01", io.netAddress, startRegAdd);
+					p.cmd = string.Format("{0:X2} {1:X2} 01 0D 00 01", io.netAddress, fnCode);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 					{
-						if (cmdData[3] > 0)
+						if (recData[3] > 0)
 							wdtStatus = true;
 						else
 							wdtStatus = false;
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
 				{
 					byte[] modbusValue = new byte[1];
 					short modbusLen = 1;
-					errorCode = ModFun.modReadCoils(io, ref p, startRegAdd, addRes, modbusLen, 1, modbusValue);
+					errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 					if (errorCode == 0)
 					{
 						if (modbusValue[0] > 0)
@@ -640,30 +631,29 @@ namespace LANNOTRA
 			}
 			else
 			{
-				ushort startRegAdd=5,  addRes=270;       
-				string modbusCmd = string.Empty; // 2013/16/13 add
+				ushort fnCode=5,  regAddr=270;       
 				short errorCode = 0;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref startRegAdd, ref addRes))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref regAddr))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					p.cmd = string.Format("{0:X2} 05 01 0D FF 00", io.netAddress);
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
-					byte[] cmdData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0 )
+					byte[] recData = new byte[1024];
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0 )
 					{					
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, retLen);
 					}
 				}
 				else
 				{
-					errorCode=ModFun.modWriteSingleCoil(io, ref p, addRes, true);
+					errorCode=ModFun.modWriteSingleCoil(io, ref p, regAddr, true);
 				}
 				return errorCode;
 			}
@@ -681,7 +671,7 @@ namespace LANNOTRA
 			string recstr = string.Empty;
 			for (int i = 0; i < 8; i++)
 				dioconfig += (short)(io.module.dioConfig[i] << i);
-			if (io.module.moduleType == (int)ModuleType.tDCON)
+			if (io.module.moduleType == ModuleType.tDCON)
 			{
 				linestr = string.Format("~{0:X2}D{1:X2}", io.netAddress, dioconfig);
 			}
@@ -690,11 +680,11 @@ namespace LANNOTRA
 
 			p.cmd = linestr;
 			if( (io.slotLocate>=0 || io.isOffline) && !io.module.remote8K ) {
-				int len=-1;
+				int index=-1;
 				string sendstr;
 				sendstr = linestr.Substring(3);
-				recstr = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate, ref len, string.Format("{0:X2}", Convert.ToByte(linestr[0])), "DIO_CONFIG", sendstr);
-				if (len < 0)
+				recstr = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(linestr[0])), "DIO_CONFIG", sendstr);
+				if (index < 0)
 					errorCode = 15;
 				else
 					errorCode = 0;
@@ -730,7 +720,7 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
 						p.cmdType = 1;
 						errorCode = SetDIOConfig(io, ref p);
@@ -740,24 +730,23 @@ namespace LANNOTRA
 				case (short)ProtocolType.utpModbusASC: // 2013/11/25 add
 					p.cmdType=11;
 					{
-						ushort modbusStartRegAddr=0;
+						ushort fnCode=0;
 						ushort regAddr=0; // 2013/11/25 add
-						string modbusCmd=String.Empty; // 2013/11/25 add
-						if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref modbusStartRegAddr,ref regAddr) ) {
+						if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref fnCode,ref regAddr) ) {
 							Document.TLog(io.module.ID, p.cmdName+" not supported");
-							modbusStartRegAddr=5;
+							fnCode=5;
 							if(io.module.ID=="7088" || io.module.ID.IndexOf("2026") >= 0 ) {
-								modbusStartRegAddr=5;
+								fnCode=5;
 								if( Flag == 1 )
-									p.cmd = string.Format("{0:X2} {1:X2} 01 15 FF 00", io.netAddress, modbusStartRegAddr);
+									p.cmd = string.Format("{0:X2} {1:X2} 01 15 FF 00", io.netAddress, fnCode);
 								else
-									p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 00", io.netAddress, modbusStartRegAddr);
+									p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 00", io.netAddress, fnCode);
 							} else if (io.module.ID == "7024U" || io.module.ID == "LC103" || io.module.ID == "7026" || io.module.ID == "7002") {
-								modbusStartRegAddr = 5;
+								fnCode = 5;
 								if (Flag == 1)
-									p.cmd = string.Format("{0:X2} {1:X2} 01 08 FF 00", io.netAddress, modbusStartRegAddr);
+									p.cmd = string.Format("{0:X2} {1:X2} 01 08 FF 00", io.netAddress, fnCode);
 								else
-									p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 00", io.netAddress, modbusStartRegAddr);
+									p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 00", io.netAddress, fnCode);
 							} else {
 								if( io.module.aiCh > 0 || io.module.aoCh > 0) {
 									p.cmd = string.Format("{0:X2} 46 2A {1}", io.netAddress, Flag); //REV_DI
@@ -766,34 +755,34 @@ namespace LANNOTRA
 								}
 							}
 							byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
-							byte[] cmdData = new byte[1024];
-							if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, cmdData, ref responseTime)) == 0)
+							byte[] recData = new byte[1024];
+							if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
 							{
 								p.responseTime=responseTime;
-								p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+								p.rec = Protocol.ModbusByteToStr(recData, retLen);
 								errorCode = 0;
 							}
 							else
 							{
 								p.responseTime=responseTime;
-								p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+								p.rec = Protocol.ModbusByteToStr(recData, retLen);
 							}
 						} else {
-							if( modbusStartRegAddr== 70 ) {
+							if( fnCode== 70 ) {
 								if( io.module.aiCh > 0 || io.module.aoCh > 0) {
 									p.cmd = string.Format("{0:X2} 46 2A {1}", io.netAddress, Flag); //REV_DI
 								} else {
 									p.cmd = string.Format("{0:X2} 46 29 {1}", io.netAddress, Flag); //REV_DI
 								}
 								byte[] cmd=Protocol.ModbusStrToByte(p.cmd);
-								byte[] cmdData=new byte[1024];
-								if( (errorCode = IOAPI.doModbusCmd(io,p,(short)cmd.Length, cmd,ref retLen, cmdData,ref responseTime))==0 ) {
+								byte[] recData=new byte[1024];
+								if( (errorCode = IOAPI.doModbusCmd(io,p,(short)cmd.Length, cmd,ref retLen, recData,ref responseTime))==0 ) {
 									p.responseTime=responseTime;
-									p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+									p.rec = Protocol.ModbusByteToStr(recData, retLen);
 									errorCode = 0;
 								} else {
 									p.responseTime=responseTime;
-									p.rec = Protocol.ModbusByteToStr(cmdData, retLen);
+									p.rec = Protocol.ModbusByteToStr(recData, retLen);
 								}
 							} else {
 								if(Flag==1)
@@ -820,20 +809,20 @@ namespace LANNOTRA
 			string recstr = string.Empty;
 			p.cmdType = 10;
 			if( io.useProtocol < 1 ) {
-				if (io.module.moduleType == (int)ModuleType.tDCON)
+				if (io.module.moduleType == ModuleType.tDCON)
 				{
 					linestr = string.Format("~{0:X2}D", io.netAddress);
 				}
 				p.cmd = linestr;
 				if( (io.slotLocate>=0 || io.isOffline) && !io.module.remote8K ) {
-					int len=-1;
-					recstr = OffLineIO.GetCmd(io.slotLocate,"DIO_CONFIG",ref len);
-					if (recstr == string.Empty || len < 0)
+					int index=-1;
+					recstr = OffLineIO.GetCmd(io.slotLocate,"DIO_CONFIG",ref index);
+					if (recstr == string.Empty || index < 0)
 						errorCode = 15;
 					else {
-						var cmdHead=Convert.ToChar(Convert.ToByte(recstr.Substring(recstr.Length-3,2),16)).ToString();
+						var replyHead=Convert.ToChar(Convert.ToByte(recstr.Substring(recstr.Length-3,2),16)).ToString();
 						var readstr = recstr.Substring(3,2);
-						recstr = string.Format("{0}{1:X2}{2}",cmdHead,io.netAddress,readstr);
+						recstr = string.Format("{0}{1:X2}{2}",replyHead,io.netAddress,readstr);
 						errorCode = 0;
 					}
 				}
@@ -853,10 +842,10 @@ namespace LANNOTRA
 					Protocol.toBinary((ushort)Flag, 8, io.module.dioConfig);                
 					if (io.slotLocate >= 0 && !io.module.remote8K)
 					{
-						int len = -1;
-						string offlineStr = OffLineIO.GetCmd(io.slotLocate, "DIO_CONFIG", ref len);
+						int index = -1;
+						string offlineStr = OffLineIO.GetCmd(io.slotLocate, "DIO_CONFIG", ref index);
 						offlineStr = "7ED" + recstr.Substring(3) + "21F";
-						OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref len, "DIO_CONFIG", offlineStr);
+						OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "DIO_CONFIG", offlineStr);
 					}
 				}
 			}
@@ -871,17 +860,16 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
                     }
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort addSt=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref addSt, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
 						if (dimCh == 0)
@@ -903,22 +891,21 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
                     }
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort addSt=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref addSt, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
 						byte[] modbusValue = new byte[1];
 						short modbusLen = 1;
-						errorCode = ModFun.modReadCoils(io, ref p, addSt, regAddr, modbusLen, 1, modbusValue);
+						errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 						if (errorCode == 0)
 						{
 							dimCh = modbusValue[0];
@@ -937,17 +924,16 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
 					}
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort addSt=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref addSt, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
 						if (type == 0)
@@ -968,22 +954,21 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
                     }
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort addSt=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref addSt, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1,  ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");					
 					} else {
 						byte[] modbusValue = new byte[1];
 						short modbusLen = 1;
-						errorCode = ModFun.modReadCoils(io, ref p, addSt, regAddr, modbusLen, 1, modbusValue);
+						errorCode = ModFun.modReadCoils(io, ref p, fnCode, regAddr, modbusLen, 1, modbusValue);
 						if (errorCode == 0)
 						{
 							type = modbusValue[0];
@@ -1023,17 +1008,16 @@ namespace LANNOTRA
 			{
 				case (short)ProtocolType.utpDCON:
 				case (short)ProtocolType.utpDefault:
-                    if (io.module.moduleType == (int)ModuleType.tDCON)
+                    if (io.module.moduleType == ModuleType.tDCON)
                     {
                         errorCode = 13;
                     }
 					break;
 				case (short)ProtocolType.utpModbusRTU:
 				case (short)ProtocolType.utpModbusASC:
-					ushort modbusStartRegAddr=0;
+					ushort fnCode=0;
 					ushort regAddr=0; // 2013/11/25 add
-					string modbusCmd=string.Empty; // 2013/11/25 add
-					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref modbusStartRegAddr, ref regAddr) ) {
+					if( !ModbusTool.GetModbusCmd(io,ref p,-1,1, ref fnCode, ref regAddr) ) {
 						Document.TLog(io.module.ID, p.cmdName+" not supported");
 					} else {
 						errorCode=ModFun.modWriteInt(io, ref p, regAddr, (short)(range & 0xFF));
