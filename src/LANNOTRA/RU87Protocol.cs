@@ -8,8 +8,8 @@ namespace LANNOTRA
         public static short GetETConfig(CIO io, ref CmdDebug p, Int16 type, ref string configStr)
         {
             short returnCode = -1;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            Int16 recLen = 0;
+            Int16 respTime = 0;
             string cmd = string.Empty;
             string recStr = string.Empty;
 
@@ -28,7 +28,7 @@ namespace LANNOTRA
             }
 
             p.cmd = cmd;
-            returnCode = IOAPI.doDCONCmd(io, p, ref byteReturned, cmd, ref recStr, ref respLength);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
 
             if (returnCode == 0)
             {
@@ -55,9 +55,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short GetHotSwapSlotID(CIO io, ref CmdDebug p, Int16 slotIndex, ref string tempID)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = -1;
             if ((int)io.useProtocol >= 1)
             {
@@ -70,22 +70,22 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}HN{1:X1}", io.netAddress, slotIndex);
             }
             p.cmd = cmd;
-            respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = byteReturned;
+                p.responseTime = respTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
                     tempID = recStr.Substring(3);
-                    respLength = (short)COMMU_ERROR_CODE.NO_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
                 }
                 else
                 {
-                    respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                 }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// 更新IO模組插槽EEPROM上對應模組的ID
@@ -99,9 +99,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short WriteSlotEEPID(CIO io, ref CmdDebug p, Int16 slotIndex, String tempid)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             switch (io.useProtocol)
             {
                 case UseProtocol.USE_DCON:
@@ -115,17 +115,17 @@ namespace LANNOTRA
                             cmd = string.Format("~{0:X2}HO{1:X1}{2}", io.netAddress, slotIndex, tempid);
                         }
                         p.cmd = cmd;
-                        respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-                        if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = byteReturned;
+                            p.responseTime = respTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
-                                respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                                returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                             }
                         }
-                        return respLength;
+                        return returnCode;
                     }
                     break;
                 case UseProtocol.USE_RTU:
@@ -134,14 +134,14 @@ namespace LANNOTRA
                         return (short)COMMU_ERROR_CODE.ERROR_NOT_SUPPORT;
                     }
             }
-            return respLength;
+            return returnCode;
         }
 
         public static short GetSlotEEPID(CIO io, ref CmdDebug p, Int16 slotIndex, ref string tempID)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = 10;
 
             if ((int)io.useProtocol >= 1)
@@ -157,23 +157,23 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}HM{1:X1}", io.netAddress, slotIndex);
             }
             p.cmd = cmd;
-            respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
 
-            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = byteReturned;
+                p.responseTime = respTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
                     tempID = recStr.Substring(3);
-                    respLength = (short)COMMU_ERROR_CODE.NO_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
                 }
                 else
                 {
-                    respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                 }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// 將韌體版本號寫入EEP上插槽的模組
@@ -185,9 +185,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short SetEEPSlotFirm(CIO io, ref CmdDebug p, Int16 slotIndex, UInt32 verLng)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
             {
@@ -202,17 +202,17 @@ namespace LANNOTRA
                             cmd = string.Format("~{0:X2}CF{1:X1}{2:X4}", io.netAddress, slotIndex, verLng);
                         }
                         p.cmd = cmd;
-                        respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-                        if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = byteReturned;
+                            p.responseTime = respTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
-                                respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                                returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                             }
                         }
-                        return respLength;
+                        return returnCode;
                     }
                     break;
                 case UseProtocol.USE_RTU:
@@ -221,7 +221,7 @@ namespace LANNOTRA
                         return (short)COMMU_ERROR_CODE.ERROR_NOT_SUPPORT;
                     }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// 取得插槽上韌體的版本號
@@ -233,9 +233,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short GetEEPSlotFirm(CIO io, ref CmdDebug p, Int16 slotIndex, ref UInt32 verLng)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             UInt16 byteLng = 0;
             UInt32 verHighB = 0u;
             UInt32 verLowB = 0u;
@@ -254,10 +254,10 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}CF{1:X1}", io.netAddress, slotIndex);
             }
             p.cmd = cmd;
-            respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = byteReturned;
+                p.responseTime = respTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -274,14 +274,14 @@ namespace LANNOTRA
                         verLowB = (UInt32)Convert.ToUInt32(recStr.Substring(6, 2), 16); 
                     }
                     verLng = verHighB * 256 + verLowB;
-                    respLength = (short)COMMU_ERROR_CODE.NO_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
                 }
                 else
                 {
-                    respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                 }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// 傳送 Modbus Command 給插在IO模組槽上的I-87KW系列模組
@@ -298,9 +298,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short GetHotSwapSlotCMD(CIO io, ref CmdDebug p, Int16 slotIndex, Int16 addressIndex, ref Int16 cmdStatus, ref string cmdStr, ref byte schk, ref Int16 slen)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             int pos = 0;
             p.cmdType = 10;
             if ((int)io.useProtocol >= 1)
@@ -316,48 +316,48 @@ namespace LANNOTRA
             }
             p.cmd = cmd;
 
-            respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
 
-            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = byteReturned;
+                p.responseTime = respTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
                     slen = Convert.ToInt16(recStr.Substring(3, 2), 16);
                     pos = recStr.Length;
                     schk = (byte)(Convert.ToInt16(recStr.Substring(pos - 4, 2), 16) & 0xFF);
-                    byte[] tmpStrAry = IOAPI.Str2AscArr(recStr.Substring(5, pos - 9));
-                    byte byte1 = 0;
-                    for (int i = 0; i < tmpStrAry.Length; i++)
+                    byte[] cmdBytes = IOAPI.Str2AscArr(recStr.Substring(5, pos - 9));
+                    byte sum = 0;
+                    for (int i = 0; i < cmdBytes.Length; i++)
                     {
-                        byte1 = (byte)(byte1 + tmpStrAry[i]);
+                        sum = (byte)(sum + cmdBytes[i]);
                     }
-                    byte1 = (byte)(byte1 & 0xFF);
+                    sum = (byte)(sum & 0xFF);
 
-                    if (byte1 != schk)
+                    if (sum != schk)
                     {
                         return (short)COMMU_ERROR_CODE.COMMU_SLOT_CRC_ERROR;
                     }
-                    if (slen != tmpStrAry.Length)
+                    if (slen != cmdBytes.Length)
                     {
                         return (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                     }
 
-                    cmdStr = string.Format("{0:X2}", tmpStrAry[0]) + recStr.Substring(6, slen - 3) +
-                                                                           string.Format("{0:X2}", tmpStrAry[tmpStrAry.Length - 2]) +
-                                                                           Convert.ToChar(tmpStrAry[tmpStrAry.Length - 1]);
+                    cmdStr = string.Format("{0:X2}", cmdBytes[0]) + recStr.Substring(6, slen - 3) +
+                                                                           string.Format("{0:X2}", cmdBytes[cmdBytes.Length - 2]) +
+                                                                           Convert.ToChar(cmdBytes[cmdBytes.Length - 1]);
 
                     cmdStatus = Convert.ToInt16(recStr.Substring(pos - 1, 1), 16); //取得Ntype status
 
-                    respLength = (short)COMMU_ERROR_CODE.NO_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
                 }
                 else
                 {
-                    respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                 }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// 傳送Modbus Command command給插在IO模組插槽的I-87KW系列模組
@@ -371,9 +371,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short SetHotSwapSlotCmd(CIO io, ref CmdDebug p, Int16 slotIndex, Int16 reSend, string cmdStr)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             byte[] cmdTmpAry;
             int strLng = 0;
             int schkLow = 0;
@@ -412,17 +412,17 @@ namespace LANNOTRA
                                 cmd = string.Format("~{0:X2}HC{1:X1}{2}", io.netAddress, slotIndex, transStr);
                         }
                         p.cmd = cmd;
-                        respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-                        if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = byteReturned;
+                            p.responseTime = respTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
-                                respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                                returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                             }
                         }
-                        return respLength;
+                        return returnCode;
                     }
                     break;
                 case UseProtocol.USE_RTU:
@@ -431,7 +431,7 @@ namespace LANNOTRA
                         return (short)COMMU_ERROR_CODE.ERROR_NOT_SUPPORT;
                     }
             }
-            return respLength;
+            return returnCode;
         }
 
         /// <summary>
@@ -444,9 +444,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short GetHotSwapSlotStatus(CIO io, ref CmdDebug p, Int16 slotIndex, ref Int16 status)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = -1;
             if ((int)io.useProtocol >= 1)
             {
@@ -460,22 +460,22 @@ namespace LANNOTRA
             }
             p.cmd = cmd;
 
-            respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = byteReturned;
+                p.responseTime = respTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
                     status = Convert.ToInt16(recStr.Substring(3, 2), 16); //模組插入狀態 0-插入, 1-未插入
-                    respLength = (short)COMMU_ERROR_CODE.NO_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
                 }
                 else
                 {
-                    respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                 }
             }
-            return respLength;
+            return returnCode;
         }
 
         /// <summary>
@@ -488,9 +488,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short GetHotSwapIOResetTime(CIO io, ref CmdDebug p, ref Int16 resetTime)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = 10;
             if ((int)io.useProtocol >= 1)
             {
@@ -504,22 +504,22 @@ namespace LANNOTRA
             }
             p.cmd = cmd;
 
-            respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = byteReturned;
+                p.responseTime = respTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
                     resetTime = Convert.ToInt16(recStr.Substring(3, 2), 16);
-                    respLength = (short)COMMU_ERROR_CODE.NO_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
                 }
                 else
                 {
-                    respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                 }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// 取得插入插槽上模組的軟體版本號
@@ -531,9 +531,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short GetHotSwapSlotFirm(CIO io, ref CmdDebug p, Int16 slotIndex, ref UInt32 verLng)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             UInt16 byteLng = 0;
             UInt32 verHighB = 0;
             UInt32 verLowB = 0;
@@ -552,10 +552,10 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}HF{1:X1}", io.netAddress, slotIndex);
             }
             p.cmd = cmd;
-            respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = byteReturned;
+                p.responseTime = respTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -572,14 +572,14 @@ namespace LANNOTRA
                         verLowB = (UInt32)Convert.ToUInt32(recStr.Substring(6, 2), 16);
                     }
                     verLng = verHighB * 256 + verLowB;
-                    respLength = (short)COMMU_ERROR_CODE.NO_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
                 }
                 else
                 {
-                    respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                 }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// 設定IO模組Reset次數開始計時
@@ -590,9 +590,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short SetHotSwapIOResetTime(CIO io, ref CmdDebug p, Int16 resetTime)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
             {
@@ -607,17 +607,17 @@ namespace LANNOTRA
                             cmd = string.Format("~{0:X2}RC{1:X2}", io.netAddress, resetTime);
                         }
                         p.cmd = cmd;
-                        respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-                        if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = byteReturned;
+                            p.responseTime = respTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
-                                respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                                returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                             }
                         }
-                        return respLength;
+                        return returnCode;
                     }
                     break;
                 case UseProtocol.USE_RTU:
@@ -626,7 +626,7 @@ namespace LANNOTRA
                         return (short)COMMU_ERROR_CODE.ERROR_NOT_SUPPORT;
                     }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// set 87P continuous
@@ -637,9 +637,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short Set87PContinous(CIO io, ref CmdDebug p, Int16 flag)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
             {
@@ -654,17 +654,17 @@ namespace LANNOTRA
                             cmd = string.Format("${0:X2}E{1:X1}", io.netAddress, flag);
                         }
                         p.cmd = cmd;
-                        respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-                        if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = byteReturned;
+                            p.responseTime = respTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
-                                respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                                returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                             }
                         }
-                        return respLength;
+                        return returnCode;
                     }
                     break;
                 case UseProtocol.USE_RTU:
@@ -673,7 +673,7 @@ namespace LANNOTRA
                         return (short)COMMU_ERROR_CODE.ERROR_NOT_SUPPORT;
                     }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// 控制IO模組的插槽可以傳送Modbus command
@@ -685,9 +685,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short SetHotSwapSlotCmdFlag(CIO io, ref CmdDebug p, Int16 slotIndex, Int16 flag)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
             {
@@ -709,28 +709,28 @@ namespace LANNOTRA
                             }
                         }
                         p.cmd = cmd;
-                        respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-                        if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = byteReturned;
+                            p.responseTime = respTime;
                             p.rec = recStr;
                             if (recStr[0] == '!')
                             {
-                                respLength= (short)COMMU_ERROR_CODE.NO_ERROR;
+                                returnCode= (short)COMMU_ERROR_CODE.NO_ERROR;
                             }
                             else if (recStr[0] == '?')
                             {
                                 // retry once
                                 cmd = string.Format(flag == 1 ? "~{0:X2}HS{1:X1}" : "~{0:X2}HE{1:X1}", io.netAddress, slotIndex);
                                 p.cmd = cmd;
-                                respLength= IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
+                                returnCode= IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
                             }
-                            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR && recStr[0] != '!')
+                            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR && recStr[0] != '!')
                             {
-                                respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                                returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                             }
                         }
-                        return respLength;
+                        return returnCode;
                     }
                     break;
                 case UseProtocol.USE_RTU:
@@ -739,7 +739,7 @@ namespace LANNOTRA
                         return (short)COMMU_ERROR_CODE.ERROR_NOT_SUPPORT;
                     }
             }
-            return respLength;
+            return returnCode;
         }
         /// <summary>
         /// 取得由Modbus所傳送之命令數
@@ -751,9 +751,9 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short GetHotSwapSlotCmdCnt(CIO io, ref CmdDebug p, Int16 slotIndex, ref UInt16 cmdCnt)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = 10;
             if ((int)io.useProtocol >= 1)
             {
@@ -767,29 +767,29 @@ namespace LANNOTRA
             }
             p.cmd = cmd;
 
-            respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = byteReturned;
+                p.responseTime = respTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
                     cmdCnt = Convert.ToUInt16(recStr.Substring(3, 2), 16);
-                    respLength = (short)COMMU_ERROR_CODE.NO_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
                 }
                 else
                 {
-                    respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                 }
             }
-            return respLength;
+            return returnCode;
         }
 
         public static short SetHotSwapSlotCmdCnt(CIO io, ref CmdDebug p, Int16 slotIndex, UInt16 cmdCnt)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
             {
@@ -804,17 +804,17 @@ namespace LANNOTRA
                             cmd = string.Format("~{0:X2}HT{1:X1}{2:X2}", io.netAddress, slotIndex, cmdCnt);
                         }
                         p.cmd = cmd;
-                        respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-                        if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = byteReturned;
+                            p.responseTime = respTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
-                                respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                                returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                             }
                         }
-                        return respLength;
+                        return returnCode;
                     }
                     break;
                 case UseProtocol.USE_RTU:
@@ -823,14 +823,14 @@ namespace LANNOTRA
                         return (short)COMMU_ERROR_CODE.ERROR_NOT_SUPPORT;
                     }
             }
-            return respLength;
+            return returnCode;
         }
 
         public static short GetRUDipSwitch(CIO io,  ref CmdDebug p, ref byte dipVal,byte[] dipBit)
         {
-            short returnCode = 0;
-            Int16 byteReturned = 0;
-            Int16 respLength = 0;
+            short recLen = 0;
+            Int16 respTime = 0;
+            Int16 returnCode = 0;
             p.cmdType = -1;
             if ((int)io.useProtocol >= 1)
             {
@@ -843,23 +843,23 @@ namespace LANNOTRA
                 cmd = string.Format("${0:X2}L", io.netAddress);
             }
             p.cmd = cmd;
-            respLength = IOAPI.doDCONCmd(io, p, ref returnCode, cmd, ref recStr, ref byteReturned);
-            if (respLength == (short)COMMU_ERROR_CODE.NO_ERROR)
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = byteReturned;
+                p.responseTime = respTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
                     dipVal = (byte)~(Convert.ToByte(recStr.Substring(3, 2), 16));
                     Protocol.toBinary(dipVal, 8, dipBit);
-                    respLength = (short)COMMU_ERROR_CODE.NO_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
                 }
                 else
                 {
-                    respLength = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
+                    returnCode = (short)COMMU_ERROR_CODE.COMMU_TRANSMISSION_ERROR;
                 }
             }
-            return respLength;
+            return returnCode;
         }
     }
 }
