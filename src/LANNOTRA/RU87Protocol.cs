@@ -1,6 +1,5 @@
 using System;
 using System.IO.Ports;
-using LANNOTRA;
 namespace LANNOTRA
 {
     public static class RU87Protocol
@@ -265,13 +264,13 @@ namespace LANNOTRA
                     if (byteLng == 7)
                     {
                         //short version no.
-                        verHighB = (UInt32)Convert.ToUInt32(recStr.Substring(3, 2), 16);
-                        verLowB = (UInt32)Convert.ToUInt32(recStr.Substring(6, 1), 16);
+                        verHighB = Convert.ToUInt32(recStr.Substring(3, 2), 16);
+                        verLowB = Convert.ToUInt32(recStr.Substring(6, 1), 16);
                     }
                     else
                     {
-                        verHighB = (UInt32)Convert.ToUInt32(recStr.Substring(3, 2), 16);
-                        verLowB = (UInt32)Convert.ToUInt32(recStr.Substring(6, 2), 16); 
+                        verHighB = Convert.ToUInt32(recStr.Substring(3, 2), 16);
+                        verLowB = Convert.ToUInt32(recStr.Substring(6, 2), 16); 
                     }
                     verLng = verHighB * 256 + verLowB;
                     returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
@@ -563,13 +562,13 @@ namespace LANNOTRA
                     if (byteLng == 7)
                     {
                         //short version no.
-                        verHighB = (UInt32)Convert.ToUInt32(recStr.Substring(3, 2), 16);
-                        verLowB = (UInt32)Convert.ToUInt32(recStr.Substring(6, 1), 16);
+                        verHighB = Convert.ToUInt32(recStr.Substring(3, 2), 16);
+                        verLowB = Convert.ToUInt32(recStr.Substring(6, 1), 16);
                     }
                     else
                     {
-                        verHighB = (UInt32)Convert.ToUInt32(recStr.Substring(3, 2), 16);
-                        verLowB = (UInt32)Convert.ToUInt32(recStr.Substring(6, 2), 16);
+                        verHighB = Convert.ToUInt32(recStr.Substring(3, 2), 16);
+                        verLowB = Convert.ToUInt32(recStr.Substring(6, 2), 16);
                     }
                     verLng = verHighB * 256 + verLowB;
                     returnCode = (short)COMMU_ERROR_CODE.NO_ERROR;
