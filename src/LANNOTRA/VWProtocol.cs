@@ -6,7 +6,7 @@ namespace LANNOTRA
 	{
 		public static short SetVW_FreqIndex(CIO io, ref  CmdDebug p, short freqIndex)
 		{
-			short errCode = 0;
+			short recLen = 0;
 			short resp_ms = 0;
 			short status = 0;
 			p.cmdType = 11;			
@@ -26,10 +26,10 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if ((io.slotLocate >= 0 || io.isOffline == true) && !io.module.remote8K)
 				{
-					int addrIndex = - 1;
+					int entryIndex = - 1;
 					String reModifyCmd = cmd.Substring(3);
-					rec = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate,ref addrIndex,string.Format("{0:X2}",Convert.ToByte(cmd[0])),"VW_FREQUENCY_INDEX",reModifyCmd);
-					if (addrIndex < 0)
+					rec = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate,ref entryIndex,string.Format("{0:X2}",Convert.ToByte(cmd[0])),"VW_FREQUENCY_INDEX",reModifyCmd);
+					if (entryIndex < 0)
 					{
 						status = 15;
 					}
@@ -40,7 +40,7 @@ namespace LANNOTRA
 				}
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref errCode, p.cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  resp_ms);
 				}
 				if (status == 0)
 				{
@@ -68,7 +68,7 @@ namespace LANNOTRA
 		} //SetVW_FreqIndex
 		public static short GetVW_FreqIndex(CIO io, ref  CmdDebug p, ref  Int16 freqIndex)
 		{
-			short errCode = 0;
+			short recLen = 0;
 			short resp_ms = 0;
 			short status = 0;
 			p.cmdType = 10;			
@@ -88,23 +88,23 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if ((io.slotLocate >= 0 || io.isOffline == true) && !io.module.remote8K)
 				{
-					int addrIndex = - 1;
-					String addr = OffLineIO.GetCmd(io.slotLocate,"VW_FREQUENCY_INDEX",ref addrIndex);
-					if (addr == String.Empty || addrIndex < 0)
+					int entryIndex = - 1;
+					String entry = OffLineIO.GetCmd(io.slotLocate,"VW_FREQUENCY_INDEX",ref entryIndex);
+					if (entry == String.Empty || entryIndex < 0)
 					{
 						status = 15;
 					}
 					else
 					{
-						String rspChar = Convert.ToChar(Convert.ToByte(addr.Substring(addr.Length - 3, 2), 16)).ToString();
-						String rspIndex = addr.Substring(4, 1);						
+						String rspChar = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+						String rspIndex = entry.Substring(4, 1);						
 						rec = String.Format("{0}{1:X2}{2}",rspChar,io.netAddress,rspIndex);
 						status = 0;
 					}
 				}
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref errCode, p.cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  resp_ms);
 				}
 				if (status == 0)
 				{
@@ -115,11 +115,11 @@ namespace LANNOTRA
 						freqIndex = Convert.ToInt16(rec.Substring(3, 1));
 						if (io.slotLocate >= 0 && !io.module.remote8K)
 						{
-							int addrIndex = - 1;
-							String addr = OffLineIO.GetCmd(io.slotLocate,"VW_FREQUENCY_INDEX",ref addrIndex);
-							String addrValue = rec.Substring(3);						
-							addr = String.Format("24VS{0}21F",addrValue);
-							String s = OffLineIO.UpdateCmd(io, io.netAddress,io.slotLocate,ref addrIndex,"VW_FREQUENCY_INDEX",addr);
+							int entryIndex = - 1;
+							String entry = OffLineIO.GetCmd(io.slotLocate,"VW_FREQUENCY_INDEX",ref entryIndex);
+							String recValue = rec.Substring(3);						
+							entry = String.Format("24VS{0}21F",recValue);
+							String updateResult = OffLineIO.UpdateCmd(io, io.netAddress,io.slotLocate,ref entryIndex,"VW_FREQUENCY_INDEX",entry);
 						}
 						return 0;
 					}
@@ -141,7 +141,7 @@ namespace LANNOTRA
 		} //GetVW_FreqIndex
 		public static short SetVW_TriggerTime(CIO io, ref  CmdDebug p, Int16 trigT)
 		{
-			short errCode = 0;
+			short recLen = 0;
 			short resp_ms = 0;
 			short status = 0;
 			p.cmdType = 11;			
@@ -161,10 +161,10 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if ((io.slotLocate >= 0 || io.isOffline == true) && !io.module.remote8K)
 				{
-					int addrIndex = - 1;
+					int entryIndex = - 1;
 					String reModifyCmd = cmd.Substring(3);
-					rec = OffLineIO.SetCmd(io, io.netAddress,io.slotLocate,ref addrIndex,string.Format("{0:X2}",Convert.ToByte(cmd[0])),"VW_TRIGGER_TIME",reModifyCmd);
-					if (addrIndex < 0)
+					rec = OffLineIO.SetCmd(io, io.netAddress,io.slotLocate,ref entryIndex,string.Format("{0:X2}",Convert.ToByte(cmd[0])),"VW_TRIGGER_TIME",reModifyCmd);
+					if (entryIndex < 0)
 					{
 						status = 15;
 					}
@@ -175,7 +175,7 @@ namespace LANNOTRA
 				}
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref errCode, p.cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  resp_ms);
 				}
 				if (status == 0)
 				{
@@ -203,7 +203,7 @@ namespace LANNOTRA
 		} //SetVW_TriggerTime
 		public static short GetVW_TriggerTime(CIO io, ref  CmdDebug p, ref  Int16 trigT)
 		{
-			short errCode = 0;
+			short recLen = 0;
 			short resp_ms = 0;
 			short status = 0;
 			p.cmdType = 10;			
@@ -223,23 +223,23 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if ((io.slotLocate >= 0 || io.isOffline == true) && !io.module.remote8K)
 				{
-					int addrIndex = - 1;
-					String addr = OffLineIO.GetCmd(io.slotLocate,"VW_TRIGGER_TIME",ref addrIndex);
-					if (addr == String.Empty || addrIndex < 0)
+					int entryIndex = - 1;
+					String entry = OffLineIO.GetCmd(io.slotLocate,"VW_TRIGGER_TIME",ref entryIndex);
+					if (entry == String.Empty || entryIndex < 0)
 					{
 						status = 15;
 					}
 					else
 					{
-						String rspChar = Convert.ToChar(Convert.ToByte(addr.Substring(addr.Length - 3, 2), 16)).ToString();
-						String rspValue = addr.Substring(3, 2);						
+						String rspChar = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+						String rspValue = entry.Substring(3, 2);						
 						rec = String.Format("{0}{1:X2}{2}",rspChar,io.netAddress,rspValue);
 						status = 0;
 					}
 				}
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref errCode, p.cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  resp_ms);
 				}
 				if (status == 0)
 				{
@@ -250,11 +250,11 @@ namespace LANNOTRA
 						trigT = Convert.ToInt16(rec.Substring(3, 2));
 						if (io.slotLocate >= 0 && !io.module.remote8K)
 						{
-							int addrIndex = - 1;
-							String addr = OffLineIO.GetCmd(io.slotLocate,"VW_TRIGGER_TIME",ref addrIndex);
-							String addrValue = rec.Substring(3);						
-							addr = String.Format("24G{0}21F",addrValue);
-							String s = OffLineIO.UpdateCmd(io, io.netAddress,io.slotLocate,ref addrIndex,"VW_TRIGGER_TIME",addr);
+							int entryIndex = - 1;
+							String entry = OffLineIO.GetCmd(io.slotLocate,"VW_TRIGGER_TIME",ref entryIndex);
+							String recValue = rec.Substring(3);						
+							entry = String.Format("24G{0}21F",recValue);
+							String updateResult = OffLineIO.UpdateCmd(io, io.netAddress,io.slotLocate,ref entryIndex,"VW_TRIGGER_TIME",entry);
 						}
 						return 0;
 					}
@@ -278,7 +278,7 @@ namespace LANNOTRA
 		{
 			short resp_ms = 0;
 			short status = 0;
-			short errChk = 0;
+			short recLen = 0;
 			p.cmdType = 10;			
 			
 			if (io.useProtocol < 1)
@@ -296,7 +296,7 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref errChk, cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref  rec, ref  resp_ms);
 					if (status == 0)
 					{
 						p.responseTime = resp_ms;
@@ -326,7 +326,7 @@ namespace LANNOTRA
 		{
 			short resp_ms = 0;
 			short status = 0;
-			short errChk = 0;
+			short recLen = 0;
 			p.cmdType = 10;			
 			
 			if (io.useProtocol < 1)
@@ -344,7 +344,7 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref errChk, cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref  rec, ref  resp_ms);
 					if (status == 0)
 					{
 						p.responseTime = resp_ms;
@@ -375,7 +375,7 @@ namespace LANNOTRA
 		{
 			short resp_ms = 0;
 			short status = 0;
-			short errChk = 0;
+			short recLen = 0;
 			p.cmdType = 10;			
 			
 			if (io.useProtocol < 1)
@@ -393,7 +393,7 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref errChk, cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref  rec, ref  resp_ms);
 					if (status == 0)
 					{
 						p.responseTime = resp_ms;
@@ -423,7 +423,7 @@ namespace LANNOTRA
 		{
 			short resp_ms = 0;
 			short status = 0;
-			short errChk = 0;
+			short recLen = 0;
 			p.cmdType = 10;
 			
 			if (io.useProtocol < 1)
@@ -441,7 +441,7 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref errChk, cmd, ref rec, ref resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref resp_ms);
 					if (status == 0)
 					{
 						p.responseTime = resp_ms;
