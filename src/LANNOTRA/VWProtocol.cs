@@ -62,8 +62,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				status = 13;
-				return status;
+				return 13;
 			}
 		} //SetVW_FreqIndex
 		public static short GetVW_FreqIndex(CIO io, ref  CmdDebug p, ref  Int16 freqIndex)
@@ -135,8 +134,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				status = 13;
-				return status;
+				return 13;
 			}
 		} //GetVW_FreqIndex
 		public static short SetVW_TriggerTime(CIO io, ref  CmdDebug p, Int16 trigT)
@@ -197,8 +195,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				status = 13;
-				return status;
+				return 13;
 			}
 		} //SetVW_TriggerTime
 		public static short GetVW_TriggerTime(CIO io, ref  CmdDebug p, ref  Int16 trigT)
@@ -270,8 +267,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				status = 13;
-				return status;
+				return 13;
 			}
 		} //GetVW_TriggerTime
 		public static short GetVW_Board_Ch_Freq(CIO io, ref  CmdDebug p, Int16 bIndex, Int16 chIndex, ref  Single freq)
