@@ -24,7 +24,7 @@ namespace LANNOTRA
              Int16 tt, Int16 ff)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;//寫入指令
             if (chIndex == -1)
@@ -38,7 +38,7 @@ namespace LANNOTRA
                     io.slotLocate, chIndex, tt & 0xff, ff & 0xff);
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -49,7 +49,7 @@ namespace LANNOTRA
             ref Int16 tt, ref Int16 ff)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string recv = string.Empty;
             p.cmdType = 10;//read
             if (chIndex == -1)
@@ -62,7 +62,7 @@ namespace LANNOTRA
                 p.cmd = string.Format("${0:X2}S{1:X1}C{2:X1}B", io.netAddress,
                     io.slotLocate, chIndex);
             }
-            s = IOAPI.doDCONCmd(io, p, ref li, p.cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -86,13 +86,13 @@ namespace LANNOTRA
             Int16 data)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;//寫入指令
             cmd = string.Format("~{0:X2}E1{1:X2}{2:X2}", (byte)io.netAddress,
                 add & 0xff, data & 0xff);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -104,12 +104,12 @@ namespace LANNOTRA
             ref Int16 data)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             cmd = string.Format("~{0:X2}E0{1:X2}", (byte)io.netAddress,
                 add & 0xff);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -128,7 +128,7 @@ namespace LANNOTRA
             short status)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             if (status == 0)
@@ -140,7 +140,7 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}E2", (byte)io.netAddress);
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -157,11 +157,11 @@ namespace LANNOTRA
             (CIO io, ref CmdDebug p)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             cmd = "$01EX1";
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             Thread.Sleep(200);
             if (s != 0) return s;
             if (recv[0] == '!') {
@@ -177,7 +177,7 @@ namespace LANNOTRA
             int status)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             if (status > 0)
             {
@@ -188,7 +188,7 @@ namespace LANNOTRA
                 cmd = "$01ETT0";
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             Thread.Sleep(200);
             if (s != 0) return s;
             if (recv[0] == '!') {
@@ -210,13 +210,13 @@ namespace LANNOTRA
         public static short WINChangeToSlot(CIO io, ref CmdDebug p)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
 
             //Write Module immediately
             cmd = string.Format("${0:X2}Z{1:X1}", io.netAddress, io.slotLocate);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 s = 0;
@@ -227,12 +227,12 @@ namespace LANNOTRA
             short[] skey)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             p.cmdType = -1;
             string cmd = string.Empty, recv = string.Empty;
             cmd = string.Format("~{0:X2}K", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 skey[0] = Convert.ToInt16(recv.Substring(3, 1));
@@ -247,12 +247,12 @@ namespace LANNOTRA
         public static short Set8KSystemKey(CIO io, ref CmdDebug p, short skey)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             cmd = string.Format("~{0:X2}KC{1:X1}", io.netAddress, skey );
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -264,12 +264,12 @@ namespace LANNOTRA
         public static short Get8KLED(CIO io, ref CmdDebug p, short[] led)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("~{0:X2}LR", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -287,13 +287,13 @@ namespace LANNOTRA
             short index, short onoff)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             cmd = string.Format("~{0:X2}L{1:X1}{2:X1}", io.netAddress,
                 index, onoff);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -305,26 +305,26 @@ namespace LANNOTRA
             string[] led5)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("~{0:X2}DR", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
-                string temp = recv.Substring(3);
+                string digits = recv.Substring(3);
                 int pos = 0;
-                for (int i = 0; i < temp.Length; i++)
+                for (int i = 0; i < digits.Length; i++)
                 {
-                    if (i + 1 < temp.Length && temp.Substring(i + 1, 1) == ".")
+                    if (i + 1 < digits.Length && digits.Substring(i + 1, 1) == ".")
                     {
-                        led5[pos] = temp.Substring(i, 1) + ".";
+                        led5[pos] = digits.Substring(i, 1) + ".";
                         i++;
                     }
                     else
                     {
-                        led5[pos] = temp.Substring(i, 1);
+                        led5[pos] = digits.Substring(i, 1);
                     }
                     pos++;
                 }
@@ -336,12 +336,12 @@ namespace LANNOTRA
         public static short Set8K5LED(CIO io, ref CmdDebug p, string led5)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             cmd = string.Format("~{0:X2}DV{1}", io.netAddress, led5);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -352,12 +352,12 @@ namespace LANNOTRA
         public static short GetBuidDate(CIO io, ref CmdDebug p, ref string dateStr)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("${0:X2}B", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -371,12 +371,12 @@ namespace LANNOTRA
         public static short GetOSDate(CIO io, ref CmdDebug p, ref string dateStr)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("${0:X2}O", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 dateStr = recv.Substring(3);
@@ -389,12 +389,12 @@ namespace LANNOTRA
         public static short SetVxCommStatus(CIO io, ref CmdDebug p, short comportIndex, short status)
         {
             short s = -1;    
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             cmd = string.Format("${0:X2}V{1:X1}{2:X1}", (byte)io.netAddress, comportIndex ,status);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 s = 0;
@@ -405,13 +405,13 @@ namespace LANNOTRA
         public static short  GetVxCommStatus(CIO io, ref CmdDebug p, short comportIndex, ref short status)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("${0:X2}V{1:X1}", 
                 (byte)io.netAddress, comportIndex);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 status = Convert.ToInt16(recv.Substring(3, 1));
@@ -424,11 +424,11 @@ namespace LANNOTRA
         public static short EnableVxCommom(CIO io, ref CmdDebug p)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             cmd = string.Format("${0:X2}EV", (byte)io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 s = 0;
@@ -440,7 +440,7 @@ namespace LANNOTRA
         public static short Set8K5LEDMode(CIO io, ref CmdDebug p, short mode)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             if (mode == 0) {
@@ -449,7 +449,7 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}DMU", (byte)io.netAddress);
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -459,35 +459,35 @@ namespace LANNOTRA
         //取得目前並行系統裡IO模塊的類型
         public static short GetSlotType(CIO io, ref CmdDebug p, SlotIO s)
         {
-            short li = -1;
-            short ai;
-            short type = 0;
-            short timeout = 0;
+            short ret = -1;
+            short slot;
+            short recLen = 0;
+            short respTime = 0;
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 100;
             //1.Product Type
             cmd = string.Format("${0:X2}T2", (byte)io.netAddress);
             p.cmd = cmd;
-            li = IOAPI.doDCONCmd(io, p, ref type, cmd, ref recv, ref timeout);
-            if (li != 0) return li;
+            ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
+            if (ret != 0) return ret;
             if (recv[0] == '>')
             {
-                for (ai = 0; ai < io.module.slotCount; ai++)
+                for (slot = 0; slot < io.module.slotCount; slot++)
                 {
-                    s.type[ai] = Convert.ToInt16(recv.Substring(ai + 1, 1), 16);
+                    s.type[slot] = Convert.ToInt16(recv.Substring(slot + 1, 1), 16);
                 }
-                li = 0;
+                ret = 0;
             }
-            else li = 12;
-            return li;
+            else ret = 12;
+            return ret;
         }
         //找模塊ID
         public static short GetSlotIO(CIO io, ref CmdDebug p, SlotIO s, short uType)
         {
-            short li = -1;//相當255
-            short ai;//指slot的index
-            short type = 0;
-            short timeout = 0;
+            short ret = -1;//相當255
+            short slot;//指slot的index
+            short recLen = 0;
+            short respTime = 0;
             string cmd = string.Empty, recv = string.Empty, str = string.Empty;
             p.cmdType = 100;
             switch (uType)
@@ -495,89 +495,89 @@ namespace LANNOTRA
                 case 0:
                     cmd = string.Format("${0:X2}T", (byte)io.netAddress);
                     p.cmd = cmd;
-                    li = IOAPI.doDCONCmd(io, p, ref type, cmd, ref recv, ref timeout);
-                    if (li != 0) return li;
-                    if (recv[0] != '!') li = 12;
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
+                    if (ret != 0) return ret;
+                    if (recv[0] != '!') ret = 12;
                     else
                     {
-                        for (ai = 0; ai < 4; ai++)
+                        for (slot = 0; slot < 4; slot++)
                         {
 
                             // 看模塊類型, 當模塊為 7I05 或 7I09 時，會傳回 7H 
-                            if (s.type[ai] != 15)
+                            if (s.type[slot] != 15)
                             {
-                                str = recv.Substring(3 + ai * 2, 2);
-                                if (str == "7H") s.id[ai] = 127;
-                                else if (str == "5T") s.id[ai] = 95;
-                                else if (str == "FF") s.id[ai] = 0;
+                                str = recv.Substring(3 + slot * 2, 2);
+                                if (str == "7H") s.id[slot] = 127;
+                                else if (str == "5T") s.id[slot] = 95;
+                                else if (str == "FF") s.id[slot] = 0;
                                 else {
-                                    s.id[ai] = Convert.ToInt16(str, 16);
+                                    s.id[slot] = Convert.ToInt16(str, 16);
                                 }
 
                             }
                             else
                             {
-                                s.id[ai] = 0;
+                                s.id[slot] = 0;
                             }
                         }
-                        li = 0;
+                        ret = 0;
                     }
                     break;
                 case 1:
                     cmd = string.Format("${0:X2}T1", (byte)io.netAddress);
                     p.cmd = cmd;
-                    li = IOAPI.doDCONCmd(io, p, ref type, cmd, ref recv, ref timeout);
-                    if (li == 0)
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
+                    if (ret == 0)
                     {
-                        if (recv[0] != '!') li = 12;
+                        if (recv[0] != '!') ret = 12;
                         else
                         {
-                            for (ai = 4; ai < 8; ai++)
+                            for (slot = 4; slot < 8; slot++)
                             {
-                                if (s.type[ai] != 15)
+                                if (s.type[slot] != 15)
                                 {
-                                    str = recv.Substring(3 + (ai - 4) * 2, 2);
-                                    if (str == "7H") s.id[ai] = 127;
-                                    else if (str == "5T") s.id[ai] = 95;
-                                    else if (str == "FF") s.id[ai] = 0;
+                                    str = recv.Substring(3 + (slot - 4) * 2, 2);
+                                    if (str == "7H") s.id[slot] = 127;
+                                    else if (str == "5T") s.id[slot] = 95;
+                                    else if (str == "FF") s.id[slot] = 0;
                                     else
                                     {
-                                        s.id[ai] = Convert.ToInt16(str, 16);
+                                        s.id[slot] = Convert.ToInt16(str, 16);
                                     }
                                 }
                                 else
                                 {
-                                    s.id[ai] = 0;
+                                    s.id[slot] = 0;
                                 }
                             }
-                            li = 0;
+                            ret = 0;
                         }
                     }
                     break;
                 case 2:
                     cmd = string.Format("${0:X2}T3", (byte)io.netAddress);
                     p.cmd = cmd;
-                    li = IOAPI.doDCONCmd(io, p, ref type, cmd, ref recv, ref timeout);
-                    if (li == 0)
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
+                    if (ret == 0)
                     {
-                        if (recv[0] != '!') li = 12;
+                        if (recv[0] != '!') ret = 12;
                         else
                         {
-                            for (ai = 0; ai < io.module.slotCount; ai++)
+                            for (slot = 0; slot < io.module.slotCount; slot++)
                             {
 
-                                str = recv.Substring(3 + ai * 3, 3);
+                                str = recv.Substring(3 + slot * 3, 3);
                                 if (str == "FFF")
                                 {
-                                    if (s.id[ai] == 0)
-                                        s.id[ai] = 0;
+                                    if (s.id[slot] == 0)
+                                        s.id[slot] = 0;
                                 }
                                 else
                                 {
-                                    s.id[ai] = Convert.ToInt16(str, 16);
+                                    s.id[slot] = Convert.ToInt16(str, 16);
                                 }
                             }                          
-                            li = 0;
+                            ret = 0;
                         }
                     }
                     break;
@@ -585,20 +585,20 @@ namespace LANNOTRA
                 default:
                     break;
             }
-            return li;
+            return ret;
 
         }
 
         //Read the Real SlotNo (Inner Level)
         public static short GetMCURealSlotID(CIO io, ref CmdDebug p, ref string slotid)
         {
-            short s = -1, ai = 0;
-            short timeout = 0;
+            short s = -1, recLen = 0;
+            short respTime = 0;
             string cmd = string.Empty, recv = string.Empty;
             cmd = string.Format("${0:X2}S{1:X1}N", (byte)io.netAddress, io.slotLocate);
             p.cmd = cmd;
             p.cmdType = 100;
-            s = IOAPI.doDCONCmd(io, p, ref ai, cmd, ref recv, ref timeout);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
             if (s == 0)
             {
                 if (recv[0] == '!')
@@ -615,16 +615,16 @@ namespace LANNOTRA
             short chIndex, short hilo, short mode)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
-            string cmd = string.Empty, recv = string.Empty, htlo = string.Empty;
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             string[] mds = new string[3] { "D", "M", "L" };
             p.cmdType = 11;
-            if (hilo == 1) htlo = "H";
-            else htlo = "L";
+            if (hilo == 1) hiloStr = "H";
+            else hiloStr = "L";
             cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}{4}", (byte)io.netAddress, 
-                io.slotLocate, chIndex, htlo, mds[mode]);
+                io.slotLocate, chIndex, hiloStr, mds[mode]);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -635,15 +635,15 @@ namespace LANNOTRA
             short chIndex, short hilo, ref short mode)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
-            string cmd = string.Empty, recv = string.Empty, htlo = string.Empty;
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 10;
-            if (hilo == 1) htlo = "H";
-            else htlo = "L";
+            if (hilo == 1) hiloStr = "H";
+            else hiloStr = "L";
             cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}", (byte)io.netAddress,
-                io.slotLocate, chIndex, htlo);
+                io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 //0-D 1-M 2-L
@@ -666,26 +666,26 @@ namespace LANNOTRA
             short chIndex, short hilo, short enStatus)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
-            string cmd = string.Empty, recv = string.Empty, htlo = string.Empty;
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 11;
-            if (hilo == 1) htlo = "H";
-            else htlo = "L";
+            if (hilo == 1) hiloStr = "H";
+            else hiloStr = "L";
             switch (enStatus)
             {
                 case 0://禁止
                     cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}ED", (byte)io.netAddress,
-                        io.slotLocate, chIndex, htlo);
+                        io.slotLocate, chIndex, hiloStr);
                     break;
                 case 1://啟動
                     cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}EE", (byte)io.netAddress,
-                        io.slotLocate, chIndex, htlo);     
+                        io.slotLocate, chIndex, hiloStr);     
                     break;
                 default:
                     break;
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -701,15 +701,15 @@ namespace LANNOTRA
             short chIndex, short hilo, ref short enstatus)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
-            string cmd = string.Empty, recv = string.Empty, htlo = string.Empty;
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 10;
-            if (hilo == 1) htlo = "H";
-            else htlo = "L";
+            if (hilo == 1) hiloStr = "H";
+            else hiloStr = "L";
             cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}E", (byte)io.netAddress,
-                io.slotLocate, chIndex, htlo);
+                io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!')
             {
@@ -729,14 +729,14 @@ namespace LANNOTRA
             short chIndex, short hilo)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
-            string cmd = string.Empty, recv = string.Empty, htlo = string.Empty;
-            if (hilo == 1) htlo = "H";
-            else htlo = "L";
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
+            if (hilo == 1) hiloStr = "H";
+            else hiloStr = "L";
             cmd = string.Format("${0:X2}S{1}C{2:X1}C{3}", (byte)io.netAddress,
-                io.slotLocate, chIndex, htlo);
+                io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -747,21 +747,21 @@ namespace LANNOTRA
             short chIndex, short hilo, short DOSlot, short DOCh)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
-            string cmd = string.Empty, recv = string.Empty, htlo = string.Empty;
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 11;
-            if (hilo == 1) htlo = "H";
-            else htlo = "L";
+            if (hilo == 1) hiloStr = "H";
+            else hiloStr = "L";
             if (DOSlot >= 0 && DOCh >= 0) {
                 cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}CS{4:X1}C{5:X1}",
-                    (byte)io.netAddress, io.slotLocate, chIndex, htlo, DOSlot, DOCh);
+                    (byte)io.netAddress, io.slotLocate, chIndex, hiloStr, DOSlot, DOCh);
             } else {
                 //Alarm 1h CS*C*
                 cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}CS*C*",
-                    (byte)io.netAddress, io.slotLocate, chIndex, htlo);
+                    (byte)io.netAddress, io.slotLocate, chIndex, hiloStr);
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -772,15 +772,15 @@ namespace LANNOTRA
             short chIndex, short hilo, ref short doslt, ref short doch)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
-            string cmd = string.Empty, recv = string.Empty, htlo = string.Empty;
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 10;
-            if (hilo == 1) htlo = "H";
-            else htlo = "L";
+            if (hilo == 1) hiloStr = "H";
+            else hiloStr = "L";
             cmd = string.Format("${0:X2}S{1}C{2:X1}R{3}C", (byte)io.netAddress,
-                io.slotLocate, chIndex, htlo);
+                io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 if (recv.Substring(4, 1) == "*") doslt = -1;
@@ -796,15 +796,15 @@ namespace LANNOTRA
             short hilo, ref float limit)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
-            string cmd = string.Empty, recv = string.Empty, htlo = string.Empty;
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 10;
-            if (hilo == 1) htlo = "H";
-            else htlo = "L";
+            if (hilo == 1) hiloStr = "H";
+            else hiloStr = "L";
             cmd = string.Format("${0:X2}S{1:X1}C{2:X1}R{3}U", io.netAddress,
-                io.slotLocate, chIndex, htlo);
+                io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 limit = Convert.ToSingle(recv.Substring(3, 7), Var.provider);
@@ -817,13 +817,13 @@ namespace LANNOTRA
             ref short hialarm, ref short loalarm)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = -1;
             cmd = string.Format("${0:X2}S{1:X1}C{2:X1}S", io.netAddress,
                 io.slotLocate, chIndex);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 hialarm = Convert.ToInt16(recv.Substring(3, 1));
@@ -840,13 +840,13 @@ namespace LANNOTRA
             ref short jmp)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 100;//SLOTIO
             cmd = string.Format("${0:X2}S{1:X1}J", io.netAddress,
                 io.slotLocate);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 jmp = Convert.ToInt16(recv.Substring(3, 2), 16);
@@ -859,25 +859,25 @@ namespace LANNOTRA
             short rangeCode, short hilo, float limit)
         {
             short s = -1;
-            short li = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
-            string cmd = string.Empty, recv = string.Empty, htlo = string.Empty,
+            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty,
                 limitStr = string.Empty;
             short dp = 0;
             int mode = 0;
             bool sign = false;
-            short aitype = 0;
-            int ifmt1 = 0, ifmt2 = 0;
-            float ifmt3 = 0, ifmt4 = 0;
+            short decimals = 0;
+            int hexMax = 0, hexMin = 0;
+            float max = 0, min = 0;
             p.cmdType = 11;
-            if (hilo == 1) htlo = "H";
-            else htlo = "L";
-            Protocol.GetRangeLimit(io, 1, rangeCode, ref ifmt3, ref ifmt4,
-                ref aitype, ref sign, ref mode, ref dp, ref ifmt1, ref ifmt2);
+            if (hilo == 1) hiloStr = "H";
+            else hiloStr = "L";
+            Protocol.GetRangeLimit(io, 1, rangeCode, ref max, ref min,
+                ref decimals, ref sign, ref mode, ref dp, ref hexMax, ref hexMin);
             //超過範圍 
-            if (limit > ifmt3) limit = ifmt3;
-            if (limit < ifmt4) limit = ifmt4;
+            if (limit > max) limit = max;
+            if (limit < min) limit = min;
 
-            switch (aitype)
+            switch (decimals)
             {
                 case 1:
                     if (limit >= 0)
@@ -908,9 +908,9 @@ namespace LANNOTRA
             }
             //$AAS(nn)Cn(CR)AH U max. 7 bytes(CR)(LF) (無回應值)
             cmd = string.Format("${0:X2}S{1:X1}C{2:X1}A{3}U{4}", io.netAddress,
-                io.slotLocate, chIndex, htlo, limitStr);
+                io.slotLocate, chIndex, hiloStr, limitStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref li, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
