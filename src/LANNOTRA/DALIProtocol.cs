@@ -36,15 +36,15 @@ namespace LANNOTRA
 			short DC = controlType;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			if(DC > 8 || DC < 0)	DC = 0;
 		
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);
 		}
@@ -70,16 +70,16 @@ namespace LANNOTRA
 			short DC = (short)(0x10 + seceneIndex);
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 
 			if(seceneIndex > 15 || seceneIndex < 0)	DC = 0x10;
 		
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 		
 
 			return(ret);	
@@ -101,16 +101,16 @@ namespace LANNOTRA
 			short DC = 0x20;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			if(seceneIndex > 16 || seceneIndex < 0)	DC = 0x20;
 		
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);
 			
 			Delay100();
 
@@ -157,16 +157,16 @@ namespace LANNOTRA
 			short DC = level;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			ret = DALI_ToDTR(io, ref p, level);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);	
 		}
@@ -188,16 +188,16 @@ namespace LANNOTRA
 			short DC = (short)0xA0;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			p.cmdType = CmdDebug.CMD_READ;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 		
-			if(ret == 0)		level = respStatus;
+			if(ret == 0)		level = daliResp;
 
 			return(ret);
 		}
@@ -219,16 +219,16 @@ namespace LANNOTRA
 			short DC = (short)0xA1;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			p.cmdType = CmdDebug.CMD_READ;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 		
-			if(ret == 0)		level = respStatus;
+			if(ret == 0)		level = daliResp;
 
 			return(ret);
 		}
@@ -248,16 +248,16 @@ namespace LANNOTRA
 			short DC = (short)0xA2;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			p.cmdType = CmdDebug.CMD_READ;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 		
-			if(ret == 0)		level = respStatus;
+			if(ret == 0)		level = daliResp;
 
 			return(ret);
 		}
@@ -277,16 +277,16 @@ namespace LANNOTRA
 			short DC = (short)0xA3;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 	
 			p.cmdType = CmdDebug.CMD_READ;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 		
-			if(ret == 0)		level = respStatus;
+			if(ret == 0)		level = daliResp;
 
 			return(ret);
 			
@@ -307,16 +307,16 @@ namespace LANNOTRA
 			short DC = (short)0xA4;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			p.cmdType = CmdDebug.CMD_READ;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 		
-			if(ret == 0)		level = respStatus;
+			if(ret == 0)		level = daliResp;
 
 			return(ret);
 		}
@@ -338,16 +338,16 @@ namespace LANNOTRA
 			short DC = (short)42;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			ret = DALI_ToDTR(io, ref p, maxLevel);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);
 		}
@@ -370,16 +370,16 @@ namespace LANNOTRA
 			short DC = (short)43;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			ret = DALI_ToDTR(io, ref p, minLevel);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);
 			
@@ -402,16 +402,16 @@ namespace LANNOTRA
 			short DC = (short)44;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			ret = DALI_ToDTR(io, ref p, level);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);
 			
@@ -433,16 +433,16 @@ namespace LANNOTRA
 			short DC = (short)45;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			ret = DALI_ToDTR(io, ref p, level);		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 			
 			return(ret);
 			
@@ -465,16 +465,16 @@ namespace LANNOTRA
 			short DC = (short)46;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			ret = DALI_ToDTR(io, ref p, (short)(time & 0x0f));		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);			
 		}
@@ -496,16 +496,16 @@ namespace LANNOTRA
 			short DC = (short)47;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			ret = DALI_ToDTR(io, ref p, (short)(rate & 0x0f));		    	
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);
 
 			return(ret);
 		}
@@ -529,19 +529,19 @@ namespace LANNOTRA
 			short DC = (short)0xA5;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			p.cmdType = CmdDebug.CMD_READ;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			if(ret == 0) 
 			{
-				time = (short)((respStatus & 0xf0) >> 4);
-				rate = (short)(respStatus & 0x0f);
+				time = (short)((daliResp & 0xf0) >> 4);
+				rate = (short)(daliResp & 0x0f);
 			}
 			return(ret);			
 		}
@@ -562,16 +562,16 @@ namespace LANNOTRA
 			short DC = (short)(0x40 + seceneIndex);
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			ret = DALI_ToDTR(io, ref p, level);		    	
 		
 			p.cmdType = CmdDebug.CMD_WRITE;
-			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);	
 			
@@ -593,18 +593,18 @@ namespace LANNOTRA
 			short DC = (short)(0xB0 + sceneIndex);
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			p.cmdType = CmdDebug.CMD_READ;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);		
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);		
 			
 			if(ret == 0)
 			{
-				level = respStatus;
+				level = daliResp;
 			}
 			
 			return(ret);
@@ -626,14 +626,14 @@ namespace LANNOTRA
 			short DC = (short)(0x50 + seceneIndex);
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);				
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);				
 			
 			return(ret);
 		}
@@ -662,27 +662,27 @@ namespace LANNOTRA
 			short DA = address;
 			short ret = -1;
 			bool[] bitstr = {false, true};
-			short respStatus = 0;
+			short daliResp = 0;
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
-			byte[] bitArrary = new byte[8];
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
+			byte[] statusBits = new byte[8];
 		
 			p.cmdType = CmdDebug.CMD_READ;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			if(ret == 0)
 			{
-				Protocol.toBinary((uint)respStatus, 8, bitArrary);
+				Protocol.toBinary((uint)daliResp, 8, statusBits);
 			
-				gearStatus = bitstr[bitArrary[0]];
-				lampStatus = bitstr[bitArrary[1]];
-				isPowerON = bitstr[bitArrary[2]];
-				limitError = bitstr[bitArrary[3]];
-				fadingEnd = bitstr[bitArrary[4]];
-				isResetState = bitstr[bitArrary[5]];
-				isMissingShortAddress = bitstr[bitArrary[6]];
-				isPowerFailure = bitstr[bitArrary[7]];
+				gearStatus = bitstr[statusBits[0]];
+				lampStatus = bitstr[statusBits[1]];
+				isPowerON = bitstr[statusBits[2]];
+				limitError = bitstr[statusBits[3]];
+				fadingEnd = bitstr[statusBits[4]];
+				isResetState = bitstr[statusBits[5]];
+				isMissingShortAddress = bitstr[statusBits[6]];
+				isPowerFailure = bitstr[statusBits[7]];
 			}
 			return(ret);
 		}
@@ -703,15 +703,15 @@ namespace LANNOTRA
 			short DA = address;
 			short ret = -1;
 
-			short respStatus = 0;
+			short daliResp = 0;
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			p.cmdType = CmdDebug.CMD_READ;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 		
-			if(ret == 0)		dtr = respStatus;
+			if(ret == 0)		dtr = daliResp;
 
 			return(ret);
 			
@@ -734,14 +734,14 @@ namespace LANNOTRA
 			short dc = (short)(96 + addedGroupIndex);
 			short DA = addInAddr;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 						
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, dc, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, dc, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);
 			
@@ -764,14 +764,14 @@ namespace LANNOTRA
 			short DC = (short)(112 + removeOutGroupIndex);
 			short DA = removeOutAddr;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 						
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);
 		}
@@ -798,24 +798,24 @@ namespace LANNOTRA
 			short DC = (short)192;
 			short DA = querryAddress;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			short dtrValueLow = 0;
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);
 			
-			dtrValueLow = respStatus;
+			dtrValueLow = daliResp;
 			
 			DC = (short)193;
 			p.cmdType = CmdDebug.CMD_WRITE;
-			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);
+			if(ret == 0)	ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);
 			
-			short dtrValueHigh = respStatus;
+			short dtrValueHigh = daliResp;
 			
 			byte[] bitRetArr = new byte[16];
 			Protocol.toBinary((uint)(dtrValueHigh * 256 + dtrValueLow), 16, bitRetArr);
@@ -847,14 +847,14 @@ namespace LANNOTRA
 			short DC = powerLevel;
 			short DA = address;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 		
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_LampSendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_LampSendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);
 			
@@ -885,7 +885,7 @@ namespace LANNOTRA
 		{
 		
 			string[] daliCmdRespStatusDesc = new string[8];
-			CmdDebug mytmp = new CmdDebug("DALISendRec");
+			CmdDebug cmdDebug = new CmdDebug("DALISendRec");
 			
 			daliCmdRespStatusDesc[0]="no command";
 			daliCmdRespStatusDesc[1]="command to be executed";
@@ -905,19 +905,19 @@ namespace LANNOTRA
 			
 			p.cmdType = CmdDebug.CMD_WRITE; 
 			
-			short CheckSum = SendDaliCmd(io, ref mytmp, daliAddr, daliCmd, 0);
+			short sendStatus = SendDaliCmd(io, ref cmdDebug, daliAddr, daliCmd, 0);
 			
-			p.cmdName = mytmp.cmdName; 
-			p.cmd = mytmp.cmd;
-			if(CheckSum == 0)	//判断命令是否成功发送
+			p.cmdName = cmdDebug.cmdName; 
+			p.cmd = cmdDebug.cmd;
+			if(sendStatus == 0)	//判断命令是否成功发送
 			{
 				while((timer.Value - BT) < io.useTimeout)
 				{
 					p.cmdType = CmdDebug.CMD_READ; 
-					ret = GetDaliRespAndStatus(io, ref mytmp, 0, ref daliResp, ref respStatus);
+					ret = GetDaliRespAndStatus(io, ref cmdDebug, 0, ref daliResp, ref respStatus);
 					if(ret == 0)
 					{
-						p.rec = mytmp.rec; 
+						p.rec = cmdDebug.rec; 
 						if(respStatus >= 3)	//表示命令操作完成
 						{
 							long wt1 = timer.Value - BT;
@@ -929,7 +929,7 @@ namespace LANNOTRA
 				}
 				if(ret == 0 && respStatus < 3)	ret = 15;	// not finished within io.useTimeout: no reply
 			}
-			return((short)((CheckSum << 8) | ret)); 
+			return((short)((sendStatus << 8) | ret)); 
 		}
 		
 		/// <summary>
@@ -957,7 +957,7 @@ namespace LANNOTRA
 		{
 		
 			string[] daliCmdRespStatusDesc = new string[8];
-			CmdDebug mytmp = new CmdDebug("DALISendRec");
+			CmdDebug cmdDebug = new CmdDebug("DALISendRec");
 			
 			daliCmdRespStatusDesc[0]="no command";
 			daliCmdRespStatusDesc[1]="command to be executed";
@@ -976,20 +976,20 @@ namespace LANNOTRA
 	
 			p.cmdType = CmdDebug.CMD_WRITE; 
 			
-			short CheckSum = SendDaliCmd(io, ref mytmp, daliAddr, daliCmd, 0);
+			short sendStatus = SendDaliCmd(io, ref cmdDebug, daliAddr, daliCmd, 0);
 			
-			p.cmdName = mytmp.cmdName; 
-			p.cmd = mytmp.cmd;
+			p.cmdName = cmdDebug.cmdName; 
+			p.cmd = cmdDebug.cmd;
 			
-			if(CheckSum == 0)	//判断命令是否成功发送
+			if(sendStatus == 0)	//判断命令是否成功发送
 			{
 				while((timer.Value - BT) < io.useTimeout)
 				{
 					p.cmdType = CmdDebug.CMD_READ; 
-					ret = GetDaliRespAndStatus(io, ref mytmp, 0, ref daliResp, ref respStatus);
+					ret = GetDaliRespAndStatus(io, ref cmdDebug, 0, ref daliResp, ref respStatus);
 					if(ret == 0)
 					{
-						p.rec = mytmp.rec; 
+						p.rec = cmdDebug.rec; 
 						if(respStatus >= 3)	//表示命令操作完成
 						{
 							long wt1 = timer.Value - BT;
@@ -1001,7 +1001,7 @@ namespace LANNOTRA
 				}
 				if(ret == 0 && respStatus < 3)	ret = 15;	// not finished within io.useTimeout: no reply
 			}
-			return((short)((CheckSum << 8) | ret)); 
+			return((short)((sendStatus << 8) | ret)); 
 		}
 
 		/// <summary>
@@ -1020,14 +1020,14 @@ namespace LANNOTRA
 			short DC = dtrVal;
 			short DA = (short)0xA3;
 			short ret = -1;
-			short respStatus = 0;
+			short daliResp = 0;
 
 			long wT = 0;
-			short CheckSum = -1;
-			string RecStr = string.Empty;
+			short respStatus = -1;
+			string respStatusDesc = string.Empty;
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, DC, ref respStatus, ref CheckSum, ref wT, ref RecStr);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			Delay100();
 
@@ -1053,7 +1053,7 @@ namespace LANNOTRA
 		)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 
 			p.cmdType = CmdDebug.CMD_WRITE;
@@ -1064,25 +1064,25 @@ namespace LANNOTRA
 				case CommuIO.SP_PROTOCOL_DCON:
 				case CommuIO.SP_PROTOCOL_EXT_DCON:
 
-					string mystr1 = string.Empty;
-					string mystr = string.Empty;
+					string cmd = string.Empty;
+					string rec = string.Empty;
 					if(io.module.moduleType == ModHardware.GENERAL_MODULE)
 					{
-						mystr1 = string.Format("@{0:X2}DC{1}{2:X2}{3:X2}", 
+						cmd = string.Format("@{0:X2}DC{1}{2:X2}{3:X2}", 
 							io.netAddress, 
 							cmdIndex, 
 							daliAddr, 
 							daliCmd);
 					}
-					p.cmd = mystr1;
+					p.cmd = cmd;
 					
-					ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+					ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 					    
 					
-					if(ret == 0 && mystr[0] == '!') 
+					if(ret == 0 && rec[0] == '!') 
 					{
 						p.responseTime = time; 
-						p.rec = mystr;
+						p.rec = rec;
 					} 
 					else
 					{
@@ -1125,7 +1125,7 @@ namespace LANNOTRA
 		public static short GetDaliExecuteStatus(CIO io, ref CmdDebug p, ref short status, byte[] bitArry)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 
 			p.cmdType = CmdDebug.CMD_READ;
@@ -1135,23 +1135,23 @@ namespace LANNOTRA
 				case CommuIO.SP_PROTOCOL_DCON:
 				case CommuIO.SP_PROTOCOL_EXT_DCON:
 
-					string mystr1 = string.Empty;
-					string mystr = string.Empty;
+					string cmd = string.Empty;
+					string rec = string.Empty;
 					if(io.module.moduleType == ModHardware.GENERAL_MODULE)
 					{
-						mystr1 = string.Format("@{0:X2}DE", io.netAddress);
+						cmd = string.Format("@{0:X2}DE", io.netAddress);
 					}
 
-					p.cmd = mystr1;
+					p.cmd = cmd;
 
-					ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+					ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 
-					if(ret == 0 && mystr[0] == '!')
+					if(ret == 0 && rec[0] == '!')
 					{
-						status = Convert.ToInt16(mystr.Substring(3, 2), 16);
+						status = Convert.ToInt16(rec.Substring(3, 2), 16);
 						Protocol.toBinary((uint)status, 8, bitArry);
 						p.responseTime = time; 
-						p.rec = mystr;
+						p.rec = rec;
 					}
 					else
 					{
@@ -1205,7 +1205,7 @@ namespace LANNOTRA
 		)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 			
 			byte[] bitbuf = new byte[8];
@@ -1217,23 +1217,23 @@ namespace LANNOTRA
 				case CommuIO.SP_PROTOCOL_DCON:
 				case CommuIO.SP_PROTOCOL_EXT_DCON:
 
-					string mystr1 = string.Empty;
+					string cmd = string.Empty;
 					if(io.module.moduleType == ModHardware.GENERAL_MODULE)
 					{
-						mystr1 = string.Format("@{0:X2}DS{1}", io.netAddress, cmdIndex);
+						cmd = string.Format("@{0:X2}DS{1}", io.netAddress, cmdIndex);
 					}
 					
-					p.cmd = mystr1;
+					p.cmd = cmd;
 					
-                    string mystr = string.Empty;
-					ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+                    string rec = string.Empty;
+					ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 
-                    if (ret == 0 && mystr[0] == '!')
+                    if (ret == 0 && rec[0] == '!')
                     {
-                        resp = Convert.ToInt16(mystr.Substring(3+cmdIndex*4, 2), 16);
-                        status = Convert.ToInt16(mystr.Substring(5+cmdIndex*4, 2), 16);
+                        resp = Convert.ToInt16(rec.Substring(3+cmdIndex*4, 2), 16);
+                        status = Convert.ToInt16(rec.Substring(5+cmdIndex*4, 2), 16);
                         p.responseTime = time; 
-						p.rec = mystr;
+						p.rec = rec;
                     }
                     else
                     {
@@ -1277,7 +1277,7 @@ namespace LANNOTRA
 		public static short GetDaliSearchingStatus(CIO io, ref CmdDebug p, ref short status)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 
             p.cmdType = CmdDebug.CMD_READ;
@@ -1287,22 +1287,22 @@ namespace LANNOTRA
                 case CommuIO.SP_PROTOCOL_DCON:
                 case CommuIO.SP_PROTOCOL_EXT_DCON:
 
-                        string mystr1 = string.Empty;
-                        string mystr = string.Empty;
+                        string cmd = string.Empty;
+                        string rec = string.Empty;
                         if (io.module.moduleType == ModHardware.GENERAL_MODULE)
                         {
-                            mystr1 = string.Format("@{0:X2}DF", io.netAddress);
+                            cmd = string.Format("@{0:X2}DF", io.netAddress);
                         }
                         
-                        p.cmd = mystr1;
+                        p.cmd = cmd;
 
-                        ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 
-                        if (ret == 0 && mystr[0] == '!')
+                        if (ret == 0 && rec[0] == '!')
                         {
-                            status = Convert.ToInt16(mystr.Substring(3, 1), 16);
+                            status = Convert.ToInt16(rec.Substring(3, 1), 16);
                             p.responseTime = time; 
-						    p.rec = mystr;
+						    p.rec = rec;
                         }
                         else
                         {
@@ -1341,7 +1341,7 @@ namespace LANNOTRA
 		public static short StartDaliSearching(CIO io, ref CmdDebug p)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 
 			p.cmdType = CmdDebug.CMD_READ;
@@ -1351,22 +1351,22 @@ namespace LANNOTRA
 				case CommuIO.SP_PROTOCOL_DCON:
 				case CommuIO.SP_PROTOCOL_EXT_DCON:
 
-                    string mystr1 = string.Empty;
-                    string mystr = string.Empty;
+                    string cmd = string.Empty;
+                    string rec = string.Empty;
 					if(io.module.moduleType == ModHardware.GENERAL_MODULE)
 					{
-						mystr1 = string.Format("@{0:X2}DF1", io.netAddress);
+						cmd = string.Format("@{0:X2}DF1", io.netAddress);
 					}
 						
-					p.cmd = mystr1;
+					p.cmd = cmd;
 
-					ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+					ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 					
 
-					if(ret == 0 && mystr[0] == '!') 
+					if(ret == 0 && rec[0] == '!') 
 					{
 						p.responseTime = time; 
-						p.rec = mystr;
+						p.rec = rec;
 					} 
 					else
 					{
@@ -1405,7 +1405,7 @@ namespace LANNOTRA
 		public static short GetAllocateAddrStatus(CIO io, ref CmdDebug p, ref short allocateNum, ref short status)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 
  			p.cmdType = CmdDebug.CMD_READ;
@@ -1415,22 +1415,22 @@ namespace LANNOTRA
                 case CommuIO.SP_PROTOCOL_DCON:
                 case CommuIO.SP_PROTOCOL_EXT_DCON:
 
-                        string mystr1 = string.Empty;
-                        string mystr = string.Empty;
+                        string cmd = string.Empty;
+                        string rec = string.Empty;
                         if (io.module.moduleType == ModHardware.GENERAL_MODULE)
                         {
-                            mystr1 = string.Format("@{0:X2}DN", io.netAddress);
+                            cmd = string.Format("@{0:X2}DN", io.netAddress);
                         }
                         
-                        p.cmd = mystr1; 
-                    ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+                        p.cmd = cmd; 
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 
-                    if (ret == 0 && mystr[0] == '!')
+                    if (ret == 0 && rec[0] == '!')
                     {
-                        allocateNum = Convert.ToInt16(mystr.Substring(3, 2), 16);
-                        status =  Convert.ToInt16(mystr.Substring(5, 2), 16);
+                        allocateNum = Convert.ToInt16(rec.Substring(3, 2), 16);
+                        status =  Convert.ToInt16(rec.Substring(5, 2), 16);
                         p.responseTime = time; 
-						p.rec = mystr;
+						p.rec = rec;
                     }
                     else
                     {
@@ -1476,7 +1476,7 @@ namespace LANNOTRA
 		public static short AllocateDaliAddr(CIO io, ref CmdDebug p, byte daliAddr)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 
 			p.cmdType = CmdDebug.CMD_WRITE;
@@ -1486,21 +1486,21 @@ namespace LANNOTRA
 				case CommuIO.SP_PROTOCOL_DCON:
 				case CommuIO.SP_PROTOCOL_EXT_DCON:
 
-					string mystr1 = string.Empty;
-					string mystr = string.Empty;
+					string cmd = string.Empty;
+					string rec = string.Empty;
 					if(io.module.moduleType == ModHardware.GENERAL_MODULE)
 					{
-						mystr1 = string.Format("@{0:X2}DN{1:X2}01", io.netAddress, daliAddr);
+						cmd = string.Format("@{0:X2}DN{1:X2}01", io.netAddress, daliAddr);
 					}
-					p.cmd = mystr1;
+					p.cmd = cmd;
 					
-					ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+					ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 					
 
-					if(ret == 0 && mystr[0] == '!') 
+					if(ret == 0 && rec[0] == '!') 
 					{
 					p.responseTime = time; 
-						p.rec = mystr;
+						p.rec = rec;
 					} 
 					else
 					{
@@ -1541,12 +1541,12 @@ namespace LANNOTRA
 		public static short GetAllDaliMap(CIO io, ref CmdDebug p, byte[] bitArray)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 			
 			uint daliMapAA_high = 0;
 			uint daliMapAA_low = 0;
-			byte[] bitArrary = new byte[32];
+			byte[] mapBits = new byte[32];
 
 			p.cmdType = CmdDebug.CMD_READ; 
 			switch (io.useProtocol)
@@ -1555,30 +1555,30 @@ namespace LANNOTRA
 				case CommuIO.SP_PROTOCOL_DCON:
 				case CommuIO.SP_PROTOCOL_EXT_DCON:
 
-					string mystr1 = string.Empty;
-					string mystr = string.Empty;
+					string cmd = string.Empty;
+					string rec = string.Empty;
 					if(io.module.moduleType == ModHardware.GENERAL_MODULE)
 					{
-						mystr1 = string.Format("@{0:X2}DP", io.netAddress);
+						cmd = string.Format("@{0:X2}DP", io.netAddress);
 					}
 					
-					p.cmd = mystr1;
+					p.cmd = cmd;
 					
-					ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+					ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 
-					if(ret == 0 && mystr[0] == '!')
+					if(ret == 0 && rec[0] == '!')
 					{
-						daliMapAA_high = Convert.ToUInt32(mystr.Substring(11, 8), 16);
-                        Protocol.toBinary(daliMapAA_high, 32, bitArrary);
+						daliMapAA_high = Convert.ToUInt32(rec.Substring(11, 8), 16);
+                        Protocol.toBinary(daliMapAA_high, 32, mapBits);
 
-                        for(int j = 0; j < 32; j++) bitArray[j] = bitArrary[j];
+                        for(int j = 0; j < 32; j++) bitArray[j] = mapBits[j];
 
-                        daliMapAA_low = Convert.ToUInt32(mystr.Substring(3, 8), 16);
-                        Protocol.toBinary(daliMapAA_low, 32, bitArrary);
+                        daliMapAA_low = Convert.ToUInt32(rec.Substring(3, 8), 16);
+                        Protocol.toBinary(daliMapAA_low, 32, mapBits);
 
-                        for(int j = 0; j < 32; j++) bitArray[j+32] = bitArrary[j];
+                        for(int j = 0; j < 32; j++) bitArray[j+32] = mapBits[j];
 						p.responseTime = time; 
-						p.rec = mystr;
+						p.rec = rec;
 					} 
 					else
 					{
@@ -1607,13 +1607,13 @@ namespace LANNOTRA
 					if(ret == 0)
 					{
 						daliMapAA_high = Val[0] + ((uint)Val[1] << 16);
-						Protocol.toBinary(daliMapAA_high, 32, bitArrary);
-                        for(int j = 0; j < 32; j++) bitArray[j] = bitArrary[j];
+						Protocol.toBinary(daliMapAA_high, 32, mapBits);
+                        for(int j = 0; j < 32; j++) bitArray[j] = mapBits[j];
 
                         daliMapAA_low = Val[2] + ((uint)Val[3] << 16);
-                        Protocol.toBinary(daliMapAA_low, 32, bitArrary);
+                        Protocol.toBinary(daliMapAA_low, 32, mapBits);
 
-						for(int j = 0; j < 32; j++) bitArray[j+32] = bitArrary[j];
+						for(int j = 0; j < 32; j++) bitArray[j+32] = mapBits[j];
 						ret = 0;
 					}
 					break;
@@ -1632,7 +1632,7 @@ namespace LANNOTRA
 		public static short GetChangedDaliStatus(CIO io, ref CmdDebug p, ref short status)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 
 			p.cmdType = CmdDebug.CMD_READ;
@@ -1641,23 +1641,23 @@ namespace LANNOTRA
 				// DCON and Extender DCON
 				case CommuIO.SP_PROTOCOL_DCON:
 				case CommuIO.SP_PROTOCOL_EXT_DCON:
-					string mystr1 = string.Empty;
-					string mystr = string.Empty;
+					string cmd = string.Empty;
+					string rec = string.Empty;
 
 					if(io.module.moduleType == ModHardware.GENERAL_MODULE)
 					{
-						mystr1 = string.Format("@{0:X2}DR", io.netAddress);
+						cmd = string.Format("@{0:X2}DR", io.netAddress);
 					}
 						
-					p.cmd = mystr1;
+					p.cmd = cmd;
 					
-					ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+					ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 
-					if(ret == 0 && mystr[0] == '!') 
+					if(ret == 0 && rec[0] == '!') 
 					{
-						status = Convert.ToInt16(mystr.Substring(3, 1), 16);
+						status = Convert.ToInt16(rec.Substring(3, 1), 16);
 						p.responseTime = time; 
-						p.rec = mystr;
+						p.rec = rec;
 					} 
 					else
 					{
@@ -1704,7 +1704,7 @@ namespace LANNOTRA
 		public static short ChangedDaliAddr(CIO io, ref CmdDebug p, short oldAA, short newAA)
 		{
 			short ret = 0;
-			short i = 0;
+			short recLen = 0;
 			short time = 0;
 			
 			p.cmdType = CmdDebug.CMD_WRITE;
@@ -1714,19 +1714,19 @@ namespace LANNOTRA
 				case CommuIO.SP_PROTOCOL_DCON:
 				case CommuIO.SP_PROTOCOL_EXT_DCON:
 
-					string mystr1 = string.Empty;
-					string mystr = string.Empty;
+					string cmd = string.Empty;
+					string rec = string.Empty;
 					if(io.module.moduleType == ModHardware.GENERAL_MODULE)
 					{
-						mystr1 = string.Format("@{0:X2}DR{1:X2}{2:X2}", io.netAddress, oldAA, newAA);
+						cmd = string.Format("@{0:X2}DR{1:X2}{2:X2}", io.netAddress, oldAA, newAA);
 					}
-					p.cmd = mystr1;
-					ret = IOAPI.doDCONCmd(io, p, ref i, mystr1, ref mystr, ref time);
+					p.cmd = cmd;
+					ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref time);
 
-					if(ret == 0 && mystr[0] == '!') 
+					if(ret == 0 && rec[0] == '!') 
 					{
 						p.responseTime = time; 
-						p.rec = mystr;
+						p.rec = rec;
 					} 
 					else
 					{
