@@ -920,8 +920,7 @@ namespace LANNOTRA
 						p.rec = cmdDebug.rec; 
 						if(respStatus >= 3)	//表示命令操作完成
 						{
-							long wt1 = timer.Value - BT;
-							wT = wt1;
+							wT = timer.Value - BT;
 							respStatusDesc = daliCmdRespStatusDesc[respStatus];
 							break;
 						}
@@ -992,8 +991,7 @@ namespace LANNOTRA
 						p.rec = cmdDebug.rec; 
 						if(respStatus >= 3)	//表示命令操作完成
 						{
-							long wt1 = timer.Value - BT;
-							wT = wt1;
+							wT = timer.Value - BT;
 							respStatusDesc = daliCmdRespStatusDesc[respStatus];
 							break;
 						}
