@@ -7,7 +7,7 @@ namespace LANNOTRA
     {
         public static short Write_AO(CIO io, ref CmdDebug p, short chIndex, short fmt, float fValue, int lValue)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             string fStr = string.Empty;
             p = new CmdDebug("");
             p.cmdType = 2;
@@ -195,14 +195,14 @@ namespace LANNOTRA
                 p.cmd = outputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int outChIndex = -1;
-                    string cmdStr = string.Empty, dn_cmd = string.Empty;
+                    int entryIndex = -1;
+                    string cmdStr = string.Empty, cmdName = string.Empty;
                     if (io.module.ID.IndexOf("7016") >= 0)
                     {
                         cmdStr = outputCmd.Substring(3);
-                        dn_cmd = "EXCITATION_AO";
-                        returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), dn_cmd, cmdStr);
-                        if (outChIndex < 0) ret = 15; else ret = 0;
+                        cmdName = "EXCITATION_AO";
+                        returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), cmdName, cmdStr);
+                        if (entryIndex < 0) ret = 15; else ret = 0;
                     }
                     else
                     {
@@ -212,11 +212,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, p.cmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr.Substring(0, 1) == ">" || returnStr.Substring(0, 1) == "!")
                     {
@@ -284,7 +284,7 @@ namespace LANNOTRA
         }
         public static short Read_AO(CIO io, ref CmdDebug p, short chIndex, short fmt, ref float fValue, ref int lValue)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p = new CmdDebug("");
             p.cmdType = -1;
             if (chIndex < 0) p.cmdName = "EXCITATION_AO"; else p.cmdName = Var.CHStr((int)chIndex) + "AO";
@@ -320,17 +320,17 @@ namespace LANNOTRA
                 p.cmd = inputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int outChIndex = -1;
+                    int entryIndex = -1;
                     string outputCmd = string.Empty;
                     if (io.module.ID.IndexOf("7016") >= 0)
                     {
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, "EXCITATION_AO", ref outChIndex);
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, "EXCITATION_AO", ref entryIndex);
                     }
                     else
                     {
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, "CH" + chIndex.ToString() + "_AO_POWER_ON_VALUE_EEP", ref outChIndex);
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, "CH" + chIndex.ToString() + "_AO_POWER_ON_VALUE_EEP", ref entryIndex);
                     }
-                    if (outputCmd == string.Empty || outChIndex < 0) ret = 15; else
+                    if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
                     {
                         string header = Convert.ToChar(Convert.ToByte(outputCmd.Substring(outputCmd.Length - 3, 2), 16)).ToString();
                         string dataValue = string.Empty;
@@ -344,11 +344,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, p.cmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -379,17 +379,17 @@ namespace LANNOTRA
                     //do by old methd
                     if (io.module.ID.IndexOf("7016") >= 0) Addr = 32; else Addr = (ushort)(64 + chIndex);
                 }
-                ushort tempData = 0;
-                ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref tempData);
+                ushort regVal = 0;
+                ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
                 if (ret == 0)
                 {
                     if (fmt == 2)
                     {
-                        lValue = (Int16)tempData;
+                        lValue = (Int16)regVal;
                     }
                     else
                     {
-                        fValue = tempData;
+                        fValue = regVal;
                     }
                 }
 
@@ -398,7 +398,7 @@ namespace LANNOTRA
         }
         public static short Read_LastAO(CIO io, ref CmdDebug p, short chIndex, short fmt, ref float fValue, ref int lValue)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p.cmdType = -1;
             p.cmdName = Var.CHStr((int)chIndex) + "LAST_AO";
             if (io.useProtocol < 1)
@@ -422,9 +422,9 @@ namespace LANNOTRA
                 p.cmd = inputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int outChIndex = -1;
-                    string outputCmd = OffLineIO.GetCmd(io.slotLocate, "CH" + chIndex.ToString() + "_AO_POWER_ON_VALUE_EEP", ref outChIndex);
-                    if (outputCmd == string.Empty || outChIndex < 0) ret = 15; else
+                    int entryIndex = -1;
+                    string outputCmd = OffLineIO.GetCmd(io.slotLocate, "CH" + chIndex.ToString() + "_AO_POWER_ON_VALUE_EEP", ref entryIndex);
+                    if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
                     {
                         string header = Convert.ToChar(Convert.ToByte(outputCmd.Substring(outputCmd.Length - 3, 2), 16)).ToString();
                         string dataValue = outputCmd.Substring(5, outputCmd.Length - 8);
@@ -434,11 +434,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, p.cmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -469,17 +469,17 @@ namespace LANNOTRA
                     //do by old methd
                     if (io.module.aiCh > 0) Addr = (ushort)(32 + chIndex); else Addr = (ushort)chIndex;
                 }
-                ushort tempData = 0;
-                ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref tempData);
+                ushort regVal = 0;
+                ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
                 if (ret == 0)
                 {
                     if (fmt == 2)
                     {
-                        lValue = (Int16)tempData;
+                        lValue = (Int16)regVal;
                     }
                     else
                     {
-                        fValue = tempData;
+                        fValue = regVal;
                     }
                 }
             }
@@ -488,7 +488,7 @@ namespace LANNOTRA
 
         public static short GetChWiringStatus(CIO io, ref CmdDebug p, ref UInt32 ChStatus, byte[] ChBitArr)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p.cmdType = -1;
             p.cmdName = "WIRING_STATUS";
             switch (io.useProtocol)
@@ -506,10 +506,10 @@ namespace LANNOTRA
                         outputCmd = string.Format("${0:X2}S{1:X1}B", io.netAddress, io.slotLocate);
                     }
                     p.cmd = outputCmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, outputCmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, outputCmd, ref returnStr, ref respTime);
                     if (ret == 0)
                     {
-                        p.responseTime = rTimeOut;
+                        p.responseTime = respTime;
                         p.rec = returnStr;
                         if (returnStr[0] == '!')
                         {
@@ -549,7 +549,7 @@ namespace LANNOTRA
 
         public static short Read_AOLineStatus(CIO io, ref CmdDebug p, ref short status, byte[] bitArr)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p.cmdType = -1;
             p.cmdName = "AO_LINESTATUS";
             if (io.useProtocol < 1)
@@ -561,10 +561,10 @@ namespace LANNOTRA
                     outputCmd = string.Format("${0:X2}B", io.netAddress);
                 }
                 p.cmd = outputCmd;
-                ret = IOAPI.doDCONCmd(io, p, ref retry, outputCmd, ref returnStr, ref rTimeOut);
+                ret = IOAPI.doDCONCmd(io, p, ref recLen, outputCmd, ref returnStr, ref respTime);
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -584,7 +584,7 @@ namespace LANNOTRA
 
         public static short SetPowerOn_AO(CIO io, ref CmdDebug p, short fmt, short chIndex, short hValue, float fValue)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p.cmdType = 11;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_POWERON";
             if (io.useProtocol < 1)
@@ -624,7 +624,7 @@ namespace LANNOTRA
                 p.cmd = outputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int outChIndex = -1;
+                    int entryIndex = -1;
                     string cmdStr = string.Empty;
                     if (io.module.ID.IndexOf("7016") >= 0)
                     {
@@ -720,36 +720,36 @@ namespace LANNOTRA
                         if (io.module.aoCh == 1)
                         {
                             cmdName = string.Format("CH{0}_AO_FOR_POWER", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                         }
                         else
                         {
                             if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026")
                             {
                                 cmdName = string.Format("CH{0}_COMPARE_AO_POWER_VALUE", chIndex);
-                                returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                                returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                             }
 
                             cmdName = string.Format("CH{0}_AO_FOR_POWER", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
 
                             if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026" && io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024") // no EEPROM
                             {
                                 cmdName = string.Format("CH{0}_AO_POWER_ON_VALUE_EEP", chIndex);
-                                returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6P" + cmdStr);
+                                returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6P" + cmdStr);
                             }
                         }
                     }
                     returnStr = "!01";
-                    if (outChIndex < 0) ret = 15; else ret = 0;
+                    if (entryIndex < 0) ret = 15; else ret = 0;
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, p.cmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr.Substring(0, 1) == "!")
                     {
@@ -787,17 +787,17 @@ namespace LANNOTRA
                     //step 2, Send by Function Code, and Convert hex to string for Log
                     byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] byteArr = new byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                     if (ret == 0)
                     {
-                        p.responseTime = rTimeOut;
-                        p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                        p.responseTime = respTime;
+                        p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         ret = 0;
                     }
                     else
                     {
-                        p.responseTime = rTimeOut;
-                        p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                        p.responseTime = respTime;
+                        p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                     }
                 }
                 else
@@ -811,7 +811,7 @@ namespace LANNOTRA
 
         public static short GetPowerOn_AO(CIO io, ref CmdDebug p, short fmt, short chIndex, ref float fValue, ref int lValue)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p.cmdType = -1;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_POWERON";
             if (io.useProtocol < 1)
@@ -836,12 +836,12 @@ namespace LANNOTRA
                 string outputCmd = string.Empty;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int outChIndex = -1;
-                    string header = string.Empty, tmpStr = string.Empty, dataValue = string.Empty;
+                    int entryIndex = -1;
+                    string header = string.Empty, cmdName = string.Empty, dataValue = string.Empty;
                     if (io.module.aoCh == 1)
                     {
-                        tmpStr = string.Format("CH0_AO_FOR_POWER");
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                        cmdName = string.Format("CH0_AO_FOR_POWER");
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
 
                         if (io.isRemote)
                         {
@@ -854,7 +854,7 @@ namespace LANNOTRA
                             }
                         }
 
-                        if (outputCmd == string.Empty || outChIndex < 0) ret = 15; else
+                        if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
                         {
                             header = "!";
                             dataValue = outputCmd.Substring(2, outputCmd.Length - 5);
@@ -865,8 +865,8 @@ namespace LANNOTRA
                     else
                     {
                         //To sync with FF, 87028C data register is Float type
-                        tmpStr = string.Format("CH{0}_AO_FOR_POWER", chIndex);
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                        cmdName = string.Format("CH{0}_AO_FOR_POWER", chIndex);
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
 
                         if (io.isRemote)
                         {
@@ -879,7 +879,7 @@ namespace LANNOTRA
                             }
                         }
 
-                        if (outputCmd == string.Empty || outChIndex < 0) ret = 15; else
+                        if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
                         {
                             header = "!";
                             dataValue = outputCmd.Substring(3, outputCmd.Length - 6);
@@ -890,11 +890,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, p.cmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -916,56 +916,56 @@ namespace LANNOTRA
 
                         if (io.slotLocate >= 0 && io.module.remote8K == false) // Data Sync. to fish fork register
                         {
-                            int outChIndex = -1;
-                            string outputCmdTmp = string.Empty, dataValue = returnStr.Substring(3), tmpStr = string.Empty, updateResult = string.Empty;
+                            int entryIndex = -1;
+                            string outputCmdTmp = string.Empty, dataValue = returnStr.Substring(3), cmdName = string.Empty, updateResult = string.Empty;
                             outputCmd = string.Empty;
                             if (io.module.aoCh == 1)
                             {
 
-                                outChIndex = -1;
+                                entryIndex = -1;
                                 outputCmdTmp = string.Empty;
                                 dataValue = returnStr.Substring(3);
                                 updateResult = string.Empty;
-                                tmpStr = string.Empty;
+                                cmdName = string.Empty;
 
-                                tmpStr = "CH0_AO_FOR_POWER";
-                                outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                                cmdName = "CH0_AO_FOR_POWER";
+                                outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
                                 outputCmdTmp = "23" + dataValue + "3EF";
-                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, tmpStr, outputCmdTmp);
+                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmdTmp);
                             }
                             else
                             {
                                 string tmp = io.module.ID;
-                                outChIndex = -1;
+                                entryIndex = -1;
                                 outputCmdTmp = string.Empty;
                                 dataValue = returnStr.Substring(3);
                                 updateResult = string.Empty;
-                                tmpStr = string.Empty;
+                                cmdName = string.Empty;
 
                                 if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026")
                                 {
-                                    tmpStr = string.Format("CH{0}_COMPARE_AO_POWER_VALUE", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                                    cmdName = string.Format("CH{0}_COMPARE_AO_POWER_VALUE", chIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
                                     outputCmdTmp = "23" + dataValue + "3EF";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, tmpStr, outputCmdTmp);
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmdTmp);
                                 }
 
-                                outChIndex = -1;
+                                entryIndex = -1;
                                 if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026" && io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024") // no EEPROM
                                 {
-                                    tmpStr = string.Format("CH{0}_AO_POWER_ON_VALUE_EEP", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                                    cmdName = string.Format("CH{0}_AO_POWER_ON_VALUE_EEP", chIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
 
                                     outputCmdTmp = "7E6P" + chIndex.ToString() + dataValue + "21P";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, tmpStr, outputCmdTmp);
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmdTmp);
                                 }
 
-                                outChIndex = -1;
-                                tmpStr = string.Format("CH{0}_AO_FOR_POWER", chIndex);
-                                outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                                entryIndex = -1;
+                                cmdName = string.Format("CH{0}_AO_FOR_POWER", chIndex);
+                                outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
 
                                 outputCmdTmp = "23" + chIndex.ToString() + dataValue + "3EF";
-                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, tmpStr, outputCmdTmp);
+                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmdTmp);
 
                             }
                         }
@@ -986,27 +986,27 @@ namespace LANNOTRA
                     p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, Funct, 0xc0 + chIndex);
                     byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] byteArr = new byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                     if (ret == 0)
                     {
                         if (fmt == 2) lValue = byteArr[3] * 256 + byteArr[4]; else fValue = byteArr[3] * 256 + byteArr[4];
-                        p.responseTime = rTimeOut;
-                        p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                        p.responseTime = respTime;
+                        p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         ret = 0;
                     }
                     else
                     {
-                        p.responseTime = rTimeOut;
-                        p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                        p.responseTime = respTime;
+                        p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                     }
                 }
                 else
                 {
-                    ushort tempData = 0;
-                    ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref tempData);
+                    ushort regVal = 0;
+                    ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
                     if (ret == 0)
                     {
-                        if (fmt == 2) lValue = (Int16)tempData; else fValue = (Int16)tempData;
+                        if (fmt == 2) lValue = (Int16)regVal; else fValue = (Int16)regVal;
                         ret = 0;
                     }
                 }
@@ -1015,7 +1015,7 @@ namespace LANNOTRA
         }
         public static short SetSafeValue_AO(CIO io, ref CmdDebug p, short fmt, short chIndex, short hValue, float fValue)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p = new CmdDebug("");
             p.cmdType = 11;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_SAFE_VALUE";
@@ -1048,7 +1048,7 @@ namespace LANNOTRA
                 p.cmd = outputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int outChIndex = -1;
+                    int entryIndex = -1;
                     string cmdStr = string.Empty;
                     switch (io.module.aoCh)
                     {
@@ -1126,15 +1126,15 @@ namespace LANNOTRA
                         if (io.module.ID != "87028C" && io.module.ID != "87028U" && io.module.ID != "87026P" && io.module.ID != "87024C" && io.module.ID != "87024U" && io.module.ID != "97024" && io.module.ID != "7026" && io.module.ID != "97024")//4-20mA type
                         {
                             cmdName = string.Format("CH{0}_COMPARE_AO_SAFE_VALUE", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                             cmdName = string.Format("CH{0}_AO_FOR_SAFE", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                         }
 
                         if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026" && io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024")// no EEPROM
                         {
                             cmdName = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6S" + cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6S" + cmdStr);
                         }
                     }
                     else// single ao modules
@@ -1142,26 +1142,26 @@ namespace LANNOTRA
                         if (io.module.ID == "LC221" || io.module.ID == "tDA1P1R1")
                         {
                             cmdName = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6S" + cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6S" + cmdStr);
                         }
                         else
                         {
                             cmdName = string.Format("CH0_COMPARE_AO_SAFE_VALUE");
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                             cmdName = string.Format("CH0_AO_FOR_SAFE");
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                         }
                     }
                     returnStr = "!01";
-                    if (outChIndex < 0) ret = 15; else ret = 0;
+                    if (entryIndex < 0) ret = 15; else ret = 0;
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, p.cmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr.Substring(0, 1) == "!")
                     {
@@ -1197,17 +1197,17 @@ namespace LANNOTRA
 
                     byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] byteArr = new byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                     if (ret == 0)
                     {
-                        p.responseTime = rTimeOut;
-                        p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                        p.responseTime = respTime;
+                        p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         ret = 0;
                     }
                     else
                     {
-                        p.responseTime = rTimeOut;
-                        p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                        p.responseTime = respTime;
+                        p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                     }
                 }
                 else
@@ -1219,11 +1219,11 @@ namespace LANNOTRA
         }
         public static short GetSafeValue_AO(CIO io, ref CmdDebug p, short fmt, short chIndex, ref float fValue, ref int lValue)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             string outputCmd = string.Empty;
             string header = string.Empty;
             string dataValue = string.Empty;
-            string tmpStr = string.Empty;
+            string cmdName = string.Empty;
             p = new CmdDebug("");
             p.cmdType = -1;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_SAFE_VALUE";
@@ -1256,12 +1256,12 @@ namespace LANNOTRA
                 p.cmd = inputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int outChIndex = -1;
+                    int entryIndex = -1;
                     if (io.module.aoCh == 1)
                     {
-                        tmpStr = string.Format("CH0_AO_FOR_SAFE");
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
-                        if (outputCmd == string.Empty || outChIndex < 0) ret = 15; else
+                        cmdName = string.Format("CH0_AO_FOR_SAFE");
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                        if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
                         {
                             header = "!";
                             dataValue = outputCmd.Substring(2, outputCmd.Length - 5);
@@ -1273,9 +1273,9 @@ namespace LANNOTRA
                     {
                         if (io.module.ID != "87028C" && io.module.ID != "87028U" && io.module.ID != "87026P" && io.module.ID != "87024C" && io.module.ID != "87024U" && io.module.ID != "97024" && io.module.ID != "7026")//4-20mA type
                         {
-                            tmpStr = string.Format("CH{0}_AO_FOR_SAFE", chIndex);
-                            outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
-                            if (outputCmd == string.Empty || outChIndex < 0) ret = 15; else
+                            cmdName = string.Format("CH{0}_AO_FOR_SAFE", chIndex);
+                            outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                            if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
                             {
                                 header = "!";
                                 dataValue = outputCmd.Substring(3, outputCmd.Length - 6);
@@ -1285,9 +1285,9 @@ namespace LANNOTRA
                         }
                         if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026" && io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024")//no EEPROM
                         {
-                            tmpStr = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
-                            outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
-                            if (outputCmd == string.Empty || outChIndex < 0) ret = 15; else
+                            cmdName = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
+                            outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                            if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
                             {
                                 header = Convert.ToChar(Convert.ToByte(outputCmd.Substring(outputCmd.Length - 3, 2), 16)).ToString();
                                 dataValue = outputCmd.Substring(5, outputCmd.Length - 8);
@@ -1299,11 +1299,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, p.cmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -1320,45 +1320,45 @@ namespace LANNOTRA
 
                         if (io.slotLocate >= 0 && io.module.remote8K == false)
                         {
-                            int outChIndex = -1;
+                            int entryIndex = -1;
                             string updateResult = string.Empty;
                             if (io.module.aoCh == 1)
                             {
-                                tmpStr = string.Format("CH0_AO_FOR_SAFE");
-                                outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                                cmdName = string.Format("CH0_AO_FOR_SAFE");
+                                outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
                                 dataValue = returnStr.Substring(3);
                                 outputCmd = "23" + dataValue + "3EF";
-                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, tmpStr, outputCmd);
+                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
                             }
                             else
                             {
                                 if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026" &&
                                     io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024") // no EEPROM
                                 {
-                                    tmpStr = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                                    cmdName = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
 
                                     dataValue = returnStr.Substring(3);
                                     outputCmd = "7E6S" + chIndex.ToString() + dataValue + "21P";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, tmpStr, outputCmd);
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
                                 }
                                 else// For AO value
                                 {
                                     string tmp = io.module.ID;
-                                    outChIndex = -1;
-                                    tmpStr = string.Empty;
+                                    entryIndex = -1;
+                                    cmdName = string.Empty;
                                     dataValue = returnStr.Substring(3);
                                     updateResult = string.Empty;
                                     outputCmd = string.Empty;
-                                    tmpStr = string.Format("CH{0}_COMPARE_AO_SAFE_VALUE", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                                    cmdName = string.Format("CH{0}_COMPARE_AO_SAFE_VALUE", chIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
                                     outputCmd = "23" + dataValue + "3EF";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, tmpStr, outputCmd);
-                                    outChIndex = -1;
-                                    tmpStr = string.Format("CH{0}_AO_FOR_SAFE", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, tmpStr, ref outChIndex);
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
+                                    entryIndex = -1;
+                                    cmdName = string.Format("CH{0}_AO_FOR_SAFE", chIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
                                     outputCmd = "23" + chIndex.ToString() + dataValue + "3EF";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, tmpStr, outputCmd);
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
 
                                 }
                             }
@@ -1380,27 +1380,27 @@ namespace LANNOTRA
                     p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, Funct, 0x60 + chIndex);
                     byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] byteArr = new byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                     if (ret == 0)
                     {
                         if (fmt == 2) lValue = byteArr[3] * 256 + byteArr[4]; else fValue = byteArr[3] * 256 + byteArr[4];
-                        p.responseTime = rTimeOut;
-                        p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                        p.responseTime = respTime;
+                        p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         ret = 0;
                     }
                     else
                     {
-                        p.responseTime = rTimeOut;
-                        p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                        p.responseTime = respTime;
+                        p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                     }
                 }
                 else
                 {
-                    ushort tempData = 0;
-                    ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref tempData);
+                    ushort regVal = 0;
+                    ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
                     if (ret == 0)
                     {
-                        if (fmt == 2) lValue = (Int16)tempData; else fValue = (Int16)tempData;
+                        if (fmt == 2) lValue = (Int16)regVal; else fValue = (Int16)regVal;
                     }
                 }
             }
@@ -1408,7 +1408,7 @@ namespace LANNOTRA
         }
         public static short SetAOTypeSlew(CIO io, ref CmdDebug p, short chIndex, byte tt, byte slw)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_RANGE_SLEW";
             p.cmdType = 11;
             if (io.useProtocol < 1)
@@ -1428,23 +1428,23 @@ namespace LANNOTRA
                 p.cmd = outputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int outChIndex = -1;
-                    string cmdStr = string.Empty, dn_cmd = string.Empty;
+                    int entryIndex = -1;
+                    string cmdStr = string.Empty, cmdName = string.Empty;
                     if (outputCmd == string.Empty) ret = 15; else
                     {
                         cmdStr = outputCmd.Substring(3);
-                        dn_cmd = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
-                        returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref outChIndex, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), dn_cmd, cmdStr);
-                        if (outChIndex < 0) ret = 15; else ret = 0;
+                        cmdName = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
+                        returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), cmdName, cmdStr);
+                        if (entryIndex < 0) ret = 15; else ret = 0;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, p.cmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr.Substring(0, 1) == "!")
                     {
@@ -1492,17 +1492,17 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                         if (ret == 0)
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
                 }
@@ -1514,17 +1514,17 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                         if (ret == 0)
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
                     else
@@ -1565,17 +1565,17 @@ namespace LANNOTRA
                         
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                         if (ret == 0)
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
                 }
@@ -1590,17 +1590,17 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                         if (ret == 0)
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
                     else
@@ -1613,9 +1613,9 @@ namespace LANNOTRA
         }
         public static short GetAOTypeSlew(CIO io, ref CmdDebug p, short chIndex, ref byte tt, ref byte slw)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             string outputCmd = string.Empty;
-            string olStr = string.Empty;
+            string cmdName = string.Empty;
             p.cmdType = 10;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_RANGE_SLEW";
             if (io.useProtocol < 1)
@@ -1633,11 +1633,11 @@ namespace LANNOTRA
                 p.cmd = inputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int outChIndex = -1;
-                    olStr = string.Empty;
-                    olStr = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
-                    outputCmd = OffLineIO.GetCmd(io.slotLocate, olStr, ref outChIndex);
-                    if (outputCmd == string.Empty || outChIndex < 0) ret = 15; else
+                    int entryIndex = -1;
+                    cmdName = string.Empty;
+                    cmdName = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
+                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                    if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
                     {
                         string header = Convert.ToChar(Convert.ToByte(outputCmd.Substring(outputCmd.Length - 3, 2), 16)).ToString();
                         string dataValue = string.Empty;
@@ -1652,11 +1652,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retry, p.cmd, ref returnStr, ref rTimeOut);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = rTimeOut;
+                    p.responseTime = respTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -1674,13 +1674,13 @@ namespace LANNOTRA
 
                         if (io.slotLocate >= 0 && io.module.remote8K == false)
                         {
-                            int outChIndex = -1;
-                            olStr = string.Empty;
-                            olStr = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
-                            outputCmd = OffLineIO.GetCmd(io.slotLocate, olStr, ref outChIndex);
+                            int entryIndex = -1;
+                            cmdName = string.Empty;
+                            cmdName = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
+                            outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
                             string dataValue = returnStr.Substring(3);
                             outputCmd = "249" + chIndex.ToString() + dataValue + "21F";
-                            string updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref outChIndex, olStr, outputCmd);
+                            string updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
                         }
 
                         ret = 0;
@@ -1718,11 +1718,11 @@ namespace LANNOTRA
                         {
                             Addr = (ushort)(0x01a0 + chIndex);
                         }
-                        ushort tempData2 = 0;
-                        ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref tempData2);
+                        ushort regVal = 0;
+                        ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
                         if (ret == 0)
                         {
-                            tt = (byte)tempData2;
+                            tt = (byte)regVal;
                         }
                     }
                     else
@@ -1733,18 +1733,18 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                         if (ret == 0)
                         {
                             tt = byteArr[3];
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
                 }
@@ -1758,27 +1758,27 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                         if (ret == 0)
                         {
                             tt = byteArr[3];
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
                     else
                     {
-                        ushort tempData2 = 0;
-                        ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref tempData2);
+                        ushort regVal = 0;
+                        ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
                         if (ret == 0)
                         {
-                            tt = (byte)tempData2;
+                            tt = (byte)regVal;
                         }
                     }
                 }
@@ -1802,11 +1802,11 @@ namespace LANNOTRA
                     {
                         Funct = 3;
                         Addr = (ushort)(0x0120 + chIndex);
-                        ushort tempData3 = 0;
-                        ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref tempData3);
+                        ushort regVal = 0;
+                        ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
                         if (ret == 0)
                         {
-                            slw = (byte)tempData3;
+                            slw = (byte)regVal;
                         }
                     }
                     else
@@ -1820,18 +1820,18 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                         if (ret == 0)
                         {
                             slw = byteArr[3];
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 13;
                         }
                     }
@@ -1849,28 +1849,28 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref retry, byteArr, ref rTimeOut);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
                         if (ret == 0)
                         {
                             slw = byteArr[3];
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = rTimeOut;
-                            p.rec = Protocol.ModbusByteToStr(byteArr, retry);
+                            p.responseTime = respTime;
+                            p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 13;
                         }
                     }
                     else
                     {
-                        ushort tempData3 = 0;
-                        ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref tempData3);
+                        ushort regVal = 0;
+                        ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
                         if (ret == 0)
                         {
-                            slw = (byte)tempData3;
+                            slw = (byte)regVal;
                         }
                     }
                 }
@@ -1884,24 +1884,24 @@ namespace LANNOTRA
         /// </summary>
         public static short GetPowerTrainOutput(CIO io, ref CmdDebug p, int chIndex, ref short fanID, ref short direct, ref short speed, ref short light)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p.cmdType = 10;
             p.cmdName = Var.CHStr(chIndex) + "PTO";
             ushort Funct = 0x03, Addr = 0;
 
             string cmd = string.Empty;
             ModbusTool.GetModbusCmd(io, ref p, (short)chIndex, 1, ref Funct, ref Addr);
-            ushort tempData = 0;
+            ushort regVal = 0;
             short rCnt = 1;
-            byte[] ir = new byte[16];
-            ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref tempData);
+            byte[] bits = new byte[16];
+            ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
             if (ret == 0)
             {
-                Utility.toBinary((uint)tempData, 16, ir);
-                fanID = (short)(ir[3] + ir[2] * 2 + ir[1] * 4 + ir[0] * 8);
-                direct = ir[4];
-                speed = (short)(ir[5] + ir[6] * 2 + ir[7] * 4);
-                light = ir[8];
+                Utility.toBinary((uint)regVal, 16, bits);
+                fanID = (short)(bits[3] + bits[2] * 2 + bits[1] * 4 + bits[0] * 8);
+                direct = bits[4];
+                speed = (short)(bits[5] + bits[6] * 2 + bits[7] * 4);
+                light = bits[8];
             }
             return ret;
         }
@@ -1911,30 +1911,30 @@ namespace LANNOTRA
         /// </summary>
         public static short SetPowerTrainOutput(CIO io, ref CmdDebug p, int chIndex, short fanID, short direct, short speed, short light)
         {
-            short retry = 0, rTimeOut = 0, ret = 0;
+            short recLen = 0, respTime = 0, ret = 0;
             p.cmdType = 11;
             p.cmdName = Var.CHStr(chIndex) + "PTO";
             ushort Funct = 0, Addr = 0;
             string cmd = string.Empty;
             ModbusTool.GetModbusCmd(io, ref p, (short)chIndex, 1, ref Funct, ref Addr);
-            byte[] temp = new byte[16];
-            byte[] temp1 = new byte[16];
-            Utility.toBinary((uint)(ushort)fanID, 4, temp1);
-            temp[0] = temp1[3];
-            temp[1] = temp1[2];
-            temp[2] = temp1[1];
-            temp[3] = temp1[0];
-            temp[4] = (byte)(direct & 1);
-            Utility.toBinary((uint)(ushort)speed, 3, temp1);
-            temp[5] = temp1[0];
-            temp[6] = temp1[1];
-            temp[7] = temp1[2];
-            temp[8] = (byte)(light & 1);
+            byte[] bits = new byte[16];
+            byte[] fieldBits = new byte[16];
+            Utility.toBinary((uint)(ushort)fanID, 4, fieldBits);
+            bits[0] = fieldBits[3];
+            bits[1] = fieldBits[2];
+            bits[2] = fieldBits[1];
+            bits[3] = fieldBits[0];
+            bits[4] = (byte)(direct & 1);
+            Utility.toBinary((uint)(ushort)speed, 3, fieldBits);
+            bits[5] = fieldBits[0];
+            bits[6] = fieldBits[1];
+            bits[7] = fieldBits[2];
+            bits[8] = (byte)(light & 1);
 
-            ushort tempData = 0;
-            for (int i = 0; i < 9; i++) tempData += (ushort)(temp[i] << i);
+            ushort regVal = 0;
+            for (int i = 0; i < 9; i++) regVal += (ushort)(bits[i] << i);
             
-            ret = ModFun.modWriteInt(io, ref p, Addr, (short)tempData);
+            ret = ModFun.modWriteInt(io, ref p, Addr, (short)regVal);
             return ret;
         }
     }
