@@ -16,7 +16,7 @@ namespace LANNOTRA
             {
                 string outputCmd = string.Empty;
                 string returnStr = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.COMMON)
+                if (io.module.moduleType == ModuleType.COMMON)
                 {
                     if (io.module.ID.Substring(0, 1) == "X") //XV series Excitation
                     {
@@ -497,7 +497,7 @@ namespace LANNOTRA
                 case 0:
                     string outputCmd = string.Empty;
                     string returnStr = string.Empty;
-                    if (io.module.moduleType == (short)ModuleType.COMMON)
+                    if (io.module.moduleType == ModuleType.COMMON)
                     {
                         outputCmd = string.Format("${0:X2}B", io.netAddress);
                     }
@@ -556,7 +556,7 @@ namespace LANNOTRA
             {
                 string outputCmd = string.Empty;
                 string returnStr = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.COMMON)
+                if (io.module.moduleType == ModuleType.COMMON)
                 {
                     outputCmd = string.Format("${0:X2}B", io.netAddress);
                 }
@@ -591,7 +591,7 @@ namespace LANNOTRA
             {
                 string outputCmd = string.Empty;
                 string returnStr = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.COMMON)
+                if (io.module.moduleType == ModuleType.COMMON)
                 {
                     if (io.module.ID.IndexOf("7016") >= 0)
                     {
@@ -818,7 +818,7 @@ namespace LANNOTRA
             {
                 string inputCmd = string.Empty;
                 string returnStr = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.COMMON)
+                if (io.module.moduleType == ModuleType.COMMON)
                 {
                     if (io.module.ID.IndexOf("87028C") >= 0 || io.module.ID == "87024C" || io.module.ID == "87028V" || io.module.ID == "87028V2" || io.module.ID == "87026" || io.module.ID.IndexOf("7022") >= 0)
                     {
@@ -1023,7 +1023,7 @@ namespace LANNOTRA
             {
                 string outputCmd = string.Empty;
                 string returnStr = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.COMMON)
+                if (io.module.moduleType == ModuleType.COMMON)
                 {
                     switch (io.module.aoCh)
                     {
@@ -1231,7 +1231,7 @@ namespace LANNOTRA
             {
                 string inputCmd = string.Empty;
                 string returnStr = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.COMMON)
+                if (io.module.moduleType == ModuleType.COMMON)
                 {
                     switch (io.module.aoCh)
                     {
@@ -1415,7 +1415,7 @@ namespace LANNOTRA
             {
                 string outputCmd = string.Empty;
                 string returnStr = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.COMMON)
+                if (io.module.moduleType == ModuleType.COMMON)
                 {
                     if (tt >= 48)
                         outputCmd = string.Format("${0:X2}9{1}{2:X2}{3:X1}", io.netAddress, chIndex, tt & 0xff, slw & 0xff);
@@ -1622,7 +1622,7 @@ namespace LANNOTRA
             {
                 string inputCmd = string.Empty;
                 string returnStr = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.COMMON)
+                if (io.module.moduleType == ModuleType.COMMON)
                 {
                     inputCmd = string.Format("${0:X2}9{1:X1}", io.netAddress, chIndex);
                 }
