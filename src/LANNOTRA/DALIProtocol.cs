@@ -731,7 +731,7 @@ namespace LANNOTRA
 		/// <returns></returns>
 		public static short DALI_AddToGroup(CIO io, ref CmdDebug p, short addInAddr, short addedGroupIndex)
 		{
-			short dc = (short)(96 + addedGroupIndex);
+			short DC = (short)(96 + addedGroupIndex);
 			short DA = addInAddr;
 			short ret = -1;
 			short daliResp = 0;
@@ -741,7 +741,7 @@ namespace LANNOTRA
 			string respStatusDesc = string.Empty;
 						
 			p.cmdType = CmdDebug.CMD_WRITE;
-			ret = DALI_SendRec(io, ref p, DA, dc, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
+			ret = DALI_SendRec(io, ref p, DA, DC, ref daliResp, ref respStatus, ref wT, ref respStatusDesc);	
 
 			return(ret);
 			

@@ -373,7 +373,7 @@ namespace LANNOTRA
             short recLen = 0;
             Int16 respTime = 0;
             Int16 returnCode = 0;
-            byte[] cmdTmpAry;
+            byte[] cmdBytes;
             int strLng = 0;
             int schkLow = 0;
             int schkHigh = 0;
@@ -396,10 +396,10 @@ namespace LANNOTRA
                             schkHigh = Convert.ToInt16(cmdStr.Substring(0, 2), 16);
                             schkLow = Convert.ToInt16(cmdStr.Substring(strLng - 3, 2), 16);
                             tmpCmd = cmdStr.Substring(2, strLng - 5) + cmdStr.Substring(strLng - 1, 1);
-                            cmdTmpAry = IOAPI.Str2AscArr(tmpCmd);
-                            for (int i = 0; i < cmdTmpAry.Length; i++)
+                            cmdBytes = IOAPI.Str2AscArr(tmpCmd);
+                            for (int i = 0; i < cmdBytes.Length; i++)
                             {
-                                sum = sum + cmdTmpAry[i];
+                                sum = sum + cmdBytes[i];
                             }
                             schkTotal = schkHigh + sum + schkLow;
 
