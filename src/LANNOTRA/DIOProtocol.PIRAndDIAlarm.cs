@@ -10,9 +10,9 @@ namespace LANNOTRA
         public static short GetPIR_ONDelayTime(CIO io, ref CmdDebug p, ref short delayTime)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
             p.cmdType = TCommandType.TREAD;
             p.cmdName = "PIR_ON_DELAY_TIME";
@@ -22,7 +22,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("${0:X2}LC8C0", io.netAddress);   // static PIR command, don't show
@@ -49,7 +49,7 @@ namespace LANNOTRA
                             {
                                 string responseHead = Convert.ToChar(Convert.ToByte(valueStr.Substring(valueStr.Length - 3, 2), 16)).ToString();
                                 string responseTail = valueStr.Substring(7, 2);
-                                rs = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
+                                rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
@@ -58,14 +58,14 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
-                        delayTime = Convert.ToInt16(rs.Substring(3, 2), 16);
+                        p.responseTime = responseTime;
+                        p.rec = rec;
+                        delayTime = Convert.ToInt16(rec.Substring(3, 2), 16);
 
                         if (io.slotLocate >= 0)
                         {
@@ -75,7 +75,7 @@ namespace LANNOTRA
                                 int i = -1;
                                 string cmdName = "SET_PIR_ON_DELAY";
                                 string valueStr = OffLineIO.GetCmd(io.slotLocate, cmdName, ref i);
-                                string subStr = rs.Substring(3);
+                                string subStr = rec.Substring(3);
                                 valueStr = "24LC7C0" + subStr + "21F";
                                 string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref i, cmdName, valueStr);
                             }
@@ -86,18 +86,18 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 codeAddr = 03, readAddr = 0x1F1;
+                    UInt16 funCode = 03, readAddr = 0x1F1;
                     string errorStr = string.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        codeAddr = 03;
+                        funCode = 03;
                         readAddr = 0x1F1;
                     }
 
                     UInt16 value = 0;
-                    ret = ModFun.modReadInt(io, ref p, codeAddr, readAddr, ref value);
+                    ret = ModFun.modReadInt(io, ref p, funCode, readAddr, ref value);
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
@@ -116,9 +116,9 @@ namespace LANNOTRA
         public static short SetPIR_BuzzerMode(CIO io, ref CmdDebug p, Int16 mode)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
 
             p.cmdType = TCommandType.TWRITE;
@@ -129,7 +129,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("${0:X2}LC9C0{1:X2}", io.netAddress, mode);   // static PIR command, don't show
@@ -147,9 +147,9 @@ namespace LANNOTRA
                         {
                             int i = -1;
                             string valueStr = cmd.Substring(3);
-                            string slot = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
+                            string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
                             string cmdName = "SET_PIR_BUZZER_MODE";
-                            rs = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref i, slot, cmdName, valueStr);
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref i, headHex, cmdName, valueStr);
                             if (i < 0)
                             {
                                 ret = TErrorHandle.WRITE_GROUP_FAIL;
@@ -164,13 +164,13 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
+                        p.responseTime = responseTime;
+                        p.rec = rec;
                     }
                     else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
@@ -179,11 +179,11 @@ namespace LANNOTRA
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 writeAddr = 0x112;
                     UInt16[] dataBuff = new UInt16[14];
-                    UInt16 dataLen = 5;
+                    UInt16 funCode = 5;
                     string errorStr = string.Empty;
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref dataLen, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x112;
@@ -208,9 +208,9 @@ namespace LANNOTRA
         public static short GetPIR_BuzzerMode(CIO io, ref CmdDebug p, ref short mode)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
             p.cmdType = TCommandType.TREAD;
             p.cmdName = "PIR_BUZZER_MODE";
@@ -220,7 +220,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("${0:X2}LCAC0", io.netAddress);   // static PIR command, don't show
@@ -247,7 +247,7 @@ namespace LANNOTRA
                             {
                                 string responseHead = Convert.ToChar(Convert.ToByte(valueStr.Substring(valueStr.Length - 3, 2), 16)).ToString();
                                 string responseTail = valueStr.Substring(7, 2);
-                                rs = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
+                                rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
@@ -256,14 +256,14 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
-                        mode = Convert.ToInt16(rs.Substring(3, 2), 16);
+                        p.responseTime = responseTime;
+                        p.rec = rec;
+                        mode = Convert.ToInt16(rec.Substring(3, 2), 16);
 
                         if (io.slotLocate >= 0)
                         {
@@ -273,7 +273,7 @@ namespace LANNOTRA
                                 int i = -1;
                                 string cmdName = "SET_PIR_BUZZER_MODE";
                                 string valueStr = OffLineIO.GetCmd(io.slotLocate, cmdName, ref i);
-                                string subStr = rs.Substring(3);
+                                string subStr = rec.Substring(3);
                                 valueStr = "24LC9C0" + subStr + "21F";
                                 string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref i, cmdName, valueStr);
                             }
@@ -284,20 +284,20 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 codeAddr = 01, readAddr = 0x112;
+                    UInt16 funCode = 01, readAddr = 0x112;
 
                     string errorStr = string.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        codeAddr = 01;
+                        funCode = 01;
                         readAddr = 0x112;
                     }
 
                     //read 1 coil
                     byte[] coilValue = new byte[4];
-                    ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 1, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 1, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         mode = coilValue[0];
@@ -316,9 +316,9 @@ namespace LANNOTRA
         public static short Set_PIR_Sensitivity(CIO io, ref CmdDebug p, short value)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
 
             p.cmdType = TCommandType.TWRITE;
@@ -329,7 +329,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("${0:X2}LCBC0{1:X2}", io.netAddress, value);   // static PIR command, don't show
@@ -347,9 +347,9 @@ namespace LANNOTRA
                         {
                             int i = -1;
                             string valueStr = cmd.Substring(3);
-                            string slot = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
+                            string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
                             string cmdName = "SET_PIR_SENSITIVITY";
-                            rs = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref i, slot, cmdName, valueStr);
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref i, headHex, cmdName, valueStr);
                             if (i < 0)
                             {
                                 ret = TErrorHandle.WRITE_GROUP_FAIL;
@@ -364,13 +364,13 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
+                        p.responseTime = responseTime;
+                        p.rec = rec;
                     }
                     else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
@@ -379,11 +379,11 @@ namespace LANNOTRA
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 writeAddr = 0x1F1;
                     UInt16[] dataBuff = new UInt16[14];
-                    UInt16 dataLen = 0;
+                    UInt16 funCode = 0;
                     string errorStr = string.Empty;
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref dataLen, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x1F1;
@@ -405,9 +405,9 @@ namespace LANNOTRA
         public static short Get_PIR_Sensitivity(CIO io, ref CmdDebug p, ref short value)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
             p.cmdType = TCommandType.TREAD;
             p.cmdName = "PIR_SENSITIVITY";
@@ -417,7 +417,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("${0:X2}LCCC0", io.netAddress);   // static PIR command, don't show
@@ -444,7 +444,7 @@ namespace LANNOTRA
                             {
                                 string responseHead = Convert.ToChar(Convert.ToByte(valueStr.Substring(valueStr.Length - 3, 2), 16)).ToString();
                                 string responseTail = valueStr.Substring(7, 2);
-                                rs = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
+                                rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
@@ -453,14 +453,14 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
-                        value = Convert.ToInt16(rs.Substring(3, 2), 16);
+                        p.responseTime = responseTime;
+                        p.rec = rec;
+                        value = Convert.ToInt16(rec.Substring(3, 2), 16);
 
                         if (io.slotLocate >= 0)
                         {
@@ -470,7 +470,7 @@ namespace LANNOTRA
                                 int i = -1;
                                 string cmdName = "SET_PIR_SENSITIVITY";
                                 string valueStr = OffLineIO.GetCmd(io.slotLocate, cmdName, ref i);
-                                string subStr = rs.Substring(3);
+                                string subStr = rec.Substring(3);
                                 valueStr = "24LCBC0" + subStr + "21F";
                                 string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref i, cmdName, valueStr);
                             }
@@ -481,19 +481,19 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 codeAddr = 03, readAddr = 0x1F1;
+                    UInt16 funCode = 03, readAddr = 0x1F1;
 
                     string errorStr = string.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        codeAddr = 03;
+                        funCode = 03;
                         readAddr = 0x1F1;
                     }
 
                     UInt16 valueInt = 0;
-                    ret = ModFun.modReadInt(io, ref p, codeAddr, readAddr, ref valueInt);
+                    ret = ModFun.modReadInt(io, ref p, funCode, readAddr, ref valueInt);
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
@@ -519,10 +519,10 @@ namespace LANNOTRA
         public static short DisablePowerOnValue(CIO io, ref CmdDebug p)
         {
             short ret = TErrorHandle.FUNCTION_NOT_CALL;
-            short rec = 0;
-            short hostID = 0;
+            short length = 0;
+            short responseTime = 0;
             string cmd = string.Empty;
-            string rs = string.Empty;
+            string rec = string.Empty;
 
             switch (io.useProtocol)
             {
@@ -531,10 +531,10 @@ namespace LANNOTRA
                     if (io.module.moduleType != (int)TModuleType.TDCON) return TErrorHandle.CMD_NOT_SUPPORT_ERROR;
                     cmd = string.Format("~{0:X2}S{1:X1}5PC", io.netAddress, io.slotLocate);
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
-                        if (rs[0] == '!') ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
+                        if (rec[0] == '!') ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                         else ret = TErrorHandle.FUNCTION_NOT_ACTIVED;
                     }
                     break;
@@ -548,10 +548,10 @@ namespace LANNOTRA
         public static short GetPowerONStatus(CIO io, ref CmdDebug p, ref short S)
         {
             short ret = TErrorHandle.FUNCTION_NOT_CALL;
-            short rec = 0;
-            short hostID = 0;
+            short length = 0;
+            short responseTime = 0;
             string cmd = string.Empty;
-            string rs = string.Empty;
+            string rec = string.Empty;
             p.cmdType = TCommandType.TREAD;
 
             switch (io.useProtocol)
@@ -561,12 +561,12 @@ namespace LANNOTRA
                     if (io.module.moduleType != (int)TModuleType.TDCON) return TErrorHandle.CMD_NOT_SUPPORT_ERROR;
                     cmd = string.Format("~{0:X2}S{1:X1}4PS", io.netAddress, io.slotLocate);
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
-                        if (rs[0] == '!')
+                        if (rec[0] == '!')
                         {
-                            S = Convert.ToInt16(rs.Substring(3, 1));
+                            S = Convert.ToInt16(rec.Substring(3, 1));
                             ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                         }
                         else ret = TErrorHandle.FUNCTION_NOT_ACTIVED;
@@ -581,18 +581,18 @@ namespace LANNOTRA
         public static short SetUIOConfig(CIO io, ref CmdDebug p, UInt16 UConfig)
         {
             short ret = TErrorHandle.FUNCTION_NOT_CALL;
-            short rec = 0;
-            short hostID = 0;
+            short length = 0;
+            short responseTime = 0;
             string cmd = string.Empty;
-            string rs = string.Empty;
+            string rec = string.Empty;
             p.cmdType = TCommandType.TWRITE;
             if (io.module.moduleType != (int)TModuleType.TDCON) return TErrorHandle.CMD_NOT_SUPPORT_ERROR;
             cmd = string.Format("#{0:X2}S{1:X1}U{2:X4}", io.netAddress, io.slotLocate, UConfig);
             p.cmd = cmd;
-            ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+            ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
             if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
             {
-                if (rs[0] == '>') ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
+                if (rec[0] == '>') ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                 else ret = TErrorHandle.FUNCTION_NOT_ACTIVED;
             }
             return ret;
@@ -600,21 +600,21 @@ namespace LANNOTRA
         public static short GetUIOConfig(CIO io, ref CmdDebug p, ref UInt16 UConfig, Byte[] UBitArr)
         {
             short ret = TErrorHandle.FUNCTION_NOT_CALL;
-            short rec = 0, hostID = 0, i32;
+            short length = 0, responseTime = 0, byte_len;
             string cmd1 = string.Empty;
-            string rs = string.Empty;
+            string rec = string.Empty;
 
             p.cmdType = TCommandType.TREAD;
-            i32 = toByte(io.module.doCh);
+            byte_len = toByte(io.module.doCh);
 
             if (io.module.moduleType != (int)TModuleType.TDCON) return TErrorHandle.CMD_NOT_SUPPORT_ERROR;
             cmd1 = string.Format("${0:X2}S{1:X1}U2", io.netAddress, io.slotLocate);
             p.cmd = cmd1;
-            ret = IOAPI.doDCONCmd(io, p, ref rec, cmd1, ref rs, ref hostID);
+            ret = IOAPI.doDCONCmd(io, p, ref length, cmd1, ref rec, ref responseTime);
 
-            if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+            if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
             {
-                UConfig = Convert.ToUInt16(rs.Substring(3), 16);
+                UConfig = Convert.ToUInt16(rec.Substring(3), 16);
                 Protocol.toBinary(UConfig, 16, UBitArr);
                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
             }
@@ -630,9 +630,9 @@ namespace LANNOTRA
         public static short GetDIChShortCircuitAlarmConig(CIO io, ref CmdDebug p, ref UInt32 val, byte[] bitArr)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
             p.cmdType = TCommandType.TREAD;
             p.cmdName = "DI_SHORT_CIRCUIT_ALARM_CONFIG";
@@ -642,7 +642,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("@{0:X2}AS", io.netAddress);
@@ -652,12 +652,12 @@ namespace LANNOTRA
                         TRACE("Error moduleType");
                     }
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
-                        val = Convert.ToUInt32(rs.Substring(3, 2), 16);
+                        p.responseTime = responseTime;
+                        p.rec = rec;
+                        val = Convert.ToUInt32(rec.Substring(3, 2), 16);
                         Protocol.toBinary(val, io.module.diCh, bitArr);
                     }
                     else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
@@ -665,16 +665,16 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 codeAddr = 02, readAddr = 0x228;
+                    UInt16 funCode = 02, readAddr = 0x228;
                     byte[] coilValue = new byte[1];
                     string errorStr = string.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, io.module.diCh, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, io.module.diCh, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         val = coilValue[0];
@@ -693,9 +693,9 @@ namespace LANNOTRA
         public static short SetDIChShortCircuitAlarmConig(CIO io, ref CmdDebug p, Int16 status)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
 
             p.cmdType = TCommandType.TWRITE;
@@ -706,7 +706,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("@{0:X2}AS{1:X2}", io.netAddress, status);
@@ -720,9 +720,9 @@ namespace LANNOTRA
                         {
                             int i = -1;
                             string valueStr = cmd.Substring(3);
-                            string slot = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
+                            string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
                             string cmdName = "DI_CHSHORTALARM";
-                            rs = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref i, slot, cmdName, valueStr);
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref i, headHex, cmdName, valueStr);
                             if (i < 0)
                             {
                                 ret = TErrorHandle.WRITE_GROUP_FAIL;
@@ -737,13 +737,13 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
+                        p.responseTime = responseTime;
+                        p.rec = rec;
                     }
                     else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
@@ -753,12 +753,12 @@ namespace LANNOTRA
                     UInt16 writeAddr = 0x228;
                     byte[] coilValue = new byte[1];
                     coilValue[0] = (byte)status ;
-                    UInt16 dataLen = 0;
+                    UInt16 funCode = 0;
 
                     string errorStr = string.Empty;
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref dataLen, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x228;
@@ -780,9 +780,9 @@ namespace LANNOTRA
         public static short GetDIChAlarmConig(CIO io, ref CmdDebug p, ref UInt32 val, byte[] bitArr)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
             p.cmdType = TCommandType.TREAD;
             p.cmdName = "DI_CHANNELS_ALARM_CONFIG";
@@ -792,7 +792,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("@{0:X2}AD", io.netAddress);
@@ -814,7 +814,7 @@ namespace LANNOTRA
                             {
                                 string responseHead = Convert.ToChar(Convert.ToByte(valueStr.Substring(valueStr.Length - 3, 2), 16)).ToString();
                                 string responseTail = valueStr.Substring(4, 2);
-                                rs = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
+                                rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
@@ -823,14 +823,14 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
-                        val = Convert.ToUInt32(rs.Substring(3, 2), 16);
+                        p.responseTime = responseTime;
+                        p.rec = rec;
+                        val = Convert.ToUInt32(rec.Substring(3, 2), 16);
                         Protocol.toBinary(val, io.module.diCh, bitArr);
                         if (io.slotLocate >= 0)
                         {
@@ -840,7 +840,7 @@ namespace LANNOTRA
                                 int i = -1;
                                 string cmdName = "DI_CHALARM";
                                 string valueStr = OffLineIO.GetCmd(io.slotLocate, cmdName, ref i);
-                                string subStr = rs.Substring(3);
+                                string subStr = rec.Substring(3);
                                 valueStr = "40AD" + subStr + "21F";
                                 string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref i, cmdName, valueStr);
                             }
@@ -853,18 +853,18 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 codeAddr = 02, readAddr = 0x220;
+                    UInt16 funCode = 02, readAddr = 0x220;
                     byte[] coilValue = new byte[1];
                     string errorStr = string.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        codeAddr = 02;
+                        funCode = 02;
                         readAddr = 0x220;
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, io.module.diCh, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, io.module.diCh, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         val = coilValue[0];
@@ -883,9 +883,9 @@ namespace LANNOTRA
         public static short SetDIChAlarmConig(CIO io, ref CmdDebug p, Int16 status)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
 
             p.cmdType = TCommandType.TWRITE;
@@ -896,7 +896,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("@{0:X2}AD{1:X2}", io.netAddress, status);
@@ -910,9 +910,9 @@ namespace LANNOTRA
                         {
                             int i = -1;
                             string valueStr = cmd.Substring(3);
-                            string slot = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
+                            string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
                             string cmdName = "DI_CHALARM";
-                            rs = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref i, slot, cmdName, valueStr);
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref i, headHex, cmdName, valueStr);
                             if (i < 0)
                             {
                                 ret = TErrorHandle.WRITE_GROUP_FAIL;
@@ -927,13 +927,13 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
+                        p.responseTime = responseTime;
+                        p.rec = rec;
                     }
                     else if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                     break;
@@ -943,12 +943,12 @@ namespace LANNOTRA
                     UInt16 writeAddr = 0x220;
                     byte[] coilValue = new byte[1];
                     coilValue[0] = (byte)status;
-                    UInt16 dataLen = 0;
+                    UInt16 funCode = 0;
 
                     string errorStr = string.Empty;
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref dataLen, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x220;
@@ -970,9 +970,9 @@ namespace LANNOTRA
         public static short ReadDIAlarmStatus(CIO io, ref CmdDebug p, ref short alarmStatus, ref UInt32 shortCircuitAlarm, ref UInt32 diAlarm, byte[] shortBitArr, byte[] diBitArr)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
             p.cmdType = TCommandType.TWRITE;
             p.cmdName = "DI_ALARM_STATUS";
@@ -982,7 +982,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("@{0:X2}DI", io.netAddress);
@@ -1006,11 +1006,11 @@ namespace LANNOTRA
                             {
                                 string responseHead = Convert.ToChar(Convert.ToByte(valueStr.Substring(valueStr.Length - 3, 2), 16)).ToString();
                                 if (valueStr.Substring(2, 1) == "D")
-                                    rs = "!0100000";
+                                    rec = "!0100000";
                                 else if (valueStr.IndexOf("M") >= 0)
-                                    rs = "!0110000";
+                                    rec = "!0110000";
                                 else if (valueStr.IndexOf("L") >= 0)
-                                    rs = "!0120000";
+                                    rec = "!0120000";
                                 ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
                             }
                         }
@@ -1019,16 +1019,16 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rs[0] == '!')
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
-                        p.responseTime = hostID;
-                        p.rec = rs;
-                        alarmStatus = Convert.ToInt16(rs.Substring(3, 1));
-                        shortCircuitAlarm = Convert.ToUInt32(rs.Substring(4, 2), 16);
-                        diAlarm = Convert.ToUInt32(rs.Substring(6, 2), 16);
+                        p.responseTime = responseTime;
+                        p.rec = rec;
+                        alarmStatus = Convert.ToInt16(rec.Substring(3, 1));
+                        shortCircuitAlarm = Convert.ToUInt32(rec.Substring(4, 2), 16);
+                        diAlarm = Convert.ToUInt32(rec.Substring(6, 2), 16);
                         Protocol.toBinary(shortCircuitAlarm, io.module.diCh, shortBitArr);
                         Protocol.toBinary(diAlarm, io.module.diCh, diBitArr);
 
@@ -1058,7 +1058,7 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 codeAddr = 01, readAddr = 0x105;
+                    UInt16 funCode = 01, readAddr = 0x105;
                     byte[] coilValue = new byte[1];
                     string errorStr = string.Empty;
                     Int16 data = 0;
@@ -1066,14 +1066,14 @@ namespace LANNOTRA
                     p = new CmdDebug("");
                     p.cmdType = TCommandType.TREAD;
                     p.cmdName = "DI_ALARM_ENABLE_STATUS";
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        codeAddr = 01;
+                        funCode = 01;
                         readAddr = 0x105;
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 1, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 1, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         p = new CmdDebug("");
@@ -1085,13 +1085,13 @@ namespace LANNOTRA
                         else
                         {
                             Int16 modeRet = -1;
-                            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                             {
                                 Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                                codeAddr = 01;
+                                funCode = 01;
                                 readAddr = 0x106;
                             }
-                            modeRet = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 1, 1, coilValue);
+                            modeRet = ModFun.modReadCoils(io, ref p, funCode, readAddr, 1, 1, coilValue);
                             if (modeRet == TErrorHandle.CALL_FUNCTION_SUCCESS) alarmStatus = (short)(coilValue[0] + 1);
                             else ret = modeRet;
                         }
@@ -1100,14 +1100,14 @@ namespace LANNOTRA
                     p = new CmdDebug("");
                     p.cmdType = TCommandType.TREAD;
                     p.cmdName = "DI_SHORT_CIRCUIT_ALARM";
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        codeAddr = 01;
+                        funCode = 01;
                         readAddr = 0x248;
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 3, 1, coilValue);
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 3, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         shortCircuitAlarm = coilValue[0];
@@ -1117,14 +1117,14 @@ namespace LANNOTRA
                     p = new CmdDebug("");
                     p.cmdType = TCommandType.TREAD;
                     p.cmdName = "DI_ALARM";
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         readAddr = 0x240;
-                        codeAddr = 01;
+                        funCode = 01;
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 3, 1, coilValue);
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 3, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         diAlarm = coilValue[0];
@@ -1146,9 +1146,9 @@ namespace LANNOTRA
         public static short ReadDIShortCircuit(CIO io, ref CmdDebug p, ref UInt32 val, byte[] bitArr)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
             p.cmdType = TCommandType.TREAD;
             p.cmdName = "DI_SHORT_CIRCUIT";
@@ -1158,7 +1158,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("${0:X2}B", io.netAddress);
@@ -1168,14 +1168,14 @@ namespace LANNOTRA
                         TRACE("Error moduleType");
                     }
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
-                        if (rs[0] == '!')
+                        if (rec[0] == '!')
                         {
-                            p.responseTime = hostID;
-                            p.rec = rs;
-                            val = Convert.ToUInt32(rs.Substring(3, 1));
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            val = Convert.ToUInt32(rec.Substring(3, 1));
                             Protocol.toBinary(val, io.module.diCh, bitArr);
                         }
                         else ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
@@ -1184,18 +1184,18 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 codeAddr = 02, readAddr = 0xE0;
+                    UInt16 funCode = 02, readAddr = 0xE0;
                     byte[] coilValue = new byte[1];
                     string errorStr = string.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref codeAddr, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        codeAddr = 02;
+                        funCode = 02;
                         readAddr = 0xE0;
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, codeAddr, readAddr, 3, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 3, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         val = coilValue[0];
@@ -1215,9 +1215,9 @@ namespace LANNOTRA
         public static short ClearDIAlarmLatch(CIO io, ref CmdDebug p)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short rec = 0;
+            short length = 0;
 
-            short hostID = 0;
+            short responseTime = 0;
 
             p.cmdType = TCommandType.TCHANGE;
             p.cmdName = "DI_ALARM_LATCH";
@@ -1227,7 +1227,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TDCON_PROTOCOL:
                 case TProtocolStatus.TDCON_MODBUS_PROTOCOL:
                     string cmd = string.Empty;
-                    string rs = string.Empty;
+                    string rec = string.Empty;
                     if (io.module.moduleType == (int)TModuleType.TDCON)
                     {
                         cmd = string.Format("@{0:X2}CA", io.netAddress);
@@ -1236,16 +1236,16 @@ namespace LANNOTRA
                     if (io.isOffline)
                     {
                         ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-                        rs = "!01";
+                        rec = "!01";
                     }
                     else
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref rec, cmd, ref rs, ref hostID);
+                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
                         if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                         {
-                            p.responseTime = hostID;
-                            p.rec = rs;
-                            if (rs[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!') ret = TErrorHandle.FUNCTION_NOT_ACTIVED;   // no response
                         }
                     }
                     break;
@@ -1254,12 +1254,12 @@ namespace LANNOTRA
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 writeAddr = 0x119;
                     byte[] coilValue = new byte[1];
-                    UInt16 dataLen = 0;
+                    UInt16 funCode = 0;
 
                     string errorStr = string.Empty;
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref dataLen, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x119;
