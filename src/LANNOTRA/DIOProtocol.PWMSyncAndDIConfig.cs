@@ -151,13 +151,13 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string val = string.Empty;
-					val = "SAVE_PWM";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string cmdName = string.Empty;
+					cmdName = "SAVE_PWM";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, string.Format("{0:X2}", Convert.ToByte(cmdFormat[0])), val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmdFormat[0])), cmdName, parameter);
+					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
 					else res = (short)RetCode.RetErr_OK;
 
 				}
@@ -481,13 +481,13 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
-					string val = "ENABLE_DI_CONNECTION";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string headHex = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string cmdName = "ENABLE_DI_CONNECTION";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
+					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
 					else res = (short)RetCode.RetErr_OK;
 
 				}
@@ -506,20 +506,20 @@ namespace LANNOTRA
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				ushort funCode = 0x0111;
+				ushort memAddress = 0x0111;
 				ushort[] values = new ushort[14];
 
 				//modbus cmd
-				ushort memAddress = 0;
+				ushort funCode = 0;
 				string strCmd = string.Empty;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					funCode = 0x0111;
+					memAddress = 0x0111;
 				}
-				if (enableFlag > 0) res = ModFun.modWriteSingleCoil(io, ref p, funCode, true);
-				else res = ModFun.modWriteSingleCoil(io, ref p, funCode, false);
-                if (io.module.ID == "LC104" || io.module.ID == "SC4104" || io.module.ID == "SC6104") res = ModFun.modWriteInt(io, ref p, funCode, enableFlag);
+				if (enableFlag > 0) res = ModFun.modWriteSingleCoil(io, ref p, memAddress, true);
+				else res = ModFun.modWriteSingleCoil(io, ref p, memAddress, false);
+                if (io.module.ID == "LC104" || io.module.ID == "SC4104" || io.module.ID == "SC6104") res = ModFun.modWriteInt(io, ref p, memAddress, enableFlag);
 			}
 			else
 			{
@@ -555,17 +555,17 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string val = "ENABLE_DI_CONNECTION";
-					string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+					int index = -1;
+					string cmdName = "ENABLE_DI_CONNECTION";
+					string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-					if (mem == string.Empty || ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					if (entry == string.Empty || index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
 					else
 					{
-						string site_1 = Convert.ToChar(Convert.ToByte(mem.Substring(mem.Length - 3, 2), 16)).ToString();
-						string site_2 = mem.Substring((6) - 1, 1);
+						string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+						string responseTail = entry.Substring((6) - 1, 1);
 
-						rec = string.Format("{0}{1:X2}{2}", site_1, io.netAddress, site_2);
+						rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
 
 						res = (short)RetCode.RetErr_OK;
 					}
@@ -586,14 +586,14 @@ namespace LANNOTRA
 
 					if (io.slotLocate >= 0 && !io.module.remote8K)
 					{
-						int ret = -1;
-						string val = "ENABLE_DI_CONNECTION";
-						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+						int index = -1;
+						string cmdName = "ENABLE_DI_CONNECTION";
+						string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-						string CMD = rec.Substring(3);
-						mem = "24LC0" + CMD + "21F";
+						string parameter = rec.Substring(3);
+						entry = "24LC0" + parameter + "21F";
 
-						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
+						string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, entry);
 					}
 				}
 				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
@@ -709,13 +709,13 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
-					string val = "SET_POWERON_DELAY";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string headHex = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string cmdName = "SET_POWERON_DELAY";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
+					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
 					else res = (short)RetCode.RetErr_OK;
 					
 				}
@@ -745,18 +745,18 @@ namespace LANNOTRA
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				ushort funCode = 0x01F1;
+				ushort memAddress = 0x01F1;
 				ushort[] values = new ushort[14];
 
 				//modbus cmd
-				ushort memAddress = 0;
+				ushort funCode = 0;
 				string strCmd = string.Empty;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					funCode = 0x01F1;
+					memAddress = 0x01F1;
 				}
-				res = ModFun.modWriteInt(io, ref p, funCode, delayTime);
+				res = ModFun.modWriteInt(io, ref p, memAddress, delayTime);
 
 			}
 			else
@@ -792,19 +792,19 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string val = "SET_POWERON_DELAY";
-					string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+					int index = -1;
+					string cmdName = "SET_POWERON_DELAY";
+					string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-					if (mem == string.Empty || ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					if (entry == string.Empty || index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
 					else
 					{
-						string site_1 = Convert.ToChar(Convert.ToByte(mem.Substring(mem.Length - 3, 2), 16)).ToString();
-						string site_2  = string.Empty ;
-                        if (io.module.ID == "PIR130" || io.module.ID == "PIR230E") site_2 = mem.Substring(6, 4);
-                        else site_2 = mem.Substring(5, 4);
+						string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+						string responseTail  = string.Empty ;
+                        if (io.module.ID == "PIR130" || io.module.ID == "PIR230E") responseTail = entry.Substring(6, 4);
+                        else responseTail = entry.Substring(5, 4);
 
-						rec = string.Format("{0}{1:X2}{2}", site_1, io.netAddress, site_2);
+						rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
 
 						res = (short)RetCode.RetErr_OK;
 					}
@@ -823,14 +823,14 @@ namespace LANNOTRA
 
 					if (io.slotLocate >= 0 && !io.module.remote8K)
 					{
-						int ret = -1;
-						string val = "SET_POWERON_DELAY";
-						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+						int index = -1;
+						string cmdName = "SET_POWERON_DELAY";
+						string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-						string CMD = rec.Substring(3);
-						mem = (io.module.ID == "PIR130" || io.module.ID == "PIR230E" ? "24LC2C" : "24LC2") + CMD + "21F";
+						string parameter = rec.Substring(3);
+						entry = (io.module.ID == "PIR130" || io.module.ID == "PIR230E" ? "24LC2C" : "24LC2") + parameter + "21F";
 
-						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
+						string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, entry);
 					}
 				}
 				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
@@ -890,13 +890,13 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
-					string val = "SET_PIR_LUMINANCE";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string headHex = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string cmdName = "SET_PIR_LUMINANCE";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
+					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
 					else res = (short)RetCode.RetErr_OK;
 
 				}
@@ -918,18 +918,18 @@ namespace LANNOTRA
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				ushort funCode = 0x01F1;
+				ushort memAddress = 0x01F1;
 				ushort[] values = new ushort[14];
 
 				//modbus cmd
-				ushort memAddress = 0;
+				ushort funCode = 0;
 				string strCmd = string.Empty;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					funCode = 0x01F1;
+					memAddress = 0x01F1;
 				}
-				res = ModFun.modWriteInt(io, ref p, funCode, value);
+				res = ModFun.modWriteInt(io, ref p, memAddress, value);
 			}
 			else
 			{
@@ -965,17 +965,17 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string val = "SET_PIR_LUMINANCE";
-					string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+					int index = -1;
+					string cmdName = "SET_PIR_LUMINANCE";
+					string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-					if (mem == string.Empty || ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					if (entry == string.Empty || index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
 					else
 					{
-						string site_1 = Convert.ToChar(Convert.ToByte(mem.Substring(mem.Length - 3, 2), 16)).ToString();
-						string site_2 = mem.Substring(7, 2);
+						string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+						string responseTail = entry.Substring(7, 2);
 
-						rec = string.Format("{0}{1:X2}{2}", site_1, io.netAddress, site_2);
+						rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
 
 						res = (short)RetCode.RetErr_OK;
 					}
@@ -995,14 +995,14 @@ namespace LANNOTRA
 
 					if (io.slotLocate >= 0 && !io.module.remote8K)
 					{
-						int ret = -1;
-						string val = "SET_PIR_LUMINANCE";
-						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+						int index = -1;
+						string cmdName = "SET_PIR_LUMINANCE";
+						string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-						string CMD = rec.Substring(3);
-						mem = "24LC5C0" + CMD + "21F";
+						string parameter = rec.Substring(3);
+						entry = "24LC5C0" + parameter + "21F";
 
-						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
+						string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, entry);
 					}
 				}
 				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
@@ -1063,13 +1063,13 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
-					string val = "SET_PIR_ON_DELAY";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string headHex = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string cmdName = "SET_PIR_ON_DELAY";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
+					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
 					else res = (short)RetCode.RetErr_OK;
 
 				}
@@ -1090,18 +1090,18 @@ namespace LANNOTRA
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				ushort funCode = 0x01F1;
+				ushort memAddress = 0x01F1;
 				ushort[] values = new ushort[14];
 
 				//modbus cmd
-				ushort memAddress = 0;
+				ushort funCode = 0;
 				string strCmd = string.Empty;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					funCode = 0x01F1;
+					memAddress = 0x01F1;
 				}
-				res = ModFun.modWriteInt(io, ref p, funCode, delayTime);
+				res = ModFun.modWriteInt(io, ref p, memAddress, delayTime);
 			}
 			else
 			{
