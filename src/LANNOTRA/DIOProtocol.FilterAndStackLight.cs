@@ -10,7 +10,7 @@ namespace LANNOTRA
     {
         public static short SetDIAlarmMode(CIO io, ref CmdDebug p, Byte mode)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
@@ -45,7 +45,7 @@ namespace LANNOTRA
                         else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
-                            err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
+                            err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
                         }
                         if (err == 0)
                         {
@@ -62,14 +62,14 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
                     position cmdq0 = position.q0x;
                     ushort addr1 = 0x105;
-                    ushort od = 0;
+                    ushort funCode = 0;
                     Byte[] v16xxx = new Byte[1];
 
                     p = new CmdDebug("");
                     p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
                     p.cmdName = "DI_ALARM_ENABLE_STATUS";
                     string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref od, ref addr1))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x105;
@@ -85,7 +85,7 @@ namespace LANNOTRA
                         p = new CmdDebug("");
                         p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
                         p.cmdName = "DI_ALARM_MODE";
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref od, ref addr1))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             addr1 = 0x106;
@@ -107,7 +107,7 @@ namespace LANNOTRA
         }
         public static short SetDOPWMMode(CIO io, ref CmdDebug p, Byte g0, Byte g1)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
@@ -137,7 +137,7 @@ namespace LANNOTRA
                         else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
-                            err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
+                            err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
                         }
                         if (err == 0)
                         {
@@ -155,15 +155,15 @@ namespace LANNOTRA
                     position cmdq0 = position.q0x;
                     ushort addr1 = 0x1ec;
                     byte[] v16xxx = new Byte[1];
-                    short tmp = (Int16)((g1 << 8) | g0);
-                    ushort od = 0;
+                    short value = (Int16)((g1 << 8) | g0);
+                    ushort funCode = 0;
                     string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref od, ref addr1))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x1ec;
                     }
-                    err = ModFun.modWriteInt(io, ref p, addr1, tmp);
+                    err = ModFun.modWriteInt(io, ref p, addr1, value);
                     break;
                 default:
                     err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
@@ -173,7 +173,7 @@ namespace LANNOTRA
         }
         public static short GetDOPWMMode(CIO io, ref CmdDebug p, ref Byte g0, ref Byte g1)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
@@ -199,16 +199,16 @@ namespace LANNOTRA
                             if (matchCmd == string.Empty || index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else
                             {
-                                string csType = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
+                                string responseHead = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
                                 string parameter = matchCmd.Substring(4, 4);
-                                rec = string.Format("{0}{1:X2}{2}", csType, io.netAddress, parameter);
+                                rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, parameter);
                                 err = 0;
                             }
                         }
                         else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
-                            err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
+                            err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
                         }
                         if (err == 0)
                         {
@@ -230,7 +230,7 @@ namespace LANNOTRA
                                     string matchCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                                     string parameter = rec.Substring(3);
                                     matchCmd = "24PM" + parameter + "21F";
-                                    string icpErrID = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, matchCmd);
+                                    string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, matchCmd);
                                 }
                                 err = 0;
                             }
@@ -240,18 +240,18 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
                     position cmdq0 = position.q0x;
-                    ushort addr1 = 0x4;
+                    ushort funCode = 0x4;
                     ushort eaddr = 0x1ec;
                     string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr1, ref eaddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr1 = 0x4;
+                        funCode = 0x4;
                         eaddr = 0x1ec;
                     }
 
                     ushort receiving = 0;
-                    err = ModFun.modReadInt(io, ref p, addr1, eaddr, ref receiving);
+                    err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref receiving);
                     if (err == 0)
                     {
                         g1 = (Byte)(receiving >> 8);
@@ -269,7 +269,7 @@ namespace LANNOTRA
         /// </summary>
         public static short SetDIFIlterTime(CIO io, ref CmdDebug p, Int16 filterTime)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
@@ -294,16 +294,16 @@ namespace LANNOTRA
                     {
                         int index = -1;
                         string parameter = cmd.Substring(3);
-                        string cmdType = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
+                        string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
                         string cmdName = "SET_FILTER_WIDTH";
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, cmdType, cmdName, parameter);
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
                         if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         else err = 0;
                     }
                     else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                     if (!io.isOffline)
                     {
-                        err = IOAPI.doDCONCmd(io, p, ref to, cmd, ref rec, ref rt);
+                        err = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rt);
                     }
                     if (err == 0)
                     {
@@ -320,9 +320,9 @@ namespace LANNOTRA
                     position cmdq0 = position.q0x;
                     ushort addr1 = 0x1f2;
                     ushort[] v16xxx = new ushort[14];
-                    ushort od = 0;
+                    ushort funCode = 0;
                     string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref od, ref addr1))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x1f2;
@@ -340,7 +340,7 @@ namespace LANNOTRA
         /// </summary>
         public static short GetDIFIlterTime(CIO io, ref CmdDebug p, ref Int16 filterTime)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
@@ -366,9 +366,9 @@ namespace LANNOTRA
                             err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         else
                         {
-                            string csType = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
+                            string responseHead = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
                             string parameter = matchCmd.Substring(4, 2);
-                            rec = string.Format("{0}{1:X2}{2}", csType, io.netAddress, parameter);
+                            rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, parameter);
                             err = 0;
                         }
                     }
@@ -376,7 +376,7 @@ namespace LANNOTRA
 
                     if (!io.isOffline)
                     {
-                        err = IOAPI.doDCONCmd(io, p, ref to, cmd, ref rec, ref rt);
+                        err = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rt);
                     }
                     if (err == 0 && rec[0] == '!')
                     {
@@ -391,7 +391,7 @@ namespace LANNOTRA
                             string matchCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                             string parameter = rec.Substring(3);
                             matchCmd = "7ESF" + parameter + "21F";
-                            string icpErrID = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, matchCmd);
+                            string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, matchCmd);
                         }
                     }
                     else if (err == 0)
@@ -402,21 +402,21 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
                     position cmdq0 = position.q3x;
-                    ushort addr1 = 0x0003;
+                    ushort funCode = 0x0003;
                     ushort eaddr = 0x01f2;
                     string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr1, ref eaddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr1 = 0x0003;
+                        funCode = 0x0003;
                         eaddr = 0x01f2;
                     }
 
-                    ushort iqq = 0;
-                    err = ModFun.modReadInt(io, ref p, addr1, eaddr, ref iqq);
+                    ushort value = 0;
+                    err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
                     if (err == 0)
                     {
-                        filterTime = (Int16)iqq;
+                        filterTime = (Int16)value;
                     }
                     break;
                 default:
@@ -434,20 +434,20 @@ namespace LANNOTRA
             short err = (short)CIO.RTN_CODE.ERR_None;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "DI_FILTER";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
             string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
             else
             {
-                ushort iqq = 0;
-                err = ModFun.modReadInt(io, ref p, addr, eaddr, ref iqq);
+                ushort value = 0;
+                err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
                 if (err == (short)CIO.RTN_CODE.ERR_None)
                 {
-                    filter = (Int16)iqq;
+                    filter = (Int16)value;
                 }
             }
             return err;
@@ -457,10 +457,10 @@ namespace LANNOTRA
             short err = (Int16)CIO.RTN_CODE.ERR_None;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "DI_FILTER";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
             string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
@@ -472,25 +472,25 @@ namespace LANNOTRA
         }
         public static short GetStackLightDI_ChangeInterval(CIO io, ref CmdDebug p, ref short interval)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "CHANGE_INTERVAL";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
             string resid1222;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
             else
             {
-                ushort iqq = 0;
-                err = ModFun.modReadInt(io, ref p, addr, eaddr, ref iqq);
+                ushort value = 0;
+                err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
                 if (err == 0)
                 {
-                    interval = (Int16)iqq;
+                    interval = (Int16)value;
                 }
             }
             return err;
@@ -500,10 +500,10 @@ namespace LANNOTRA
             short err = (short)CIO.RTN_CODE.ERR_None;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_INTERVAL";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
             string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
@@ -518,20 +518,20 @@ namespace LANNOTRA
             short err = (short)CIO.RTN_CODE.ERR_None;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
             string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
             else
             {
-                ushort iqq = 0;
-                err = ModFun.modReadInt(io, ref p, addr, eaddr, ref iqq);
+                ushort value = 0;
+                err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
                 if (err == 0)
                 {
-                    cnt = iqq;
+                    cnt = value;
                 }
             }
             return err;
@@ -541,10 +541,10 @@ namespace LANNOTRA
             short err = (short)CIO.RTN_CODE.ERR_None;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
             string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
@@ -558,15 +558,15 @@ namespace LANNOTRA
                                                             short itemIndex, ref ushort code)
         {
             short err = 0;
-            short to = 0;
+            short length = 0;
             short rt = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "Combinatorial";
-            ushort addr = 4;
+            ushort funCode = 4;
             ushort eaddr = (ushort)(itemIndex + 291);
             string errID;
             ushort code1 = 0;
-            err = ModFun.modReadInt(io, ref p, addr, eaddr, ref code1);
+            err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref code1);
             if (err == 0)
             {
                 code = code1;
@@ -577,26 +577,26 @@ namespace LANNOTRA
                                                             short itemIndex, ref uint time)
         {
             short err = 0;
-            short to = 0;
+            short length = 0;
             short rt = 0;
             p.cmdType = -1;
             p.cmdName = "CombinatorialTime";
-            ushort addr = 4;
+            ushort funCode = 4;
             ushort eaddr = (ushort)(itemIndex * 2 + 6);
             string errID;
             ushort[] v16xxx = new ushort[2];
-            err = ModFun.modReadLong(io, ref p, addr, eaddr, ref time, false);
+            err = ModFun.modReadLong(io, ref p, funCode, eaddr, ref time, false);
             return err;
         }
         public static short SetStackLight_CombinatorialCode(CIO io, ref CmdDebug p,
                                                             short itemIndex, ushort code)
         {
             short err = 0;
-            short to = 0;
+            short length = 0;
             short rt = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
-            ushort addr = 6;
+            ushort funCode = 6;
             ushort eaddr = (ushort)(itemIndex + 291);
             string errID;
             err = ModFun.modWriteInt(io, ref p, eaddr, (Int16)code);
