@@ -10,13 +10,13 @@ namespace LANNOTRA
 		/// </summary>
 		public static short SetSafeValue(CIO io, ref CmdDebug p, uint safe)
         {
-            short cmdTime = 0;
+            short length = 0;
             short rsTime = 0;
 
 
             short byte_len = 0;
             short rs = 0;
-            short range = 0;
+            short err = 0;
             byte_len = toByte(io.module.doCh);
 
             p.cmdType = 11;
@@ -72,19 +72,19 @@ namespace LANNOTRA
                         rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('~')), "SET_DO_SAFE_VALUE_EEP", "6S" + cmp2);
                         rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('@')), "DO_SAFE_VALUE", cmp2);
                         if (index < 0)
-                            range = (int)eRANGE.EAPI_ERR_SET;
-                        else range = (int)eRANGE.EAPI_ERR_NO_ERROR;
+                            err = (int)eRANGE.EAPI_ERR_SET;
+                        else err = (int)eRANGE.EAPI_ERR_NO_ERROR;
                     }
-                    else range = (int)eRANGE.EAPI_ERR_SET;
+                    else err = (int)eRANGE.EAPI_ERR_SET;
 
                 }
 
                 if (!io.isOffline)
                 {
-                    range = IOAPI.doDCONCmd(io, p, ref cmdTime, p.cmd, ref rec, ref rsTime);
+                    err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rsTime);
                 }
 
-                if (range == (int)eRANGE.EAPI_ERR_NO_ERROR)
+                if (err == (int)eRANGE.EAPI_ERR_NO_ERROR)
                 {
                     p.responseTime = rsTime;
                     p.rec = rec;
@@ -99,14 +99,14 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    return range;
+                    return err;
                 }
             }
             else
             {
                 ushort cmd = 0;
                 ushort addr = 0;
-                string ss = string.Empty;
+                string data = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, (int)eRWB.eBIT, ref cmd, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -116,23 +116,23 @@ namespace LANNOTRA
                     for (int i = 0; i < byte_len; i++)
                     {
                         if (i == (byte_len - 1))
-                            ss += string.Format("{0:X2}", (safe >> (8 * i)) & 0xFF);
-                        else ss += string.Format("{0:X2} ", (safe >> (8 * i)) & 0xFF);
+                            data += string.Format("{0:X2}", (safe >> (8 * i)) & 0xFF);
+                        else data += string.Format("{0:X2} ", (safe >> (8 * i)) & 0xFF);
                     }
-                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2} {5:X2} {6}", io.netAddress, cmd, addr / 0x100, addr % 0x100, io.module.doCh, byte_len, ss);
+                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2} {5:X2} {6}", io.netAddress, cmd, addr / 0x100, addr % 0x100, io.module.doCh, byte_len, data);
                     byte[] cmd2 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref cmdTime, received, ref rsTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref length, received, ref rsTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         p.responseTime = rsTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
                     else
                     {
                         p.responseTime = rsTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
                 }
                 else
@@ -152,11 +152,11 @@ namespace LANNOTRA
         /// </summary>
         public static short GetDOSafeValue(CIO io, ref CmdDebug p, ref uint safeValue, byte[] bitArr)
         {
-            short cmdTime = 0;
+            short length = 0;
             short rsTime = 0;
             short byte_len = 0;
             short rs = 0;
-            string sub = string.Empty;
+            string firmware = string.Empty;
             short pf1 = 0;
             byte_len = toByte(io.module.doCh);
             if (io.module.doCh < 8)
@@ -180,17 +180,17 @@ namespace LANNOTRA
                     if (io.module.remote8K == false)
                     {
                         int index = -1;
-                        string str  = OffLineIO.GetCmd(io.slotLocate, "COMPARE_DO_SAFE_VALUE", ref index);
-                        if (str == string.Empty || index < 0)
+                        string entry  = OffLineIO.GetCmd(io.slotLocate, "COMPARE_DO_SAFE_VALUE", ref index);
+                        if (entry == string.Empty || index < 0)
                             rs = (int)eRANGE.EAPI_ERR_SET;
                         else
                         {
-                            string tmperror = Convert.ToChar(Convert.ToByte(str.Substring(str.Length - 3, 2), 16)).ToString();
+                            string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
 
-                            string tmp = str.Substring(2, str.Length - 5);
+                            string parameter = entry.Substring(2, entry.Length - 5);
                             if (io.module.ID == "tDA1P1R1" || io.module.ID == "LC221")
-                                rec = string.Format("{0}{1:X2}0{2}00", "!", io.netAddress, tmp);
-                            else rec = string.Format("{0}{1:X2}{2}", "!", io.netAddress, tmp);
+                                rec = string.Format("{0}{1:X2}0{2}00", "!", io.netAddress, parameter);
+                            else rec = string.Format("{0}{1:X2}{2}", "!", io.netAddress, parameter);
                             rs = (int)eRANGE.EAPI_ERR_NO_ERROR;
                         }
                     }
@@ -201,7 +201,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    rs = IOAPI.doDCONCmd(io, p, ref cmdTime, p.cmd, ref rec, ref rsTime);
+                    rs = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rsTime);
                 }
 
                 if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
@@ -225,18 +225,18 @@ namespace LANNOTRA
                                     ver = 0;
                                 else
                                 {
-                                    Protocol.GetFirmware(io, ref sub);
-                                    string[] s1 = sub.Split('.');
+                                    Protocol.GetFirmware(io, ref firmware);
+                                    string[] parts = firmware.Split('.');
                                     ver = 0;
-                                    if (s1.Length == 2)
-                                        ver = (Convert.ToUInt32(s1[0], 16) << 8) + Convert.ToUInt32(s1[1], 16);
-                                    else if (s1.Length == 1)
-                                        UInt32.TryParse(sub, System.Globalization.NumberStyles.HexNumber, null, out ver);
+                                    if (parts.Length == 2)
+                                        ver = (Convert.ToUInt32(parts[0], 16) << 8) + Convert.ToUInt32(parts[1], 16);
+                                    else if (parts.Length == 1)
+                                        UInt32.TryParse(firmware, System.Globalization.NumberStyles.HexNumber, null, out ver);
                                 }
                                 if (ver >= (0xA2 << 8))
                                 {
-                                    CmdDebug ppp = new CmdDebug("GetDIReverseFlag");
-                                    GetDIReverseFlag(io, ref ppp, ref pf1);
+                                    CmdDebug flagDebug = new CmdDebug("GetDIReverseFlag");
+                                    GetDIReverseFlag(io, ref flagDebug, ref pf1);
                                     if ((pf1 & 0x04) == 0x04)
                                     {
                                         safeValue = Convert.ToUInt32(rec.Substring(5, 2) + rec.Substring(3, 2), 16);
@@ -281,7 +281,7 @@ namespace LANNOTRA
                     byte[] cmd2 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref cmdTime, received, ref rsTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref length, received, ref rsTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         for (pf1 = 0; pf1 < byte_len; pf1++)
@@ -290,12 +290,12 @@ namespace LANNOTRA
                         Protocol.toBinary(safeValue, io.module.doCh, bitArr);
 
                         p.responseTime = rsTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
                     else
                     {
                         p.responseTime = rsTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
 
                 }
@@ -327,7 +327,7 @@ namespace LANNOTRA
         /// </summary>
         public static short ReadDI(CIO io, ref CmdDebug p, ref uint diValue, byte[] diBitArr)
         {
-            short cmdTime = 0;
+            short length = 0;
             short rspTime = 0;
             short byte_len = 0;
             short rs = 0;
@@ -369,7 +369,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref cmdTime, cmd, ref rec, ref rspTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
                     if (ret == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         p.responseTime = rspTime;
@@ -431,19 +431,19 @@ namespace LANNOTRA
                     byte[] cmd2 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
                     
-                    ret = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref cmdTime, received, ref rspTime);
+                    ret = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref length, received, ref rspTime);
                     if (ret == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         for (short i = 0; i < byte_len2; i++) diValue += (uint)(received[3 + i] << (i * 8));
 
                         Protocol.toBinary(diValue, io.module.diCh, diBitArr);
                         p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
                     else
                     {
                         p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
 
                 }
@@ -471,7 +471,7 @@ namespace LANNOTRA
      /// </summary>
         public static short ReadDICnt(CIO io, ref CmdDebug p, int chIndex, ref uint diCnt)
         {
-            short cmdTime = 0;
+            short length = 0;
             short rspTime = 0;
             short rs = 0;
 
@@ -521,7 +521,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    rs = IOAPI.doDCONCmd(io, p, ref cmdTime, cmd, ref rec, ref rspTime);
+                    rs = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         p.responseTime = rspTime;
@@ -595,7 +595,7 @@ namespace LANNOTRA
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref cmdTime, received, ref rspTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref length, received, ref rspTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         if (io.module.ID.Substring(0, 2) == "XV")
@@ -605,28 +605,28 @@ namespace LANNOTRA
                         }
                         else diCnt = (UInt32)(received[4] + (received[3] << 8));
                         p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                         return (int)eRANGE.EAPI_ERR_NO_ERROR;
                     }
 
                     p.responseTime = rspTime;
-                    p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                    p.rec = Protocol.ModbusByteToStr(received, length);
                 }
                 else
                 {
 
-                    UInt32 v = 0;
-                    ushort v1 = 0;
+                    UInt32 cnt32 = 0;
+                    ushort cnt16 = 0;
                     if (io.module.ID.Substring(0, 2) == "XV" || io.module.ID.IndexOf("2026")>=0 || io.module.ID.IndexOf("6026") >= 0 || io.module.dioConfig[2] == 1)
                     {//32位
 
-                        rs = ModFun.modReadLong(io, ref p, cmd1, addr, ref v, false);
-                        diCnt = v;
+                        rs = ModFun.modReadLong(io, ref p, cmd1, addr, ref cnt32, false);
+                        diCnt = cnt32;
                     }
                     else
                     {
-                        rs = ModFun.modReadInt(io, ref p, cmd1, addr, ref v1);
-                        diCnt = v1;
+                        rs = ModFun.modReadInt(io, ref p, cmd1, addr, ref cnt16);
+                        diCnt = cnt16;
                     }
                 }
 
@@ -641,7 +641,7 @@ namespace LANNOTRA
         /// </summary>
         public static short ClearDICnt(CIO io, ref CmdDebug p, int chIndex)
         {
-            short cmdTime = 0;
+            short length = 0;
             short rspTime = 0;
             short rs = 0;
 
@@ -695,7 +695,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    rs = IOAPI.doDCONCmd(io, p, ref cmdTime, cmd, ref rec, ref rspTime);
+                    rs = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         p.responseTime = rspTime;
@@ -747,16 +747,16 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref cmdTime, received, ref rspTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref length, received, ref rspTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
                     else
                     {
                         p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
 
                 }
@@ -779,11 +779,11 @@ namespace LANNOTRA
         public static short ReadDILatch(CIO io, ref CmdDebug p, int HiLo, ref uint latchValue, byte[] latchBitArr)
         {
 
-            short cmdTime = 0;
+            short length = 0;
             short rspTime = 0;
             short byte_len = 0;
             short rs = 0;
-            short range = (int)eRANGE.EAPI_ERR_RECV;
+            short err = (int)eRANGE.EAPI_ERR_RECV;
 
             
             p.cmdType = -1;
@@ -809,27 +809,27 @@ namespace LANNOTRA
 
                 if (io.isOffline)
                 {
-                    range = (int)eRANGE.EAPI_ERR_NO_ERROR;
+                    err = (int)eRANGE.EAPI_ERR_NO_ERROR;
                     latchValue = 0;
                 }
 
                 if (!io.isOffline)
                 {
-                    range = IOAPI.doDCONCmd(io, p, ref cmdTime, cmd, ref rec, ref rspTime);
-                    if (range == (int)eRANGE.EAPI_ERR_NO_ERROR)
+                    err = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
+                    if (err == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         p.responseTime = rspTime;
                         p.rec = rec;
                         if (rec[0] == '!')
                         {
                             latchValue = Convert.ToUInt32(rec.Substring(1 + byte_len * 2, byte_len2 * 2), 16);
-                            range = (int)eRANGE.EAPI_ERR_NO_ERROR;
+                            err = (int)eRANGE.EAPI_ERR_NO_ERROR;
                         }
                         else return (int)eRANGE.EAPI_ERR_RECV;
                     }
                 }
                 Protocol.toBinary(latchValue, io.module.diCh, latchBitArr);
-                return range;
+                return err;
             }
             else
             {
@@ -849,19 +849,19 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref cmdTime, received, ref rspTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref length, received, ref rspTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         for (short i = 0; i < byte_len2; i++) latchValue += (uint)(received[3 + i] << (i * 8));
 
                         Protocol.toBinary(latchValue, io.module.diCh, latchBitArr);
                         p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
                     else
                     {
                         p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
 
                 }
@@ -869,8 +869,8 @@ namespace LANNOTRA
                 {
                     //read modbus
                     byte[] val = new byte[byte_len2];
-                    short v1 = io.module.diCh;
-                    rs = ModFun.modReadCoils(io, ref p, cmd, addr, v1, byte_len2, val);
+                    short bitCount = io.module.diCh;
+                    rs = ModFun.modReadCoils(io, ref p, cmd, addr, bitCount, byte_len2, val);
 
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
@@ -892,7 +892,7 @@ namespace LANNOTRA
         /// </summary>
         public static short ClearDILatch(CIO io, ref CmdDebug p)
         {
-            short cmdTime = 0;
+            short length = 0;
             short rspTime = 0;
           
             short rs = 0;
@@ -921,7 +921,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    rs = IOAPI.doDCONCmd(io, p, ref cmdTime, cmd, ref rec, ref rspTime);
+                    rs = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         p.responseTime = rspTime;
@@ -951,16 +951,16 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref cmdTime, received, ref rspTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref length, received, ref rspTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
                     else
                     {
                         p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, cmdTime);
+                        p.rec = Protocol.ModbusByteToStr(received, length);
                     }
 
                 }
