@@ -269,7 +269,6 @@ namespace LANNOTRA
             {
                 ushort cmd = 0;
                 ushort addr = 0;
-                string ssss = string.Empty;
 
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, (int)eRWB.eBIT, ref cmd, ref addr))
                 {
@@ -330,7 +329,6 @@ namespace LANNOTRA
             short length = 0;
             short rspTime = 0;
             short byte_len = 0;
-            short rs = 0;
             short ret=0;
             p.cmdType = -1;
             p.cmdName = "DI";
@@ -420,7 +418,6 @@ namespace LANNOTRA
             {
                 ushort cmd = 0;
                 ushort addr = 0;
-                string ss = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, (int)eRWB.eBIT, ref cmd, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -547,7 +544,6 @@ namespace LANNOTRA
             {
                 ushort cmd1 = 0;
                 ushort addr = 0;
-                string ss = string.Empty;
 
                 if (!ModbusTool.GetModbusCmd(io, ref p, (short)chIndex, (int)eRWB.eBIT, ref cmd1, ref addr))
                 {
@@ -712,7 +708,6 @@ namespace LANNOTRA
             {
                 ushort cmd = 0;
                 ushort addr = 0;
-                string ss = string.Empty;
 
                 if (!ModbusTool.GetModbusCmd(io, ref p, (short)chIndex, (int)eRWB.eBIT, ref cmd, ref addr))
                 {
@@ -835,7 +830,6 @@ namespace LANNOTRA
             {
                 ushort cmd = 0;
                 ushort addr = 0;
-                string ss = string.Empty;
 
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, (int)eRWB.eBIT, ref cmd, ref addr))
                 {
@@ -938,7 +932,6 @@ namespace LANNOTRA
             {
                 ushort cmd = 0;
                 ushort addr = 0;
-                string ss = string.Empty;
 
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, (int)eRWB.eBIT, ref cmd, ref addr))
                 {

@@ -20,8 +20,6 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.AUTO:
                     string cmd = string.Empty;
                     string rec = string.Empty;
-                    string cs = string.Empty;
-                    string respErrID;
                     if (io.module.moduleType == CIO.MODULE_TYPE.D2K_ASCII)
                     {
                         if (mode == 0)
@@ -34,7 +32,6 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = -1;
-                            string cmdname = string.Empty;
                             string parameter = cmd.Substring(3);
                             rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])),
                                                     "SET_ALARM_STATUS", parameter);
@@ -60,15 +57,12 @@ namespace LANNOTRA
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q0x;
                     ushort addr1 = 0x105;
                     ushort funCode = 0;
-                    Byte[] v16xxx = new Byte[1];
 
                     p = new CmdDebug("");
                     p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
                     p.cmdName = "DI_ALARM_ENABLE_STATUS";
-                    string resid1222;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -118,8 +112,6 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.AUTO:
                     string cmd = string.Empty;
                     string rec = string.Empty;
-                    string cs = string.Empty;
-                    string respErrID;
                     if (io.module.moduleType == CIO.MODULE_TYPE.D2K_ASCII)
                     {
                         cmd = string.Format("${0:X2}PM{1:X2}{2:X2}", io.netAddress, g1, g0);
@@ -152,12 +144,9 @@ namespace LANNOTRA
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q0x;
                     ushort addr1 = 0x1ec;
-                    byte[] v16xxx = new Byte[1];
                     short value = (Int16)((g1 << 8) | g0);
                     ushort funCode = 0;
-                    string resid1222;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -184,8 +173,6 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.AUTO:
                     string cmd = string.Empty;
                     string rec = string.Empty;
-                    string cs = string.Empty;
-                    string respErrID;
                     if (io.module.moduleType == CIO.MODULE_TYPE.D2K_ASCII)
                     {
                         cmd = string.Format("${0:X2}PM", io.netAddress);
@@ -239,10 +226,8 @@ namespace LANNOTRA
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q0x;
                     ushort funCode = 0x4;
                     ushort eaddr = 0x1ec;
-                    string resid1222;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -317,11 +302,8 @@ namespace LANNOTRA
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q0x;
                     ushort addr1 = 0x1f2;
-                    ushort[] v16xxx = new ushort[14];
                     ushort funCode = 0;
-                    string resid1222;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -401,10 +383,8 @@ namespace LANNOTRA
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q3x;
                     ushort funCode = 0x0003;
                     ushort eaddr = 0x01f2;
-                    string resid1222;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -436,7 +416,6 @@ namespace LANNOTRA
             p.cmdName = "DI_FILTER";
             ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
             if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -459,7 +438,6 @@ namespace LANNOTRA
             p.cmdName = "DI_FILTER";
             ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
             if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -472,14 +450,11 @@ namespace LANNOTRA
         }
         public static short GetStackLightDI_ChangeInterval(CIO io, ref CmdDebug p, ref short interval)
         {
-            short length = 0;
-            short rt = 0;
             short err = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "CHANGE_INTERVAL";
             ushort funCode = 0;
             ushort eaddr = 0;
-            string resid1222;
             if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -502,7 +477,6 @@ namespace LANNOTRA
             p.cmdName = "CHANGE_INTERVAL";
             ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
             if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -520,7 +494,6 @@ namespace LANNOTRA
             p.cmdName = "CHANGE_COUNT";
             ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
             if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -543,7 +516,6 @@ namespace LANNOTRA
             p.cmdName = "CHANGE_COUNT";
             ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
             if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -558,13 +530,10 @@ namespace LANNOTRA
                                                             short itemIndex, ref ushort code)
         {
             short err = 0;
-            short length = 0;
-            short rt = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "Combinatorial";
             ushort funCode = 4;
             ushort eaddr = (ushort)(itemIndex + 291);
-            string errID;
             ushort code1 = 0;
             err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref code1);
             if (err == 0)
@@ -577,14 +546,10 @@ namespace LANNOTRA
                                                             short itemIndex, ref uint time)
         {
             short err = 0;
-            short length = 0;
-            short rt = 0;
             p.cmdType = -1;
             p.cmdName = "CombinatorialTime";
             ushort funCode = 4;
             ushort eaddr = (ushort)(itemIndex * 2 + 6);
-            string errID;
-            ushort[] v16xxx = new ushort[2];
             err = ModFun.modReadLong(io, ref p, funCode, eaddr, ref time, false);
             return err;
         }
@@ -592,13 +557,9 @@ namespace LANNOTRA
                                                             short itemIndex, ushort code)
         {
             short err = 0;
-            short length = 0;
-            short rt = 0;
             p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
-            ushort funCode = 6;
             ushort eaddr = (ushort)(itemIndex + 291);
-            string errID;
             err = ModFun.modWriteInt(io, ref p, eaddr, (Int16)code);
             return err;
         }

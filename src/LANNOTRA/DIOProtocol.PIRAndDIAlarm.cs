@@ -87,7 +87,6 @@ namespace LANNOTRA
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 funCode = 03, readAddr = 0x1F1;
-                    string errorStr = string.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
@@ -178,9 +177,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 writeAddr = 0x112;
-                    UInt16[] dataBuff = new UInt16[14];
                     UInt16 funCode = 5;
-                    string errorStr = string.Empty;
 
                     //find new modbus cmd
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
@@ -286,7 +283,6 @@ namespace LANNOTRA
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 funCode = 01, readAddr = 0x112;
 
-                    string errorStr = string.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
@@ -378,9 +374,7 @@ namespace LANNOTRA
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 writeAddr = 0x1F1;
-                    UInt16[] dataBuff = new UInt16[14];
                     UInt16 funCode = 0;
-                    string errorStr = string.Empty;
 
                     //find new modbus cmd
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
@@ -483,7 +477,6 @@ namespace LANNOTRA
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 funCode = 03, readAddr = 0x1F1;
 
-                    string errorStr = string.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
@@ -600,12 +593,11 @@ namespace LANNOTRA
         public static short GetUIOConfig(CIO io, ref CmdDebug p, ref UInt16 UConfig, Byte[] UBitArr)
         {
             short ret = TErrorHandle.FUNCTION_NOT_CALL;
-            short length = 0, responseTime = 0, byte_len;
+            short length = 0, responseTime = 0;
             string cmd1 = string.Empty;
             string rec = string.Empty;
 
             p.cmdType = TCommandType.TREAD;
-            byte_len = toByte(io.module.doCh);
 
             if (io.module.moduleType != (int)TModuleType.TDCON) return TErrorHandle.CMD_NOT_SUPPORT_ERROR;
             cmd1 = string.Format("${0:X2}S{1:X1}U2", io.netAddress, io.slotLocate);
@@ -667,7 +659,6 @@ namespace LANNOTRA
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 funCode = 02, readAddr = 0x228;
                     byte[] coilValue = new byte[1];
-                    string errorStr = string.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
@@ -755,7 +746,6 @@ namespace LANNOTRA
                     coilValue[0] = (byte)status ;
                     UInt16 funCode = 0;
 
-                    string errorStr = string.Empty;
 
                     //find new modbus cmd
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
@@ -855,7 +845,6 @@ namespace LANNOTRA
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 funCode = 02, readAddr = 0x220;
                     byte[] coilValue = new byte[1];
-                    string errorStr = string.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
@@ -945,7 +934,6 @@ namespace LANNOTRA
                     coilValue[0] = (byte)status;
                     UInt16 funCode = 0;
 
-                    string errorStr = string.Empty;
 
                     //find new modbus cmd
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
@@ -1060,7 +1048,6 @@ namespace LANNOTRA
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 funCode = 01, readAddr = 0x105;
                     byte[] coilValue = new byte[1];
-                    string errorStr = string.Empty;
                     Int16 data = 0;
 
                     p = new CmdDebug("");
@@ -1186,7 +1173,6 @@ namespace LANNOTRA
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 funCode = 02, readAddr = 0xE0;
                     byte[] coilValue = new byte[1];
-                    string errorStr = string.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
                     {
@@ -1253,10 +1239,8 @@ namespace LANNOTRA
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 writeAddr = 0x119;
-                    byte[] coilValue = new byte[1];
                     UInt16 funCode = 0;
 
-                    string errorStr = string.Empty;
 
                     //find new modbus cmd
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))

@@ -69,7 +69,6 @@ namespace LANNOTRA
 			{
                 ushort funCode = 0;
                 ushort memAddress = 0;
-                string strCmd = string.Empty;
                 //modbus cmd
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
                 {
@@ -184,7 +183,6 @@ namespace LANNOTRA
 			{
                 ushort funCode = 0;
                 ushort memAddress = 0;
-                string strCmd = string.Empty;
                 //modbus cmd
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
                 {
@@ -507,11 +505,9 @@ namespace LANNOTRA
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
 				ushort memAddress = 0x0111;
-				ushort[] values = new ushort[14];
 
 				//modbus cmd
 				ushort funCode = 0;
-				string strCmd = string.Empty;
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -603,7 +599,6 @@ namespace LANNOTRA
 			{
 				ushort funcCode = 0x0003;
 				ushort memAddress = 0x0111;
-				string strCmd = string.Empty;
 				//modbus cmd
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funcCode, ref memAddress))
 				{
@@ -746,11 +741,9 @@ namespace LANNOTRA
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
 				ushort memAddress = 0x01F1;
-				ushort[] values = new ushort[14];
 
 				//modbus cmd
 				ushort funCode = 0;
-				string strCmd = string.Empty;
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -840,7 +833,6 @@ namespace LANNOTRA
 			{
 				ushort funcCode = 0x0003;
 				ushort memAddress = 0x01F1;
-				string strCmd = string.Empty;
 				//modbus cmd
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funcCode, ref memAddress))
 				{
@@ -919,11 +911,9 @@ namespace LANNOTRA
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
 				ushort memAddress = 0x01F1;
-				ushort[] values = new ushort[14];
 
 				//modbus cmd
 				ushort funCode = 0;
-				string strCmd = string.Empty;
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -1012,7 +1002,6 @@ namespace LANNOTRA
 			{
 				ushort funcCode = 0x0003;
 				ushort memAddress = 0x01F1;
-				string strCmd = string.Empty;
 				//modbus cmd
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funcCode, ref memAddress))
 				{
@@ -1091,11 +1080,9 @@ namespace LANNOTRA
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
 				ushort memAddress = 0x01F1;
-				ushort[] values = new ushort[14];
 
 				//modbus cmd
 				ushort funCode = 0;
-				string strCmd = string.Empty;
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
