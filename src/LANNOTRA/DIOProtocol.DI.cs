@@ -52,7 +52,7 @@ namespace LANNOTRA
                         else if (io.module.doCh > 8 && io.module.doCh <= 16)
                         {
                             if (io.module.ID == "87057" || io.module.ID == "87061" || io.module.ID == "87037")
-                                cmp1 = string.Format("{0:X2}{1:X2}", safe & (uint)0xFF, (safe >> 8) & (uint)0xFF);
+                                cmp1 = string.Format("{0:X2}{1:X2}", safe & 0xFF, (safe >> 8) & 0xFF);
                             else    cmp1 = string.Format("{0:X4}", safe);
                             cmp2 = string.Format("{0:X4}", safe);
                         }

@@ -13,7 +13,7 @@ namespace LANNOTRA
             short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             switch (io.useProtocol)
             {
                 case CIO.PROTOCOL_TYPE.D2K_ASCII:
@@ -36,10 +36,10 @@ namespace LANNOTRA
                             rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])),
                                                     "SET_ALARM_STATUS", parameter);
                             rt = 0;
-                            if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                            if (index < 0) err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else err = 0;
                         }
-                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                        else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
                             err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
@@ -50,7 +50,7 @@ namespace LANNOTRA
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
-                                err = (short)CIO.RTN_CODE.ERR_Response;
+                                err = CIO.RTN_CODE.ERR_Response;
                             }
                         }
                     }
@@ -61,7 +61,7 @@ namespace LANNOTRA
                     ushort funCode = 0;
 
                     p = new CmdDebug("");
-                    p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+                    p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
                     p.cmdName = "DI_ALARM_ENABLE_STATUS";
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
@@ -77,7 +77,7 @@ namespace LANNOTRA
                     if (err == 0)
                     {
                         p = new CmdDebug("");
-                        p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+                        p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
                         p.cmdName = "DI_ALARM_MODE";
                         if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                         {
@@ -94,7 +94,7 @@ namespace LANNOTRA
                     }
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
@@ -104,7 +104,7 @@ namespace LANNOTRA
             short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "DO_PWM_MODE";
             switch (io.useProtocol)
             {
@@ -123,10 +123,10 @@ namespace LANNOTRA
                             rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])),
                                                     "DOPWM_MODE", parameter);
                             rt = 0;
-                            if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                            if (index < 0) err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else err = 0;
                         }
-                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                        else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
                             err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
@@ -137,7 +137,7 @@ namespace LANNOTRA
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
-                                err = (short)CIO.RTN_CODE.ERR_Response;
+                                err = CIO.RTN_CODE.ERR_Response;
                             }
                         }
                     }
@@ -155,7 +155,7 @@ namespace LANNOTRA
                     err = ModFun.modWriteInt(io, ref p, addr1, value);
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
@@ -165,7 +165,7 @@ namespace LANNOTRA
             short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "DO_PWM_MODE";
             switch (io.useProtocol)
             {
@@ -183,7 +183,7 @@ namespace LANNOTRA
                             string cmdName = string.Empty;
                             cmdName = string.Format("DOPWM_MODE");
                             string matchCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
-                            if (matchCmd == string.Empty || index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                            if (matchCmd == string.Empty || index < 0) err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else
                             {
                                 string responseHead = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
@@ -192,7 +192,7 @@ namespace LANNOTRA
                                 err = 0;
                             }
                         }
-                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                        else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
                             err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
@@ -203,7 +203,7 @@ namespace LANNOTRA
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
-                                err = (short)CIO.RTN_CODE.ERR_Response;
+                                err = CIO.RTN_CODE.ERR_Response;
                             }
                             else
                             {
@@ -244,7 +244,7 @@ namespace LANNOTRA
                     }
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
@@ -257,7 +257,7 @@ namespace LANNOTRA
             short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "FILTER_WIDTH";
             switch (io.useProtocol)
             {
@@ -271,7 +271,7 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                        err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                         break;
                     }
                     p.cmd = cmd;
@@ -282,10 +282,10 @@ namespace LANNOTRA
                         string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
                         string cmdName = "SET_FILTER_WIDTH";
                         rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
-                        if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                        if (index < 0) err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         else err = 0;
                     }
-                    else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                    else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                     if (!io.isOffline)
                     {
                         err = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rt);
@@ -296,7 +296,7 @@ namespace LANNOTRA
                         p.rec = rec;
                         if (rec[0] != '!')
                         {
-                            err = (short)CIO.RTN_CODE.ERR_Response;
+                            err = CIO.RTN_CODE.ERR_Response;
                         }
                     }
                     break;
@@ -309,10 +309,10 @@ namespace LANNOTRA
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x1f2;
                     }
-                    err = ModFun.modWriteInt(io, ref p, addr1, (Int16)filterTime);
+                    err = ModFun.modWriteInt(io, ref p, addr1, filterTime);
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
@@ -325,7 +325,7 @@ namespace LANNOTRA
             short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "FILTER_WIDTH";
             switch (io.useProtocol)
             {
@@ -345,7 +345,7 @@ namespace LANNOTRA
                         string cmdName = "SET_FILTER_WIDTH";
                         string matchCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                         if (matchCmd == string.Empty || index < 0)
-                            err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                            err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         else
                         {
                             string responseHead = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
@@ -354,7 +354,7 @@ namespace LANNOTRA
                             err = 0;
                         }
                     }
-                    else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                    else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
 
                     if (!io.isOffline)
                     {
@@ -378,7 +378,7 @@ namespace LANNOTRA
                     }
                     else if (err == 0)
                     {
-                        err = (short)CIO.RTN_CODE.ERR_Response;
+                        err = CIO.RTN_CODE.ERR_Response;
                     }
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
@@ -400,7 +400,7 @@ namespace LANNOTRA
                     }
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
@@ -411,8 +411,8 @@ namespace LANNOTRA
     {
         public static short GetStackLightDI_Filter(CIO io, ref CmdDebug p, ref short filter)
         {
-            short err = (short)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "DI_FILTER";
             ushort funCode = 0;
             ushort eaddr = 0;
@@ -424,7 +424,7 @@ namespace LANNOTRA
             {
                 ushort value = 0;
                 err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
-                if (err == (short)CIO.RTN_CODE.ERR_None)
+                if (err == CIO.RTN_CODE.ERR_None)
                 {
                     filter = (Int16)value;
                 }
@@ -433,8 +433,8 @@ namespace LANNOTRA
         }
         public static short SetStackLightDI_Filter(CIO io, ref CmdDebug p, short filter)
         {
-            short err = (Int16)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "DI_FILTER";
             ushort funCode = 0;
             ushort eaddr = 0;
@@ -451,7 +451,7 @@ namespace LANNOTRA
         public static short GetStackLightDI_ChangeInterval(CIO io, ref CmdDebug p, ref short interval)
         {
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "CHANGE_INTERVAL";
             ushort funCode = 0;
             ushort eaddr = 0;
@@ -472,8 +472,8 @@ namespace LANNOTRA
         }
         public static short SetStackLightDI_ChangeInterval(CIO io, ref CmdDebug p, short interval)
         {
-            short err = (short)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_INTERVAL";
             ushort funCode = 0;
             ushort eaddr = 0;
@@ -489,8 +489,8 @@ namespace LANNOTRA
         }
         public static short GetStackLightDI_ChangeCount(CIO io, ref CmdDebug p, ref int cnt)
         {
-            short err = (short)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
             ushort funCode = 0;
             ushort eaddr = 0;
@@ -511,8 +511,8 @@ namespace LANNOTRA
         }
         public static short SetStackLightDI_ChangeCount(CIO io, ref CmdDebug p, int cnt)
         {
-            short err = (short)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
             ushort funCode = 0;
             ushort eaddr = 0;
@@ -530,7 +530,7 @@ namespace LANNOTRA
                                                             short itemIndex, ref ushort code)
         {
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "Combinatorial";
             ushort funCode = 4;
             ushort eaddr = (ushort)(itemIndex + 291);
@@ -557,7 +557,7 @@ namespace LANNOTRA
                                                             short itemIndex, ushort code)
         {
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
             ushort eaddr = (ushort)(itemIndex + 291);
             err = ModFun.modWriteInt(io, ref p, eaddr, (Int16)code);

@@ -26,7 +26,7 @@ namespace LANNOTRA
 			{
 				string cmdFormat = string.Empty;
 				string recFormat = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}Y{1:X1}", io.netAddress, enStatus);
 				}
@@ -59,7 +59,7 @@ namespace LANNOTRA
 							{
 								EventCenter.ConfigEvent(1, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
 							}
-							res = (short)RetCode.RetErr_IllegalCmd;
+							res = RetCode.RetErr_IllegalCmd;
 						}
 					}
 				}
@@ -90,7 +90,7 @@ namespace LANNOTRA
 
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(rBuffer, length);
-                        res = (short)RetCode.RetErr_OK;
+                        res = RetCode.RetErr_OK;
                     }
                     else
                     {
@@ -113,7 +113,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -141,7 +141,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}W", io.netAddress);
 				}
@@ -156,11 +156,11 @@ namespace LANNOTRA
 					cmdName = "SAVE_PWM";
 
 					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmdFormat[0])), cmdName, parameter);
-					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -173,7 +173,7 @@ namespace LANNOTRA
 					p.rec = rec;
 					if (rec[0] != '!')
 					{
-						res = (short)RetCode.RetErr_IllegalCmd;
+						res = RetCode.RetErr_IllegalCmd;
 					}
 				}
 
@@ -198,7 +198,7 @@ namespace LANNOTRA
                     {
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(rBuffer, length);
-                        res = (short)RetCode.RetErr_OK;
+                        res = RetCode.RetErr_OK;
                     }
                     else
                     {
@@ -212,7 +212,7 @@ namespace LANNOTRA
             }
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			io.useTimeout = timeout;//recover
 			return res;
@@ -237,7 +237,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("@{0:X2}DI", io.netAddress);
 				}
@@ -250,7 +250,7 @@ namespace LANNOTRA
 				if (io.isOffline)
 				{
 					rec = "!010000";
-					res = (short)RetCode.RetErr_OK;
+					res = RetCode.RetErr_OK;
 				}
 				else
 				{
@@ -268,9 +268,9 @@ namespace LANNOTRA
 
 						val = Convert.ToUInt16(rec.Substring(5, 2), 16);
 						Protocol.toBinary(val, io.module.diCh, diBitArr);
-						res = (short)RetCode.RetErr_OK;
+						res = RetCode.RetErr_OK;
 					}
-					else res = (short)RetCode.RetErr_IllegalCmd;
+					else res = RetCode.RetErr_IllegalCmd;
 				}
 			}
 			//Modbus
@@ -297,7 +297,7 @@ namespace LANNOTRA
 
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(rBuffer, length);
-                        res = (short)RetCode.RetErr_OK;
+                        res = RetCode.RetErr_OK;
                     }
                     else
                     {
@@ -309,7 +309,7 @@ namespace LANNOTRA
                 else
                 {
                     byte[] val = new byte[1];
-                    short num = (short)io.module.pwmCh;
+                    short num = io.module.pwmCh;
                     res = ModFun.modReadCoils(io, ref p, funCode, memAddress, num, 1, val);
                     if (res == 0)
                     {
@@ -338,7 +338,7 @@ namespace LANNOTRA
 
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(rBuffer, length);
-                        res = (short)RetCode.RetErr_OK;
+                        res = RetCode.RetErr_OK;
                     }
                     else
                     {
@@ -351,7 +351,7 @@ namespace LANNOTRA
                 else
                 {
                     byte[] val = new byte[1];
-                    short num = (short)io.module.diCh;
+                    short num = io.module.diCh;
                     res = ModFun.modReadCoils(io, ref p, funCode, memAddress, num, 1, val);
                     if (res == 0)
                     {
@@ -373,11 +373,11 @@ namespace LANNOTRA
 			//DCON
 			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
 			{
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					string cmdFormat = string.Empty;
 					string rec = string.Empty;
-					if (io.module.moduleType == (short)ModuleType.Remote)
+					if (io.module.moduleType == ModuleType.Remote)
 					{
 						cmdFormat = string.Format("${0:X2}D{1:X2}", io.netAddress, ChStatus);
 					}
@@ -391,7 +391,7 @@ namespace LANNOTRA
 						p.rec = rec;
 						if (rec[0] != '!')
 						{
-							res = (short)RetCode.RetErr_IllegalCmd;
+							res = RetCode.RetErr_IllegalCmd;
 						}
 					}
 					return res;
@@ -400,11 +400,11 @@ namespace LANNOTRA
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -425,7 +425,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}D", io.netAddress);
 				}
@@ -441,13 +441,13 @@ namespace LANNOTRA
 					{
 						ChStatus = Convert.ToUInt32(rec.Substring(3, 2), 16);
 						Protocol.toBinary(ChStatus, io.module.diCh, ChBitArr);
-						return (short)RetCode.RetErr_OK;
+						return RetCode.RetErr_OK;
 					}
-					else return (short)RetCode.RetErr_IllegalCmd;
+					else return RetCode.RetErr_IllegalCmd;
 				}
 			}
 			
-			return (short)RetCode.RetErr_ProtocolNotSupported;
+			return RetCode.RetErr_ProtocolNotSupported;
 			
 		}
 		/*************DI Connect*************/
@@ -470,7 +470,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC0{1:X1}", io.netAddress, enableFlag);
 				}
@@ -485,11 +485,11 @@ namespace LANNOTRA
 					string cmdName = "ENABLE_DI_CONNECTION";
 
 					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
-					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -499,7 +499,7 @@ namespace LANNOTRA
 					p.responseTime = responseTime;
 					p.rec = rec;
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -519,7 +519,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -542,7 +542,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC1", io.netAddress);
 				}
@@ -555,7 +555,7 @@ namespace LANNOTRA
 					string cmdName = "ENABLE_DI_CONNECTION";
 					string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-					if (entry == string.Empty || index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					if (entry == string.Empty || index < 0) res = RetCode.RetErr_UpdateConfigFail;
 					else
 					{
 						string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
@@ -563,11 +563,11 @@ namespace LANNOTRA
 
 						rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
 
-						res = (short)RetCode.RetErr_OK;
+						res = RetCode.RetErr_OK;
 					}
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -592,7 +592,7 @@ namespace LANNOTRA
 						string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, entry);
 					}
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -625,7 +625,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -668,7 +668,7 @@ namespace LANNOTRA
 			{
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.Remote)
+                if (io.module.moduleType == ModuleType.Remote)
                 {
                     if (io.module.ID == "PIR130" || io.module.ID == "PIR230E")
                     {
@@ -710,11 +710,11 @@ namespace LANNOTRA
 					string cmdName = "SET_POWERON_DELAY";
 
 					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
-					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 					
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 
 				if (!io.isOffline)
 				{
@@ -734,7 +734,7 @@ namespace LANNOTRA
 					p.responseTime = responseTime;
 					p.rec = rec;
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 
 			}
 			//Modbus
@@ -754,7 +754,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -776,7 +776,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC3", io.netAddress);
 				}
@@ -789,7 +789,7 @@ namespace LANNOTRA
 					string cmdName = "SET_POWERON_DELAY";
 					string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-					if (entry == string.Empty || index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					if (entry == string.Empty || index < 0) res = RetCode.RetErr_UpdateConfigFail;
 					else
 					{
 						string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
@@ -799,11 +799,11 @@ namespace LANNOTRA
 
 						rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
 
-						res = (short)RetCode.RetErr_OK;
+						res = RetCode.RetErr_OK;
 					}
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -826,7 +826,7 @@ namespace LANNOTRA
 						string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, entry);
 					}
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -850,7 +850,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -873,7 +873,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC5C0{1:X2}", io.netAddress, value);
 				}
@@ -888,11 +888,11 @@ namespace LANNOTRA
 					string cmdName = "SET_PIR_LUMINANCE";
 
 					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
-					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -903,7 +903,7 @@ namespace LANNOTRA
 					p.responseTime = responseTime;
 					p.rec = rec;
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 
 
 			}
@@ -923,7 +923,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -946,7 +946,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC6C0", io.netAddress);
 				}
@@ -959,7 +959,7 @@ namespace LANNOTRA
 					string cmdName = "SET_PIR_LUMINANCE";
 					string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-					if (entry == string.Empty || index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					if (entry == string.Empty || index < 0) res = RetCode.RetErr_UpdateConfigFail;
 					else
 					{
 						string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
@@ -967,11 +967,11 @@ namespace LANNOTRA
 
 						rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
 
-						res = (short)RetCode.RetErr_OK;
+						res = RetCode.RetErr_OK;
 					}
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -995,7 +995,7 @@ namespace LANNOTRA
 						string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, entry);
 					}
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
@@ -1019,7 +1019,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -1043,7 +1043,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC7C0{1:X2}", io.netAddress, delayTime);
 				}
@@ -1058,11 +1058,11 @@ namespace LANNOTRA
 					string cmdName = "SET_PIR_ON_DELAY";
 
 					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
-					if (index < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -1073,7 +1073,7 @@ namespace LANNOTRA
 					p.responseTime = responseTime;
 					p.rec = rec;
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 
 			}
 			//Modbus
@@ -1092,7 +1092,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
