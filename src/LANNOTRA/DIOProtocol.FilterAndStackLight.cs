@@ -10,18 +10,16 @@ namespace LANNOTRA
     {
         public static short SetDIAlarmMode(CIO io, ref CmdDebug p, Byte mode)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             switch (io.useProtocol)
             {
                 case CIO.PROTOCOL_TYPE.D2K_ASCII:
                 case CIO.PROTOCOL_TYPE.AUTO:
                     string cmd = string.Empty;
                     string rec = string.Empty;
-                    string cs = string.Empty;
-                    string respErrID;
                     if (io.module.moduleType == CIO.MODULE_TYPE.D2K_ASCII)
                     {
                         if (mode == 0)
@@ -34,18 +32,17 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = -1;
-                            string cmdname = string.Empty;
                             string parameter = cmd.Substring(3);
                             rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])),
                                                     "SET_ALARM_STATUS", parameter);
                             rt = 0;
-                            if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                            if (index < 0) err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else err = 0;
                         }
-                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                        else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
-                            err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
+                            err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
                         }
                         if (err == 0)
                         {
@@ -53,23 +50,20 @@ namespace LANNOTRA
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
-                                err = (short)CIO.RTN_CODE.ERR_Response;
+                                err = CIO.RTN_CODE.ERR_Response;
                             }
                         }
                     }
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q0x;
                     ushort addr1 = 0x105;
-                    ushort od = 0;
-                    Byte[] v16xxx = new Byte[1];
+                    ushort funCode = 0;
 
                     p = new CmdDebug("");
-                    p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+                    p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
                     p.cmdName = "DI_ALARM_ENABLE_STATUS";
-                    string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref od, ref addr1))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x105;
@@ -83,9 +77,9 @@ namespace LANNOTRA
                     if (err == 0)
                     {
                         p = new CmdDebug("");
-                        p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+                        p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
                         p.cmdName = "DI_ALARM_MODE";
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref od, ref addr1))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             addr1 = 0x106;
@@ -100,17 +94,17 @@ namespace LANNOTRA
                     }
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
         }
         public static short SetDOPWMMode(CIO io, ref CmdDebug p, Byte g0, Byte g1)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "DO_PWM_MODE";
             switch (io.useProtocol)
             {
@@ -118,8 +112,6 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.AUTO:
                     string cmd = string.Empty;
                     string rec = string.Empty;
-                    string cs = string.Empty;
-                    string respErrID;
                     if (io.module.moduleType == CIO.MODULE_TYPE.D2K_ASCII)
                     {
                         cmd = string.Format("${0:X2}PM{1:X2}{2:X2}", io.netAddress, g1, g0);
@@ -131,13 +123,13 @@ namespace LANNOTRA
                             rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])),
                                                     "DOPWM_MODE", parameter);
                             rt = 0;
-                            if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                            if (index < 0) err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else err = 0;
                         }
-                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                        else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
-                            err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
+                            err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
                         }
                         if (err == 0)
                         {
@@ -145,38 +137,35 @@ namespace LANNOTRA
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
-                                err = (short)CIO.RTN_CODE.ERR_Response;
+                                err = CIO.RTN_CODE.ERR_Response;
                             }
                         }
                     }
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q0x;
                     ushort addr1 = 0x1ec;
-                    byte[] v16xxx = new Byte[1];
-                    short tmp = (Int16)((g1 << 8) | g0);
-                    ushort od = 0;
-                    string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref od, ref addr1))
+                    short value = (Int16)((g1 << 8) | g0);
+                    ushort funCode = 0;
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x1ec;
                     }
-                    err = ModFun.modWriteInt(io, ref p, addr1, tmp);
+                    err = ModFun.modWriteInt(io, ref p, addr1, value);
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
         }
         public static short GetDOPWMMode(CIO io, ref CmdDebug p, ref Byte g0, ref Byte g1)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "DO_PWM_MODE";
             switch (io.useProtocol)
             {
@@ -184,8 +173,6 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.AUTO:
                     string cmd = string.Empty;
                     string rec = string.Empty;
-                    string cs = string.Empty;
-                    string respErrID;
                     if (io.module.moduleType == CIO.MODULE_TYPE.D2K_ASCII)
                     {
                         cmd = string.Format("${0:X2}PM", io.netAddress);
@@ -196,19 +183,19 @@ namespace LANNOTRA
                             string cmdName = string.Empty;
                             cmdName = string.Format("DOPWM_MODE");
                             string matchCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
-                            if (matchCmd == string.Empty || index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                            if (matchCmd == string.Empty || index < 0) err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                             else
                             {
-                                string csType = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
+                                string responseHead = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
                                 string parameter = matchCmd.Substring(4, 4);
-                                rec = string.Format("{0}{1:X2}{2}", csType, io.netAddress, parameter);
+                                rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, parameter);
                                 err = 0;
                             }
                         }
-                        else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                        else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
-                            err = IOAPI.doDCONCmd(io, p, ref to, p.cmd, ref rec, ref rt);
+                            err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
                         }
                         if (err == 0)
                         {
@@ -216,7 +203,7 @@ namespace LANNOTRA
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
-                                err = (short)CIO.RTN_CODE.ERR_Response;
+                                err = CIO.RTN_CODE.ERR_Response;
                             }
                             else
                             {
@@ -230,7 +217,7 @@ namespace LANNOTRA
                                     string matchCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                                     string parameter = rec.Substring(3);
                                     matchCmd = "24PM" + parameter + "21F";
-                                    string icpErrID = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, matchCmd);
+                                    string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, matchCmd);
                                 }
                                 err = 0;
                             }
@@ -239,19 +226,17 @@ namespace LANNOTRA
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q0x;
-                    ushort addr1 = 0x4;
+                    ushort funCode = 0x4;
                     ushort eaddr = 0x1ec;
-                    string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr1, ref eaddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr1 = 0x4;
+                        funCode = 0x4;
                         eaddr = 0x1ec;
                     }
 
                     ushort receiving = 0;
-                    err = ModFun.modReadInt(io, ref p, addr1, eaddr, ref receiving);
+                    err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref receiving);
                     if (err == 0)
                     {
                         g1 = (Byte)(receiving >> 8);
@@ -259,7 +244,7 @@ namespace LANNOTRA
                     }
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
@@ -269,10 +254,10 @@ namespace LANNOTRA
         /// </summary>
         public static short SetDIFIlterTime(CIO io, ref CmdDebug p, Int16 filterTime)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "FILTER_WIDTH";
             switch (io.useProtocol)
             {
@@ -286,7 +271,7 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                        err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                         break;
                     }
                     p.cmd = cmd;
@@ -294,16 +279,16 @@ namespace LANNOTRA
                     {
                         int index = -1;
                         string parameter = cmd.Substring(3);
-                        string cmdType = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
+                        string headHex = string.Format("{0:X2}", Convert.ToByte(cmd[0]));
                         string cmdName = "SET_FILTER_WIDTH";
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, cmdType, cmdName, parameter);
-                        if (index < 0) err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
+                        if (index < 0) err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         else err = 0;
                     }
-                    else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                    else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                     if (!io.isOffline)
                     {
-                        err = IOAPI.doDCONCmd(io, p, ref to, cmd, ref rec, ref rt);
+                        err = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rt);
                     }
                     if (err == 0)
                     {
@@ -311,26 +296,23 @@ namespace LANNOTRA
                         p.rec = rec;
                         if (rec[0] != '!')
                         {
-                            err = (short)CIO.RTN_CODE.ERR_Response;
+                            err = CIO.RTN_CODE.ERR_Response;
                         }
                     }
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q0x;
                     ushort addr1 = 0x1f2;
-                    ushort[] v16xxx = new ushort[14];
-                    ushort od = 0;
-                    string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref od, ref addr1))
+                    ushort funCode = 0;
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x1f2;
                     }
-                    err = ModFun.modWriteInt(io, ref p, addr1, (Int16)filterTime);
+                    err = ModFun.modWriteInt(io, ref p, addr1, filterTime);
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
@@ -340,10 +322,10 @@ namespace LANNOTRA
         /// </summary>
         public static short GetDIFIlterTime(CIO io, ref CmdDebug p, ref Int16 filterTime)
         {
-            short to = 0;
+            short length = 0;
             short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "FILTER_WIDTH";
             switch (io.useProtocol)
             {
@@ -363,20 +345,20 @@ namespace LANNOTRA
                         string cmdName = "SET_FILTER_WIDTH";
                         string matchCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                         if (matchCmd == string.Empty || index < 0)
-                            err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                            err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         else
                         {
-                            string csType = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
+                            string responseHead = Convert.ToChar(Convert.ToByte(matchCmd.Substring(matchCmd.Length - 3, 2), 16)).ToString();
                             string parameter = matchCmd.Substring(4, 2);
-                            rec = string.Format("{0}{1:X2}{2}", csType, io.netAddress, parameter);
+                            rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, parameter);
                             err = 0;
                         }
                     }
-                    else err = (short)CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
+                    else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
 
                     if (!io.isOffline)
                     {
-                        err = IOAPI.doDCONCmd(io, p, ref to, cmd, ref rec, ref rt);
+                        err = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rt);
                     }
                     if (err == 0 && rec[0] == '!')
                     {
@@ -391,36 +373,34 @@ namespace LANNOTRA
                             string matchCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                             string parameter = rec.Substring(3);
                             matchCmd = "7ESF" + parameter + "21F";
-                            string icpErrID = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, matchCmd);
+                            string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, matchCmd);
                         }
                     }
                     else if (err == 0)
                     {
-                        err = (short)CIO.RTN_CODE.ERR_Response;
+                        err = CIO.RTN_CODE.ERR_Response;
                     }
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    position cmdq0 = position.q3x;
-                    ushort addr1 = 0x0003;
+                    ushort funCode = 0x0003;
                     ushort eaddr = 0x01f2;
-                    string resid1222;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr1, ref eaddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr1 = 0x0003;
+                        funCode = 0x0003;
                         eaddr = 0x01f2;
                     }
 
-                    ushort iqq = 0;
-                    err = ModFun.modReadInt(io, ref p, addr1, eaddr, ref iqq);
+                    ushort value = 0;
+                    err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
                     if (err == 0)
                     {
-                        filterTime = (Int16)iqq;
+                        filterTime = (Int16)value;
                     }
                     break;
                 default:
-                    err = (short)CIO.RTN_CODE.ERR_ProtocolNotExist;
+                    err = CIO.RTN_CODE.ERR_ProtocolNotExist;
                     break;
             }
             return err;
@@ -431,36 +411,34 @@ namespace LANNOTRA
     {
         public static short GetStackLightDI_Filter(CIO io, ref CmdDebug p, ref short filter)
         {
-            short err = (short)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "DI_FILTER";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
             else
             {
-                ushort iqq = 0;
-                err = ModFun.modReadInt(io, ref p, addr, eaddr, ref iqq);
-                if (err == (short)CIO.RTN_CODE.ERR_None)
+                ushort value = 0;
+                err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
+                if (err == CIO.RTN_CODE.ERR_None)
                 {
-                    filter = (Int16)iqq;
+                    filter = (Int16)value;
                 }
             }
             return err;
         }
         public static short SetStackLightDI_Filter(CIO io, ref CmdDebug p, short filter)
         {
-            short err = (Int16)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "DI_FILTER";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
@@ -472,38 +450,34 @@ namespace LANNOTRA
         }
         public static short GetStackLightDI_ChangeInterval(CIO io, ref CmdDebug p, ref short interval)
         {
-            short to = 0;
-            short rt = 0;
             short err = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "CHANGE_INTERVAL";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
-            string resid1222;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
             else
             {
-                ushort iqq = 0;
-                err = ModFun.modReadInt(io, ref p, addr, eaddr, ref iqq);
+                ushort value = 0;
+                err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
                 if (err == 0)
                 {
-                    interval = (Int16)iqq;
+                    interval = (Int16)value;
                 }
             }
             return err;
         }
         public static short SetStackLightDI_ChangeInterval(CIO io, ref CmdDebug p, short interval)
         {
-            short err = (short)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_INTERVAL";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
@@ -515,36 +489,34 @@ namespace LANNOTRA
         }
         public static short GetStackLightDI_ChangeCount(CIO io, ref CmdDebug p, ref int cnt)
         {
-            short err = (short)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
             else
             {
-                ushort iqq = 0;
-                err = ModFun.modReadInt(io, ref p, addr, eaddr, ref iqq);
+                ushort value = 0;
+                err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
                 if (err == 0)
                 {
-                    cnt = iqq;
+                    cnt = value;
                 }
             }
             return err;
         }
         public static short SetStackLightDI_ChangeCount(CIO io, ref CmdDebug p, int cnt)
         {
-            short err = (short)CIO.RTN_CODE.ERR_None;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            short err = CIO.RTN_CODE.ERR_None;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
-            ushort addr = 0;
+            ushort funCode = 0;
             ushort eaddr = 0;
-            string errID;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref addr, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
@@ -558,15 +530,12 @@ namespace LANNOTRA
                                                             short itemIndex, ref ushort code)
         {
             short err = 0;
-            short to = 0;
-            short rt = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.GET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "Combinatorial";
-            ushort addr = 4;
+            ushort funCode = 4;
             ushort eaddr = (ushort)(itemIndex + 291);
-            string errID;
             ushort code1 = 0;
-            err = ModFun.modReadInt(io, ref p, addr, eaddr, ref code1);
+            err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref code1);
             if (err == 0)
             {
                 code = code1;
@@ -577,28 +546,20 @@ namespace LANNOTRA
                                                             short itemIndex, ref uint time)
         {
             short err = 0;
-            short to = 0;
-            short rt = 0;
             p.cmdType = -1;
             p.cmdName = "CombinatorialTime";
-            ushort addr = 4;
+            ushort funCode = 4;
             ushort eaddr = (ushort)(itemIndex * 2 + 6);
-            string errID;
-            ushort[] v16xxx = new ushort[2];
-            err = ModFun.modReadLong(io, ref p, addr, eaddr, ref time, false);
+            err = ModFun.modReadLong(io, ref p, funCode, eaddr, ref time, false);
             return err;
         }
         public static short SetStackLight_CombinatorialCode(CIO io, ref CmdDebug p,
                                                             short itemIndex, ushort code)
         {
             short err = 0;
-            short to = 0;
-            short rt = 0;
-            p.cmdType = (Int16)CIO.FUNCTIONCODE.SET_PARAMETERS;
+            p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
-            ushort addr = 6;
             ushort eaddr = (ushort)(itemIndex + 291);
-            string errID;
             err = ModFun.modWriteInt(io, ref p, eaddr, (Int16)code);
             return err;
         }

@@ -26,7 +26,7 @@ namespace LANNOTRA
 			{
 				string cmdFormat = string.Empty;
 				string recFormat = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}Y{1:X1}", io.netAddress, enStatus);
 				}
@@ -59,7 +59,7 @@ namespace LANNOTRA
 							{
 								EventCenter.ConfigEvent(1, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
 							}
-							res = (short)RetCode.RetErr_IllegalCmd;
+							res = RetCode.RetErr_IllegalCmd;
 						}
 					}
 				}
@@ -69,7 +69,6 @@ namespace LANNOTRA
 			{
                 ushort funCode = 0;
                 ushort memAddress = 0;
-                string strCmd = string.Empty;
                 //modbus cmd
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
                 {
@@ -91,7 +90,7 @@ namespace LANNOTRA
 
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(rBuffer, length);
-                        res = (short)RetCode.RetErr_OK;
+                        res = RetCode.RetErr_OK;
                     }
                     else
                     {
@@ -114,7 +113,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -142,7 +141,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}W", io.netAddress);
 				}
@@ -151,17 +150,17 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string val = string.Empty;
-					val = "SAVE_PWM";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string cmdName = string.Empty;
+					cmdName = "SAVE_PWM";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, string.Format("{0:X2}", Convert.ToByte(cmdFormat[0])), val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmdFormat[0])), cmdName, parameter);
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -174,7 +173,7 @@ namespace LANNOTRA
 					p.rec = rec;
 					if (rec[0] != '!')
 					{
-						res = (short)RetCode.RetErr_IllegalCmd;
+						res = RetCode.RetErr_IllegalCmd;
 					}
 				}
 
@@ -184,7 +183,6 @@ namespace LANNOTRA
 			{
                 ushort funCode = 0;
                 ushort memAddress = 0;
-                string strCmd = string.Empty;
                 //modbus cmd
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
                 {
@@ -200,7 +198,7 @@ namespace LANNOTRA
                     {
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(rBuffer, length);
-                        res = (short)RetCode.RetErr_OK;
+                        res = RetCode.RetErr_OK;
                     }
                     else
                     {
@@ -214,7 +212,7 @@ namespace LANNOTRA
             }
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			io.useTimeout = timeout;//recover
 			return res;
@@ -239,7 +237,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("@{0:X2}DI", io.netAddress);
 				}
@@ -252,7 +250,7 @@ namespace LANNOTRA
 				if (io.isOffline)
 				{
 					rec = "!010000";
-					res = (short)RetCode.RetErr_OK;
+					res = RetCode.RetErr_OK;
 				}
 				else
 				{
@@ -270,9 +268,9 @@ namespace LANNOTRA
 
 						val = Convert.ToUInt16(rec.Substring(5, 2), 16);
 						Protocol.toBinary(val, io.module.diCh, diBitArr);
-						res = (short)RetCode.RetErr_OK;
+						res = RetCode.RetErr_OK;
 					}
-					else res = (short)RetCode.RetErr_IllegalCmd;
+					else res = RetCode.RetErr_IllegalCmd;
 				}
 			}
 			//Modbus
@@ -299,7 +297,7 @@ namespace LANNOTRA
 
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(rBuffer, length);
-                        res = (short)RetCode.RetErr_OK;
+                        res = RetCode.RetErr_OK;
                     }
                     else
                     {
@@ -311,7 +309,7 @@ namespace LANNOTRA
                 else
                 {
                     byte[] val = new byte[1];
-                    short num = (short)io.module.pwmCh;
+                    short num = io.module.pwmCh;
                     res = ModFun.modReadCoils(io, ref p, funCode, memAddress, num, 1, val);
                     if (res == 0)
                     {
@@ -340,7 +338,7 @@ namespace LANNOTRA
 
                         p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(rBuffer, length);
-                        res = (short)RetCode.RetErr_OK;
+                        res = RetCode.RetErr_OK;
                     }
                     else
                     {
@@ -353,7 +351,7 @@ namespace LANNOTRA
                 else
                 {
                     byte[] val = new byte[1];
-                    short num = (short)io.module.diCh;
+                    short num = io.module.diCh;
                     res = ModFun.modReadCoils(io, ref p, funCode, memAddress, num, 1, val);
                     if (res == 0)
                     {
@@ -375,11 +373,11 @@ namespace LANNOTRA
 			//DCON
 			if (io.useProtocol < (short)CProtocol.Modbus_RTU)
 			{
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					string cmdFormat = string.Empty;
 					string rec = string.Empty;
-					if (io.module.moduleType == (short)ModuleType.Remote)
+					if (io.module.moduleType == ModuleType.Remote)
 					{
 						cmdFormat = string.Format("${0:X2}D{1:X2}", io.netAddress, ChStatus);
 					}
@@ -393,7 +391,7 @@ namespace LANNOTRA
 						p.rec = rec;
 						if (rec[0] != '!')
 						{
-							res = (short)RetCode.RetErr_IllegalCmd;
+							res = RetCode.RetErr_IllegalCmd;
 						}
 					}
 					return res;
@@ -402,11 +400,11 @@ namespace LANNOTRA
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -427,7 +425,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}D", io.netAddress);
 				}
@@ -443,13 +441,13 @@ namespace LANNOTRA
 					{
 						ChStatus = Convert.ToUInt32(rec.Substring(3, 2), 16);
 						Protocol.toBinary(ChStatus, io.module.diCh, ChBitArr);
-						return (short)RetCode.RetErr_OK;
+						return RetCode.RetErr_OK;
 					}
-					else return (short)RetCode.RetErr_IllegalCmd;
+					else return RetCode.RetErr_IllegalCmd;
 				}
 			}
 			
-			return (short)RetCode.RetErr_ProtocolNotSupported;
+			return RetCode.RetErr_ProtocolNotSupported;
 			
 		}
 		/*************DI Connect*************/
@@ -472,7 +470,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC0{1:X1}", io.netAddress, enableFlag);
 				}
@@ -481,17 +479,17 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
-					string val = "ENABLE_DI_CONNECTION";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string headHex = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string cmdName = "ENABLE_DI_CONNECTION";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -501,29 +499,27 @@ namespace LANNOTRA
 					p.responseTime = responseTime;
 					p.rec = rec;
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				ushort funCode = 0x0111;
-				ushort[] values = new ushort[14];
+				ushort memAddress = 0x0111;
 
 				//modbus cmd
-				ushort memAddress = 0;
-				string strCmd = string.Empty;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				ushort funCode = 0;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					funCode = 0x0111;
+					memAddress = 0x0111;
 				}
-				if (enableFlag > 0) res = ModFun.modWriteSingleCoil(io, ref p, funCode, true);
-				else res = ModFun.modWriteSingleCoil(io, ref p, funCode, false);
-                if (io.module.ID == "LC104" || io.module.ID == "SC4104" || io.module.ID == "SC6104") res = ModFun.modWriteInt(io, ref p, funCode, enableFlag);
+				if (enableFlag > 0) res = ModFun.modWriteSingleCoil(io, ref p, memAddress, true);
+				else res = ModFun.modWriteSingleCoil(io, ref p, memAddress, false);
+                if (io.module.ID == "LC104" || io.module.ID == "SC4104" || io.module.ID == "SC6104") res = ModFun.modWriteInt(io, ref p, memAddress, enableFlag);
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -546,7 +542,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC1", io.netAddress);
 				}
@@ -555,23 +551,23 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string val = "ENABLE_DI_CONNECTION";
-					string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+					int index = -1;
+					string cmdName = "ENABLE_DI_CONNECTION";
+					string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-					if (mem == string.Empty || ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					if (entry == string.Empty || index < 0) res = RetCode.RetErr_UpdateConfigFail;
 					else
 					{
-						string site_1 = Convert.ToChar(Convert.ToByte(mem.Substring(mem.Length - 3, 2), 16)).ToString();
-						string site_2 = mem.Substring((6) - 1, 1);
+						string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+						string responseTail = entry.Substring((6) - 1, 1);
 
-						rec = string.Format("{0}{1:X2}{2}", site_1, io.netAddress, site_2);
+						rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
 
-						res = (short)RetCode.RetErr_OK;
+						res = RetCode.RetErr_OK;
 					}
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -586,24 +582,23 @@ namespace LANNOTRA
 
 					if (io.slotLocate >= 0 && !io.module.remote8K)
 					{
-						int ret = -1;
-						string val = "ENABLE_DI_CONNECTION";
-						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+						int index = -1;
+						string cmdName = "ENABLE_DI_CONNECTION";
+						string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-						string CMD = rec.Substring(3);
-						mem = "24LC0" + CMD + "21F";
+						string parameter = rec.Substring(3);
+						entry = "24LC0" + parameter + "21F";
 
-						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
+						string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, entry);
 					}
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
 				ushort funcCode = 0x0003;
 				ushort memAddress = 0x0111;
-				string strCmd = string.Empty;
 				//modbus cmd
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funcCode, ref memAddress))
 				{
@@ -630,7 +625,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -673,7 +668,7 @@ namespace LANNOTRA
 			{
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-                if (io.module.moduleType == (short)ModuleType.Remote)
+                if (io.module.moduleType == ModuleType.Remote)
                 {
                     if (io.module.ID == "PIR130" || io.module.ID == "PIR230E")
                     {
@@ -709,17 +704,17 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
-					string val = "SET_POWERON_DELAY";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string headHex = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string cmdName = "SET_POWERON_DELAY";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 					
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 
 				if (!io.isOffline)
 				{
@@ -739,29 +734,27 @@ namespace LANNOTRA
 					p.responseTime = responseTime;
 					p.rec = rec;
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				ushort funCode = 0x01F1;
-				ushort[] values = new ushort[14];
+				ushort memAddress = 0x01F1;
 
 				//modbus cmd
-				ushort memAddress = 0;
-				string strCmd = string.Empty;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				ushort funCode = 0;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					funCode = 0x01F1;
+					memAddress = 0x01F1;
 				}
-				res = ModFun.modWriteInt(io, ref p, funCode, delayTime);
+				res = ModFun.modWriteInt(io, ref p, memAddress, delayTime);
 
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -783,7 +776,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC3", io.netAddress);
 				}
@@ -792,25 +785,25 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string val = "SET_POWERON_DELAY";
-					string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+					int index = -1;
+					string cmdName = "SET_POWERON_DELAY";
+					string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-					if (mem == string.Empty || ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					if (entry == string.Empty || index < 0) res = RetCode.RetErr_UpdateConfigFail;
 					else
 					{
-						string site_1 = Convert.ToChar(Convert.ToByte(mem.Substring(mem.Length - 3, 2), 16)).ToString();
-						string site_2  = string.Empty ;
-                        if (io.module.ID == "PIR130" || io.module.ID == "PIR230E") site_2 = mem.Substring(6, 4);
-                        else site_2 = mem.Substring(5, 4);
+						string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+						string responseTail  = string.Empty ;
+                        if (io.module.ID == "PIR130" || io.module.ID == "PIR230E") responseTail = entry.Substring(6, 4);
+                        else responseTail = entry.Substring(5, 4);
 
-						rec = string.Format("{0}{1:X2}{2}", site_1, io.netAddress, site_2);
+						rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
 
-						res = (short)RetCode.RetErr_OK;
+						res = RetCode.RetErr_OK;
 					}
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -823,24 +816,23 @@ namespace LANNOTRA
 
 					if (io.slotLocate >= 0 && !io.module.remote8K)
 					{
-						int ret = -1;
-						string val = "SET_POWERON_DELAY";
-						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+						int index = -1;
+						string cmdName = "SET_POWERON_DELAY";
+						string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-						string CMD = rec.Substring(3);
-						mem = (io.module.ID == "PIR130" || io.module.ID == "PIR230E" ? "24LC2C" : "24LC2") + CMD + "21F";
+						string parameter = rec.Substring(3);
+						entry = (io.module.ID == "PIR130" || io.module.ID == "PIR230E" ? "24LC2C" : "24LC2") + parameter + "21F";
 
-						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
+						string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, entry);
 					}
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
 				ushort funcCode = 0x0003;
 				ushort memAddress = 0x01F1;
-				string strCmd = string.Empty;
 				//modbus cmd
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funcCode, ref memAddress))
 				{
@@ -858,7 +850,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -881,7 +873,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC5C0{1:X2}", io.netAddress, value);
 				}
@@ -890,17 +882,17 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
-					string val = "SET_PIR_LUMINANCE";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string headHex = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string cmdName = "SET_PIR_LUMINANCE";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -911,29 +903,27 @@ namespace LANNOTRA
 					p.responseTime = responseTime;
 					p.rec = rec;
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 
 
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				ushort funCode = 0x01F1;
-				ushort[] values = new ushort[14];
+				ushort memAddress = 0x01F1;
 
 				//modbus cmd
-				ushort memAddress = 0;
-				string strCmd = string.Empty;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				ushort funCode = 0;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					funCode = 0x01F1;
+					memAddress = 0x01F1;
 				}
-				res = ModFun.modWriteInt(io, ref p, funCode, value);
+				res = ModFun.modWriteInt(io, ref p, memAddress, value);
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -956,7 +946,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC6C0", io.netAddress);
 				}
@@ -965,23 +955,23 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline ) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string val = "SET_PIR_LUMINANCE";
-					string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+					int index = -1;
+					string cmdName = "SET_PIR_LUMINANCE";
+					string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-					if (mem == string.Empty || ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
+					if (entry == string.Empty || index < 0) res = RetCode.RetErr_UpdateConfigFail;
 					else
 					{
-						string site_1 = Convert.ToChar(Convert.ToByte(mem.Substring(mem.Length - 3, 2), 16)).ToString();
-						string site_2 = mem.Substring(7, 2);
+						string responseHead = Convert.ToChar(Convert.ToByte(entry.Substring(entry.Length - 3, 2), 16)).ToString();
+						string responseTail = entry.Substring(7, 2);
 
-						rec = string.Format("{0}{1:X2}{2}", site_1, io.netAddress, site_2);
+						rec = string.Format("{0}{1:X2}{2}", responseHead, io.netAddress, responseTail);
 
-						res = (short)RetCode.RetErr_OK;
+						res = RetCode.RetErr_OK;
 					}
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -995,24 +985,23 @@ namespace LANNOTRA
 
 					if (io.slotLocate >= 0 && !io.module.remote8K)
 					{
-						int ret = -1;
-						string val = "SET_PIR_LUMINANCE";
-						string mem = OffLineIO.GetCmd(io.slotLocate, val, ref ret);
+						int index = -1;
+						string cmdName = "SET_PIR_LUMINANCE";
+						string entry = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
-						string CMD = rec.Substring(3);
-						mem = "24LC5C0" + CMD + "21F";
+						string parameter = rec.Substring(3);
+						entry = "24LC5C0" + parameter + "21F";
 
-						string sendMem = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ret, val, mem);
+						string result = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, entry);
 					}
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
 				ushort funcCode = 0x0003;
 				ushort memAddress = 0x01F1;
-				string strCmd = string.Empty;
 				//modbus cmd
 				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funcCode, ref memAddress))
 				{
@@ -1030,7 +1019,7 @@ namespace LANNOTRA
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
@@ -1054,7 +1043,7 @@ namespace LANNOTRA
 
 				string cmdFormat = string.Empty;
 				string rec = string.Empty;
-				if (io.module.moduleType == (short)ModuleType.Remote)
+				if (io.module.moduleType == ModuleType.Remote)
 				{
 					cmdFormat = string.Format("${0:X2}LC7C0{1:X2}", io.netAddress, delayTime);
 				}
@@ -1063,17 +1052,17 @@ namespace LANNOTRA
 
 				if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
 				{
-					int ret = -1;
-					string CMD = cmdFormat.Substring(3);
-					string cmdID = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
-					string val = "SET_PIR_ON_DELAY";
+					int index = -1;
+					string parameter = cmdFormat.Substring(3);
+					string headHex = string.Format("{0:X2}", Convert.ToByte(cmdFormat[0]));
+					string cmdName = "SET_PIR_ON_DELAY";
 
-					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ret, cmdID, val, CMD);
-					if (ret < 0) res = (short)RetCode.RetErr_UpdateConfigFail;
-					else res = (short)RetCode.RetErr_OK;
+					rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, headHex, cmdName, parameter);
+					if (index < 0) res = RetCode.RetErr_UpdateConfigFail;
+					else res = RetCode.RetErr_OK;
 
 				}
-				else res = (short)RetCode.RetErr_UpdateConfigFail;
+				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
 					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
@@ -1084,28 +1073,26 @@ namespace LANNOTRA
 					p.responseTime = responseTime;
 					p.rec = rec;
 				}
-				else if (res == 0) res = (short)RetCode.RetErr_IllegalCmd;
+				else if (res == 0) res = RetCode.RetErr_IllegalCmd;
 
 			}
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-				ushort funCode = 0x01F1;
-				ushort[] values = new ushort[14];
+				ushort memAddress = 0x01F1;
 
 				//modbus cmd
-				ushort memAddress = 0;
-				string strCmd = string.Empty;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref memAddress, ref funCode))
+				ushort funCode = 0;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
-					funCode = 0x01F1;
+					memAddress = 0x01F1;
 				}
-				res = ModFun.modWriteInt(io, ref p, funCode, delayTime);
+				res = ModFun.modWriteInt(io, ref p, memAddress, delayTime);
 			}
 			else
 			{
-				res = (short)RetCode.RetErr_ProtocolNotSupported;
+				res = RetCode.RetErr_ProtocolNotSupported;
 			}
 			return res;
 		}
