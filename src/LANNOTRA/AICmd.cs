@@ -20,8 +20,8 @@ namespace LANNOTRA
         public static short ReadAI(CIO io, ref CmdDebug p, int[] lPara, float[] fPara)
         {
             short rc = 0;
-            short addr = 0;
-            short offset = 0;
+            short rspLen = 0;
+            short responseTime = 0;
             short iCh, binFormat, inputRange;
             string cmd=string.Empty;
             string rsp=string.Empty;
@@ -76,11 +76,11 @@ namespace LANNOTRA
                     lPara[3] = 0;
                     return 0;
                 }
-                rc = IOAPI.doDCONCmd(io, p, ref addr, cmd, ref rsp, ref offset);
+                rc = IOAPI.doDCONCmd(io, p, ref rspLen, cmd, ref rsp, ref responseTime);
                 if (rc != 0) return rc;
                 if (rc == 0)
                 {
-                    p.responseTime = offset;
+                    p.responseTime = responseTime;
                     p.rec = rsp; 
                     if (rsp[0] != '>')
                     {
@@ -196,7 +196,7 @@ namespace LANNOTRA
                         lPara[3] = 0;
                         return 0;
                     }
-                    rc = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref addr, byteRsp, ref offset);
+                    rc = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref rspLen, byteRsp, ref responseTime);
                     if (rc == 0)
                     {
                         lPara[3] = (short)((byteRsp[3] << 8) + byteRsp[4]);
@@ -226,14 +226,14 @@ namespace LANNOTRA
                         {
                             fPara[0] = Protocol.ScaleHexToFloat(io, 1, inputRange, (short)lPara[3]);
                         }
-                        p.responseTime = offset;
-                        p.rec = Protocol.ModbusByteToStr(byteRsp, addr);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(byteRsp, rspLen);
                         return rc;
                     }
                     else
                     {
-                        p.responseTime = offset;
-                        p.rec = Protocol.ModbusByteToStr(byteRsp, addr);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(byteRsp, rspLen);
                         return rc;
                     }
                 }
@@ -343,22 +343,22 @@ namespace LANNOTRA
         {
             short ret = -1;
             short iRespLen = 0;
-            short offset = 0;
+            short responseTime = 0;
 
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, (byte)(bitCnt / 256) & 0x00ff, (byte)(bitCnt % 256) & 0x00ff);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref iRespLen, byteRsp, ref offset);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref iRespLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 Buffer.BlockCopy(byteRsp, 3, byteArr, 0, byteCnt);
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, iRespLen);
                 ret = 0;
             }
             else
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, iRespLen);
             }
 
@@ -375,12 +375,12 @@ namespace LANNOTRA
         {
             short ret = -1;
             short iRespLen = 0;
-            short offset = 0;
+            short responseTime = 0;
 
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, (byte)(wordCnt / 256) & 0x00ff, (byte)(wordCnt % 256) & 0x00ff);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref iRespLen, byteRsp, ref offset);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref iRespLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 int byteCount = Math.Min((int)byteRsp[2], Math.Min((int)wordCnt, uIntArr.Length) * 2);
@@ -388,13 +388,13 @@ namespace LANNOTRA
                 {
                     uIntArr[i / 2] = (ushort)((byteRsp[3 + i] << 8) + byteRsp[3 + i + 1]);
                 }
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, iRespLen);
                 ret = 0;
             }
             else
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, iRespLen);
             }
             return ret;
@@ -410,25 +410,25 @@ namespace LANNOTRA
         {
             short ret = -1;
             short dataLen = 0;
-            short offset = 0;
+            short responseTime = 0;
 
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, 0x00, 0x02);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref offset);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 if (reversed)
                     longData = (uint)(byteRsp[3] << 24) + (uint)(byteRsp[4] << 16) + (uint)(byteRsp[5] << 8) + (uint)(byteRsp[6]);
                 else
                     longData = (uint)(byteRsp[3] << 8) + (uint)(byteRsp[4]) + (uint)(byteRsp[5] << 24) + (uint)(byteRsp[6] << 16);
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
                 ret = 0;
             }
             else
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
             }
             return ret;
@@ -443,22 +443,22 @@ namespace LANNOTRA
         {
             short ret = -1;
             short dataLen = 0;
-            short offset = 0;
+            short responseTime = 0;
 
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, 0x00, 0x01);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref offset);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 intData = (ushort)((byteRsp[3] << 8) + byteRsp[4]);
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
                 ret = 0;
             }
             else
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
             }
             return ret;
@@ -472,7 +472,7 @@ namespace LANNOTRA
             short funCode = ModFun.writeSingleDO;
             short ret = -1;
             short dataLen = 0;
-            short offset = 0;
+            short responseTime = 0;
 
             if (bitStatus)//0XFF00,if 0X00
                 p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, funCode, refAddr / 256, refAddr % 256, 0xff, 0x00);
@@ -480,16 +480,16 @@ namespace LANNOTRA
                 p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, funCode, refAddr / 256, refAddr % 256, 0x00, 0x00);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref offset);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
                 ret = 0;
             }
             else
             {
-                 p.responseTime = offset;
+                 p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
             }
             return ret;
@@ -505,7 +505,7 @@ namespace LANNOTRA
             short funCode = ModFun.writeCoils;
             short ret = -1;
             short dataLen = 0;
-            short offset = 0;
+            short responseTime = 0;
             string coilsStatus = string.Empty;
             for (int i = 0 ; i < byteArr.Length; i++)
                 coilsStatus += string.Format(" {0:X2}",byteArr[i]);
@@ -513,16 +513,16 @@ namespace LANNOTRA
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2}{7}", io.netAddress, funCode, refAddr / 256, refAddr % 256, bitCnt / 256, bitCnt % 256, byteCnt, coilsStatus);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref offset);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
                 ret = 0;
             }
             else
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
             }
             return ret;
@@ -536,21 +536,21 @@ namespace LANNOTRA
             short funCode = ModFun.writeSingleAO;
             short ret = -1;
             short dataLen = 0;
-            short offset = 0;
+            short responseTime = 0;
             ushort uInt16 = (UInt16)IntVal;
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, funCode, refAddr / 256, refAddr % 256, uInt16 / 256, uInt16 % 256);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref offset);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
                 ret = 0;
             }
             else
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
             }
             return ret;
@@ -565,7 +565,7 @@ namespace LANNOTRA
             short funCode = ModFun.writeRegisters;
             short ret = -1;
             short dataLen = 0;
-            short offset = 0;
+            short responseTime = 0;
             short numReg = 2;
 
             uint[] uint32 = new uint[1];
@@ -593,16 +593,16 @@ namespace LANNOTRA
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
 
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref offset);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
                 ret = 0;
             }
             else
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
             }
             return ret;
@@ -617,7 +617,7 @@ namespace LANNOTRA
             short funCode = ModFun.writeRegisters;
             short ret = -1;
             short dataLen = 0;
-            short offset = 0;
+            short responseTime = 0;
             byte[] bytemp = new byte[wordCnt * 2];
             string uint16 = string.Empty;
             Buffer.BlockCopy(IntArr, 0, bytemp, 0, wordCnt * 2);
@@ -627,16 +627,16 @@ namespace LANNOTRA
 
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref offset);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
                 ret = 0;
             }
             else
             {
-                p.responseTime = offset;
+                p.responseTime = responseTime;
                 p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
             }
             return ret;

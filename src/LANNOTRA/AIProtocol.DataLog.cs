@@ -13,7 +13,7 @@ namespace LANNOTRA
         /// <returns>結果值</returns>
         public static short GetDLOverwrite(CIO io, ref CmdDebug p, ref short overwrite)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -40,13 +40,13 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_OVERWRITE";
-                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
-                                if (offlineCmd == string.Empty || apiErrorCode < IOServer.NoError)
+                                if (offlineCmd == string.Empty || index < IOServer.NoError)
                                     code = IOServer.ItemNotFound;
                                 else
                                 {
@@ -60,7 +60,7 @@ namespace LANNOTRA
                         }
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         
@@ -80,16 +80,16 @@ namespace LANNOTRA
                                     //DB更新 2011/12/01
                                     if (!io.module.remote8K)
                                     {
-                                        int apiErrorCode = -1;
+                                        int index = -1;
                                         string itemName = string.Empty;
 
                                         itemName = "LOG_OVERWRITE";
-                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
                                         string valueChar = result.Substring(3);
                                         offlineCmd = "40DLO" + valueChar + "21F";
 
-                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, itemName, offlineCmd);
+                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, itemName, offlineCmd);
                                     }
                                 }
 
@@ -138,7 +138,7 @@ namespace LANNOTRA
         /// <returns>結果值</returns>
         public static short SetDLOverwrite(CIO io, ref CmdDebug p, short overwrite)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -165,20 +165,20 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string campo = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_OVERWRITE";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
 
-                                if (apiErrorCode < IOServer.NoError) code = IOServer.ItemNotFound;
+                                if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;
                             }
                         }
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         
@@ -238,7 +238,7 @@ namespace LANNOTRA
         /// <returns>結果值</returns>
         public static short GetDLSamplePeriod(CIO io, ref CmdDebug p, ref short hour, ref short minute, ref short second)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -265,13 +265,13 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_SAMPLE_PERIOD";
-                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
-                                if (offlineCmd == string.Empty || apiErrorCode < IOServer.NoError)
+                                if (offlineCmd == string.Empty || index < IOServer.NoError)
                                     code = IOServer.ItemNotFound;
                                 else
                                 {
@@ -285,7 +285,7 @@ namespace LANNOTRA
                         }
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         
@@ -307,16 +307,16 @@ namespace LANNOTRA
                                     //DB更新 2011/12/01
                                     if (!io.module.remote8K)
                                     {
-                                        int apiErrorCode = -1;
+                                        int index = -1;
                                         string itemName = string.Empty;
 
                                         itemName = "LOG_SAMPLE_PERIOD"; 
-                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
                                         string valueChar = result.Substring(3);
                                         offlineCmd = "40DLP" + valueChar + "21F";
 
-                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, itemName, offlineCmd);
+                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, itemName, offlineCmd);
                                     }
                                 }
 
@@ -369,7 +369,7 @@ namespace LANNOTRA
         /// <returns>結果值</returns>
         public static short SetDLSamplePeriod(CIO io, ref CmdDebug p, short hour, short minute, short second)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -396,20 +396,20 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string campo = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_SAMPLE_PERIOD";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
 
-                                if (apiErrorCode < IOServer.NoError) code = IOServer.ItemNotFound;
+                                if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;
                             }
                         }
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         
@@ -475,7 +475,7 @@ namespace LANNOTRA
         public static short GetDLStartLog(CIO io, ref CmdDebug p, ref short year, ref short month,
             ref short day, ref short hour, ref short minute, ref short second)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -502,13 +502,13 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_START_TIME";
-                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
-                                if (offlineCmd == string.Empty || apiErrorCode < IOServer.NoError)
+                                if (offlineCmd == string.Empty || index < IOServer.NoError)
                                     code = IOServer.ItemNotFound;
                                 else
                                 {
@@ -522,7 +522,7 @@ namespace LANNOTRA
                         }
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         
@@ -549,16 +549,16 @@ namespace LANNOTRA
                                     //DB更新 2011/12/01
                                     if (!io.module.remote8K)
                                     {
-                                        int apiErrorCode = -1;
+                                        int index = -1;
                                         string itemName = string.Empty;
 
                                         itemName = "LOG_START_TIME";
-                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
                                         string valueChar = result.Substring(3);
                                         offlineCmd = "40DLB" + valueChar + "21F";
 
-                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, itemName, offlineCmd);
+                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, itemName, offlineCmd);
                                     }
                                 }
 
@@ -618,7 +618,7 @@ namespace LANNOTRA
         public static short SetDLStartLog(CIO io, ref CmdDebug p, short year, short month,
             short day, short hour, short minute, short second)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -645,20 +645,20 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string campo = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_START_TIME";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
 
-                                if (apiErrorCode < IOServer.NoError) code = IOServer.ItemNotFound;
+                                if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;
                             }
                         }
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         
@@ -727,7 +727,7 @@ namespace LANNOTRA
         public static short GetDLEndLog(CIO io, ref CmdDebug p, ref short year, ref short month,
             ref short day, ref short hour, ref short minute, ref short second)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -754,13 +754,13 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_END_TIME";
-                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
-                                if (offlineCmd == string.Empty || apiErrorCode < IOServer.NoError)
+                                if (offlineCmd == string.Empty || index < IOServer.NoError)
                                     code = IOServer.ItemNotFound;
                                 else
                                 {
@@ -775,7 +775,7 @@ namespace LANNOTRA
 
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         
@@ -801,16 +801,16 @@ namespace LANNOTRA
                                     //DB更新 2011/12/01
                                     if (!io.module.remote8K)
                                     {
-                                        int apiErrorCode = -1;
+                                        int index = -1;
                                         string itemName = string.Empty;
 
                                         itemName = "LOG_END_TIME";
-                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
                                         string valueChar = result.Substring(3);
                                         offlineCmd = "40DLE" + valueChar + "21F";
 
-                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, itemName, offlineCmd);
+                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, itemName, offlineCmd);
                                     }
                                 }
 
@@ -870,7 +870,7 @@ namespace LANNOTRA
         public static short SetDLEndLog(CIO io, ref CmdDebug p, short year, short month,
             short day, short hour, short minute, short second)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -897,20 +897,20 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string campo = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_END_TIME";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
 
-                                if (apiErrorCode < IOServer.NoError) code = IOServer.ItemNotFound;
+                                if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;
                             }
                         }
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         
@@ -979,7 +979,7 @@ namespace LANNOTRA
         public static short GetDL30xRTC(CIO io, ref CmdDebug p, ref short year, ref short month,
             ref short day, ref short hour, ref short minute, ref short second)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -1006,13 +1006,13 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_RTC";
-                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
-                                if (offlineCmd == string.Empty || apiErrorCode < IOServer.NoError)
+                                if (offlineCmd == string.Empty || index < IOServer.NoError)
                                     code = IOServer.ItemNotFound;
                                 else
                                 {
@@ -1036,7 +1036,7 @@ namespace LANNOTRA
 
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         
@@ -1075,16 +1075,16 @@ namespace LANNOTRA
                                     //DB更新 2011/12/01
                                     if (!io.module.remote8K)
                                     {
-                                        int apiErrorCode = -1;
+                                        int index = -1;
                                         string itemName = string.Empty;
 
                                         itemName = "LOG_RTC";
-                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref apiErrorCode);
+                                        string offlineCmd = OffLineIO.GetCmd(io.slotLocate, itemName, ref index);
 
                                         string valueChar = result.Substring(3);
                                         offlineCmd = "40RT" + valueChar + "21F";
 
-                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, itemName, offlineCmd);
+                                        OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, itemName, offlineCmd);
                                     }
                                 }
 
@@ -1144,7 +1144,7 @@ namespace LANNOTRA
         public static short SetDL30xRTC(CIO io, ref CmdDebug p, short year, short month,
             short day, short hour, short minute, short second)
         {
-            short localError = IOServer.NoError;
+            short recLen = IOServer.NoError;
             short responseTime = 0;
             short code = IOServer.NoError;
 
@@ -1174,20 +1174,20 @@ namespace LANNOTRA
                         {
                             if (!io.module.remote8K)
                             {
-                                int apiErrorCode = -1;
+                                int index = -1;
                                 string campo = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_RTC";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref apiErrorCode, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
 
-                                if (apiErrorCode < IOServer.NoError) code = IOServer.ItemNotFound;
+                                if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;
                             }
                         }
 
                         if (!io.isOffline)
-                            code = IOAPI.doDCONCmd(io, p, ref localError, p.cmd, ref result, ref responseTime);
+                            code = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref result, ref responseTime);
                         else if (io.module.remote8K)
                             code = IOServer.ItemNotFound;
                         

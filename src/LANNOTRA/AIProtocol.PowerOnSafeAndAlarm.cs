@@ -26,10 +26,10 @@ namespace LANNOTRA
                         }
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = p.cmd.Substring(3);
-                            respStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(p.cmd[0])), "DO_POWER_ON_SAFE_VALUE", rest);
-                            if (id < 0)
+                            respStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(p.cmd[0])), "DO_POWER_ON_SAFE_VALUE", rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -162,9 +162,9 @@ namespace LANNOTRA
 
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int cmdRec = -1;
-                    string cmd = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_SAFE_VALUE", ref cmdRec);
-                    if (cmd == String.Empty || cmdRec < 0)
+                    int index = -1;
+                    string cmd = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_SAFE_VALUE", ref index);
+                    if (cmd == String.Empty || index < 0)
                         cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                     else
                     {
@@ -190,12 +190,12 @@ namespace LANNOTRA
                         SA = Convert.ToUInt16(respStr.Substring(5, 2), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int cmdRec = -1;
-                            string cmd = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_SAFE_VALUE", ref cmdRec);
+                            int index = -1;
+                            string cmd = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_SAFE_VALUE", ref index);
                             string rest = respStr.Substring(3);
                             cmd = "7E5" + rest + "21F";
 
-                            string newCmd = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref cmdRec, "DO_POWER_ON_SAFE_VALUE", cmd);
+                            string newCmd = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "DO_POWER_ON_SAFE_VALUE", cmd);
                         }
                         cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                     }
@@ -520,7 +520,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
                             string strID = String.Empty;
                             if (chIndex == -1)
@@ -538,8 +538,8 @@ namespace LANNOTRA
                                     strID = string.Format("CH{0}_HIGH_ALARM_LIMIT", chIndex);
 
                             }
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), strID, rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), strID, rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -667,7 +667,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
                             string strID = String.Empty;
                             if (chIndex == -1)
@@ -685,8 +685,8 @@ namespace LANNOTRA
                                     strID = string.Format("CH{0}_HIGH_ALARM_LIMIT", chIndex);
 
                             }
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), strID, rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), strID, rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -772,10 +772,10 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH" + chIndex.ToString() + "_ALARM_MODE", rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH" + chIndex.ToString() + "_ALARM_MODE", rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -843,10 +843,10 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH" + chIndex.ToString() + "_ALARM_MODE", rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH" + chIndex.ToString() + "_ALARM_MODE", rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -930,10 +930,10 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "SET_ALARM_STATUS", rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "SET_ALARM_STATUS", rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;

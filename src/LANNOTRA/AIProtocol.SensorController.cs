@@ -14,7 +14,7 @@ namespace LANNOTRA
         /// <param name="sensorIndex"></param>
         public static short GetCH_RemovedSensorSerialNo(CIO io, ref CmdDebug p, int port, int sensorIndex, ref string serialNo)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
             // 指令類別
@@ -30,7 +30,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 else
                     r = (short)ERROR.Cmd_address_offline;
 
@@ -75,7 +75,7 @@ namespace LANNOTRA
         /// <param name="sensorIndex"></param>
         public static short RemoveCH_SensorIndex(CIO io, ref CmdDebug p, int port, int sensorIndex)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
             // 指令類別
@@ -91,7 +91,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 else
                     r = (short)ERROR.Cmd_address_offline;
 
@@ -127,7 +127,7 @@ namespace LANNOTRA
         /// <param name="time"></param>
         public static short Set_SC_Relay_DelayProtect(CIO io, ref CmdDebug p, short time)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0; ;
             short r = (short)0;
             short checksum = (short)0;
@@ -152,14 +152,14 @@ namespace LANNOTRA
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int address = -1;
+                        int index = -1;
                         string Ch_510Cmd = cmd.Substring(3);
                         string modeName = string.Empty;
 
                         modeName = "SET_RELAY_DELAY_PROTECT";
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
                             string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
-                        if (address < 0)
+                        if (index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
                             r = 0;
@@ -167,7 +167,7 @@ namespace LANNOTRA
 
                     // online
                     if (!io.isOffline)
-                        r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                        r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                     // 處理命令成功
                     if (r == 0)
@@ -215,7 +215,7 @@ namespace LANNOTRA
         /// <param name="time"></param>
         public static short Get_SC_Relay_DelayProtect(CIO io, ref CmdDebug p, ref short time)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
             // 指令類別
@@ -233,13 +233,13 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int address = -1;
+                    int index = -1;
                     string tranCode = string.Empty;
                     string modeName = string.Empty;
 
                     modeName = "SET_RELAY_DELAY_PROTECT";
-                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref address);
-                    if (tranCode == string.Empty || address < 0)
+                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
+                    if (tranCode == string.Empty || index < 0)
                         r = (short)ERROR.Cmd_address_offline;
                     else
                     {
@@ -256,7 +256,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                 // 處理命令成功
                 if (r == 0)
@@ -270,14 +270,14 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             // 轉換
-                            int address = -1;
+                            int index = -1;
                             string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
 
                             cmd1 = "SET_RELAY_DELAY_PROTECT";
-                            template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                            template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
                             string setpoint = rec.Substring(3);
                             template = "40PT" + setpoint + "21F";
-                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
                         }
                         r = 0;
                     }
@@ -320,7 +320,7 @@ namespace LANNOTRA
         /// <param name="limit"></param>
         public static short Set_SC_TemperatureAlarmLimit(CIO io, ref CmdDebug p, short HiLo, float limit)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0; ;
             short r = (short)0;
             short checksum = (short)0;
@@ -354,7 +354,7 @@ namespace LANNOTRA
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int address = -1;
+                        int index = -1;
                         string Ch_510Cmd = cmd.Substring(3);
                         string modeName = string.Empty;
 
@@ -363,9 +363,9 @@ namespace LANNOTRA
                         else
                             modeName = "SET_HIGH_ALARM_LIMIT";
 
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
                             string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
-                        if (address < 0)
+                        if (index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
                             r = 0;
@@ -373,7 +373,7 @@ namespace LANNOTRA
 
                     // online
                     if (!io.isOffline)
-                        r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                        r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                     // 處理命令成功
                     if (r == 0)
@@ -404,17 +404,17 @@ namespace LANNOTRA
 
                         byte[] byte_Data2 = Protocol.ModbusStrToByte(p.cmd);
                         byte[] Rxbuf2 = new byte[1024];
-                        r = IOAPI.doModbusCmd(io, p, (short)byte_Data2.Length, byte_Data2, ref silent, Rxbuf2, ref responseTime);
+                        r = IOAPI.doModbusCmd(io, p, (short)byte_Data2.Length, byte_Data2, ref recLen, Rxbuf2, ref responseTime);
                         if (r == 0)
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(Rxbuf2, silent);
+                            p.rec = Protocol.ModbusByteToStr(Rxbuf2, recLen);
                             r = 0;
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(Rxbuf2, silent);
+                            p.rec = Protocol.ModbusByteToStr(Rxbuf2, recLen);
                         }
                     }
                     else
@@ -441,7 +441,7 @@ namespace LANNOTRA
         /// <param name="limit"></param>
         public static short Get_SC_TemperatureAlarmLimit(CIO io, ref CmdDebug p, short HiLo, ref float limit)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
             // 指令類別
@@ -462,7 +462,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int address = -1;
+                    int index = -1;
                     string tranCode = string.Empty;
                     string modeName = string.Empty;
 
@@ -471,8 +471,8 @@ namespace LANNOTRA
                     else
                         modeName = "SET_HIGH_ALARM_LIMIT";
 
-                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref address);
-                    if (tranCode == string.Empty || address < 0)
+                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
+                    if (tranCode == string.Empty || index < 0)
                         r = (short)ERROR.Cmd_address_offline;
                     else
                     {
@@ -489,7 +489,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                 // 處理命令成功
                 if (r == 0)
@@ -503,24 +503,24 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             // 轉換
-                            int address = -1;
+                            int index = -1;
                             string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
 
                             if (HiLo == 0)
                             {
                                 cmd1 = "SET_LOW_ALARM_LIMIT";
-                                template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                                template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
                                 string setpoint = rec.Substring(3);
                                 template = "40LO" + setpoint + "21F";
-                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
                             }
                             else
                             {
                                 cmd1 = "SET_HIGH_ALARM_LIMIT";
-                                template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                                template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
                                 string setpoint = rec.Substring(3);
                                 template = "40HI" + setpoint + "21F";
-                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
                             }
                         }
                         r = 0;
@@ -561,7 +561,7 @@ namespace LANNOTRA
         /// <param name="range"></param>
         public static short Set_SC_TemperatureAlarmRange(CIO io, ref CmdDebug p, float range)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0; ;
             short r = (short)0;
             short checksum = (short)0;
@@ -589,14 +589,14 @@ namespace LANNOTRA
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int address = -1;
+                        int index = -1;
                         string Ch_510Cmd = cmd.Substring(3);
                         string modeName = string.Empty;
 
                         modeName = "SET_ALARM_RANGE";
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
                             string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
-                        if (address < 0)
+                        if (index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
                             r = 0;
@@ -604,7 +604,7 @@ namespace LANNOTRA
 
                     // online
                     if (!io.isOffline)
-                        r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                        r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                     // 處理命令成功
                     if (r == 0)
@@ -654,7 +654,7 @@ namespace LANNOTRA
         /// <param name="range"></param>
         public static short Get_SC_TemperatureAlarmRange(CIO io, ref CmdDebug p, ref float range)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
             // 指令類別
@@ -671,14 +671,14 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int address = -1;
+                    int index = -1;
                     string tranCode = string.Empty;
                     string modeName = string.Empty;
 
                     modeName = "SET_ALARM_RANGE";
 
-                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref address);
-                    if (tranCode == string.Empty || address < 0)
+                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
+                    if (tranCode == string.Empty || index < 0)
                         r = (short)ERROR.Cmd_address_offline;
                     else
                     {
@@ -695,7 +695,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                 // 處理命令成功
                 if (r == 0)
@@ -709,14 +709,14 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             //轉換
-                            int address = -1;
+                            int index = -1;
                             string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
 
                             cmd1 = "SET_ALARM_RANGE";
-                            template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                            template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
                             string setpoint = rec.Substring(3);
                             template = "40DT" + setpoint + "21F";
-                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
                         }
                         r = 0;
                     }
@@ -759,7 +759,7 @@ namespace LANNOTRA
         /// <param name="enStatus"></param>
         public static short Get_Thermocouple_EnDetection(CIO io, ref CmdDebug p, ref short enStatus)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
             // 指令類別
@@ -778,9 +778,9 @@ namespace LANNOTRA
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int address = -1;
-                        string tranCode = OffLineIO.GetCmd(io.slotLocate, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", ref address);
-                        if (tranCode == string.Empty || address < 0)
+                        int index = -1;
+                        string tranCode = OffLineIO.GetCmd(io.slotLocate, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", ref index);
+                        if (tranCode == string.Empty || index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
                         {
@@ -795,7 +795,7 @@ namespace LANNOTRA
 
                     // online
                     if (!io.isOffline)
-                        r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                        r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                     // 處理命令成功
                     if (r == 0)
@@ -809,11 +809,11 @@ namespace LANNOTRA
                             if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                             {
                                 // 轉換
-                                int address = -1;
-                                string template = OffLineIO.GetCmd(io.slotLocate, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", ref address);
+                                int index = -1;
+                                string template = OffLineIO.GetCmd(io.slotLocate, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", ref index);
                                 string setpoint = rec.Substring(3);
                                 template = "7EEO" + setpoint + "21F";
-                                string tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", template);
+                                string tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", template);
                             }
                             r = 0;
                         }
@@ -860,7 +860,7 @@ namespace LANNOTRA
         /// <param name="enStatus"></param>
         public static short Set_Thermocouple_EnDetection(CIO io, ref CmdDebug p, short enStatus)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
             // 指令類別
@@ -881,11 +881,11 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int address = -1;
+                            int index = -1;
                             string Ch_510Cmd = cmd.Substring(3);
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
                                 string.Format("{0:X2}", Convert.ToByte(cmd[0])), "ENABLE_THERMOCOUPLE_OPEN_DETECTION", Ch_510Cmd);
-                            if (address < 0)
+                            if (index < 0)
                                 r = (short)ERROR.Cmd_address_offline;
                             else
                                 r = 0;
@@ -893,7 +893,7 @@ namespace LANNOTRA
 
                         // online
                         if (!io.isOffline)
-                            r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                            r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                         // 處理命令成功
                         if (r == 0)
@@ -947,7 +947,7 @@ namespace LANNOTRA
 
         public static short GetDLLogStatus(CIO io, ref CmdDebug p, ref short status)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
 
@@ -976,7 +976,7 @@ namespace LANNOTRA
 
                         // online
                         if (!io.isOffline)
-                            r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                            r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                         // 處理命令成功
                         if (r == 0)
@@ -1036,7 +1036,7 @@ namespace LANNOTRA
         /// <param name="mode"></param>
         public static short GetDLSampleMode(CIO io, ref CmdDebug p, ref short mode)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
             // 指令類別
@@ -1058,13 +1058,13 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int address = -1;
+                            int index = -1;
                             string modeName = string.Empty;
                             string tranCode = string.Empty;
 
                             modeName = "LOG_SAMPLE_MODE";
-                            tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref address);
-                            if (tranCode == string.Empty || address < 0)
+                            tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
+                            if (tranCode == string.Empty || index < 0)
                                 r = (short)ERROR.Cmd_address_offline;
                             else
                             {
@@ -1079,7 +1079,7 @@ namespace LANNOTRA
 
                         // online
                         if (!io.isOffline)
-                            r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                            r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                         // 處理命令成功
                         if (r == 0)
@@ -1097,14 +1097,14 @@ namespace LANNOTRA
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
                                     // 轉換
-                                    int address = -1;
+                                    int index = -1;
                                     string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
 
                                     cmd1 = "LOG_SAMPLE_MODE";
-                                    template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                                    template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
                                     string setpoint = rec.Substring(3);
                                     template = "40DLC" + setpoint + "21F";
-                                    tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                                    tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
                                 }
                                 r = 0;
                             }
@@ -1143,7 +1143,7 @@ namespace LANNOTRA
         // 设置数据记录器的取样模式
         public static short SetDLSampleMode(CIO io, ref CmdDebug p, short mode)
         {
-            short silent = (short)0;
+            short recLen = (short)0;
             short responseTime = (short)0;
             short r = (short)0;
 
@@ -1166,14 +1166,14 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int address = -1;
+                            int index = -1;
                             string Ch_510Cmd = cmd.Substring(3);
                             string modeName = string.Empty;
 
                             modeName = "LOG_SAMPLE_MODE";
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
                                 string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
-                            if (address < 0)
+                            if (index < 0)
                                 r = (short)ERROR.Cmd_address_offline;
                             else
                                 r = 0;
@@ -1181,7 +1181,7 @@ namespace LANNOTRA
 
                         // online
                         if (!io.isOffline)
-                            r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                            r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                         // 處理命令成功
                         if (r == 0)

@@ -10,7 +10,7 @@ namespace LANNOTRA
       
         public static Int16 GetDL30xBackLight(CIO io,ref CmdDebug p, ref Int16 light)
         {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            
             p.cmdType = (Int16)CmdDefcs.CmdType_READ;
             p.cmdName = "DL30X_BACK_LIGHT";
@@ -20,7 +20,7 @@ namespace LANNOTRA
                 case (Int16)ComProtocol.DCON:
                     if (io.module.moduleType == (Int16)ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
@@ -34,20 +34,20 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
                             else
                             {
-                                light = Convert.ToInt16(ss.Substring(3, 2), 16);
+                                light = Convert.ToInt16(rec.Substring(3, 2), 16);
                             }
                         }
                      
@@ -86,7 +86,7 @@ namespace LANNOTRA
 
        public static Int16 GetDL30xHumidityOffset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "DL30X_HUMIDITY_OFFSET";
@@ -96,7 +96,7 @@ namespace LANNOTRA
                case (Int16)ComProtocol.DCON:
                    if (io.module.moduleType == (Int16)ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
                        if (io.module.moduleType == (Int16)ModuleType.DCON)
                        {
@@ -110,20 +110,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -164,7 +164,7 @@ namespace LANNOTRA
 
        public static Int16 SetDL30xHumidityOffset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "DL30X_HUMIDITY_OFFSET";
             switch (io.useProtocol)
@@ -173,7 +173,7 @@ namespace LANNOTRA
                 case (Int16)ComProtocol.DCON:
                     if (io.module.moduleType == (Int16)ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
@@ -190,14 +190,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -245,7 +245,7 @@ namespace LANNOTRA
 
        public static Int16 GetDL30xTemperatureOffset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "DL30X_TEMPERATURE_OFFSET";
@@ -255,7 +255,7 @@ namespace LANNOTRA
                case (Int16)ComProtocol.DCON:
                    if (io.module.moduleType == (Int16)ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
                        if (io.module.moduleType == (Int16)ModuleType.DCON)
                        {
@@ -269,20 +269,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -325,7 +325,7 @@ namespace LANNOTRA
 
        public static Int16 SetDL30xTemperatureOffset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "DL30X_TEMPERATURE_OFFSET";
             switch (io.useProtocol)
@@ -334,7 +334,7 @@ namespace LANNOTRA
                 case (Int16)ComProtocol.DCON:
                     if (io.module.moduleType == (Int16)ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
@@ -351,14 +351,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -415,7 +415,7 @@ namespace LANNOTRA
 
        public static Int16 GetPM25Offset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "PM25_OFFSET";
@@ -425,7 +425,7 @@ namespace LANNOTRA
                case (Int16)ComProtocol.DCON:
                    if (io.module.moduleType == (Int16)ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
                        if (io.module.moduleType == (Int16)ModuleType.DCON)
                        {
@@ -439,20 +439,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -489,7 +489,7 @@ namespace LANNOTRA
 
        public static Int16 SetPM25Offset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "PM25_OFFSET";
             switch (io.useProtocol)
@@ -498,7 +498,7 @@ namespace LANNOTRA
                 case (Int16)ComProtocol.DCON:
                     if (io.module.moduleType == (Int16)ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
@@ -515,14 +515,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -570,7 +570,7 @@ namespace LANNOTRA
 
        public static Int16 GetCO2Offset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "CO2_OFFSET";
@@ -580,7 +580,7 @@ namespace LANNOTRA
                case (Int16)ComProtocol.DCON:
                    if (io.module.moduleType == (Int16)ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
                        if (io.module.moduleType == (Int16)ModuleType.DCON)
                        {
@@ -594,20 +594,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -645,7 +645,7 @@ namespace LANNOTRA
 
        public static Int16 SetCO2Offset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "CO2_OFFSET";
             switch (io.useProtocol)
@@ -654,7 +654,7 @@ namespace LANNOTRA
                 case (Int16)ComProtocol.DCON:
                     if (io.module.moduleType == (Int16)ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
@@ -671,14 +671,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -718,7 +718,7 @@ namespace LANNOTRA
 
        public static Int16 GetCOOffset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "CO_OFFSET";
@@ -728,7 +728,7 @@ namespace LANNOTRA
                case (Int16)ComProtocol.DCON:
                    if (io.module.moduleType == (Int16)ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
                        if (io.module.moduleType == (Int16)ModuleType.DCON)
                        {
@@ -742,20 +742,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -793,7 +793,7 @@ namespace LANNOTRA
 
        public static Int16 SetCOOffset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "CO_OFFSET";
             switch (io.useProtocol)
@@ -802,7 +802,7 @@ namespace LANNOTRA
                 case (Int16)ComProtocol.DCON:
                     if (io.module.moduleType == (Int16)ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
                         if (io.module.moduleType == (Int16)ModuleType.DCON)
                         {
@@ -819,14 +819,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -870,12 +870,12 @@ namespace LANNOTRA
 
        public static Int16 GetCH_SensorCnt(CIO io, ref CmdDebug p, Int32 port, ref UInt16 sensorCnt)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
           
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
                if (io.module.moduleType == (Int16)ModuleType.DCON)
                {
@@ -885,18 +885,18 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '!')
                    {
-                       sensorCnt = Convert.ToUInt16(ss.Substring(3, 2), 16);
+                       sensorCnt = Convert.ToUInt16(rec.Substring(3, 2), 16);
                        ec = IOAPIcs.S_OK;
                    }
                    else
@@ -920,13 +920,13 @@ namespace LANNOTRA
 
        public static Int16 ReScanCH_Sensor(CIO io, ref CmdDebug p, Int32 port)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
           
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
 
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
                if (io.module.moduleType == (Int16)ModuleType.DCON)
                {
@@ -936,16 +936,16 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '!')
                    {
                        ec = IOAPIcs.S_OK;
                    }
@@ -965,11 +965,11 @@ namespace LANNOTRA
 
        public static Int16 GetCH_SensorSerialNo(CIO io, ref CmdDebug p, Int32 port, Int32 sensorIndex, ref string serialNo)
        {            
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
-                string cmd = string.Empty, ss = string.Empty;
+                string cmd = string.Empty, rec = string.Empty;
 
                 if (io.module.moduleType == (Int16)ModuleType.DCON)
                 {
@@ -979,18 +979,18 @@ namespace LANNOTRA
 
                 if (io.isOffline == false)
                 {
-                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                 }
                 else
                     ec = 15;
 
                 if (ec == IOAPIcs.S_OK)
                 {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                    if(ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                    if(rec[0] == '!')
                     {
-                        serialNo = ss.Substring(3, 16);
+                        serialNo = rec.Substring(3, 16);
                         ec = IOAPIcs.S_OK;
                     }
                     else
@@ -1014,12 +1014,12 @@ namespace LANNOTRA
 
        public static Int16 GetCH_SensorAI(CIO io, ref CmdDebug p, Int32 port, Int32 sensorIndex, ref float ai)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = -1;
            p.cmdName = Var.CHStr(sensorIndex) + "SENSOR_AI";
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
                if (io.module.moduleType == (Int16)ModuleType.DCON)
                {
@@ -1029,18 +1029,18 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '>')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '>')
                    {
-                       ai = Convert.ToSingle(ss.Substring(1), CultureInfo.InvariantCulture);
+                       ai = Convert.ToSingle(rec.Substring(1), CultureInfo.InvariantCulture);
                        ec = IOAPIcs.S_OK;
                    }
                    else
@@ -1065,12 +1065,12 @@ namespace LANNOTRA
 
        public static Int16 GetCH_NewSensorCount(CIO io, ref CmdDebug p, Int32 port, ref UInt16 cnt)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
 
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
                if (io.module.moduleType == (Int16)ModuleType.DCON)
                {
@@ -1080,18 +1080,18 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '!')
                    {
-                       cnt = Convert.ToUInt16(ss.Substring(3, 2), 16);
+                       cnt = Convert.ToUInt16(rec.Substring(3, 2), 16);
                        ec = IOAPIcs.S_OK;
                    }
                    else
@@ -1116,11 +1116,11 @@ namespace LANNOTRA
 
        public static Int16 GetCH_NewSensorSerialNo(CIO io, ref CmdDebug p, Int32 port, Int32 sensorIndex, ref string serialNo)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
-                string cmd = string.Empty, ss = string.Empty;
+                string cmd = string.Empty, rec = string.Empty;
 
                 if (io.module.moduleType == (Int16)ModuleType.DCON)
                 {
@@ -1130,18 +1130,18 @@ namespace LANNOTRA
 
                 if (io.isOffline == false)
                 {
-                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                 }
                 else
                     ec = 15;
 
                 if (ec == IOAPIcs.S_OK)
                 {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                    if(ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                    if(rec[0] == '!')
                     {
-                        serialNo = ss.Substring(3, 16);
+                        serialNo = rec.Substring(3, 16);
                         ec = IOAPIcs.S_OK;
                     }
                     else
@@ -1165,11 +1165,11 @@ namespace LANNOTRA
 
        public static Int16 AssignedCH_SensorIndex(CIO io, ref CmdDebug p, Int32 port, Int32 tempIndex, Int32 sensorIndex)
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
            if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
-                string cmd = string.Empty, ss = string.Empty;
+                string cmd = string.Empty, rec = string.Empty;
 
                 if (io.module.moduleType == (Int16)ModuleType.DCON)
                 {
@@ -1179,16 +1179,16 @@ namespace LANNOTRA
 
                 if (io.isOffline == false)
                 {
-                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                 }
                 else
                     ec = 15;
 
                 if (ec == IOAPIcs.S_OK)
                 {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                    if(ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                    if(rec[0] == '!')
                     {
                         ec = IOAPIcs.S_OK;
                     }
@@ -1208,12 +1208,12 @@ namespace LANNOTRA
 
        public static Int16 GetCH_RemoveSensorCount(CIO io, ref CmdDebug p, Int32 port, ref UInt16 cnt)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
 
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
                if (io.module.moduleType == (Int16)ModuleType.DCON)
                {
@@ -1223,18 +1223,18 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '!')
                    {
-                       cnt = Convert.ToUInt16(ss.Substring(3, 2), 16);
+                       cnt = Convert.ToUInt16(rec.Substring(3, 2), 16);
                        ec = IOAPIcs.S_OK;
                    }
                    else

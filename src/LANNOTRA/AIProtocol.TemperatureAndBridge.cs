@@ -96,11 +96,11 @@ namespace LANNOTRA
                     p.cmd = strSend;    //輸出命令
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                      int ocnt = -1;
+                      int index = -1;
                       string keyWord = strSend.Substring(3);
                       string keyName = string.Format("CH{0}_TEMPERATURE_OFFSET", chIndex);
-                      sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), keyName, keyWord);
-                      if (ocnt < 0)
+                      sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), keyName, keyWord);
+                      if (index < 0)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
                       else
                         ret = (Int16)E_ProtocolError.Err_NoError;
@@ -203,11 +203,11 @@ namespace LANNOTRA
                 p.cmd = strSend;    //輸出命令
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                  int ocnt = -1;
+                  int index = -1;
                   string newCmd;
                   string keyName = string.Format("CH{0}_TEMPERATURE_OFFSET", chIndex);
-                  newCmd = OffLineIO.GetCmd(io.slotLocate, keyName, ref ocnt);
-                  if (newCmd == string.Empty || ocnt < 0)
+                  newCmd = OffLineIO.GetCmd(io.slotLocate, keyName, ref index);
+                  if (newCmd == string.Empty || index < 0)
                     ret = (Int16)E_ProtocolError.Err_OffLine;
                   else
                   {
@@ -234,14 +234,14 @@ namespace LANNOTRA
                         Offset = Convert.ToSByte(sRes.Substring(3, 2), 16) / 10f;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int ocnt = -1;
+                            int index = -1;
                             string newCmd;
                             string keyName = string.Format("CH{0}_TEMPERATURE_OFFSET", chIndex);
-                            newCmd = OffLineIO.GetCmd(io.slotLocate, keyName, ref ocnt);
+                            newCmd = OffLineIO.GetCmd(io.slotLocate, keyName, ref index);
                             string keyWord = sRes.Substring(3);
                             newCmd = "40A2C" + chIndex.ToString() + "T" + keyWord + "21F";
                             string output;
-                            output = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ocnt, keyName, newCmd);
+                            output = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, keyName, newCmd);
                             ret = (Int16)E_ProtocolError.Err_NoError;
                         }
                     }
@@ -443,10 +443,10 @@ namespace LANNOTRA
                         p.cmd = strSend;    //輸出命令
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                          int ocnt = -1;
+                          int index = -1;
                           string keyWord = strSend.Substring(3);
-                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "CHANNEL_SELECTED", keyWord);
-                          if (ocnt < 0)
+                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "CHANNEL_SELECTED", keyWord);
+                          if (index < 0)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
                           else
                             ret = (Int16)E_ProtocolError.Err_NoError;
@@ -543,10 +543,10 @@ namespace LANNOTRA
                 p.cmd = strSend;    //輸出命令
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                  int ocnt = -1;
+                  int index = -1;
                   string newCmd;
-                  newCmd = OffLineIO.GetCmd(io.slotLocate, "CHANNEL_SELECTED", ref ocnt);
-                  if (newCmd == string.Empty || ocnt < 0)
+                  newCmd = OffLineIO.GetCmd(io.slotLocate, "CHANNEL_SELECTED", ref index);
+                  if (newCmd == string.Empty || index < 0)
                     ret = (Int16)E_ProtocolError.Err_OffLine;
                   else
                   {
@@ -654,10 +654,10 @@ namespace LANNOTRA
                         p.cmd = strSend;    //輸出命令
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                          int ocnt = -1;
+                          int index = -1;
                           string keyWord = strSend.Substring(3);
-                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "CHANNEL_SELECTED", keyWord);
-                          if (ocnt < 0)
+                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "CHANNEL_SELECTED", keyWord);
+                          if (index < 0)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
                           else
                             ret = (Int16)E_ProtocolError.Err_NoError;
@@ -750,10 +750,10 @@ namespace LANNOTRA
                     p.cmd = strSend;    //輸出命令
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                      int ocnt = -1;
+                      int index = -1;
                       string newCmd;
-                      newCmd = OffLineIO.GetCmd(io.slotLocate, "HALF_BRIGDE", ref ocnt);
-                      if (newCmd == string.Empty || ocnt < 0)
+                      newCmd = OffLineIO.GetCmd(io.slotLocate, "HALF_BRIGDE", ref index);
+                      if (newCmd == string.Empty || index < 0)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
                       else
                       {
@@ -779,13 +779,13 @@ namespace LANNOTRA
                             BridgeVal = Convert.ToInt16(sRes.Substring(3, 2), 16);
                             if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                             {
-                              int ocnt = -1;
+                              int index = -1;
                               string newCmd;
-                              newCmd = OffLineIO.GetCmd(io.slotLocate, "HALF_BRIGDE", ref ocnt);
+                              newCmd = OffLineIO.GetCmd(io.slotLocate, "HALF_BRIGDE", ref index);
                               string keyWord = sRes.Substring(3);
                               newCmd = "7EHB" + keyWord + "21F";
                               string output;
-                              output = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ocnt, "HALF_BRIGDE", newCmd);
+                              output = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "HALF_BRIGDE", newCmd);
                             }
                             ret = (Int16)E_ProtocolError.Err_NoError;
                         }
@@ -827,10 +827,10 @@ namespace LANNOTRA
                         p.cmd = strSend;    //輸出命令
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                          int ocnt = -1;
+                          int index = -1;
                           string keyWord = strSend.Substring(3);
-                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "HALF_BRIGDE", keyWord);
-                          if (ocnt < 0)
+                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "HALF_BRIGDE", keyWord);
+                          if (index < 0)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
                           else
                             ret = (Int16)E_ProtocolError.Err_NoError;
@@ -899,10 +899,10 @@ namespace LANNOTRA
                     p.cmd = strSend;    //輸出命令
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                      int ocnt = -1;
+                      int index = -1;
                       string keyWord = strSend.Substring(3);
-                      sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "EXCITATION_AO", keyWord);
-                      if (ocnt < 0)
+                      sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "EXCITATION_AO", keyWord);
+                      if (index < 0)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
                       else
                         ret = (Int16)E_ProtocolError.Err_NoError;
