@@ -101,18 +101,18 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 4;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 4;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 12;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 12;
                         }
 
-                        code = ModFun.modReadRegisters(io, ref p, baseAdr, modbusCmd, 1, values);
+                        code = ModFun.modReadRegisters(io, ref p, fnCode, modbusAddr, 1, values);
 
                         if (code == IOServer.NoError)
                         {
@@ -199,20 +199,20 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 16;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 16;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 12;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 12;
                         }
 
                         values[0] = (ushort)overwrite;
 
-                        code = ModFun.modWriteRegisters(io, ref p, modbusCmd, 1, values);
+                        code = ModFun.modWriteRegisters(io, ref p, modbusAddr, 1, values);
 
                         if (code == IOServer.NoError)
                         {
@@ -328,18 +328,18 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 4;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 4;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 13;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 13;
                         }
 
-                        code = ModFun.modReadRegisters(io, ref p, baseAdr, modbusCmd, 3, values);
+                        code = ModFun.modReadRegisters(io, ref p, fnCode, modbusAddr, 3, values);
 
                         if (code == IOServer.NoError)
                         {
@@ -430,22 +430,22 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 16;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 16;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 13;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 13;
                         }
 
                         values[0] = (ushort)hour;
                         values[1] = (ushort)minute;
                         values[2] = (ushort)second;
 
-                        code = ModFun.modWriteRegisters(io, ref p, modbusCmd, 3, values);
+                        code = ModFun.modWriteRegisters(io, ref p, modbusAddr, 3, values);
 
                         if (code == IOServer.NoError)
                         {
@@ -570,18 +570,18 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 4;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 4;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 16;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 16;
                         }
 
-                        code = ModFun.modReadRegisters(io, ref p, baseAdr, modbusCmd, 6, values);
+                        code = ModFun.modReadRegisters(io, ref p, fnCode, modbusAddr, 6, values);
 
                         if (code == IOServer.NoError)
                         {
@@ -679,15 +679,15 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 16;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 16;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 16;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 16;
                         }
 
                         values[0] = (ushort)year;
@@ -697,7 +697,7 @@ namespace LANNOTRA
                         values[4] = (ushort)minute;
                         values[5] = (ushort)second;
 
-                        code = ModFun.modWriteRegisters(io, ref p, modbusCmd, 6, values);
+                        code = ModFun.modWriteRegisters(io, ref p, modbusAddr, 6, values);
 
                         if (code == IOServer.NoError)
                         {
@@ -822,18 +822,18 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 4;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 4;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 22;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 22;
                         }
 
-                        code = ModFun.modReadRegisters(io, ref p, baseAdr, modbusCmd, 6, values);
+                        code = ModFun.modReadRegisters(io, ref p, fnCode, modbusAddr, 6, values);
 
                         if (code == IOServer.NoError)
                         {
@@ -931,15 +931,15 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 16;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 16;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 22;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 22;
                         }
 
                         values[0] = (ushort)year;
@@ -949,7 +949,7 @@ namespace LANNOTRA
                         values[4] = (ushort)minute;
                         values[5] = (ushort)second;
 
-                        code = ModFun.modWriteRegisters(io, ref p, modbusCmd, 6, values);
+                        code = ModFun.modWriteRegisters(io, ref p, modbusAddr, 6, values);
 
                         if (code == IOServer.NoError)
                         {
@@ -1096,18 +1096,18 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 4;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 4;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 0;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 0;
                         }
 
-                        code = ModFun.modReadRegisters(io, ref p, baseAdr, modbusCmd, 6, values);
+                        code = ModFun.modReadRegisters(io, ref p, fnCode, modbusAddr, 6, values);
 
                         if (code == IOServer.NoError)
                         {
@@ -1208,15 +1208,15 @@ namespace LANNOTRA
                 case (short)IOServer.Protocol.Modbus_RTU:
                 case (short)IOServer.Protocol.Modbus_HA:
                     {
-                        ushort modbusCmd = 0;
-                        ushort baseAdr = 16;
+                        ushort modbusAddr = 0;
+                        ushort fnCode = 16;
                         ushort[] values = new ushort[6];
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref baseAdr, ref modbusCmd))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, DCON.FourSeries, 1, ref fnCode, ref modbusAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            modbusCmd = (ushort)CmdAddress.ModbusCmdHead4 + 0;
+                            modbusAddr = (ushort)CmdAddress.ModbusCmdHead4 + 0;
                         }
 
                         values[0] = (ushort)(year + 2000);
@@ -1226,7 +1226,7 @@ namespace LANNOTRA
                         values[4] = (ushort)minute;
                         values[5] = (ushort)second;
 
-                        code = ModFun.modWriteRegisters(io, ref p, modbusCmd, 6, values);
+                        code = ModFun.modWriteRegisters(io, ref p, modbusAddr, 6, values);
 
                         if (code == IOServer.NoError)
                         {

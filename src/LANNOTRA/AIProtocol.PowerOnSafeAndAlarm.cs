@@ -564,34 +564,34 @@ namespace LANNOTRA
                 case (short)PROTOCOL.ASCII:
                 case (short)PROTOCOL.DSC:
                     {
-                        UInt16 irqIndex = 0, fCode = 0;
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref irqIndex))
+                        UInt16 iAddr = 0, fCode = 0;
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (chIndex == -1) //單一 channel 
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    irqIndex = 224;
+                                    iAddr = 224;
                                 }
                                 else
                                 {
-                                    irqIndex = 225;
+                                    iAddr = 225;
                                 }
                             }
                             else //多 channel
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    irqIndex = (UInt16)(232 + chIndex);
+                                    iAddr = (UInt16)(232 + chIndex);
                                 }
                                 else
                                 {
-                                    irqIndex = (UInt16)(224 + chIndex);
+                                    iAddr = (UInt16)(224 + chIndex);
                                 }
                             }
                         }
-                        cmdRet = ModFun.modWriteInt(io, ref p, irqIndex, (short)limit);
+                        cmdRet = ModFun.modWriteInt(io, ref p, iAddr, (short)limit);
                     }
                     break;
                 /// Error protocol
@@ -711,34 +711,34 @@ namespace LANNOTRA
                 case (short)PROTOCOL.ASCII:
                 case (short)PROTOCOL.DSC:
                     {
-                        UInt16 irqIndex = 0, fCode = 0;
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref irqIndex))
+                        UInt16 iAddr = 0, fCode = 0;
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (chIndex == -1) //單一 channel 
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    irqIndex = 224;
+                                    iAddr = 224;
                                 }
                                 else
                                 {
-                                    irqIndex = 225;
+                                    iAddr = 225;
                                 }
                             }
                             else //多 channel
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    irqIndex = (UInt16)(232 + chIndex);
+                                    iAddr = (UInt16)(232 + chIndex);
                                 }
                                 else
                                 {
-                                    irqIndex = (UInt16)(224 + chIndex);
+                                    iAddr = (UInt16)(224 + chIndex);
                                 }
                             }
                         }
-                        cmdRet = ModFun.modWriteInt(io, ref p, irqIndex, (short)limit);
+                        cmdRet = ModFun.modWriteInt(io, ref p, iAddr, (short)limit);
                     }
                     break;
                 /// Error protocol

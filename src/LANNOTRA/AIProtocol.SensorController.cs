@@ -53,10 +53,10 @@ namespace LANNOTRA
             {
                 ushort[] data = new ushort[4];
 
-                ushort getSlave = (ushort)4;
+                ushort fnCode = (ushort)4;
                 ushort getAddress = (ushort)(port * 80 + sensorIndex * 4 + 1072);
 
-                r = ModFun.modReadRegisters(io, ref p, getSlave, getAddress, 4, data);
+                r = ModFun.modReadRegisters(io, ref p, fnCode, getAddress, 4, data);
                 if (r == 0)
                 {
                     serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", data[3], data[2], data[1], data[0]);
@@ -183,12 +183,12 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort setSlave = (ushort)6;
+                    ushort fnCode = (ushort)6;
                     ushort setAddress = (ushort)0;
 
                     string comment = string.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         r = (short)ERROR.Cmd_protocol_not_supported;
@@ -289,17 +289,17 @@ namespace LANNOTRA
             {
                 p.cmdType = (short)10;
                 p.cmdName = "SC_RELAY_PROTECT_TIME";
-                ushort getSlave = (ushort)0;
-                ushort getAddress = (ushort)3;
+                ushort getAddress = (ushort)0;
+                ushort fnCode = (ushort)3;
 
                 string comment = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
                 ushort rec2nd = (ushort)0;
-                r = ModFun.modReadInt(io, ref p, getAddress, getSlave, ref rec2nd);
+                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref rec2nd);
 
                 if (r == 0)
                 {
@@ -389,18 +389,18 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort setSlave = (ushort)6;
+                    ushort fnCode = (ushort)6;
                     ushort setAddress = (ushort)0;
 
                     string comment = string.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         if (HiLo == 0)
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 E0 {2:X2} {3:X2}", io.netAddress, setSlave, (ushort)limit / 256, (ushort)limit % 256);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 E0 {2:X2} {3:X2}", io.netAddress, fnCode, (ushort)limit / 256, (ushort)limit % 256);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 E1 {2:X2} {3:X2}", io.netAddress, setSlave, (ushort)limit / 256, (ushort)limit % 256);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 E1 {2:X2} {3:X2}", io.netAddress, fnCode, (ushort)limit / 256, (ushort)limit % 256);
 
                         byte[] byte_Data2 = Protocol.ModbusStrToByte(p.cmd);
                         byte[] Rxbuf2 = new byte[1024];
@@ -533,17 +533,17 @@ namespace LANNOTRA
             {
                 p.cmdType = (short)10;
                 p.cmdName = "SC_TEMPERATURE_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
-                ushort getSlave = (ushort)0;
-                ushort getAddress = (ushort)3;
+                ushort getAddress = (ushort)0;
+                ushort fnCode = (ushort)3;
 
                 string comment = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
                 ushort rec2nd = (ushort)0;
-                r = ModFun.modReadInt(io, ref p, getAddress, getSlave, ref rec2nd);
+                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref rec2nd);
 
                 if (r == 0)
                 {
@@ -620,12 +620,12 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort setSlave = (ushort)6;
+                    ushort fnCode = (ushort)6;
                     ushort setAddress = (ushort)0;
 
                     string comment = string.Empty;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         r = (short)ERROR.Cmd_protocol_not_supported;
@@ -729,17 +729,17 @@ namespace LANNOTRA
                 p.cmdType = (short)10;
                 p.cmdName = "SC_TEMPERATURE_ALARM_RANGE";
 
-                ushort getSlave = (ushort)0;
-                ushort getAddress = (ushort)3;
+                ushort getAddress = (ushort)0;
+                ushort fnCode = (ushort)3;
 
                 string comment = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
                 ushort rec2nd = (ushort)0;
-                r = ModFun.modReadInt(io, ref p, getAddress, getSlave, ref rec2nd);
+                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref rec2nd);
 
                 if (r == 0)
                 {
@@ -826,17 +826,17 @@ namespace LANNOTRA
                     p.cmdType = (short)10;
                     p.cmdName = "ENABLE_THERMOCOUPLE_OPEN_DETECTION";
 
-                    ushort getSlave = (ushort)1;
+                    ushort fnCode = (ushort)1;
                     ushort getAddress = (ushort)275;
                     string comment = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getSlave, ref getAddress))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     }
 
                     byte[] rec2nd = new byte[1];
 
-                    r = ModFun.modReadCoils(io, ref p, getSlave, getAddress, 1, 1, rec2nd);
+                    r = ModFun.modReadCoils(io, ref p, fnCode, getAddress, 1, 1, rec2nd);
 
                     if (r == 0)
                     {
@@ -911,14 +911,14 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort setSlave = (ushort)5;
+                    ushort fnCode = (ushort)5;
                     ushort setAddress = (ushort)275;
 
                     string comment = string.Empty;
 
                     ushort[] stData = new ushort[14];
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     }
@@ -998,20 +998,20 @@ namespace LANNOTRA
                     break;
                 case 1:
                 case 3:             // MODBUS
-                    ushort getSlave = (ushort)0;
-                    ushort getAddress = (ushort)4;
+                    ushort getAddress = (ushort)0;
+                    ushort fnCode = (ushort)4;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         #region
-                        getSlave = (ushort)874;     // logging start or stop
+                        getAddress = (ushort)874;     // logging start or stop
                         #endregion
                     }
 
                     ushort[] recStatus = new ushort[6];
 
-                    r = ModFun.modReadRegisters(io, ref p, getAddress, getSlave, 1, recStatus);
+                    r = ModFun.modReadRegisters(io, ref p, fnCode, getAddress, 1, recStatus);
                     if (r == 0)
                     {
                         status = (short)recStatus[0];
@@ -1115,21 +1115,21 @@ namespace LANNOTRA
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
                     #region
-                    ushort getSlave4 = (ushort)0;
-                    ushort getAddress4 = (ushort)4;
+                    ushort getAddress = (ushort)0;
+                    ushort fnCode = (ushort)4;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress4, ref getSlave4))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        getSlave4 = (ushort)875;
+                        getAddress = (ushort)875;
                     }
-                    ushort[] recStatus4 = new ushort[6];
+                    ushort[] recStatus = new ushort[6];
 
-                    r = ModFun.modReadRegisters(io, ref p, getAddress4, getSlave4, 1, recStatus4);
+                    r = ModFun.modReadRegisters(io, ref p, fnCode, getAddress, 1, recStatus);
 
                     if (r == 0)
                     {
-                        mode = (short)recStatus4[0];
+                        mode = (short)recStatus[0];
                     }
                     #endregion
                     break;
@@ -1203,21 +1203,21 @@ namespace LANNOTRA
                     break;
                 case 1:
                 case 3:             // MODBUS
-                    ushort setSlave = (ushort)0;
-                    ushort setAddress = (ushort)16;
+                    ushort setAddress = (ushort)0;
+                    ushort fnCode = (ushort)16;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setAddress, ref setSlave))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         #region
-                        setSlave = (ushort)875;
+                        setAddress = (ushort)875;
                         #endregion
                     }
 
                     ushort[] setValue = new ushort[6];
                     setValue[0] = (ushort)mode;
 
-                    r = ModFun.modWriteRegisters(io, ref p, setSlave, 1, setValue);
+                    r = ModFun.modWriteRegisters(io, ref p, setAddress, 1, setValue);
                     if (r == 0)
                     {
                         r = 0;

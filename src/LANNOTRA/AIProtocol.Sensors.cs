@@ -57,16 +57,16 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.INPUT_READ;
+                    UInt16 fnCode = (ushort)ModbusFunCode.INPUT_READ;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr = (ushort)494;
                     }
 
                     UInt16 temp = 0;
-                    ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                    ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
                     if (ec == IOAPIcs.S_OK)
                     {
                         light = (Int16)temp;
@@ -133,9 +133,9 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.HOLDING_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
 
@@ -146,7 +146,7 @@ namespace LANNOTRA
                    }
 
                    UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io,ref p,port,addr, ref temp);
+                   ec = ModFun.modReadInt(io,ref p,fnCode,addr, ref temp);
                    if (ec == IOAPIcs.S_OK)
                    {
                        offset = (Int16)temp/100.00d;
@@ -213,9 +213,9 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         if (io.module.ID == "CL212")
@@ -224,7 +224,7 @@ namespace LANNOTRA
                             addr = (ushort)449;
                     }
 
-                    port = (ushort)ModbusFunCode.HOLDING_WRITE;
+                    fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;
                     ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
                     {
@@ -292,9 +292,9 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.HOLDING_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");                    
                        if (io.module.ID == "CL212")
@@ -305,9 +305,9 @@ namespace LANNOTRA
                            addr = (ushort)450;                     
                    }
 
-                   port = (ushort)ModbusFunCode.HOLDING_READ;
+                   fnCode = (ushort)ModbusFunCode.HOLDING_READ;
                    UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
                    if (ec == IOAPIcs.S_OK)
                    {
                        offset = (Int16)temp / 100.00d;
@@ -374,9 +374,9 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                        
@@ -462,16 +462,16 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.INPUT_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.INPUT_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr = (ushort)449;
                     }
 
                    UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
                    if (ec == IOAPIcs.S_OK)
                    {
                        offset = (Int16)temp / 100.00d;
@@ -538,9 +538,9 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         
@@ -617,9 +617,9 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.INPUT_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.INPUT_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
 
@@ -627,7 +627,7 @@ namespace LANNOTRA
                    }
 
                    UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
                    if (ec == IOAPIcs.S_OK)
                    {
                        offset = (Int16)temp / 100.00d;
@@ -694,8 +694,8 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;                    
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;                    
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr = (ushort)448;
@@ -765,9 +765,9 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.INPUT_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.INPUT_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
 
@@ -775,7 +775,7 @@ namespace LANNOTRA
                    }
 
                    UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
                    if (ec == IOAPIcs.S_OK)
                    {
                        offset = (Int16)temp / 100.00d;
@@ -842,8 +842,8 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;                    
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;                    
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr = (ushort)448;
@@ -905,10 +905,10 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port + 80);
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port + 80);
                UInt16 temp = 0;
-               ec = ModFun.modReadInt(io, ref p, port1, addr1, ref temp);
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
                if (ec == IOAPIcs.S_OK)
                {
                    sensorCnt = temp;
@@ -955,9 +955,9 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 addr1 = 0;
+               UInt16 addr = 0;
 
-               ec = ModFun.modWriteSingleCoil(io, ref p, addr1, true);
+               ec = ModFun.modWriteSingleCoil(io, ref p, addr, true);
            }
            return ec;
 
@@ -1000,9 +1000,9 @@ namespace LANNOTRA
            else
            {
                UInt16[] temp = new UInt16[4];
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port * 80 + sensorIndex * 4 + 160);
-               ec = ModFun.modReadRegisters(io, ref p, port1, addr1, 4, temp);
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port * 80 + sensorIndex * 4 + 160);
+               ec = ModFun.modReadRegisters(io, ref p, fnCode, addr, 4, temp);
                if (ec == IOAPIcs.S_OK)
                {
                    serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", temp[3], temp[2], temp[1], temp[0]);
@@ -1049,11 +1049,11 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port * 20 + sensorIndex);
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port * 20 + sensorIndex);
                UInt16 temp = 0;
 
-               ec = ModFun.modReadInt(io, ref p, port1, addr1, ref temp);
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
                if (ec == IOAPIcs.S_OK)
                {
                    ai = (Int16)temp / 100.00f;
@@ -1100,10 +1100,10 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port + 96);
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port + 96);
                UInt16 temp = 0;
-               ec = ModFun.modReadInt(io, ref p, port1, addr1, ref temp);
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
                if (ec == IOAPIcs.S_OK)
                {
                    cnt = temp;
@@ -1151,9 +1151,9 @@ namespace LANNOTRA
            else
            {
                UInt16[] temp = new UInt16[4];
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port * 80 + sensorIndex * 4 + 752);
-               ec = ModFun.modReadRegisters(io, ref p, port1, addr1, 4, temp);
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port * 80 + sensorIndex * 4 + 752);
+               ec = ModFun.modReadRegisters(io, ref p, fnCode, addr, 4, temp);
                if (ec == IOAPIcs.S_OK)
                {
                    serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", temp[3], temp[2], temp[1], temp[0]);
@@ -1198,9 +1198,9 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 addr1 = (UInt16)(512 + port * 20 + tempIndex);
+               UInt16 addr = (UInt16)(512 + port * 20 + tempIndex);
 
-               ec = ModFun.modWriteInt(io, ref p, addr1, (Int16)sensorIndex);
+               ec = ModFun.modWriteInt(io, ref p, addr, (Int16)sensorIndex);
            }
 
             return ec;
@@ -1243,10 +1243,10 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port + 112);
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port + 112);
                UInt16 temp = 0;
-               ec = ModFun.modReadInt(io, ref p, port1, addr1, ref temp);
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
                if (ec == IOAPIcs.S_OK)
                {
                    cnt = temp;
