@@ -618,12 +618,12 @@ namespace LANNOTRA
             short ret = -1;
             short dataLen = 0;
             short responseTime = 0;
-            byte[] bytemp = new byte[wordCnt * 2];
-            string uint16 = string.Empty;
-            Buffer.BlockCopy(IntArr, 0, bytemp, 0, wordCnt * 2);
+            byte[] regBytes = new byte[wordCnt * 2];
+            string regsHex = string.Empty;
+            Buffer.BlockCopy(IntArr, 0, regBytes, 0, wordCnt * 2);
             for (int i = 0; i < wordCnt * 2; i++)
-                uint16 += string.Format(" {0:X2}", bytemp[i ^ 1]);
-            p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2}{7}", io.netAddress, funCode, refAddr / 256, refAddr % 256, wordCnt / 256, wordCnt % 256, wordCnt * 2, uint16);
+                regsHex += string.Format(" {0:X2}", regBytes[i ^ 1]);
+            p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2}{7}", io.netAddress, funCode, refAddr / 256, refAddr % 256, wordCnt / 256, wordCnt % 256, wordCnt * 2, regsHex);
 
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];

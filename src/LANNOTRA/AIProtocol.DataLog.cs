@@ -166,11 +166,11 @@ namespace LANNOTRA
                             if (!io.module.remote8K)
                             {
                                 int index = -1;
-                                string campo = cmd.Substring(3);
+                                string cmdBody = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_OVERWRITE";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, cmdBody);
 
                                 if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;
@@ -397,11 +397,11 @@ namespace LANNOTRA
                             if (!io.module.remote8K)
                             {
                                 int index = -1;
-                                string campo = cmd.Substring(3);
+                                string cmdBody = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_SAMPLE_PERIOD";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, cmdBody);
 
                                 if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;
@@ -646,11 +646,11 @@ namespace LANNOTRA
                             if (!io.module.remote8K)
                             {
                                 int index = -1;
-                                string campo = cmd.Substring(3);
+                                string cmdBody = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_START_TIME";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, cmdBody);
 
                                 if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;
@@ -898,11 +898,11 @@ namespace LANNOTRA
                             if (!io.module.remote8K)
                             {
                                 int index = -1;
-                                string campo = cmd.Substring(3);
+                                string cmdBody = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_END_TIME";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, cmdBody);
 
                                 if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;
@@ -1175,11 +1175,11 @@ namespace LANNOTRA
                             if (!io.module.remote8K)
                             {
                                 int index = -1;
-                                string campo = cmd.Substring(3);
+                                string cmdBody = cmd.Substring(3);
                                 string itemName = string.Empty;
 
                                 itemName = "LOG_RTC";
-                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, campo);
+                                result = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(cmd[0])), itemName, cmdBody);
 
                                 if (index < IOServer.NoError) code = IOServer.ItemNotFound;
                                 else code = IOServer.NoError;

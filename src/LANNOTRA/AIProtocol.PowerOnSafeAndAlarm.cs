@@ -91,8 +91,8 @@ namespace LANNOTRA
                         else
                         {
                             Int16 chCount = io.module.doCh;
-                            byte[] vB = new byte[1] { (byte)SA };
-                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, chCount, 1, vB);
+                            byte[] coils = new byte[1] { (byte)SA };
+                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, chCount, 1, coils);
                         }
 
                         if (cmdRet != (Int16)SET_ERROR.NO_SET_ERROR)
@@ -130,8 +130,8 @@ namespace LANNOTRA
                         else
                         {
                             Int16 chCount = io.module.doCh;
-                            byte[] vB = new byte[1] { (byte)PO };
-                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, chCount, 1, vB);
+                            byte[] coils = new byte[1] { (byte)PO };
+                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, chCount, 1, coils);
                         }
                     }
                     break;
@@ -168,9 +168,9 @@ namespace LANNOTRA
                         cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                     else
                     {
-                        string addr = Convert.ToChar(Convert.ToByte(cmd.Substring(cmd.Length - 3, 2), 16)).ToString();
+                        string replyHead = Convert.ToChar(Convert.ToByte(cmd.Substring(cmd.Length - 3, 2), 16)).ToString();
                         string rest = cmd.Substring(3, 4);
-                        respStr = String.Format("{0}{1:X2}{2}", addr, io.netAddress, rest);
+                        respStr = String.Format("{0}{1:X2}{2}", replyHead, io.netAddress, rest);
                         cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                     }
                 }
@@ -241,12 +241,12 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        byte[] vB = new byte[1];
+                        byte[] coils = new byte[1];
                         Int16 chCount = io.module.doCh;
-                        cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, vB);
+                        cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, coils);
                         if (cmdRet == 0)
                         {
-                            SA = vB[0];
+                            SA = coils[0];
                             cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                         }
                     }
@@ -287,12 +287,12 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    byte[] vB = new byte[1];
+                    byte[] coils = new byte[1];
                     Int16 chCount = io.module.doCh;
-                    cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, vB);
+                    cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, coils);
                     if (cmdRet == 0)
                     {
-                        PO = vB[0];
+                        PO = coils[0];
                         cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                     }
                 }
@@ -305,8 +305,8 @@ namespace LANNOTRA
             Int16 pSize = 0;
             Int16 rrt = 0;
             Int16 cmdRet = 0;
-            Int16 signifant = 0;
-            String respStr = String.Empty;
+            Int16 decimals = 0;
+            String limitStr = String.Empty;
 
             p = new CmdDebug("");
             p.cmdType = (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT;
@@ -323,97 +323,97 @@ namespace LANNOTRA
                 else
                     val = -1.0f * limit;
                 if (val >= 0.0f && val < 10.0)
-                    signifant = 4;
+                    decimals = 4;
                 else if (val >= 10.0 && val < 100.0)
-                    signifant = 3;
+                    decimals = 3;
                 else if (val >= 100.0 && val < 1000.0)
-                    signifant = 2;
+                    decimals = 2;
                 else if (val >= 1000.0 && val < 10000.0)
-                    signifant = 1;
+                    decimals = 1;
                 else if (val >= 10000.0 && val < 20000.0)
-                    signifant = 0;
+                    decimals = 0;
             }
             else
             {
                 switch (rangeCode)
                 {
                     case (Int16)rIndex._0_10V_:
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._0_20mA_: // 0～20mA
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._4_20mA_: // 4～20mA
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._Pt100α385: // Pt100 α=0.00385
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._Pt100α392: // Pt100 α=0.00392
-                        signifant = 4;
+                        decimals = 4;
                         break;
                     case (Int16)rIndex._Pt1000α385: // Pt1000 α=0.00385
-                        signifant = 4;
+                        decimals = 4;
                         break;
                     case (Int16)rIndex._BaloniNi1000: // BALONI NI 1000 
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._YSI_400:
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._Cu100α385: // Cu100 α=0.00385
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._Cu100α392: // Cu100 α=0.00392
-                        signifant = 4;
+                        decimals = 4;
                         break;
                     case (Int16)rIndex._Cu1000a385: // Cu1000 α=0.00385
-                        signifant = 4;
+                        decimals = 4;
                         break;
                     case (Int16)rIndex._test_1mv_:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._test_2_5_v_:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._test_13_3_v_:
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._J_Type_:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._K_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._T_Type_:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._E_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._R_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._S_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._B_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._N_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._C_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._L_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case 24:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case 26:
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case 32:
                     case 33:
@@ -450,7 +450,7 @@ namespace LANNOTRA
                     case 117:
                     case 118:
                     case 119:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                 }
             }
@@ -464,31 +464,31 @@ namespace LANNOTRA
                         String rec = String.Empty;
                         if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
                         {
-                            switch (signifant)
+                            switch (decimals)
                             {
                                 case 1:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format(Var.provider, "+{0:0000.0}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:0000.0}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "-{0:0000.0}", Math.Abs(limit));
+                                        limitStr = String.Format(Var.provider, "-{0:0000.0}", Math.Abs(limit));
                                     break;
                                 case 2:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format(Var.provider, "+{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:000.00}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "-{0:000.00}", Math.Abs(limit));
+                                        limitStr = String.Format(Var.provider, "-{0:000.00}", Math.Abs(limit));
                                     break;
                                 case 3:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format(Var.provider, "+{0:00.000}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:00.000}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "-{0:00.000}", Math.Abs(limit));
+                                        limitStr = String.Format(Var.provider, "-{0:00.000}", Math.Abs(limit));
                                     break;
                                 case 4:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format(Var.provider, "+{0:0.0000}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:0.0000}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "-{0:0.0000}", Math.Abs(limit));
+                                        limitStr = String.Format(Var.provider, "-{0:0.0000}", Math.Abs(limit));
                                     break;
                                 default:
                                     return (Int16)SET_ERROR.SET_WRONG_DATA;
@@ -497,22 +497,22 @@ namespace LANNOTRA
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    cmd = String.Format("@{0:X2}LO{1}", io.netAddress, respStr);
+                                    cmd = String.Format("@{0:X2}LO{1}", io.netAddress, limitStr);
                                 }
                                 else // HiAlarm
                                 {
-                                    cmd = String.Format("@{0:X2}HI{1}", io.netAddress, respStr);
+                                    cmd = String.Format("@{0:X2}HI{1}", io.netAddress, limitStr);
                                 }
                             }
                             else
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    cmd = String.Format("@{0:X2}LO{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                    cmd = String.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                 }
                                 else // HiAlarm
                                 {
-                                    cmd = String.Format("@{0:X2}HI{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                    cmd = String.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                 }
                             }
                         }
@@ -605,7 +605,7 @@ namespace LANNOTRA
         public static Int16 SetDL30xAlarmLimit(CIO io, ref CmdDebug p, Int16 chIndex, Int16 HiLo, float limit)
         {
             Int16 pSize = 0, rrt = 0, cmdRet = 0;
-            String respStr = String.Empty;
+            String limitStr = String.Empty;
 
             p.cmdType = (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT;
             p.cmdName = "DL30X_AI_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
@@ -623,44 +623,44 @@ namespace LANNOTRA
                             {
                                 if (chIndex == 0 || chIndex == 1)
                                 {
-                                    respStr = String.Format(Var.provider, "+{0:00000.}", limit);
+                                    limitStr = String.Format(Var.provider, "+{0:00000.}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                 }
                                 else
                                 {
                                     if (limit >= 0)
-                                        respStr = String.Format(Var.provider, "+{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:000.00}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "{0:000.00}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                 }
                             }
                             else if (io.module.ID.IndexOf("DL301") >= 0 || io.module.ID.IndexOf("DL302") >= 0)
                             {
                                 if (chIndex == 0)
                                 {
-                                    respStr = String.Format(Var.provider, "+{0:00000.}", limit);
+                                    limitStr = String.Format(Var.provider, "+{0:00000.}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                 }
                                 else
                                 {
                                     if (limit >= 0)
-                                        respStr = String.Format(Var.provider, "+{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:000.00}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "{0:000.00}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
                                 }
                             }
                         }
@@ -989,13 +989,13 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            byte[] vB = new byte[1];
+                            byte[] coils = new byte[1];
                             if (alarmType == "L")
-                                vB[0] = 0x03;
+                                coils[0] = 0x03;
                             else
-                                vB[0] = 0x01;
+                                coils[0] = 0x01;
 
-                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, 0x02, 1, vB);
+                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, 0x02, 1, coils);
                             if (cmdRet == 0)
                             {
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;

@@ -132,7 +132,7 @@ namespace LANNOTRA
             short r = (short)0;
             short checksum = (short)0;
             string tranCode = string.Empty;
-            float dataFormat;
+            float scaled;
 
             string cmd = string.Empty, rec = string.Empty;
 
@@ -153,12 +153,12 @@ namespace LANNOTRA
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
                         int index = -1;
-                        string Ch_510Cmd = cmd.Substring(3);
+                        string cmdBody = cmd.Substring(3);
                         string modeName = string.Empty;
 
                         modeName = "SET_RELAY_DELAY_PROTECT";
                         rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
-                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
+                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, cmdBody);
                         if (index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
@@ -243,12 +243,12 @@ namespace LANNOTRA
                         r = (short)ERROR.Cmd_address_offline;
                     else
                     {
-                        string ch_515Cmd = string.Empty;
-                        ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                        string replyHead = string.Empty;
+                        replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                         string setpoint = string.Empty;
 
                         setpoint = tranCode.Substring(4, 2);
-                        rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, setpoint);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, setpoint);
 
                         r = 0;
                     }
@@ -271,13 +271,13 @@ namespace LANNOTRA
                         {
                             // 轉換
                             int index = -1;
-                            string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
+                            string modeName = string.Empty, template = string.Empty, tranCode = string.Empty;
 
-                            cmd1 = "SET_RELAY_DELAY_PROTECT";
-                            template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
+                            modeName = "SET_RELAY_DELAY_PROTECT";
+                            template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                             string setpoint = rec.Substring(3);
                             template = "40PT" + setpoint + "21F";
-                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
+                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                         }
                         r = 0;
                     }
@@ -298,12 +298,12 @@ namespace LANNOTRA
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
-                ushort rec2nd = (ushort)0;
-                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref rec2nd);
+                ushort regValue = (ushort)0;
+                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref regValue);
 
                 if (r == 0)
                 {
-                    time = (short)rec2nd;
+                    time = (short)regValue;
                     r = 0;
                 }
             }
@@ -325,7 +325,7 @@ namespace LANNOTRA
             short r = (short)0;
             short checksum = (short)0;
             string tranCode = string.Empty;
-            float dataFormat;
+            float scaled;
 
             string cmd = string.Empty, rec = string.Empty;
 
@@ -355,7 +355,7 @@ namespace LANNOTRA
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
                         int index = -1;
-                        string Ch_510Cmd = cmd.Substring(3);
+                        string cmdBody = cmd.Substring(3);
                         string modeName = string.Empty;
 
                         if (HiLo == 0)
@@ -364,7 +364,7 @@ namespace LANNOTRA
                             modeName = "SET_HIGH_ALARM_LIMIT";
 
                         rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
-                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
+                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, cmdBody);
                         if (index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
@@ -402,25 +402,25 @@ namespace LANNOTRA
                         else
                             p.cmd = string.Format("{0:X2} {1:X2} 00 E1 {2:X2} {3:X2}", io.netAddress, fnCode, (ushort)limit / 256, (ushort)limit % 256);
 
-                        byte[] byte_Data2 = Protocol.ModbusStrToByte(p.cmd);
-                        byte[] Rxbuf2 = new byte[1024];
-                        r = IOAPI.doModbusCmd(io, p, (short)byte_Data2.Length, byte_Data2, ref recLen, Rxbuf2, ref responseTime);
+                        byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] byteRsp = new byte[1024];
+                        r = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
                         if (r == 0)
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(Rxbuf2, recLen);
+                            p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                             r = 0;
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(Rxbuf2, recLen);
+                            p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                         }
                     }
                     else
                     {
-                        dataFormat = limit * 10;
-                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)dataFormat);
+                        scaled = limit * 10;
+                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)scaled);
                     }
 
                     break;
@@ -476,12 +476,12 @@ namespace LANNOTRA
                         r = (short)ERROR.Cmd_address_offline;
                     else
                     {
-                        string ch_515Cmd = string.Empty;
-                        ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                        string replyHead = string.Empty;
+                        replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                         string setpoint = string.Empty;
 
                         setpoint = tranCode.Substring(4, 7);
-                        rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, setpoint);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, setpoint);
 
                         r = 0;
                     }
@@ -504,23 +504,23 @@ namespace LANNOTRA
                         {
                             // 轉換
                             int index = -1;
-                            string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
+                            string modeName = string.Empty, template = string.Empty, tranCode = string.Empty;
 
                             if (HiLo == 0)
                             {
-                                cmd1 = "SET_LOW_ALARM_LIMIT";
-                                template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
+                                modeName = "SET_LOW_ALARM_LIMIT";
+                                template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                                 string setpoint = rec.Substring(3);
                                 template = "40LO" + setpoint + "21F";
-                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
+                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                             }
                             else
                             {
-                                cmd1 = "SET_HIGH_ALARM_LIMIT";
-                                template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
+                                modeName = "SET_HIGH_ALARM_LIMIT";
+                                template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                                 string setpoint = rec.Substring(3);
                                 template = "40HI" + setpoint + "21F";
-                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
+                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                             }
                         }
                         r = 0;
@@ -542,12 +542,12 @@ namespace LANNOTRA
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
-                ushort rec2nd = (ushort)0;
-                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref rec2nd);
+                ushort regValue = (ushort)0;
+                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref regValue);
 
                 if (r == 0)
                 {
-                    limit = (float)(short)rec2nd / 10;
+                    limit = (float)(short)regValue / 10;
                     r = 0;
                 }
             }
@@ -566,7 +566,7 @@ namespace LANNOTRA
             short r = (short)0;
             short checksum = (short)0;
             string tranCode = string.Empty;
-            float dataFormat;
+            float scaled;
 
             string cmd = string.Empty, rec = string.Empty;
 
@@ -590,12 +590,12 @@ namespace LANNOTRA
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
                         int index = -1;
-                        string Ch_510Cmd = cmd.Substring(3);
+                        string cmdBody = cmd.Substring(3);
                         string modeName = string.Empty;
 
                         modeName = "SET_ALARM_RANGE";
                         rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
-                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
+                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, cmdBody);
                         if (index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
@@ -632,8 +632,8 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        dataFormat = range * 10;
-                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)(dataFormat));
+                        scaled = range * 10;
+                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)(scaled));
                     }
 
                     break;
@@ -682,12 +682,12 @@ namespace LANNOTRA
                         r = (short)ERROR.Cmd_address_offline;
                     else
                     {
-                        string ch_515Cmd = string.Empty;
-                        ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                        string replyHead = string.Empty;
+                        replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                         string setpoint = string.Empty;
 
                         setpoint = tranCode.Substring(4, 7);
-                        rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, setpoint);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, setpoint);
 
                         r = 0;
                     }
@@ -710,13 +710,13 @@ namespace LANNOTRA
                         {
                             //轉換
                             int index = -1;
-                            string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
+                            string modeName = string.Empty, template = string.Empty, tranCode = string.Empty;
 
-                            cmd1 = "SET_ALARM_RANGE";
-                            template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
+                            modeName = "SET_ALARM_RANGE";
+                            template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                             string setpoint = rec.Substring(3);
                             template = "40DT" + setpoint + "21F";
-                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
+                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                         }
                         r = 0;
                     }
@@ -738,12 +738,12 @@ namespace LANNOTRA
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
-                ushort rec2nd = (ushort)0;
-                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref rec2nd);
+                ushort regValue = (ushort)0;
+                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref regValue);
 
                 if (r == 0)
                 {
-                    range = (float)(short)rec2nd / 10;
+                    range = (float)(short)regValue / 10;
                     r = 0;
                 }
             }
@@ -784,11 +784,11 @@ namespace LANNOTRA
                             r = (short)ERROR.Cmd_address_offline;
                         else
                         {
-                            string ch_515Cmd = string.Empty;
-                            ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                            string replyHead = string.Empty;
+                            replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                             string enCode = tranCode.Substring(4, 1);
 
-                            rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, enCode);
+                            rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, enCode);
                             r = 0;
                         }
                     }
@@ -834,13 +834,13 @@ namespace LANNOTRA
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     }
 
-                    byte[] rec2nd = new byte[1];
+                    byte[] coils = new byte[1];
 
-                    r = ModFun.modReadCoils(io, ref p, fnCode, getAddress, 1, 1, rec2nd);
+                    r = ModFun.modReadCoils(io, ref p, fnCode, getAddress, 1, 1, coils);
 
                     if (r == 0)
                     {
-                        enStatus = (short)rec2nd[0];
+                        enStatus = (short)coils[0];
                         r = 0;
                     }
                     break;
@@ -882,9 +882,9 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = -1;
-                            string Ch_510Cmd = cmd.Substring(3);
+                            string cmdBody = cmd.Substring(3);
                             rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
-                                string.Format("{0:X2}", Convert.ToByte(cmd[0])), "ENABLE_THERMOCOUPLE_OPEN_DETECTION", Ch_510Cmd);
+                                string.Format("{0:X2}", Convert.ToByte(cmd[0])), "ENABLE_THERMOCOUPLE_OPEN_DETECTION", cmdBody);
                             if (index < 0)
                                 r = (short)ERROR.Cmd_address_offline;
                             else
@@ -1068,11 +1068,11 @@ namespace LANNOTRA
                                 r = (short)ERROR.Cmd_address_offline;
                             else
                             {
-                                string ch_515Cmd = string.Empty;
-                                ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                                string replyHead = string.Empty;
+                                replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                                 string Code = tranCode.Substring(5, 1);
 
-                                rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, Code);
+                                rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, Code);
                                 r = 0;
                             }
                         }
@@ -1098,13 +1098,13 @@ namespace LANNOTRA
                                 {
                                     // 轉換
                                     int index = -1;
-                                    string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
+                                    string modeName = string.Empty, template = string.Empty, tranCode = string.Empty;
 
-                                    cmd1 = "LOG_SAMPLE_MODE";
-                                    template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref index);
+                                    modeName = "LOG_SAMPLE_MODE";
+                                    template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                                     string setpoint = rec.Substring(3);
                                     template = "40DLC" + setpoint + "21F";
-                                    tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmd1, template);
+                                    tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                                 }
                                 r = 0;
                             }
@@ -1167,12 +1167,12 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             int index = -1;
-                            string Ch_510Cmd = cmd.Substring(3);
+                            string cmdBody = cmd.Substring(3);
                             string modeName = string.Empty;
 
                             modeName = "LOG_SAMPLE_MODE";
                             rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
-                                string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
+                                string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, cmdBody);
                             if (index < 0)
                                 r = (short)ERROR.Cmd_address_offline;
                             else

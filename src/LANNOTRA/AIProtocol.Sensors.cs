@@ -65,11 +65,11 @@ namespace LANNOTRA
                         addr = (ushort)494;
                     }
 
-                    UInt16 temp = 0;
-                    ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
+                    UInt16 regValue = 0;
+                    ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                     if (ec == IOAPIcs.S_OK)
                     {
-                        light = (Int16)temp;
+                        light = (Int16)regValue;
                     }
 
                     break;
@@ -145,11 +145,11 @@ namespace LANNOTRA
                            addr = (ushort)449;
                    }
 
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io,ref p,fnCode,addr, ref temp);
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io,ref p,fnCode,addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp/100.00d;
+                       offset = (Int16)regValue/100.00d;
                    }
 
                    break;
@@ -306,11 +306,11 @@ namespace LANNOTRA
                    }
 
                    fnCode = (ushort)ModbusFunCode.HOLDING_READ;
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp / 100.00d;
+                       offset = (Int16)regValue / 100.00d;
                    }
 
                    break;
@@ -470,11 +470,11 @@ namespace LANNOTRA
                         addr = (ushort)449;
                     }
 
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp / 100.00d;
+                       offset = (Int16)regValue / 100.00d;
                    }
 
                    break;
@@ -626,11 +626,11 @@ namespace LANNOTRA
                        addr = (ushort)448;
                    }
 
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp / 100.00d;
+                       offset = (Int16)regValue / 100.00d;
                    }
 
                    break;
@@ -774,11 +774,11 @@ namespace LANNOTRA
                        addr = (ushort)448;
                    }
 
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp / 100.00d;
+                       offset = (Int16)regValue / 100.00d;
                    }
 
                    break;
@@ -907,11 +907,11 @@ namespace LANNOTRA
            {
                UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
                UInt16 addr = (UInt16)(port + 80);
-               UInt16 temp = 0;
-               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
+               UInt16 regValue = 0;
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                if (ec == IOAPIcs.S_OK)
                {
-                   sensorCnt = temp;
+                   sensorCnt = regValue;
                }
            }
 
@@ -999,13 +999,13 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16[] temp = new UInt16[4];
+               UInt16[] regs = new UInt16[4];
                UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
                UInt16 addr = (UInt16)(port * 80 + sensorIndex * 4 + 160);
-               ec = ModFun.modReadRegisters(io, ref p, fnCode, addr, 4, temp);
+               ec = ModFun.modReadRegisters(io, ref p, fnCode, addr, 4, regs);
                if (ec == IOAPIcs.S_OK)
                {
-                   serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", temp[3], temp[2], temp[1], temp[0]);
+                   serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", regs[3], regs[2], regs[1], regs[0]);
                }
            }
 
@@ -1051,12 +1051,12 @@ namespace LANNOTRA
            {
                UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
                UInt16 addr = (UInt16)(port * 20 + sensorIndex);
-               UInt16 temp = 0;
+               UInt16 regValue = 0;
 
-               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                if (ec == IOAPIcs.S_OK)
                {
-                   ai = (Int16)temp / 100.00f;
+                   ai = (Int16)regValue / 100.00f;
                }
            }
 
@@ -1102,11 +1102,11 @@ namespace LANNOTRA
            {
                UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
                UInt16 addr = (UInt16)(port + 96);
-               UInt16 temp = 0;
-               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
+               UInt16 regValue = 0;
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                if (ec == IOAPIcs.S_OK)
                {
-                   cnt = temp;
+                   cnt = regValue;
                }
               
            }
@@ -1150,13 +1150,13 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16[] temp = new UInt16[4];
+               UInt16[] regs = new UInt16[4];
                UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
                UInt16 addr = (UInt16)(port * 80 + sensorIndex * 4 + 752);
-               ec = ModFun.modReadRegisters(io, ref p, fnCode, addr, 4, temp);
+               ec = ModFun.modReadRegisters(io, ref p, fnCode, addr, 4, regs);
                if (ec == IOAPIcs.S_OK)
                {
-                   serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", temp[3], temp[2], temp[1], temp[0]);
+                   serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", regs[3], regs[2], regs[1], regs[0]);
                }
            }
            
@@ -1245,11 +1245,11 @@ namespace LANNOTRA
            {
                UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
                UInt16 addr = (UInt16)(port + 112);
-               UInt16 temp = 0;
-               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref temp);
+               UInt16 regValue = 0;
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                if (ec == IOAPIcs.S_OK)
                {
-                   cnt = temp;
+                   cnt = regValue;
                }
            }
 

@@ -212,10 +212,10 @@ namespace LANNOTRA
                   else
                   {
                     string cmdStart;
-                    string ttt;
+                    string offsetHex;
                     cmdStart = System.Convert.ToChar(System.Convert.ToByte(newCmd.Substring(newCmd.Length - 3, 2), 16)).ToString();
-                    ttt = newCmd.Substring(7, 2);
-                    sRes = string.Format("{0}{1:X2}{2}", cmdStart, io.netAddress, ttt);
+                    offsetHex = newCmd.Substring(7, 2);
+                    sRes = string.Format("{0}{1:X2}{2}", cmdStart, io.netAddress, offsetHex);
                     ret = (Int16)E_ProtocolError.Err_NoError;
                   }
                 }
