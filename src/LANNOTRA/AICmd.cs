@@ -383,7 +383,7 @@ namespace LANNOTRA
             ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref iRespLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
-                int byteCount = Math.Min((int)byteRsp[2], Math.Min((int)wordCnt, uIntArr.Length) * 2);
+                int byteCount = Math.Min(byteRsp[2], Math.Min(wordCnt, uIntArr.Length) * 2);
                 for (int i = 0; i < byteCount; i += 2)
                 {
                     uIntArr[i / 2] = (ushort)((byteRsp[3 + i] << 8) + byteRsp[3 + i + 1]);

@@ -17,10 +17,10 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String respStr = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             p.cmd = String.Format("~{0:X2}5{1:X2}{2:X2}", io.netAddress, PO, SA);
                         }
@@ -153,7 +153,7 @@ namespace LANNOTRA
             {
                 String respStr = String.Empty;
                 String dconCmd = String.Empty;
-                if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                if (io.module.moduleType == (Int16)D2kModuleType.A61)
                 {
                     dconCmd = String.Format("~{0:X2}4", io.netAddress);
 
@@ -458,11 +458,11 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             switch (decimals)
                             {
@@ -508,11 +508,11 @@ namespace LANNOTRA
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    cmd = String.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                    cmd = String.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                                 else // HiAlarm
                                 {
-                                    cmd = String.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                    cmd = String.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                             }
                         }
@@ -613,11 +613,11 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             if (io.module.ID.IndexOf("DL303") >= 0 || io.module.ID == "CL212")
                             {
@@ -625,9 +625,9 @@ namespace LANNOTRA
                                 {
                                     limitStr = String.Format(Var.provider, "+{0:00000.}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                                 else
                                 {
@@ -636,9 +636,9 @@ namespace LANNOTRA
                                     else
                                         limitStr = String.Format(Var.provider, "{0:000.00}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                             }
                             else if (io.module.ID.IndexOf("DL301") >= 0 || io.module.ID.IndexOf("DL302") >= 0)
@@ -647,9 +647,9 @@ namespace LANNOTRA
                                 {
                                     limitStr = String.Format(Var.provider, "+{0:00000.}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                                 else
                                 {
@@ -658,9 +658,9 @@ namespace LANNOTRA
                                     else
                                         limitStr = String.Format(Var.provider, "{0:000.00}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                             }
                         }
@@ -760,11 +760,11 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             cmd = String.Format("@{0:X2}DAC{1}", io.netAddress, chIndex);
                         }
@@ -831,11 +831,11 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             cmd = String.Format("@{0:X2}EA{1}C{2}", io.netAddress, alarmType, chIndex);
                         }
@@ -918,11 +918,11 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             cmd = String.Format("@{0:X2}EA{1}", io.netAddress, alarmType);
                         }

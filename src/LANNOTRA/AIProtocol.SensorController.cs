@@ -14,11 +14,11 @@ namespace LANNOTRA
         /// <param name="sensorIndex"></param>
         public static short GetCH_RemovedSensorSerialNo(CIO io, ref CmdDebug p, int port, int sensorIndex, ref string serialNo)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             if (io.useProtocol < 1)      // DCON
             {
@@ -53,7 +53,7 @@ namespace LANNOTRA
             {
                 ushort[] data = new ushort[4];
 
-                ushort fnCode = (ushort)4;
+                ushort fnCode = 4;
                 ushort getAddress = (ushort)(port * 80 + sensorIndex * 4 + 1072);
 
                 r = ModFun.modReadRegisters(io, ref p, fnCode, getAddress, 4, data);
@@ -75,11 +75,11 @@ namespace LANNOTRA
         /// <param name="sensorIndex"></param>
         public static short RemoveCH_SensorIndex(CIO io, ref CmdDebug p, int port, int sensorIndex)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             if (io.useProtocol < 1)      // DCON
             {
@@ -127,17 +127,17 @@ namespace LANNOTRA
         /// <param name="time"></param>
         public static short Set_SC_Relay_DelayProtect(CIO io, ref CmdDebug p, short time)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0; ;
-            short r = (short)0;
-            short checksum = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
+            short checksum = 0;
             string tranCode = string.Empty;
             float scaled;
 
             string cmd = string.Empty, rec = string.Empty;
 
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             p.cmdName = "SC_RELAY_PROTECT_TIME";
             switch (io.useProtocol)
@@ -183,8 +183,8 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort fnCode = (ushort)6;
-                    ushort setAddress = (ushort)0;
+                    ushort fnCode = 6;
+                    ushort setAddress = 0;
 
                     string comment = string.Empty;
 
@@ -195,7 +195,7 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)time);
+                        r = ModFun.modWriteInt(io, ref p, setAddress, time);
                     }
                     break;
 
@@ -215,11 +215,11 @@ namespace LANNOTRA
         /// <param name="time"></param>
         public static short Get_SC_Relay_DelayProtect(CIO io, ref CmdDebug p, ref short time)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             p.cmdName = "SC_RELAY_PROTECT_TIME";
             if (io.useProtocol < 1)      // DCON
@@ -287,10 +287,10 @@ namespace LANNOTRA
             }
             else        // Modbus
             {
-                p.cmdType = (short)10;
+                p.cmdType = 10;
                 p.cmdName = "SC_RELAY_PROTECT_TIME";
-                ushort getAddress = (ushort)0;
-                ushort fnCode = (ushort)3;
+                ushort getAddress = 0;
+                ushort fnCode = 3;
 
                 string comment = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
@@ -298,7 +298,7 @@ namespace LANNOTRA
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
-                ushort regValue = (ushort)0;
+                ushort regValue = 0;
                 r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref regValue);
 
                 if (r == 0)
@@ -320,17 +320,17 @@ namespace LANNOTRA
         /// <param name="limit"></param>
         public static short Set_SC_TemperatureAlarmLimit(CIO io, ref CmdDebug p, short HiLo, float limit)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0; ;
-            short r = (short)0;
-            short checksum = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
+            short checksum = 0;
             string tranCode = string.Empty;
             float scaled;
 
             string cmd = string.Empty, rec = string.Empty;
 
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             p.cmdName = "SC_TEMPERATURE_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
             switch (io.useProtocol)
@@ -389,8 +389,8 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort fnCode = (ushort)6;
-                    ushort setAddress = (ushort)0;
+                    ushort fnCode = 6;
+                    ushort setAddress = 0;
 
                     string comment = string.Empty;
 
@@ -441,11 +441,11 @@ namespace LANNOTRA
         /// <param name="limit"></param>
         public static short Get_SC_TemperatureAlarmLimit(CIO io, ref CmdDebug p, short HiLo, ref float limit)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             p.cmdName = "SC_TEMPERATURE_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
             if (io.useProtocol < 1)      // DCON
@@ -531,10 +531,10 @@ namespace LANNOTRA
             }
             else        // Modbus
             {
-                p.cmdType = (short)10;
+                p.cmdType = 10;
                 p.cmdName = "SC_TEMPERATURE_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
-                ushort getAddress = (ushort)0;
-                ushort fnCode = (ushort)3;
+                ushort getAddress = 0;
+                ushort fnCode = 3;
 
                 string comment = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
@@ -542,7 +542,7 @@ namespace LANNOTRA
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
-                ushort regValue = (ushort)0;
+                ushort regValue = 0;
                 r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref regValue);
 
                 if (r == 0)
@@ -561,17 +561,17 @@ namespace LANNOTRA
         /// <param name="range"></param>
         public static short Set_SC_TemperatureAlarmRange(CIO io, ref CmdDebug p, float range)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0; ;
-            short r = (short)0;
-            short checksum = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
+            short checksum = 0;
             string tranCode = string.Empty;
             float scaled;
 
             string cmd = string.Empty, rec = string.Empty;
 
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             p.cmdName = "SC_TEMPERATURE_ALARM_RANGE";
             switch (io.useProtocol)
@@ -620,8 +620,8 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort fnCode = (ushort)6;
-                    ushort setAddress = (ushort)0;
+                    ushort fnCode = 6;
+                    ushort setAddress = 0;
 
                     string comment = string.Empty;
 
@@ -654,11 +654,11 @@ namespace LANNOTRA
         /// <param name="range"></param>
         public static short Get_SC_TemperatureAlarmRange(CIO io, ref CmdDebug p, ref float range)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             p.cmdName = "SC_TEMPERATURE_ALARM_RANGE";
             if (io.useProtocol < 1)      // DCON
@@ -726,11 +726,11 @@ namespace LANNOTRA
             }
             else        // Modbus
             {
-                p.cmdType = (short)10;
+                p.cmdType = 10;
                 p.cmdName = "SC_TEMPERATURE_ALARM_RANGE";
 
-                ushort getAddress = (ushort)0;
-                ushort fnCode = (ushort)3;
+                ushort getAddress = 0;
+                ushort fnCode = 3;
 
                 string comment = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
@@ -738,7 +738,7 @@ namespace LANNOTRA
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
-                ushort regValue = (ushort)0;
+                ushort regValue = 0;
                 r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref regValue);
 
                 if (r == 0)
@@ -759,11 +759,11 @@ namespace LANNOTRA
         /// <param name="enStatus"></param>
         public static short Get_Thermocouple_EnDetection(CIO io, ref CmdDebug p, ref short enStatus)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             switch (io.useProtocol)
             {
@@ -823,11 +823,11 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    p.cmdType = (short)10;
+                    p.cmdType = 10;
                     p.cmdName = "ENABLE_THERMOCOUPLE_OPEN_DETECTION";
 
-                    ushort fnCode = (ushort)1;
-                    ushort getAddress = (ushort)275;
+                    ushort fnCode = 1;
+                    ushort getAddress = 275;
                     string comment = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
@@ -840,7 +840,7 @@ namespace LANNOTRA
 
                     if (r == 0)
                     {
-                        enStatus = (short)coils[0];
+                        enStatus = coils[0];
                         r = 0;
                     }
                     break;
@@ -860,11 +860,11 @@ namespace LANNOTRA
         /// <param name="enStatus"></param>
         public static short Set_Thermocouple_EnDetection(CIO io, ref CmdDebug p, short enStatus)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             p.cmdName = "ENABLE_THERMOCOUPLE_OPEN_DETECTION";
             switch (io.useProtocol)
@@ -911,8 +911,8 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort fnCode = (ushort)5;
-                    ushort setAddress = (ushort)275;
+                    ushort fnCode = 5;
+                    ushort setAddress = 275;
 
                     string comment = string.Empty;
 
@@ -947,11 +947,11 @@ namespace LANNOTRA
 
         public static short GetDLLogStatus(CIO io, ref CmdDebug p, ref short status)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
 
-            p.cmdType = (short)-1;
+            p.cmdType = -1;
             p.cmdName = "LOG_STATUS";
 
             switch (io.useProtocol)
@@ -998,14 +998,14 @@ namespace LANNOTRA
                     break;
                 case 1:
                 case 3:             // MODBUS
-                    ushort getAddress = (ushort)0;
-                    ushort fnCode = (ushort)4;
+                    ushort getAddress = 0;
+                    ushort fnCode = 4;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         #region
-                        getAddress = (ushort)874;     // logging start or stop
+                        getAddress = 874;     // logging start or stop
                         #endregion
                     }
 
@@ -1036,11 +1036,11 @@ namespace LANNOTRA
         /// <param name="mode"></param>
         public static short GetDLSampleMode(CIO io, ref CmdDebug p, ref short mode)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
             p.cmdName = "LOG_SAMPLE_MODE";
             switch (io.useProtocol)
             {
@@ -1115,13 +1115,13 @@ namespace LANNOTRA
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
                     #region
-                    ushort getAddress = (ushort)0;
-                    ushort fnCode = (ushort)4;
+                    ushort getAddress = 0;
+                    ushort fnCode = 4;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        getAddress = (ushort)875;
+                        getAddress = 875;
                     }
                     ushort[] recStatus = new ushort[6];
 
@@ -1143,11 +1143,11 @@ namespace LANNOTRA
         // 设置数据记录器的取样模式
         public static short SetDLSampleMode(CIO io, ref CmdDebug p, short mode)
         {
-            short recLen = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
 
-            p.cmdType = (short)11;
+            p.cmdType = 11;
             p.cmdName = "LOG_SAMPLE_MODE";
 
             switch (io.useProtocol)
@@ -1203,14 +1203,14 @@ namespace LANNOTRA
                     break;
                 case 1:
                 case 3:             // MODBUS
-                    ushort setAddress = (ushort)0;
-                    ushort fnCode = (ushort)16;
+                    ushort setAddress = 0;
+                    ushort fnCode = 16;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         #region
-                        setAddress = (ushort)875;
+                        setAddress = 875;
                         #endregion
                     }
 

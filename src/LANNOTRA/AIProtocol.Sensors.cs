@@ -18,11 +18,11 @@ namespace LANNOTRA
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
                         string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             cmd = "@" + io.netAddress.ToString("X2") + "BL";
                         }
@@ -62,7 +62,7 @@ namespace LANNOTRA
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr = (ushort)494;
+                        addr = 494;
                     }
 
                     UInt16 regValue = 0;
@@ -94,11 +94,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
                        string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "HO";
                        }
@@ -140,9 +140,9 @@ namespace LANNOTRA
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                        if(io.module.ID == "CL212")
-                           addr = (ushort)450;
+                           addr = 450;
                        else
-                           addr = (ushort)449;
+                           addr = 449;
                    }
 
                    UInt16 regValue = 0;
@@ -171,11 +171,11 @@ namespace LANNOTRA
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
                         string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if(offset>=0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}HO+{1:000.00}",io.netAddress, offset);
@@ -219,9 +219,9 @@ namespace LANNOTRA
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         if (io.module.ID == "CL212")
-                            addr = (ushort)450;
+                            addr = 450;
                         else
-                            addr = (ushort)449;
+                            addr = 449;
                     }
 
                     fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;
@@ -253,11 +253,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
                        string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "TO";
                        }
@@ -298,11 +298,11 @@ namespace LANNOTRA
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");                    
                        if (io.module.ID == "CL212")
-                           addr = (ushort)451;
+                           addr = 451;
                        else if (io.module.ID == "DL10")
-                           addr = (ushort)448;
+                           addr = 448;
                        else                       
-                           addr = (ushort)450;                     
+                           addr = 450;                     
                    }
 
                    fnCode = (ushort)ModbusFunCode.HOLDING_READ;
@@ -332,11 +332,11 @@ namespace LANNOTRA
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
                         string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if (offset >= 0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}TO+{1:000.00}", io.netAddress, offset);
@@ -382,15 +382,15 @@ namespace LANNOTRA
                        
                         if (io.module.ID == "CL212")
                         {
-                            addr = (ushort)451;
+                            addr = 451;
                         }
                         else if (io.module.ID == "DL10")
                         {
-                            addr = (ushort)448;                           
+                            addr = 448;                           
                         }
                         else
                         {
-                            addr = (ushort)450;                          
+                            addr = 450;                          
                         }
                     }
 
@@ -423,11 +423,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
                        string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "PO";
                        }
@@ -467,7 +467,7 @@ namespace LANNOTRA
                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr = (ushort)449;
+                        addr = 449;
                     }
 
                    UInt16 regValue = 0;
@@ -496,11 +496,11 @@ namespace LANNOTRA
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
                         string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if (offset >= 0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}PO+{1:00000}.", io.netAddress, offset);
@@ -544,7 +544,7 @@ namespace LANNOTRA
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         
-                        addr = (ushort)449;                        
+                        addr = 449;                        
                     }
 
                     ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
@@ -578,11 +578,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
                        string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "C2";
                        }
@@ -623,7 +623,7 @@ namespace LANNOTRA
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                       addr = (ushort)448;
+                       addr = 448;
                    }
 
                    UInt16 regValue = 0;
@@ -652,11 +652,11 @@ namespace LANNOTRA
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
                         string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if (offset >= 0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}C2+{1:00000}.", io.netAddress, offset);
@@ -698,7 +698,7 @@ namespace LANNOTRA
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr = (ushort)448;
+                        addr = 448;
                     }                    
                     ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
@@ -726,11 +726,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
                        string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "CO";
                        }
@@ -771,7 +771,7 @@ namespace LANNOTRA
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                       addr = (ushort)448;
+                       addr = 448;
                    }
 
                    UInt16 regValue = 0;
@@ -800,11 +800,11 @@ namespace LANNOTRA
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
                         string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if (offset >= 0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}CO+{1:00000}.", io.netAddress, offset);
@@ -846,7 +846,7 @@ namespace LANNOTRA
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr = (ushort)448;
+                        addr = 448;
                     }                    
                     ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
@@ -877,7 +877,7 @@ namespace LANNOTRA
            {
                string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("@{0:X2}NS{1:X}", io.netAddress, port);
                }
@@ -928,7 +928,7 @@ namespace LANNOTRA
 
                string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("@{0:X2}RS{1:X}", io.netAddress, port);
                }
@@ -971,7 +971,7 @@ namespace LANNOTRA
            {               
                 string cmd = string.Empty, rec = string.Empty;
 
-                if (io.module.moduleType == (Int16)ModuleType.DCON)
+                if (io.module.moduleType == ModuleType.DCON)
                 {
                     cmd = string.Format("@{0:X2}SN{1:X1}{2:X2}",io.netAddress, port, sensorIndex);
                 }
@@ -1021,7 +1021,7 @@ namespace LANNOTRA
            {
                string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("#{0:X2}{1:X1}{2:X2}", io.netAddress, port, sensorIndex);
                }
@@ -1072,7 +1072,7 @@ namespace LANNOTRA
 
                string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("@{0:X2}NSN{1:X1}", io.netAddress, port);
                }
@@ -1122,7 +1122,7 @@ namespace LANNOTRA
            {               
                 string cmd = string.Empty, rec = string.Empty;
 
-                if (io.module.moduleType == (Int16)ModuleType.DCON)
+                if (io.module.moduleType == ModuleType.DCON)
                 {
                     cmd = string.Format("@{0:X2}SNN{1:X1}{2:X2}",io.netAddress, port, sensorIndex);
                 }
@@ -1171,7 +1171,7 @@ namespace LANNOTRA
            {               
                 string cmd = string.Empty, rec = string.Empty;
 
-                if (io.module.moduleType == (Int16)ModuleType.DCON)
+                if (io.module.moduleType == ModuleType.DCON)
                 {
                     cmd = string.Format("@{0:X2}AS{1:X1}{2:X2}{3:X2}",io.netAddress, port, tempIndex, sensorIndex);
                 }
@@ -1215,7 +1215,7 @@ namespace LANNOTRA
 
                string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("@{0:X2}NSR{1:X1}", io.netAddress, port);
                }
