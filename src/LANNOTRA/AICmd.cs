@@ -180,8 +180,6 @@ namespace LANNOTRA
             {
                 ushort funCode = 0x04;
                 ushort refAddr = 0x20;
-                ushort uInt16 = 1;
-                string tmpCmd = string.Empty;
                 byte[] byteCmd;
                 byte[] byteRsp;
                 if (!ModbusTool.GetModbusCmd(io, ref p, iCh, 1, ref funCode, ref refAddr))
@@ -567,11 +565,6 @@ namespace LANNOTRA
             short dataLen = 0;
             short responseTime = 0;
             short numReg = 2;
-
-            uint[] uint32 = new uint[1];
-            uint32[0] = Int32Val;
-            byte[] buff = new byte[4];
-            string tmp = String.Empty;
 
             ushort uint16 = 0;
             byte lowHi = 0;

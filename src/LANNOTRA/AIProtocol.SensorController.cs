@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 
 namespace LANNOTRA
 {
@@ -130,9 +129,6 @@ namespace LANNOTRA
             short recLen = 0;
             short responseTime = 0;
             short r = 0;
-            short checksum = 0;
-            string tranCode = string.Empty;
-            float scaled;
 
             string cmd = string.Empty, rec = string.Empty;
 
@@ -185,8 +181,6 @@ namespace LANNOTRA
                 case (int)DATACOMPRESS.MODBUS_TCP:
                     ushort fnCode = 6;
                     ushort setAddress = 0;
-
-                    string comment = string.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
@@ -292,7 +286,6 @@ namespace LANNOTRA
                 ushort getAddress = 0;
                 ushort fnCode = 3;
 
-                string comment = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -323,7 +316,6 @@ namespace LANNOTRA
             short recLen = 0;
             short responseTime = 0;
             short r = 0;
-            short checksum = 0;
             string tranCode = string.Empty;
             float scaled;
 
@@ -391,8 +383,6 @@ namespace LANNOTRA
                 case (int)DATACOMPRESS.MODBUS_TCP:
                     ushort fnCode = 6;
                     ushort setAddress = 0;
-
-                    string comment = string.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
@@ -536,7 +526,6 @@ namespace LANNOTRA
                 ushort getAddress = 0;
                 ushort fnCode = 3;
 
-                string comment = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -564,7 +553,6 @@ namespace LANNOTRA
             short recLen = 0;
             short responseTime = 0;
             short r = 0;
-            short checksum = 0;
             string tranCode = string.Empty;
             float scaled;
 
@@ -622,8 +610,6 @@ namespace LANNOTRA
                 case (int)DATACOMPRESS.MODBUS_TCP:
                     ushort fnCode = 6;
                     ushort setAddress = 0;
-
-                    string comment = string.Empty;
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
@@ -732,7 +718,6 @@ namespace LANNOTRA
                 ushort getAddress = 0;
                 ushort fnCode = 3;
 
-                string comment = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -828,7 +813,6 @@ namespace LANNOTRA
 
                     ushort fnCode = 1;
                     ushort getAddress = 275;
-                    string comment = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -913,10 +897,6 @@ namespace LANNOTRA
                 case (int)DATACOMPRESS.MODBUS_TCP:
                     ushort fnCode = 5;
                     ushort setAddress = 275;
-
-                    string comment = string.Empty;
-
-                    ushort[] stData = new ushort[14];
 
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {

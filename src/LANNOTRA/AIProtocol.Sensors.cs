@@ -224,7 +224,6 @@ namespace LANNOTRA
                             addr = 449;
                     }
 
-                    fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;
                     ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
                     {

@@ -52,7 +52,6 @@ namespace LANNOTRA
             {
                 UInt16 modbusAddr = (UInt16)E_ModbusIC7000.CJCTemperature_r;
                 UInt16 modbusFunc = (UInt16)ModbusTool.ModbusFunctionCode.ReadInputRegister;
-                string toDisp = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusFunc, ref modbusAddr)) //獲取modbus地址
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -127,7 +126,6 @@ namespace LANNOTRA
                 case 3: //Modbus
                     UInt16 modbusAddr = 0; 	//通用模式下對個通道都有效
                     UInt16 modbusFunc = (UInt16)ModbusTool.ModbusFunctionCode.WriteSingleRegister;
-                    string toDisp = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref modbusFunc, ref modbusAddr)) //獲取modbus地址
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -252,7 +250,6 @@ namespace LANNOTRA
             {
                 UInt16 modbusAddr = (UInt16)E_Modbus7xxx.CJCTemperatureOffset_r;  //8通道的溫度偏移量相同
                 UInt16 modbusFunc = (UInt16)ModbusTool.ModbusFunctionCode.ReadHoldingRegister;
-                string toDisp = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -355,7 +352,6 @@ namespace LANNOTRA
                 case 3: //Modbus
                     UInt16 modbusAddr = 0;  //輸出值通道地址
                     UInt16 modbusFunc = (UInt16)ModbusTool.ModbusFunctionCode.WriteSignleCoil;
-                    string toDisp = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -478,7 +474,6 @@ namespace LANNOTRA
                 case 3: //Modbus
                     UInt16 modbusFunc = (UInt16)E_ModbusTool.WRITE;
                     UInt16 modbusAddr = (UInt16)E_Modbus7xxx.ModuleChannelSelected;   //channel
-                    string toDisp = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, SelCh, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -588,7 +583,6 @@ namespace LANNOTRA
             {
                 UInt16 modbusFunc = (UInt16)E_ModbusTool.READ;
                 UInt16 modbusAddr = (UInt16)E_Modbus7xxx.ModuleChannelSelected;   //channel
-                string toDisp = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, SelCh, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -685,7 +679,6 @@ namespace LANNOTRA
                 case 3: //Modbus
                     UInt16 modbusFunc = (UInt16)E_ModbusTool.WRITE;
                     UInt16 modbusAddr = (UInt16)E_Modbus7xxx.ModuleChannelSelected;   //channel
-                    string toDisp = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
