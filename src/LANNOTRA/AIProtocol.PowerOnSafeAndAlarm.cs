@@ -194,7 +194,7 @@ namespace LANNOTRA
                             string rest = respStr.Substring(3);
                             cmd = "7E5" + rest + "21F";
 
-                            string newCmd = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "DO_POWER_ON_SAFE_VALUE", cmd);
+                            OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "DO_POWER_ON_SAFE_VALUE", cmd);
                         }
                         cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                     }

@@ -798,7 +798,7 @@ namespace LANNOTRA
                                 string template = OffLineIO.GetCmd(io.slotLocate, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", ref index);
                                 string setpoint = rec.Substring(3);
                                 template = "7EEO" + setpoint + "21F";
-                                string tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", template);
+                                OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", template);
                             }
                             r = 0;
                         }

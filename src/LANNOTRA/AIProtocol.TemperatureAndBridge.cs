@@ -238,8 +238,7 @@ namespace LANNOTRA
                             newCmd = OffLineIO.GetCmd(io.slotLocate, keyName, ref index);
                             string keyWord = sRes.Substring(3);
                             newCmd = "40A2C" + chIndex.ToString() + "T" + keyWord + "21F";
-                            string output;
-                            output = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, keyName, newCmd);
+                            OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, keyName, newCmd);
                             ret = (Int16)E_ProtocolError.Err_NoError;
                         }
                     }
@@ -777,8 +776,7 @@ namespace LANNOTRA
                               newCmd = OffLineIO.GetCmd(io.slotLocate, "HALF_BRIGDE", ref index);
                               string keyWord = sRes.Substring(3);
                               newCmd = "7EHB" + keyWord + "21F";
-                              string output;
-                              output = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "HALF_BRIGDE", newCmd);
+                              OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "HALF_BRIGDE", newCmd);
                             }
                             ret = (Int16)E_ProtocolError.Err_NoError;
                         }
