@@ -256,9 +256,9 @@ namespace LANNOTRA
 						p.cmd = string.Format("{0:X2} {1:X2} 01 {2:X2} 00 01", io.netAddress, modbusFunc, 192 + chIndex);
 					else
 						p.cmd = string.Format("{0:X2} {1:X2} 01 {2:X2} 00 01", io.netAddress, modbusFunc, 32 + chIndex);
-                    byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 					byte[] arrRes = new byte[1024];
-					ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
 					if (ret == 0)    //讀取成功
 					{
 						Offset = (SByte)(arrRes[4])/10f;
@@ -368,10 +368,10 @@ namespace LANNOTRA
                         else
                             p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 00", io.netAddress, modbusFunc, modbusAddr / 256, modbusAddr % 256);
 
-                        byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
 						if (ret == 0)    //讀取成功
 						{
 							p.responseTime = nTime;    //響應時間
@@ -478,10 +478,10 @@ namespace LANNOTRA
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         p.cmd = string.Format("{0:X2} {1:X2} 01 E9 00 {2:X2}", io.netAddress, modbusFunc, SelCh);
 
-                        byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
                         byte[] arrRes = new byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
                         if (ret == 0)    //讀取成功
                         {
                             p.responseTime = nTime;    //響應時間
@@ -587,10 +587,10 @@ namespace LANNOTRA
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     p.cmd = string.Format("{0:X2} {1:X2} 01 E9 00 01", io.netAddress, modbusFunc);
 
-                    byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 					byte[] arrRes = new byte[1024];
 					
-					ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
 					if (ret == 0)    //讀取成功
 					{
                         SelCh = arrRes[4];
@@ -683,10 +683,10 @@ namespace LANNOTRA
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         p.cmd = string.Format("{0:X2} {1:X2} 1 E9 00 02", io.netAddress, modbusFunc);
 
-                        byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
 						if (ret == 0)    //讀取成功
 						{
 							p.responseTime = nTime;    //響應時間
