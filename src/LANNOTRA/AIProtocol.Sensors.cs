@@ -10,7 +10,7 @@ namespace LANNOTRA
       
         public static Int16 GetDL30xBackLight(CIO io,ref CmdDebug p, ref Int16 light)
         {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            
             p.cmdType = (Int16)CmdDefcs.CmdType_READ;
             p.cmdName = "DL30X_BACK_LIGHT";
@@ -18,11 +18,11 @@ namespace LANNOTRA
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             cmd = "@" + io.netAddress.ToString("X2") + "BL";
                         }
@@ -34,20 +34,20 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
                             else
                             {
-                                light = Convert.ToInt16(ss.Substring(3, 2), 16);
+                                light = Convert.ToInt16(rec.Substring(3, 2), 16);
                             }
                         }
                      
@@ -57,19 +57,19 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.INPUT_READ;
+                    UInt16 fnCode = (ushort)ModbusFunCode.INPUT_READ;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr = (ushort)494;
+                        addr = 494;
                     }
 
-                    UInt16 temp = 0;
-                    ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                    UInt16 regValue = 0;
+                    ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                     if (ec == IOAPIcs.S_OK)
                     {
-                        light = (Int16)temp;
+                        light = (Int16)regValue;
                     }
 
                     break;
@@ -86,7 +86,7 @@ namespace LANNOTRA
 
        public static Int16 GetDL30xHumidityOffset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "DL30X_HUMIDITY_OFFSET";
@@ -94,11 +94,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "HO";
                        }
@@ -110,20 +110,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -133,23 +133,23 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.HOLDING_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                        if(io.module.ID == "CL212")
-                           addr = (ushort)450;
+                           addr = 450;
                        else
-                           addr = (ushort)449;
+                           addr = 449;
                    }
 
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io,ref p,port,addr, ref temp);
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io,ref p,fnCode,addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp/100.00d;
+                       offset = (Int16)regValue/100.00d;
                    }
 
                    break;
@@ -164,18 +164,18 @@ namespace LANNOTRA
 
        public static Int16 SetDL30xHumidityOffset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "DL30X_HUMIDITY_OFFSET";
             switch (io.useProtocol)
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if(offset>=0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}HO+{1:000.00}",io.netAddress, offset);
@@ -190,14 +190,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -213,18 +213,17 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         if (io.module.ID == "CL212")
-                            addr = (ushort)450;
+                            addr = 450;
                         else
-                            addr = (ushort)449;
+                            addr = 449;
                     }
 
-                    port = (ushort)ModbusFunCode.HOLDING_WRITE;
                     ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
                     {
@@ -245,7 +244,7 @@ namespace LANNOTRA
 
        public static Int16 GetDL30xTemperatureOffset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "DL30X_TEMPERATURE_OFFSET";
@@ -253,11 +252,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "TO";
                        }
@@ -269,20 +268,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -292,25 +291,25 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.HOLDING_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");                    
                        if (io.module.ID == "CL212")
-                           addr = (ushort)451;
+                           addr = 451;
                        else if (io.module.ID == "DL10")
-                           addr = (ushort)448;
+                           addr = 448;
                        else                       
-                           addr = (ushort)450;                     
+                           addr = 450;                     
                    }
 
-                   port = (ushort)ModbusFunCode.HOLDING_READ;
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                   fnCode = (ushort)ModbusFunCode.HOLDING_READ;
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp / 100.00d;
+                       offset = (Int16)regValue / 100.00d;
                    }
 
                    break;
@@ -325,18 +324,18 @@ namespace LANNOTRA
 
        public static Int16 SetDL30xTemperatureOffset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "DL30X_TEMPERATURE_OFFSET";
             switch (io.useProtocol)
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if (offset >= 0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}TO+{1:000.00}", io.netAddress, offset);
@@ -351,14 +350,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -374,23 +373,23 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                        
                         if (io.module.ID == "CL212")
                         {
-                            addr = (ushort)451;
+                            addr = 451;
                         }
                         else if (io.module.ID == "DL10")
                         {
-                            addr = (ushort)448;                           
+                            addr = 448;                           
                         }
                         else
                         {
-                            addr = (ushort)450;                          
+                            addr = 450;                          
                         }
                     }
 
@@ -415,7 +414,7 @@ namespace LANNOTRA
 
        public static Int16 GetPM25Offset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "PM25_OFFSET";
@@ -423,11 +422,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "PO";
                        }
@@ -439,20 +438,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -462,19 +461,19 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.INPUT_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.INPUT_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr = (ushort)449;
+                        addr = 449;
                     }
 
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp / 100.00d;
+                       offset = (Int16)regValue / 100.00d;
                    }
 
                    break;
@@ -489,18 +488,18 @@ namespace LANNOTRA
 
        public static Int16 SetPM25Offset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "PM25_OFFSET";
             switch (io.useProtocol)
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if (offset >= 0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}PO+{1:00000}.", io.netAddress, offset);
@@ -515,14 +514,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -538,13 +537,13 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         
-                        addr = (ushort)449;                        
+                        addr = 449;                        
                     }
 
                     ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
@@ -570,7 +569,7 @@ namespace LANNOTRA
 
        public static Int16 GetCO2Offset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "CO2_OFFSET";
@@ -578,11 +577,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "C2";
                        }
@@ -594,20 +593,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -617,20 +616,20 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.INPUT_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.INPUT_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                       addr = (ushort)448;
+                       addr = 448;
                    }
 
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp / 100.00d;
+                       offset = (Int16)regValue / 100.00d;
                    }
 
                    break;
@@ -645,18 +644,18 @@ namespace LANNOTRA
 
        public static Int16 SetCO2Offset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "CO2_OFFSET";
             switch (io.useProtocol)
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if (offset >= 0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}C2+{1:00000}.", io.netAddress, offset);
@@ -671,14 +670,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -694,11 +693,11 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;                    
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;                    
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr = (ushort)448;
+                        addr = 448;
                     }                    
                     ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
@@ -718,7 +717,7 @@ namespace LANNOTRA
 
        public static Int16 GetCOOffset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "CO_OFFSET";
@@ -726,11 +725,11 @@ namespace LANNOTRA
            {
                case (Int16)NetProtocol.DCON:
                case (Int16)ComProtocol.DCON:
-                   if (io.module.moduleType == (Int16)ModuleType.DCON)
+                   if (io.module.moduleType == ModuleType.DCON)
                    {
-                       string cmd = string.Empty, ss = string.Empty;
+                       string cmd = string.Empty, rec = string.Empty;
 
-                       if (io.module.moduleType == (Int16)ModuleType.DCON)
+                       if (io.module.moduleType == ModuleType.DCON)
                        {
                            cmd = "@" + io.netAddress.ToString("X2") + "CO";
                        }
@@ -742,20 +741,20 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
                        {
-                           p.responseTime = ret;
-                           p.rec = ss;
-                           if (ss[0] != '!')
+                           p.responseTime = responseTime;
+                           p.rec = rec;
+                           if (rec[0] != '!')
                            {
                                ec = 12;
                            }
                            else
                            {
-                               offset = Convert.ToDouble(ss.Substring(3), CultureInfo.InvariantCulture);
+                               offset = Convert.ToDouble(rec.Substring(3), CultureInfo.InvariantCulture);
                            }
                        }
 
@@ -765,20 +764,20 @@ namespace LANNOTRA
                case (Int16)NetProtocol.MODBUS_TCP:
                case (Int16)ComProtocol.MODBUS_RTU:
                    UInt16 addr = 0;
-                   UInt16 port = (ushort)ModbusFunCode.INPUT_READ;
+                   UInt16 fnCode = (ushort)ModbusFunCode.INPUT_READ;
 
-                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                   if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                    {
                        Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                       addr = (ushort)448;
+                       addr = 448;
                    }
 
-                   UInt16 temp = 0;
-                   ec = ModFun.modReadInt(io, ref p, port, addr, ref temp);
+                   UInt16 regValue = 0;
+                   ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                    if (ec == IOAPIcs.S_OK)
                    {
-                       offset = (Int16)temp / 100.00d;
+                       offset = (Int16)regValue / 100.00d;
                    }
 
                    break;
@@ -793,18 +792,18 @@ namespace LANNOTRA
 
        public static Int16 SetCOOffset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "CO_OFFSET";
             switch (io.useProtocol)
             {
                 case (Int16)NetProtocol.DCON:
                 case (Int16)ComProtocol.DCON:
-                    if (io.module.moduleType == (Int16)ModuleType.DCON)
+                    if (io.module.moduleType == ModuleType.DCON)
                     {
-                        string cmd = string.Empty, ss = string.Empty;
+                        string cmd = string.Empty, rec = string.Empty;
 
-                        if (io.module.moduleType == (Int16)ModuleType.DCON)
+                        if (io.module.moduleType == ModuleType.DCON)
                         {
                             if (offset >= 0)
                                 cmd = string.Format(CultureInfo.InvariantCulture, "@{0:X2}CO+{1:00000}.", io.netAddress, offset);
@@ -819,14 +818,14 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ss, ref ret);
+                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
                         {
-                            p.responseTime = ret;
-                            p.rec = ss;
-                            if (ss[0] != '!')
+                            p.responseTime = responseTime;
+                            p.rec = rec;
+                            if (rec[0] != '!')
                             {
                                 ec = 12;
                             }
@@ -842,11 +841,11 @@ namespace LANNOTRA
                 case (Int16)NetProtocol.MODBUS_TCP:
                 case (Int16)ComProtocol.MODBUS_RTU:
                     UInt16 addr = 0;
-                    UInt16 port = (ushort)ModbusFunCode.HOLDING_WRITE;                    
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref port, ref addr))
+                    UInt16 fnCode = (ushort)ModbusFunCode.HOLDING_WRITE;                    
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        addr = (ushort)448;
+                        addr = 448;
                     }                    
                     ec = ModFun.modWriteInt(io, ref p, addr, (Int16)Math.Round(offset * 100));
                     if (ec == IOAPIcs.S_OK)
@@ -870,14 +869,14 @@ namespace LANNOTRA
 
        public static Int16 GetCH_SensorCnt(CIO io, ref CmdDebug p, Int32 port, ref UInt16 sensorCnt)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
           
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("@{0:X2}NS{1:X}", io.netAddress, port);
                }
@@ -885,18 +884,18 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '!')
                    {
-                       sensorCnt = Convert.ToUInt16(ss.Substring(3, 2), 16);
+                       sensorCnt = Convert.ToUInt16(rec.Substring(3, 2), 16);
                        ec = IOAPIcs.S_OK;
                    }
                    else
@@ -905,13 +904,13 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port + 80);
-               UInt16 temp = 0;
-               ec = ModFun.modReadInt(io, ref p, port1, addr1, ref temp);
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port + 80);
+               UInt16 regValue = 0;
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                if (ec == IOAPIcs.S_OK)
                {
-                   sensorCnt = temp;
+                   sensorCnt = regValue;
                }
            }
 
@@ -920,15 +919,15 @@ namespace LANNOTRA
 
        public static Int16 ReScanCH_Sensor(CIO io, ref CmdDebug p, Int32 port)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
           
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
 
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("@{0:X2}RS{1:X}", io.netAddress, port);
                }
@@ -936,16 +935,16 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '!')
                    {
                        ec = IOAPIcs.S_OK;
                    }
@@ -955,9 +954,9 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 addr1 = 0;
+               UInt16 addr = 0;
 
-               ec = ModFun.modWriteSingleCoil(io, ref p, addr1, true);
+               ec = ModFun.modWriteSingleCoil(io, ref p, addr, true);
            }
            return ec;
 
@@ -965,13 +964,13 @@ namespace LANNOTRA
 
        public static Int16 GetCH_SensorSerialNo(CIO io, ref CmdDebug p, Int32 port, Int32 sensorIndex, ref string serialNo)
        {            
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
-                string cmd = string.Empty, ss = string.Empty;
+                string cmd = string.Empty, rec = string.Empty;
 
-                if (io.module.moduleType == (Int16)ModuleType.DCON)
+                if (io.module.moduleType == ModuleType.DCON)
                 {
                     cmd = string.Format("@{0:X2}SN{1:X1}{2:X2}",io.netAddress, port, sensorIndex);
                 }
@@ -979,18 +978,18 @@ namespace LANNOTRA
 
                 if (io.isOffline == false)
                 {
-                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                 }
                 else
                     ec = 15;
 
                 if (ec == IOAPIcs.S_OK)
                 {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                    if(ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                    if(rec[0] == '!')
                     {
-                        serialNo = ss.Substring(3, 16);
+                        serialNo = rec.Substring(3, 16);
                         ec = IOAPIcs.S_OK;
                     }
                     else
@@ -999,13 +998,13 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16[] temp = new UInt16[4];
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port * 80 + sensorIndex * 4 + 160);
-               ec = ModFun.modReadRegisters(io, ref p, port1, addr1, 4, temp);
+               UInt16[] regs = new UInt16[4];
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port * 80 + sensorIndex * 4 + 160);
+               ec = ModFun.modReadRegisters(io, ref p, fnCode, addr, 4, regs);
                if (ec == IOAPIcs.S_OK)
                {
-                   serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", temp[3], temp[2], temp[1], temp[0]);
+                   serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", regs[3], regs[2], regs[1], regs[0]);
                }
            }
 
@@ -1014,14 +1013,14 @@ namespace LANNOTRA
 
        public static Int16 GetCH_SensorAI(CIO io, ref CmdDebug p, Int32 port, Int32 sensorIndex, ref float ai)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = -1;
            p.cmdName = Var.CHStr(sensorIndex) + "SENSOR_AI";
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("#{0:X2}{1:X1}{2:X2}", io.netAddress, port, sensorIndex);
                }
@@ -1029,18 +1028,18 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '>')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '>')
                    {
-                       ai = Convert.ToSingle(ss.Substring(1), CultureInfo.InvariantCulture);
+                       ai = Convert.ToSingle(rec.Substring(1), CultureInfo.InvariantCulture);
                        ec = IOAPIcs.S_OK;
                    }
                    else
@@ -1049,14 +1048,14 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port * 20 + sensorIndex);
-               UInt16 temp = 0;
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port * 20 + sensorIndex);
+               UInt16 regValue = 0;
 
-               ec = ModFun.modReadInt(io, ref p, port1, addr1, ref temp);
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                if (ec == IOAPIcs.S_OK)
                {
-                   ai = (Int16)temp / 100.00f;
+                   ai = (Int16)regValue / 100.00f;
                }
            }
 
@@ -1065,14 +1064,14 @@ namespace LANNOTRA
 
        public static Int16 GetCH_NewSensorCount(CIO io, ref CmdDebug p, Int32 port, ref UInt16 cnt)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
 
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("@{0:X2}NSN{1:X1}", io.netAddress, port);
                }
@@ -1080,18 +1079,18 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '!')
                    {
-                       cnt = Convert.ToUInt16(ss.Substring(3, 2), 16);
+                       cnt = Convert.ToUInt16(rec.Substring(3, 2), 16);
                        ec = IOAPIcs.S_OK;
                    }
                    else
@@ -1100,13 +1099,13 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port + 96);
-               UInt16 temp = 0;
-               ec = ModFun.modReadInt(io, ref p, port1, addr1, ref temp);
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port + 96);
+               UInt16 regValue = 0;
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                if (ec == IOAPIcs.S_OK)
                {
-                   cnt = temp;
+                   cnt = regValue;
                }
               
            }
@@ -1116,13 +1115,13 @@ namespace LANNOTRA
 
        public static Int16 GetCH_NewSensorSerialNo(CIO io, ref CmdDebug p, Int32 port, Int32 sensorIndex, ref string serialNo)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
-                string cmd = string.Empty, ss = string.Empty;
+                string cmd = string.Empty, rec = string.Empty;
 
-                if (io.module.moduleType == (Int16)ModuleType.DCON)
+                if (io.module.moduleType == ModuleType.DCON)
                 {
                     cmd = string.Format("@{0:X2}SNN{1:X1}{2:X2}",io.netAddress, port, sensorIndex);
                 }
@@ -1130,18 +1129,18 @@ namespace LANNOTRA
 
                 if (io.isOffline == false)
                 {
-                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                 }
                 else
                     ec = 15;
 
                 if (ec == IOAPIcs.S_OK)
                 {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                    if(ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                    if(rec[0] == '!')
                     {
-                        serialNo = ss.Substring(3, 16);
+                        serialNo = rec.Substring(3, 16);
                         ec = IOAPIcs.S_OK;
                     }
                     else
@@ -1150,13 +1149,13 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16[] temp = new UInt16[4];
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port * 80 + sensorIndex * 4 + 752);
-               ec = ModFun.modReadRegisters(io, ref p, port1, addr1, 4, temp);
+               UInt16[] regs = new UInt16[4];
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port * 80 + sensorIndex * 4 + 752);
+               ec = ModFun.modReadRegisters(io, ref p, fnCode, addr, 4, regs);
                if (ec == IOAPIcs.S_OK)
                {
-                   serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", temp[3], temp[2], temp[1], temp[0]);
+                   serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", regs[3], regs[2], regs[1], regs[0]);
                }
            }
            
@@ -1165,13 +1164,13 @@ namespace LANNOTRA
 
        public static Int16 AssignedCH_SensorIndex(CIO io, ref CmdDebug p, Int32 port, Int32 tempIndex, Int32 sensorIndex)
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
            if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
-                string cmd = string.Empty, ss = string.Empty;
+                string cmd = string.Empty, rec = string.Empty;
 
-                if (io.module.moduleType == (Int16)ModuleType.DCON)
+                if (io.module.moduleType == ModuleType.DCON)
                 {
                     cmd = string.Format("@{0:X2}AS{1:X1}{2:X2}{3:X2}",io.netAddress, port, tempIndex, sensorIndex);
                 }
@@ -1179,16 +1178,16 @@ namespace LANNOTRA
 
                 if (io.isOffline == false)
                 {
-                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                 }
                 else
                     ec = 15;
 
                 if (ec == IOAPIcs.S_OK)
                 {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                    if(ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                    if(rec[0] == '!')
                     {
                         ec = IOAPIcs.S_OK;
                     }
@@ -1198,9 +1197,9 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 addr1 = (UInt16)(512 + port * 20 + tempIndex);
+               UInt16 addr = (UInt16)(512 + port * 20 + tempIndex);
 
-               ec = ModFun.modWriteInt(io, ref p, addr1, (Int16)sensorIndex);
+               ec = ModFun.modWriteInt(io, ref p, addr, (Int16)sensorIndex);
            }
 
             return ec;
@@ -1208,14 +1207,14 @@ namespace LANNOTRA
 
        public static Int16 GetCH_RemoveSensorCount(CIO io, ref CmdDebug p, Int32 port, ref UInt16 cnt)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, ret = 0;
+           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
 
-               string cmd = string.Empty, ss = string.Empty;
+               string cmd = string.Empty, rec = string.Empty;
 
-               if (io.module.moduleType == (Int16)ModuleType.DCON)
+               if (io.module.moduleType == ModuleType.DCON)
                {
                    cmd = string.Format("@{0:X2}NSR{1:X1}", io.netAddress, port);
                }
@@ -1223,18 +1222,18 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ss, ref ret);
+                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
 
                if (ec == IOAPIcs.S_OK)
                {
-                   p.responseTime = ret;
-                   p.rec = ss;
-                   if (ss[0] == '!')
+                   p.responseTime = responseTime;
+                   p.rec = rec;
+                   if (rec[0] == '!')
                    {
-                       cnt = Convert.ToUInt16(ss.Substring(3, 2), 16);
+                       cnt = Convert.ToUInt16(rec.Substring(3, 2), 16);
                        ec = IOAPIcs.S_OK;
                    }
                    else
@@ -1243,13 +1242,13 @@ namespace LANNOTRA
            }
            else
            {
-               UInt16 port1 = (UInt16)ModbusFunCode.INPUT_READ;
-               UInt16 addr1 = (UInt16)(port + 112);
-               UInt16 temp = 0;
-               ec = ModFun.modReadInt(io, ref p, port1, addr1, ref temp);
+               UInt16 fnCode = (UInt16)ModbusFunCode.INPUT_READ;
+               UInt16 addr = (UInt16)(port + 112);
+               UInt16 regValue = 0;
+               ec = ModFun.modReadInt(io, ref p, fnCode, addr, ref regValue);
                if (ec == IOAPIcs.S_OK)
                {
-                   cnt = temp;
+                   cnt = regValue;
                }
            }
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 
 namespace LANNOTRA
 {
@@ -14,11 +13,11 @@ namespace LANNOTRA
         /// <param name="sensorIndex"></param>
         public static short GetCH_RemovedSensorSerialNo(CIO io, ref CmdDebug p, int port, int sensorIndex, ref string serialNo)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             if (io.useProtocol < 1)      // DCON
             {
@@ -30,7 +29,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 else
                     r = (short)ERROR.Cmd_address_offline;
 
@@ -53,10 +52,10 @@ namespace LANNOTRA
             {
                 ushort[] data = new ushort[4];
 
-                ushort getSlave = (ushort)4;
+                ushort fnCode = 4;
                 ushort getAddress = (ushort)(port * 80 + sensorIndex * 4 + 1072);
 
-                r = ModFun.modReadRegisters(io, ref p, getSlave, getAddress, 4, data);
+                r = ModFun.modReadRegisters(io, ref p, fnCode, getAddress, 4, data);
                 if (r == 0)
                 {
                     serialNo = string.Format("{0:X4}{1:X4}{2:X4}{3:X4}", data[3], data[2], data[1], data[0]);
@@ -75,11 +74,11 @@ namespace LANNOTRA
         /// <param name="sensorIndex"></param>
         public static short RemoveCH_SensorIndex(CIO io, ref CmdDebug p, int port, int sensorIndex)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             if (io.useProtocol < 1)      // DCON
             {
@@ -91,7 +90,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 else
                     r = (short)ERROR.Cmd_address_offline;
 
@@ -127,17 +126,14 @@ namespace LANNOTRA
         /// <param name="time"></param>
         public static short Set_SC_Relay_DelayProtect(CIO io, ref CmdDebug p, short time)
         {
-            short silent = (short)0;
-            short responseTime = (short)0; ;
-            short r = (short)0;
-            short checksum = (short)0;
-            string tranCode = string.Empty;
-            float dataFormat;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
 
             string cmd = string.Empty, rec = string.Empty;
 
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             p.cmdName = "SC_RELAY_PROTECT_TIME";
             switch (io.useProtocol)
@@ -152,14 +148,14 @@ namespace LANNOTRA
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int address = -1;
-                        string Ch_510Cmd = cmd.Substring(3);
+                        int index = -1;
+                        string cmdBody = cmd.Substring(3);
                         string modeName = string.Empty;
 
                         modeName = "SET_RELAY_DELAY_PROTECT";
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
-                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
-                        if (address < 0)
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
+                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, cmdBody);
+                        if (index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
                             r = 0;
@@ -167,7 +163,7 @@ namespace LANNOTRA
 
                     // online
                     if (!io.isOffline)
-                        r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                        r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                     // 處理命令成功
                     if (r == 0)
@@ -183,19 +179,17 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort setSlave = (ushort)6;
-                    ushort setAddress = (ushort)0;
+                    ushort fnCode = 6;
+                    ushort setAddress = 0;
 
-                    string comment = string.Empty;
-
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         r = (short)ERROR.Cmd_protocol_not_supported;
                     }
                     else
                     {
-                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)time);
+                        r = ModFun.modWriteInt(io, ref p, setAddress, time);
                     }
                     break;
 
@@ -215,11 +209,11 @@ namespace LANNOTRA
         /// <param name="time"></param>
         public static short Get_SC_Relay_DelayProtect(CIO io, ref CmdDebug p, ref short time)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             p.cmdName = "SC_RELAY_PROTECT_TIME";
             if (io.useProtocol < 1)      // DCON
@@ -233,22 +227,22 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int address = -1;
+                    int index = -1;
                     string tranCode = string.Empty;
                     string modeName = string.Empty;
 
                     modeName = "SET_RELAY_DELAY_PROTECT";
-                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref address);
-                    if (tranCode == string.Empty || address < 0)
+                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
+                    if (tranCode == string.Empty || index < 0)
                         r = (short)ERROR.Cmd_address_offline;
                     else
                     {
-                        string ch_515Cmd = string.Empty;
-                        ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                        string replyHead = string.Empty;
+                        replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                         string setpoint = string.Empty;
 
                         setpoint = tranCode.Substring(4, 2);
-                        rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, setpoint);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, setpoint);
 
                         r = 0;
                     }
@@ -256,7 +250,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                 // 處理命令成功
                 if (r == 0)
@@ -270,14 +264,14 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             // 轉換
-                            int address = -1;
-                            string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
+                            int index = -1;
+                            string modeName = string.Empty, template = string.Empty, tranCode = string.Empty;
 
-                            cmd1 = "SET_RELAY_DELAY_PROTECT";
-                            template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                            modeName = "SET_RELAY_DELAY_PROTECT";
+                            template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                             string setpoint = rec.Substring(3);
                             template = "40PT" + setpoint + "21F";
-                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                         }
                         r = 0;
                     }
@@ -287,23 +281,22 @@ namespace LANNOTRA
             }
             else        // Modbus
             {
-                p.cmdType = (short)10;
+                p.cmdType = 10;
                 p.cmdName = "SC_RELAY_PROTECT_TIME";
-                ushort getSlave = (ushort)0;
-                ushort getAddress = (ushort)3;
+                ushort getAddress = 0;
+                ushort fnCode = 3;
 
-                string comment = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
-                ushort rec2nd = (ushort)0;
-                r = ModFun.modReadInt(io, ref p, getAddress, getSlave, ref rec2nd);
+                ushort regValue = 0;
+                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref regValue);
 
                 if (r == 0)
                 {
-                    time = (short)rec2nd;
+                    time = (short)regValue;
                     r = 0;
                 }
             }
@@ -320,17 +313,16 @@ namespace LANNOTRA
         /// <param name="limit"></param>
         public static short Set_SC_TemperatureAlarmLimit(CIO io, ref CmdDebug p, short HiLo, float limit)
         {
-            short silent = (short)0;
-            short responseTime = (short)0; ;
-            short r = (short)0;
-            short checksum = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             string tranCode = string.Empty;
-            float dataFormat;
+            float scaled;
 
             string cmd = string.Empty, rec = string.Empty;
 
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             p.cmdName = "SC_TEMPERATURE_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
             switch (io.useProtocol)
@@ -354,8 +346,8 @@ namespace LANNOTRA
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int address = -1;
-                        string Ch_510Cmd = cmd.Substring(3);
+                        int index = -1;
+                        string cmdBody = cmd.Substring(3);
                         string modeName = string.Empty;
 
                         if (HiLo == 0)
@@ -363,9 +355,9 @@ namespace LANNOTRA
                         else
                             modeName = "SET_HIGH_ALARM_LIMIT";
 
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
-                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
-                        if (address < 0)
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
+                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, cmdBody);
+                        if (index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
                             r = 0;
@@ -373,7 +365,7 @@ namespace LANNOTRA
 
                     // online
                     if (!io.isOffline)
-                        r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                        r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                     // 處理命令成功
                     if (r == 0)
@@ -389,38 +381,36 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort setSlave = (ushort)6;
-                    ushort setAddress = (ushort)0;
+                    ushort fnCode = 6;
+                    ushort setAddress = 0;
 
-                    string comment = string.Empty;
-
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         if (HiLo == 0)
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 E0 {2:X2} {3:X2}", io.netAddress, setSlave, (ushort)limit / 256, (ushort)limit % 256);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 E0 {2:X2} {3:X2}", io.netAddress, fnCode, (ushort)limit / 256, (ushort)limit % 256);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 00 E1 {2:X2} {3:X2}", io.netAddress, setSlave, (ushort)limit / 256, (ushort)limit % 256);
+                            p.cmd = string.Format("{0:X2} {1:X2} 00 E1 {2:X2} {3:X2}", io.netAddress, fnCode, (ushort)limit / 256, (ushort)limit % 256);
 
-                        byte[] byte_Data2 = Protocol.ModbusStrToByte(p.cmd);
-                        byte[] Rxbuf2 = new byte[1024];
-                        r = IOAPI.doModbusCmd(io, p, (short)byte_Data2.Length, byte_Data2, ref silent, Rxbuf2, ref responseTime);
+                        byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] byteRsp = new byte[1024];
+                        r = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
                         if (r == 0)
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(Rxbuf2, silent);
+                            p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                             r = 0;
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(Rxbuf2, silent);
+                            p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                         }
                     }
                     else
                     {
-                        dataFormat = limit * 10;
-                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)dataFormat);
+                        scaled = limit * 10;
+                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)scaled);
                     }
 
                     break;
@@ -441,11 +431,11 @@ namespace LANNOTRA
         /// <param name="limit"></param>
         public static short Get_SC_TemperatureAlarmLimit(CIO io, ref CmdDebug p, short HiLo, ref float limit)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             p.cmdName = "SC_TEMPERATURE_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
             if (io.useProtocol < 1)      // DCON
@@ -462,7 +452,7 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int address = -1;
+                    int index = -1;
                     string tranCode = string.Empty;
                     string modeName = string.Empty;
 
@@ -471,17 +461,17 @@ namespace LANNOTRA
                     else
                         modeName = "SET_HIGH_ALARM_LIMIT";
 
-                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref address);
-                    if (tranCode == string.Empty || address < 0)
+                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
+                    if (tranCode == string.Empty || index < 0)
                         r = (short)ERROR.Cmd_address_offline;
                     else
                     {
-                        string ch_515Cmd = string.Empty;
-                        ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                        string replyHead = string.Empty;
+                        replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                         string setpoint = string.Empty;
 
                         setpoint = tranCode.Substring(4, 7);
-                        rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, setpoint);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, setpoint);
 
                         r = 0;
                     }
@@ -489,7 +479,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                 // 處理命令成功
                 if (r == 0)
@@ -503,24 +493,24 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             // 轉換
-                            int address = -1;
-                            string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
+                            int index = -1;
+                            string modeName = string.Empty, template = string.Empty, tranCode = string.Empty;
 
                             if (HiLo == 0)
                             {
-                                cmd1 = "SET_LOW_ALARM_LIMIT";
-                                template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                                modeName = "SET_LOW_ALARM_LIMIT";
+                                template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                                 string setpoint = rec.Substring(3);
                                 template = "40LO" + setpoint + "21F";
-                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                             }
                             else
                             {
-                                cmd1 = "SET_HIGH_ALARM_LIMIT";
-                                template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                                modeName = "SET_HIGH_ALARM_LIMIT";
+                                template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                                 string setpoint = rec.Substring(3);
                                 template = "40HI" + setpoint + "21F";
-                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                                tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                             }
                         }
                         r = 0;
@@ -531,23 +521,22 @@ namespace LANNOTRA
             }
             else        // Modbus
             {
-                p.cmdType = (short)10;
+                p.cmdType = 10;
                 p.cmdName = "SC_TEMPERATURE_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
-                ushort getSlave = (ushort)0;
-                ushort getAddress = (ushort)3;
+                ushort getAddress = 0;
+                ushort fnCode = 3;
 
-                string comment = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
-                ushort rec2nd = (ushort)0;
-                r = ModFun.modReadInt(io, ref p, getAddress, getSlave, ref rec2nd);
+                ushort regValue = 0;
+                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref regValue);
 
                 if (r == 0)
                 {
-                    limit = (float)(short)rec2nd / 10;
+                    limit = (float)(short)regValue / 10;
                     r = 0;
                 }
             }
@@ -561,17 +550,16 @@ namespace LANNOTRA
         /// <param name="range"></param>
         public static short Set_SC_TemperatureAlarmRange(CIO io, ref CmdDebug p, float range)
         {
-            short silent = (short)0;
-            short responseTime = (short)0; ;
-            short r = (short)0;
-            short checksum = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             string tranCode = string.Empty;
-            float dataFormat;
+            float scaled;
 
             string cmd = string.Empty, rec = string.Empty;
 
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             p.cmdName = "SC_TEMPERATURE_ALARM_RANGE";
             switch (io.useProtocol)
@@ -589,14 +577,14 @@ namespace LANNOTRA
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int address = -1;
-                        string Ch_510Cmd = cmd.Substring(3);
+                        int index = -1;
+                        string cmdBody = cmd.Substring(3);
                         string modeName = string.Empty;
 
                         modeName = "SET_ALARM_RANGE";
-                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
-                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
-                        if (address < 0)
+                        rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
+                            string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, cmdBody);
+                        if (index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
                             r = 0;
@@ -604,7 +592,7 @@ namespace LANNOTRA
 
                     // online
                     if (!io.isOffline)
-                        r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                        r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                     // 處理命令成功
                     if (r == 0)
@@ -620,20 +608,18 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort setSlave = (ushort)6;
-                    ushort setAddress = (ushort)0;
+                    ushort fnCode = 6;
+                    ushort setAddress = 0;
 
-                    string comment = string.Empty;
-
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         r = (short)ERROR.Cmd_protocol_not_supported;
                     }
                     else
                     {
-                        dataFormat = range * 10;
-                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)(dataFormat));
+                        scaled = range * 10;
+                        r = ModFun.modWriteInt(io, ref p, setAddress, (short)(scaled));
                     }
 
                     break;
@@ -654,11 +640,11 @@ namespace LANNOTRA
         /// <param name="range"></param>
         public static short Get_SC_TemperatureAlarmRange(CIO io, ref CmdDebug p, ref float range)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             p.cmdName = "SC_TEMPERATURE_ALARM_RANGE";
             if (io.useProtocol < 1)      // DCON
@@ -671,23 +657,23 @@ namespace LANNOTRA
                 p.cmd = cmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int address = -1;
+                    int index = -1;
                     string tranCode = string.Empty;
                     string modeName = string.Empty;
 
                     modeName = "SET_ALARM_RANGE";
 
-                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref address);
-                    if (tranCode == string.Empty || address < 0)
+                    tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
+                    if (tranCode == string.Empty || index < 0)
                         r = (short)ERROR.Cmd_address_offline;
                     else
                     {
-                        string ch_515Cmd = string.Empty;
-                        ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                        string replyHead = string.Empty;
+                        replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                         string setpoint = string.Empty;
 
                         setpoint = tranCode.Substring(4, 7);
-                        rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, setpoint);
+                        rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, setpoint);
 
                         r = 0;
                     }
@@ -695,7 +681,7 @@ namespace LANNOTRA
 
                 // online
                 if (!io.isOffline)
-                    r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                    r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                 // 處理命令成功
                 if (r == 0)
@@ -709,14 +695,14 @@ namespace LANNOTRA
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
                             //轉換
-                            int address = -1;
-                            string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
+                            int index = -1;
+                            string modeName = string.Empty, template = string.Empty, tranCode = string.Empty;
 
-                            cmd1 = "SET_ALARM_RANGE";
-                            template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                            modeName = "SET_ALARM_RANGE";
+                            template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                             string setpoint = rec.Substring(3);
                             template = "40DT" + setpoint + "21F";
-                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                            tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                         }
                         r = 0;
                     }
@@ -726,24 +712,23 @@ namespace LANNOTRA
             }
             else        // Modbus
             {
-                p.cmdType = (short)10;
+                p.cmdType = 10;
                 p.cmdName = "SC_TEMPERATURE_ALARM_RANGE";
 
-                ushort getSlave = (ushort)0;
-                ushort getAddress = (ushort)3;
+                ushort getAddress = 0;
+                ushort fnCode = 3;
 
-                string comment = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     return (short)ERROR.Cmd_protocol_not_supported;
                 }
-                ushort rec2nd = (ushort)0;
-                r = ModFun.modReadInt(io, ref p, getAddress, getSlave, ref rec2nd);
+                ushort regValue = 0;
+                r = ModFun.modReadInt(io, ref p, fnCode, getAddress, ref regValue);
 
                 if (r == 0)
                 {
-                    range = (float)(short)rec2nd / 10;
+                    range = (float)(short)regValue / 10;
                     r = 0;
                 }
             }
@@ -759,11 +744,11 @@ namespace LANNOTRA
         /// <param name="enStatus"></param>
         public static short Get_Thermocouple_EnDetection(CIO io, ref CmdDebug p, ref short enStatus)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
 
             switch (io.useProtocol)
             {
@@ -778,24 +763,24 @@ namespace LANNOTRA
                     p.cmd = cmd;
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                        int address = -1;
-                        string tranCode = OffLineIO.GetCmd(io.slotLocate, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", ref address);
-                        if (tranCode == string.Empty || address < 0)
+                        int index = -1;
+                        string tranCode = OffLineIO.GetCmd(io.slotLocate, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", ref index);
+                        if (tranCode == string.Empty || index < 0)
                             r = (short)ERROR.Cmd_address_offline;
                         else
                         {
-                            string ch_515Cmd = string.Empty;
-                            ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                            string replyHead = string.Empty;
+                            replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                             string enCode = tranCode.Substring(4, 1);
 
-                            rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, enCode);
+                            rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, enCode);
                             r = 0;
                         }
                     }
 
                     // online
                     if (!io.isOffline)
-                        r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                        r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                     // 處理命令成功
                     if (r == 0)
@@ -809,11 +794,11 @@ namespace LANNOTRA
                             if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                             {
                                 // 轉換
-                                int address = -1;
-                                string template = OffLineIO.GetCmd(io.slotLocate, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", ref address);
+                                int index = -1;
+                                string template = OffLineIO.GetCmd(io.slotLocate, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", ref index);
                                 string setpoint = rec.Substring(3);
                                 template = "7EEO" + setpoint + "21F";
-                                string tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", template);
+                                OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "ENABLE_THERMOCOUPLE_OPEN_DETECTION", template);
                             }
                             r = 0;
                         }
@@ -823,24 +808,23 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    p.cmdType = (short)10;
+                    p.cmdType = 10;
                     p.cmdName = "ENABLE_THERMOCOUPLE_OPEN_DETECTION";
 
-                    ushort getSlave = (ushort)1;
-                    ushort getAddress = (ushort)275;
-                    string comment = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getSlave, ref getAddress))
+                    ushort fnCode = 1;
+                    ushort getAddress = 275;
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     }
 
-                    byte[] rec2nd = new byte[1];
+                    byte[] coils = new byte[1];
 
-                    r = ModFun.modReadCoils(io, ref p, getSlave, getAddress, 1, 1, rec2nd);
+                    r = ModFun.modReadCoils(io, ref p, fnCode, getAddress, 1, 1, coils);
 
                     if (r == 0)
                     {
-                        enStatus = (short)rec2nd[0];
+                        enStatus = coils[0];
                         r = 0;
                     }
                     break;
@@ -860,11 +844,11 @@ namespace LANNOTRA
         /// <param name="enStatus"></param>
         public static short Set_Thermocouple_EnDetection(CIO io, ref CmdDebug p, short enStatus)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)11;
+            p.cmdType = 11;
 
             p.cmdName = "ENABLE_THERMOCOUPLE_OPEN_DETECTION";
             switch (io.useProtocol)
@@ -881,11 +865,11 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int address = -1;
-                            string Ch_510Cmd = cmd.Substring(3);
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
-                                string.Format("{0:X2}", Convert.ToByte(cmd[0])), "ENABLE_THERMOCOUPLE_OPEN_DETECTION", Ch_510Cmd);
-                            if (address < 0)
+                            int index = -1;
+                            string cmdBody = cmd.Substring(3);
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
+                                string.Format("{0:X2}", Convert.ToByte(cmd[0])), "ENABLE_THERMOCOUPLE_OPEN_DETECTION", cmdBody);
+                            if (index < 0)
                                 r = (short)ERROR.Cmd_address_offline;
                             else
                                 r = 0;
@@ -893,7 +877,7 @@ namespace LANNOTRA
 
                         // online
                         if (!io.isOffline)
-                            r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                            r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                         // 處理命令成功
                         if (r == 0)
@@ -911,14 +895,10 @@ namespace LANNOTRA
                     break;
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
-                    ushort setSlave = (ushort)5;
-                    ushort setAddress = (ushort)275;
+                    ushort fnCode = 5;
+                    ushort setAddress = 275;
 
-                    string comment = string.Empty;
-
-                    ushort[] stData = new ushort[14];
-
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setSlave, ref setAddress))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     }
@@ -947,11 +927,11 @@ namespace LANNOTRA
 
         public static short GetDLLogStatus(CIO io, ref CmdDebug p, ref short status)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
 
-            p.cmdType = (short)-1;
+            p.cmdType = -1;
             p.cmdName = "LOG_STATUS";
 
             switch (io.useProtocol)
@@ -976,7 +956,7 @@ namespace LANNOTRA
 
                         // online
                         if (!io.isOffline)
-                            r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                            r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                         // 處理命令成功
                         if (r == 0)
@@ -998,20 +978,20 @@ namespace LANNOTRA
                     break;
                 case 1:
                 case 3:             // MODBUS
-                    ushort getSlave = (ushort)0;
-                    ushort getAddress = (ushort)4;
+                    ushort getAddress = 0;
+                    ushort fnCode = 4;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress, ref getSlave))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         #region
-                        getSlave = (ushort)874;     // logging start or stop
+                        getAddress = 874;     // logging start or stop
                         #endregion
                     }
 
                     ushort[] recStatus = new ushort[6];
 
-                    r = ModFun.modReadRegisters(io, ref p, getAddress, getSlave, 1, recStatus);
+                    r = ModFun.modReadRegisters(io, ref p, fnCode, getAddress, 1, recStatus);
                     if (r == 0)
                     {
                         status = (short)recStatus[0];
@@ -1036,11 +1016,11 @@ namespace LANNOTRA
         /// <param name="mode"></param>
         public static short GetDLSampleMode(CIO io, ref CmdDebug p, ref short mode)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
             // 指令類別
-            p.cmdType = (short)10;
+            p.cmdType = 10;
             p.cmdName = "LOG_SAMPLE_MODE";
             switch (io.useProtocol)
             {
@@ -1058,28 +1038,28 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int address = -1;
+                            int index = -1;
                             string modeName = string.Empty;
                             string tranCode = string.Empty;
 
                             modeName = "LOG_SAMPLE_MODE";
-                            tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref address);
-                            if (tranCode == string.Empty || address < 0)
+                            tranCode = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
+                            if (tranCode == string.Empty || index < 0)
                                 r = (short)ERROR.Cmd_address_offline;
                             else
                             {
-                                string ch_515Cmd = string.Empty;
-                                ch_515Cmd = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
+                                string replyHead = string.Empty;
+                                replyHead = Convert.ToChar(Convert.ToByte(tranCode.Substring(tranCode.Length - 3, 2), 16)).ToString();
                                 string Code = tranCode.Substring(5, 1);
 
-                                rec = string.Format("{0}{1:X2}{2}", ch_515Cmd, io.netAddress, Code);
+                                rec = string.Format("{0}{1:X2}{2}", replyHead, io.netAddress, Code);
                                 r = 0;
                             }
                         }
 
                         // online
                         if (!io.isOffline)
-                            r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                            r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                         // 處理命令成功
                         if (r == 0)
@@ -1097,14 +1077,14 @@ namespace LANNOTRA
                                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                                 {
                                     // 轉換
-                                    int address = -1;
-                                    string cmd1 = string.Empty, template = string.Empty, tranCode = string.Empty;
+                                    int index = -1;
+                                    string modeName = string.Empty, template = string.Empty, tranCode = string.Empty;
 
-                                    cmd1 = "LOG_SAMPLE_MODE";
-                                    template = OffLineIO.GetCmd(io.slotLocate, cmd1, ref address);
+                                    modeName = "LOG_SAMPLE_MODE";
+                                    template = OffLineIO.GetCmd(io.slotLocate, modeName, ref index);
                                     string setpoint = rec.Substring(3);
                                     template = "40DLC" + setpoint + "21F";
-                                    tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref address, cmd1, template);
+                                    tranCode = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, modeName, template);
                                 }
                                 r = 0;
                             }
@@ -1115,21 +1095,21 @@ namespace LANNOTRA
                 case (int)DATACOMPRESS.MODBUS_RTU:
                 case (int)DATACOMPRESS.MODBUS_TCP:
                     #region
-                    ushort getSlave4 = (ushort)0;
-                    ushort getAddress4 = (ushort)4;
+                    ushort getAddress = 0;
+                    ushort fnCode = 4;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref getAddress4, ref getSlave4))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref getAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        getSlave4 = (ushort)875;
+                        getAddress = 875;
                     }
-                    ushort[] recStatus4 = new ushort[6];
+                    ushort[] recStatus = new ushort[6];
 
-                    r = ModFun.modReadRegisters(io, ref p, getAddress4, getSlave4, 1, recStatus4);
+                    r = ModFun.modReadRegisters(io, ref p, fnCode, getAddress, 1, recStatus);
 
                     if (r == 0)
                     {
-                        mode = (short)recStatus4[0];
+                        mode = (short)recStatus[0];
                     }
                     #endregion
                     break;
@@ -1143,11 +1123,11 @@ namespace LANNOTRA
         // 设置数据记录器的取样模式
         public static short SetDLSampleMode(CIO io, ref CmdDebug p, short mode)
         {
-            short silent = (short)0;
-            short responseTime = (short)0;
-            short r = (short)0;
+            short recLen = 0;
+            short responseTime = 0;
+            short r = 0;
 
-            p.cmdType = (short)11;
+            p.cmdType = 11;
             p.cmdName = "LOG_SAMPLE_MODE";
 
             switch (io.useProtocol)
@@ -1166,14 +1146,14 @@ namespace LANNOTRA
 
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int address = -1;
-                            string Ch_510Cmd = cmd.Substring(3);
+                            int index = -1;
+                            string cmdBody = cmd.Substring(3);
                             string modeName = string.Empty;
 
                             modeName = "LOG_SAMPLE_MODE";
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref address,
-                                string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, Ch_510Cmd);
-                            if (address < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index,
+                                string.Format("{0:X2}", Convert.ToByte(cmd[0])), modeName, cmdBody);
+                            if (index < 0)
                                 r = (short)ERROR.Cmd_address_offline;
                             else
                                 r = 0;
@@ -1181,7 +1161,7 @@ namespace LANNOTRA
 
                         // online
                         if (!io.isOffline)
-                            r = IOAPI.doDCONCmd(io, p, ref silent, p.cmd, ref rec, ref responseTime);
+                            r = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
 
                         // 處理命令成功
                         if (r == 0)
@@ -1203,21 +1183,21 @@ namespace LANNOTRA
                     break;
                 case 1:
                 case 3:             // MODBUS
-                    ushort setSlave = (ushort)0;
-                    ushort setAddress = (ushort)16;
+                    ushort setAddress = 0;
+                    ushort fnCode = 16;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref setAddress, ref setSlave))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref setAddress))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         #region
-                        setSlave = (ushort)875;
+                        setAddress = 875;
                         #endregion
                     }
 
                     ushort[] setValue = new ushort[6];
                     setValue[0] = (ushort)mode;
 
-                    r = ModFun.modWriteRegisters(io, ref p, setSlave, 1, setValue);
+                    r = ModFun.modWriteRegisters(io, ref p, setAddress, 1, setValue);
                     if (r == 0)
                     {
                         r = 0;

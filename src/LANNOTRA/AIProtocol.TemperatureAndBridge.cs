@@ -52,7 +52,6 @@ namespace LANNOTRA
             {
                 UInt16 modbusAddr = (UInt16)E_ModbusIC7000.CJCTemperature_r;
                 UInt16 modbusFunc = (UInt16)ModbusTool.ModbusFunctionCode.ReadInputRegister;
-                string toDisp = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusFunc, ref modbusAddr)) //獲取modbus地址
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -96,11 +95,11 @@ namespace LANNOTRA
                     p.cmd = strSend;    //輸出命令
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                      int ocnt = -1;
+                      int index = -1;
                       string keyWord = strSend.Substring(3);
                       string keyName = string.Format("CH{0}_TEMPERATURE_OFFSET", chIndex);
-                      sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), keyName, keyWord);
-                      if (ocnt < 0)
+                      sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), keyName, keyWord);
+                      if (index < 0)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
                       else
                         ret = (Int16)E_ProtocolError.Err_NoError;
@@ -127,7 +126,6 @@ namespace LANNOTRA
                 case 3: //Modbus
                     UInt16 modbusAddr = 0; 	//通用模式下對個通道都有效
                     UInt16 modbusFunc = (UInt16)ModbusTool.ModbusFunctionCode.WriteSingleRegister;
-                    string toDisp = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref modbusFunc, ref modbusAddr)) //獲取modbus地址
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -203,19 +201,19 @@ namespace LANNOTRA
                 p.cmd = strSend;    //輸出命令
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                  int ocnt = -1;
+                  int index = -1;
                   string newCmd;
                   string keyName = string.Format("CH{0}_TEMPERATURE_OFFSET", chIndex);
-                  newCmd = OffLineIO.GetCmd(io.slotLocate, keyName, ref ocnt);
-                  if (newCmd == string.Empty || ocnt < 0)
+                  newCmd = OffLineIO.GetCmd(io.slotLocate, keyName, ref index);
+                  if (newCmd == string.Empty || index < 0)
                     ret = (Int16)E_ProtocolError.Err_OffLine;
                   else
                   {
                     string cmdStart;
-                    string ttt;
+                    string offsetHex;
                     cmdStart = System.Convert.ToChar(System.Convert.ToByte(newCmd.Substring(newCmd.Length - 3, 2), 16)).ToString();
-                    ttt = newCmd.Substring(7, 2);
-                    sRes = string.Format("{0}{1:X2}{2}", cmdStart, io.netAddress, ttt);
+                    offsetHex = newCmd.Substring(7, 2);
+                    sRes = string.Format("{0}{1:X2}{2}", cmdStart, io.netAddress, offsetHex);
                     ret = (Int16)E_ProtocolError.Err_NoError;
                   }
                 }
@@ -234,14 +232,13 @@ namespace LANNOTRA
                         Offset = Convert.ToSByte(sRes.Substring(3, 2), 16) / 10f;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int ocnt = -1;
+                            int index = -1;
                             string newCmd;
                             string keyName = string.Format("CH{0}_TEMPERATURE_OFFSET", chIndex);
-                            newCmd = OffLineIO.GetCmd(io.slotLocate, keyName, ref ocnt);
+                            newCmd = OffLineIO.GetCmd(io.slotLocate, keyName, ref index);
                             string keyWord = sRes.Substring(3);
                             newCmd = "40A2C" + chIndex.ToString() + "T" + keyWord + "21F";
-                            string output;
-                            output = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ocnt, keyName, newCmd);
+                            OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, keyName, newCmd);
                             ret = (Int16)E_ProtocolError.Err_NoError;
                         }
                     }
@@ -252,7 +249,6 @@ namespace LANNOTRA
             {
                 UInt16 modbusAddr = (UInt16)E_Modbus7xxx.CJCTemperatureOffset_r;  //8通道的溫度偏移量相同
                 UInt16 modbusFunc = (UInt16)ModbusTool.ModbusFunctionCode.ReadHoldingRegister;
-                string toDisp = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -260,9 +256,9 @@ namespace LANNOTRA
 						p.cmd = string.Format("{0:X2} {1:X2} 01 {2:X2} 00 01", io.netAddress, modbusFunc, 192 + chIndex);
 					else
 						p.cmd = string.Format("{0:X2} {1:X2} 01 {2:X2} 00 01", io.netAddress, modbusFunc, 32 + chIndex);
-                    byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 					byte[] arrRes = new byte[1024];
-					ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
 					if (ret == 0)    //讀取成功
 					{
 						Offset = (SByte)(arrRes[4])/10f;
@@ -355,7 +351,6 @@ namespace LANNOTRA
                 case 3: //Modbus
                     UInt16 modbusAddr = 0;  //輸出值通道地址
                     UInt16 modbusFunc = (UInt16)ModbusTool.ModbusFunctionCode.WriteSignleCoil;
-                    string toDisp = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
@@ -373,10 +368,10 @@ namespace LANNOTRA
                         else
                             p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 00", io.netAddress, modbusFunc, modbusAddr / 256, modbusAddr % 256);
 
-                        byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
 						if (ret == 0)    //讀取成功
 						{
 							p.responseTime = nTime;    //響應時間
@@ -443,10 +438,10 @@ namespace LANNOTRA
                         p.cmd = strSend;    //輸出命令
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                          int ocnt = -1;
+                          int index = -1;
                           string keyWord = strSend.Substring(3);
-                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "CHANNEL_SELECTED", keyWord);
-                          if (ocnt < 0)
+                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "CHANNEL_SELECTED", keyWord);
+                          if (index < 0)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
                           else
                             ret = (Int16)E_ProtocolError.Err_NoError;
@@ -478,16 +473,15 @@ namespace LANNOTRA
                 case 3: //Modbus
                     UInt16 modbusFunc = (UInt16)E_ModbusTool.WRITE;
                     UInt16 modbusAddr = (UInt16)E_Modbus7xxx.ModuleChannelSelected;   //channel
-                    string toDisp = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, SelCh, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         p.cmd = string.Format("{0:X2} {1:X2} 01 E9 00 {2:X2}", io.netAddress, modbusFunc, SelCh);
 
-                        byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
                         byte[] arrRes = new byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
                         if (ret == 0)    //讀取成功
                         {
                             p.responseTime = nTime;    //響應時間
@@ -543,10 +537,10 @@ namespace LANNOTRA
                 p.cmd = strSend;    //輸出命令
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                  int ocnt = -1;
+                  int index = -1;
                   string newCmd;
-                  newCmd = OffLineIO.GetCmd(io.slotLocate, "CHANNEL_SELECTED", ref ocnt);
-                  if (newCmd == string.Empty || ocnt < 0)
+                  newCmd = OffLineIO.GetCmd(io.slotLocate, "CHANNEL_SELECTED", ref index);
+                  if (newCmd == string.Empty || index < 0)
                     ret = (Int16)E_ProtocolError.Err_OffLine;
                   else
                   {
@@ -588,16 +582,15 @@ namespace LANNOTRA
             {
                 UInt16 modbusFunc = (UInt16)E_ModbusTool.READ;
                 UInt16 modbusAddr = (UInt16)E_Modbus7xxx.ModuleChannelSelected;   //channel
-                string toDisp = string.Empty;
                 if (!ModbusTool.GetModbusCmd(io, ref p, SelCh, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     p.cmd = string.Format("{0:X2} {1:X2} 01 E9 00 01", io.netAddress, modbusFunc);
 
-                    byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                    byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 					byte[] arrRes = new byte[1024];
 					
-					ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
 					if (ret == 0)    //讀取成功
 					{
                         SelCh = arrRes[4];
@@ -654,10 +647,10 @@ namespace LANNOTRA
                         p.cmd = strSend;    //輸出命令
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                          int ocnt = -1;
+                          int index = -1;
                           string keyWord = strSend.Substring(3);
-                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "CHANNEL_SELECTED", keyWord);
-                          if (ocnt < 0)
+                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "CHANNEL_SELECTED", keyWord);
+                          if (index < 0)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
                           else
                             ret = (Int16)E_ProtocolError.Err_NoError;
@@ -685,16 +678,15 @@ namespace LANNOTRA
                 case 3: //Modbus
                     UInt16 modbusFunc = (UInt16)E_ModbusTool.WRITE;
                     UInt16 modbusAddr = (UInt16)E_Modbus7xxx.ModuleChannelSelected;   //channel
-                    string toDisp = string.Empty;
                     if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref modbusFunc, ref modbusAddr)) //獲取模塊地址
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         p.cmd = string.Format("{0:X2} {1:X2} 1 E9 00 02", io.netAddress, modbusFunc);
 
-                        byte[] strSend = Protocol.ModbusStrToByte(p.cmd);
+                        byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)strSend.Length, strSend, ref resLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
 						if (ret == 0)    //讀取成功
 						{
 							p.responseTime = nTime;    //響應時間
@@ -750,10 +742,10 @@ namespace LANNOTRA
                     p.cmd = strSend;    //輸出命令
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                      int ocnt = -1;
+                      int index = -1;
                       string newCmd;
-                      newCmd = OffLineIO.GetCmd(io.slotLocate, "HALF_BRIGDE", ref ocnt);
-                      if (newCmd == string.Empty || ocnt < 0)
+                      newCmd = OffLineIO.GetCmd(io.slotLocate, "HALF_BRIGDE", ref index);
+                      if (newCmd == string.Empty || index < 0)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
                       else
                       {
@@ -779,13 +771,12 @@ namespace LANNOTRA
                             BridgeVal = Convert.ToInt16(sRes.Substring(3, 2), 16);
                             if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                             {
-                              int ocnt = -1;
+                              int index = -1;
                               string newCmd;
-                              newCmd = OffLineIO.GetCmd(io.slotLocate, "HALF_BRIGDE", ref ocnt);
+                              newCmd = OffLineIO.GetCmd(io.slotLocate, "HALF_BRIGDE", ref index);
                               string keyWord = sRes.Substring(3);
                               newCmd = "7EHB" + keyWord + "21F";
-                              string output;
-                              output = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref ocnt, "HALF_BRIGDE", newCmd);
+                              OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "HALF_BRIGDE", newCmd);
                             }
                             ret = (Int16)E_ProtocolError.Err_NoError;
                         }
@@ -827,10 +818,10 @@ namespace LANNOTRA
                         p.cmd = strSend;    //輸出命令
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                          int ocnt = -1;
+                          int index = -1;
                           string keyWord = strSend.Substring(3);
-                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "HALF_BRIGDE", keyWord);
-                          if (ocnt < 0)
+                          sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "HALF_BRIGDE", keyWord);
+                          if (index < 0)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
                           else
                             ret = (Int16)E_ProtocolError.Err_NoError;
@@ -899,10 +890,10 @@ namespace LANNOTRA
                     p.cmd = strSend;    //輸出命令
                     if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                     {
-                      int ocnt = -1;
+                      int index = -1;
                       string keyWord = strSend.Substring(3);
-                      sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref ocnt, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "EXCITATION_AO", keyWord);
-                      if (ocnt < 0)
+                      sRes = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(strSend[0])), "EXCITATION_AO", keyWord);
+                      if (index < 0)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
                       else
                         ret = (Int16)E_ProtocolError.Err_NoError;

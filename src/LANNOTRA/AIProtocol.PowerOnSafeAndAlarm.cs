@@ -1,5 +1,4 @@
 using System;
-using System.IO.Ports;
 
 namespace LANNOTRA
 {
@@ -17,19 +16,19 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String respStr = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             p.cmd = String.Format("~{0:X2}5{1:X2}{2:X2}", io.netAddress, PO, SA);
                         }
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = p.cmd.Substring(3);
-                            respStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(p.cmd[0])), "DO_POWER_ON_SAFE_VALUE", rest);
-                            if (id < 0)
+                            respStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(p.cmd[0])), "DO_POWER_ON_SAFE_VALUE", rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -91,8 +90,8 @@ namespace LANNOTRA
                         else
                         {
                             Int16 chCount = io.module.doCh;
-                            byte[] vB = new byte[1] { (byte)SA };
-                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, chCount, 1, vB);
+                            byte[] coils = new byte[1] { (byte)SA };
+                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, chCount, 1, coils);
                         }
 
                         if (cmdRet != (Int16)SET_ERROR.NO_SET_ERROR)
@@ -130,8 +129,8 @@ namespace LANNOTRA
                         else
                         {
                             Int16 chCount = io.module.doCh;
-                            byte[] vB = new byte[1] { (byte)PO };
-                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, chCount, 1, vB);
+                            byte[] coils = new byte[1] { (byte)PO };
+                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, chCount, 1, coils);
                         }
                     }
                     break;
@@ -153,7 +152,7 @@ namespace LANNOTRA
             {
                 String respStr = String.Empty;
                 String dconCmd = String.Empty;
-                if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                if (io.module.moduleType == (Int16)D2kModuleType.A61)
                 {
                     dconCmd = String.Format("~{0:X2}4", io.netAddress);
 
@@ -162,15 +161,15 @@ namespace LANNOTRA
 
                 if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                 {
-                    int cmdRec = -1;
-                    string cmd = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_SAFE_VALUE", ref cmdRec);
-                    if (cmd == String.Empty || cmdRec < 0)
+                    int index = -1;
+                    string cmd = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_SAFE_VALUE", ref index);
+                    if (cmd == String.Empty || index < 0)
                         cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                     else
                     {
-                        string addr = Convert.ToChar(Convert.ToByte(cmd.Substring(cmd.Length - 3, 2), 16)).ToString();
+                        string replyHead = Convert.ToChar(Convert.ToByte(cmd.Substring(cmd.Length - 3, 2), 16)).ToString();
                         string rest = cmd.Substring(3, 4);
-                        respStr = String.Format("{0}{1:X2}{2}", addr, io.netAddress, rest);
+                        respStr = String.Format("{0}{1:X2}{2}", replyHead, io.netAddress, rest);
                         cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                     }
                 }
@@ -190,12 +189,12 @@ namespace LANNOTRA
                         SA = Convert.ToUInt16(respStr.Substring(5, 2), 16);
                         if (io.slotLocate >= 0 && !io.module.remote8K)
                         {
-                            int cmdRec = -1;
-                            string cmd = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_SAFE_VALUE", ref cmdRec);
+                            int index = -1;
+                            string cmd = OffLineIO.GetCmd(io.slotLocate, "DO_POWER_ON_SAFE_VALUE", ref index);
                             string rest = respStr.Substring(3);
                             cmd = "7E5" + rest + "21F";
 
-                            string newCmd = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref cmdRec, "DO_POWER_ON_SAFE_VALUE", cmd);
+                            OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, "DO_POWER_ON_SAFE_VALUE", cmd);
                         }
                         cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                     }
@@ -241,12 +240,12 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        byte[] vB = new byte[1];
+                        byte[] coils = new byte[1];
                         Int16 chCount = io.module.doCh;
-                        cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, vB);
+                        cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, coils);
                         if (cmdRet == 0)
                         {
-                            SA = vB[0];
+                            SA = coils[0];
                             cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                         }
                     }
@@ -287,12 +286,12 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    byte[] vB = new byte[1];
+                    byte[] coils = new byte[1];
                     Int16 chCount = io.module.doCh;
-                    cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, vB);
+                    cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, coils);
                     if (cmdRet == 0)
                     {
-                        PO = vB[0];
+                        PO = coils[0];
                         cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                     }
                 }
@@ -305,8 +304,8 @@ namespace LANNOTRA
             Int16 pSize = 0;
             Int16 rrt = 0;
             Int16 cmdRet = 0;
-            Int16 signifant = 0;
-            String respStr = String.Empty;
+            Int16 decimals = 0;
+            String limitStr = String.Empty;
 
             p = new CmdDebug("");
             p.cmdType = (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT;
@@ -323,97 +322,97 @@ namespace LANNOTRA
                 else
                     val = -1.0f * limit;
                 if (val >= 0.0f && val < 10.0)
-                    signifant = 4;
+                    decimals = 4;
                 else if (val >= 10.0 && val < 100.0)
-                    signifant = 3;
+                    decimals = 3;
                 else if (val >= 100.0 && val < 1000.0)
-                    signifant = 2;
+                    decimals = 2;
                 else if (val >= 1000.0 && val < 10000.0)
-                    signifant = 1;
+                    decimals = 1;
                 else if (val >= 10000.0 && val < 20000.0)
-                    signifant = 0;
+                    decimals = 0;
             }
             else
             {
                 switch (rangeCode)
                 {
                     case (Int16)rIndex._0_10V_:
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._0_20mA_: // 0～20mA
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._4_20mA_: // 4～20mA
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._Pt100α385: // Pt100 α=0.00385
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._Pt100α392: // Pt100 α=0.00392
-                        signifant = 4;
+                        decimals = 4;
                         break;
                     case (Int16)rIndex._Pt1000α385: // Pt1000 α=0.00385
-                        signifant = 4;
+                        decimals = 4;
                         break;
                     case (Int16)rIndex._BaloniNi1000: // BALONI NI 1000 
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._YSI_400:
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._Cu100α385: // Cu100 α=0.00385
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._Cu100α392: // Cu100 α=0.00392
-                        signifant = 4;
+                        decimals = 4;
                         break;
                     case (Int16)rIndex._Cu1000a385: // Cu1000 α=0.00385
-                        signifant = 4;
+                        decimals = 4;
                         break;
                     case (Int16)rIndex._test_1mv_:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._test_2_5_v_:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._test_13_3_v_:
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case (Int16)rIndex._J_Type_:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._K_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._T_Type_:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                     case (Int16)rIndex._E_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._R_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._S_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._B_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._N_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._C_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case (Int16)rIndex._L_Type_:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case 24:
-                        signifant = 1;
+                        decimals = 1;
                         break;
                     case 26:
-                        signifant = 3;
+                        decimals = 3;
                         break;
                     case 32:
                     case 33:
@@ -450,7 +449,7 @@ namespace LANNOTRA
                     case 117:
                     case 118:
                     case 119:
-                        signifant = 2;
+                        decimals = 2;
                         break;
                 }
             }
@@ -458,37 +457,37 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
-                            switch (signifant)
+                            switch (decimals)
                             {
                                 case 1:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format(Var.provider, "+{0:0000.0}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:0000.0}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "-{0:0000.0}", Math.Abs(limit));
+                                        limitStr = String.Format(Var.provider, "-{0:0000.0}", Math.Abs(limit));
                                     break;
                                 case 2:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format(Var.provider, "+{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:000.00}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "-{0:000.00}", Math.Abs(limit));
+                                        limitStr = String.Format(Var.provider, "-{0:000.00}", Math.Abs(limit));
                                     break;
                                 case 3:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format(Var.provider, "+{0:00.000}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:00.000}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "-{0:00.000}", Math.Abs(limit));
+                                        limitStr = String.Format(Var.provider, "-{0:00.000}", Math.Abs(limit));
                                     break;
                                 case 4:
                                     if (limit >= 0.0f)
-                                        respStr = String.Format(Var.provider, "+{0:0.0000}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:0.0000}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "-{0:0.0000}", Math.Abs(limit));
+                                        limitStr = String.Format(Var.provider, "-{0:0.0000}", Math.Abs(limit));
                                     break;
                                 default:
                                     return (Int16)SET_ERROR.SET_WRONG_DATA;
@@ -497,22 +496,22 @@ namespace LANNOTRA
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    cmd = String.Format("@{0:X2}LO{1}", io.netAddress, respStr);
+                                    cmd = String.Format("@{0:X2}LO{1}", io.netAddress, limitStr);
                                 }
                                 else // HiAlarm
                                 {
-                                    cmd = String.Format("@{0:X2}HI{1}", io.netAddress, respStr);
+                                    cmd = String.Format("@{0:X2}HI{1}", io.netAddress, limitStr);
                                 }
                             }
                             else
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    cmd = String.Format("@{0:X2}LO{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                    cmd = String.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                                 else // HiAlarm
                                 {
-                                    cmd = String.Format("@{0:X2}HI{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                    cmd = String.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                             }
                         }
@@ -520,7 +519,7 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
                             string strID = String.Empty;
                             if (chIndex == -1)
@@ -538,8 +537,8 @@ namespace LANNOTRA
                                     strID = string.Format("CH{0}_HIGH_ALARM_LIMIT", chIndex);
 
                             }
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), strID, rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), strID, rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -564,34 +563,34 @@ namespace LANNOTRA
                 case (short)PROTOCOL.ASCII:
                 case (short)PROTOCOL.DSC:
                     {
-                        UInt16 irqIndex = 0, fCode = 0;
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref irqIndex))
+                        UInt16 iAddr = 0, fCode = 0;
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (chIndex == -1) //單一 channel 
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    irqIndex = 224;
+                                    iAddr = 224;
                                 }
                                 else
                                 {
-                                    irqIndex = 225;
+                                    iAddr = 225;
                                 }
                             }
                             else //多 channel
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    irqIndex = (UInt16)(232 + chIndex);
+                                    iAddr = (UInt16)(232 + chIndex);
                                 }
                                 else
                                 {
-                                    irqIndex = (UInt16)(224 + chIndex);
+                                    iAddr = (UInt16)(224 + chIndex);
                                 }
                             }
                         }
-                        cmdRet = ModFun.modWriteInt(io, ref p, irqIndex, (short)limit);
+                        cmdRet = ModFun.modWriteInt(io, ref p, iAddr, (short)limit);
                     }
                     break;
                 /// Error protocol
@@ -605,7 +604,7 @@ namespace LANNOTRA
         public static Int16 SetDL30xAlarmLimit(CIO io, ref CmdDebug p, Int16 chIndex, Int16 HiLo, float limit)
         {
             Int16 pSize = 0, rrt = 0, cmdRet = 0;
-            String respStr = String.Empty;
+            String limitStr = String.Empty;
 
             p.cmdType = (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT;
             p.cmdName = "DL30X_AI_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
@@ -613,61 +612,61 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             if (io.module.ID.IndexOf("DL303") >= 0 || io.module.ID == "CL212")
                             {
                                 if (chIndex == 0 || chIndex == 1)
                                 {
-                                    respStr = String.Format(Var.provider, "+{0:00000.}", limit);
+                                    limitStr = String.Format(Var.provider, "+{0:00000.}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                                 else
                                 {
                                     if (limit >= 0)
-                                        respStr = String.Format(Var.provider, "+{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:000.00}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "{0:000.00}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                             }
                             else if (io.module.ID.IndexOf("DL301") >= 0 || io.module.ID.IndexOf("DL302") >= 0)
                             {
                                 if (chIndex == 0)
                                 {
-                                    respStr = String.Format(Var.provider, "+{0:00000.}", limit);
+                                    limitStr = String.Format(Var.provider, "+{0:00000.}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}.C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}.C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                                 else
                                 {
                                     if (limit >= 0)
-                                        respStr = String.Format(Var.provider, "+{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "+{0:000.00}", limit);
                                     else
-                                        respStr = String.Format(Var.provider, "{0:000.00}", limit);
+                                        limitStr = String.Format(Var.provider, "{0:000.00}", limit);
                                     if (HiLo == (Int16)AI_HiLo.HiAlarm)
-                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}HI{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                     else
-                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, respStr, chIndex & (int)0x0f);
+                                        cmd = string.Format("@{0:X2}LO{1}C{2}", io.netAddress, limitStr, chIndex & 0x0f);
                                 }
                             }
                         }
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
                             string strID = String.Empty;
                             if (chIndex == -1)
@@ -685,8 +684,8 @@ namespace LANNOTRA
                                     strID = string.Format("CH{0}_HIGH_ALARM_LIMIT", chIndex);
 
                             }
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), strID, rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), strID, rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -711,34 +710,34 @@ namespace LANNOTRA
                 case (short)PROTOCOL.ASCII:
                 case (short)PROTOCOL.DSC:
                     {
-                        UInt16 irqIndex = 0, fCode = 0;
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref irqIndex))
+                        UInt16 iAddr = 0, fCode = 0;
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (chIndex == -1) //單一 channel 
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    irqIndex = 224;
+                                    iAddr = 224;
                                 }
                                 else
                                 {
-                                    irqIndex = 225;
+                                    iAddr = 225;
                                 }
                             }
                             else //多 channel
                             {
                                 if (HiLo == (Int16)AI_HiLo.LowAlarm)
                                 {
-                                    irqIndex = (UInt16)(232 + chIndex);
+                                    iAddr = (UInt16)(232 + chIndex);
                                 }
                                 else
                                 {
-                                    irqIndex = (UInt16)(224 + chIndex);
+                                    iAddr = (UInt16)(224 + chIndex);
                                 }
                             }
                         }
-                        cmdRet = ModFun.modWriteInt(io, ref p, irqIndex, (short)limit);
+                        cmdRet = ModFun.modWriteInt(io, ref p, iAddr, (short)limit);
                     }
                     break;
                 /// Error protocol
@@ -760,11 +759,11 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             cmd = String.Format("@{0:X2}DAC{1}", io.netAddress, chIndex);
                         }
@@ -772,10 +771,10 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH" + chIndex.ToString() + "_ALARM_MODE", rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH" + chIndex.ToString() + "_ALARM_MODE", rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -831,11 +830,11 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             cmd = String.Format("@{0:X2}EA{1}C{2}", io.netAddress, alarmType, chIndex);
                         }
@@ -843,10 +842,10 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH" + chIndex.ToString() + "_ALARM_MODE", rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "CH" + chIndex.ToString() + "_ALARM_MODE", rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -918,11 +917,11 @@ namespace LANNOTRA
             {
                 case (short)PROTOCOL.DCON:
                 case -1:
-                    if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                    if (io.module.moduleType == (Int16)D2kModuleType.A61)
                     {
                         String cmd = String.Empty;
                         String rec = String.Empty;
-                        if (io.module.moduleType == (Int16)(Int16)D2kModuleType.A61)
+                        if (io.module.moduleType == (Int16)D2kModuleType.A61)
                         {
                             cmd = String.Format("@{0:X2}EA{1}", io.netAddress, alarmType);
                         }
@@ -930,10 +929,10 @@ namespace LANNOTRA
                         p.cmd = cmd;
                         if ((io.slotLocate >= 0 || io.isOffline) && !io.module.remote8K)
                         {
-                            int id = -1;
+                            int index = -1;
                             string rest = cmd.Substring(3);
-                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref id, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "SET_ALARM_STATUS", rest);
-                            if (id < 0)
+                            rec = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, String.Format("{0:X2}", Convert.ToByte(cmd[0])), "SET_ALARM_STATUS", rest);
+                            if (index < 0)
                                 cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                             else
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
@@ -989,13 +988,13 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            byte[] vB = new byte[1];
+                            byte[] coils = new byte[1];
                             if (alarmType == "L")
-                                vB[0] = 0x03;
+                                coils[0] = 0x03;
                             else
-                                vB[0] = 0x01;
+                                coils[0] = 0x01;
 
-                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, 0x02, 1, vB);
+                            cmdRet = ModFun.modWriteCoils(io, ref p, iAddr, 0x02, 1, coils);
                             if (cmdRet == 0)
                             {
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
