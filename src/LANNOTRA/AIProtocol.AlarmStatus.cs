@@ -573,7 +573,6 @@ namespace LANNOTRA
 				
 				case 1:
 				case 3:
-				short status = 0;
 				p = new CmdDebug( "" );
 				p.cmdType = -1;
 				p.cmdName = "PIR_ALARM_ON";

@@ -155,7 +155,6 @@ namespace LANNOTRA
                 //first, we get module address
                 ushort fc = 4;
                 ushort addr = 0;
-                ushort outputAddress4x = 1;
 
                 string modbusPage30001 = string.Empty;
                 byte[] rec, cmdByteArray;

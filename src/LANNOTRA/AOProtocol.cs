@@ -1884,7 +1884,7 @@ namespace LANNOTRA
         /// </summary>
         public static short GetPowerTrainOutput(CIO io, ref CmdDebug p, int chIndex, ref short fanID, ref short direct, ref short speed, ref short light)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short ret = 0;
             p.cmdType = 10;
             p.cmdName = Var.CHStr(chIndex) + "PTO";
             ushort Funct = 0x03, Addr = 0;
@@ -1892,7 +1892,6 @@ namespace LANNOTRA
             string cmd = string.Empty;
             ModbusTool.GetModbusCmd(io, ref p, (short)chIndex, 1, ref Funct, ref Addr);
             ushort regVal = 0;
-            short rCnt = 1;
             byte[] bits = new byte[16];
             ret = ModFun.modReadInt(io, ref p, Funct, Addr, ref regVal);
             if (ret == 0)
@@ -1911,7 +1910,7 @@ namespace LANNOTRA
         /// </summary>
         public static short SetPowerTrainOutput(CIO io, ref CmdDebug p, int chIndex, short fanID, short direct, short speed, short light)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short ret = 0;
             p.cmdType = 11;
             p.cmdName = Var.CHStr(chIndex) + "PTO";
             ushort Funct = 0, Addr = 0;

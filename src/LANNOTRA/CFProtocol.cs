@@ -5524,7 +5524,6 @@ namespace LANNOTRA
                 ushort fnCode = 0x01;
                 ushort addr = 0x0020;
                 ushort bitCnt = 0x0001;
-                string ret;
 
                 if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr))
                 {

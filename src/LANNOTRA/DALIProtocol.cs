@@ -1376,10 +1376,8 @@ namespace LANNOTRA
 				case CommuIO.SP_PROTOCOL_MODBUS_ASCII:
 				case CommuIO.SP_PROTOCOL_MODBUS_RTU:
 
-					ushort type;
 					ushort Addr;
 
-					type = 0x01;
 					Addr = 0x0102;
 					ret = ModFun.modWriteSingleCoil(io, ref p, Addr, true);
 					if(ret == 0)
