@@ -20,7 +20,7 @@ namespace LANNOTRA
         public static short ReadAI(CIO io, ref CmdDebug p, int[] lPara, float[] fPara)
         {
             short rc = 0;
-            short rspLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             short iCh, binFormat, inputRange;
             string cmd=string.Empty;
@@ -76,7 +76,7 @@ namespace LANNOTRA
                     lPara[3] = 0;
                     return 0;
                 }
-                rc = IOAPI.doDCONCmd(io, p, ref rspLen, cmd, ref rsp, ref responseTime);
+                rc = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rsp, ref responseTime);
                 if (rc != 0) return rc;
                 if (rc == 0)
                 {
@@ -178,11 +178,11 @@ namespace LANNOTRA
             }
             else//modbus
             {
-                ushort funCode = 0x04;
+                ushort fnCode = 0x04;
                 ushort refAddr = 0x20;
                 byte[] byteCmd;
                 byte[] byteRsp;
-                if (!ModbusTool.GetModbusCmd(io, ref p, iCh, 1, ref funCode, ref refAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, iCh, 1, ref fnCode, ref refAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     p.cmd = String.Format("{0:X2} 04 00 {1:X2} 00 01", io.netAddress, iCh);
@@ -194,7 +194,7 @@ namespace LANNOTRA
                         lPara[3] = 0;
                         return 0;
                     }
-                    rc = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref rspLen, byteRsp, ref responseTime);
+                    rc = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
                     if (rc == 0)
                     {
                         lPara[3] = (short)((byteRsp[3] << 8) + byteRsp[4]);
@@ -225,13 +225,13 @@ namespace LANNOTRA
                             fPara[0] = Protocol.ScaleHexToFloat(io, 1, inputRange, (short)lPara[3]);
                         }
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(byteRsp, rspLen);
+                        p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                         return rc;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(byteRsp, rspLen);
+                        p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                         return rc;
                     }
                 }
@@ -244,7 +244,7 @@ namespace LANNOTRA
                         lPara[3] = 0;
                         return 0;
                     }
-                    rc = ModFun.modReadInt(io, ref p, funCode, refAddr, ref intVal);
+                    rc = ModFun.modReadInt(io, ref p, fnCode, refAddr, ref intVal);
                     if (rc == 0)
                     {
                         lPara[3] = (short)intVal;
@@ -467,15 +467,15 @@ namespace LANNOTRA
         //bitStatus: Coils Status, 0xff00 for on; 0x0000 for off. Any other value is illegal and will not affect the coil
         public static short modWriteSingleCoil(CIO io, ref CmdDebug p, ushort refAddr, bool bitStatus)
         {
-            short funCode = ModFun.writeSingleDO;
+            short fnCode = ModFun.writeSingleDO;
             short ret = -1;
             short dataLen = 0;
             short responseTime = 0;
 
             if (bitStatus)//0XFF00,if 0X00
-                p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, funCode, refAddr / 256, refAddr % 256, 0xff, 0x00);
+                p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, 0xff, 0x00);
             else
-                p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, funCode, refAddr / 256, refAddr % 256, 0x00, 0x00);
+                p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, 0x00, 0x00);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
             ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
@@ -500,7 +500,7 @@ namespace LANNOTRA
         //byteArr:   Coils Status
         public static short modWriteCoils(CIO io, ref CmdDebug p, ushort refAddr, short bitCnt, short byteCnt, byte[] byteArr)
         {
-            short funCode = ModFun.writeCoils;
+            short fnCode = ModFun.writeCoils;
             short ret = -1;
             short dataLen = 0;
             short responseTime = 0;
@@ -508,7 +508,7 @@ namespace LANNOTRA
             for (int i = 0 ; i < byteArr.Length; i++)
                 coilsStatus += string.Format(" {0:X2}",byteArr[i]);
 
-            p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2}{7}", io.netAddress, funCode, refAddr / 256, refAddr % 256, bitCnt / 256, bitCnt % 256, byteCnt, coilsStatus);
+            p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2}{7}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, bitCnt / 256, bitCnt % 256, byteCnt, coilsStatus);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
             ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
@@ -531,12 +531,12 @@ namespace LANNOTRA
         //IntVal:   The analog outputs value.
         public static short modWriteInt(CIO io, ref CmdDebug p, ushort refAddr, short IntVal)
         {
-            short funCode = ModFun.writeSingleAO;
+            short fnCode = ModFun.writeSingleAO;
             short ret = -1;
             short dataLen = 0;
             short responseTime = 0;
             ushort uInt16 = (UInt16)IntVal;
-            p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, funCode, refAddr / 256, refAddr % 256, uInt16 / 256, uInt16 % 256);
+            p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, uInt16 / 256, uInt16 % 256);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
             ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
@@ -560,7 +560,7 @@ namespace LANNOTRA
         //reverse:  The order of 16 bits data.
         public static short modWriteLong(CIO io, ref CmdDebug p, ushort refAddr, uint Int32Val, bool reverse)
         {
-            short funCode = ModFun.writeRegisters;
+            short fnCode = ModFun.writeRegisters;
             short ret = -1;
             short dataLen = 0;
             short responseTime = 0;
@@ -580,9 +580,9 @@ namespace LANNOTRA
             hiLow = (byte)((uint16 % 256) & 0x00FF);
 
             if (reverse)
-                p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2} {8:X2} {9:X2} {10:X2}", io.netAddress, funCode, refAddr / 256, refAddr % 256, numReg / 256, numReg % 256, numReg * 2, hiHi, hiLow, lowHi, lowLow);
+                p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2} {8:X2} {9:X2} {10:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, numReg / 256, numReg % 256, numReg * 2, hiHi, hiLow, lowHi, lowLow);
             else
-                p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2} {8:X2} {9:X2} {10:X2}", io.netAddress, funCode, refAddr / 256, refAddr % 256, numReg / 256, numReg % 256, numReg * 2, lowHi, lowLow, hiHi, hiLow);
+                p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2} {7:X2} {8:X2} {9:X2} {10:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, numReg / 256, numReg % 256, numReg * 2, lowHi, lowLow, hiHi, hiLow);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
 
@@ -607,7 +607,7 @@ namespace LANNOTRA
         //IntArr:     Registers Status
         public static short modWriteRegisters(CIO io, ref CmdDebug p, ushort refAddr, int wordCnt, ushort[] IntArr)
         {
-            short funCode = ModFun.writeRegisters;
+            short fnCode = ModFun.writeRegisters;
             short ret = -1;
             short dataLen = 0;
             short responseTime = 0;
@@ -616,7 +616,7 @@ namespace LANNOTRA
             Buffer.BlockCopy(IntArr, 0, regBytes, 0, wordCnt * 2);
             for (int i = 0; i < wordCnt * 2; i++)
                 regsHex += string.Format(" {0:X2}", regBytes[i ^ 1]);
-            p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2}{7}", io.netAddress, funCode, refAddr / 256, refAddr % 256, wordCnt / 256, wordCnt % 256, wordCnt * 2, regsHex);
+            p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2}{7}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, wordCnt / 256, wordCnt % 256, wordCnt * 2, regsHex);
 
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];

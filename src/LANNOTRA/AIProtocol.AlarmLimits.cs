@@ -33,7 +33,7 @@ namespace LANNOTRA
         public static Int16 GetSimpleAI_AlarmLimit(CIO io, ref CmdDebug p,
                                     Int16 chIndex, Int16 HiLo, ref Single limit)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
@@ -133,7 +133,7 @@ namespace LANNOTRA
                 }
                 if (io.isOffline == false)
                 {
-                    rc = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref AnsC, ref rt);
+                    rc = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref AnsC, ref rt);
                 }
                 else if (io.module.remote8K)
                     rc = Var.ERR_IO_SLOT_IO_ERR;
@@ -226,9 +226,9 @@ namespace LANNOTRA
                     p.cmdName = Var.CHStr(chIndex) + "SIMPLE_AI_" + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
 
                 UInt16 cAdr = 0x0000;
-                UInt16 fc = 0x03;   // 03H 讀取暫存器值
+                UInt16 fnCode = 0x03;   // 03H 讀取暫存器值
                 string addrStr = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fc, ref cAdr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref cAdr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     if (chIndex == -1)
@@ -247,7 +247,7 @@ namespace LANNOTRA
                     }
                 }
                 UInt16 limit_U = 0;
-                rc = ModFun.modReadInt(io, ref p, fc, cAdr, ref limit_U);
+                rc = ModFun.modReadInt(io, ref p, fnCode, cAdr, ref limit_U);
                 if (rc == Var.OK)
                 {
                     limit = (Int16)limit_U;
@@ -279,7 +279,7 @@ namespace LANNOTRA
         public static Int16 SetLinearAI_AlarmLimit(CIO io, ref CmdDebug p,
                                     Int16 HiLo, Single limit)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
@@ -391,7 +391,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        rc = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref AnsC, ref rt);
+                        rc = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref AnsC, ref rt);
                     }
                     else if (io.module.remote8K)
                         rc = Var.ERR_IO_SLOT_IO_ERR;
@@ -414,36 +414,36 @@ namespace LANNOTRA
                     #region Modbus
 
                     UInt16 cAdr = 0x000;
-                    UInt16 fc = 0x06;   // 06H 強置單暫存器值
+                    UInt16 fnCode = 0x06;   // 06H 強置單暫存器值
                     string addrStr = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref cAdr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref cAdr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                         if (HiLo == 0)
                         {
                             p.cmd = string.Format("{0:X2} {1:X2} 00 E0 {2:X2} {3:X2}",
-                                                        io.netAddress, fc, (UInt16)limit / 0x100, (UInt16)limit % 0x100);
+                                                        io.netAddress, fnCode, (UInt16)limit / 0x100, (UInt16)limit % 0x100);
                         }
                         else
                         {
                             p.cmd = string.Format("{0:X2} {1:X2} 00 E1 {2:X2} {3:X2}",
-                                                        io.netAddress, fc, (UInt16)limit / 0x100, (UInt16)limit % 0x100);
+                                                        io.netAddress, fnCode, (UInt16)limit / 0x100, (UInt16)limit % 0x100);
                         }
 
                         byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] b_rec = new byte[Var.RCL];
-                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
+                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref recLen, b_rec, ref rt);
                         if (rc == Var.OK)
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                             rc = Var.OK;
                         }
                         else
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                         }
                     }
                     else
@@ -471,7 +471,7 @@ namespace LANNOTRA
         /// <returns></returns>
         public static short SetSoftWDT(CIO io, ref CmdDebug p, Int16 EnStatus)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
@@ -498,29 +498,29 @@ namespace LANNOTRA
                     {
 
                         UInt16 cAdr = 0x000;
-                        UInt16 fc = 0x005;   // 05H 強置單線圈值
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref cAdr))
+                        UInt16 fnCode = 0x005;   // 05H 強置單線圈值
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref cAdr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                             if (EnStatus > 0)
-                                p.cmd = string.Format("{0:X2} {1:X2} 01 15 FF 00", io.netAddress, fc);
+                                p.cmd = string.Format("{0:X2} {1:X2} 01 15 FF 00", io.netAddress, fnCode);
                             else
-                                p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 00", io.netAddress, fc);
+                                p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 00", io.netAddress, fnCode);
 
                             byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] b_rec = new byte[Var.RCL];
-                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
+                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref recLen, b_rec, ref rt);
                             if (rc == Var.OK)
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                                 rc = Var.OK;
                             }
                             else
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                             }
                         }
                         else
@@ -544,7 +544,7 @@ namespace LANNOTRA
 
         public static short GetSoftWDT(CIO io, ref CmdDebug p, ref Int16 EnStatus)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
@@ -583,7 +583,7 @@ namespace LANNOTRA
                             }
 
                             p.cmd = cmd;
-                            rc = IOAPI.doDCONCmd(io, p, ref resLen, cmd, ref AnsC, ref rt);
+                            rc = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref AnsC, ref rt);
                             if (rc == Var.OK)
                             {
                                 p.responseTime = rt;
@@ -609,34 +609,34 @@ namespace LANNOTRA
                     {
 
                         UInt16 cAdr = 0x000;
-                        UInt16 fc = 0x001;  // 01H 讀取線圈狀態
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref cAdr))
+                        UInt16 fnCode = 0x001;  // 01H 讀取線圈狀態
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref cAdr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 01", io.netAddress, fc);
+                            p.cmd = string.Format("{0:X2} {1:X2} 01 15 00 01", io.netAddress, fnCode);
 
                             byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] b_rec = new byte[Var.RCL];
-                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
+                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref recLen, b_rec, ref rt);
                             if (rc == Var.OK)
                             {
                                 EnStatus = b_rec[3];
 
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                                 rc = Var.OK;
                             }
                             else
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                             }
                         }
                         else
                         {
                             byte[] b_rec2 = new byte[1];
-                            rc = ModFun.modReadCoils(io, ref p, fc, cAdr, 1, 1, b_rec2);
+                            rc = ModFun.modReadCoils(io, ref p, fnCode, cAdr, 1, 1, b_rec2);
                             if (rc == Var.OK)
                             {
                                 EnStatus = b_rec2[0];
@@ -673,7 +673,7 @@ namespace LANNOTRA
                                             Int16 HiLo, Int16 chIndex, 
                                             ref Single limit, ref Int16 alarmMode, ref Int16 alarmDOCh)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
 
@@ -763,7 +763,7 @@ namespace LANNOTRA
 
                         if (io.isOffline == false)
                         {
-                            rc = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref AnsC, ref rt);
+                            rc = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref AnsC, ref rt);
                         }
                         else if (io.module.remote8K)
                             rc = Var.ERR_IO_SLOT_IO_ERR;
@@ -834,16 +834,16 @@ namespace LANNOTRA
 
                     Int16 alarmEnable = 0;
                     UInt16 cAdr = 0x000;
-                    UInt16 fc = 0x01;  // 01H 讀取線圈狀態
+                    UInt16 fnCode = 0x01;  // 01H 讀取線圈狀態
                     p = new CmdDebug("");
                     p.cmdType = Var.RD;
                     p.cmdName = Var.CHStr(chIndex) + Var.HiLoStr[HiLo] + "ALARM_ENABLE_STATUS";
                     string addrStr = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fc, ref cAdr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref cAdr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                        fc = 0x01;
+                        fnCode = 0x01;
                         if (io.module.ID == "Z2026" || io.module.ID == "ZT-2026")
                         {
                             if (HiLo == 0)  //Low
@@ -860,27 +860,27 @@ namespace LANNOTRA
                         }
 
                         p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 01",
-                                            io.netAddress, fc, cAdr / 0x100, (cAdr % 0x100) + chIndex);
+                                            io.netAddress, fnCode, cAdr / 0x100, (cAdr % 0x100) + chIndex);
                         byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] b_rec = new byte[Var.RCL];
-                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
+                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref recLen, b_rec, ref rt);
                         if (rc == Var.OK)
                         {
                             alarmEnable = b_rec[3];
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                             rc = Var.OK;
                         }
                         else
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                         }
                     }
                     else
                     {
                         byte[] b_rec = new byte[1];
-                        rc = ModFun.modReadCoils(io, ref p, fc, cAdr, 1, 1, b_rec);
+                        rc = ModFun.modReadCoils(io, ref p, fnCode, cAdr, 1, 1, b_rec);
                         if (rc == Var.OK)
                         {
                             alarmEnable = b_rec[0];
@@ -900,11 +900,11 @@ namespace LANNOTRA
                         p = new CmdDebug("");
                         p.cmdType = Var.RD;
                         p.cmdName = Var.CHStr(chIndex) + Var.HiLoStr[HiLo] + "ALARM_MODE";
-                        if (!ModTable.GetModbus(io, p, ref fc, ref cAdr, ref addrStr))
+                        if (!ModTable.GetModbus(io, p, ref fnCode, ref cAdr, ref addrStr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                            fc = 0x01;
+                            fnCode = 0x01;
                             if (io.module.ID == "Z2026" || io.module.ID == "ZT-2026")
                             {
                                 if (HiLo == 0)  //Low
@@ -921,27 +921,27 @@ namespace LANNOTRA
                             }
 
                             p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 01",
-                                                io.netAddress, fc, cAdr / 0x100, (cAdr % 0x100));
+                                                io.netAddress, fnCode, cAdr / 0x100, (cAdr % 0x100));
                             byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] b_rec = new byte[Var.RCL];
-                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
+                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref recLen, b_rec, ref rt);
                             if (rc == Var.OK)
                             {
                                 alarmMode = (Int16)(b_rec[3] + 1);
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                                 rc = Var.OK;
                             }
                             else
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                             }
                         }
                         else
                         {
                             byte[] b_rec = new byte[1];
-                            rc = ModFun.modReadCoils(io, ref p, fc, cAdr, 1, 1, b_rec);
+                            rc = ModFun.modReadCoils(io, ref p, fnCode, cAdr, 1, 1, b_rec);
                             if (rc == Var.OK)
                             {
                                 alarmMode = (Int16)(b_rec[0] + 1);
@@ -956,11 +956,11 @@ namespace LANNOTRA
                     p = new CmdDebug("");
                     p.cmdType = Var.RD;
                     p.cmdName = Var.CHStr(chIndex) + Var.HiLoStr[HiLo] + "ALARM_LIMIT";
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fc, ref cAdr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref cAdr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                        fc = 0x03;
+                        fnCode = 0x03;
                         if (io.module.ID == "Z2026" || io.module.ID == "ZT-2026")
                         {
                             if (HiLo == 0)  //Low
@@ -977,27 +977,27 @@ namespace LANNOTRA
                         }
 
                         p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 01",
-                                            io.netAddress, fc, cAdr / 0x100, cAdr % 0x100);
+                                            io.netAddress, fnCode, cAdr / 0x100, cAdr % 0x100);
                         byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] b_rec = new byte[Var.RCL];
-                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
+                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref recLen, b_rec, ref rt);
                         if (rc == Var.OK)
                         {
                             limit = (Int16)(b_rec[3] * 0x100 + b_rec[4]);
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                             rc = Var.OK;
                         }
                         else
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                         }
                     }
                     else
                     {
                         UInt16 limit_U = 0;
-                        rc = ModFun.modReadInt(io, ref p, fc, cAdr, ref limit_U);
+                        rc = ModFun.modReadInt(io, ref p, fnCode, cAdr, ref limit_U);
                         if (rc == Var.OK)
                         {
                             limit = (Int16)limit_U;
@@ -1011,38 +1011,38 @@ namespace LANNOTRA
                     p.cmdType = Var.RD;
                     p.cmdName = Var.CHStr(chIndex) + Var.HiLoStr[HiLo] + "ALARM_DOCH";
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fc, ref cAdr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref cAdr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                        fc = 0x03;
+                        fnCode = 0x03;
                         if (HiLo == 0)  //Low
                             cAdr = (UInt16)(0x0148 + chIndex); 
                         else
                             cAdr = (UInt16)(0x0140 + chIndex); 
 
                         p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 01",
-                                            io.netAddress, fc, cAdr / 0x100, cAdr % 0x100);
+                                            io.netAddress, fnCode, cAdr / 0x100, cAdr % 0x100);
                         byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] b_rec = new byte[Var.RCL];
-                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
+                        rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref recLen, b_rec, ref rt);
                         if (rc == Var.OK)
                         {
                             alarmDOCh = b_rec[4];
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                             rc = Var.OK;
                         }
                         else
                         {
                             p.responseTime = rt;
-                            p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                         }
                     }
                     else
                     {
                         UInt16 limit_U = 0;
-                        rc = ModFun.modReadInt(io, ref p, fc, cAdr, ref limit_U);
+                        rc = ModFun.modReadInt(io, ref p, fnCode, cAdr, ref limit_U);
                         if (rc == Var.OK)
                         {
                             alarmDOCh = (Int16)limit_U;
@@ -1075,7 +1075,7 @@ namespace LANNOTRA
         public static Int16 DisableAI_Alarm(CIO io, ref CmdDebug p,
                                     Int16 hilo, Int16 chIndex)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 rt = 0;
             Int16 rc = 0;
             p.cmdType = Var.RW;   //是寫入but不是讀取
@@ -1163,7 +1163,7 @@ namespace LANNOTRA
 
                             if (io.isOffline == false)
                             {
-                                rc = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref AnsC, ref rt);
+                                rc = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref AnsC, ref rt);
                             }
                             else if (io.module.remote8K)
                                 rc = Var.ERR_IO_SLOT_IO_ERR;
@@ -1187,9 +1187,9 @@ namespace LANNOTRA
                     {
 
                         UInt16 cAdr = 0x000;
-                        UInt16 fc = 0x05;   // 05H 強置單線圈值
+                        UInt16 fnCode = 0x05;   // 05H 強置單線圈值
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fc, ref cAdr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref cAdr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (io.module.ID == "7005")
@@ -1215,21 +1215,21 @@ namespace LANNOTRA
                                 cAdr = 0x105;   //0x105 DI/DO alarm
                             }
                             p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 00",
-                                                io.netAddress, fc, cAdr / 0x100, cAdr % 0x100);
+                                                io.netAddress, fnCode, cAdr / 0x100, cAdr % 0x100);
 
                             byte[] b_cmd = Protocol.ModbusStrToByte(p.cmd);
                             byte[] b_rec = new byte[Var.RCL];
-                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref resLen, b_rec, ref rt);
+                            rc = IOAPI.doModbusCmd(io, p, (short)b_cmd.Length, b_cmd, ref recLen, b_rec, ref rt);
                             if (rc == Var.OK)
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                                 rc = Var.OK;
                             }
                             else
                             {
                                 p.responseTime = rt;
-                                p.rec = Protocol.ModbusByteToStr(b_rec, resLen);
+                                p.rec = Protocol.ModbusByteToStr(b_rec, recLen);
                             }
                         }
                         else

@@ -69,7 +69,7 @@ namespace LANNOTRA
 				
 				case 1:
 				case 3:
-				ushort fc = 1;
+				ushort fnCode = 1;
 				ushort addr = 0x120;
 				string cmdStr = string.Empty;
 				
@@ -79,15 +79,15 @@ namespace LANNOTRA
 					p.cmdType = -1;
 					p.cmdName = Var.CHStr( chIndex ) + "ALARM_DO_ON";
 
-					if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fc , ref addr ) )
+					if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fnCode , ref addr ) )
 					{
 						Document.TLog( io.module.ID , p.cmdName + " not supported" );
 						
-						fc = 3;
+						fnCode = 3;
 						p = new CmdDebug( "" );
 						p.cmdType = -1;
 						p.cmdName = Var.CHStr( chIndex ) + "ALARM_DO_ON";
-						p.cmd = string.Format( "{0:X2} {1:X2} 02 {2:X2} 00 01" , io.netAddress , fc , 0xc0 + chIndex );
+						p.cmd = string.Format( "{0:X2} {1:X2} 02 {2:X2} 00 01" , io.netAddress , fnCode , 0xc0 + chIndex );
 						byte[] cmdByte = Protocol.ModbusStrToByte( p.cmd );
 						byte[] resbyte = new byte[1024];
 						r = IOAPI.doModbusCmd( io , p , ( short ) cmdByte.Length , cmdByte , ref cnt , resbyte , ref responseTime );
@@ -115,7 +115,7 @@ namespace LANNOTRA
 						p.cmdType = -1;
 						p.cmdName = Var.CHStr( chIndex ) + "ALARM_DO_ON";
 						ushort nResp = 0;
-						r = ModFun.modReadInt( io , ref p , fc , addr , ref nResp );
+						r = ModFun.modReadInt( io , ref p , fnCode , addr , ref nResp );
 						HiCh = ( short ) ( nResp >> 8 );
 						Protocol.toBinary( ( uint ) HiCh , io.module.aiCh , HiBitArr );
 						LoCh = ( short ) ( nResp & 0xFF );
@@ -130,27 +130,27 @@ namespace LANNOTRA
 					if( chIndex == -1 ) p.cmdName = "LOW_ALARM_DO_ON";
 					else                p.cmdName = Var.CHStr( chIndex ) + "LOW_ALARM_DO_ON";
 					
-					if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fc , ref addr ) )
+					if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fnCode , ref addr ) )
 					{
 						Document.TLog( io.module.ID , p.cmdName + " not supported" );
 						
-						fc = 1;
+						fnCode = 1;
 						
 						if( io.module.ID.IndexOf( "002" ) >= 0 || io.module.ID.IndexOf( "7026" ) >= 0 || io.module.ID == "tAD4P2C2" || io.module.ID == "XV308" || io.module.ID == "XV310" )
 						{
-							p.cmd = string.Format( "{0:X2} {1:X2} 01 20 00 {2:X2}" , io.netAddress , fc , io.module.doCh );
+							p.cmd = string.Format( "{0:X2} {1:X2} 01 20 00 {2:X2}" , io.netAddress , fnCode , io.module.doCh );
 						}
 						else if( io.module.ID.IndexOf( "DL30" ) >= 0 )
 						{
-							p.cmd = string.Format( "{0:X2} {1:X2} 01 20 00 {2:X2}" , io.netAddress , fc , io.module.aiCh );
+							p.cmd = string.Format( "{0:X2} {1:X2} 01 20 00 {2:X2}" , io.netAddress , fnCode , io.module.aiCh );
 						}
 						else if( io.module.ID.IndexOf( "CL21" ) >= 0 )
 						{
-							p.cmd = string.Format( "{0:X2} {1:X2} 01 22 00 {2:X2}" , io.netAddress , fc , io.module.aiCh );
+							p.cmd = string.Format( "{0:X2} {1:X2} 01 22 00 {2:X2}" , io.netAddress , fnCode , io.module.aiCh );
 						}
 						else
 						{
-							p.cmd = string.Format( "{0:X2} {1:X2} 02 E0 00 {2:X2}" , io.netAddress , fc , io.module.doCh );
+							p.cmd = string.Format( "{0:X2} {1:X2} 02 E0 00 {2:X2}" , io.netAddress , fnCode , io.module.doCh );
 						}
 						
 						byte[] cmdByte = Protocol.ModbusStrToByte( p.cmd );
@@ -183,7 +183,7 @@ namespace LANNOTRA
 					else
 					{
 					    byte[] LobyteArr = new byte[1];
-						r = ModFun.modReadCoils( io , ref p , fc , addr , io.module.doCh , 1 , LobyteArr );
+						r = ModFun.modReadCoils( io , ref p , fnCode , addr , io.module.doCh , 1 , LobyteArr );
 						LoCh = LobyteArr[0];
 						Protocol.toBinary( ( uint ) LoCh , io.module.doCh , LoBitArr );
 					}
@@ -195,23 +195,23 @@ namespace LANNOTRA
 					if( chIndex == -1 ) p.cmdName = "HIGH_ALARM_DO_ON";
 					else                p.cmdName = Var.CHStr( chIndex ) + "HIGH_ALARM_DO_ON";
 
-					if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fc , ref addr ) )
+					if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fnCode , ref addr ) )
 					{
 						Document.TLog( io.module.ID , p.cmdName + " not supported" );
 						
-						fc = 1;
+						fnCode = 1;
 
 						if( io.module.ID.IndexOf( "002" ) >= 0 || io.module.ID.IndexOf( "7026" ) >= 0 || io.module.ID == "tAD4P2C2" || io.module.ID == "XV308" || io.module.ID == "XV310" )
 						{
-							p.cmd = string.Format( "{0:X2} {1:X2} 01 30 00 {2:X2}" , io.netAddress , fc , io.module.doCh );
+							p.cmd = string.Format( "{0:X2} {1:X2} 01 30 00 {2:X2}" , io.netAddress , fnCode , io.module.doCh );
 						}
 						else if( io.module.ID.IndexOf( "DL30" ) >= 0 || io.module.ID.IndexOf( "CL21" ) >= 0 )
 						{
-							p.cmd = string.Format( "{0:X2} {1:X2} 01 30 00 {2:X2}" , io.netAddress , fc , io.module.aiCh );
+							p.cmd = string.Format( "{0:X2} {1:X2} 01 30 00 {2:X2}" , io.netAddress , fnCode , io.module.aiCh );
 						}
 						else
 						{
-							p.cmd = string.Format( "{0:X2} {1:X2} 02 C0 00 {2:X2}" , io.netAddress , fc , io.module.doCh );
+							p.cmd = string.Format( "{0:X2} {1:X2} 02 C0 00 {2:X2}" , io.netAddress , fnCode , io.module.doCh );
 						}
 
 						byte[] cmdByte = Protocol.ModbusStrToByte( p.cmd );
@@ -244,7 +244,7 @@ namespace LANNOTRA
 					else
 					{
 					    byte[] HibyteArr = new byte[1];
-						r = ModFun.modReadCoils( io , ref p , fc , addr , io.module.doCh , 1 , HibyteArr );
+						r = ModFun.modReadCoils( io , ref p , fnCode , addr , io.module.doCh , 1 , HibyteArr );
 						HiCh = HibyteArr[0];
 						Protocol.toBinary( ( uint ) HiCh , io.module.doCh , HiBitArr );
 					}
@@ -365,16 +365,16 @@ namespace LANNOTRA
 				p.cmdType = -1;
 				p.cmdName = "SIMPLE_AI_DI_STATUS";
 				
-				ushort fc = 0x2;
+				ushort fnCode = 0x2;
 				ushort addr = 0xA0;
 				
 				string cmdStr = string.Empty;
-				if( !ModbusTool.GetModbusCmd( io , ref p , -1 , 1 , ref fc , ref addr ) )
+				if( !ModbusTool.GetModbusCmd( io , ref p , -1 , 1 , ref fnCode , ref addr ) )
 				{
 					Document.TLog( io.module.ID , p.cmdName + " not supported" );
 					
-					if( io.module.ID == "7002" || io.module.ID == "2002" || io.module.ID.IndexOf( "026" ) >= 0 || io.module.ID == "tAD4P2C2" || io.module.ID == "XV308" || io.module.ID == "XV310" ) p.cmd = string.Format( "{0:X2} {1:X2} 00 20 00 {2:X2}" , io.netAddress , fc , io.module.diCh );
-					else p.cmd = string.Format( "{0:X2} {1:X2} 00 00 00 {2:X2}" , io.netAddress , fc , io.module.diCh );
+					if( io.module.ID == "7002" || io.module.ID == "2002" || io.module.ID.IndexOf( "026" ) >= 0 || io.module.ID == "tAD4P2C2" || io.module.ID == "XV308" || io.module.ID == "XV310" ) p.cmd = string.Format( "{0:X2} {1:X2} 00 20 00 {2:X2}" , io.netAddress , fnCode , io.module.diCh );
+					else p.cmd = string.Format( "{0:X2} {1:X2} 00 00 00 {2:X2}" , io.netAddress , fnCode , io.module.diCh );
 					
 					byte[] cmdByte = Protocol.ModbusStrToByte( p.cmd );
 					byte[] resbyte = new byte[1024];
@@ -397,7 +397,7 @@ namespace LANNOTRA
 				else
 				{
 					byte[] resbyte = new byte[1];
-					r = ModFun.modReadCoils( io , ref p , fc , addr , io.module.diCh , 1 , resbyte );
+					r = ModFun.modReadCoils( io , ref p , fnCode , addr , io.module.diCh , 1 , resbyte );
 					
 					if( r == 0 )
 					{
@@ -411,13 +411,13 @@ namespace LANNOTRA
 				p.cmdType = -1;
 				p.cmdName = "SIMPLE_AI_DO_STATUS";
 				
-				if( !ModbusTool.GetModbusCmd( io , ref p , -1 , 1 , ref fc , ref addr ) )
+				if( !ModbusTool.GetModbusCmd( io , ref p , -1 , 1 , ref fnCode , ref addr ) )
 				{
 					Document.TLog( io.module.ID , p.cmdName + " not supported" );
 
-					fc = 1;
-					if( io.module.ID == "7002" || io.module.ID == "2002" || io.module.ID.IndexOf( "026" ) >= 0 || io.module.ID.IndexOf( "DL30" ) >= 0 || io.module.ID == "tAD4P2C2" || io.module.ID == "XV308" || io.module.ID == "XV310" || io.module.ID.IndexOf( "CL21" ) >= 0 ) p.cmd = string.Format( "{0:X2} {1:X2} 00 00 00 {2:X2}" , io.netAddress , fc , io.module.doCh );
-					else p.cmd = string.Format( "{0:X2} {1:X2} 00 20 00 {2:X2}" , io.netAddress , fc , io.module.doCh );
+					fnCode = 1;
+					if( io.module.ID == "7002" || io.module.ID == "2002" || io.module.ID.IndexOf( "026" ) >= 0 || io.module.ID.IndexOf( "DL30" ) >= 0 || io.module.ID == "tAD4P2C2" || io.module.ID == "XV308" || io.module.ID == "XV310" || io.module.ID.IndexOf( "CL21" ) >= 0 ) p.cmd = string.Format( "{0:X2} {1:X2} 00 00 00 {2:X2}" , io.netAddress , fnCode , io.module.doCh );
+					else p.cmd = string.Format( "{0:X2} {1:X2} 00 20 00 {2:X2}" , io.netAddress , fnCode , io.module.doCh );
 
 					byte[] cmdByte = Protocol.ModbusStrToByte( p.cmd );
 					byte[] resbyte = new byte[1024];
@@ -440,7 +440,7 @@ namespace LANNOTRA
 				else
 				{
 					byte[] resbyte = new byte[1];
-					r = ModFun.modReadCoils( io , ref p , fc , addr , io.module.doCh , 1 , resbyte );
+					r = ModFun.modReadCoils( io , ref p , fnCode , addr , io.module.doCh , 1 , resbyte );
 					
 					if( r == 0 )
 					{
@@ -454,18 +454,18 @@ namespace LANNOTRA
 				p.cmdType = -1;
 				p.cmdName = "SIMPLE_AI_ALARM_STATUS";
 				
-				if( !ModbusTool.GetModbusCmd( io , ref p , -1 , 1 , ref fc , ref addr ) )
+				if( !ModbusTool.GetModbusCmd( io , ref p , -1 , 1 , ref fnCode , ref addr ) )
 				{
 					Document.TLog( io.module.ID , p.cmdName + " not supported" );
 					
-					fc = 1;
+					fnCode = 1;
 					if( io.module.ID.IndexOf( "DL302" ) >= 0 || io.module.ID.IndexOf( "DL301" ) >= 0 || io.module.ID.IndexOf( "DL303" ) >= 0 )
 					{
-						p.cmd = string.Format( "{0:X2} {1:X2} 01 05 00 02" , io.netAddress , fc ); 
+						p.cmd = string.Format( "{0:X2} {1:X2} 01 05 00 02" , io.netAddress , fnCode ); 
 					}
 					else
 					{
-						p.cmd = string.Format( "{0:X2} {1:X2} 01 05 00 02" , io.netAddress , fc ); 
+						p.cmd = string.Format( "{0:X2} {1:X2} 01 05 00 02" , io.netAddress , fnCode ); 
 					}
 
 					byte[] cmdByte = Protocol.ModbusStrToByte( p.cmd );
@@ -493,7 +493,7 @@ namespace LANNOTRA
 					byte[] resbyte = new byte[1];
 					byte[] aydata = new byte[2];
 					
-					r = ModFun.modReadCoils( io , ref p , fc , addr , 2 , 1 , resbyte );
+					r = ModFun.modReadCoils( io , ref p , fnCode , addr , 2 , 1 , resbyte );
 					
 					if( r == 0 )
 					{
@@ -577,16 +577,16 @@ namespace LANNOTRA
 				p.cmdType = -1;
 				p.cmdName = "PIR_ALARM_ON";
 				
-				ushort fc = 0x1;
+				ushort fnCode = 0x1;
 				ushort addr = 0x130;
 				byte[] resbyte = new byte[2];
 				
 				string cmdStr = string.Empty;
-				if( !ModbusTool.GetModbusCmd( io , ref p , -1 , 1 , ref fc , ref addr ) )
+				if( !ModbusTool.GetModbusCmd( io , ref p , -1 , 1 , ref fnCode , ref addr ) )
 				{
 					Document.TLog( io.module.ID , p.cmdName + " not supported" );
 				}
-				r = ModFun.modReadCoils( io , ref p , fc , addr , 1 , 1 , resbyte );
+				r = ModFun.modReadCoils( io , ref p , fnCode , addr , 1 , 1 , resbyte );
 				
 				if( r == 0 )
 				{
@@ -690,16 +690,16 @@ namespace LANNOTRA
 				p.cmdType = 10;
 				p.cmdName = Var.CHStr( chIndex ) + "AI_ALARM_ENABLE_STATUS";
 				
-				ushort fc = 0x1;
+				ushort fnCode = 0x1;
 				ushort addr = ( ushort ) ( 0x140 + chIndex );
 				byte[] resbyte = new byte[2];
 				
 				string cmdStr = string.Empty;
-				if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fc , ref addr ) )
+				if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fnCode , ref addr ) )
 				{
 					Document.TLog( io.module.ID , p.cmdName + " not supported" );
 				}
-				r = ModFun.modReadCoils( io , ref p , fc , addr , 1 , 1 , resbyte );
+				r = ModFun.modReadCoils( io , ref p , fnCode , addr , 1 , 1 , resbyte );
 				
 				if( r == 0 )
 				{
@@ -713,14 +713,14 @@ namespace LANNOTRA
 					p.cmdType = -1;
 					p.cmdName = Var.CHStr( chIndex ) + "AI_ALARM_MODE";
 
-					fc = 0x1;
+					fnCode = 0x1;
 					addr = ( ushort ) ( 0x150 + chIndex );
 
-					if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fc , ref addr ) )
+					if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fnCode , ref addr ) )
 					{
 						Document.TLog( io.module.ID , p.cmdName + " not supported" );
 					}
-					r = ModFun.modReadCoils( io , ref p , fc , addr , 1 , 1 , resbyte );
+					r = ModFun.modReadCoils( io , ref p , fnCode , addr , 1 , 1 , resbyte );
 					
 					if( r == 0 ) AlarmMode = ( short ) ( resbyte[0] + 1 );
 				}
@@ -841,15 +841,15 @@ namespace LANNOTRA
 				
 				case 1:
 				case 3:
-				ushort fc = 3;
+				ushort fnCode = 3;
 				ushort addr = ( ushort ) 0;
 				
 				string cmdStr = string.Empty;
-				if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fc , ref addr ) )
+				if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fnCode , ref addr ) )
 				{
 					Document.TLog( io.module.ID , p.cmdName + " not supported" );
 					
-					p.cmd = string.Format( "{0:X2} {1:X2} 02 {2:X2} 00 01" , io.netAddress , fc , 0xe0 + chIndex );
+					p.cmd = string.Format( "{0:X2} {1:X2} 02 {2:X2} 00 01" , io.netAddress , fnCode , 0xe0 + chIndex );
 					byte[] cmdByte = Protocol.ModbusStrToByte( p.cmd );
 					byte[] resbyte = new byte[1024];
 					r = IOAPI.doModbusCmd( io , p , ( short ) cmdByte.Length , cmdByte , ref cnt , resbyte , ref responseTime );
@@ -874,7 +874,7 @@ namespace LANNOTRA
 				else
 				{
 					ushort nResp = 0;
-					r = ModFun.modReadInt( io , ref p , fc , addr , ref nResp);
+					r = ModFun.modReadInt( io , ref p , fnCode , addr , ref nResp);
 					
 					if( r == 0 )
 					{
@@ -955,11 +955,11 @@ namespace LANNOTRA
 				case 1:
 				case 3:
 
-				ushort fc  = 5; //fc
+				ushort fnCode  = 5; //fc
 				ushort addr = 0x000; //latch
 
 				string cmdStr = string.Empty;
-				if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fc , ref addr ) )
+				if( !ModbusTool.GetModbusCmd( io , ref p , chIndex , 1 , ref fnCode , ref addr ) )
 				{
 					Document.TLog( io.module.ID , p.cmdName + " not supported" );
 					if( io.module.ID == "7026" )

@@ -94,15 +94,15 @@ namespace LANNOTRA
             else   // Use Modbus protocol
             {
                 // read
-                ushort fc = 1;
+                ushort fnCode = 1;
                 ushort devAddr = 264;
 
                 string tmp = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref devAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 01", io.netAddress, fc);
+                    p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 01", io.netAddress, fnCode);
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
                     byte[] rec = new byte[1024];
@@ -125,7 +125,7 @@ namespace LANNOTRA
                 else
                 {
                     byte[] dt = new byte[1];
-                    ret = ModFun.modReadCoils(io, ref p, fc, devAddr, 1, 1, dt);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, devAddr, 1, 1, dt);
                     if (ret == 0)
                     {
                         LinearMode = dt[0];
@@ -192,7 +192,7 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                 {
-                    ushort fc = 6;
+                    ushort fnCode = 6;
                     ushort devAddr = 495;
                     string tmp = string.Empty;
                     string[] parts = ledStr.Split('.');
@@ -200,11 +200,11 @@ namespace LANNOTRA
                         ledStr = parts[0] + parts[1];
                     ushort val = (ushort)Convert.ToSingle(ledStr, Var.provider);
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref devAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                        p.cmd = string.Format("{0:X2} {1:X2} 01 EF {2:X2} {3:X2}", io.netAddress, fc, val / 256, val % 256);
+                        p.cmd = string.Format("{0:X2} {1:X2} 01 EF {2:X2} {3:X2}", io.netAddress, fnCode, val / 256, val % 256);
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
                         byte[] rec = new byte[1024];
@@ -294,21 +294,21 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                 {
-                    ushort fc = 6;
+                    ushort fnCode = 6;
                     ushort devAddr = 494;
                     string tmp = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref devAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         if (io.module.ID.IndexOf("7033") >= 0)
                         {
-                            fc = 0x46;
-                            p.cmd = string.Format("{0:X2} {1:X2} 32 {2:X2} {3:X2}", io.netAddress, fc, ledMode, ledFormat);
+                            fnCode = 0x46;
+                            p.cmd = string.Format("{0:X2} {1:X2} 32 {2:X2} {3:X2}", io.netAddress, fnCode, ledMode, ledFormat);
                         }
                         else
                         {
-                            fc = 6;
-                            p.cmd = string.Format("{0:X2} {1:X2} 01 EE 00 {2:X2}", io.netAddress, fc, ledMode);
+                            fnCode = 6;
+                            p.cmd = string.Format("{0:X2} {1:X2} 01 EE 00 {2:X2}", io.netAddress, fnCode, ledMode);
                         }
                         
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
@@ -330,9 +330,9 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        if (fc == 0x46)
+                        if (fnCode == 0x46)
                         {
-                            p.cmd = string.Format("{0:X2} {1:X2} 32 {2:X2} {3:X2}", io.netAddress, fc, ledMode, ledFormat);
+                            p.cmd = string.Format("{0:X2} {1:X2} 32 {2:X2} {3:X2}", io.netAddress, fnCode, ledMode, ledFormat);
 
                             byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
@@ -438,22 +438,22 @@ namespace LANNOTRA
             }
             else   // Use Modbus protocol
             {
-                ushort fc = 3;
+                ushort fnCode = 3;
                 ushort devAddr = 494;
 
                 string tmp = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref devAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     if (io.module.ID.IndexOf("7033") >= 0)
                     {
-                        fc = 0x46;
-                        p.cmd = string.Format("{0:X2} {1:X2} 31", io.netAddress, fc);
+                        fnCode = 0x46;
+                        p.cmd = string.Format("{0:X2} {1:X2} 31", io.netAddress, fnCode);
                     }
                     else
                     {
-                        fc = 0x03;
-                        p.cmd = string.Format("{0:X2} {1:X2} 01 EE 00 01", io.netAddress, fc);
+                        fnCode = 0x03;
+                        p.cmd = string.Format("{0:X2} {1:X2} 01 EE 00 01", io.netAddress, fnCode);
                     }
 
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
@@ -483,9 +483,9 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    if (fc == 0x46)
+                    if (fnCode == 0x46)
                     {
-                        p.cmd = string.Format("{0:X2} {1:X2} 31", io.netAddress, fc);
+                        p.cmd = string.Format("{0:X2} {1:X2} 31", io.netAddress, fnCode);
 
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
@@ -510,7 +510,7 @@ namespace LANNOTRA
                     else
                     {
                         ushort tmpData = 0;
-                        ret = ModFun.modReadInt(io, ref p, fc, devAddr, ref tmpData);
+                        ret = ModFun.modReadInt(io, ref p, fnCode, devAddr, ref tmpData);
                         if (ret == 0)
                         {
                             ledMode = (short)tmpData;
@@ -586,11 +586,11 @@ namespace LANNOTRA
                 case 1:
                 case 3:
                 {
-                    ushort fc = 5;
+                    ushort fnCode = 5;
                     byte[] dt = new byte[1];
                     ushort devAddr = 266;
                     string tmp = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref devAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     }
@@ -692,15 +692,15 @@ namespace LANNOTRA
             }
             else   // Use Modbus protocol
             {
-                ushort fc = 1;
+                ushort fnCode = 1;
                 byte[] dt = new byte[1];
                 ushort devAddr = 266;
                 string tmp = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref devAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref devAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 01 0A 00 01", io.netAddress, fc);
+                    p.cmd = string.Format("{0:X2} {1:X2} 01 0A 00 01", io.netAddress, fnCode);
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
                     byte[] rec = new byte[1024];
@@ -722,7 +722,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    ret = ModFun.modReadCoils(io, ref p, fc, devAddr, 1, 1, dt);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, devAddr, 1, 1, dt);
                     if (ret == 0)
                         CF = dt[0];
                 }

@@ -16,7 +16,7 @@ namespace LANNOTRA
         /// <param name="fTargetHigh">the high target data of the Linear Mapping</param>
         public static short SetLinearMapConfig(CIO io, ref CmdDebug p, short wRangeCode, short chIndex, float fSourceLow, float fSourceHigh, float fTargetLow, float fTargetHigh)
         {
-            short resLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             short status = 0;
             short integerAndDec;
@@ -328,7 +328,7 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                         {
-                            status = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
+                            status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
                         else if (rec == string.Empty)
                             status = 15;
@@ -420,7 +420,7 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                         {
-                            status = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
+                            status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (status == 0)
@@ -437,10 +437,10 @@ namespace LANNOTRA
                     break;
                 case 1: //pure modbus protocol
                 case 3:
-                    ushort fc = 0x10;
+                    ushort fnCode = 0x10;
                     ushort offsetAddr = 0xA0;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fc, ref offsetAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref offsetAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
@@ -477,7 +477,7 @@ namespace LANNOTRA
         /// <param name="fTargetHigh">output, the high target data of the Linear Mapping</param>
         public static short GetLinearMapConfig(CIO io, ref CmdDebug p, short chIndex, ref float fSourceLow, ref float fSourceHigh, ref float fTargetLow, ref float fTargetHigh)
         {
-            short resLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             short status = 0;
 
@@ -582,7 +582,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    status = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref recOut, ref responseTime);
+                    status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recOut, ref responseTime);
                 }
                 else if (recOut == string.Empty)
                     status = 15;
@@ -748,7 +748,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    status = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref recOut, ref responseTime);
+                    status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recOut, ref responseTime);
                 }
 
                 if (status == 0)
@@ -820,18 +820,18 @@ namespace LANNOTRA
             }
             else
             {//pure modbus protocol
-                ushort fc = 0x03;
+                ushort fnCode = 0x03;
                 ushort offsetAddr = 0xA0;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fc, ref offsetAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, 1, ref fnCode, ref offsetAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
 
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 A0 00 04", io.netAddress, fc);
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 A0 00 04", io.netAddress, fnCode);
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rec = new byte[1024];
 
-                    status = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref resLen, rec, ref responseTime);
+                    status = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, rec, ref responseTime);
                     if (status == 0)
                     {
                         fSourceLow = (short)((rec[3] * 256) + rec[4]);
@@ -840,20 +840,20 @@ namespace LANNOTRA
                         fTargetHigh = (short)((rec[9] * 256) + rec[10]);
 
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, resLen);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                         status = 0;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, resLen);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                     }
                 }
                 else
                 {
                     ushort[] inDat = new ushort[14];
 
-                    status = ModFun.modReadRegisters(io, ref p, fc, offsetAddr, (short)4, inDat);
+                    status = ModFun.modReadRegisters(io, ref p, fnCode, offsetAddr, (short)4, inDat);
                     if (status == 0)
                     {
                         fSourceLow = (short)inDat[0];
@@ -875,7 +875,7 @@ namespace LANNOTRA
         /// <param name="LinearMode">0:disable, 1:enable</param>
         public static short SetLinearModeStatus(CIO io, ref CmdDebug p, byte LinearMode)
         {
-            short resLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             short status = 0;
 
@@ -923,7 +923,7 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                         {
-                            status = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
+                            status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
                         else if (rec == string.Empty)
                             status = 15;
@@ -942,32 +942,32 @@ namespace LANNOTRA
                     break;
                 case 1: //pure modbus protocol
                 case 3:
-                    ushort fc = 0x05;
+                    ushort fnCode = 0x05;
                     ushort offsetAddr = 0x20;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fc, ref offsetAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref offsetAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                         if (LinearMode > 0)
-                            p.cmd = string.Format("{0:X2} {1:X2} 01 08 FF 00", io.netAddress, fc);
+                            p.cmd = string.Format("{0:X2} {1:X2} 01 08 FF 00", io.netAddress, fnCode);
                         else
-                            p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 00", io.netAddress, fc);
+                            p.cmd = string.Format("{0:X2} {1:X2} 01 08 00 00", io.netAddress, fnCode);
 
                         byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] rec = new byte[1024];
 
-                        status = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref resLen, rec, ref responseTime);
+                        status = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, rec, ref responseTime);
                         if (status == 0)
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(rec, recLen);
                             status = 0;
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(rec, resLen);
+                            p.rec = Protocol.ModbusByteToStr(rec, recLen);
 
                         }
                     }

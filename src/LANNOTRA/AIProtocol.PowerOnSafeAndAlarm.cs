@@ -55,21 +55,21 @@ namespace LANNOTRA
                 case (short)PROTOCOL.ASCII:
                 case (short)PROTOCOL.DSC:
                     {
-                        UInt16 fCode = (UInt16)ModbF.FORCE_MULTIPLE_COILS;
+                        UInt16 fnCode = (UInt16)ModbF.FORCE_MULTIPLE_COILS;
                         UInt16 iAddr = 0;
 
                         p = new CmdDebug("");
                         p.cmdType = (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT;
                         p.cmdName = "MF_DO_SAFE_VALUE";
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT, ref fCode, ref iAddr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT, ref fnCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            fCode = (UInt16)ModbF.FORCE_MULTIPLE_COILS;
+                            fnCode = (UInt16)ModbF.FORCE_MULTIPLE_COILS;
                             if (io.module.ID == "Z2026" || io.module.ID == "2002" || io.module.ID == "7002" || io.module.ID.IndexOf("DL30") >= 0 || io.module.ID == "XV308" || io.module.ID == "XV310")
                                 iAddr = 128;
                             else
                                 iAddr = 96;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2} 01 {5:X2}", io.netAddress, fCode, iAddr / 0x100, iAddr % 0x100, io.module.doCh, SA);
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2} 01 {5:X2}", io.netAddress, fnCode, iAddr / 0x100, iAddr % 0x100, io.module.doCh, SA);
                             byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                             byte[] recByte = new byte[1024];
 
@@ -101,15 +101,15 @@ namespace LANNOTRA
                         p = new CmdDebug("");
                         p.cmdType = (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT;
                         p.cmdName = "MF_DO_POWER_ON";
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT, ref fCode, ref iAddr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT, ref fnCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
-                            fCode = (UInt16)ModbF.FORCE_MULTIPLE_COILS;
+                            fnCode = (UInt16)ModbF.FORCE_MULTIPLE_COILS;
                             if (io.module.ID == "Z2026" || io.module.ID.IndexOf("DL30") >= 0)
                                 iAddr = 160;
                             else
                                 iAddr = 192;
-                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2} 01 {5:X2}", io.netAddress, fCode, iAddr / 0x100, iAddr % 0x100, io.module.doCh, PO);
+                            p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2} 01 {5:X2}", io.netAddress, fnCode, iAddr / 0x100, iAddr % 0x100, io.module.doCh, PO);
                             byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                             byte[] recByte = new byte[1024];
 
@@ -207,19 +207,19 @@ namespace LANNOTRA
                 p = new CmdDebug("");
                 p.cmdType = (Int16)D2kCmdType.NOCMD;
                 p.cmdName = "MF_DO_SAFE_VALUE";
-                UInt16 fCode = (UInt16)ModbF.READ_COIL_STATUS;
+                UInt16 fnCode = (UInt16)ModbF.READ_COIL_STATUS;
                 UInt16 iAddr = 0;
                 if (io.module.ID.IndexOf("XV") < 0)
                 {
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT, ref fCode, ref iAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT, ref fnCode, ref iAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        fCode = (UInt16)ModbF.READ_COIL_STATUS;
+                        fnCode = (UInt16)ModbF.READ_COIL_STATUS;
                         if (io.module.ID == "Z2026" || io.module.ID == "2002" || io.module.ID == "7002" || io.module.ID.IndexOf("DL30") >= 0 || io.module.ID == "XV308" || io.module.ID == "XV310")
                             iAddr = 128;
                         else
                             iAddr = 96;
-                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2}", io.netAddress, fCode, iAddr / 0x100, iAddr % 0x100, io.module.doCh);
+                        p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2}", io.netAddress, fnCode, iAddr / 0x100, iAddr % 0x100, io.module.doCh);
                         byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                         byte[] recByte = new byte[1024];
 
@@ -242,7 +242,7 @@ namespace LANNOTRA
                     {
                         byte[] coils = new byte[1];
                         Int16 chCount = io.module.doCh;
-                        cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, coils);
+                        cmdRet = ModFun.modReadCoils(io, ref p, fnCode, iAddr, chCount, 1, coils);
                         if (cmdRet == 0)
                         {
                             SA = coils[0];
@@ -258,15 +258,15 @@ namespace LANNOTRA
                 p = new CmdDebug("");
                 p.cmdType = (Int16)D2kCmdType.NOCMD;
                 p.cmdName = "MF_DO_POWER_ON";
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT, ref fCode, ref iAddr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT, ref fnCode, ref iAddr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    fCode = (UInt16)ModbF.READ_COIL_STATUS;
+                    fnCode = (UInt16)ModbF.READ_COIL_STATUS;
                     if (io.module.ID == "Z2026" || io.module.ID.IndexOf("DL30") >= 0)
                         iAddr = 160;
                     else
                         iAddr = 192;
-                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2}", io.netAddress, fCode, iAddr / 0x100, iAddr % 0x100, io.module.doCh);
+                    p.cmd = string.Format("{0:X2} {1:X2} {2:X2} {3:X2} 00 {4:X2}", io.netAddress, fnCode, iAddr / 0x100, iAddr % 0x100, io.module.doCh);
                     byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                     byte[] recByte = new byte[1024];
 
@@ -288,7 +288,7 @@ namespace LANNOTRA
                 {
                     byte[] coils = new byte[1];
                     Int16 chCount = io.module.doCh;
-                    cmdRet = ModFun.modReadCoils(io, ref p, fCode, iAddr, chCount, 1, coils);
+                    cmdRet = ModFun.modReadCoils(io, ref p, fnCode, iAddr, chCount, 1, coils);
                     if (cmdRet == 0)
                     {
                         PO = coils[0];
@@ -563,8 +563,8 @@ namespace LANNOTRA
                 case (short)PROTOCOL.ASCII:
                 case (short)PROTOCOL.DSC:
                     {
-                        UInt16 iAddr = 0, fCode = 0;
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref iAddr))
+                        UInt16 iAddr = 0, fnCode = 0;
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fnCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (chIndex == -1) //單一 channel 
@@ -710,8 +710,8 @@ namespace LANNOTRA
                 case (short)PROTOCOL.ASCII:
                 case (short)PROTOCOL.DSC:
                     {
-                        UInt16 iAddr = 0, fCode = 0;
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fCode, ref iAddr))
+                        UInt16 iAddr = 0, fnCode = 0;
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT, ref fnCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             if (chIndex == -1) //單一 channel 
@@ -800,9 +800,9 @@ namespace LANNOTRA
                 case (short)PROTOCOL.DSC:
                     {
                         UInt16 iAddr = (UInt16)(320 + chIndex);
-                        UInt16 fCode = 0;
+                        UInt16 fnCode = 0;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE, ref fCode, ref iAddr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE, ref fnCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                         }
@@ -871,12 +871,12 @@ namespace LANNOTRA
                 case (short)PROTOCOL.DSC:
                     {
                         UInt16 iAddr = (UInt16)(320 + chIndex);
-                        UInt16 fCode = 0;
+                        UInt16 fnCode = 0;
 
                         p = new CmdDebug("");
                         p.cmdType = (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE;
                         p.cmdName = Var.CHStr(chIndex) + "ENABLE_AI_ALARM";
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE, ref fCode, ref iAddr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE, ref fnCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             iAddr = (UInt16)(320 + chIndex);
@@ -890,7 +890,7 @@ namespace LANNOTRA
                         p = new CmdDebug("");
                         p.cmdType = (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE;
                         p.cmdName = Var.CHStr(chIndex) + "AI_ALARM_MODE";
-                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE, ref fCode, ref iAddr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE, ref fnCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             iAddr = (UInt16)(336 + chIndex);
@@ -959,17 +959,17 @@ namespace LANNOTRA
                 case (short)PROTOCOL.ASCII:
                 case (short)PROTOCOL.DSC:
                     {
-                        UInt16 fCode = (UInt16)ModbF.FORCE_MULTIPLE_COILS;
+                        UInt16 fnCode = (UInt16)ModbF.FORCE_MULTIPLE_COILS;
                         UInt16 iAddr = 261;
 
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.SIMPLE_AI_ENABLE_ALARM_MODE, ref fCode, ref iAddr))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, (Int16)D2kCmdType.SIMPLE_AI_ENABLE_ALARM_MODE, ref fnCode, ref iAddr))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
 
                             if (alarmType == "L")
-                                p.cmd = string.Format("{0:X2} {1:X2} 01 05 00 02 01 03", io.netAddress, fCode);
+                                p.cmd = string.Format("{0:X2} {1:X2} 01 05 00 02 01 03", io.netAddress, fnCode);
                             else
-                                p.cmd = string.Format("{0:X2} {1:X2} 01 05 00 02 01 01", io.netAddress, fCode);
+                                p.cmd = string.Format("{0:X2} {1:X2} 01 05 00 02 01 01", io.netAddress, fnCode);
 
                             byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                             byte[] recByte = new byte[1024];

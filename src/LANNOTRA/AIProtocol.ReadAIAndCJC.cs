@@ -7,7 +7,7 @@ namespace LANNOTRA
     {
         static public short ReadAI(CIO io, ref CmdDebug p, short chIndex, short format, short typeCode, ref float fValue, ref short hValue)
         {
-            short resLen = 0;
+            short recLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -58,7 +58,7 @@ namespace LANNOTRA
                     hValue = 0;
                     return (short)0;
                 }
-                errCode = IOAPI.doDCONCmd(io, p, ref resLen, cmd, ref rec, ref responseTime);
+                errCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                 if (errCode != (short)ErrorCode.Success) return errCode;
                 if (errCode == (short)ErrorCode.Success)
                 {
@@ -153,18 +153,18 @@ namespace LANNOTRA
             else//modbus
             {
                 //first, we get module address
-                ushort fc = 4;
+                ushort fnCode = 4;
                 ushort addr = 0;
 
                 string modbusPage30001 = string.Empty;
                 byte[] rec, cmdByteArray;
-                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (ushort)1, ref fc, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (ushort)1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                     p.cmd = string.Format("{0:X2} 04 00 {1:X2} 00 01", io.netAddress, chIndex);
                     cmdByteArray = Protocol.ModbusStrToByte(p.cmd);
                     rec = new byte[1024];
-                    errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref resLen,
+                    errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref recLen,
                         rec, ref responseTime);
                     if (errCode == (short)ErrorCode.Success)
                     {
@@ -193,15 +193,15 @@ namespace LANNOTRA
                             fValue = Protocol.ScaleHexToFloat(io, 1, typeCode, hValue);
                         }
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, resLen);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                         return errCode;
                     }
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec, resLen);
+                    p.rec = Protocol.ModbusByteToStr(rec, recLen);
                     return errCode;
                 }
                 ushort rawValue = 0;
-                errCode = ModFun.modReadInt(io, ref p, fc, addr, ref rawValue);
+                errCode = ModFun.modReadInt(io, ref p, fnCode, addr, ref rawValue);
                 if (errCode == (short)ErrorCode.Success)
                 {
                     hValue = (short)rawValue;
@@ -253,7 +253,7 @@ namespace LANNOTRA
 
         static public short Set17ZSingleEnded(CIO io, ref CmdDebug p, byte ifSingleEnded)
         {
-            short resLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             short errCode = 0;
 
@@ -293,7 +293,7 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                         {
-                            errCode = IOAPI.doDCONCmd(io, p, ref resLen, cmdStr, ref rec, ref responseTime);
+                            errCode = IOAPI.doDCONCmd(io, p, ref recLen, cmdStr, ref rec, ref responseTime);
                         }
                         if (errCode == (short)ErrorCode.Success)
                         {
@@ -310,11 +310,11 @@ namespace LANNOTRA
                     break;
                 case (short)1:
                 case (short)3:
-                    ushort fc = 5;
+                    ushort fnCode = 5;
                     ushort addr = 0x114;
                     ushort[] rec0 = new ushort[14];
                     string rec2 = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref fc, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                     }
@@ -336,7 +336,7 @@ namespace LANNOTRA
 
         static public short Get17ZSingleEnded(CIO io, ref CmdDebug p, ref byte ifSingleEnded)
         {
-            short resLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             short errCode = 0;
 
@@ -395,7 +395,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
+                    errCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 }
                 if (errCode == (short)ErrorCode.Success)
                 {
@@ -420,36 +420,36 @@ namespace LANNOTRA
             }
             else
             {
-                ushort fc = 0x0001;
+                ushort fnCode = 0x0001;
                 ushort addr = (ushort)0x0020;
                 string rec2 = string.Empty;
 
-                if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref fc, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    p.cmd = string.Format("{0:X2} {1:X2} 01 14 00 01", io.netAddress, fc);
+                    p.cmd = string.Format("{0:X2} {1:X2} 01 14 00 01", io.netAddress, fnCode);
                     byte[] rec,byteCmd;
                     byteCmd = Protocol.ModbusStrToByte(p.cmd);
                     rec = new byte[1024];
-                    errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref resLen,
+                    errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen,
                         rec, ref responseTime);
                     if (errCode == (short)ErrorCode.Success)
                     {
                         ifSingleEnded = rec[3];
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, resLen);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                         errCode = (short)ErrorCode.Success;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, resLen);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                     }
                 }
                 else
                 {
                     byte[] rec = new byte[1];
-                    errCode = ModFun.modReadCoils(io, ref p, fc, addr, 1, 1, rec);           
+                    errCode = ModFun.modReadCoils(io, ref p, fnCode, addr, 1, 1, rec);           
                     if (errCode == (short)ErrorCode.Success)
                     {
                         ifSingleEnded = rec[0];
@@ -462,7 +462,7 @@ namespace LANNOTRA
 
         static public short SetCJCStatus(CIO io, ref CmdDebug p, short CJCStatus)
         {
-            short resLen = 0;
+            short recLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -496,7 +496,7 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
+                        errCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                     }
                     if (errCode == (short)ErrorCode.Success)
                     {
@@ -510,23 +510,23 @@ namespace LANNOTRA
                     break;
                 case (short)1:
                 case (short)3:
-                    short fc = 70;
-                    p.cmd = string.Format("{0:X2} {1:X2} 2E 00 {2:X2}", io.netAddress, fc, CJCStatus);
+                    short fnCode = 70;
+                    p.cmd = string.Format("{0:X2} {1:X2} 2E 00 {2:X2}", io.netAddress, fnCode, CJCStatus);
                     byte[] rec0, byteCmd;
                     byteCmd = Protocol.ModbusStrToByte(p.cmd);
                     rec0 = new byte[1024];
-                    errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref resLen,
+                    errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen,
                         rec0, ref responseTime);
                     if (errCode == (short)ErrorCode.Success)
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec0, resLen);
+                        p.rec = Protocol.ModbusByteToStr(rec0, recLen);
                         errCode = (short)ErrorCode.Success;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec0, resLen);
+                        p.rec = Protocol.ModbusByteToStr(rec0, recLen);
                     }
                     break;
                 default:
@@ -538,7 +538,7 @@ namespace LANNOTRA
 
         static public short GetCJCStatus(CIO io, ref CmdDebug p, ref short CJCStatus)
         {
-            short resLen = 0;
+            short recLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -574,7 +574,7 @@ namespace LANNOTRA
                 }                
                 if (!io.isOffline)
                 {
-                    errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
+                    errCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 }
                 if (errCode == (short)ErrorCode.Success)
                 {
@@ -600,30 +600,30 @@ namespace LANNOTRA
             }
             else
             {
-                ushort fc = 70;
+                ushort fnCode = 70;
                 ushort addr = 0;
                 string rec2 = string.Empty;
-                if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref fc, ref addr))
+                if (!ModbusTool.GetModbusCmd(io, ref p, (short)-1, (ushort)1, ref fnCode, ref addr))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
                 }
-                p.cmd = string.Format("{0:X2} {1:X2} 2D 00", io.netAddress, fc);
+                p.cmd = string.Format("{0:X2} {1:X2} 2D 00", io.netAddress, fnCode);
                 byte[] rec0, byteCmd;
                 byteCmd = Protocol.ModbusStrToByte(p.cmd);
                 rec0 = new byte[1024];
-                errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref resLen,
+                errCode = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen,
                     rec0, ref responseTime);
                 if (errCode == (short)ErrorCode.Success)
                 {
                     CJCStatus = rec0[3];
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec0, resLen);
+                    p.rec = Protocol.ModbusByteToStr(rec0, recLen);
                     errCode = (short)ErrorCode.Success;
                 }
                 else
                 {
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec0, resLen);
+                    p.rec = Protocol.ModbusByteToStr(rec0, recLen);
                 }
             }
             return errCode;
@@ -631,7 +631,7 @@ namespace LANNOTRA
 
         static public short SetCJCOffset(CIO io, ref CmdDebug p, short chIndex, short CJCOffset)
         {
-            short resLen = 0;
+            short recLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -716,7 +716,7 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
+                        errCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                     }
                     if (errCode == (short)ErrorCode.Success)
                     {
@@ -731,46 +731,46 @@ namespace LANNOTRA
                 case (short)1:
                 case (short)3:
                     short value = (short)0;
-                    ushort fc = 70;
+                    ushort fnCode = 70;
                     ushort addr = 0;
                     string tmpS1 = string.Empty;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (ushort)1, ref fc, ref addr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, chIndex, (ushort)1, ref fnCode, ref addr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");                        
                     }
                     value = CJCOffset;                    
                     if (chIndex == (short)-1)
                     {
-                        p.cmd = string.Format("{0:X2} {1:X2} 2C 00 {2:X2} {3:X2}", io.netAddress, fc, ((value >> 8) & 0xff), (value & 0xff));                                                
+                        p.cmd = string.Format("{0:X2} {1:X2} 2C 00 {2:X2} {3:X2}", io.netAddress, fnCode, ((value >> 8) & 0xff), (value & 0xff));                                                
                     }
                     else
                     {
                         if (io.module.ID.IndexOf("7019") >= 0)
                         {
-                            p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} {3:X2} {4:X2}", io.netAddress, fc,
+                            p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} {3:X2} {4:X2}", io.netAddress, fnCode,
                                (128 + chIndex), ((value >> 8) & 0xff), (value & 0xff));
                         }
                         else
                         {
-                            p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} 00 {3:X2}", io.netAddress, fc,
+                            p.cmd = string.Format("{0:X2} {1:X2} 2C {2:X2} 00 {3:X2}", io.netAddress, fnCode,
                                 (128 + chIndex), (value & 0xff));                            
                         }
                     }
                     byte[] rec0,cmdByteArray;
                     cmdByteArray = Protocol.ModbusStrToByte(p.cmd);
                     rec0 = new byte[1024];
-                    errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref resLen, 
+                    errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref recLen, 
                         rec0, ref responseTime);
                     if (errCode == (short)ErrorCode.Success)
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec0, resLen);
+                        p.rec = Protocol.ModbusByteToStr(rec0, recLen);
                         errCode = (short)ErrorCode.Success;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec0, resLen);
+                        p.rec = Protocol.ModbusByteToStr(rec0, recLen);
                     }
                     break;
                 default:
@@ -782,7 +782,7 @@ namespace LANNOTRA
 
         static public short GetCJCOffset(CIO io, ref CmdDebug p, short chIndex, ref float CJCOffset)
         {
-            short resLen = 0;
+            short recLen = 0;
             short errCode = 0;
             short responseTime = 0;
 
@@ -841,7 +841,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    errCode = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref rec, ref responseTime);
+                    errCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 }
                 if (errCode == (short)ErrorCode.Success)
                 {
@@ -904,20 +904,20 @@ namespace LANNOTRA
             }
             else
             {
-                short fc = 70;
+                short fnCode = 70;
                 if (chIndex == (short)-1)
                 {
-                    p.cmd = string.Format("{0:X2} {1:X2} 2B 00", io.netAddress, fc);
+                    p.cmd = string.Format("{0:X2} {1:X2} 2B 00", io.netAddress, fnCode);
                 }
                 else
                 {
-                    p.cmd = string.Format("{0:X2} {1:X2} 2B {2:X2}", io.netAddress, fc,
+                    p.cmd = string.Format("{0:X2} {1:X2} 2B {2:X2}", io.netAddress, fnCode,
                           (128 + chIndex));
                 }
                 byte[] rec0, cmdByteArray;
                 cmdByteArray = Protocol.ModbusStrToByte(p.cmd);
                 rec0 = new byte[1024];
-                errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref resLen,
+                errCode = IOAPI.doModbusCmd(io, p, (short)cmdByteArray.Length, cmdByteArray, ref recLen,
                     rec0, ref responseTime);
                 if (errCode == (short)ErrorCode.Success)
                 {
@@ -941,13 +941,13 @@ namespace LANNOTRA
                         }
                     }
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec0, resLen);
+                    p.rec = Protocol.ModbusByteToStr(rec0, recLen);
                     errCode = (short)ErrorCode.Success;                    
                 }
                 else
                 {
                     p.responseTime = responseTime;
-                    p.rec = Protocol.ModbusByteToStr(rec0, resLen);
+                    p.rec = Protocol.ModbusByteToStr(rec0, recLen);
                 }
             }
             return errCode;

@@ -13,7 +13,7 @@ namespace LANNOTRA
         /// <returns>錯誤碼 具體定義見Var.cs</returns>
         public static Int16 GetCJCTemp(CIO io, ref CmdDebug p, ref Single CJCTemp)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = -1;         //命令類型：None
@@ -34,7 +34,7 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref resLen, strSend, ref sRes, ref nTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, strSend, ref sRes, ref nTime);
 					if (ret == 0)    //發送成功
 					{
 						p.responseTime = nTime;    //響應時間
@@ -77,7 +77,7 @@ namespace LANNOTRA
         /// <returns>錯誤碼 具體定義見Var.cs</returns>
         public static Int16 SetTemperatureOffset(CIO io, ref CmdDebug p, Int16 chIndex, Int16 Offset)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
@@ -106,7 +106,7 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
                     }
                     else if (io.module.remote8K)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
@@ -143,17 +143,17 @@ namespace LANNOTRA
                         byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
 						if (ret == 0)    //讀取成功
 						{
 							p.responseTime = nTime;    //響應時間
-							p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 							ret = (Int16)E_ProtocolError.Err_NoError;
 						}
 						else
 						{
 							p.responseTime = nTime;    //響應時間
-							p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 					    }
                     }
                     else
@@ -185,7 +185,7 @@ namespace LANNOTRA
         /// <returns>錯誤碼 具體定義見Var.cs</returns>
         public static Int16 GetTemperatureOffset(CIO io, ref CmdDebug p, Int16 chIndex, ref Single Offset)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 10;         //命令類型：GET_RANGE
@@ -219,7 +219,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
                 }
                 else if (io.module.remote8K)
                     ret = (Int16)E_ProtocolError.Err_OffLine;
@@ -258,18 +258,18 @@ namespace LANNOTRA
 						p.cmd = string.Format("{0:X2} {1:X2} 01 {2:X2} 00 01", io.netAddress, modbusFunc, 32 + chIndex);
                     byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 					byte[] arrRes = new byte[1024];
-					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
+					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
 					if (ret == 0)    //讀取成功
 					{
 						Offset = (SByte)(arrRes[4])/10f;
 						p.responseTime = nTime;    //響應時間
-						p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+						p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 						ret = (Int16)E_ProtocolError.Err_NoError;
 					}
 					else
 					{
 						p.responseTime = nTime;    //響應時間
-						p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+						p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 				    }
                 }
                 else
@@ -297,7 +297,7 @@ namespace LANNOTRA
         /// <returns>錯誤碼 具體定義見Var.cs</returns>
         public static Int16 SetAI_DOOutput(CIO io, ref CmdDebug p, Int16 chIndex, Int16 DOut)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 2;         //命令類型：HOST_OK
@@ -318,7 +318,7 @@ namespace LANNOTRA
                         p.cmd = strSend;    //輸出命令
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref resLen, strSend, ref sRes, ref nTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, strSend, ref sRes, ref nTime);
                         }
                         else
                         {
@@ -371,11 +371,11 @@ namespace LANNOTRA
                         byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
 						if (ret == 0)    //讀取成功
 						{
 							p.responseTime = nTime;    //響應時間
-							p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 							if (io.wdtTimeout)
                               EventCenter.ConfigEvent((int)IOCType.ERROR_RECIEVED, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
 							ret = (Int16)E_ProtocolError.Err_NoError;
@@ -383,7 +383,7 @@ namespace LANNOTRA
 						else
 						{
 							p.responseTime = nTime;    //響應時間
-							p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 							if (io.wdtTimeout)
                               EventCenter.ConfigEvent((int)IOCType.ERROR_RECIEVED, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
 					    }
@@ -417,7 +417,7 @@ namespace LANNOTRA
         /// <returns>錯誤碼 具體定義見Var.cs</returns>
         public static Int16 Set7016ChannelSelect(CIO io, ref CmdDebug p, Int16 SelCh)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
@@ -448,7 +448,7 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
                         }
                         else if (io.module.remote8K)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
@@ -481,17 +481,17 @@ namespace LANNOTRA
                         byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
                         byte[] arrRes = new byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
                         if (ret == 0)    //讀取成功
                         {
                             p.responseTime = nTime;    //響應時間
-                            p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+                            p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
                             ret = (Int16)E_ProtocolError.Err_NoError;
                         }
                         else
                         {
                             p.responseTime = nTime;    //響應時間
-                            p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+                            p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
                         }
                     }
                     else
@@ -520,7 +520,7 @@ namespace LANNOTRA
         /// <returns>錯誤碼 具體定義見Var.cs</returns>
         public static Int16 Get7016ChannelSelect(CIO io, ref CmdDebug p, ref Int16 SelCh)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 10;         //命令類型：GET_RANGE
@@ -562,7 +562,7 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
                 }
                 else if (io.module.remote8K)
                     ret = (Int16)E_ProtocolError.Err_OffLine;
@@ -590,18 +590,18 @@ namespace LANNOTRA
                     byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 					byte[] arrRes = new byte[1024];
 					
-					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
+					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
 					if (ret == 0)    //讀取成功
 					{
                         SelCh = arrRes[4];
 						p.responseTime = nTime;    //響應時間
-						p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+						p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 						ret = (Int16)E_ProtocolError.Err_NoError;
 					}
 					else
 					{
 						p.responseTime = nTime;    //響應時間
-						p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+						p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 				    }
                 }
                 else
@@ -626,7 +626,7 @@ namespace LANNOTRA
         /// <returns>錯誤碼 具體定義見Var.cs</returns>
         public static Int16 Set7016DualChannel(CIO io, ref CmdDebug p)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
@@ -657,7 +657,7 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
                         }
                         else if (io.module.remote8K)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
@@ -686,17 +686,17 @@ namespace LANNOTRA
                         byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref resLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
 						if (ret == 0)    //讀取成功
 						{
 							p.responseTime = nTime;    //響應時間
-							p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 							ret = (Int16)E_ProtocolError.Err_NoError;
 						}
 						else
 						{
 							p.responseTime = nTime;    //響應時間
-							p.rec = Protocol.ModbusByteToStr(arrRes, resLen);   //輸入命令
+							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 					    }
                     }
                     else
@@ -724,7 +724,7 @@ namespace LANNOTRA
         /// <returns>Error Code</returns>
         public static Int16 GetAI_Bridge(CIO io, ref CmdDebug p, ref Int16 BridgeVal)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 10;         //命令類型：GET_RANGE
@@ -758,7 +758,7 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
                     }
                     else if (io.module.remote8K)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
@@ -799,7 +799,7 @@ namespace LANNOTRA
         /// <returns>Error Code</returns>
         public static Int16 SetAI_Bridge(CIO io, ref CmdDebug p, Int16 BridgeVal)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
@@ -828,7 +828,7 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
                         }
                         else if (io.module.remote8K)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
@@ -862,7 +862,7 @@ namespace LANNOTRA
         /// <returns>0 : OK, other is error</returns>
         public static Int16 Set16_ExcitationAO(CIO io, ref CmdDebug p, Single excitation)
         {
-            Int16 resLen = 0;
+            Int16 recLen = 0;
             Int16 nTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
@@ -900,7 +900,7 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref resLen, p.cmd, ref sRes, ref nTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
                     }
                     else if (io.module.remote8K)
                         ret = (Int16)E_ProtocolError.Err_OffLine;

@@ -7,7 +7,7 @@ namespace LANNOTRA
     {
         public static short Write_AO(CIO io, ref CmdDebug p, short chIndex, short fmt, float fValue, int lValue)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             string fStr = string.Empty;
             p = new CmdDebug("");
             p.cmdType = 2;
@@ -195,14 +195,14 @@ namespace LANNOTRA
                 p.cmd = outputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int entryIndex = -1;
+                    int index = -1;
                     string cmdStr = string.Empty, cmdName = string.Empty;
                     if (io.module.ID.IndexOf("7016") >= 0)
                     {
                         cmdStr = outputCmd.Substring(3);
                         cmdName = "EXCITATION_AO";
-                        returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), cmdName, cmdStr);
-                        if (entryIndex < 0) ret = 15; else ret = 0;
+                        returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), cmdName, cmdStr);
+                        if (index < 0) ret = 15; else ret = 0;
                     }
                     else
                     {
@@ -212,11 +212,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref responseTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr.Substring(0, 1) == ">" || returnStr.Substring(0, 1) == "!")
                     {
@@ -284,7 +284,7 @@ namespace LANNOTRA
         }
         public static short Read_AO(CIO io, ref CmdDebug p, short chIndex, short fmt, ref float fValue, ref int lValue)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             p = new CmdDebug("");
             p.cmdType = -1;
             if (chIndex < 0) p.cmdName = "EXCITATION_AO"; else p.cmdName = Var.CHStr((int)chIndex) + "AO";
@@ -320,17 +320,17 @@ namespace LANNOTRA
                 p.cmd = inputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int entryIndex = -1;
+                    int index = -1;
                     string outputCmd = string.Empty;
                     if (io.module.ID.IndexOf("7016") >= 0)
                     {
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, "EXCITATION_AO", ref entryIndex);
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, "EXCITATION_AO", ref index);
                     }
                     else
                     {
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, "CH" + chIndex.ToString() + "_AO_POWER_ON_VALUE_EEP", ref entryIndex);
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, "CH" + chIndex.ToString() + "_AO_POWER_ON_VALUE_EEP", ref index);
                     }
-                    if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
+                    if (outputCmd == string.Empty || index < 0) ret = 15; else
                     {
                         string header = Convert.ToChar(Convert.ToByte(outputCmd.Substring(outputCmd.Length - 3, 2), 16)).ToString();
                         string dataValue = string.Empty;
@@ -344,11 +344,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref responseTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -398,7 +398,7 @@ namespace LANNOTRA
         }
         public static short Read_LastAO(CIO io, ref CmdDebug p, short chIndex, short fmt, ref float fValue, ref int lValue)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             p.cmdType = -1;
             p.cmdName = Var.CHStr((int)chIndex) + "LAST_AO";
             if (io.useProtocol < 1)
@@ -422,9 +422,9 @@ namespace LANNOTRA
                 p.cmd = inputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int entryIndex = -1;
-                    string outputCmd = OffLineIO.GetCmd(io.slotLocate, "CH" + chIndex.ToString() + "_AO_POWER_ON_VALUE_EEP", ref entryIndex);
-                    if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
+                    int index = -1;
+                    string outputCmd = OffLineIO.GetCmd(io.slotLocate, "CH" + chIndex.ToString() + "_AO_POWER_ON_VALUE_EEP", ref index);
+                    if (outputCmd == string.Empty || index < 0) ret = 15; else
                     {
                         string header = Convert.ToChar(Convert.ToByte(outputCmd.Substring(outputCmd.Length - 3, 2), 16)).ToString();
                         string dataValue = outputCmd.Substring(5, outputCmd.Length - 8);
@@ -434,11 +434,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref responseTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -488,7 +488,7 @@ namespace LANNOTRA
 
         public static short GetChWiringStatus(CIO io, ref CmdDebug p, ref UInt32 ChStatus, byte[] ChBitArr)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             p.cmdType = -1;
             p.cmdName = "WIRING_STATUS";
             switch (io.useProtocol)
@@ -506,10 +506,10 @@ namespace LANNOTRA
                         outputCmd = string.Format("${0:X2}S{1:X1}B", io.netAddress, io.slotLocate);
                     }
                     p.cmd = outputCmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, outputCmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, outputCmd, ref returnStr, ref responseTime);
                     if (ret == 0)
                     {
-                        p.responseTime = respTime;
+                        p.responseTime = responseTime;
                         p.rec = returnStr;
                         if (returnStr[0] == '!')
                         {
@@ -549,7 +549,7 @@ namespace LANNOTRA
 
         public static short Read_AOLineStatus(CIO io, ref CmdDebug p, ref short status, byte[] bitArr)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             p.cmdType = -1;
             p.cmdName = "AO_LINESTATUS";
             if (io.useProtocol < 1)
@@ -561,10 +561,10 @@ namespace LANNOTRA
                     outputCmd = string.Format("${0:X2}B", io.netAddress);
                 }
                 p.cmd = outputCmd;
-                ret = IOAPI.doDCONCmd(io, p, ref recLen, outputCmd, ref returnStr, ref respTime);
+                ret = IOAPI.doDCONCmd(io, p, ref recLen, outputCmd, ref returnStr, ref responseTime);
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -584,7 +584,7 @@ namespace LANNOTRA
 
         public static short SetPowerOn_AO(CIO io, ref CmdDebug p, short fmt, short chIndex, short hValue, float fValue)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             p.cmdType = 11;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_POWERON";
             if (io.useProtocol < 1)
@@ -624,7 +624,7 @@ namespace LANNOTRA
                 p.cmd = outputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int entryIndex = -1;
+                    int index = -1;
                     string cmdStr = string.Empty;
                     if (io.module.ID.IndexOf("7016") >= 0)
                     {
@@ -720,36 +720,36 @@ namespace LANNOTRA
                         if (io.module.aoCh == 1)
                         {
                             cmdName = string.Format("CH{0}_AO_FOR_POWER", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                         }
                         else
                         {
                             if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026")
                             {
                                 cmdName = string.Format("CH{0}_COMPARE_AO_POWER_VALUE", chIndex);
-                                returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                                returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                             }
 
                             cmdName = string.Format("CH{0}_AO_FOR_POWER", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
 
                             if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026" && io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024") // no EEPROM
                             {
                                 cmdName = string.Format("CH{0}_AO_POWER_ON_VALUE_EEP", chIndex);
-                                returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6P" + cmdStr);
+                                returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6P" + cmdStr);
                             }
                         }
                     }
                     returnStr = "!01";
-                    if (entryIndex < 0) ret = 15; else ret = 0;
+                    if (index < 0) ret = 15; else ret = 0;
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref responseTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr.Substring(0, 1) == "!")
                     {
@@ -787,16 +787,16 @@ namespace LANNOTRA
                     //step 2, Send by Function Code, and Convert hex to string for Log
                     byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] byteArr = new byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                     if (ret == 0)
                     {
-                        p.responseTime = respTime;
+                        p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         ret = 0;
                     }
                     else
                     {
-                        p.responseTime = respTime;
+                        p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                     }
                 }
@@ -811,7 +811,7 @@ namespace LANNOTRA
 
         public static short GetPowerOn_AO(CIO io, ref CmdDebug p, short fmt, short chIndex, ref float fValue, ref int lValue)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             p.cmdType = -1;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_POWERON";
             if (io.useProtocol < 1)
@@ -836,12 +836,12 @@ namespace LANNOTRA
                 string outputCmd = string.Empty;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int entryIndex = -1;
+                    int index = -1;
                     string header = string.Empty, cmdName = string.Empty, dataValue = string.Empty;
                     if (io.module.aoCh == 1)
                     {
                         cmdName = string.Format("CH0_AO_FOR_POWER");
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
                         if (io.isRemote)
                         {
@@ -854,7 +854,7 @@ namespace LANNOTRA
                             }
                         }
 
-                        if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
+                        if (outputCmd == string.Empty || index < 0) ret = 15; else
                         {
                             header = "!";
                             dataValue = outputCmd.Substring(2, outputCmd.Length - 5);
@@ -866,7 +866,7 @@ namespace LANNOTRA
                     {
                         //To sync with FF, 87028C data register is Float type
                         cmdName = string.Format("CH{0}_AO_FOR_POWER", chIndex);
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
                         if (io.isRemote)
                         {
@@ -879,7 +879,7 @@ namespace LANNOTRA
                             }
                         }
 
-                        if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
+                        if (outputCmd == string.Empty || index < 0) ret = 15; else
                         {
                             header = "!";
                             dataValue = outputCmd.Substring(3, outputCmd.Length - 6);
@@ -890,11 +890,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref responseTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -916,27 +916,27 @@ namespace LANNOTRA
 
                         if (io.slotLocate >= 0 && io.module.remote8K == false) // Data Sync. to fish fork register
                         {
-                            int entryIndex = -1;
+                            int index = -1;
                             string outputCmdTmp = string.Empty, dataValue = returnStr.Substring(3), cmdName = string.Empty, updateResult = string.Empty;
                             outputCmd = string.Empty;
                             if (io.module.aoCh == 1)
                             {
 
-                                entryIndex = -1;
+                                index = -1;
                                 outputCmdTmp = string.Empty;
                                 dataValue = returnStr.Substring(3);
                                 updateResult = string.Empty;
                                 cmdName = string.Empty;
 
                                 cmdName = "CH0_AO_FOR_POWER";
-                                outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                                outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                                 outputCmdTmp = "23" + dataValue + "3EF";
-                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmdTmp);
+                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, outputCmdTmp);
                             }
                             else
                             {
                                 string tmp = io.module.ID;
-                                entryIndex = -1;
+                                index = -1;
                                 outputCmdTmp = string.Empty;
                                 dataValue = returnStr.Substring(3);
                                 updateResult = string.Empty;
@@ -945,27 +945,27 @@ namespace LANNOTRA
                                 if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026")
                                 {
                                     cmdName = string.Format("CH{0}_COMPARE_AO_POWER_VALUE", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                                     outputCmdTmp = "23" + dataValue + "3EF";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmdTmp);
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, outputCmdTmp);
                                 }
 
-                                entryIndex = -1;
+                                index = -1;
                                 if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026" && io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024") // no EEPROM
                                 {
                                     cmdName = string.Format("CH{0}_AO_POWER_ON_VALUE_EEP", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
                                     outputCmdTmp = "7E6P" + chIndex.ToString() + dataValue + "21P";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmdTmp);
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, outputCmdTmp);
                                 }
 
-                                entryIndex = -1;
+                                index = -1;
                                 cmdName = string.Format("CH{0}_AO_FOR_POWER", chIndex);
-                                outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                                outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
                                 outputCmdTmp = "23" + chIndex.ToString() + dataValue + "3EF";
-                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmdTmp);
+                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, outputCmdTmp);
 
                             }
                         }
@@ -986,17 +986,17 @@ namespace LANNOTRA
                     p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, Funct, 0xc0 + chIndex);
                     byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] byteArr = new byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                     if (ret == 0)
                     {
                         if (fmt == 2) lValue = byteArr[3] * 256 + byteArr[4]; else fValue = byteArr[3] * 256 + byteArr[4];
-                        p.responseTime = respTime;
+                        p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         ret = 0;
                     }
                     else
                     {
-                        p.responseTime = respTime;
+                        p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                     }
                 }
@@ -1015,7 +1015,7 @@ namespace LANNOTRA
         }
         public static short SetSafeValue_AO(CIO io, ref CmdDebug p, short fmt, short chIndex, short hValue, float fValue)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             p = new CmdDebug("");
             p.cmdType = 11;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_SAFE_VALUE";
@@ -1048,7 +1048,7 @@ namespace LANNOTRA
                 p.cmd = outputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int entryIndex = -1;
+                    int index = -1;
                     string cmdStr = string.Empty;
                     switch (io.module.aoCh)
                     {
@@ -1126,15 +1126,15 @@ namespace LANNOTRA
                         if (io.module.ID != "87028C" && io.module.ID != "87028U" && io.module.ID != "87026P" && io.module.ID != "87024C" && io.module.ID != "87024U" && io.module.ID != "97024" && io.module.ID != "7026" && io.module.ID != "97024")//4-20mA type
                         {
                             cmdName = string.Format("CH{0}_COMPARE_AO_SAFE_VALUE", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                             cmdName = string.Format("CH{0}_AO_FOR_SAFE", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                         }
 
                         if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026" && io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024")// no EEPROM
                         {
                             cmdName = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6S" + cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6S" + cmdStr);
                         }
                     }
                     else// single ao modules
@@ -1142,26 +1142,26 @@ namespace LANNOTRA
                         if (io.module.ID == "LC221" || io.module.ID == "tDA1P1R1")
                         {
                             cmdName = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6S" + cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('~')), cmdName, "6S" + cmdStr);
                         }
                         else
                         {
                             cmdName = string.Format("CH0_COMPARE_AO_SAFE_VALUE");
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                             cmdName = string.Format("CH0_AO_FOR_SAFE");
-                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
+                            returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte('#')), cmdName, cmdStr);
                         }
                     }
                     returnStr = "!01";
-                    if (entryIndex < 0) ret = 15; else ret = 0;
+                    if (index < 0) ret = 15; else ret = 0;
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref responseTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr.Substring(0, 1) == "!")
                     {
@@ -1197,16 +1197,16 @@ namespace LANNOTRA
 
                     byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] byteArr = new byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                     if (ret == 0)
                     {
-                        p.responseTime = respTime;
+                        p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         ret = 0;
                     }
                     else
                     {
-                        p.responseTime = respTime;
+                        p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                     }
                 }
@@ -1219,7 +1219,7 @@ namespace LANNOTRA
         }
         public static short GetSafeValue_AO(CIO io, ref CmdDebug p, short fmt, short chIndex, ref float fValue, ref int lValue)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             string outputCmd = string.Empty;
             string header = string.Empty;
             string dataValue = string.Empty;
@@ -1256,12 +1256,12 @@ namespace LANNOTRA
                 p.cmd = inputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int entryIndex = -1;
+                    int index = -1;
                     if (io.module.aoCh == 1)
                     {
                         cmdName = string.Format("CH0_AO_FOR_SAFE");
-                        outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
-                        if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
+                        outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
+                        if (outputCmd == string.Empty || index < 0) ret = 15; else
                         {
                             header = "!";
                             dataValue = outputCmd.Substring(2, outputCmd.Length - 5);
@@ -1274,8 +1274,8 @@ namespace LANNOTRA
                         if (io.module.ID != "87028C" && io.module.ID != "87028U" && io.module.ID != "87026P" && io.module.ID != "87024C" && io.module.ID != "87024U" && io.module.ID != "97024" && io.module.ID != "7026")//4-20mA type
                         {
                             cmdName = string.Format("CH{0}_AO_FOR_SAFE", chIndex);
-                            outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
-                            if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
+                            outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
+                            if (outputCmd == string.Empty || index < 0) ret = 15; else
                             {
                                 header = "!";
                                 dataValue = outputCmd.Substring(3, outputCmd.Length - 6);
@@ -1286,8 +1286,8 @@ namespace LANNOTRA
                         if (io.module.ID != "7022" && io.module.ID != "87022" && io.module.ID != "87026" && io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024")//no EEPROM
                         {
                             cmdName = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
-                            outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
-                            if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
+                            outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
+                            if (outputCmd == string.Empty || index < 0) ret = 15; else
                             {
                                 header = Convert.ToChar(Convert.ToByte(outputCmd.Substring(outputCmd.Length - 3, 2), 16)).ToString();
                                 dataValue = outputCmd.Substring(5, outputCmd.Length - 8);
@@ -1299,11 +1299,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref responseTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -1320,15 +1320,15 @@ namespace LANNOTRA
 
                         if (io.slotLocate >= 0 && io.module.remote8K == false)
                         {
-                            int entryIndex = -1;
+                            int index = -1;
                             string updateResult = string.Empty;
                             if (io.module.aoCh == 1)
                             {
                                 cmdName = string.Format("CH0_AO_FOR_SAFE");
-                                outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                                outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                                 dataValue = returnStr.Substring(3);
                                 outputCmd = "23" + dataValue + "3EF";
-                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
+                                updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, outputCmd);
                             }
                             else
                             {
@@ -1336,29 +1336,29 @@ namespace LANNOTRA
                                     io.module.ID != "7024" && io.module.ID != "7024R" && io.module.ID != "87024" && io.module.ID != "87024R" && io.module.ID != "FR2024") // no EEPROM
                                 {
                                     cmdName = string.Format("CH{0}_AO_SAFE_VALUE_EEP", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
 
                                     dataValue = returnStr.Substring(3);
                                     outputCmd = "7E6S" + chIndex.ToString() + dataValue + "21P";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, outputCmd);
                                 }
                                 else// For AO value
                                 {
                                     string tmp = io.module.ID;
-                                    entryIndex = -1;
+                                    index = -1;
                                     cmdName = string.Empty;
                                     dataValue = returnStr.Substring(3);
                                     updateResult = string.Empty;
                                     outputCmd = string.Empty;
                                     cmdName = string.Format("CH{0}_COMPARE_AO_SAFE_VALUE", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                                     outputCmd = "23" + dataValue + "3EF";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
-                                    entryIndex = -1;
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, outputCmd);
+                                    index = -1;
                                     cmdName = string.Format("CH{0}_AO_FOR_SAFE", chIndex);
-                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                                     outputCmd = "23" + chIndex.ToString() + dataValue + "3EF";
-                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
+                                    updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, outputCmd);
 
                                 }
                             }
@@ -1380,17 +1380,17 @@ namespace LANNOTRA
                     p.cmd = string.Format("{0:X2} {1:X2} 00 {2:X2} 00 01", io.netAddress, Funct, 0x60 + chIndex);
                     byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] byteArr = new byte[1024];
-                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                    ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                     if (ret == 0)
                     {
                         if (fmt == 2) lValue = byteArr[3] * 256 + byteArr[4]; else fValue = byteArr[3] * 256 + byteArr[4];
-                        p.responseTime = respTime;
+                        p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         ret = 0;
                     }
                     else
                     {
-                        p.responseTime = respTime;
+                        p.responseTime = responseTime;
                         p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                     }
                 }
@@ -1408,7 +1408,7 @@ namespace LANNOTRA
         }
         public static short SetAOTypeSlew(CIO io, ref CmdDebug p, short chIndex, byte tt, byte slw)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             p.cmdName = Var.CHStr((int)chIndex) + "AO_RANGE_SLEW";
             p.cmdType = 11;
             if (io.useProtocol < 1)
@@ -1428,23 +1428,23 @@ namespace LANNOTRA
                 p.cmd = outputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int entryIndex = -1;
+                    int index = -1;
                     string cmdStr = string.Empty, cmdName = string.Empty;
                     if (outputCmd == string.Empty) ret = 15; else
                     {
                         cmdStr = outputCmd.Substring(3);
                         cmdName = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
-                        returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref entryIndex, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), cmdName, cmdStr);
-                        if (entryIndex < 0) ret = 15; else ret = 0;
+                        returnStr = OffLineIO.SetCmd(io, io.netAddress, io.slotLocate, ref index, string.Format("{0:X2}", Convert.ToByte(outputCmd[0])), cmdName, cmdStr);
+                        if (index < 0) ret = 15; else ret = 0;
                     }
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref responseTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr.Substring(0, 1) == "!")
                     {
@@ -1492,16 +1492,16 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                         if (ret == 0)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
@@ -1514,16 +1514,16 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                         if (ret == 0)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
@@ -1565,16 +1565,16 @@ namespace LANNOTRA
                         
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                         if (ret == 0)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
@@ -1590,16 +1590,16 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                         if (ret == 0)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
@@ -1613,7 +1613,7 @@ namespace LANNOTRA
         }
         public static short GetAOTypeSlew(CIO io, ref CmdDebug p, short chIndex, ref byte tt, ref byte slw)
         {
-            short recLen = 0, respTime = 0, ret = 0;
+            short recLen = 0, responseTime = 0, ret = 0;
             string outputCmd = string.Empty;
             string cmdName = string.Empty;
             p.cmdType = 10;
@@ -1633,11 +1633,11 @@ namespace LANNOTRA
                 p.cmd = inputCmd;
                 if ((io.slotLocate >= 0 || io.isOffline) && io.module.remote8K == false)
                 {
-                    int entryIndex = -1;
+                    int index = -1;
                     cmdName = string.Empty;
                     cmdName = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
-                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
-                    if (outputCmd == string.Empty || entryIndex < 0) ret = 15; else
+                    outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
+                    if (outputCmd == string.Empty || index < 0) ret = 15; else
                     {
                         string header = Convert.ToChar(Convert.ToByte(outputCmd.Substring(outputCmd.Length - 3, 2), 16)).ToString();
                         string dataValue = string.Empty;
@@ -1652,11 +1652,11 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref returnStr, ref responseTime);
                 }
                 if (ret == 0)
                 {
-                    p.responseTime = respTime;
+                    p.responseTime = responseTime;
                     p.rec = returnStr;
                     if (returnStr[0] == '!')
                     {
@@ -1674,13 +1674,13 @@ namespace LANNOTRA
 
                         if (io.slotLocate >= 0 && io.module.remote8K == false)
                         {
-                            int entryIndex = -1;
+                            int index = -1;
                             cmdName = string.Empty;
                             cmdName = string.Format("CH{0}_SET_RANGE_SLEW", chIndex);
-                            outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref entryIndex);
+                            outputCmd = OffLineIO.GetCmd(io.slotLocate, cmdName, ref index);
                             string dataValue = returnStr.Substring(3);
                             outputCmd = "249" + chIndex.ToString() + dataValue + "21F";
-                            string updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref entryIndex, cmdName, outputCmd);
+                            string updateResult = OffLineIO.UpdateCmd(io, io.netAddress, io.slotLocate, ref index, cmdName, outputCmd);
                         }
 
                         ret = 0;
@@ -1733,17 +1733,17 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                         if (ret == 0)
                         {
                             tt = byteArr[3];
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
@@ -1758,17 +1758,17 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                         if (ret == 0)
                         {
                             tt = byteArr[3];
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                         }
                     }
@@ -1820,17 +1820,17 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                         if (ret == 0)
                         {
                             slw = byteArr[3];
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 13;
                         }
@@ -1849,17 +1849,17 @@ namespace LANNOTRA
 
                         byte[] Cmd = Protocol.ModbusStrToByte(p.cmd);
                         byte[] byteArr = new byte[1024];
-                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref respTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)Cmd.Length, Cmd, ref recLen, byteArr, ref responseTime);
                         if (ret == 0)
                         {
                             slw = byteArr[3];
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 0;
                         }
                         else
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = Protocol.ModbusByteToStr(byteArr, recLen);
                             ret = 13;
                         }

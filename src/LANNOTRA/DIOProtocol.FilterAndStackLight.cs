@@ -58,12 +58,12 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
                     ushort addr1 = 0x105;
-                    ushort funCode = 0;
+                    ushort fnCode = 0;
 
                     p = new CmdDebug("");
                     p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
                     p.cmdName = "DI_ALARM_ENABLE_STATUS";
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x105;
@@ -79,7 +79,7 @@ namespace LANNOTRA
                         p = new CmdDebug("");
                         p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
                         p.cmdName = "DI_ALARM_MODE";
-                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
+                        if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr1))
                         {
                             Document.TLog(io.module.ID, p.cmdName + " not supported");
                             addr1 = 0x106;
@@ -146,8 +146,8 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
                     ushort addr1 = 0x1ec;
                     short value = (Int16)((g1 << 8) | g0);
-                    ushort funCode = 0;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
+                    ushort fnCode = 0;
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x1ec;
@@ -226,17 +226,17 @@ namespace LANNOTRA
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    ushort funCode = 0x4;
+                    ushort fnCode = 0x4;
                     ushort eaddr = 0x1ec;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref eaddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        funCode = 0x4;
+                        fnCode = 0x4;
                         eaddr = 0x1ec;
                     }
 
                     ushort receiving = 0;
-                    err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref receiving);
+                    err = ModFun.modReadInt(io, ref p, fnCode, eaddr, ref receiving);
                     if (err == 0)
                     {
                         g1 = (Byte)(receiving >> 8);
@@ -303,8 +303,8 @@ namespace LANNOTRA
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
                     ushort addr1 = 0x1f2;
-                    ushort funCode = 0;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref addr1))
+                    ushort fnCode = 0;
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref addr1))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
                         addr1 = 0x1f2;
@@ -383,17 +383,17 @@ namespace LANNOTRA
                     break;
                 case CIO.PROTOCOL_TYPE.TCP_MODBUS:
                 case CIO.PROTOCOL_TYPE.COM_MODBUS:
-                    ushort funCode = 0x0003;
+                    ushort fnCode = 0x0003;
                     ushort eaddr = 0x01f2;
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref eaddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");
-                        funCode = 0x0003;
+                        fnCode = 0x0003;
                         eaddr = 0x01f2;
                     }
 
                     ushort value = 0;
-                    err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
+                    err = ModFun.modReadInt(io, ref p, fnCode, eaddr, ref value);
                     if (err == 0)
                     {
                         filterTime = (Int16)value;
@@ -414,16 +414,16 @@ namespace LANNOTRA
             short err = CIO.RTN_CODE.ERR_None;
             p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "DI_FILTER";
-            ushort funCode = 0;
+            ushort fnCode = 0;
             ushort eaddr = 0;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
             else
             {
                 ushort value = 0;
-                err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
+                err = ModFun.modReadInt(io, ref p, fnCode, eaddr, ref value);
                 if (err == CIO.RTN_CODE.ERR_None)
                 {
                     filter = (Int16)value;
@@ -436,9 +436,9 @@ namespace LANNOTRA
             short err = CIO.RTN_CODE.ERR_None;
             p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "DI_FILTER";
-            ushort funCode = 0;
+            ushort fnCode = 0;
             ushort eaddr = 0;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
@@ -453,16 +453,16 @@ namespace LANNOTRA
             short err = 0;
             p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "CHANGE_INTERVAL";
-            ushort funCode = 0;
+            ushort fnCode = 0;
             ushort eaddr = 0;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
             else
             {
                 ushort value = 0;
-                err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
+                err = ModFun.modReadInt(io, ref p, fnCode, eaddr, ref value);
                 if (err == 0)
                 {
                     interval = (Int16)value;
@@ -475,9 +475,9 @@ namespace LANNOTRA
             short err = CIO.RTN_CODE.ERR_None;
             p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_INTERVAL";
-            ushort funCode = 0;
+            ushort fnCode = 0;
             ushort eaddr = 0;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
@@ -492,16 +492,16 @@ namespace LANNOTRA
             short err = CIO.RTN_CODE.ERR_None;
             p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
-            ushort funCode = 0;
+            ushort fnCode = 0;
             ushort eaddr = 0;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
             else
             {
                 ushort value = 0;
-                err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref value);
+                err = ModFun.modReadInt(io, ref p, fnCode, eaddr, ref value);
                 if (err == 0)
                 {
                     cnt = value;
@@ -514,9 +514,9 @@ namespace LANNOTRA
             short err = CIO.RTN_CODE.ERR_None;
             p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
             p.cmdName = "CHANGE_COUNT";
-            ushort funCode = 0;
+            ushort fnCode = 0;
             ushort eaddr = 0;
-            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref eaddr))
+            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref eaddr))
             {
                 Document.TLog(io.module.ID, p.cmdName + " not supported");
             }
@@ -532,10 +532,10 @@ namespace LANNOTRA
             short err = 0;
             p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
             p.cmdName = "Combinatorial";
-            ushort funCode = 4;
+            ushort fnCode = 4;
             ushort eaddr = (ushort)(itemIndex + 291);
             ushort code1 = 0;
-            err = ModFun.modReadInt(io, ref p, funCode, eaddr, ref code1);
+            err = ModFun.modReadInt(io, ref p, fnCode, eaddr, ref code1);
             if (err == 0)
             {
                 code = code1;
@@ -548,9 +548,9 @@ namespace LANNOTRA
             short err = 0;
             p.cmdType = -1;
             p.cmdName = "CombinatorialTime";
-            ushort funCode = 4;
+            ushort fnCode = 4;
             ushort eaddr = (ushort)(itemIndex * 2 + 6);
-            err = ModFun.modReadLong(io, ref p, funCode, eaddr, ref time, false);
+            err = ModFun.modReadLong(io, ref p, fnCode, eaddr, ref time, false);
             return err;
         }
         public static short SetStackLight_CombinatorialCode(CIO io, ref CmdDebug p,

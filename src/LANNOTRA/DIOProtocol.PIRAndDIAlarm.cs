@@ -86,17 +86,17 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 funCode = 03, readAddr = 0x1F1;
+                    UInt16 fnCode = 03, readAddr = 0x1F1;
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        funCode = 03;
+                        fnCode = 03;
                         readAddr = 0x1F1;
                     }
 
                     UInt16 value = 0;
-                    ret = ModFun.modReadInt(io, ref p, funCode, readAddr, ref value);
+                    ret = ModFun.modReadInt(io, ref p, fnCode, readAddr, ref value);
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
@@ -177,10 +177,10 @@ namespace LANNOTRA
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 writeAddr = 0x112;
-                    UInt16 funCode = 5;
+                    UInt16 fnCode = 5;
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x112;
@@ -281,19 +281,19 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 funCode = 01, readAddr = 0x112;
+                    UInt16 fnCode = 01, readAddr = 0x112;
 
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        funCode = 01;
+                        fnCode = 01;
                         readAddr = 0x112;
                     }
 
                     //read 1 coil
                     byte[] coilValue = new byte[4];
-                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 1, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, readAddr, 1, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         mode = coilValue[0];
@@ -374,10 +374,10 @@ namespace LANNOTRA
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 writeAddr = 0x1F1;
-                    UInt16 funCode = 0;
+                    UInt16 fnCode = 0;
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x1F1;
@@ -475,18 +475,18 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 funCode = 03, readAddr = 0x1F1;
+                    UInt16 fnCode = 03, readAddr = 0x1F1;
 
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        funCode = 03;
+                        fnCode = 03;
                         readAddr = 0x1F1;
                     }
 
                     UInt16 valueInt = 0;
-                    ret = ModFun.modReadInt(io, ref p, funCode, readAddr, ref valueInt);
+                    ret = ModFun.modReadInt(io, ref p, fnCode, readAddr, ref valueInt);
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
@@ -657,15 +657,15 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 funCode = 02, readAddr = 0x228;
+                    UInt16 fnCode = 02, readAddr = 0x228;
                     byte[] coilValue = new byte[1];
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, io.module.diCh, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, readAddr, io.module.diCh, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         val = coilValue[0];
@@ -744,11 +744,11 @@ namespace LANNOTRA
                     UInt16 writeAddr = 0x228;
                     byte[] coilValue = new byte[1];
                     coilValue[0] = (byte)status ;
-                    UInt16 funCode = 0;
+                    UInt16 fnCode = 0;
 
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x228;
@@ -843,17 +843,17 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 funCode = 02, readAddr = 0x220;
+                    UInt16 fnCode = 02, readAddr = 0x220;
                     byte[] coilValue = new byte[1];
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        funCode = 02;
+                        fnCode = 02;
                         readAddr = 0x220;
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, io.module.diCh, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, readAddr, io.module.diCh, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         val = coilValue[0];
@@ -932,11 +932,11 @@ namespace LANNOTRA
                     UInt16 writeAddr = 0x220;
                     byte[] coilValue = new byte[1];
                     coilValue[0] = (byte)status;
-                    UInt16 funCode = 0;
+                    UInt16 fnCode = 0;
 
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x220;
@@ -1046,21 +1046,21 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 funCode = 01, readAddr = 0x105;
+                    UInt16 fnCode = 01, readAddr = 0x105;
                     byte[] coilValue = new byte[1];
                     Int16 data = 0;
 
                     p = new CmdDebug("");
                     p.cmdType = TCommandType.TREAD;
                     p.cmdName = "DI_ALARM_ENABLE_STATUS";
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        funCode = 01;
+                        fnCode = 01;
                         readAddr = 0x105;
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 1, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, readAddr, 1, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         p = new CmdDebug("");
@@ -1072,13 +1072,13 @@ namespace LANNOTRA
                         else
                         {
                             Int16 modeRet = -1;
-                            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                            if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                             {
                                 Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                                funCode = 01;
+                                fnCode = 01;
                                 readAddr = 0x106;
                             }
-                            modeRet = ModFun.modReadCoils(io, ref p, funCode, readAddr, 1, 1, coilValue);
+                            modeRet = ModFun.modReadCoils(io, ref p, fnCode, readAddr, 1, 1, coilValue);
                             if (modeRet == TErrorHandle.CALL_FUNCTION_SUCCESS) alarmStatus = (short)(coilValue[0] + 1);
                             else ret = modeRet;
                         }
@@ -1087,14 +1087,14 @@ namespace LANNOTRA
                     p = new CmdDebug("");
                     p.cmdType = TCommandType.TREAD;
                     p.cmdName = "DI_SHORT_CIRCUIT_ALARM";
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        funCode = 01;
+                        fnCode = 01;
                         readAddr = 0x248;
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 3, 1, coilValue);
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, fnCode, readAddr, 3, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         shortCircuitAlarm = coilValue[0];
@@ -1104,14 +1104,14 @@ namespace LANNOTRA
                     p = new CmdDebug("");
                     p.cmdType = TCommandType.TREAD;
                     p.cmdName = "DI_ALARM";
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         readAddr = 0x240;
-                        funCode = 01;
+                        fnCode = 01;
                     }
 
-                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 3, 1, coilValue);
+                    if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS) ret = ModFun.modReadCoils(io, ref p, fnCode, readAddr, 3, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         diAlarm = coilValue[0];
@@ -1171,17 +1171,17 @@ namespace LANNOTRA
 
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
-                    UInt16 funCode = 02, readAddr = 0xE0;
+                    UInt16 fnCode = 02, readAddr = 0xE0;
                     byte[] coilValue = new byte[1];
 
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref readAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref readAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
-                        funCode = 02;
+                        fnCode = 02;
                         readAddr = 0xE0;
                     }
 
-                    ret = ModFun.modReadCoils(io, ref p, funCode, readAddr, 3, 1, coilValue);
+                    ret = ModFun.modReadCoils(io, ref p, fnCode, readAddr, 3, 1, coilValue);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         val = coilValue[0];
@@ -1239,11 +1239,11 @@ namespace LANNOTRA
                 case TProtocolStatus.TMODBUS_PROTOCOL:
                 case TProtocolStatus.TTCP_MODBUS_PROTOCOL:
                     UInt16 writeAddr = 0x119;
-                    UInt16 funCode = 0;
+                    UInt16 fnCode = 0;
 
 
                     //find new modbus cmd
-                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref writeAddr))
+                    if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref writeAddr))
                     {
                         Document.TLog(io.module.ID, p.cmdName + " not supported");   // default setting
                         writeAddr = 0x119;

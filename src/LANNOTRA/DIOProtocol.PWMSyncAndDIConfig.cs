@@ -67,16 +67,16 @@ namespace LANNOTRA
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-                ushort funCode = 0;
+                ushort fnCode = 0;
                 ushort memAddress = 0;
                 //modbus cmd
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref memAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    funCode = (ushort)FunctionCode.WRITE_SINGLE_COIL;
+                    fnCode = (ushort)FunctionCode.WRITE_SINGLE_COIL;
 
-                    if (enStatus == 1) p.cmd = string.Format("{0:X2} {1:X2} 01 21 ff 00", io.netAddress, funCode);
-                    else p.cmd = string.Format("{0:X2} {1:X2} 01 21 00 00", io.netAddress, funCode);
+                    if (enStatus == 1) p.cmd = string.Format("{0:X2} {1:X2} 01 21 ff 00", io.netAddress, fnCode);
+                    else p.cmd = string.Format("{0:X2} {1:X2} 01 21 00 00", io.netAddress, fnCode);
 
                     byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rBuffer = new byte[1024];
@@ -181,14 +181,14 @@ namespace LANNOTRA
 			//Modbus
 			else if ((io.useProtocol == (short)CProtocol.Modbus_RTU) || (io.useProtocol == (short)CProtocol.Modbus_ASCII))
 			{
-                ushort funCode = 0;
+                ushort fnCode = 0;
                 ushort memAddress = 0;
                 //modbus cmd
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref memAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    funCode = (ushort)FunctionCode.WRITE_SINGLE_COIL;
-                    p.cmd = string.Format("{0:X2} {1:X2} 01 20 ff 00", io.netAddress, funCode);
+                    fnCode = (ushort)FunctionCode.WRITE_SINGLE_COIL;
+                    p.cmd = string.Format("{0:X2} {1:X2} 01 20 ff 00", io.netAddress, fnCode);
 
                     byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rBuffer = new byte[1024];
@@ -277,16 +277,16 @@ namespace LANNOTRA
 			else
 			{
                 //modbus cmd
-                ushort funCode = 0;			//function code
+                ushort fnCode = 0;			//function code
                 ushort memAddress = 0;		//do address
                 p = new CmdDebug("");
                 p.cmdType = -1;
                 p.cmdName = "PWM_ON_STATUS";
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref memAddress))
                 {
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    funCode = (ushort)FunctionCode.READ_COILS;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2}", io.netAddress, funCode, io.module.pwmCh);
+                    fnCode = (ushort)FunctionCode.READ_COILS;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 00 00 {2:X2}", io.netAddress, fnCode, io.module.pwmCh);
 
                     byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rBuffer = new byte[1024];
@@ -310,7 +310,7 @@ namespace LANNOTRA
                 {
                     byte[] val = new byte[1];
                     short num = io.module.pwmCh;
-                    res = ModFun.modReadCoils(io, ref p, funCode, memAddress, num, 1, val);
+                    res = ModFun.modReadCoils(io, ref p, fnCode, memAddress, num, 1, val);
                     if (res == 0)
                     {
                         Protocol.toBinary(val[0], io.module.pwmCh, pwmBitArr);
@@ -322,12 +322,12 @@ namespace LANNOTRA
                 p = new CmdDebug("");
                 p.cmdType = -1;
                 p.cmdName = "PWM_DI_STATUS";
-                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+                if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref memAddress))
                 {
 
                     Document.TLog(io.module.ID, p.cmdName + " not supported");
-                    funCode = (ushort)FunctionCode.READ_COILS;
-                    p.cmd = string.Format("{0:X2} {1:X2} 00 20 00 {2:X2}", io.netAddress, funCode, io.module.diCh);
+                    fnCode = (ushort)FunctionCode.READ_COILS;
+                    p.cmd = string.Format("{0:X2} {1:X2} 00 20 00 {2:X2}", io.netAddress, fnCode, io.module.diCh);
 
                     byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rBuffer = new byte[1024];
@@ -352,7 +352,7 @@ namespace LANNOTRA
                 {
                     byte[] val = new byte[1];
                     short num = io.module.diCh;
-                    res = ModFun.modReadCoils(io, ref p, funCode, memAddress, num, 1, val);
+                    res = ModFun.modReadCoils(io, ref p, fnCode, memAddress, num, 1, val);
                     if (res == 0)
                     {
                         Protocol.toBinary(val[0], io.module.diCh, diBitArr);
@@ -507,8 +507,8 @@ namespace LANNOTRA
 				ushort memAddress = 0x0111;
 
 				//modbus cmd
-				ushort funCode = 0;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+				ushort fnCode = 0;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					memAddress = 0x0111;
@@ -743,8 +743,8 @@ namespace LANNOTRA
 				ushort memAddress = 0x01F1;
 
 				//modbus cmd
-				ushort funCode = 0;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+				ushort fnCode = 0;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					memAddress = 0x01F1;
@@ -913,8 +913,8 @@ namespace LANNOTRA
 				ushort memAddress = 0x01F1;
 
 				//modbus cmd
-				ushort funCode = 0;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+				ushort fnCode = 0;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					memAddress = 0x01F1;
@@ -1082,8 +1082,8 @@ namespace LANNOTRA
 				ushort memAddress = 0x01F1;
 
 				//modbus cmd
-				ushort funCode = 0;
-				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref funCode, ref memAddress))
+				ushort fnCode = 0;
+				if (!ModbusTool.GetModbusCmd(io, ref p, -1, 1, ref fnCode, ref memAddress))
 				{
 					Document.TLog(io.module.ID, p.cmdName + " not supported");
 					memAddress = 0x01F1;

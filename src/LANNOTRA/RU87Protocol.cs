@@ -8,7 +8,7 @@ namespace LANNOTRA
         {
             short returnCode = -1;
             Int16 recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             string cmd = string.Empty;
             string recStr = string.Empty;
 
@@ -27,7 +27,7 @@ namespace LANNOTRA
             }
 
             p.cmd = cmd;
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
 
             if (returnCode == 0)
             {
@@ -55,7 +55,7 @@ namespace LANNOTRA
         public static short GetHotSwapSlotID(CIO io, ref CmdDebug p, Int16 slotIndex, ref string tempID)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = -1;
             if ((int)io.useProtocol >= 1)
@@ -69,10 +69,10 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}HN{1:X1}", io.netAddress, slotIndex);
             }
             p.cmd = cmd;
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = respTime;
+                p.responseTime = responseTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -99,7 +99,7 @@ namespace LANNOTRA
         public static short WriteSlotEEPID(CIO io, ref CmdDebug p, Int16 slotIndex, String tempid)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             switch (io.useProtocol)
             {
@@ -114,10 +114,10 @@ namespace LANNOTRA
                             cmd = string.Format("~{0:X2}HO{1:X1}{2}", io.netAddress, slotIndex, tempid);
                         }
                         p.cmd = cmd;
-                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
                         if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
@@ -139,7 +139,7 @@ namespace LANNOTRA
         public static short GetSlotEEPID(CIO io, ref CmdDebug p, Int16 slotIndex, ref string tempID)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = 10;
 
@@ -156,11 +156,11 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}HM{1:X1}", io.netAddress, slotIndex);
             }
             p.cmd = cmd;
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
 
             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = respTime;
+                p.responseTime = responseTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -185,7 +185,7 @@ namespace LANNOTRA
         public static short SetEEPSlotFirm(CIO io, ref CmdDebug p, Int16 slotIndex, UInt32 verLng)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
@@ -201,10 +201,10 @@ namespace LANNOTRA
                             cmd = string.Format("~{0:X2}CF{1:X1}{2:X4}", io.netAddress, slotIndex, verLng);
                         }
                         p.cmd = cmd;
-                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
                         if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
@@ -233,7 +233,7 @@ namespace LANNOTRA
         public static short GetEEPSlotFirm(CIO io, ref CmdDebug p, Int16 slotIndex, ref UInt32 verLng)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             UInt16 byteLng = 0;
             UInt32 verHighB = 0u;
@@ -253,10 +253,10 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}CF{1:X1}", io.netAddress, slotIndex);
             }
             p.cmd = cmd;
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = respTime;
+                p.responseTime = responseTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -298,7 +298,7 @@ namespace LANNOTRA
         public static short GetHotSwapSlotCMD(CIO io, ref CmdDebug p, Int16 slotIndex, Int16 addressIndex, ref Int16 cmdStatus, ref string cmdStr, ref byte schk, ref Int16 slen)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             int pos = 0;
             p.cmdType = 10;
@@ -315,11 +315,11 @@ namespace LANNOTRA
             }
             p.cmd = cmd;
 
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
 
             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = respTime;
+                p.responseTime = responseTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -371,7 +371,7 @@ namespace LANNOTRA
         public static short SetHotSwapSlotCmd(CIO io, ref CmdDebug p, Int16 slotIndex, Int16 reSend, string cmdStr)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             byte[] cmdBytes;
             int strLng = 0;
@@ -411,10 +411,10 @@ namespace LANNOTRA
                                 cmd = string.Format("~{0:X2}HC{1:X1}{2}", io.netAddress, slotIndex, transStr);
                         }
                         p.cmd = cmd;
-                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
                         if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
@@ -444,7 +444,7 @@ namespace LANNOTRA
         public static short GetHotSwapSlotStatus(CIO io, ref CmdDebug p, Int16 slotIndex, ref Int16 status)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = -1;
             if ((int)io.useProtocol >= 1)
@@ -459,10 +459,10 @@ namespace LANNOTRA
             }
             p.cmd = cmd;
 
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = respTime;
+                p.responseTime = responseTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -488,7 +488,7 @@ namespace LANNOTRA
         public static short GetHotSwapIOResetTime(CIO io, ref CmdDebug p, ref Int16 resetTime)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = 10;
             if ((int)io.useProtocol >= 1)
@@ -503,10 +503,10 @@ namespace LANNOTRA
             }
             p.cmd = cmd;
 
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = respTime;
+                p.responseTime = responseTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -531,7 +531,7 @@ namespace LANNOTRA
         public static short GetHotSwapSlotFirm(CIO io, ref CmdDebug p, Int16 slotIndex, ref UInt32 verLng)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             UInt16 byteLng = 0;
             UInt32 verHighB = 0;
@@ -551,10 +551,10 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}HF{1:X1}", io.netAddress, slotIndex);
             }
             p.cmd = cmd;
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = respTime;
+                p.responseTime = responseTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -590,7 +590,7 @@ namespace LANNOTRA
         public static short SetHotSwapIOResetTime(CIO io, ref CmdDebug p, Int16 resetTime)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
@@ -606,10 +606,10 @@ namespace LANNOTRA
                             cmd = string.Format("~{0:X2}RC{1:X2}", io.netAddress, resetTime);
                         }
                         p.cmd = cmd;
-                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
                         if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
@@ -637,7 +637,7 @@ namespace LANNOTRA
         public static short Set87PContinous(CIO io, ref CmdDebug p, Int16 flag)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
@@ -653,10 +653,10 @@ namespace LANNOTRA
                             cmd = string.Format("${0:X2}E{1:X1}", io.netAddress, flag);
                         }
                         p.cmd = cmd;
-                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
                         if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
@@ -685,7 +685,7 @@ namespace LANNOTRA
         public static short SetHotSwapSlotCmdFlag(CIO io, ref CmdDebug p, Int16 slotIndex, Int16 flag)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
@@ -708,10 +708,10 @@ namespace LANNOTRA
                             }
                         }
                         p.cmd = cmd;
-                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
                         if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = recStr;
                             if (recStr[0] == '!')
                             {
@@ -722,7 +722,7 @@ namespace LANNOTRA
                                 // retry once
                                 cmd = string.Format(flag == 1 ? "~{0:X2}HS{1:X1}" : "~{0:X2}HE{1:X1}", io.netAddress, slotIndex);
                                 p.cmd = cmd;
-                                returnCode= IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                                returnCode= IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
                             }
                             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR && recStr[0] != '!')
                             {
@@ -751,7 +751,7 @@ namespace LANNOTRA
         public static short GetHotSwapSlotCmdCnt(CIO io, ref CmdDebug p, Int16 slotIndex, ref UInt16 cmdCnt)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = 10;
             if ((int)io.useProtocol >= 1)
@@ -766,10 +766,10 @@ namespace LANNOTRA
             }
             p.cmd = cmd;
 
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = respTime;
+                p.responseTime = responseTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {
@@ -787,7 +787,7 @@ namespace LANNOTRA
         public static short SetHotSwapSlotCmdCnt(CIO io, ref CmdDebug p, Int16 slotIndex, UInt16 cmdCnt)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = 11;
             switch (io.useProtocol)
@@ -803,10 +803,10 @@ namespace LANNOTRA
                             cmd = string.Format("~{0:X2}HT{1:X1}{2:X2}", io.netAddress, slotIndex, cmdCnt);
                         }
                         p.cmd = cmd;
-                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+                        returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
                         if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
                         {
-                            p.responseTime = respTime;
+                            p.responseTime = responseTime;
                             p.rec = recStr;
                             if (recStr[0] != '!')
                             {
@@ -828,7 +828,7 @@ namespace LANNOTRA
         public static short GetRUDipSwitch(CIO io,  ref CmdDebug p, ref byte dipVal,byte[] dipBit)
         {
             short recLen = 0;
-            Int16 respTime = 0;
+            Int16 responseTime = 0;
             Int16 returnCode = 0;
             p.cmdType = -1;
             if ((int)io.useProtocol >= 1)
@@ -842,10 +842,10 @@ namespace LANNOTRA
                 cmd = string.Format("${0:X2}L", io.netAddress);
             }
             p.cmd = cmd;
-            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref respTime);
+            returnCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recStr, ref responseTime);
             if (returnCode == (short)COMMU_ERROR_CODE.NO_ERROR)
             {
-                p.responseTime = respTime;
+                p.responseTime = responseTime;
                 p.rec = recStr;
                 if (recStr[0] == '!')
                 {

@@ -26,10 +26,10 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if ((io.slotLocate >= 0 || io.isOffline == true) && !io.module.remote8K)
 				{
-					int entryIndex = - 1;
+					int index = - 1;
 					String reModifyCmd = cmd.Substring(3);
-					rec = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate,ref entryIndex,string.Format("{0:X2}",Convert.ToByte(cmd[0])),"VW_FREQUENCY_INDEX",reModifyCmd);
-					if (entryIndex < 0)
+					rec = OffLineIO.SetCmd(io,io.netAddress,io.slotLocate,ref index,string.Format("{0:X2}",Convert.ToByte(cmd[0])),"VW_FREQUENCY_INDEX",reModifyCmd);
+					if (index < 0)
 					{
 						status = 15;
 					}
@@ -87,9 +87,9 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if ((io.slotLocate >= 0 || io.isOffline == true) && !io.module.remote8K)
 				{
-					int entryIndex = - 1;
-					String entry = OffLineIO.GetCmd(io.slotLocate,"VW_FREQUENCY_INDEX",ref entryIndex);
-					if (entry == String.Empty || entryIndex < 0)
+					int index = - 1;
+					String entry = OffLineIO.GetCmd(io.slotLocate,"VW_FREQUENCY_INDEX",ref index);
+					if (entry == String.Empty || index < 0)
 					{
 						status = 15;
 					}
@@ -114,11 +114,11 @@ namespace LANNOTRA
 						freqIndex = Convert.ToInt16(rec.Substring(3, 1));
 						if (io.slotLocate >= 0 && !io.module.remote8K)
 						{
-							int entryIndex = - 1;
-							String entry = OffLineIO.GetCmd(io.slotLocate,"VW_FREQUENCY_INDEX",ref entryIndex);
+							int index = - 1;
+							String entry = OffLineIO.GetCmd(io.slotLocate,"VW_FREQUENCY_INDEX",ref index);
 							String recValue = rec.Substring(3);						
 							entry = String.Format("24VS{0}21F",recValue);
-							String updateResult = OffLineIO.UpdateCmd(io, io.netAddress,io.slotLocate,ref entryIndex,"VW_FREQUENCY_INDEX",entry);
+							String updateResult = OffLineIO.UpdateCmd(io, io.netAddress,io.slotLocate,ref index,"VW_FREQUENCY_INDEX",entry);
 						}
 						return 0;
 					}
@@ -159,10 +159,10 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if ((io.slotLocate >= 0 || io.isOffline == true) && !io.module.remote8K)
 				{
-					int entryIndex = - 1;
+					int index = - 1;
 					String reModifyCmd = cmd.Substring(3);
-					rec = OffLineIO.SetCmd(io, io.netAddress,io.slotLocate,ref entryIndex,string.Format("{0:X2}",Convert.ToByte(cmd[0])),"VW_TRIGGER_TIME",reModifyCmd);
-					if (entryIndex < 0)
+					rec = OffLineIO.SetCmd(io, io.netAddress,io.slotLocate,ref index,string.Format("{0:X2}",Convert.ToByte(cmd[0])),"VW_TRIGGER_TIME",reModifyCmd);
+					if (index < 0)
 					{
 						status = 15;
 					}
@@ -220,9 +220,9 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if ((io.slotLocate >= 0 || io.isOffline == true) && !io.module.remote8K)
 				{
-					int entryIndex = - 1;
-					String entry = OffLineIO.GetCmd(io.slotLocate,"VW_TRIGGER_TIME",ref entryIndex);
-					if (entry == String.Empty || entryIndex < 0)
+					int index = - 1;
+					String entry = OffLineIO.GetCmd(io.slotLocate,"VW_TRIGGER_TIME",ref index);
+					if (entry == String.Empty || index < 0)
 					{
 						status = 15;
 					}
@@ -247,11 +247,11 @@ namespace LANNOTRA
 						trigT = Convert.ToInt16(rec.Substring(3, 2));
 						if (io.slotLocate >= 0 && !io.module.remote8K)
 						{
-							int entryIndex = - 1;
-							String entry = OffLineIO.GetCmd(io.slotLocate,"VW_TRIGGER_TIME",ref entryIndex);
+							int index = - 1;
+							String entry = OffLineIO.GetCmd(io.slotLocate,"VW_TRIGGER_TIME",ref index);
 							String recValue = rec.Substring(3);						
 							entry = String.Format("24G{0}21F",recValue);
-							String updateResult = OffLineIO.UpdateCmd(io, io.netAddress,io.slotLocate,ref entryIndex,"VW_TRIGGER_TIME",entry);
+							String updateResult = OffLineIO.UpdateCmd(io, io.netAddress,io.slotLocate,ref index,"VW_TRIGGER_TIME",entry);
 						}
 						return 0;
 					}

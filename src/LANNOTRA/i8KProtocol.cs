@@ -462,13 +462,13 @@ namespace LANNOTRA
             short ret = -1;
             short slot;
             short recLen = 0;
-            short respTime = 0;
+            short responseTime = 0;
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 100;
             //1.Product Type
             cmd = string.Format("${0:X2}T2", (byte)io.netAddress);
             p.cmd = cmd;
-            ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
+            ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (ret != 0) return ret;
             if (recv[0] == '>')
             {
@@ -487,7 +487,7 @@ namespace LANNOTRA
             short ret = -1;//相當255
             short slot;//指slot的index
             short recLen = 0;
-            short respTime = 0;
+            short responseTime = 0;
             string cmd = string.Empty, recv = string.Empty, str = string.Empty;
             p.cmdType = 100;
             switch (uType)
@@ -495,7 +495,7 @@ namespace LANNOTRA
                 case 0:
                     cmd = string.Format("${0:X2}T", (byte)io.netAddress);
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
                     if (ret != 0) return ret;
                     if (recv[0] != '!') ret = 12;
                     else
@@ -526,7 +526,7 @@ namespace LANNOTRA
                 case 1:
                     cmd = string.Format("${0:X2}T1", (byte)io.netAddress);
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
                     if (ret == 0)
                     {
                         if (recv[0] != '!') ret = 12;
@@ -557,7 +557,7 @@ namespace LANNOTRA
                 case 2:
                     cmd = string.Format("${0:X2}T3", (byte)io.netAddress);
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
                     if (ret == 0)
                     {
                         if (recv[0] != '!') ret = 12;
@@ -593,12 +593,12 @@ namespace LANNOTRA
         public static short GetMCURealSlotID(CIO io, ref CmdDebug p, ref string slotid)
         {
             short s = -1, recLen = 0;
-            short respTime = 0;
+            short responseTime = 0;
             string cmd = string.Empty, recv = string.Empty;
             cmd = string.Format("${0:X2}S{1:X1}N", (byte)io.netAddress, io.slotLocate);
             p.cmd = cmd;
             p.cmdType = 100;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref respTime);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s == 0)
             {
                 if (recv[0] == '!')
