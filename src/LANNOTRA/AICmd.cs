@@ -340,24 +340,24 @@ namespace LANNOTRA
         public static short modReadCoils(CIO io, ref CmdDebug p, ushort fnCode, ushort refAddr, short bitCnt, short byteCnt, byte[] byteArr)
         {
             short ret = -1;
-            short iRespLen = 0;
+            short recLen = 0;
             short responseTime = 0;
 
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, (byte)(bitCnt / 256) & 0x00ff, (byte)(bitCnt % 256) & 0x00ff);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref iRespLen, byteRsp, ref responseTime);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 Buffer.BlockCopy(byteRsp, 3, byteArr, 0, byteCnt);
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, iRespLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                 ret = 0;
             }
             else
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, iRespLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
             }
 
             return ret;
@@ -372,13 +372,13 @@ namespace LANNOTRA
         public static short modReadRegisters(CIO io, ref CmdDebug p, ushort fnCode, ushort refAddr, short wordCnt, ushort[] uIntArr)
         {
             short ret = -1;
-            short iRespLen = 0;
+            short recLen = 0;
             short responseTime = 0;
 
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, (byte)(wordCnt / 256) & 0x00ff, (byte)(wordCnt % 256) & 0x00ff);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref iRespLen, byteRsp, ref responseTime);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 int byteCount = Math.Min(byteRsp[2], Math.Min(wordCnt, uIntArr.Length) * 2);
@@ -387,13 +387,13 @@ namespace LANNOTRA
                     uIntArr[i / 2] = (ushort)((byteRsp[3 + i] << 8) + byteRsp[3 + i + 1]);
                 }
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, iRespLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                 ret = 0;
             }
             else
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, iRespLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
             }
             return ret;
         }
@@ -407,13 +407,13 @@ namespace LANNOTRA
         public static short modReadLong(CIO io, ref CmdDebug p, ushort fnCode, ushort refAddr, ref uint longData, bool reversed)
         {
             short ret = -1;
-            short dataLen = 0;
+            short recLen = 0;
             short responseTime = 0;
 
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, 0x00, 0x02);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 if (reversed)
@@ -421,13 +421,13 @@ namespace LANNOTRA
                 else
                     longData = (uint)(byteRsp[3] << 8) + (uint)(byteRsp[4]) + (uint)(byteRsp[5] << 24) + (uint)(byteRsp[6] << 16);
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                 ret = 0;
             }
             else
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
             }
             return ret;
         }
@@ -440,24 +440,24 @@ namespace LANNOTRA
         public static short modReadInt(CIO io, ref CmdDebug p, ushort fnCode, ushort refAddr, ref ushort intData)
         {
             short ret = -1;
-            short dataLen = 0;
+            short recLen = 0;
             short responseTime = 0;
 
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, 0x00, 0x01);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 intData = (ushort)((byteRsp[3] << 8) + byteRsp[4]);
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                 ret = 0;
             }
             else
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
             }
             return ret;
         }
@@ -469,7 +469,7 @@ namespace LANNOTRA
         {
             short fnCode = ModFun.writeSingleDO;
             short ret = -1;
-            short dataLen = 0;
+            short recLen = 0;
             short responseTime = 0;
 
             if (bitStatus)//0XFF00,if 0X00
@@ -478,17 +478,17 @@ namespace LANNOTRA
                 p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, 0x00, 0x00);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                 ret = 0;
             }
             else
             {
                  p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
             }
             return ret;
         }
@@ -502,7 +502,7 @@ namespace LANNOTRA
         {
             short fnCode = ModFun.writeCoils;
             short ret = -1;
-            short dataLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             string coilsStatus = string.Empty;
             for (int i = 0 ; i < byteArr.Length; i++)
@@ -511,17 +511,17 @@ namespace LANNOTRA
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2} {6:X2}{7}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, bitCnt / 256, bitCnt % 256, byteCnt, coilsStatus);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                 ret = 0;
             }
             else
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
             }
             return ret;
         }
@@ -533,23 +533,23 @@ namespace LANNOTRA
         {
             short fnCode = ModFun.writeSingleAO;
             short ret = -1;
-            short dataLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             ushort uInt16 = (UInt16)IntVal;
             p.cmd = String.Format("{0:X2} {1:X2} {2:X2} {3:X2} {4:X2} {5:X2}", io.netAddress, fnCode, refAddr / 256, refAddr % 256, uInt16 / 256, uInt16 % 256);
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                 ret = 0;
             }
             else
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
             }
             return ret;
         }
@@ -562,7 +562,7 @@ namespace LANNOTRA
         {
             short fnCode = ModFun.writeRegisters;
             short ret = -1;
-            short dataLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             short numReg = 2;
 
@@ -586,17 +586,17 @@ namespace LANNOTRA
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
 
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                 ret = 0;
             }
             else
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
             }
             return ret;
         }
@@ -609,7 +609,7 @@ namespace LANNOTRA
         {
             short fnCode = ModFun.writeRegisters;
             short ret = -1;
-            short dataLen = 0;
+            short recLen = 0;
             short responseTime = 0;
             byte[] regBytes = new byte[wordCnt * 2];
             string regsHex = string.Empty;
@@ -620,17 +620,17 @@ namespace LANNOTRA
 
             byte[] byteCmd = Protocol.ModbusStrToByte(p.cmd);
             byte[] byteRsp = new byte[1024];
-            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref dataLen, byteRsp, ref responseTime);
+            ret = IOAPI.doModbusCmd(io, p, (short)byteCmd.Length, byteCmd, ref recLen, byteRsp, ref responseTime);
             if (ret == 0)
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
                 ret = 0;
             }
             else
             {
                 p.responseTime = responseTime;
-                p.rec = Protocol.ModbusByteToStr(byteRsp, dataLen);
+                p.rec = Protocol.ModbusByteToStr(byteRsp, recLen);
             }
             return ret;
         }

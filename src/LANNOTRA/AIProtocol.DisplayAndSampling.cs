@@ -8,7 +8,7 @@ namespace LANNOTRA
 
         public static short GetLinearModeStatus(CIO io, ref CmdDebug p, ref short LinearMode)
         {
-            short retSize = 0;
+            short recLen = 0;
             short responseTime = 0;
             short ret = 0;
             p.cmdType = 10;
@@ -53,7 +53,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retSize, p.cmd, ref recString, ref responseTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime);
                 }
 
                 if (ret == 0)
@@ -107,19 +107,19 @@ namespace LANNOTRA
 
                     byte[] rec = new byte[1024];
 
-                    ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retSize, rec, ref responseTime);
+                    ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, rec, ref responseTime);
                     if (ret == 0)
                     {
                         LinearMode = rec[3];
 
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                         ret = 0;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                     }
                 }
                 else
@@ -142,7 +142,7 @@ namespace LANNOTRA
 
         public static short SetLEDData(CIO io, ref CmdDebug p, string ledStr)
         {
-            short retSize = 0;
+            short recLen = 0;
             short responseTime = 0;
             short ret = 0;
             p.cmdType = 11;
@@ -172,7 +172,7 @@ namespace LANNOTRA
                             ret = 0;
                         }
                         else
-                            ret = IOAPI.doDCONCmd(io, p, ref retSize, cmdString, ref recString, ref responseTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, cmdString, ref recString, ref responseTime);
 
                         if (ret == 0)
                         {
@@ -209,17 +209,17 @@ namespace LANNOTRA
 
                         byte[] rec = new byte[1024];
                        
-                        ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retSize, rec, ref responseTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, rec, ref responseTime);
                         if (ret == 0)
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                            p.rec = Protocol.ModbusByteToStr(rec, recLen);
                             ret = 0;
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                            p.rec = Protocol.ModbusByteToStr(rec, recLen);
                         }
                     }
                     else
@@ -238,7 +238,7 @@ namespace LANNOTRA
 
         public static short SetLEDMode(CIO io, ref CmdDebug p, short ledMode, short ledFormat)
         {
-            short retSize = 0;
+            short recLen = 0;
             short responseTime = 0;
             short ret = 0;
             string cmdString = string.Empty;
@@ -273,7 +273,7 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref retSize, p.cmd, ref recString, ref responseTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime);
                         }
 
                         if (ret == 0)
@@ -315,17 +315,17 @@ namespace LANNOTRA
 
                         byte[] rec = new byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retSize, rec, ref responseTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, rec, ref responseTime);
                         if (ret == 0)
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                            p.rec = Protocol.ModbusByteToStr(rec, recLen);
                             ret = 0;
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                            p.rec = Protocol.ModbusByteToStr(rec, recLen);
                         }
                     }
                     else
@@ -338,17 +338,17 @@ namespace LANNOTRA
 
                             byte[] rec = new byte[1024];
 
-                            ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retSize, rec, ref responseTime);
+                            ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, rec, ref responseTime);
                             if (ret == 0)
                             {
                                 p.responseTime = responseTime;
-                                p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                                p.rec = Protocol.ModbusByteToStr(rec, recLen);
                                 ret = 0;
                             }
                             else
                             {
                                 p.responseTime = responseTime;
-                                p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                                p.rec = Protocol.ModbusByteToStr(rec, recLen);
                             }
                         }
                         else
@@ -366,7 +366,7 @@ namespace LANNOTRA
 
         public static short GetLEDMode(CIO io, ref CmdDebug p, ref short ledMode, ref short ledFormat)
         {
-            short retSize = 0;
+            short recLen = 0;
             short responseTime = 0;
             short ret = 0;
             p.cmdType = 10;     // get value
@@ -404,7 +404,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retSize, p.cmd, ref recString, ref responseTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime);
                 }
 
                 if (ret == 0)
@@ -460,7 +460,7 @@ namespace LANNOTRA
 
                     byte[] rec = new byte[1024];
                     
-                    ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retSize, rec, ref responseTime);
+                    ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, rec, ref responseTime);
                     if (ret == 0)
                     {
                         if (io.module.ID.IndexOf("7033") >= 0)
@@ -472,13 +472,13 @@ namespace LANNOTRA
                             ledMode = rec[4];
 
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                         ret = 0;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                     }
                 }
                 else
@@ -491,20 +491,20 @@ namespace LANNOTRA
 
                         byte[] rec = new byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retSize, rec, ref responseTime);
+                        ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, rec, ref responseTime);
                         if (ret == 0)
                         {
                             ledMode = rec[3];
                             ledFormat = rec[4];
 
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                            p.rec = Protocol.ModbusByteToStr(rec, recLen);
                             ret = 0;
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                            p.rec = Protocol.ModbusByteToStr(rec, recLen);
                         }
                     }
                     else
@@ -529,7 +529,7 @@ namespace LANNOTRA
 
         public static short SetDisplayFormat(CIO io, ref CmdDebug p, string CF)
         {
-            short retSize = 0;
+            short recLen = 0;
             short responseTime = 0;
             short ret = 0;
             p.cmdType = 11;
@@ -565,7 +565,7 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref retSize, p.cmd, ref recString, ref responseTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime);
                         }
 
                         if (ret == 0)
@@ -616,7 +616,7 @@ namespace LANNOTRA
 
         public static short GetDisplayFormat(CIO io, ref CmdDebug p, ref short CF)
         {
-            short retSize = 0;
+            short recLen = 0;
             short responseTime = 0;
             short ret = 0;
             p.cmdType = 10;     // get value
@@ -657,7 +657,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref retSize, p.cmd, ref recString, ref responseTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime);
                 }
 
                 if (ret == 0)
@@ -705,19 +705,19 @@ namespace LANNOTRA
 
                     byte[] rec = new byte[1024];
 
-                    ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retSize, rec, ref responseTime);
+                    ret = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, rec, ref responseTime);
                     if (ret == 0)
                     {
                         CF = rec[3];
 
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                         ret = 0;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rec, retSize);
+                        p.rec = Protocol.ModbusByteToStr(rec, recLen);
                     }
                 }
                 else
@@ -739,7 +739,7 @@ namespace LANNOTRA
         // hz == 1 : 60 Hz
         public static short GetSampleConfig_AI(CIO io, ref CmdDebug p, ref byte hz)
         {
-            short retSize = 0;
+            short recLen = 0;
             short responseTime = 0;
             short ret = 0;
             string cmdString = string.Empty;
@@ -770,7 +770,7 @@ namespace LANNOTRA
 
             if (!io.isOffline)
             {
-                ret = IOAPI.doDCONCmd(io, p, ref retSize, p.cmd, ref recString, ref responseTime);
+                ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime);
             }
 
             if (ret == 0)
@@ -810,7 +810,7 @@ namespace LANNOTRA
 
         public static short SetSampleConfig_AI(CIO io, ref CmdDebug p, byte hz)
         {
-            short retSize = 0;
+            short recLen = 0;
             short responseTime = 0;
             short ret = 0;
             string cmdString = string.Empty;
@@ -842,7 +842,7 @@ namespace LANNOTRA
 
             if (!io.isOffline)
             {
-                ret = IOAPI.doDCONCmd(io, p, ref retSize, p.cmd, ref recString, ref responseTime);
+                ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime);
             }
 
             if (ret == 0)

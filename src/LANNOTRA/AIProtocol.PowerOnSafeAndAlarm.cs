@@ -6,8 +6,8 @@ namespace LANNOTRA
     {
         public static Int16 SetPower_Safe_AI(CIO io, ref CmdDebug p, UInt16 PO, UInt16 SA)
         {
-            Int16 pSize = 0;
-            Int16 rrt = 0;
+            Int16 recLen = 0;
+            Int16 responseTime = 0;
             Int16 cmdRet = 0;
             p.cmdType = (Int16)D2kCmdType.DO_POWERON_SAFE_SLOT;
             p.cmdName = "MF_DO_POWERON_SAFEVALUE";
@@ -35,13 +35,13 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref respStr, ref rrt);
+                            cmdRet = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref respStr, ref responseTime);
                         }
                         else if (io.module.remote8K)
                             cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
-                            p.responseTime = rrt;
+                            p.responseTime = responseTime;
                             p.rec = respStr;
                             if (respStr[0] != '!')
                             {
@@ -73,17 +73,17 @@ namespace LANNOTRA
                             byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                             byte[] recByte = new byte[1024];
 
-                            cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref pSize, recByte, ref rrt);
+                            cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref recLen, recByte, ref responseTime);
                             if (cmdRet == 0)
                             {
-                                p.responseTime = rrt;
-                                p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                             }
                             else
                             {
-                                p.responseTime = rrt;
-                                p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                             }
 
                         }
@@ -113,17 +113,17 @@ namespace LANNOTRA
                             byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                             byte[] recByte = new byte[1024];
 
-                            cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref pSize, recByte, ref rrt);
+                            cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref recLen, recByte, ref responseTime);
                             if (cmdRet == 0)
                             {
-                                p.responseTime = rrt;
-                                p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                             }
                             else
                             {
-                                p.responseTime = rrt;
-                                p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                             }
                         }
                         else
@@ -144,8 +144,8 @@ namespace LANNOTRA
 
         public static Int16 GetPower_Safe_AI(CIO io, ref CmdDebug p, ref UInt16 PO, ref UInt16 SA)
         {
-            Int16 pSize = 0;
-            Int16 rrt = 0;
+            Int16 recLen = 0;
+            Int16 responseTime = 0;
             Int16 cmdRet = 0;
             p.cmdType = (Int16)D2kCmdType.NOCMD;
             if (io.useProtocol < (Int16)PROTOCOL.DSC)
@@ -175,13 +175,13 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref respStr, ref rrt);
+                    cmdRet = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref respStr, ref responseTime);
                 }
                 else if (io.module.remote8K)
                     cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                 if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                 {
-                    p.responseTime = rrt;
+                    p.responseTime = responseTime;
                     p.rec = respStr;
                     if (respStr[0] == '!')
                     {
@@ -223,18 +223,18 @@ namespace LANNOTRA
                         byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                         byte[] recByte = new byte[1024];
 
-                        cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref pSize, recByte, ref rrt);
+                        cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref recLen, recByte, ref responseTime);
                         if (cmdRet == 0)
                         {
                             SA = recByte[3];
-                            p.responseTime = rrt;
-                            p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                             cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                         }
                         else
                         {
-                            p.responseTime = rrt;
-                            p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                         }
 
                     }
@@ -270,18 +270,18 @@ namespace LANNOTRA
                     byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                     byte[] recByte = new byte[1024];
 
-                    cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref pSize, recByte, ref rrt);
+                    cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref recLen, recByte, ref responseTime);
                     if (cmdRet == 0)
                     {
                         PO = recByte[3];
-                        p.responseTime = rrt;
-                        p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                         cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                     }
                     else
                     {
-                        p.responseTime = rrt;
-                        p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                     }
                 }
                 else
@@ -301,8 +301,8 @@ namespace LANNOTRA
 
         public static Int16 SetSimpleAI_AlarmLimit(CIO io, ref CmdDebug p, Int16 chIndex, Int16 rangeCode, Int16 HiLo, float limit)
         {
-            Int16 pSize = 0;
-            Int16 rrt = 0;
+            Int16 recLen = 0;
+            Int16 responseTime = 0;
             Int16 cmdRet = 0;
             Int16 decimals = 0;
             String limitStr = String.Empty;
@@ -545,13 +545,13 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
+                            cmdRet = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
                         else if (io.module.remote8K)
                             cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
-                            p.responseTime = rrt;
+                            p.responseTime = responseTime;
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
@@ -603,7 +603,7 @@ namespace LANNOTRA
 
         public static Int16 SetDL30xAlarmLimit(CIO io, ref CmdDebug p, Int16 chIndex, Int16 HiLo, float limit)
         {
-            Int16 pSize = 0, rrt = 0, cmdRet = 0;
+            Int16 recLen = 0, responseTime = 0, cmdRet = 0;
             String limitStr = String.Empty;
 
             p.cmdType = (Int16)D2kCmdType.CH_SIMPLE_AI_HI_LOW_ALARM_LIMIT;
@@ -692,13 +692,13 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
+                            cmdRet = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
                         else if (io.module.remote8K)
                             cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
-                            p.responseTime = rrt;
+                            p.responseTime = responseTime;
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
@@ -750,7 +750,7 @@ namespace LANNOTRA
 
         public static Int16 DisableAI_ChAlarm(CIO io, ref CmdDebug p, Int16 chIndex)
         {
-            Int16 pSize = 0, cmdRet = 0, rrt = 0;
+            Int16 recLen = 0, cmdRet = 0, responseTime = 0;
 
             p.cmdType = (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE;
             p.cmdName = Var.CHStr(chIndex) + "DISABLE_AI_ALARM";
@@ -781,13 +781,13 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
+                            cmdRet = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
                         else if (io.module.remote8K)
                             cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
-                            p.responseTime = rrt;
+                            p.responseTime = responseTime;
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
@@ -820,7 +820,7 @@ namespace LANNOTRA
 
         public static Int16 EnableAI_ChAlarmMode(CIO io, ref CmdDebug p, Int16 chIndex, string alarmType)
         {
-            Int16 pSize = 0, rrt = 0, cmdRet = 0;
+            Int16 recLen = 0, responseTime = 0, cmdRet = 0;
 
             p = new CmdDebug("");
             p.cmdType = (Int16)D2kCmdType.CH_ENABLE_AI_ALARM_MODE;
@@ -852,13 +852,13 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
+                            cmdRet = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
                         else if (io.module.remote8K)
                             cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
-                            p.responseTime = rrt;
+                            p.responseTime = responseTime;
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
@@ -908,7 +908,7 @@ namespace LANNOTRA
 
         public static Int16 EnableSimpleAI_Alarm(CIO io, ref CmdDebug p, String alarmType)
         {
-            Int16 pSize = 0, rrt = 0, cmdRet = 0;
+            Int16 recLen = 0, responseTime = 0, cmdRet = 0;
 
             p.cmdType = (Int16)D2kCmdType.SIMPLE_AI_ENABLE_ALARM_MODE;
             p.cmdName = "ENABLE_AI_ALARM_MODE";
@@ -939,13 +939,13 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            cmdRet = IOAPI.doDCONCmd(io, p, ref pSize, p.cmd, ref rec, ref rrt);
+                            cmdRet = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
                         else if (io.module.remote8K)
                             cmdRet = (Int16)SET_ERROR.SET_OFFLINE_NO_CMD;
                         if (cmdRet == (Int16)SET_ERROR.NO_SET_ERROR)
                         {
-                            p.responseTime = rrt;
+                            p.responseTime = responseTime;
                             p.rec = rec;
                             if (rec[0] != '!')
                             {
@@ -973,17 +973,17 @@ namespace LANNOTRA
 
                             byte[] cmdByte = Protocol.ModbusStrToByte(p.cmd);
                             byte[] recByte = new byte[1024];
-                            cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref pSize, recByte, ref rrt);
+                            cmdRet = IOAPI.doModbusCmd(io, p, (short)cmdByte.Length, cmdByte, ref recLen, recByte, ref responseTime);
                             if (cmdRet == 0)
                             {
-                                p.responseTime = rrt;
-                                p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                                 cmdRet = (Int16)SET_ERROR.NO_SET_ERROR;
                             }
                             else
                             {
-                                p.responseTime = rrt;
-                                p.rec = Protocol.ModbusByteToStr(recByte, pSize);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(recByte, recLen);
                             }
                         }
                         else

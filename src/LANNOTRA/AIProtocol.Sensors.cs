@@ -10,7 +10,7 @@ namespace LANNOTRA
       
         public static Int16 GetDL30xBackLight(CIO io,ref CmdDebug p, ref Int16 light)
         {
-            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+            Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
            
             p.cmdType = (Int16)CmdDefcs.CmdType_READ;
             p.cmdName = "DL30X_BACK_LIGHT";
@@ -34,7 +34,7 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                            ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
@@ -86,7 +86,7 @@ namespace LANNOTRA
 
        public static Int16 GetDL30xHumidityOffset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "DL30X_HUMIDITY_OFFSET";
@@ -110,7 +110,7 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                           ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
@@ -164,7 +164,7 @@ namespace LANNOTRA
 
        public static Int16 SetDL30xHumidityOffset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+            Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "DL30X_HUMIDITY_OFFSET";
             switch (io.useProtocol)
@@ -190,7 +190,7 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
+                            ec = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
@@ -244,7 +244,7 @@ namespace LANNOTRA
 
        public static Int16 GetDL30xTemperatureOffset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "DL30X_TEMPERATURE_OFFSET";
@@ -268,7 +268,7 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                           ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
@@ -324,7 +324,7 @@ namespace LANNOTRA
 
        public static Int16 SetDL30xTemperatureOffset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+            Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "DL30X_TEMPERATURE_OFFSET";
             switch (io.useProtocol)
@@ -350,7 +350,7 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
+                            ec = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
@@ -414,7 +414,7 @@ namespace LANNOTRA
 
        public static Int16 GetPM25Offset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "PM25_OFFSET";
@@ -438,7 +438,7 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                           ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
@@ -488,7 +488,7 @@ namespace LANNOTRA
 
        public static Int16 SetPM25Offset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+            Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "PM25_OFFSET";
             switch (io.useProtocol)
@@ -514,7 +514,7 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
+                            ec = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
@@ -569,7 +569,7 @@ namespace LANNOTRA
 
        public static Int16 GetCO2Offset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "CO2_OFFSET";
@@ -593,7 +593,7 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                           ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
@@ -644,7 +644,7 @@ namespace LANNOTRA
 
        public static Int16 SetCO2Offset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+            Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "CO2_OFFSET";
             switch (io.useProtocol)
@@ -670,7 +670,7 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
+                            ec = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
@@ -717,7 +717,7 @@ namespace LANNOTRA
 
        public static Int16 GetCOOffset(CIO io, ref CmdDebug p, ref double offset)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
 
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            p.cmdName = "CO_OFFSET";
@@ -741,7 +741,7 @@ namespace LANNOTRA
                        }
                        if (io.isOffline == false)
                        {
-                           ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                           ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                        }
 
                        if (ec == IOAPIcs.S_OK)
@@ -792,7 +792,7 @@ namespace LANNOTRA
 
        public static Int16 SetCOOffset(CIO io, ref CmdDebug p, double offset) 
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+            Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
             p.cmdName = "CO_OFFSET";
             switch (io.useProtocol)
@@ -818,7 +818,7 @@ namespace LANNOTRA
                         }
                         if (io.isOffline == false)
                         {
-                            ec = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref rec, ref responseTime);
+                            ec = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                         }
 
                         if (ec == IOAPIcs.S_OK)
@@ -869,7 +869,7 @@ namespace LANNOTRA
 
        public static Int16 GetCH_SensorCnt(CIO io, ref CmdDebug p, Int32 port, ref UInt16 sensorCnt)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
           
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
@@ -884,7 +884,7 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                   ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
@@ -919,7 +919,7 @@ namespace LANNOTRA
 
        public static Int16 ReScanCH_Sensor(CIO io, ref CmdDebug p, Int32 port)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
           
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
@@ -935,7 +935,7 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                   ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
@@ -964,7 +964,7 @@ namespace LANNOTRA
 
        public static Int16 GetCH_SensorSerialNo(CIO io, ref CmdDebug p, Int32 port, Int32 sensorIndex, ref string serialNo)
        {            
-            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+            Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
@@ -978,7 +978,7 @@ namespace LANNOTRA
 
                 if (io.isOffline == false)
                 {
-                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                    ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                 }
                 else
                     ec = 15;
@@ -1013,7 +1013,7 @@ namespace LANNOTRA
 
        public static Int16 GetCH_SensorAI(CIO io, ref CmdDebug p, Int32 port, Int32 sensorIndex, ref float ai)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
            p.cmdType = -1;
            p.cmdName = Var.CHStr(sensorIndex) + "SENSOR_AI";
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
@@ -1028,7 +1028,7 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                   ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
@@ -1064,7 +1064,7 @@ namespace LANNOTRA
 
        public static Int16 GetCH_NewSensorCount(CIO io, ref CmdDebug p, Int32 port, ref UInt16 cnt)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
@@ -1079,7 +1079,7 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                   ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;
@@ -1115,7 +1115,7 @@ namespace LANNOTRA
 
        public static Int16 GetCH_NewSensorSerialNo(CIO io, ref CmdDebug p, Int32 port, Int32 sensorIndex, ref string serialNo)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
@@ -1129,7 +1129,7 @@ namespace LANNOTRA
 
                 if (io.isOffline == false)
                 {
-                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                    ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                 }
                 else
                     ec = 15;
@@ -1164,7 +1164,7 @@ namespace LANNOTRA
 
        public static Int16 AssignedCH_SensorIndex(CIO io, ref CmdDebug p, Int32 port, Int32 tempIndex, Int32 sensorIndex)
        {
-            Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+            Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
             p.cmdType = (Int16)CmdDefcs.CmdType_WRITE;
            if(io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {               
@@ -1178,7 +1178,7 @@ namespace LANNOTRA
 
                 if (io.isOffline == false)
                 {
-                    ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                    ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                 }
                 else
                     ec = 15;
@@ -1207,7 +1207,7 @@ namespace LANNOTRA
 
        public static Int16 GetCH_RemoveSensorCount(CIO io, ref CmdDebug p, Int32 port, ref UInt16 cnt)
        {
-           Int16 ec = IOAPIcs.S_OK, len = 0, responseTime = 0;
+           Int16 ec = IOAPIcs.S_OK, recLen = 0, responseTime = 0;
            p.cmdType = (Int16)CmdDefcs.CmdType_READ;
            if (io.useProtocol < (Int16)ComProtocol.MODBUS_RTU)
            {
@@ -1222,7 +1222,7 @@ namespace LANNOTRA
 
                if (io.isOffline == false)
                {
-                   ec = IOAPI.doDCONCmd(io, p, ref len, cmd, ref rec, ref responseTime);
+                   ec = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                }
                else
                    ec = 15;

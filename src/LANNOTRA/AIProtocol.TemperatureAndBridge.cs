@@ -14,7 +14,7 @@ namespace LANNOTRA
         public static Int16 GetCJCTemp(CIO io, ref CmdDebug p, ref Single CJCTemp)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = -1;         //命令類型：None
             p.cmdName = "CJC_TEMPERATURE";
@@ -34,10 +34,10 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, strSend, ref sRes, ref nTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, strSend, ref sRes, ref responseTime);
 					if (ret == 0)    //發送成功
 					{
-						p.responseTime = nTime;    //響應時間
+						p.responseTime = responseTime;    //響應時間
 						p.rec = sRes;   //輸入命令
 						if (sRes[0] == '>') //">"
 						{
@@ -78,7 +78,7 @@ namespace LANNOTRA
         public static Int16 SetTemperatureOffset(CIO io, ref CmdDebug p, Int16 chIndex, Int16 Offset)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
             p.cmdName = Var.CHStr(chIndex) + "TEMPERATURE_OFFSET";
@@ -106,13 +106,13 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref responseTime);
                     }
                     else if (io.module.remote8K)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
                     if (ret == 0)    //發送成功
                     {
-                        p.responseTime = nTime;    //響應時間
+                        p.responseTime = responseTime;    //響應時間
                         p.rec = sRes;   //輸入命令
                         if (sRes[0] == '!') //"!"
                         {
@@ -143,16 +143,16 @@ namespace LANNOTRA
                         byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref responseTime);
 						if (ret == 0)    //讀取成功
 						{
-							p.responseTime = nTime;    //響應時間
+							p.responseTime = responseTime;    //響應時間
 							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 							ret = (Int16)E_ProtocolError.Err_NoError;
 						}
 						else
 						{
-							p.responseTime = nTime;    //響應時間
+							p.responseTime = responseTime;    //響應時間
 							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 					    }
                     }
@@ -186,7 +186,7 @@ namespace LANNOTRA
         public static Int16 GetTemperatureOffset(CIO io, ref CmdDebug p, Int16 chIndex, ref Single Offset)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 10;         //命令類型：GET_RANGE
             p.cmdName = Var.CHStr(chIndex) + "TEMPERATURE_OFFSET";
@@ -219,13 +219,13 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref responseTime);
                 }
                 else if (io.module.remote8K)
                     ret = (Int16)E_ProtocolError.Err_OffLine;
                 if (ret == 0)    //發送成功
                 {
-                    p.responseTime = nTime;    //響應時間
+                    p.responseTime = responseTime;    //響應時間
                     p.rec = sRes;   //輸入命令
                     if (sRes[0] == '!') //"!"
                     {
@@ -258,17 +258,17 @@ namespace LANNOTRA
 						p.cmd = string.Format("{0:X2} {1:X2} 01 {2:X2} 00 01", io.netAddress, modbusFunc, 32 + chIndex);
                     byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 					byte[] arrRes = new byte[1024];
-					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
+					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref responseTime);
 					if (ret == 0)    //讀取成功
 					{
 						Offset = (SByte)(arrRes[4])/10f;
-						p.responseTime = nTime;    //響應時間
+						p.responseTime = responseTime;    //響應時間
 						p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 						ret = (Int16)E_ProtocolError.Err_NoError;
 					}
 					else
 					{
-						p.responseTime = nTime;    //響應時間
+						p.responseTime = responseTime;    //響應時間
 						p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 				    }
                 }
@@ -298,7 +298,7 @@ namespace LANNOTRA
         public static Int16 SetAI_DOOutput(CIO io, ref CmdDebug p, Int16 chIndex, Int16 DOut)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 2;         //命令類型：HOST_OK
             p.cmdName = Var.CHStr(chIndex) + "MFDO";
@@ -318,7 +318,7 @@ namespace LANNOTRA
                         p.cmd = strSend;    //輸出命令
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref recLen, strSend, ref sRes, ref nTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, strSend, ref sRes, ref responseTime);
                         }
                         else
                         {
@@ -327,7 +327,7 @@ namespace LANNOTRA
                         }
                         if (ret == 0)    //發送成功
                         {
-                            p.responseTime = nTime;    //響應時間
+                            p.responseTime = responseTime;    //響應時間
                             p.rec = sRes;   //輸入命令
                             if (sRes[0] == '!') //"!"
                             {
@@ -371,10 +371,10 @@ namespace LANNOTRA
                         byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref responseTime);
 						if (ret == 0)    //讀取成功
 						{
-							p.responseTime = nTime;    //響應時間
+							p.responseTime = responseTime;    //響應時間
 							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 							if (io.wdtTimeout)
                               EventCenter.ConfigEvent((int)IOCType.ERROR_RECIEVED, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
@@ -382,7 +382,7 @@ namespace LANNOTRA
 						}
 						else
 						{
-							p.responseTime = nTime;    //響應時間
+							p.responseTime = responseTime;    //響應時間
 							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 							if (io.wdtTimeout)
                               EventCenter.ConfigEvent((int)IOCType.ERROR_RECIEVED, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
@@ -418,7 +418,7 @@ namespace LANNOTRA
         public static Int16 Set7016ChannelSelect(CIO io, ref CmdDebug p, Int16 SelCh)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
             p.cmdName = "7016_CHANNEL_SELECT";
@@ -448,13 +448,13 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref responseTime);
                         }
                         else if (io.module.remote8K)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
                         if (ret == 0)    //發送成功
                         {
-                            p.responseTime = nTime;    //響應時間
+                            p.responseTime = responseTime;    //響應時間
                             p.rec = sRes;   //輸入命令
                             if (sRes[0] == '!') //"!"
                             {
@@ -481,16 +481,16 @@ namespace LANNOTRA
                         byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
                         byte[] arrRes = new byte[1024];
 
-                        ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
+                        ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref responseTime);
                         if (ret == 0)    //讀取成功
                         {
-                            p.responseTime = nTime;    //響應時間
+                            p.responseTime = responseTime;    //響應時間
                             p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
                             ret = (Int16)E_ProtocolError.Err_NoError;
                         }
                         else
                         {
-                            p.responseTime = nTime;    //響應時間
+                            p.responseTime = responseTime;    //響應時間
                             p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
                         }
                     }
@@ -521,7 +521,7 @@ namespace LANNOTRA
         public static Int16 Get7016ChannelSelect(CIO io, ref CmdDebug p, ref Int16 SelCh)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 10;         //命令類型：GET_RANGE
             p.cmdName = "7016_CHANNEL_SELECT";
@@ -562,13 +562,13 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref responseTime);
                 }
                 else if (io.module.remote8K)
                     ret = (Int16)E_ProtocolError.Err_OffLine;
                 if (ret == 0)    //發送成功
                 {
-                    p.responseTime = nTime;    //響應時間
+                    p.responseTime = responseTime;    //響應時間
                     p.rec = sRes;   //輸入命令
                     if (sRes[0] == '!') //"!"
                     {
@@ -590,17 +590,17 @@ namespace LANNOTRA
                     byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 					byte[] arrRes = new byte[1024];
 					
-					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
+					ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref responseTime);
 					if (ret == 0)    //讀取成功
 					{
                         SelCh = arrRes[4];
-						p.responseTime = nTime;    //響應時間
+						p.responseTime = responseTime;    //響應時間
 						p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 						ret = (Int16)E_ProtocolError.Err_NoError;
 					}
 					else
 					{
-						p.responseTime = nTime;    //響應時間
+						p.responseTime = responseTime;    //響應時間
 						p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 				    }
                 }
@@ -627,7 +627,7 @@ namespace LANNOTRA
         public static Int16 Set7016DualChannel(CIO io, ref CmdDebug p)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
             p.cmdName = "7016_DUAL_CHANNEL";
@@ -657,13 +657,13 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref responseTime);
                         }
                         else if (io.module.remote8K)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
                         if (ret == 0)    //發送成功
                         {
-                            p.responseTime = nTime;    //響應時間
+                            p.responseTime = responseTime;    //響應時間
                             p.rec = sRes;   //輸入命令
                             if (sRes[0] == '!') //"!"
                             {
@@ -686,16 +686,16 @@ namespace LANNOTRA
                         byte[] arrSend = Protocol.ModbusStrToByte(p.cmd);
 						byte[] arrRes = new byte[1024];
 						
-						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref nTime);
+						ret = IOAPI.doModbusCmd(io, p, (Int16)arrSend.Length, arrSend, ref recLen, arrRes, ref responseTime);
 						if (ret == 0)    //讀取成功
 						{
-							p.responseTime = nTime;    //響應時間
+							p.responseTime = responseTime;    //響應時間
 							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 							ret = (Int16)E_ProtocolError.Err_NoError;
 						}
 						else
 						{
-							p.responseTime = nTime;    //響應時間
+							p.responseTime = responseTime;    //響應時間
 							p.rec = Protocol.ModbusByteToStr(arrRes, recLen);   //輸入命令
 					    }
                     }
@@ -725,7 +725,7 @@ namespace LANNOTRA
         public static Int16 GetAI_Bridge(CIO io, ref CmdDebug p, ref Int16 BridgeVal)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 10;         //命令類型：GET_RANGE
             switch (io.useProtocol)
@@ -758,13 +758,13 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref responseTime);
                     }
                     else if (io.module.remote8K)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
                     if (ret == 0)    //發送成功
                     {
-                        p.responseTime = nTime;    //響應時間
+                        p.responseTime = responseTime;    //響應時間
                         p.rec = sRes;   //輸入命令
                         if (sRes[0] == '!') //"!"
                         {
@@ -800,7 +800,7 @@ namespace LANNOTRA
         public static Int16 SetAI_Bridge(CIO io, ref CmdDebug p, Int16 BridgeVal)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
             switch (io.useProtocol)
@@ -828,13 +828,13 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
+                            ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref responseTime);
                         }
                         else if (io.module.remote8K)
                             ret = (Int16)E_ProtocolError.Err_OffLine;
                         if (ret == 0)    //發送成功
                         {
-                            p.responseTime = nTime;    //響應時間
+                            p.responseTime = responseTime;    //響應時間
                             p.rec = sRes;   //輸入命令
                             if (sRes[0] == '!') //"!"
                             {
@@ -863,7 +863,7 @@ namespace LANNOTRA
         public static Int16 Set16_ExcitationAO(CIO io, ref CmdDebug p, Single excitation)
         {
             Int16 recLen = 0;
-            Int16 nTime = 0; //ms
+            Int16 responseTime = 0; //ms
             Int16 ret = 0;
             p.cmdType = 11;         //命令類型：SET_RANGE
             p.cmdName = "7016_EXCITATION_AO";
@@ -900,13 +900,13 @@ namespace LANNOTRA
                     }
                     if (!io.isOffline)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref nTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref sRes, ref responseTime);
                     }
                     else if (io.module.remote8K)
                         ret = (Int16)E_ProtocolError.Err_OffLine;
                     if (ret == 0)    //發送成功
                     {
-                        p.responseTime = nTime;    //響應時間
+                        p.responseTime = responseTime;    //響應時間
                         p.rec = sRes;   //輸入命令
                         if (sRes[0] == '!') //"!"
                         {

@@ -7,8 +7,8 @@ namespace LANNOTRA
     {
         public static short GetCounter_Freq_CF(CIO io, ref CmdDebug p, short chIndex, short fmt, ref int CFVal)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -33,13 +33,13 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
                     if (sysCode == Err.Success)
                     {
-                        p.responseTime = resTime;
+                        p.responseTime = responseTime;
                         p.rec = ret;
 
                         if (ret[0] != '>')
@@ -71,19 +71,19 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         CFVal = (replyBuf[3] << 8) + replyBuf[4] + (replyBuf[5] << 24) + (replyBuf[6] << 16);
                         sysCode = Err.Success;
 
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         return Err.Success;
                     }
 
-                    p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                    p.responseTime = responseTime;
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                 }
                 else
                 {
@@ -98,8 +98,8 @@ namespace LANNOTRA
 
         public static short GetSynEncoderData_CF(CIO io, ref CmdDebug p, short chIndex, ref int CFVal)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -121,13 +121,13 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
                     if (sysCode == Err.Success)
                     {
-                        p.responseTime = resTime;
+                        p.responseTime = responseTime;
                         p.rec = ret;
 
                         if (ret[0] != '>')
@@ -156,19 +156,19 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         CFVal = (replyBuf[3] << 8) + replyBuf[4] + (replyBuf[5] << 24) + (replyBuf[6] << 16);
                         sysCode = Err.Success;
 
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         return Err.Success;
                     }
 
-                    p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                    p.responseTime = responseTime;
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                 }
                 else
                 {
@@ -183,8 +183,8 @@ namespace LANNOTRA
 
         public static short FloatFreq_CF(CIO io, ref CmdDebug p, short chIndex, ref float CFVal)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -207,13 +207,13 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
                     if (sysCode == Err.Success)
                     {
-                        p.responseTime = resTime;
+                        p.responseTime = responseTime;
                         p.rec = ret;
 
                         if (ret[0] != '>')
@@ -244,7 +244,7 @@ namespace LANNOTRA
 
                     float[] fOut = new float[1];
                     uint[] rOut = new uint[1];
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         rOut[0] = (uint)(replyBuf[3] << 8) + replyBuf[4] + ((uint)replyBuf[5] << 24) + ((uint)replyBuf[6] << 16);
@@ -252,13 +252,13 @@ namespace LANNOTRA
                         CFVal = fOut[0];
                         sysCode = Err.Success;
 
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         return Err.Success;
                     }
 
-                    p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                    p.responseTime = responseTime;
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                 }
                 else
                 {
@@ -273,8 +273,8 @@ namespace LANNOTRA
 
         public static short Get_CF_Overflow(CIO io, ref CmdDebug p, short chIndex, short fmt, ref short OVal)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = -1;
@@ -309,13 +309,13 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                     if (sysCode != Err.Success)
                         return sysCode;
 
                     if (sysCode == Err.Success)
                     {
-                        p.responseTime = resTime;
+                        p.responseTime = responseTime;
                         p.rec = ret;
 
                         if (ret[0] != '!')
@@ -358,19 +358,19 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         OVal = replyBuf[3];
                         sysCode = Err.Success;
 
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -391,8 +391,8 @@ namespace LANNOTRA
         //Set preset counter value while counter overflow
         public static short SetPresetCounterValue_CF(CIO io, ref CmdDebug p, short chIndex, uint preset)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -423,12 +423,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -465,17 +465,17 @@ namespace LANNOTRA
 
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -495,8 +495,8 @@ namespace LANNOTRA
 
         public static short Set_FloatFreq(CIO io, ref CmdDebug p, short en)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -516,11 +516,11 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -536,8 +536,8 @@ namespace LANNOTRA
 
         public static short Get_FloatFreq(CIO io, ref CmdDebug p, ref short en)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -557,11 +557,11 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -582,8 +582,8 @@ namespace LANNOTRA
         //Get preset counter value while counter overflow
         public static short GetPresetCounterValue_CF(CIO io, ref CmdDebug p, short chIndex, ref uint preset)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -615,12 +615,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -657,18 +657,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         preset = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -683,8 +683,8 @@ namespace LANNOTRA
         //Set maximum counter value while counter overflow
         public static short SetMaxCounter_CF(CIO io, ref CmdDebug p, short chIndex, uint max)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -715,12 +715,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -757,17 +757,17 @@ namespace LANNOTRA
 
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -788,8 +788,8 @@ namespace LANNOTRA
         //Get maximum counter value while counter overflow
         public static short GetMaxCounter_CF(CIO io, ref CmdDebug p, short chIndex, ref uint max)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -821,12 +821,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -863,18 +863,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         max = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -889,8 +889,8 @@ namespace LANNOTRA
         //Set module mode
         public static short SetModuleMode_CF(CIO io, ref CmdDebug p, short mode)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CF_ALARM_MODE";
@@ -920,12 +920,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -947,17 +947,17 @@ namespace LANNOTRA
                         byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             sysCode = Err.Success;
                         }
                         else
                         {
-                            p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         }
 
                         break;
@@ -973,8 +973,8 @@ namespace LANNOTRA
         //Get module mode
         public static short GetModuleMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "CF_ALARM_MODE";
@@ -1005,12 +1005,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -1041,18 +1041,18 @@ namespace LANNOTRA
                 byte[] req = Protocol.ModbusStrToByte(p.cmd);
                 byte[] replyBuf = new byte[1024];
 
-                sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                 if (sysCode == Err.Success)
                 {
                     mode = replyBuf[3];
-                    p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                    p.responseTime = responseTime;
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     sysCode = Err.Success;
                 }
                 else
                 {
-                    p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                    p.responseTime = responseTime;
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                 }
             }
 
@@ -1062,8 +1062,8 @@ namespace LANNOTRA
         //Clear latch status of external DO module
         public static short ClearAlarmLatch_CF(CIO io, ref CmdDebug p)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.CLEAR;
             p.cmdName = "COUNTER_ALARM_LATCH";
@@ -1088,11 +1088,11 @@ namespace LANNOTRA
                         }
                         else
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
 
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
+                                p.responseTime = responseTime;
                                 p.rec = ret;
 
                                 if (ret[0] != '!')
@@ -1112,17 +1112,17 @@ namespace LANNOTRA
                         byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             sysCode = Err.Success;
                         }
                         else
                         {
-                            p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         }
 
                         break;
@@ -1138,8 +1138,8 @@ namespace LANNOTRA
         //Clear counter of module
         public static short ClearCounter_CF(CIO io, ref CmdDebug p, short chIndex)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.CLEAR;
@@ -1170,12 +1170,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -1199,17 +1199,17 @@ namespace LANNOTRA
                         byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             sysCode = Err.Success;
                         }
                         else
                         {
-                            p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         }
 
                         break;
@@ -1225,8 +1225,8 @@ namespace LANNOTRA
         //Set high limit value of alarm
         public static short SetAlarmHiLimit_CF(CIO io, ref CmdDebug p, short chIndex, uint limit)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -1267,12 +1267,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -1302,17 +1302,17 @@ namespace LANNOTRA
                         byte[] req = Protocol.ModbusStrToByte(p.cmd);
                         byte[] replyBuf = new byte[1024];
 
-                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                        sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             sysCode = Err.Success;
                         }
                         else
                         {
-                            p.responseTime = resTime;
-                            p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                            p.responseTime = responseTime;
+                            p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         }
 
                         break;
@@ -1328,8 +1328,8 @@ namespace LANNOTRA
         //Get high limit value of alarm
         public static short GetAlarmHiLimit_CF(CIO io, ref CmdDebug p, short chIndex, ref uint limit)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -1371,12 +1371,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -1410,18 +1410,18 @@ namespace LANNOTRA
                 byte[] req = Protocol.ModbusStrToByte(p.cmd);
                 byte[] replyBuf = new byte[1024];
 
-                sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                 if (sysCode == Err.Success)
                 {
                     limit = (uint)(replyBuf[3] * 256 + replyBuf[4] + replyBuf[5] * 0x1000000 + replyBuf[6] * 0x10000);
-                    p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                    p.responseTime = responseTime;
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     sysCode = Err.Success;
                 }
                 else
                 {
-                    p.responseTime = resTime;
-                    p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                    p.responseTime = responseTime;
+                    p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                 }
             }
 
@@ -1431,8 +1431,8 @@ namespace LANNOTRA
         //Set arbitray status of DO channel
         public static short SetDOOutput_CF(CIO io, ref CmdDebug p, short DOut)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CF_DO_OUTPUT";
@@ -1462,12 +1462,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -1491,17 +1491,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -1525,8 +1525,8 @@ namespace LANNOTRA
         //Set alarm status of alarm mode. 
         public static short SetAlarmStatus_CF(CIO io, ref CmdDebug p, byte mode, byte status)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             switch (io.useProtocol)
             {
@@ -1580,12 +1580,12 @@ namespace LANNOTRA
                                 }
                                 if (!io.isOffline)
                                 {
-                                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                                 }
 
                                 if (sysCode == Err.Success)
                                 {
-                                    p.responseTime = resTime;
+                                    p.responseTime = responseTime;
                                     p.rec = ret;
 
                                     if (ret[0] != '!')
@@ -1611,12 +1611,12 @@ namespace LANNOTRA
                                 }
                                 if (!io.isOffline)
                                 {
-                                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd2, ref ret2, ref resTime);
+                                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd2, ref ret2, ref responseTime);
                                 }
 
                                 if (sysCode == Err.Success)
                                 {
-                                    p.responseTime = resTime;
+                                    p.responseTime = responseTime;
                                     p.rec = ret2;
 
                                     if (ret2[0] != '!')
@@ -1650,12 +1650,12 @@ namespace LANNOTRA
                                 }
                                 if (!io.isOffline)
                                 {
-                                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                                 }
 
                                 if (sysCode == Err.Success)
                                 {
-                                    p.responseTime = resTime;
+                                    p.responseTime = responseTime;
                                     p.rec = ret;
 
                                     if (ret[0] != '!')
@@ -1692,10 +1692,10 @@ namespace LANNOTRA
                                 p.cmd = cmd;
                                 p.cmdType = (int)Define.ModuleCmdType.SET;
                                 p.cmdName = "CH0_CF_ALARM_STATUS";
-                                sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                                sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                                 if (sysCode == Err.Success)
                                 {
-                                    p.responseTime = resTime;
+                                    p.responseTime = responseTime;
                                     p.rec = ret;
 
                                     if (ret[0] != '!')
@@ -1708,10 +1708,10 @@ namespace LANNOTRA
                                 p.cmd = cmd2;
                                 p.cmdType = (int)Define.ModuleCmdType.SET;
                                 p.cmdName = "CH1_CF_ALARM_STATUS";
-                                sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd2, ref ret2, ref resTime);
+                                sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd2, ref ret2, ref responseTime);
                                 if (sysCode == Err.Success)
                                 {
-                                    p.responseTime = resTime;
+                                    p.responseTime = responseTime;
                                     p.rec = ret2;
 
                                     if (ret2[0] != '!')
@@ -1731,10 +1731,10 @@ namespace LANNOTRA
                                 p.cmd = cmd;
                                 p.cmdType = (int)Define.ModuleCmdType.SET;
                                 p.cmdName = "CH0_CF_ALARM_STATUS";
-                                sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                                sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                                 if (sysCode == Err.Success)
                                 {
-                                    p.responseTime = resTime;
+                                    p.responseTime = responseTime;
                                     p.rec = ret;
 
                                     if (ret[0] != '!')
@@ -1774,17 +1774,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -1822,8 +1822,8 @@ namespace LANNOTRA
         //Read status of alarm mode and its output.
         public static short GetOutputAlarmState_CF(CIO io, ref CmdDebug p, short mode, ref short status, byte[] DOBitArr)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = -1;
             p.cmdName = "CF_ALARM_DO_STATUS";
@@ -1857,12 +1857,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -1979,18 +1979,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         Protocol.toBinary(replyBuf[3], io.module.doCh, DOBitArr);
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -2017,7 +2017,7 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         if (mode == 1)
@@ -2033,14 +2033,14 @@ namespace LANNOTRA
                         {
                             status = replyBuf[3];
                         }
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -2074,8 +2074,8 @@ namespace LANNOTRA
         //Set enable or disable status of counter
         public static short SetCounterStatus_CF(CIO io, ref CmdDebug p, short chIndex, short status)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.SET;
@@ -2118,12 +2118,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -2161,17 +2161,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -2202,8 +2202,8 @@ namespace LANNOTRA
         //Read status of enable or disable counter
         public static short GetCounterStatus_CF(CIO io, ref CmdDebug p, short chIndex, ref short status)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p = new CmdDebug();
             p.cmdType = (int)Define.ModuleCmdType.GET;
@@ -2258,12 +2258,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -2327,21 +2327,21 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         if (fnCode == 0x03)
                             status = (short)(replyBuf[3] * 256 + replyBuf[4]);
                         else
                             status = replyBuf[3];
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -2376,8 +2376,8 @@ namespace LANNOTRA
         //Set mode of input signal. 
         public static short SetInputSignalMode_CF(CIO io, ref CmdDebug p, short chIndex, short isolate)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.CHStr(chIndex) + "INPUT_SIGNAL";
@@ -2407,12 +2407,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -2450,17 +2450,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -2498,8 +2498,8 @@ namespace LANNOTRA
         //Read mode of input signal.
         public static short GetInputSignalMode_CF(CIO io, ref CmdDebug p, short chIndex, ref short signal)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.CHStr(chIndex) + "INPUT_SIGNAL";
@@ -2530,12 +2530,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -2573,7 +2573,7 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         switch (replyBuf[3])
@@ -2595,13 +2595,13 @@ namespace LANNOTRA
                                 break;
                         }
 
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -2639,8 +2639,8 @@ namespace LANNOTRA
         //Set high/low trigger level voltage.
         public static short SetTriggerLevelVolt_CF(CIO io, ref CmdDebug p, byte hilo, float trigger)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.HiLoStr[hilo] + "TRIGGER_LEVEL_VOLTAGE";
@@ -2692,12 +2692,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -2722,17 +2722,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -2753,8 +2753,8 @@ namespace LANNOTRA
         //Get high/low trigger level voltage.
         public static short GetTriggerLevelVolt_CF(CIO io, ref CmdDebug p, byte hilo, ref float trigger)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.HiLoStr[hilo] + "TRIGGER_LEVEL_VOLTAGE";
@@ -2801,12 +2801,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
                     if (ret[0] == '!')
                     {
@@ -2854,19 +2854,19 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         ushort tenths = (ushort)(replyBuf[3] * 256 + replyBuf[4]);
                         trigger = tenths / 10.0F;
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -2886,8 +2886,8 @@ namespace LANNOTRA
         //Set minimum input signal width.
         public static short SetMinSignalWidth_CF(CIO io, ref CmdDebug p, byte hilo, uint width)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.HiLoStr[hilo] + "SIGNAL_WIDTH";
@@ -2931,12 +2931,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -2962,17 +2962,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -2993,8 +2993,8 @@ namespace LANNOTRA
         //Get minimum input signal width.
         public static short GetMinSignalWidth_CF(CIO io, ref CmdDebug p, byte hilo, ref uint width)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.HiLoStr[hilo] + "SIGNAL_WIDTH";
@@ -3042,12 +3042,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
                     if (ret[0] == '!')
                     {
@@ -3096,18 +3096,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         width = (uint)(replyBuf[3] * 256 + replyBuf[4]);
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -3128,8 +3128,8 @@ namespace LANNOTRA
         //Set mode of gate signal. 
         public static short SetGateMode_CF(CIO io, ref CmdDebug p, short mode)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "GATE_MODE";
@@ -3160,12 +3160,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -3190,17 +3190,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -3224,8 +3224,8 @@ namespace LANNOTRA
         //Read mode of gate signal.
         public static short GetGateMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "GATE_MODE";
@@ -3259,12 +3259,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -3302,18 +3302,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         mode = replyBuf[3];
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -3334,8 +3334,8 @@ namespace LANNOTRA
         //Set mode of digital filter (低通濾波器).
         public static short SetFilterStatus_CF(CIO io, ref CmdDebug p, short status)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "LOW_PASS_FILTER_ENABLE_STATUS";
@@ -3370,12 +3370,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -3416,17 +3416,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -3461,8 +3461,8 @@ namespace LANNOTRA
         //Read mode of digital filter (低通濾波器).
         public static short GetFilterStatus_CF(CIO io, ref CmdDebug p, ref short status)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "LOW_PASS_FILTER_ENABLE_STATUS";
@@ -3502,12 +3502,12 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -3561,18 +3561,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         status = replyBuf[3];
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -3602,8 +3602,8 @@ namespace LANNOTRA
         //Set response time of frequency control (0:slow gate, 1:fast gate).
         public static short SetFreqGateTime_CF(CIO io, ref CmdDebug p, short gateTimeType)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "FREQ_GATE_TIME";
@@ -3632,17 +3632,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -3666,8 +3666,8 @@ namespace LANNOTRA
         //response time of frequency control (0:slow gate, 1:fast gate).
         public static short GetFreqGateTime_CF(CIO io, ref CmdDebug p, ref short gateTimeType)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "FREQ_GATE_TIME";
@@ -3690,18 +3690,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         gateTimeType = replyBuf[3];
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -3722,8 +3722,8 @@ namespace LANNOTRA
         //Set mode of 8-LED module.
         public static short SetLEDMode_CF(CIO io, ref CmdDebug p, short mode)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "LED_MODE";
@@ -3742,11 +3742,11 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -3774,17 +3774,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -3807,8 +3807,8 @@ namespace LANNOTRA
         //Read mode of 8-LED module.
         public static short GetLEDMode_CF(CIO io, ref CmdDebug p, ref short mode)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "LED_MODE";
@@ -3824,11 +3824,11 @@ namespace LANNOTRA
 
                 p.cmd = cmd;
 
-                sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (ret[0] == '!')
@@ -3855,18 +3855,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         mode = replyBuf[3];
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -3887,8 +3887,8 @@ namespace LANNOTRA
         //Set LED data of LED module.
         public static short SetLEDData_CF(CIO io, ref CmdDebug p, string data)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "LED_DATA";
@@ -3907,11 +3907,11 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -3932,8 +3932,8 @@ namespace LANNOTRA
         //Read LED data of LED module.
         public static short GetLEDData_CF(CIO io, ref CmdDebug p, ref short ledData)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "LED_DATA";
@@ -3952,11 +3952,11 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -3979,8 +3979,8 @@ namespace LANNOTRA
         //Set measurement range of FREQ module.
         public static short SetFreqMode_CF(CIO io, ref CmdDebug p, short freqMode)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "FREQ_MODE";
@@ -4012,12 +4012,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -4046,17 +4046,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -4080,8 +4080,8 @@ namespace LANNOTRA
         //Read measurement range of FREQ module.
         public static short GetFreqMode_CF(CIO io, ref CmdDebug p, ref short freqMode)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "FREQ_MODE";
@@ -4122,12 +4122,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -4171,18 +4171,18 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
                                 freqMode = replyBuf[3];
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -4209,8 +4209,8 @@ namespace LANNOTRA
         //Set measurement timeout of FREQ module.
         public static short SetFreqTimeout_CF(CIO io, ref CmdDebug p, short freqTimeout)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "FREQ_TIMEOUT";
@@ -4242,12 +4242,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -4275,17 +4275,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -4305,8 +4305,8 @@ namespace LANNOTRA
         //Read measurement timeout of FREQ module.
         public static short GetFreqTimeout_CF(CIO io, ref CmdDebug p, ref short freqTimeout)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "FREQ_TIMEOUT";
@@ -4345,12 +4345,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -4396,18 +4396,18 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
                                 freqTimeout = (short)(replyBuf[3] * 256 + replyBuf[4]);
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -4432,8 +4432,8 @@ namespace LANNOTRA
         //Set mode of counter="XOR"
         public static short SetXOR_CF(CIO io, ref CmdDebug p, short xor)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CF_XOR";
@@ -4465,12 +4465,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -4499,17 +4499,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -4533,8 +4533,8 @@ namespace LANNOTRA
         //Read mode of counter="XOR".
         public static short GetXOR_CF(CIO io, ref CmdDebug p, ref short xor)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "CF_XOR";
@@ -4573,12 +4573,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -4621,18 +4621,18 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
                                 xor = replyBuf[3];
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -4659,8 +4659,8 @@ namespace LANNOTRA
         //Set stop counter on overflow="SC"
         public static short SetStopCntOnOvflow_CF(CIO io, ref CmdDebug p, short ovf)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "STOP_ON_OVERFLOW";
@@ -4692,12 +4692,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -4726,17 +4726,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -4760,8 +4760,8 @@ namespace LANNOTRA
         //Read mode of stop counter on overflow="SC"
         public static short GetStopCntOnOvflow_CF(CIO io, ref CmdDebug p, ref short ovf)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "STOP_ON_OVERFLOW";
@@ -4800,12 +4800,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -4849,18 +4849,18 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
                                 ovf = replyBuf[3];
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -4887,8 +4887,8 @@ namespace LANNOTRA
         //Set digital filter (低通濾波器)
         public static short SetLowPassFilter_CF(CIO io, ref CmdDebug p, short chIndex, int filter)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "CH" + chIndex.ToString() + "_LOW_PASS_FILTER";
@@ -4920,12 +4920,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -4969,17 +4969,17 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -5000,8 +5000,8 @@ namespace LANNOTRA
         //Read digital filter (低通濾波器)
         public static short GetLowPassFilter_CF(CIO io, ref CmdDebug p, short chIndex, ref int filter)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = Var.CHStr(chIndex) + "LOW_PASS_FILTER";
@@ -5040,12 +5040,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -5105,18 +5105,18 @@ namespace LANNOTRA
                             byte[] req = Protocol.ModbusStrToByte(p.cmd);
                             byte[] replyBuf = new byte[1024];
 
-                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                            sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                             if (sysCode == Err.Success)
                             {
                                 filter = (short)(replyBuf[3] * 256 + replyBuf[4]);
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                                 sysCode = Err.Success;
                             }
                             else
                             {
-                                p.responseTime = resTime;
-                                p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                                p.responseTime = responseTime;
+                                p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                             }
                         }
                         else
@@ -5142,8 +5142,8 @@ namespace LANNOTRA
         //Recover default.
         public static short RecoverDefault_CF(CIO io, ref CmdDebug p)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             switch (io.useProtocol)
             {
@@ -5160,11 +5160,11 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -5185,8 +5185,8 @@ namespace LANNOTRA
         //Set encoder mode.
         public static short SetEncoderMode_CF(CIO io, ref CmdDebug p, short chIndex, byte mode)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = Var.CHStr(chIndex) + "ENCODER_MODE";
@@ -5218,12 +5218,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -5244,8 +5244,8 @@ namespace LANNOTRA
         //Sync.encoder
         public static short SetSync(CIO io, ref CmdDebug p)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.NoType;
             switch (io.useProtocol)
@@ -5263,7 +5263,7 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
                         io.delayTime = 20;
-                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
 
                         break;
                     }
@@ -5279,8 +5279,8 @@ namespace LANNOTRA
         //Read write eeprom counter
         public static short GetWriteCnt(CIO io, ref CmdDebug p, ref ushort cnt)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             switch (io.useProtocol)
@@ -5298,11 +5298,11 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -5327,8 +5327,8 @@ namespace LANNOTRA
         //Read sync. index
         public static short Get93ZIndex(CIO io, ref CmdDebug p, short chIndex, ref short status)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = -1;
             switch (io.useProtocol)
@@ -5346,11 +5346,11 @@ namespace LANNOTRA
 
                         p.cmd = cmd;
 
-                        sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                        sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -5376,8 +5376,8 @@ namespace LANNOTRA
         //Read encoder mode.
         public static short GetEncoderMode_CF(CIO io, ref CmdDebug p, short chIndex, byte[] mode, byte[] status)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = -1;
             p.cmdName = "ENCODER_MODE";
@@ -5421,12 +5421,12 @@ namespace LANNOTRA
 
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -5466,8 +5466,8 @@ namespace LANNOTRA
 
         public static short ReadDI_XOR_LPF(CIO io, ref CmdDebug p, ref uint diXOR, ref uint diLPF, byte[] diXORBit, byte[] diLPFBit)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = -1;
             p.cmdName = "DI_XOR_LOW_PASS_FILTER";
@@ -5491,12 +5491,12 @@ namespace LANNOTRA
                 }
                 else
                 {
-                    sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                    sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                 }
 
                 if (sysCode == Err.Success)
                 {
-                    p.responseTime = resTime;
+                    p.responseTime = responseTime;
                     p.rec = ret;
 
                     if (io.module.moduleType == -1)
@@ -5537,18 +5537,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         diXOR = replyBuf[3];
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -5582,18 +5582,18 @@ namespace LANNOTRA
                     byte[] req = Protocol.ModbusStrToByte(p.cmd);
                     byte[] replyBuf = new byte[1024];
 
-                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref len, replyBuf, ref resTime);
+                    sysCode = IOAPI.doModbusCmd(io, p, (short)req.Length, req, ref recLen, replyBuf, ref responseTime);
                     if (sysCode == Err.Success)
                     {
                         diLPF = replyBuf[3];
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                         sysCode = Err.Success;
                     }
                     else
                     {
-                        p.responseTime = resTime;
-                        p.rec = Protocol.ModbusByteToStr(replyBuf, len);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(replyBuf, recLen);
                     }
                 }
                 else
@@ -5616,8 +5616,8 @@ namespace LANNOTRA
 
         public static short EnableBatteryBackup_CF(CIO io, ref CmdDebug p, short status)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.SET;
             p.cmdName = "BATTERY_BACKUP_ENABLE_STATUS";
@@ -5647,12 +5647,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -5700,8 +5700,8 @@ namespace LANNOTRA
 
         public static short GetBatteryBackup_CF(CIO io, ref CmdDebug p, ref int status)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.GET;
             p.cmdName = "BATTERY_BACKUP_ENABLE_STATUS";
@@ -5739,12 +5739,12 @@ namespace LANNOTRA
                         }
                         if (!io.isOffline)
                         {
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref ret, ref responseTime);
                         }
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '!')
@@ -5808,8 +5808,8 @@ namespace LANNOTRA
         //Read sync. encoder
         public static short GetSync_Encode(CIO io, ref CmdDebug p, short chIndex, ref int EncoderVal)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = -1;
             switch (io.useProtocol)
@@ -5829,11 +5829,11 @@ namespace LANNOTRA
                             sysCode = 15;
                         }
                         else
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
 
                         if (sysCode == Err.Success)
                         {
-                            p.responseTime = resTime;
+                            p.responseTime = responseTime;
                             p.rec = ret;
 
                             if (ret[0] != '>')
@@ -5858,8 +5858,8 @@ namespace LANNOTRA
         //Set sync.
         public static short SetSyncData(CIO io, ref CmdDebug p)
         {
-            short len = 0;
-            short sysCode = 0, resTime = 0;
+            short recLen = 0;
+            short sysCode = 0, responseTime = 0;
 
             p.cmdType = (int)Define.ModuleCmdType.NoType;
             switch (io.useProtocol)
@@ -5880,7 +5880,7 @@ namespace LANNOTRA
                         {
                         }
                         else
-                            sysCode = IOAPI.doDCONCmd(io, p, ref len, p.cmd, ref ret, ref resTime);
+                            sysCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref ret, ref responseTime);
 
                         sysCode = Err.Success;
 

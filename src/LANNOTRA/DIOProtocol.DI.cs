@@ -10,8 +10,8 @@ namespace LANNOTRA
 		/// </summary>
 		public static short SetSafeValue(CIO io, ref CmdDebug p, uint safe)
         {
-            short length = 0;
-            short rsTime = 0;
+            short recLen = 0;
+            short responseTime = 0;
 
 
             short byte_len = 0;
@@ -81,12 +81,12 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rsTime);
+                    err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 }
 
                 if (err == (int)eRANGE.EAPI_ERR_NO_ERROR)
                 {
-                    p.responseTime = rsTime;
+                    p.responseTime = responseTime;
                     p.rec = rec;
                     if (rec.Substring(0, 1) == "!")
                     {
@@ -123,16 +123,16 @@ namespace LANNOTRA
                     byte[] cmd2 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref length, received, ref rsTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref recLen, received, ref responseTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
-                        p.responseTime = rsTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
                     else
                     {
-                        p.responseTime = rsTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
                 }
                 else
@@ -152,8 +152,8 @@ namespace LANNOTRA
         /// </summary>
         public static short GetDOSafeValue(CIO io, ref CmdDebug p, ref uint safeValue, byte[] bitArr)
         {
-            short length = 0;
-            short rsTime = 0;
+            short recLen = 0;
+            short responseTime = 0;
             short byte_len = 0;
             short rs = 0;
             string firmware = string.Empty;
@@ -201,12 +201,12 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    rs = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rsTime);
+                    rs = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 }
 
                 if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                 {
-                    p.responseTime = rsTime;
+                    p.responseTime = responseTime;
                     p.rec = rec;
                     if (rec.Substring(0, 1) == "!")
                     {
@@ -280,7 +280,7 @@ namespace LANNOTRA
                     byte[] cmd2 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref length, received, ref rsTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref recLen, received, ref responseTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         for (pf1 = 0; pf1 < byte_len; pf1++)
@@ -288,13 +288,13 @@ namespace LANNOTRA
 
                         Protocol.toBinary(safeValue, io.module.doCh, bitArr);
 
-                        p.responseTime = rsTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
                     else
                     {
-                        p.responseTime = rsTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
 
                 }
@@ -326,8 +326,8 @@ namespace LANNOTRA
         /// </summary>
         public static short ReadDI(CIO io, ref CmdDebug p, ref uint diValue, byte[] diBitArr)
         {
-            short length = 0;
-            short rspTime = 0;
+            short recLen = 0;
+            short responseTime = 0;
             short byte_len = 0;
             short ret=0;
             p.cmdType = -1;
@@ -367,10 +367,10 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     if (ret == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
-                        p.responseTime = rspTime;
+                        p.responseTime = responseTime;
                         p.rec = rec;
                         if (io.module.moduleType == (int)eMODULETYPE.EMODULE_I87K)
                         {
@@ -428,19 +428,19 @@ namespace LANNOTRA
                     byte[] cmd2 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
                     
-                    ret = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref length, received, ref rspTime);
+                    ret = IOAPI.doModbusCmd(io, p, (short)cmd2.Length, cmd2, ref recLen, received, ref responseTime);
                     if (ret == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         for (short i = 0; i < byte_len2; i++) diValue += (uint)(received[3 + i] << (i * 8));
 
                         Protocol.toBinary(diValue, io.module.diCh, diBitArr);
-                        p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
                     else
                     {
-                        p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
 
                 }
@@ -468,8 +468,8 @@ namespace LANNOTRA
      /// </summary>
         public static short ReadDICnt(CIO io, ref CmdDebug p, int chIndex, ref uint diCnt)
         {
-            short length = 0;
-            short rspTime = 0;
+            short recLen = 0;
+            short responseTime = 0;
             short rs = 0;
 
             p = new CmdDebug("");
@@ -518,10 +518,10 @@ namespace LANNOTRA
                 }
                 if (!io.isOffline)
                 {
-                    rs = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
+                    rs = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
-                        p.responseTime = rspTime;
+                        p.responseTime = responseTime;
                         p.rec = rec;
                         if (rec[0] == '!')
                         {
@@ -591,7 +591,7 @@ namespace LANNOTRA
                     byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref length, received, ref rspTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, received, ref responseTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         if (io.module.ID.Substring(0, 2) == "XV")
@@ -600,13 +600,13 @@ namespace LANNOTRA
 
                         }
                         else diCnt = (UInt32)(received[4] + (received[3] << 8));
-                        p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                         return (int)eRANGE.EAPI_ERR_NO_ERROR;
                     }
 
-                    p.responseTime = rspTime;
-                    p.rec = Protocol.ModbusByteToStr(received, length);
+                    p.responseTime = responseTime;
+                    p.rec = Protocol.ModbusByteToStr(received, recLen);
                 }
                 else
                 {
@@ -637,8 +637,8 @@ namespace LANNOTRA
         /// </summary>
         public static short ClearDICnt(CIO io, ref CmdDebug p, int chIndex)
         {
-            short length = 0;
-            short rspTime = 0;
+            short recLen = 0;
+            short responseTime = 0;
             short rs = 0;
 
             p = new CmdDebug("");
@@ -691,10 +691,10 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    rs = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
+                    rs = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
-                        p.responseTime = rspTime;
+                        p.responseTime = responseTime;
                         p.rec = rec;
                         if (rec[0] != '!')
                         {
@@ -742,16 +742,16 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref length, received, ref rspTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref recLen, received, ref responseTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
-                        p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
                     else
                     {
-                        p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
 
                 }
@@ -774,8 +774,8 @@ namespace LANNOTRA
         public static short ReadDILatch(CIO io, ref CmdDebug p, int HiLo, ref uint latchValue, byte[] latchBitArr)
         {
 
-            short length = 0;
-            short rspTime = 0;
+            short recLen = 0;
+            short responseTime = 0;
             short byte_len = 0;
             short rs = 0;
             short err = (int)eRANGE.EAPI_ERR_RECV;
@@ -810,10 +810,10 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    err = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
+                    err = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     if (err == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
-                        p.responseTime = rspTime;
+                        p.responseTime = responseTime;
                         p.rec = rec;
                         if (rec[0] == '!')
                         {
@@ -843,19 +843,19 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref length, received, ref rspTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref recLen, received, ref responseTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
                         for (short i = 0; i < byte_len2; i++) latchValue += (uint)(received[3 + i] << (i * 8));
 
                         Protocol.toBinary(latchValue, io.module.diCh, latchBitArr);
-                        p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
                     else
                     {
-                        p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
 
                 }
@@ -886,8 +886,8 @@ namespace LANNOTRA
         /// </summary>
         public static short ClearDILatch(CIO io, ref CmdDebug p)
         {
-            short length = 0;
-            short rspTime = 0;
+            short recLen = 0;
+            short responseTime = 0;
           
             short rs = 0;
 
@@ -915,10 +915,10 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    rs = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rspTime);
+                    rs = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
-                        p.responseTime = rspTime;
+                        p.responseTime = responseTime;
                         p.rec = rec;
                         if (rec[0] != '!')
                         {
@@ -944,16 +944,16 @@ namespace LANNOTRA
                     byte[] cmd1 = Protocol.ModbusStrToByte(p.cmd);
                     byte[] received = new byte[1024];
 
-                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref length, received, ref rspTime);
+                    rs = IOAPI.doModbusCmd(io, p, (short)cmd1.Length, cmd1, ref recLen, received, ref responseTime);
                     if (rs == (int)eRANGE.EAPI_ERR_NO_ERROR)
                     {
-                        p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
                     else
                     {
-                        p.responseTime = rspTime;
-                        p.rec = Protocol.ModbusByteToStr(received, length);
+                        p.responseTime = responseTime;
+                        p.rec = Protocol.ModbusByteToStr(received, recLen);
                     }
 
                 }

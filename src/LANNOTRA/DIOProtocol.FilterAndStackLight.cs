@@ -10,7 +10,7 @@ namespace LANNOTRA
     {
         public static short SetDIAlarmMode(CIO io, ref CmdDebug p, Byte mode)
         {
-            short length = 0;
+            short recLen = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
@@ -42,7 +42,7 @@ namespace LANNOTRA
                         else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
-                            err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
+                            err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref rt);
                         }
                         if (err == 0)
                         {
@@ -101,7 +101,7 @@ namespace LANNOTRA
         }
         public static short SetDOPWMMode(CIO io, ref CmdDebug p, Byte g0, Byte g1)
         {
-            short length = 0;
+            short recLen = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
@@ -129,7 +129,7 @@ namespace LANNOTRA
                         else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
-                            err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
+                            err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref rt);
                         }
                         if (err == 0)
                         {
@@ -162,7 +162,7 @@ namespace LANNOTRA
         }
         public static short GetDOPWMMode(CIO io, ref CmdDebug p, ref Byte g0, ref Byte g1)
         {
-            short length = 0;
+            short recLen = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
@@ -195,7 +195,7 @@ namespace LANNOTRA
                         else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                         if (!io.isOffline)
                         {
-                            err = IOAPI.doDCONCmd(io, p, ref length, p.cmd, ref rec, ref rt);
+                            err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref rt);
                         }
                         if (err == 0)
                         {
@@ -254,7 +254,7 @@ namespace LANNOTRA
         /// </summary>
         public static short SetDIFIlterTime(CIO io, ref CmdDebug p, Int16 filterTime)
         {
-            short length = 0;
+            short recLen = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = CIO.FUNCTIONCODE.SET_PARAMETERS;
@@ -288,7 +288,7 @@ namespace LANNOTRA
                     else err = CIO.RTN_CODE.ERR_OffLine_CommandNotFound;
                     if (!io.isOffline)
                     {
-                        err = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rt);
+                        err = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref rt);
                     }
                     if (err == 0)
                     {
@@ -322,7 +322,7 @@ namespace LANNOTRA
         /// </summary>
         public static short GetDIFIlterTime(CIO io, ref CmdDebug p, ref Int16 filterTime)
         {
-            short length = 0;
+            short recLen = 0;
             short rt = 0;
             short err = 0;
             p.cmdType = CIO.FUNCTIONCODE.GET_PARAMETERS;
@@ -358,7 +358,7 @@ namespace LANNOTRA
 
                     if (!io.isOffline)
                     {
-                        err = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref rt);
+                        err = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref rt);
                     }
                     if (err == 0 && rec[0] == '!')
                     {

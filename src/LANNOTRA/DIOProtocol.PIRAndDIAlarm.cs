@@ -10,7 +10,7 @@ namespace LANNOTRA
         public static short GetPIR_ONDelayTime(CIO io, ref CmdDebug p, ref short delayTime)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -58,7 +58,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     }
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
@@ -115,7 +115,7 @@ namespace LANNOTRA
         public static short SetPIR_BuzzerMode(CIO io, ref CmdDebug p, Int16 mode)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -163,7 +163,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     }
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
@@ -205,7 +205,7 @@ namespace LANNOTRA
         public static short GetPIR_BuzzerMode(CIO io, ref CmdDebug p, ref short mode)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -253,7 +253,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     }
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
@@ -312,7 +312,7 @@ namespace LANNOTRA
         public static short Set_PIR_Sensitivity(CIO io, ref CmdDebug p, short value)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -360,7 +360,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     }
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
@@ -399,7 +399,7 @@ namespace LANNOTRA
         public static short Get_PIR_Sensitivity(CIO io, ref CmdDebug p, ref short value)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -447,7 +447,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     }
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
@@ -512,7 +512,7 @@ namespace LANNOTRA
         public static short DisablePowerOnValue(CIO io, ref CmdDebug p)
         {
             short ret = TErrorHandle.FUNCTION_NOT_CALL;
-            short length = 0;
+            short recLen = 0;
             short responseTime = 0;
             string cmd = string.Empty;
             string rec = string.Empty;
@@ -524,7 +524,7 @@ namespace LANNOTRA
                     if (io.module.moduleType != (int)TModuleType.TDCON) return TErrorHandle.CMD_NOT_SUPPORT_ERROR;
                     cmd = string.Format("~{0:X2}S{1:X1}5PC", io.netAddress, io.slotLocate);
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         if (rec[0] == '!') ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
@@ -541,7 +541,7 @@ namespace LANNOTRA
         public static short GetPowerONStatus(CIO io, ref CmdDebug p, ref short S)
         {
             short ret = TErrorHandle.FUNCTION_NOT_CALL;
-            short length = 0;
+            short recLen = 0;
             short responseTime = 0;
             string cmd = string.Empty;
             string rec = string.Empty;
@@ -554,7 +554,7 @@ namespace LANNOTRA
                     if (io.module.moduleType != (int)TModuleType.TDCON) return TErrorHandle.CMD_NOT_SUPPORT_ERROR;
                     cmd = string.Format("~{0:X2}S{1:X1}4PS", io.netAddress, io.slotLocate);
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         if (rec[0] == '!')
@@ -574,7 +574,7 @@ namespace LANNOTRA
         public static short SetUIOConfig(CIO io, ref CmdDebug p, UInt16 UConfig)
         {
             short ret = TErrorHandle.FUNCTION_NOT_CALL;
-            short length = 0;
+            short recLen = 0;
             short responseTime = 0;
             string cmd = string.Empty;
             string rec = string.Empty;
@@ -582,7 +582,7 @@ namespace LANNOTRA
             if (io.module.moduleType != (int)TModuleType.TDCON) return TErrorHandle.CMD_NOT_SUPPORT_ERROR;
             cmd = string.Format("#{0:X2}S{1:X1}U{2:X4}", io.netAddress, io.slotLocate, UConfig);
             p.cmd = cmd;
-            ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+            ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
             if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
             {
                 if (rec[0] == '>') ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
@@ -593,7 +593,7 @@ namespace LANNOTRA
         public static short GetUIOConfig(CIO io, ref CmdDebug p, ref UInt16 UConfig, Byte[] UBitArr)
         {
             short ret = TErrorHandle.FUNCTION_NOT_CALL;
-            short length = 0, responseTime = 0;
+            short recLen = 0, responseTime = 0;
             string cmd1 = string.Empty;
             string rec = string.Empty;
 
@@ -602,7 +602,7 @@ namespace LANNOTRA
             if (io.module.moduleType != (int)TModuleType.TDCON) return TErrorHandle.CMD_NOT_SUPPORT_ERROR;
             cmd1 = string.Format("${0:X2}S{1:X1}U2", io.netAddress, io.slotLocate);
             p.cmd = cmd1;
-            ret = IOAPI.doDCONCmd(io, p, ref length, cmd1, ref rec, ref responseTime);
+            ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd1, ref rec, ref responseTime);
 
             if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
             {
@@ -622,7 +622,7 @@ namespace LANNOTRA
         public static short GetDIChShortCircuitAlarmConig(CIO io, ref CmdDebug p, ref UInt32 val, byte[] bitArr)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -644,7 +644,7 @@ namespace LANNOTRA
                         TRACE("Error moduleType");
                     }
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
                     {
                         p.responseTime = responseTime;
@@ -684,7 +684,7 @@ namespace LANNOTRA
         public static short SetDIChShortCircuitAlarmConig(CIO io, ref CmdDebug p, Int16 status)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -728,7 +728,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     }
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
@@ -770,7 +770,7 @@ namespace LANNOTRA
         public static short GetDIChAlarmConig(CIO io, ref CmdDebug p, ref UInt32 val, byte[] bitArr)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -813,7 +813,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     }
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
@@ -872,7 +872,7 @@ namespace LANNOTRA
         public static short SetDIChAlarmConig(CIO io, ref CmdDebug p, Int16 status)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -916,7 +916,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     }
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
@@ -958,7 +958,7 @@ namespace LANNOTRA
         public static short ReadDIAlarmStatus(CIO io, ref CmdDebug p, ref short alarmStatus, ref UInt32 shortCircuitAlarm, ref UInt32 diAlarm, byte[] shortBitArr, byte[] diBitArr)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -1007,7 +1007,7 @@ namespace LANNOTRA
 
                     if (io.isOffline == false)
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     }
 
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS && rec[0] == '!')
@@ -1133,7 +1133,7 @@ namespace LANNOTRA
         public static short ReadDIShortCircuit(CIO io, ref CmdDebug p, ref UInt32 val, byte[] bitArr)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -1155,7 +1155,7 @@ namespace LANNOTRA
                         TRACE("Error moduleType");
                     }
                     p.cmd = cmd;
-                    ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                    ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                     if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                     {
                         if (rec[0] == '!')
@@ -1201,7 +1201,7 @@ namespace LANNOTRA
         public static short ClearDIAlarmLatch(CIO io, ref CmdDebug p)
         {
             short ret = TErrorHandle.CALL_FUNCTION_SUCCESS;
-            short length = 0;
+            short recLen = 0;
 
             short responseTime = 0;
 
@@ -1226,7 +1226,7 @@ namespace LANNOTRA
                     }
                     else
                     {
-                        ret = IOAPI.doDCONCmd(io, p, ref length, cmd, ref rec, ref responseTime);
+                        ret = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
                         if (ret == TErrorHandle.CALL_FUNCTION_SUCCESS)
                         {
                             p.responseTime = responseTime;

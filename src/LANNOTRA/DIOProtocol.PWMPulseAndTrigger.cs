@@ -6,7 +6,7 @@ namespace LANNOTRA
     {
         public static Int16 GetPWMContinueMode(CIO io, ref CmdDebug p, Int16 chIndex, ref Int16 mode)
         {
-            Int16 outLen = 0;
+            Int16 recLen = 0;
             Int16 responseTime = 0;
             Int16 err = 0;
 
@@ -61,7 +61,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                    err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 }
 
                 if (err != RetCode.Ok)
@@ -111,18 +111,18 @@ namespace LANNOTRA
 
                     byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                     byte[]readBuf = new byte[1024];
-                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref recLen, readBuf, ref responseTime);
 
                     if (err != RetCode.Ok)
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                     }
                     else
                     {
                         mode = readBuf[3];
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                         err = RetCode.Ok;
                     }
                 }
@@ -146,7 +146,7 @@ namespace LANNOTRA
 
         public static Int16 SetPWMPulseCount(CIO io, ref CmdDebug p, Int16 chIndex, Int32 cnt)
         {
-            Int16 outLen = 0;
+            Int16 recLen = 0;
             Int16 responseTime = 0;
             Int16 err = 0;
 
@@ -201,7 +201,7 @@ namespace LANNOTRA
                 
                     if (!io.isOffline)
                     {
-                        err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                        err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                     }
 
                     if (err != RetCode.Ok)
@@ -235,17 +235,17 @@ namespace LANNOTRA
 
                         byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                         byte[] readBuf = new byte[1024];
-                        err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                        err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref recLen, readBuf, ref responseTime);
 
                         if (err != RetCode.Ok)
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                             err = RetCode.Ok;
                         }
 
@@ -265,7 +265,7 @@ namespace LANNOTRA
 
         public static Int16 GetPWMPulseCount(CIO io,ref CmdDebug p, Int16 chIndex, ref Int32 cnt)
         {
-            Int16 outLen = 0;
+            Int16 recLen = 0;
             Int16 responseTime = 0;
             Int16 err = 0;
 
@@ -320,7 +320,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                    err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 }
 
                 //DCON指令被通讯协议收到
@@ -370,18 +370,18 @@ namespace LANNOTRA
 
                     byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                     byte[] readBuf = new byte[1024];
-                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref recLen, readBuf, ref responseTime);
 
                     if (err != RetCode.Ok)
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                     }
                     else
                     {
                         cnt = readBuf[3] * 256 + readBuf[4];
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                         err = RetCode.Ok;
                     }
                 }
@@ -402,7 +402,7 @@ namespace LANNOTRA
 
         public static Int16 SetPWMDITriggerConfig(CIO io, ref CmdDebug p, Int16 chIndex, Int16 config)
         {
-            Int16 outLen = 0;
+            Int16 recLen = 0;
             Int16 responseTime = 0;
             Int16 err = 0;
 
@@ -451,7 +451,7 @@ namespace LANNOTRA
                     
                     if (!io.isOffline)
                     {
-                        err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                        err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                     }
 
                     if (err != RetCode.Ok)
@@ -489,18 +489,18 @@ namespace LANNOTRA
 
                         byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                         byte[] readBuf = new byte[1024];
-                        err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                        err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref recLen, readBuf, ref responseTime);
 
                        
                         if (err != RetCode.Ok)
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                             err = RetCode.Ok;
                         }
                     }
@@ -528,18 +528,18 @@ namespace LANNOTRA
 
                             byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                             byte[] readBuf = new byte[1024];
-                            err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                            err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref recLen, readBuf, ref responseTime);
 
 
                             if (err != RetCode.Ok)
                             {
                                 p.responseTime = responseTime;
-                                p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                                p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                             }
                             else
                             {
                                 p.responseTime = responseTime;
-                                p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                                p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                                 err = RetCode.Ok;
                             }
                         }
@@ -562,7 +562,7 @@ namespace LANNOTRA
 
         public static Int16 GetPWMDITriggerConfig(CIO io,ref CmdDebug p,Int16 chIndex,ref Int16 config)
         {
-              Int16 outLen = 0;
+              Int16 recLen = 0;
             Int16 responseTime = 0;
             Int16 err = 0;
 
@@ -617,7 +617,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                    err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 }
 
                 if (err != RetCode.Ok)
@@ -671,12 +671,12 @@ namespace LANNOTRA
 
                     byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                     byte[] readBuf = new byte[1024];
-                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref recLen, readBuf, ref responseTime);
 
                     if (err != RetCode.Ok)
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                     }
                     else
                     {
@@ -685,7 +685,7 @@ namespace LANNOTRA
 
                         config = buf[chIndex];
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                         err = RetCode.Ok;
                         if (config == 1)
                         {
@@ -735,7 +735,7 @@ namespace LANNOTRA
         }
         public static Int16 SetPWMStart(CIO io,ref CmdDebug p, Int16 enStatus)
         {
-            Int16 outLen = 0;
+            Int16 recLen = 0;
             Int16 responseTime = 0;
             Int16 err = 0;
             
@@ -769,7 +769,7 @@ namespace LANNOTRA
                     else
                     {
                         //DCON指令被通讯协议收到
-                        err = IOAPI.doDCONCmd(io, p, ref outLen, cmdStr, ref rec, ref responseTime);
+                        err = IOAPI.doDCONCmd(io, p, ref recLen, cmdStr, ref rec, ref responseTime);
 
                         if (err == RetCode.Ok)
                         {
@@ -806,7 +806,7 @@ namespace LANNOTRA
 
                    byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                    byte[] readBuf = new byte[1024];
-                   err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                   err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref recLen, readBuf, ref responseTime);
 
                    if (err != RetCode.Ok)
                    {
@@ -816,7 +816,7 @@ namespace LANNOTRA
                            EventCenter.ConfigEvent(EventCenter.SVariant, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
                        }
                        p.responseTime = responseTime;
-                       p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                       p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                    }
                    else
                    {
@@ -825,7 +825,7 @@ namespace LANNOTRA
                            EventCenter.ConfigEvent(EventCenter.SVariant, "Host WDT Timeout", "Module Enter Safe Value,Clear WDT Status Before Output");
                        }
                        p.responseTime = responseTime;
-                       p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                       p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                        err = RetCode.Ok;
                    }
                }
@@ -869,7 +869,7 @@ namespace LANNOTRA
 
         public static Int16 SetPWMSynChannel(CIO io, ref CmdDebug p, Int16 chIndex, Int16 enStatus)
         {
-            Int16 outLen = 0;
+            Int16 recLen = 0;
             Int16 responseTime = 0;
             Int16 err = 0;
             
@@ -916,7 +916,7 @@ namespace LANNOTRA
 
                     if (!io.isOffline)
                     {
-                        err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                        err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                     }
 
                     if (err != RetCode.Ok)
@@ -953,18 +953,18 @@ namespace LANNOTRA
 
                         byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                         byte[] readBuf = new byte[1024];
-                        err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                        err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref recLen, readBuf, ref responseTime);
 
 
                         if (err != RetCode.Ok)
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                         }
                         else
                         {
                             p.responseTime = responseTime;
-                            p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                            p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                             err = RetCode.Ok;
                         }
                     }
@@ -985,7 +985,7 @@ namespace LANNOTRA
 
         public static Int16 GetPWMSynChannel(CIO io, ref CmdDebug p, Int16 chIndex,ref Int16 enStatus)
         {
-            Int16 outLen = 0;
+            Int16 recLen = 0;
             Int16 responseTime = 0;
             Int16 err = 0;
 
@@ -1040,7 +1040,7 @@ namespace LANNOTRA
 
                 if (!io.isOffline)
                 {
-                    err = IOAPI.doDCONCmd(io, p, ref outLen, p.cmd, ref rec, ref responseTime);
+                    err = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref rec, ref responseTime);
                 }
 
                 if (err != RetCode.Ok)
@@ -1090,12 +1090,12 @@ namespace LANNOTRA
 
                     byte[] writeBuf = Protocol.ModbusStrToByte(p.cmd);
                     byte[] readBuf = new byte[1024];
-                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref outLen, readBuf, ref responseTime);
+                    err = IOAPI.doModbusCmd(io, p, (Int16)writeBuf.Length, writeBuf, ref recLen, readBuf, ref responseTime);
 
                     if (err != RetCode.Ok)
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                     }
                     else
                     {
@@ -1104,7 +1104,7 @@ namespace LANNOTRA
 
                         enStatus = buf[chIndex];
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(readBuf, outLen);
+                        p.rec = Protocol.ModbusByteToStr(readBuf, recLen);
                         err = RetCode.Ok;
                     }
                 }

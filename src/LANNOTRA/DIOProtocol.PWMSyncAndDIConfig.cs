@@ -13,7 +13,7 @@ namespace LANNOTRA
 		***************************************/
 		public static short SyncPWMStart(CIO io, ref CmdDebug p, short enStatus)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -44,7 +44,7 @@ namespace LANNOTRA
 				}
 				else
 				{
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref recFormat, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref recFormat, ref responseTime);
 					if (res == 0)
 					{
 						p.responseTime = responseTime;
@@ -80,7 +80,7 @@ namespace LANNOTRA
 
                     byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rBuffer = new byte[1024];
-                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref length, rBuffer, ref responseTime);
+                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref recLen, rBuffer, ref responseTime);
                     if (res == 0)
                     {
                         if (io.wdtTimeout)
@@ -89,7 +89,7 @@ namespace LANNOTRA
                         }
 
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, recLen);
                         res = RetCode.RetErr_OK;
                     }
                     else
@@ -100,7 +100,7 @@ namespace LANNOTRA
                         }
 
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, recLen);
                     }
                 }                 
                 else
@@ -124,7 +124,7 @@ namespace LANNOTRA
 		***************************************/
 		public static short SavePWMConfig(CIO io, ref CmdDebug p)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -163,7 +163,7 @@ namespace LANNOTRA
 				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 					io.useTimeout = timeout;//recover
 				}
 
@@ -192,18 +192,18 @@ namespace LANNOTRA
 
                     byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rBuffer = new byte[1024];
-                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref length, rBuffer, ref responseTime);
+                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref recLen, rBuffer, ref responseTime);
                     io.useTimeout = timeout;//recover
                     if (res == 0)
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, recLen);
                         res = RetCode.RetErr_OK;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, recLen);
                     }
                 }
                
@@ -225,7 +225,7 @@ namespace LANNOTRA
 		***************************************/
 		public static short GetPWMDIOStatus(CIO io, ref CmdDebug p , byte[] pwmBitArr, byte[] diBitArr)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 			p.cmdType = -1;
@@ -254,7 +254,7 @@ namespace LANNOTRA
 				}
 				else
 				{
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 				}
 
 				if (res == 0)
@@ -290,19 +290,19 @@ namespace LANNOTRA
 
                     byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rBuffer = new byte[1024];
-                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref length, rBuffer, ref responseTime);
+                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref recLen, rBuffer, ref responseTime);
                     if (res == 0)
                     {
                         Protocol.toBinary(rBuffer[3], io.module.pwmCh, pwmBitArr);
 
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, recLen);
                         res = RetCode.RetErr_OK;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, recLen);
                     }             
                 }
                
@@ -331,19 +331,19 @@ namespace LANNOTRA
 
                     byte[] buffer = Protocol.ModbusStrToByte(p.cmd);
                     byte[] rBuffer = new byte[1024];
-                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref length, rBuffer, ref responseTime);
+                    res = IOAPI.doModbusCmd(io, p, (short)buffer.Length, buffer, ref recLen, rBuffer, ref responseTime);
                     if (res == 0)
                     {
                         Protocol.toBinary(rBuffer[3], io.module.diCh, diBitArr);
 
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, recLen);
                         res = RetCode.RetErr_OK;
                     }
                     else
                     {
                         p.responseTime = responseTime;
-                        p.rec = Protocol.ModbusByteToStr(rBuffer, length);
+                        p.rec = Protocol.ModbusByteToStr(rBuffer, recLen);
                     }
                     return res;
                 }
@@ -366,7 +366,7 @@ namespace LANNOTRA
 		/************* DI point*************/
 		public static short EnableDICh(CIO io, ref CmdDebug p, uint ChStatus)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -384,7 +384,7 @@ namespace LANNOTRA
 
 					p.cmd = cmdFormat;
 
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 					if (res == 0)
 					{
 						p.responseTime = responseTime;
@@ -413,7 +413,7 @@ namespace LANNOTRA
 
 		public static short GetEnableDICh(CIO io, ref CmdDebug p, ref uint ChStatus , byte[] ChBitArr)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -432,7 +432,7 @@ namespace LANNOTRA
 
 				p.cmd = cmdFormat;
 
-				res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+				res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 				if (res == 0)
 				{
 					p.responseTime = responseTime;
@@ -457,7 +457,7 @@ namespace LANNOTRA
 		***************************************/
 		public static short SetDIConnection(CIO io, ref CmdDebug p, short enableFlag)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -492,7 +492,7 @@ namespace LANNOTRA
 				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 				}
 				if (res == 0 && rec[0] == '!')
 				{
@@ -530,7 +530,7 @@ namespace LANNOTRA
 		***************************************/
 		public static short GetDIConnection(CIO io, ref CmdDebug p, ref short enableFlag)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -570,7 +570,7 @@ namespace LANNOTRA
 				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 
 
 				}
@@ -644,7 +644,7 @@ namespace LANNOTRA
 		//set delay time on
 		public static short SetONDelayTime(CIO io, ref CmdDebug p, short delayTime)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 			byte[] cmdBuffer = new byte[13];
@@ -722,9 +722,9 @@ namespace LANNOTRA
 
 					if (io.module.ID == "PIR130" || (io.module.ID == "PIR230E" && Utility.ToFirmware(io.module.Firmware) <= 305))
 					{
-						res = IOAPI.doDCONBinary(io, p, ref length, cmdBuffer , ref rec, ref responseTime);
+						res = IOAPI.doDCONBinary(io, p, ref recLen, cmdBuffer , ref rec, ref responseTime);
 					}
-					else res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					else res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 
 					
 				}
@@ -764,7 +764,7 @@ namespace LANNOTRA
 
 		public static short GetONDelayTime(CIO io, ref CmdDebug p, ref short delayTime)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -806,7 +806,7 @@ namespace LANNOTRA
 				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 				}
 				if (res == 0 && rec[0] == '!')
 				{
@@ -861,7 +861,7 @@ namespace LANNOTRA
 		***************************************/
 		public static short SetPIR_Luminance(CIO io, ref CmdDebug p, short value)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -895,7 +895,7 @@ namespace LANNOTRA
 				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 				}
 
 				if (res == 0 && rec[0] == '!')
@@ -934,7 +934,7 @@ namespace LANNOTRA
 		***************************************/
 		public static short GetPIR_Luminance(CIO io, ref CmdDebug p, ref short value)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -974,7 +974,7 @@ namespace LANNOTRA
 				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 				}
 
 				if (res == 0 && rec[0] == '!')
@@ -1031,7 +1031,7 @@ namespace LANNOTRA
 		***************************************/
 		public static short SetPIR_ONDelayTime(CIO io, ref CmdDebug p, short delayTime)
 		{
-			short length = 0;
+			short recLen = 0;
 			short responseTime = 0;
 			short res = 0;
 
@@ -1065,7 +1065,7 @@ namespace LANNOTRA
 				else res = RetCode.RetErr_UpdateConfigFail;
 				if (!io.isOffline)
 				{
-					res = IOAPI.doDCONCmd(io, p, ref length, cmdFormat, ref rec, ref responseTime);
+					res = IOAPI.doDCONCmd(io, p, ref recLen, cmdFormat, ref rec, ref responseTime);
 				}
 
 				if (res == 0 && rec[0] == '!')

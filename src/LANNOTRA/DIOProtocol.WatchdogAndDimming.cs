@@ -16,7 +16,7 @@ namespace LANNOTRA
 		public static short GetWDT03Data(CIO io, ref CmdDebug p, ref float[] fArray)
 		{
 			short responseTime = 0;
-			short retLen = 0, errorCode=0;
+			short recLen = 0, errorCode=0;
 			float data=0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
@@ -24,7 +24,7 @@ namespace LANNOTRA
 				p.cmdType = -1;
 				linestr = string.Format("~{0:X2}8", io.netAddress);
 				p.cmd = linestr;
-				if ((errorCode=IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recString, ref responseTime)) == 0)
+				if ((errorCode=IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime)) == 0)
 				{
 					p.responseTime = responseTime;
 					p.rec = recString;
@@ -98,14 +98,14 @@ namespace LANNOTRA
 		public static short SetWDT03PWMCycle(CIO io, ref CmdDebug p, short chIndex, short cycle)
 		{
 			short responseTime = 0;
-			short retLen = 0, errorCode=0;
+			short recLen = 0, errorCode=0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
 			{
 				p.cmdType = 11;
 				linestr = string.Format("~{0:X2}P{1:X1}{2:X2}", io.netAddress, (chIndex + 1), (cycle & 0xFF));
 				p.cmd = linestr;			
-				if ((errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recString, ref responseTime))==0)
+				if ((errorCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime))==0)
 				{
 					p.responseTime = responseTime;
 					p.rec = recString;
@@ -122,14 +122,14 @@ namespace LANNOTRA
 		public static short SetWDT03EEP(CIO io, ref CmdDebug p, short addr, short data)
 		{
 			short responseTime = 0;
-			short retLen = 0, errorCode=0;
+			short recLen = 0, errorCode=0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
 			{
 				p.cmdType = 11;
 				linestr = string.Format("~{0:X2}E1{1:X2}{2:X2}",io.netAddress,(addr%32), (data & 0xFF));
 				p.cmd = linestr;			
-				if ((errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recString, ref responseTime))==0)
+				if ((errorCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime))==0)
 				{
 					p.responseTime = responseTime;
 					p.rec = recString;
@@ -146,7 +146,7 @@ namespace LANNOTRA
 		public static short EnableWDT03EEP(CIO io, ref CmdDebug p, bool status)
 		{
 			short responseTime = 0;
-			short retLen = 0, errorCode=0;
+			short recLen = 0, errorCode=0;
 			var linestr = string.Empty;
 			string recString = string.Empty;
 			{
@@ -155,7 +155,7 @@ namespace LANNOTRA
 				else
 				linestr = string.Format("~{0:X2}E3", io.netAddress);				
 				p.cmd = linestr;			
-				if ((errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recString, ref responseTime))==0)
+				if ((errorCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime))==0)
 				{
 					p.responseTime = responseTime;
 					p.rec = recString;
@@ -172,14 +172,14 @@ namespace LANNOTRA
 		public static short GetWDT03EEP(CIO io, ref CmdDebug p, short addr,ref short data)
 		{
 			short responseTime = 0;
-			short retLen = 0,errorCode=0;
+			short recLen = 0,errorCode=0;
 			string linestr = string.Empty;
 			string recString = string.Empty;
 			{
 				p.cmdType = 10;
 				linestr = string.Format("~{0:X2}E0{1:X2}", io.netAddress,(addr%32));
 				p.cmd = linestr;
-				if ((errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recString, ref responseTime))==0)
+				if ((errorCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recString, ref responseTime))==0)
 				{
 					p.responseTime = responseTime;
 					p.rec = recString;
@@ -198,7 +198,7 @@ namespace LANNOTRA
 		public static short SetWDTTimer(CIO io, ref CmdDebug p, short wdtTime, short wdtEnable)
 		{
 			short responseTime = 0;
-			short retLen = 0, errorCode = 0;
+			short recLen = 0, errorCode = 0;
 
 			p.cmdType = 11;
 			if( io.useProtocol < 1 )
@@ -235,7 +235,7 @@ namespace LANNOTRA
 					errorCode = 15;
 				if (!io.isOffline)
 				{
-					errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recstr, ref responseTime);
+					errorCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recstr, ref responseTime);
 				}
 				if (errorCode == 0)
 				{
@@ -261,15 +261,15 @@ namespace LANNOTRA
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
 					byte[] recData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, recData, ref responseTime)) == 0)
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 				}
 				else
@@ -293,16 +293,16 @@ namespace LANNOTRA
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
 					byte[] recData = new byte[1024];
-					if ((errorCode  = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
+					if ((errorCode  = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, recData, ref responseTime)) == 0)
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 						return 0;
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 						return errorCode;
 					}
 				}
@@ -322,7 +322,7 @@ namespace LANNOTRA
 		public static short GetWDTTimer(CIO io,ref CmdDebug p, ref short wdtTime, ref short wdtEnable)
 		{
 			short responseTime = 0;
-			short retLen = 0;
+			short recLen = 0;
 			short errorCode = 0;
 			p.cmdType = 10;
 			if( io.useProtocol < 1 )
@@ -347,7 +347,7 @@ namespace LANNOTRA
 				}
 				if (!io.isOffline)
 				{
-					errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recstr, ref responseTime);
+					errorCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recstr, ref responseTime);
 				}
 				if (errorCode == 0)
                 {
@@ -396,16 +396,16 @@ namespace LANNOTRA
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
 					byte[] recData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, recData, ref responseTime)) == 0)
 					{
 						wdtTime = (short)((recData[3] << 8) + recData[4]);
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 				}
 				else
@@ -429,16 +429,16 @@ namespace LANNOTRA
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
 					byte[] recData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, recData, ref responseTime)) == 0)
 					{
 						wdtEnable = recData[3];
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 				}
 				else
@@ -516,7 +516,7 @@ namespace LANNOTRA
 		public static short GetWDTStatus(CIO io, ref CmdDebug p, ref bool wdtStatus)
 		{
 			short responseTime = 0;
-			short retLen = 0;
+			short recLen = 0;
 			p.cmdType = -1;
 			p.cmdName = "WDT_STATUS";
 			if ( io.useProtocol < 1 )
@@ -534,7 +534,7 @@ namespace LANNOTRA
 				}
 				if (!io.isOffline)
 				{
-					errorCode = IOAPI.doDCONCmd(io, p, ref retLen, linestr, ref recstr, ref responseTime);
+					errorCode = IOAPI.doDCONCmd(io, p, ref recLen, linestr, ref recstr, ref responseTime);
 				}
 				if (errorCode == 0)
 				{
@@ -563,19 +563,19 @@ namespace LANNOTRA
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
 					byte[] recData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, recData, ref responseTime)) == 0)
 					{
 						if (recData[3] > 0)
 							wdtStatus = true;
 						else
 							wdtStatus = false;
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 				}
 				else
@@ -597,7 +597,7 @@ namespace LANNOTRA
 		public static short ResetWDT(CIO io, ref CmdDebug p)
 		{
 			short responseTime = 0;
-			short retLen = 0;
+			short recLen = 0;
 			
 			p.cmdType = 20;
 			p.cmdName = "WDT_ALARM";
@@ -616,7 +616,7 @@ namespace LANNOTRA
 				}
 				if (!io.isOffline)
 				{
-					errorCode = IOAPI.doDCONCmd(io, p, ref retLen, linestr, ref recstr, ref responseTime);
+					errorCode = IOAPI.doDCONCmd(io, p, ref recLen, linestr, ref recstr, ref responseTime);
 				}
 				if (errorCode == 0)
 				{
@@ -640,15 +640,15 @@ namespace LANNOTRA
 					byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 
 					byte[] recData = new byte[1024];
-					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0 )
+					if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, recData, ref responseTime)) == 0 )
 					{					
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 					else
 					{
 						p.responseTime = responseTime;
-						p.rec = Protocol.ModbusByteToStr(recData, retLen);
+						p.rec = Protocol.ModbusByteToStr(recData, recLen);
 					}
 				}
 				else
@@ -662,7 +662,7 @@ namespace LANNOTRA
 		private static short SetDIOConfig(CIO io,ref CmdDebug p)
 		{
 			short responseTime = 0;
-			short retLen = 0;
+			short recLen = 0;
             short errorCode = 0; ;
             p.cmdType = 1;
 			short dioconfig = 0;
@@ -693,7 +693,7 @@ namespace LANNOTRA
 				errorCode = 15;
 			if (!io.isOffline)
 			{
-				errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recstr, ref responseTime);
+				errorCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recstr, ref responseTime);
 			}
 			if (errorCode == 0)
 			{
@@ -710,7 +710,7 @@ namespace LANNOTRA
 		public static short SetDIReverseFlag(CIO io, ref CmdDebug p, short Flag)
 		{
 			short responseTime = 0;
-			short retLen = 0;
+			short recLen = 0;
 			short errorCode = 0;
 			byte oldFlag = 0;
             p.cmdName = "DI_REVERSE";
@@ -756,16 +756,16 @@ namespace LANNOTRA
 							}
 							byte[] cmd = Protocol.ModbusStrToByte(p.cmd);
 							byte[] recData = new byte[1024];
-							if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref retLen, recData, ref responseTime)) == 0)
+							if ((errorCode = IOAPI.doModbusCmd(io, p, (short)cmd.Length, cmd, ref recLen, recData, ref responseTime)) == 0)
 							{
 								p.responseTime=responseTime;
-								p.rec = Protocol.ModbusByteToStr(recData, retLen);
+								p.rec = Protocol.ModbusByteToStr(recData, recLen);
 								errorCode = 0;
 							}
 							else
 							{
 								p.responseTime=responseTime;
-								p.rec = Protocol.ModbusByteToStr(recData, retLen);
+								p.rec = Protocol.ModbusByteToStr(recData, recLen);
 							}
 						} else {
 							if( fnCode== 70 ) {
@@ -776,13 +776,13 @@ namespace LANNOTRA
 								}
 								byte[] cmd=Protocol.ModbusStrToByte(p.cmd);
 								byte[] recData=new byte[1024];
-								if( (errorCode = IOAPI.doModbusCmd(io,p,(short)cmd.Length, cmd,ref retLen, recData,ref responseTime))==0 ) {
+								if( (errorCode = IOAPI.doModbusCmd(io,p,(short)cmd.Length, cmd,ref recLen, recData,ref responseTime))==0 ) {
 									p.responseTime=responseTime;
-									p.rec = Protocol.ModbusByteToStr(recData, retLen);
+									p.rec = Protocol.ModbusByteToStr(recData, recLen);
 									errorCode = 0;
 								} else {
 									p.responseTime=responseTime;
-									p.rec = Protocol.ModbusByteToStr(recData, retLen);
+									p.rec = Protocol.ModbusByteToStr(recData, recLen);
 								}
 							} else {
 								if(Flag==1)
@@ -804,7 +804,7 @@ namespace LANNOTRA
 		public static short GetDIOConfig(CIO io, ref CmdDebug p,ref short Flag)
 		{
 			short responseTime = 0;
-			short retLen = 0, errorCode=0;
+			short recLen = 0, errorCode=0;
 			var linestr = string.Empty;
 			string recstr = string.Empty;
 			p.cmdType = 10;
@@ -830,7 +830,7 @@ namespace LANNOTRA
 					errorCode = 15;
 				if (!io.isOffline)
 				{
-					errorCode = IOAPI.doDCONCmd(io, p, ref retLen, p.cmd, ref recstr, ref responseTime);
+					errorCode = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recstr, ref responseTime);
 				}
 				if (errorCode == 0)
 				{

@@ -7,7 +7,7 @@ namespace LANNOTRA
 		public static short SetVW_FreqIndex(CIO io, ref  CmdDebug p, short freqIndex)
 		{
 			short recLen = 0;
-			short resp_ms = 0;
+			short responseTime = 0;
 			short status = 0;
 			p.cmdType = 11;			
 			
@@ -40,11 +40,11 @@ namespace LANNOTRA
 				}
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  responseTime);
 				}
 				if (status == 0)
 				{
-					p.responseTime = resp_ms;
+					p.responseTime = responseTime;
 					p.rec = rec;
 					if (rec.Substring(0, 1) == "!")
 					{
@@ -68,7 +68,7 @@ namespace LANNOTRA
 		public static short GetVW_FreqIndex(CIO io, ref  CmdDebug p, ref  Int16 freqIndex)
 		{
 			short recLen = 0;
-			short resp_ms = 0;
+			short responseTime = 0;
 			short status = 0;
 			p.cmdType = 10;			
 			
@@ -103,11 +103,11 @@ namespace LANNOTRA
 				}
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  responseTime);
 				}
 				if (status == 0)
 				{
-					p.responseTime = resp_ms;
+					p.responseTime = responseTime;
 					p.rec = rec;
 					if (rec.Substring(0, 1) == "!")
 					{
@@ -140,7 +140,7 @@ namespace LANNOTRA
 		public static short SetVW_TriggerTime(CIO io, ref  CmdDebug p, Int16 trigT)
 		{
 			short recLen = 0;
-			short resp_ms = 0;
+			short responseTime = 0;
 			short status = 0;
 			p.cmdType = 11;			
 			
@@ -173,11 +173,11 @@ namespace LANNOTRA
 				}
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  responseTime);
 				}
 				if (status == 0)
 				{
-					p.responseTime = resp_ms;
+					p.responseTime = responseTime;
 					p.rec = rec;
 					if (rec.Substring(0, 1) == "!")
 					{
@@ -201,7 +201,7 @@ namespace LANNOTRA
 		public static short GetVW_TriggerTime(CIO io, ref  CmdDebug p, ref  Int16 trigT)
 		{
 			short recLen = 0;
-			short resp_ms = 0;
+			short responseTime = 0;
 			short status = 0;
 			p.cmdType = 10;			
 			
@@ -236,11 +236,11 @@ namespace LANNOTRA
 				}
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref  rec, ref  responseTime);
 				}
 				if (status == 0)
 				{
-					p.responseTime = resp_ms;
+					p.responseTime = responseTime;
 					p.rec = rec;
 					if (rec.Substring(0, 1) == "!")
 					{
@@ -272,7 +272,7 @@ namespace LANNOTRA
 		} //GetVW_TriggerTime
 		public static short GetVW_Board_Ch_Freq(CIO io, ref  CmdDebug p, Int16 bIndex, Int16 chIndex, ref  Single freq)
 		{
-			short resp_ms = 0;
+			short responseTime = 0;
 			short status = 0;
 			short recLen = 0;
 			p.cmdType = 10;			
@@ -292,10 +292,10 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref  rec, ref  responseTime);
 					if (status == 0)
 					{
-						p.responseTime = resp_ms;
+						p.responseTime = responseTime;
 						p.rec = rec;
 						if (rec[0] == '!')
 						{
@@ -320,7 +320,7 @@ namespace LANNOTRA
 		} //GetVW_Board_Ch_Freq
 		public static short GetVW_Board_Ch_Thermistor(CIO io, ref  CmdDebug p, Int16 bIndex, Int16 chIndex, ref  Single temper)
 		{
-			short resp_ms = 0;
+			short responseTime = 0;
 			short status = 0;
 			short recLen = 0;
 			p.cmdType = 10;			
@@ -340,10 +340,10 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref  rec, ref  responseTime);
 					if (status == 0)
 					{
-						p.responseTime = resp_ms;
+						p.responseTime = responseTime;
 						p.rec = rec;
 						if (rec[0] == '!')
 						{
@@ -369,7 +369,7 @@ namespace LANNOTRA
 		
 		public static short GetVW_Board_Ch_RTD(CIO io, ref  CmdDebug p, Int16 bIndex, Int16 chIndex, ref  Single temper)
 		{
-			short resp_ms = 0;
+			short responseTime = 0;
 			short status = 0;
 			short recLen = 0;
 			p.cmdType = 10;			
@@ -389,10 +389,10 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref  rec, ref  resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref  rec, ref  responseTime);
 					if (status == 0)
 					{
-						p.responseTime = resp_ms;
+						p.responseTime = responseTime;
 						p.rec = rec;
 						if (rec[0] == '!')
 						{
@@ -417,7 +417,7 @@ namespace LANNOTRA
 		} //GetVW_Board_Ch_RTD
 		public static short GetVW_Board_Ch_Registor(CIO io, ref  CmdDebug p,short bIndex, short chIndex, ref  Single ohm)
 		{
-			short resp_ms = 0;
+			short responseTime = 0;
 			short status = 0;
 			short recLen = 0;
 			p.cmdType = 10;
@@ -437,10 +437,10 @@ namespace LANNOTRA
 				p.cmd = cmd;
 				if (io.isOffline == false)
 				{
-					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref resp_ms);
+					status = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref rec, ref responseTime);
 					if (status == 0)
 					{
-						p.responseTime = resp_ms;
+						p.responseTime = responseTime;
 						p.rec = rec;
 						if (rec[0] == '!')
 						{

@@ -24,7 +24,7 @@ namespace LANNOTRA
              Int16 tt, Int16 ff)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;//寫入指令
             if (chIndex == -1)
@@ -38,7 +38,7 @@ namespace LANNOTRA
                     io.slotLocate, chIndex, tt & 0xff, ff & 0xff);
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -49,7 +49,7 @@ namespace LANNOTRA
             ref Int16 tt, ref Int16 ff)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string recv = string.Empty;
             p.cmdType = 10;//read
             if (chIndex == -1)
@@ -62,7 +62,7 @@ namespace LANNOTRA
                 p.cmd = string.Format("${0:X2}S{1:X1}C{2:X1}B", io.netAddress,
                     io.slotLocate, chIndex);
             }
-            s = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, p.cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -86,13 +86,13 @@ namespace LANNOTRA
             Int16 data)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;//寫入指令
             cmd = string.Format("~{0:X2}E1{1:X2}{2:X2}", (byte)io.netAddress,
                 add & 0xff, data & 0xff);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -104,12 +104,12 @@ namespace LANNOTRA
             ref Int16 data)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             cmd = string.Format("~{0:X2}E0{1:X2}", (byte)io.netAddress,
                 add & 0xff);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -128,7 +128,7 @@ namespace LANNOTRA
             short status)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             if (status == 0)
@@ -140,7 +140,7 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}E2", (byte)io.netAddress);
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -157,11 +157,11 @@ namespace LANNOTRA
             (CIO io, ref CmdDebug p)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             cmd = "$01EX1";
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             Thread.Sleep(200);
             if (s != 0) return s;
             if (recv[0] == '!') {
@@ -177,7 +177,7 @@ namespace LANNOTRA
             int status)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             if (status > 0)
             {
@@ -188,7 +188,7 @@ namespace LANNOTRA
                 cmd = "$01ETT0";
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             Thread.Sleep(200);
             if (s != 0) return s;
             if (recv[0] == '!') {
@@ -210,13 +210,13 @@ namespace LANNOTRA
         public static short WINChangeToSlot(CIO io, ref CmdDebug p)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
 
             //Write Module immediately
             cmd = string.Format("${0:X2}Z{1:X1}", io.netAddress, io.slotLocate);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 s = 0;
@@ -227,12 +227,12 @@ namespace LANNOTRA
             short[] skey)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             p.cmdType = -1;
             string cmd = string.Empty, recv = string.Empty;
             cmd = string.Format("~{0:X2}K", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 skey[0] = Convert.ToInt16(recv.Substring(3, 1));
@@ -247,12 +247,12 @@ namespace LANNOTRA
         public static short Set8KSystemKey(CIO io, ref CmdDebug p, short skey)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             cmd = string.Format("~{0:X2}KC{1:X1}", io.netAddress, skey );
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -264,12 +264,12 @@ namespace LANNOTRA
         public static short Get8KLED(CIO io, ref CmdDebug p, short[] led)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("~{0:X2}LR", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -287,13 +287,13 @@ namespace LANNOTRA
             short index, short onoff)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             cmd = string.Format("~{0:X2}L{1:X1}{2:X1}", io.netAddress,
                 index, onoff);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -305,12 +305,12 @@ namespace LANNOTRA
             string[] led5)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("~{0:X2}DR", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 string digits = recv.Substring(3);
@@ -336,12 +336,12 @@ namespace LANNOTRA
         public static short Set8K5LED(CIO io, ref CmdDebug p, string led5)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             cmd = string.Format("~{0:X2}DV{1}", io.netAddress, led5);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -352,12 +352,12 @@ namespace LANNOTRA
         public static short GetBuidDate(CIO io, ref CmdDebug p, ref string dateStr)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("${0:X2}B", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!')
             {
@@ -371,12 +371,12 @@ namespace LANNOTRA
         public static short GetOSDate(CIO io, ref CmdDebug p, ref string dateStr)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("${0:X2}O", io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 dateStr = recv.Substring(3);
@@ -389,12 +389,12 @@ namespace LANNOTRA
         public static short SetVxCommStatus(CIO io, ref CmdDebug p, short comportIndex, short status)
         {
             short s = -1;    
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             cmd = string.Format("${0:X2}V{1:X1}{2:X1}", (byte)io.netAddress, comportIndex ,status);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 s = 0;
@@ -405,13 +405,13 @@ namespace LANNOTRA
         public static short  GetVxCommStatus(CIO io, ref CmdDebug p, short comportIndex, ref short status)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 10;
             cmd = string.Format("${0:X2}V{1:X1}", 
                 (byte)io.netAddress, comportIndex);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 status = Convert.ToInt16(recv.Substring(3, 1));
@@ -424,11 +424,11 @@ namespace LANNOTRA
         public static short EnableVxCommom(CIO io, ref CmdDebug p)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             cmd = string.Format("${0:X2}EV", (byte)io.netAddress);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 s = 0;
@@ -440,7 +440,7 @@ namespace LANNOTRA
         public static short Set8K5LEDMode(CIO io, ref CmdDebug p, short mode)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 11;
             if (mode == 0) {
@@ -449,7 +449,7 @@ namespace LANNOTRA
                 cmd = string.Format("~{0:X2}DMU", (byte)io.netAddress);
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 s = 0;
@@ -615,7 +615,7 @@ namespace LANNOTRA
             short chIndex, short hilo, short mode)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             string[] mds = new string[3] { "D", "M", "L" };
             p.cmdType = 11;
@@ -624,7 +624,7 @@ namespace LANNOTRA
             cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}{4}", (byte)io.netAddress, 
                 io.slotLocate, chIndex, hiloStr, mds[mode]);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -635,7 +635,7 @@ namespace LANNOTRA
             short chIndex, short hilo, ref short mode)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 10;
             if (hilo == 1) hiloStr = "H";
@@ -643,7 +643,7 @@ namespace LANNOTRA
             cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}", (byte)io.netAddress,
                 io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) return s;
             if (recv[0] == '!') {
                 //0-D 1-M 2-L
@@ -666,7 +666,7 @@ namespace LANNOTRA
             short chIndex, short hilo, short enStatus)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 11;
             if (hilo == 1) hiloStr = "H";
@@ -685,7 +685,7 @@ namespace LANNOTRA
                     break;
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -701,7 +701,7 @@ namespace LANNOTRA
             short chIndex, short hilo, ref short enstatus)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 10;
             if (hilo == 1) hiloStr = "H";
@@ -709,7 +709,7 @@ namespace LANNOTRA
             cmd = string.Format("${0:X2}S{1}C{2:X1}A{3}E", (byte)io.netAddress,
                 io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!')
             {
@@ -729,14 +729,14 @@ namespace LANNOTRA
             short chIndex, short hilo)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             if (hilo == 1) hiloStr = "H";
             else hiloStr = "L";
             cmd = string.Format("${0:X2}S{1}C{2:X1}C{3}", (byte)io.netAddress,
                 io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -747,7 +747,7 @@ namespace LANNOTRA
             short chIndex, short hilo, short DOSlot, short DOCh)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 11;
             if (hilo == 1) hiloStr = "H";
@@ -761,7 +761,7 @@ namespace LANNOTRA
                     (byte)io.netAddress, io.slotLocate, chIndex, hiloStr);
             }
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
@@ -772,7 +772,7 @@ namespace LANNOTRA
             short chIndex, short hilo, ref short doslt, ref short doch)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 10;
             if (hilo == 1) hiloStr = "H";
@@ -780,7 +780,7 @@ namespace LANNOTRA
             cmd = string.Format("${0:X2}S{1}C{2:X1}R{3}C", (byte)io.netAddress,
                 io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 if (recv.Substring(4, 1) == "*") doslt = -1;
@@ -796,7 +796,7 @@ namespace LANNOTRA
             short hilo, ref float limit)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty;
             p.cmdType = 10;
             if (hilo == 1) hiloStr = "H";
@@ -804,7 +804,7 @@ namespace LANNOTRA
             cmd = string.Format("${0:X2}S{1:X1}C{2:X1}R{3}U", io.netAddress,
                 io.slotLocate, chIndex, hiloStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 limit = Convert.ToSingle(recv.Substring(3, 7), Var.provider);
@@ -817,13 +817,13 @@ namespace LANNOTRA
             ref short hialarm, ref short loalarm)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = -1;
             cmd = string.Format("${0:X2}S{1:X1}C{2:X1}S", io.netAddress,
                 io.slotLocate, chIndex);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 hialarm = Convert.ToInt16(recv.Substring(3, 1));
@@ -840,13 +840,13 @@ namespace LANNOTRA
             ref short jmp)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty;
             p.cmdType = 100;//SLOTIO
             cmd = string.Format("${0:X2}S{1:X1}J", io.netAddress,
                 io.slotLocate);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') {
                 jmp = Convert.ToInt16(recv.Substring(3, 2), 16);
@@ -859,7 +859,7 @@ namespace LANNOTRA
             short rangeCode, short hilo, float limit)
         {
             short s = -1;
-            short recLen = 0, dlyTm = 0;//看正常的延時幾毫秒才會有反應
+            short recLen = 0, responseTime = 0;//看正常的延時幾毫秒才會有反應
             string cmd = string.Empty, recv = string.Empty, hiloStr = string.Empty,
                 limitStr = string.Empty;
             short dp = 0;
@@ -910,7 +910,7 @@ namespace LANNOTRA
             cmd = string.Format("${0:X2}S{1:X1}C{2:X1}A{3}U{4}", io.netAddress,
                 io.slotLocate, chIndex, hiloStr, limitStr);
             p.cmd = cmd;
-            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref dlyTm);
+            s = IOAPI.doDCONCmd(io, p, ref recLen, cmd, ref recv, ref responseTime);
             if (s != 0) { return s; }
             if (recv[0] == '!') s = 0;
             else s = 12;
